@@ -1,0 +1,54 @@
+using UnityEngine;
+using UnityEngine.Playables;
+using UnityHelpersNamespace;
+
+public class BattleIntroUI : MonoBehaviour
+{
+    public float DisplayTime;
+    public CanvasGroup Fader;
+    public GameObject Particles;
+
+    bool Displaying;
+    bool Fading;
+
+    void Start()
+    {
+    }
+
+    /// <summary>
+    /// Only switches to battle music.
+    /// </summary>
+    public void Show()
+    {
+        Singleton<MusicManager>.Instance.PlayMusic(MusicManager.MusicType.Battle);
+    }
+
+    public void CreateParticles()
+    {
+        Particles.SetActive(true);
+    }
+
+    /// <summary>
+    /// The round begins and the onboarding event is sent only once the coin toss result callback
+    /// runs.
+    /// </summary>
+    public void StartGame()
+    {
+        if (Game.Instance)
+        {
+            Game.Instance.ShowCoinTossResult(() => {
+				Game.Instance.GameManager.BeginRound();
+				SingletonConfig<Onboarding.OnboardingManager>.Instance.SendEvent("BeginRound");
+			});
+        }
+    }
+
+    public void Disable()
+    {
+        gameObject.SetActive(false);
+    }
+
+    void Update()
+    {
+    }
+}

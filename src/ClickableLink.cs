@@ -1,0 +1,33 @@
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using TMPro;
+
+public class ClickableLink : MonoBehaviour, IPointerClickHandler {
+
+    TextMeshProUGUI text;
+
+    void Awake() {
+        text = GetComponent<TextMeshProUGUI>();
+    }
+
+    /// <summary>
+    /// Only logs the clicked link's visible text; no navigation happens here.
+    /// </summary>
+    public void OnPointerClick(PointerEventData eventData) {
+        if (text) {
+            int linkIndex = TMP_TextUtilities.FindIntersectingLink(text, eventData.position, eventData.pressEventCamera);
+
+            // FindIntersectingLink returns -1 when the click hits no link.
+            if (linkIndex > -1) {
+                TMP_LinkInfo linkInfo = text.textInfo.linkInfo[linkIndex];
+
+                // Zero-length links are skipped so Substring is never given an empty range.
+                if (linkInfo.linkTextLength > 0) {
+                    string linkText = text.text.Substring(linkInfo.linkTextfirstCharacterIndex, linkInfo.linkTextLength);
+                    Debug.Log("Clicked: " + linkText);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,4 @@
+using UnityEngine;
+
+[System.Serializable]
+public class GOSDictionary : AdvancedInspector.UDictionary<GameObject, string> {}

@@ -1,0 +1,7 @@
+using Newtonsoft.Json;
+using UnityEngine;
+
+// Rewards are always given to a session player instance
+public class GauntletFailureReward : ConfigResource 
+{
+}

@@ -1,0 +1,13 @@
+using UnityEngine;
+
+public class IgnoreScale : MonoBehaviour
+{
+    void Start()
+    {
+	}
+	
+	void Update()
+    {
+      
+    }
+}

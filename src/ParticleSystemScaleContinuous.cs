@@ -1,0 +1,7 @@
+using UnityEngine;
+						
+// mark this as a script that'll scale a particle system
+[ExecuteInEditMode]
+public class ParticleSystemScaleContinuous : MonoBehaviour
+{
+}

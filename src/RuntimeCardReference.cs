@@ -1,0 +1,7 @@
+using System;
+
+/// <summary>
+/// Serializable reference to a Card config resource, usable as an inspector field.
+/// </summary>
+[Serializable]
+public class RuntimeCardReference : RuntimeConfigResourceReference<Card> {}

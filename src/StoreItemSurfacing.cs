@@ -1,0 +1,8 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+
+/// <summary>
+/// Marker type that uses StoreItemDuration's stored seconds.
+/// </summary>
+public class StoreItemSurfacing : StoreItemDuration {}
