@@ -42,7 +42,7 @@ public class AccuracyModifier : CardEffectLevelUpBase
 		}
 		// An accuracy decrease aimed at an enemy, without Charge, is described as a chance to
 		// miss.
-		if (targeting.TargetMode == Targeting.EType.Enemy && Mode == EMode.Descrease && GetComponent<Charge>() == null)
+		if (targeting.TargetFaction == Targeting.ETargetFaction.Enemy && Mode == EMode.Descrease && GetComponent<Charge>() == null)
 		{
 			return "CARD_EFFECT_CHANCE_TO_MISS".Localise();
 		}

@@ -114,7 +114,7 @@ public class ActionDebuggerCharacter : MonoBehaviour
     /// Rebuilds both UI lists for the given combatant; reset also restores every debug flag and its
     /// control to the defaults, KeepAlive on and the rest off or zero.
     /// </summary>
-    public void Init(ActionDebugger debugger, Combatant combatant, bool reset)
+    public void Init(ActionDebugger debugger, Combatant combatant, bool reset = false)
     {
         ActionDebugger = debugger;
 

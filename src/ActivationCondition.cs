@@ -20,7 +20,7 @@ public class ActivationCondition : CardEffectBase
 		EffectTarget component = target.GetComponent<EffectTarget>();
 		if ((bool)component)
 		{
-			GameObject[] activeEffects = component.GetActiveEffects();
+			List<GameObject> activeEffects = component.GetActiveEffects();
 			foreach (GameObject gameObject in activeEffects)
 			{
 				Tags component2 = gameObject.GetComponent<Tags>();

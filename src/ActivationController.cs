@@ -56,7 +56,7 @@ public class ActivationController
 			{
 				// Sets the starting state from the condition right away, so the first frame does
 				// not animate.
-				show_hide.InitialState = f() ? UIShowHide.EState.Shown : UIShowHide.EState.Hidden;
+				show_hide.InitialState = f() ? UIShowHide.EState.Showing : UIShowHide.EState.Hidden;
 			}
 		}
 	}

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.Playables;
-using UnityHelpersNamespace;
 
 public class BattleIntroUI : MonoBehaviour
 {

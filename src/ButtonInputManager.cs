@@ -12,7 +12,7 @@ public class ButtonInputManager : Singleton<ButtonInputManager> {
 	/// Destroyed Unity objects compare equal to null, so stale entries are purged before each add.
 	/// </summary>
 	public void AddUIToClose(IBackButtonClosable ui) {
-		uisToClose.RemoveAll (x => (x == null)); // check for dead uis
+		uisToClose.RemoveAll (x => (x as Object) == null); // check for dead uis
 		uisToClose.Add(ui);
 	}
 
@@ -26,7 +26,7 @@ public class ButtonInputManager : Singleton<ButtonInputManager> {
 		if(uisToClose.Count > 0) {
 			// Purging again here matters because every registered UI may have been destroyed since
 			// the last add; without it a destroyed object would be closed.
-			uisToClose.RemoveAll (x => (x == null)); // check for dead uis
+			uisToClose.RemoveAll (x => (x as Object) == null); // check for dead uis
 			if (uisToClose.Count > 0) {
 				var topMostUiToClose = this.uisToClose[this.uisToClose.Count - 1];
 				topMostUiToClose.Close();

@@ -8,7 +8,7 @@ using UnityEngine.EventSystems;
 /// </summary>
 public class ButtonSound : MonoBehaviour, IPointerClickHandler
 {
-    public SoundManager.ESound Sound = SoundManager.ESound.click;
+    public SoundManager.ESound Sound = SoundManager.ESound.BUTTON_GENERIC;
 
     private Button button;
 

@@ -1362,7 +1362,7 @@ public class Card : EffectTarget, ICardFeeder
 
                     // Only outgoing scalers apply to damage. They match either the damage effect
                     // itself or the owning combatant.
-                    if (scaler.Direction == HealthModificationScaler.EDirection.Outgoing)
+                    if (scaler.Direction == HealthModificationScaler.ModifierDirection.Dealing)
                     {
                         if (scaler.Match(_damage))
                         {
@@ -1514,7 +1514,7 @@ public class Card : EffectTarget, ICardFeeder
                     icon = SingletonConfig<CardManager>.Instance.RandomTargetEnemyIcon;
                 }
             }
-            else if(primary_effect.TargetMode == Targeting.ETargetMode.Single || primary_effect.TargetMode == Targeting.ETargetMode.Default)
+            else if(primary_effect.TargetMode == Targeting.ETargetMode.Single || primary_effect.TargetMode == Targeting.ETargetMode.Self)
             {
                 icon = SingletonConfig<CardManager>.Instance.SingleTargetIcon;
             }
@@ -1629,7 +1629,7 @@ public class Card : EffectTarget, ICardFeeder
 					perked_effect = response.TriggeredEffect;
 				}
 				Targeting target = perked_effect.GetComponent<Targeting>();
-				desc = perked_effect.GetEffectInfo(target, ref duration, EvolutionLevel, level_to_use);
+				desc = perked_effect.GetEffectInfo(target, ref duration, EvolutionLevel, level_to_use, false);
 				item = effect;
 				if (effect.StatusEffectType != ECardEffect.None && SingletonConfig<CardManager>.Instance)
 				{
@@ -1788,7 +1788,7 @@ public class Card : EffectTarget, ICardFeeder
                     {
                         bool include_type = true;
                         // Outgoing health scalers are only relevant to attack cards.
-                        if (hp_modifier.Direction == HealthModificationScaler.EDirection.Outgoing && CardType != ECardType.Attack)
+                        if (hp_modifier.Direction == HealthModificationScaler.ModifierDirection.Dealing && CardType != ECardType.Attack)
                         {
                             include_type = false;
                         }
@@ -2036,7 +2036,7 @@ public class Card : EffectTarget, ICardFeeder
 					{
                         result += target_combatant.GetDamageWithBuffs(effect.GetBuffedValue(EvolutionLevel, Level), effect.ModifierTypes, null, false);
 					}
-                    else if (!targeting_opposite && comb_targeting.TargetFaction == Targeting.ETargetFaction.Friendly)
+                    else if (!targeting_opposite && comb_targeting.TargetFaction == Targeting.ETargetFaction.Ally)
 					{
                         result += effect.GetBuffedValue(EvolutionLevel, Level);
 					}
@@ -2088,7 +2088,7 @@ public class Card : EffectTarget, ICardFeeder
 			{
 				for(int i = 0; i < target_effects.Count; i++)
 				{
-					if(target_effects[i].TargetMode != Targeting.ETargetMode.Default && target_effects[i].TargetFaction == Targeting.ETargetFaction.Enemy)
+					if(target_effects[i].TargetMode != Targeting.ETargetMode.Self && target_effects[i].TargetFaction == Targeting.ETargetFaction.Enemy)
 					{
 						result = target_effects[i];
 						break;
@@ -2182,7 +2182,9 @@ public class Card : EffectTarget, ICardFeeder
         Attack = 0,
         Defense,
         Buff,
-        DeBuff
+        DeBuff,
+        TraitShort,
+        Count
     }
 
     public enum ECardAttackType

@@ -685,7 +685,7 @@ public abstract class CardEffectBase : EvolutionTarget
 		}
 		if ((bool)component2 && component2.DeckEffectorParticles != string.Empty && component2.DeckEffectorParticles != "None")
 		{
-			componentInParent2.CardButton.ShutdownParticleEffect(component2.DeckEffectorParticles, allow_continuous: false);
+			componentInParent2.CardButton.ShutdownParticleEffect(component2.DeckEffectorParticles, immediate: false);
 			return;
 		}
 		CardSpeedWarp cardSpeedWarp = this as CardSpeedWarp;
@@ -693,11 +693,11 @@ public abstract class CardEffectBase : EvolutionTarget
 		{
 			if (cardSpeedWarp.SpeedUp)
 			{
-				componentInParent2.CardButton.ShutdownParticleEffect("Haste", allow_continuous: false);
+				componentInParent2.CardButton.ShutdownParticleEffect("Haste", immediate: false);
 			}
 			else
 			{
-				componentInParent2.CardButton.ShutdownParticleEffect("Slow", allow_continuous: false);
+				componentInParent2.CardButton.ShutdownParticleEffect("Slow", immediate: false);
 			}
 		}
 	}
@@ -854,7 +854,7 @@ public abstract class CardEffectBase : EvolutionTarget
 	/// The floating text and sound play even after Remove has destroyed the object. Destroy is
 	/// deferred to the end of the frame.
 	/// </summary>
-	public void Terminate(EStatusEffectDestroyMode destroy_mode, string text_tag, AudioClip sound_effect)
+	public void Terminate(EStatusEffectDestroyMode destroy_mode, string text_tag = "", AudioClip sound_effect = null)
 	{
 		Charge component = GetComponent<Charge>();
 		if (destroy_mode == EStatusEffectDestroyMode.FillCharge && (bool)component)

@@ -129,7 +129,7 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 	/// </summary>
 	private void OnDestroy()
 	{
-		CardTargeting[] effectsToCast = Card.GetEffectsToCast<CardTargeting>();
+		List<CardTargeting> effectsToCast = Card.GetEffectsToCast<CardTargeting>();
 		foreach (CardTargeting cardTargeting in effectsToCast)
 		{
 			if (!cardTargeting)
@@ -152,7 +152,7 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 				{
 					continue;
 				}
-				if (cardTargeting.TargetFaction == Targeting.ETargetFaction.Friendly)
+				if (cardTargeting.TargetFaction == Targeting.ETargetFaction.Ally)
 				{
 					component.CardButton.ShutdownParticleEffect("TargetedFriendly", true);
 				}
@@ -397,7 +397,7 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 					{
 						// Targeting highlights are turned off as the effect lands, using the same
 						// name chosen for the faction when they were created.
-						if (cardTargeting.TargetFaction == Targeting.ETargetFaction.Friendly)
+						if (cardTargeting.TargetFaction == Targeting.ETargetFaction.Ally)
 						{
 							component3.CardButton.ShutdownParticleEffect("TargetedFriendly", false);
 						}
@@ -785,7 +785,7 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 					Card component2 = item2.GetComponent<Card>();
 					if ((bool)component2 && (bool)component2.CardButton)
 					{
-						if (item.TargetFaction == Targeting.ETargetFaction.Friendly)
+						if (item.TargetFaction == Targeting.ETargetFaction.Ally)
 						{
 							component2.CardButton.CreateParticleEffect("TargetedFriendly", true, true);
 						}

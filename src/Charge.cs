@@ -1,7 +1,6 @@
 using UnityEngine;
 using AdvancedInspector;
 using Newtonsoft.Json;
-using Ninja.JsonConverters;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -239,7 +238,7 @@ public abstract class Charge : ConfigResource, ICardLevelUp
 
         Globals g = Globals.GetGlobals();
         int baseValue = 0;
-        g.GetBaseIntValue(levelUpData.Category, out baseValue);
+        g.GetBaseIntValue(levelUpData.Category, ref baseValue);
 
         ep = levelUpData.ComputeLevelValue(level, ep + baseValue);
         EndValue = ep;
@@ -249,7 +248,7 @@ public abstract class Charge : ConfigResource, ICardLevelUp
     {
         Globals g = Globals.GetGlobals();
         int baseValue = 0;
-        g.GetBaseIntValue(levelUpData.Category, out baseValue);
+        g.GetBaseIntValue(levelUpData.Category, ref baseValue);
 
         // This uses the current EndValue, not BaseEndValue, as the input.
         return string.Format(GetDurationTag().Localise(), levelUpData.ComputeLevelValue(level, EndValue +  + baseValue).ToString());
@@ -299,7 +298,7 @@ public abstract class Charge : ConfigResource, ICardLevelUp
             List<ModifyChargeDuration> modChargeDurration = caster.GetActiveEffectsOfType<ModifyChargeDuration>(true);
             for (int notch = 0; notch < modChargeDurration.Count; notch++)
             {
-                if (modChargeDurration[notch].Mode == ModifyChargeDuration.EMode.Self && modChargeDurration[notch].Match(effect))
+                if (modChargeDurration[notch].Mode == ModifyChargeDuration.EMode.Caster && modChargeDurration[notch].Match(effect))
                 {
                     EndValue += modChargeDurration[notch].Value;
                 }

@@ -177,6 +177,7 @@ public class Combatant : EffectTarget
     public Combatant TargetCombatant { get; set; }
 
     public int Faction { get; set; }
+    public static class EFaction { public const int Faction2 = 1; public const int Enemy = Faction2; }
 
     public CombatantUI UI
     {
@@ -582,7 +583,7 @@ public class Combatant : EffectTarget
 
                     // OnCreated runs before the level values are computed and before OnApply, so
                     // the effect knows its owner and sequencer when it is levelled.
-                    effect_base.OnCreated(this, performer.GetComponent<CardSequencer>());
+                    effect_base.OnCreated(this, performer.GetComponent<CardSequencer>(), null);
                     effect_base.Ability = performer.Ability;
 
                     var level_up = effect_base as ICardLevelUp;
@@ -641,7 +642,7 @@ public class Combatant : EffectTarget
                 // it's attached to, if it's attached to the combatant itself.
                 var turn_charge = game_object.GetComponent<TurnCharge>();
                 var combatant_targeting = game_object.GetComponent<CombatantTargeting>();
-                if (turn_charge != null && combatant_targeting != null && combatant_targeting.TargetMode == Targeting.ETargetMode.Ally)
+                if (turn_charge != null && combatant_targeting != null && combatant_targeting.TargetMode == Targeting.ETargetMode.Self)
                 {
                     turn_charge.ChargeCombatant = this;
                 }
@@ -675,7 +676,7 @@ public class Combatant : EffectTarget
         // it's attached to, if it's attached to the combatant itself.
         var turn_charge = card_effect.GetComponent<TurnCharge>();
         var combatant_targeting = card_effect.GetComponent<CombatantTargeting>();
-        if(turn_charge != null && combatant_targeting != null && combatant_targeting.TargetMode == Targeting.ETargetMode.Ally)
+        if(turn_charge != null && combatant_targeting != null && combatant_targeting.TargetMode == Targeting.ETargetMode.Self)
         {
             turn_charge.ChargeCombatant = this;
         }
@@ -904,7 +905,7 @@ public class Combatant : EffectTarget
             {
                 // Only the last equippable ability found is kept; what matters is whether any
                 // exists.
-                if (ability.abilityType == AbilityType.EQUIPPABLE)
+                if (ability.abilityType == ArchetypeAbility.AbilityType.Active)
                 {
                     equipped_ability = ability;
                 }
@@ -1424,7 +1425,7 @@ public class Combatant : EffectTarget
         var effects = card_go.GetComponentsInChildren<CardEffectBase>(true);
         foreach (var e in effects)
         {
-            e.OnCreated(this, card_go.GetComponent<CardSequencer>());
+            e.OnCreated(this, card_go.GetComponent<CardSequencer>(), null);
             if (Arena.Instance.IsValidGameMode(Singleton<DungeonFlow>.Instance.GameMode) && week != null && week.IsCardOfTheWeek(card_go.GetComponent<Card>()))
             {
                 HealthModifier modifier = e as HealthModifier;
@@ -2418,7 +2419,7 @@ public class Combatant : EffectTarget
 
                 var target = active_effect.GetComponent<Targeting>();
                 string color = string.Empty;
-                String text = active_effect.GetEffectInfo(target, ref color, evo, level);
+                String text = active_effect.GetEffectInfo(target, ref color, evo, level, true);
                 if (text != string.Empty)
                 {
                     if (active_effect.Card)

@@ -1,5 +1,4 @@
 using AdvancedInspector;
-using Game;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,5 @@
 using AdvancedInspector;
-using Game;
+using static Game;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.UI;

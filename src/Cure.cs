@@ -1,4 +1,3 @@
-using Game;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Text;

@@ -1,6 +1,5 @@
 using AdvancedInspector;
 using Newtonsoft.Json;
-using Ninja.JsonConverters;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.Timeline;

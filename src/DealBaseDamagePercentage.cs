@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using Game;
 using AdvancedInspector;
 
 //Implements the Explode Foe card effect

@@ -17,9 +17,9 @@ public class DestroyCard : DisableCard
 	
 	public override void OnFinished()
 	{
-		// Only a card already in the Discarded state is discarded by its owner, has the base
-		// finish run and has its object destroyed; in any other state the finish does nothing.
-		if (TargetCard.CurrentState == Card.EState.Discarded)
+		// Only a card still idle in the hand is discarded by its owner, has the base finish run and
+		// has its object destroyed; in any other state the finish does nothing.
+		if (TargetCard.CurrentState == Card.ECardState.Inactive)
 		{
 			
 			if (TargetCard)

@@ -25,4 +25,6 @@ public class EnergyOffer : ConfigResource
     [JsonProperty]
     [JsonConverter(typeof(ConfigResourceConverter))]
     public Reward bonusReward;
+
+    public enum Context { STAMINA, ARENA_KEYS }
 }

@@ -5,6 +5,9 @@ using UnityEngine;
 /// </summary>
 public class Faction : EffectTarget
 {
+    public const int Player = 0;
+    public const int Prisoners = 1;
+
     public override void OnEffectAdded(GameObject effect)
     {
         base.OnEffectAdded(effect);

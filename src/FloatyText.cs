@@ -44,7 +44,7 @@ public class FloatyText : MonoBehaviour {
 			if (UI) {
 				TextObject.transform.position = pos + OffsetPos;
             }
-			else if (Game.WorldPosToUI(transform.position, out pos)) {
+			else if (Game.WorldPosToUI(transform.position, ref pos)) {
 				TextObject.transform.localPosition = pos + OffsetPos;
 				Hidden = false;
 			}
@@ -100,7 +100,7 @@ public class FloatyText : MonoBehaviour {
 			if (UI) {
 				TextObject.transform.position = pos + OffsetPos;
 			}
-			else if (Game.WorldPosToUI(transform.position, out pos)) {
+			else if (Game.WorldPosToUI(transform.position, ref pos)) {
 				TextObject.transform.localPosition = pos + OffsetPos;
 				Hidden = false;
 			}

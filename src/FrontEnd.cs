@@ -28,6 +28,9 @@ public class FrontEnd : Singleton<FrontEnd>
 		Guild				= 6,
 		Bounty              = 7,
         HeroHire            = 8,
+		HeroCards			= 9,
+		LEFT_BOOK			= 10,
+		Pets				= 11,
 	}
 
 	public StateMachine			dungeons;
@@ -244,9 +247,9 @@ public class FrontEnd : Singleton<FrontEnd>
         if (Singleton<WorldMap>.Instance)
             Singleton<WorldMap>.Instance.CreateMapUI();
 
-		// Master with GoToMainMenu enters the map with no mode. Those DungeonFlow fields are not
+		// Campaign with GoToMainMenu enters the map with no mode. Those DungeonFlow fields are not
 		// reset on this path.
-		if (Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Master
+		if (Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Campaign
 		&& Singleton<DungeonFlow>.Instance.GoToMainMenu)
 		{
 			Singleton<WorldMap>.Instance.OnEnterMap(DungeonFlow.EGameMode.Invalid, null);
@@ -260,13 +263,13 @@ public class FrontEnd : Singleton<FrontEnd>
 			if (disableMapItems == null  &&  !Singleton<DungeonFlow>.Instance.OpenCardUpgrade  && !Singleton<DungeonFlow>.Instance.OpenTeamUpgrade)
             {
 				if (Singleton<DungeonFlow>.Instance
-				&& (Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Master
+				&& (Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Campaign
 				||  Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Invalid))
 				{
-					// Master or Invalid resumes with the stored sequence. Master also reactivates
+					// Campaign or Invalid resumes with the stored sequence. Campaign also reactivates
 					// the dungeons state machine.
 					Singleton<WorldMap>.Instance.OnEnterMap(Singleton<DungeonFlow>.Instance.GameMode, Singleton<DungeonFlow>.Instance.DungeonSequence);
-					if (Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Master)
+					if (Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Campaign)
 					{
 						dungeons.SendEvent("Activate");
 					}

@@ -7,7 +7,6 @@ using UnityEngine.Serialization;
 using UnityEngine.UI;
 using TMPro;
 using System.Linq;
-using soLazy;
 
 [AdvancedInspector(InspectDefaultItems = true)]
 public partial class Game : MonoBehaviour
@@ -47,6 +46,28 @@ public partial class Game : MonoBehaviour
 	};
 
 	public static Game Instance;
+	public const int FactionAllies = 0;
+	public const int FactionEnemies = 1;
+
+	/// <summary>
+	/// Projects a world position through the main camera onto the game UI layer. False when there
+	/// is no battle camera or the point is behind it.
+	/// </summary>
+	public static bool WorldPosToUI(Vector3 world_pos, ref Vector3 ui_pos)
+	{
+		if (Instance == null || !Instance.MainCamera || !Instance.GameUILayer)
+		{
+			return false;
+		}
+		Vector3 screen = Instance.MainCamera.WorldToScreenPoint(world_pos);
+		Vector2 local;
+		if (screen.z < 0 || !RectTransformUtility.ScreenPointToLocalPointInRectangle(Instance.GameUILayer as RectTransform, screen, Instance.UICamera, out local))
+		{
+			return false;
+		}
+		ui_pos = local;
+		return true;
+	}
 	public BattleArena Arena;
 
 	public Transform AlliesMarker;
@@ -597,7 +618,7 @@ public partial class Game : MonoBehaviour
 		// In PVP, every combatant on the side that lost the toss gets the speed boost effect.
 		if( ShouldUseCoinTossResult() && CoinTossWinner != faction)
 		{
-			combatant.InstantiateEffect(coinTossSpeedBoostPrefab);
+			combatant.InstantiateEffect(coinTossSpeedBoostPrefab, 0);
 		}
 
 
@@ -1960,7 +1981,7 @@ public partial class Game : MonoBehaviour
 		return _Combatants.Find(x => x.Faction != faction);		// required for replacement characters in arena
 	}
 
-	public List<Combatant> GetEnemies(int faction)
+	public List<Combatant> GetEnemies(int faction = FactionAllies)
 	{
 		return _Combatants.FindAll(x => x.Faction != faction);		// required for replacement characters in arena
 	}
@@ -1969,7 +1990,7 @@ public partial class Game : MonoBehaviour
 		return _Combatants.Find(x => x.Faction == faction);		// required for replacement characters in arena
 	}
 
-	public List<Combatant> GetAllies(int faction)
+	public List<Combatant> GetAllies(int faction = FactionAllies)
 	{
 		return _Combatants.FindAll(x => x.Faction == faction);		// required for replacement characters in arena
 	}

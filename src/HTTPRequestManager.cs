@@ -316,7 +316,7 @@ public class HTTPRequestManager : SingletonConfig<HTTPRequestManager>
 
             // In connect mode only the listed endpoints are sent; in login mode everything except
             // packet execution goes out.
-            if (x.request.CurrentUri.Host == "gateway-api.example" ||
+            if (x.request.CurrentUri.Host == "submission-version.example" ||
                 x.request.CurrentUri.PathAndQuery == "/ping" ||
                 x.request.CurrentUri.PathAndQuery.Contains("/v1/config/patch") || // Archive AWS
                 mode == "loggedin" ||
@@ -340,7 +340,7 @@ public class HTTPRequestManager : SingletonConfig<HTTPRequestManager>
 
             if (Flow && Flow.CurrentState == "Room")
             {
-                if ((DungeonFlow.Instance.GameMode == DungeonFlow.EGameMode.Dungeon) ||
+                if ((DungeonFlow.Instance.GameMode == DungeonFlow.EGameMode.Campaign) ||
                     (DungeonFlow.Instance.GameMode == DungeonFlow.EGameMode.Challenge))
                 {
                     DungeonFlow.Instance.PayKeysForDungeon(true);

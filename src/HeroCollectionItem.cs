@@ -194,7 +194,7 @@ public class HeroCollectionItem : MonoBehaviour
         {
             progress = 1.0f;
             level = (Singleton<Session>.Instance.Player.ArchetypeLevelCap + 1);
-            if(LevelUp.GetState() == UIShowHide.State.Hidden)
+            if(LevelUp.GetState() == UIShowHide.EState.Hidden)
             {
                 Invoke("DisplayLevelCapped", 0.1f);
             }

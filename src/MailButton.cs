@@ -47,7 +47,7 @@ public class MailButton : MonoBehaviour
             // Nothing updates the text once secondsLeft reaches 0; the expiry object is hidden
             // instead.
             var timespan = TimeSpan.FromSeconds(message.secondsLeft);
-            expiryTime.text = timespan.TimeSpanToString();
+            expiryTime.text = RealtimeManager.TimeSpanToString(timespan);
         }
     }
 

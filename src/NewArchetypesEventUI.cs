@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
-using ProgressEvents;
+using static ProgressEvents;
 using TMPro;
 
 /// <summary>

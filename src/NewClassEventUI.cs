@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using ProgressEvents;
+using static ProgressEvents;
 using TMPro;
 
 /// <summary>

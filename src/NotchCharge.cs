@@ -1,7 +1,6 @@
 using UnityEngine;
 using AdvancedInspector;
 using Newtonsoft.Json;
-using Ninja.JsonConverters;
 using Newtonsoft.Json.Linq;
 using UnityEngine.Timeline;
 

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine.UI;
 using AssetBundles;
-using Spine.Unity;
 
 /// <summary>
 /// Holds named sprite references and loads, as one batch, the ones that have no loaded reference

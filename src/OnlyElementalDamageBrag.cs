@@ -28,7 +28,7 @@ public class OnlyElementalDamageBrag : BragBase
         {
             if (card.CardType == default(Card.ECardType))
             {
-                if (card.CardElement == Card.ECardElement.NONE)
+                if (card.CardElement == Card.ECardElement.Neutral)
                 {
                     Failed = true;
                 }

@@ -1,5 +1,3 @@
-using _ScriptableObjects;
-using UI.MapEyes;
 using UnityEngine;
 
 public class PathedMapLocation : MapLocation, IPathedLocation

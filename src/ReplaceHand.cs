@@ -73,7 +73,7 @@ public class ReplaceHand : CardEffectLevelUpBase
             {
                 continue;
             }
-            if (cards_in_play[i].CurrentState != Card.EState.InHand)
+            if (cards_in_play[i].CurrentState != Card.ECardState.Inactive)
             {
                 continue;
             }

@@ -5,8 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using BestHTTP;
-using KongregateAPI;
-using Localisation;
 
 /// <summary>
 /// Drives the connection flow. Each state entered on this object's StateMachine triggers a request,

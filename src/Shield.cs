@@ -1,5 +1,5 @@
 using UnityEngine;
-using Game;
+using static Game;
 using AdvancedInspector;
 using System.Collections.Generic;
 using Newtonsoft.Json;
@@ -418,7 +418,7 @@ public class Shield : CardEffectBase, ICardLevelUp, IPerkable
 
     public override string GetEffectName()
     {
-        if (StatusEffectType == EStatusEffectType.Status)
+        if (StatusEffectType != Card.ECardEffect.None)
         {
             return base.GetEffectName();
         }

@@ -1,7 +1,5 @@
-using SimpleJSON;
 using AdvancedInspector;
 using UnityEngine;
-using DG.Tweening;
 using UnityEngine.Audio;
 
 /// <summary>

@@ -86,7 +86,7 @@ public class SpecificElementalDamageBrag : BragBase
         // them.
         if (card.IsAttack())
         {
-            if (card.CardElement != Card.ECardElement.NONE)
+            if (card.CardElement != Card.ECardElement.Neutral)
             {
                 ElementalDamageDealt = true;
 

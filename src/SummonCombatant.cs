@@ -1,5 +1,4 @@
 using UnityEngine;
-using Game;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using AdvancedInspector;

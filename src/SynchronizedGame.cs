@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using I2.Loc;
 
 public class SynchronizedGame : MonoBehaviour, ICombatantActivityManager
 {
@@ -191,7 +190,7 @@ public class SynchronizedGame : MonoBehaviour, ICombatantActivityManager
 						Debug.Log("Level up: "+level_up);
 						level_up.ComputeLevelValues(play_card.Card.EvolutionLevel, play_card.Ability.Level);
 					}
-					CardEffectBase[] effects = c.GetEffectsToCast<CardEffectBase>();
+					List<CardEffectBase> effects = c.GetEffectsToCast<CardEffectBase>();
 					foreach( CardEffectBase effect in effects )
 					{
 						effect.Ability = play_card.Ability;

@@ -2,7 +2,6 @@ using UnityEngine;
 using AdvancedInspector;
 using UnityEngine.Serialization;
 using Newtonsoft.Json;
-using Ninja.JsonConverters;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

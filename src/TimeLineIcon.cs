@@ -14,6 +14,8 @@ public class TimeLineIcon : MonoBehaviour
 	public RectTransform RT { get; set; }
 	public bool JustCreated { get; set; }
 	public TimeLineIcon PreviewArrowSource { get; set; }
+	public TimeLineTurn CurrentTurn { get; set; }
+	public bool Attached { get; set; }
 
 	public Image		Icon = null;
 	public Image		TurnBG = null;

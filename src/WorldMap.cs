@@ -834,7 +834,7 @@ public class WorldMap : Singleton<WorldMap>
 	/// </summary>
 	public void OnEnterMap(DungeonFlow.EGameMode game_mode, DungeonSequence selected_dungeon_seq)
     {
-        if (game_mode == DungeonFlow.EGameMode.CAMPAIGN)
+        if (game_mode == DungeonFlow.EGameMode.Campaign)
         {
 			Campaign = true;
 			

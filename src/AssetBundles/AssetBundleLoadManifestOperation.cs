@@ -1,0 +1,15 @@
+namespace AssetBundles
+{
+	// Loading of the bundle manifest; no manifest is downloaded here, so it completes at once.
+	public class AssetBundleLoadManifestOperation : AssetBundleLoadAssetOperation
+	{
+		public AssetBundleLoadManifestOperation() : base(null)
+		{
+		}
+
+		public override bool CompletedSuccessfully()
+		{
+			return AssetBundleManager.Initialised;
+		}
+	}
+}

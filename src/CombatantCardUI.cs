@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// A player combatant's hand on screen: one card button per slot, the limit break card in its own
+/// slot with its charge fill, and the card being dragged.
+/// </summary>
+public class CombatantCardUI : MonoBehaviour
+{
+	[Serializable]
+	public class CardSlot
+	{
+		public CardButtonNew CardUI;
+	}
+
+	public List<CardSlot> CardSlots = new List<CardSlot>();
+	public CardSlot LimitBreakSlot = new CardSlot();
+	public GameObject CardButtonPrefab;
+	public RectTransform CardList;
+	public GameObject LimitBreakContent;
+	public Image LimitBreakChargeFill;
+
+	public Combatant Combatant { get; set; }
+	public Card DraggedCard { get; set; }
+
+	public void SetUpUI(CombatTeamMember member)
+	{
+		Combatant = member.Combatant;
+		// Buttons are added from the prefab until the whole hand has a slot.
+		while (CardButtonPrefab && CardSlots.Count < Combatant.HandSize)
+		{
+			AddSlot();
+		}
+	}
+
+	private CardSlot AddSlot()
+	{
+		GameObject button = Instantiate(CardButtonPrefab);
+		button.transform.SetParent(CardList ? CardList : transform, false);
+		button.SetActive(false);
+		CardSlot slot = new CardSlot();
+		slot.CardUI = button.GetComponent<CardButtonNew>();
+		CardSlots.Add(slot);
+		return slot;
+	}
+
+	/// <summary>
+	/// Shows the cards the combatant already holds, drawn before this UI existed.
+	/// </summary>
+	public void TakeControlOfCards()
+	{
+		foreach (Card card in Combatant.GetComponentsInChildren<Card>())
+		{
+			if (card.CurrentState == Card.ECardState.Inactive && FindSlot(card) == null)
+			{
+				CreateCard(card, card.LimitBreak);
+			}
+		}
+	}
+
+	public void CreateCard(Card card, bool limit_break = false)
+	{
+		CardSlot slot = limit_break ? LimitBreakSlot : FindSlot(null);
+		if (slot == null && CardButtonPrefab)
+		{
+			slot = AddSlot();
+		}
+		if (slot == null || !slot.CardUI)
+		{
+			Debug.LogError("No free card slot for " + card, this);
+			return;
+		}
+		slot.CardUI.gameObject.SetActive(true);
+		slot.CardUI.SetCard(card);
+	}
+
+	public void RemoveCard(Card card)
+	{
+		CardSlot slot = FindSlot(card);
+		if (slot != null)
+		{
+			slot.CardUI.Card = null;
+			slot.CardUI.gameObject.SetActive(false);
+		}
+		if (DraggedCard == card)
+		{
+			DraggedCard = null;
+		}
+	}
+
+	public void DestroyCards()
+	{
+		List<CardSlot> slots = new List<CardSlot>(CardSlots);
+		slots.Add(LimitBreakSlot);
+		foreach (CardSlot slot in slots)
+		{
+			if (slot.CardUI && slot.CardUI.Card)
+			{
+				Destroy(slot.CardUI.Card.gameObject);
+				slot.CardUI.Card = null;
+				slot.CardUI.gameObject.SetActive(false);
+			}
+		}
+		DraggedCard = null;
+	}
+
+	public void SetTrigger(string name)
+	{
+		Animator animator = GetComponent<Animator>();
+		if (animator)
+		{
+			animator.SetTrigger(name);
+		}
+	}
+
+	public bool WantsToShowDeckEffect()
+	{
+		return CardSlots.Exists(x => x.CardUI && x.CardUI.WantsToShowDeckEffect);
+	}
+
+	private CardSlot FindSlot(Card card)
+	{
+		if (LimitBreakSlot.CardUI && card && LimitBreakSlot.CardUI.Card == card)
+		{
+			return LimitBreakSlot;
+		}
+		return CardSlots.Find(x => x.CardUI && x.CardUI.Card == card);
+	}
+
+	private void Update()
+	{
+		if (Combatant && Combatant.LimitBreakCard && LimitBreakChargeFill)
+		{
+			bool charging = false;
+			float time_remaining = 0;
+			int notches_remaining = 0;
+			LimitBreakChargeFill.fillAmount = Combatant.GetLimitBreakCharge(ref charging, ref time_remaining, ref notches_remaining);
+		}
+	}
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+// Marks a map object shown only by day (DayTime true) or only by night; WorldMap switches them.
+public class DayNightActivation : MonoBehaviour
+{
+	public bool DayTime;
+}

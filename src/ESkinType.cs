@@ -1,0 +1,7 @@
+/// <summary>
+/// Keys of a performer's customisation entries.
+/// </summary>
+public enum ESkinType
+{
+	Default
+}

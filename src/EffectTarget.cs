@@ -1,0 +1,68 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>
+/// Config resource that effects are attached to (cards, combatants, factions): keeps the effect
+/// objects added to it until they are removed or destroyed.
+/// </summary>
+public abstract class EffectTarget : ConfigResource
+{
+	private List<GameObject> ActiveEffects = new List<GameObject>();
+
+	public EffectTarget ParentEffectTarget { get; set; }
+
+	protected override void Awake()
+	{
+		base.Awake();
+		if (ActiveEffects == null)
+		{
+			ActiveEffects = new List<GameObject>();
+		}
+	}
+
+	protected virtual void Update()
+	{
+		ActiveEffects.RemoveAll(x => x == null);
+	}
+
+	public virtual void OnEffectAdded(GameObject effect)
+	{
+		if (effect && !ActiveEffects.Contains(effect))
+		{
+			ActiveEffects.Add(effect);
+		}
+	}
+
+	public virtual void OnEffectRemoved(CardEffectBase effect)
+	{
+		if (effect)
+		{
+			ActiveEffects.Remove(effect.gameObject);
+		}
+	}
+
+	public List<GameObject> GetActiveEffects()
+	{
+		return ActiveEffects.FindAll(x => x != null);
+	}
+
+	public List<T> GetActiveEffectsOfType<T>(bool exclude_permanent = false) where T : CardEffectBase
+	{
+		List<T> result = new List<T>();
+		foreach (GameObject effect in ActiveEffects)
+		{
+			if (effect == null)
+			{
+				continue;
+			}
+			foreach (T component in effect.GetComponents<T>())
+			{
+				if (!exclude_permanent || !component.permanent)
+				{
+					result.Add(component);
+				}
+			}
+		}
+		return result;
+	}
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Reports how many combatants are still taking part in the battle.
+/// </summary>
+public interface ICombatantActivityManager
+{
+	int GetActiveCombatants();
+}

@@ -1,0 +1,5 @@
+// A UI element whose on-demand graphics may still be loading; callers hide it until it is ready.
+public interface IOnDemandDisplayStatus
+{
+	bool isReadyToDisplay { get; }
+}

@@ -1,0 +1,13 @@
+using System.Collections;
+using UnityEngine;
+
+// A reference to an asset that is loaded from its bundle only when needed (see OnDemandReference).
+public interface IOnDemandReference
+{
+	string GUID { get; }
+	bool IsNull { get; }
+	bool IsLoaded { get; }
+	bool Finished { get; }
+	IEnumerator Load(MonoBehaviour parent);
+	void Unload(bool destroy = true);
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Something a perk activator can perk up.
+/// </summary>
+public interface IPerkable
+{
+	bool CanPerk();
+}

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+// The front end's top bar: store button, currency buttons and the player's fame badge.
+public class MapHeaderUI : Singleton<MapHeaderUI>
+{
+	public GameObject store;
+	public List<Button> currencyButtons;
+	public Image fameIcon;
+
+	protected override bool Persistent { get { return false; } }
+}

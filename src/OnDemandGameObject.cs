@@ -1,0 +1,5 @@
+using UnityEngine;
+
+// On-demand reference to a prefab.
+[System.Serializable]
+public class OnDemandGameObject : OnDemandReference<GameObject, GameObject> { }

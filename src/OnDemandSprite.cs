@@ -1,0 +1,5 @@
+using UnityEngine;
+
+// On-demand reference to a sprite.
+[System.Serializable]
+public class OnDemandSprite : OnDemandReference<Sprite, Sprite> { }

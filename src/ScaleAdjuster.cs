@@ -1,0 +1,11 @@
+using System;
+
+/// <summary>
+/// Scales the depth of one performer bone each frame, to undo a character scale on that axis.
+/// </summary>
+[Serializable]
+public class ScaleAdjuster
+{
+	public AttachmentPoint Bone;
+	public float AdjustmentScale = 1.0f;
+}

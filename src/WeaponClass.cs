@@ -1,0 +1,8 @@
+/// <summary>
+/// Kind of weapon a WeaponAttacher holds; performers sort their weapons by it.
+/// </summary>
+public enum WeaponClass
+{
+	Unarmed,
+	Shield
+}

@@ -1,0 +1,73 @@
+// Stand-in for a scene's inspector references (engine not available here): fills empty engine-object fields with blank objects (DESIGN rule 1).
+using System;
+using System.Reflection;
+
+namespace UnityEngine.StandIn
+{
+	public static class Blanks
+	{
+		public static GameObject Prefab(string name) => new GameObject(name, false, true) { blankPrefab = true };
+
+		public static void Fill(GameObject go, int depth = 3)
+		{
+			foreach (var c in go.components.ToArray())
+				if (!(c is Transform))
+					Fill(c, depth);
+		}
+
+		public static void Fill(Component c, int depth = 3)
+		{
+			if (!Object.Alive(c) || depth <= 0)
+				return;
+			Runtime.Suspend();
+			try
+			{
+				for (var t = c.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
+					foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+						if ((f.IsPublic || f.IsDefined(typeof(SerializeField), true)) && !f.IsInitOnly && typeof(Object).IsAssignableFrom(f.FieldType) && !((f.GetValue(c) as Object) is Object v && v))
+						{
+							var blank = Make(f.FieldType, f.Name, c, depth);
+							if (blank != null)
+								f.SetValue(c, blank);
+						}
+			}
+			finally
+			{
+				Runtime.Resume();
+			}
+		}
+
+		static Object Make(Type type, string name, Component owner, int depth)
+		{
+			bool prefab = name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
+			if (type == typeof(GameObject))
+				return prefab ? Prefab(name) : Child(owner, name, type);
+			if (typeof(Component).IsAssignableFrom(type))
+			{
+				if (type.IsAbstract)
+					return null;
+				GameObject go = prefab ? Prefab(name) : Child(owner, name, type);
+				var comp = go.AddComponent(type);
+				if (!(comp is Transform))
+					Fill(comp, depth - 1);
+				return comp;
+			}
+			if (type.IsAbstract || type == typeof(Object))
+				return null;
+			if (typeof(ScriptableObject).IsAssignableFrom(type))
+				return ScriptableObject.CreateInstance(type);
+			if (type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null)
+				return null;
+			var asset = (Object)Activator.CreateInstance(type, true);
+			asset.name = name;
+			return asset;
+		}
+
+		static GameObject Child(Component owner, string name, Type type)
+		{
+			var go = new GameObject(name, type == typeof(RectTransform) || owner.transform is RectTransform, !Runtime.IsLive(owner.gameObject));
+			go.tr.SetParent(owner.transform, false);
+			return go;
+		}
+	}
+}
