@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace Host
@@ -80,20 +81,9 @@ namespace Host
 			GameObject go = path == null ? null : Find(path);
 			if (go == null)
 				return "no active object at " + path;
-			Button button = go.GetComponent<Button>();
-			if (button != null)
-			{
-				if (!button.IsInteractable())
-					return "button not interactable: " + path;
-				button.onClick.Invoke();
-			}
-			else
-			{
-				Toggle toggle = go.GetComponent<Toggle>();
-				if (toggle == null)
-					return "no button at " + path;
-				toggle.isOn = !toggle.isOn;
-			}
+			if (go.GetComponent<IPointerClickHandler>() == null)
+				return "nothing to click at " + path;
+			ExecuteEvents.Execute(go, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
 			Pace(1);
 			return "clicked " + PathOf(go.transform);
 		}

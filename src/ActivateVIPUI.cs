@@ -66,8 +66,8 @@ public class ActivateVIPUI : MonoBehaviour
     void Update()
     {
         int secondsLeft = SingletonConfig<Shop>.Instance.GetComponent<VIP>().SecondsLeft;
-        title.text = (secondsLeft > 0) ? Localisation.StringExtension.Localise("VIP_TIME_PROLONG") : Localisation.StringExtension.Localise("VIP_TIME_ACTIVATE");
-        description.text = (secondsLeft > 0) ? Localisation.StringExtension.Localise("VIP_TIME_PROLONG_DESCRIPTION") : Localisation.StringExtension.Localise("VIP_TIME_ACTIVATE_DESCRIPTION");
+        title.text = (secondsLeft > 0) ? StringExtension.Localise("VIP_TIME_PROLONG") : StringExtension.Localise("VIP_TIME_ACTIVATE");
+        description.text = (secondsLeft > 0) ? StringExtension.Localise("VIP_TIME_PROLONG_DESCRIPTION") : StringExtension.Localise("VIP_TIME_ACTIVATE_DESCRIPTION");
 
         // Update also checks the shop filter every frame, so switching the shop away from VIP
         // closes this panel.

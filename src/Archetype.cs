@@ -455,9 +455,9 @@ public class Archetype : TimedResource
 
     public bool CanEquip (Card c)
     {
-        // Element None cards fit any archetype of the matching class; other elements must appear
+        // Neutral cards fit any archetype of the matching class; other elements must appear
         // in elements.
-        return c.archetypeClass == archetypeClass && ((c.CardElement == Card.ECardElement.None) || elements.Contains(c.CardElement));
+        return c.archetypeClass == archetypeClass && ((c.CardElement == Card.ECardElement.Neutral) || elements.Contains(c.CardElement));
     } 
 
     public int TrainCost

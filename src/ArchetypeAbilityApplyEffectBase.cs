@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
 using UnityEngine;
-using UnityEngine.Assertions;
 
 /// <summary>
 /// Encapsulates common behaviour for performers that apply any number
@@ -25,10 +24,10 @@ public abstract class ArchetypeAbilityApplyEffectBase : ArchetypeAbilityPerforme
             // Applies to which faction.
             Targeting targeting = effects[i].GetComponent<Targeting>();
             // A faction line is added only when the effect has no InfoOverride and its mode is
-            // neither None nor Single.
+            // neither Self nor Single.
             if (targeting != null && effects[i].InfoOverride == string.Empty)
             {
-                if (targeting.TargetMode != Targeting.ETargetMode.None && targeting.TargetMode != Targeting.ETargetMode.Single)
+                if (targeting.TargetMode != Targeting.ETargetMode.Self && targeting.TargetMode != Targeting.ETargetMode.Single)
                 {
                     description.Add((targeting.TargetMode.ToString().ToUpper() + "_" + targeting.TargetFaction.ToString().ToUpper()).Localise());
                 }

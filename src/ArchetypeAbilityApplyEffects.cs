@@ -249,7 +249,7 @@ public class ArchetypeAbilityApplyEffects : ArchetypeAbilityApplyEffectBase
     }
 
     /// <summary>
-    /// Chooses TargetCombatant for each Targeting. None targets self; Same faction prefers the
+    /// Chooses TargetCombatant for each Targeting. Self targets self; Ally faction prefers the
     /// event target, then the source; any other faction prefers the source, then the target. It
     /// stays null if neither qualifies.
     /// </summary>
@@ -262,11 +262,11 @@ public class ArchetypeAbilityApplyEffects : ArchetypeAbilityApplyEffectBase
         {
             Combatant.TargetCombatant = null;
 
-            if (target.TargetMode == Targeting.ETargetMode.None)
+            if (target.TargetMode == Targeting.ETargetMode.Self)
             {
                 Combatant.TargetCombatant = Combatant;
             }
-            else if (target.TargetFaction == Targeting.ETargetFaction.Same)
+            else if (target.TargetFaction == Targeting.ETargetFaction.Ally)
             {
                 if (reactable_event.target && reactable_event.target.Faction == Combatant.Faction)
                 {

@@ -1,7 +1,6 @@
 using AdvancedInspector;
 using Newtonsoft.Json;
 using UnityEngine;
-using UnityEngine.Assertions;
 
 /// <summary>
 /// Performer whose Card is searched for TalentLevelUp and ReplaceHand components when describing

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using UnityEngine;
-using UnityEngine.Assertions;
 
 /// <summary>
 /// Archetype ability that applies a passive buff to targets at the beginning of the round.

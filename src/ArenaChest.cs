@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using AdvancedInspector;
-using ProductGroups;
 using System.Collections.Generic;
 
 [JsonObject(MemberSerialization.OptIn)]

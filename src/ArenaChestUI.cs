@@ -1,12 +1,10 @@
 using System.Collections.Generic;
-using Kongregate;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Purchasing;
 using AdvancedInspector;
 using Newtonsoft.Json.Linq;
 using TMPro;
-using Utility;
 using BestHTTP;
 
 /// <summary>

@@ -2,9 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using BestHTTP;
-using Kongregate;
 using System.Linq;
-using Utility;
 
 /// <summary>
 /// Paged arena leaderboard; paging state lives in Arena (LeaderboardRankToShow) and each request

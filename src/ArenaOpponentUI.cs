@@ -1,10 +1,7 @@
 using System.Collections.Generic;
-using Kongregate;
 using UnityEngine;
 using UnityEngine.UI;
 using AdvancedInspector;
-using CollectionExtension = Serialization.CollectionExtension;
-using Serialization;
 using TMPro;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using AdvancedInspector;
-using Umbraco;
 using UnityEngine;
 
 

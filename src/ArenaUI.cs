@@ -562,7 +562,7 @@ public class ArenaUI : Singleton<ArenaUI>
 				RectTransform parent_trans = rewardTiersPanel.gameObject.transform as RectTransform;
 				Vector2 localpos = rewardTiersScrollRect.transform.InverseTransformPoint(parent_trans.position)
 					- rewardTiersScrollRect.transform.InverseTransformPoint(player_tier.position)
-					- player_tier.sizeDelta/2.0f;
+					- (Vector3)player_tier.sizeDelta/2.0f;
 				parent_trans.anchoredPosition = new Vector2(localpos.x, parent_trans.anchoredPosition.y);
 				Canvas.ForceUpdateCanvases();
 			}
@@ -602,8 +602,8 @@ public class ArenaUI : Singleton<ArenaUI>
 			string text = string.Format("ARENA_NOT_ENOUGH_HEROES".Localise(), SingletonConfig<Arena>.Instance.CurrentWeek.teamSize, Singleton<Session>.Instance.Player.Archetypes.Count);
 			Singleton<MessageBoxManager>.Instance.Enqueue(
 				text,
-				autohide: true,
-				buttons: new List<MessageBox.ButtonData> {
+				can_dismiss: true,
+				desired_buttons: new List<MessageBox.ButtonData> {
 					new MessageBox.ButtonData("FE_OK".Localise(), MessageBox.ButtonData.ButtonType.Generic)
 				}
 			);
@@ -615,8 +615,8 @@ public class ArenaUI : Singleton<ArenaUI>
 		{
 			Singleton<MessageBoxManager>.Instance.Enqueue(
 				"DC_TEAM_INCOMPLETE".Localise(),
-				autohide: true,
-				buttons: new List<MessageBox.ButtonData> {
+				can_dismiss: true,
+				desired_buttons: new List<MessageBox.ButtonData> {
 					new MessageBox.ButtonData("FE_OK".Localise(), MessageBox.ButtonData.ButtonType.Generic)
 				}
 			);
@@ -666,8 +666,8 @@ public class ArenaUI : Singleton<ArenaUI>
 
 			Singleton<MessageBoxManager>.Instance.Enqueue(
 				text,
-				autohide: true,
-				buttons: new List<MessageBox.ButtonData> {
+				can_dismiss: true,
+				desired_buttons: new List<MessageBox.ButtonData> {
 					new MessageBox.ButtonData("FE_OK".Localise(), MessageBox.ButtonData.ButtonType.Generic)
 				}
 			);
@@ -697,8 +697,8 @@ public class ArenaUI : Singleton<ArenaUI>
 		{
 			Singleton<MessageBoxManager>.Instance.Enqueue(
 				"MATCHMAKING_NO_MATCH".Localise(),
-				autohide: true,
-				buttons: new List<MessageBox.ButtonData> {
+				can_dismiss: true,
+				desired_buttons: new List<MessageBox.ButtonData> {
 					new MessageBox.ButtonData("FE_OK".Localise(), MessageBox.ButtonData.ButtonType.Generic)
 				}
 			);
@@ -821,8 +821,8 @@ public class ArenaUI : Singleton<ArenaUI>
 			string text = string.Format("ARENA_NOT_ENOUGH_HEROES".Localise(), SingletonConfig<Arena>.Instance.CurrentWeek.teamSize, Singleton<Session>.Instance.Player.Archetypes.Count);
 			Singleton<MessageBoxManager>.Instance.Enqueue(
 				text,
-				autohide: true,
-				buttons: new List<MessageBox.ButtonData> {
+				can_dismiss: true,
+				desired_buttons: new List<MessageBox.ButtonData> {
 					new MessageBox.ButtonData("FE_OK".Localise(), MessageBox.ButtonData.ButtonType.Generic)
 				}
 			);
@@ -849,7 +849,7 @@ public class ArenaUI : Singleton<ArenaUI>
 		}
 
 		// Every currency other than Gems uses the coin icon.
-		Reward.RewardType reward_type = (rf.currency == Globals.ECurrency.Gems) ? Reward.RewardType.Gems : Reward.RewardType.Coins;
+		Reward.RewardType reward_type = (rf.currency == Globals.ECurrency.Gems) ? Reward.RewardType.Gems : Reward.RewardType.Gold;
 		currencyIcon.sprite = SingletonConfig<Globals>.Instance.rewardSmallIcons[(int)reward_type];
 
 		int num_currency = 0;
@@ -910,8 +910,8 @@ public class ArenaUI : Singleton<ArenaUI>
 
 		if(!success)
 		{
-			Singleton<MessageBoxManager>.Instance.Enqueue(error_message, autohide: false,
-				buttons: new List<MessageBox.ButtonData> {
+			Singleton<MessageBoxManager>.Instance.Enqueue(error_message, can_dismiss: false,
+				desired_buttons: new List<MessageBox.ButtonData> {
 					new MessageBox.ButtonDataAction("FE_YES".Localise(), (o) => { shop_action.Invoke(); }),
 					new MessageBox.ButtonData("FE_NO".Localise(), MessageBox.ButtonData.ButtonType.Cancel),
 				}

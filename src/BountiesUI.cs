@@ -1,4 +1,4 @@
-using DungeonFlow;
+using static DungeonFlow;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
-using DarkTonic;
 using TMPro;
 using UnityEngine.UI;
-using UnityEngine.Analytics;
 
 /// <summary>
 /// Shows one bounty: reward, title, rarity, required heroes, elements and countdown. Redraws are

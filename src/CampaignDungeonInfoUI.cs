@@ -85,7 +85,7 @@ public class CampaignDungeonInfoUI : MonoBehaviour
             RewardContainer firstReward = rewards[0];
             if (firstReward != null)
             {
-                GameObject rewardObject = firstReward.CreateRewardGO(captureToTransform:false); //dont allow RewardContainer to call RewardCaptured, thats for runtime spawned loot
+                GameObject rewardObject = firstReward.CreateRewardGO();
                 rewardObject.transform.SetParent(firstRewardPosition.transform, false);
                 rewardObject.transform.localPosition = Vector3.zero;
                 RewardUI rewardUI = rewardObject.GetComponent<RewardUI>();

@@ -173,7 +173,7 @@ public class CampaignNodeUI : MonoBehaviour
 		NumHeroes.text = dungeon.GetTeamSize(seq.multiplayerMode).ToString();
 		for (int i = 0; i < ElementIcons.Length; i++)
 		{
-			if (i < enemyElements.Count && enemyElements[i] != Card.ECardElement.NONE)
+			if (i < enemyElements.Count && enemyElements[i] != Card.ECardElement.Neutral)
 			{
 				ElementIcons[i].sprite = SingletonConfig<CardManager>.Instance.GetElementIcon(enemyElements[i]);
 				ElementIcons[i].gameObject.SetActive(true);

@@ -528,7 +528,7 @@ public class CardButton : MonoBehaviour, IOnDemandDisplayStatus
                     }
                     else
                     {
-                        if (Card.BuffDirection == Card.EBuffDirection.Increase)
+                        if (Card.BuffDirection == Card.EBuffDirection.Up)
                         {
                             BuffText.text = Card.BuffText + " +" + value.ToString();
                         }
@@ -866,7 +866,7 @@ public class CardButton : MonoBehaviour, IOnDemandDisplayStatus
                 // Might Air cards map to the archetype named "HERO_MIGHT_AIR_PALADIN"; others use
                 // the first archetype that can equip them. The loops do not stop early, so the
                 // last match sets the icon.
-                if (card.archetypeClass == Archetype.EArchetypeClass.Might
+                if (card.archetypeClass == Archetype.Class.Melee
                     && card.CardElement == Card.ECardElement.Air)
                 {
                     foreach (Archetype a in SingletonConfig<ArchetypeManager>.Instance.archetypes)

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using UnityEngine.Rendering;
-using DigitalRubyShared;
 using UnityEngine.EventSystems;
 using Onboarding;
 

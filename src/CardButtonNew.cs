@@ -297,7 +297,7 @@ public class CardButtonNew : MonoBehaviour, IOnDemandDisplayStatus
 			}
 
 			Sprite targeting_icon = null;
-			Card.GetTargetingIcon(out targeting_icon);
+			Card.GetTargetingIcon(ref targeting_icon);
             if (targeting_icon)
             {
                 TargetingIcon.SetActive(true);
@@ -353,7 +353,7 @@ public class CardButtonNew : MonoBehaviour, IOnDemandDisplayStatus
 			int card_value = 0;
 			bool is_percent = false;
 
-            Card.GetValue(out base_value, out card_value, out is_percent);
+            Card.GetValue(ref base_value, ref card_value, ref is_percent);
 
 			Color card_value_color = DefaultValueColor;
 
@@ -404,7 +404,7 @@ public class CardButtonNew : MonoBehaviour, IOnDemandDisplayStatus
 					{
 						BuffText.text = Card.BuffText + " " + card_value.ToString() + "%";
 					}
-                    else if (Card.BuffDirection == Card.EBuffDirection.Buff)
+                    else if (Card.BuffDirection == Card.EBuffDirection.Up)
 					{
 						BuffText.text = Card.BuffText + " +" + card_value.ToString();
 					}
@@ -538,7 +538,7 @@ public class CardButtonNew : MonoBehaviour, IOnDemandDisplayStatus
 		bool is_percent = false;
         // The value is evaluated at the last level index for the current evolution level, which is
         // the total levels minus 1.
-        Card.GetValue(SingletonConfig<CardManager>.Instance.GetTotalLevels(Card.EvolutionLevel) - 1, out base_value, out card_value, out is_percent);
+        Card.GetValue(SingletonConfig<CardManager>.Instance.GetTotalLevels(Card.EvolutionLevel) - 1, ref base_value, ref card_value, ref is_percent);
         ValueText.text = base_value.ToString();
 	}
 

@@ -84,7 +84,7 @@ public class CardButtonSmall : MonoBehaviour {
       int baseValue = 0;
       int value = 0;
       bool boosted = false;
-      Card.GetValue(out baseValue, out value, out boosted);
+      Card.GetValue(ref baseValue, ref value, ref boosted);
       if (ValueText) {
         // Shows the base value, not the boosted one returned alongside it.
         ValueText.text = baseValue.ToString();

@@ -289,7 +289,7 @@ public class CardDetailsSharedElements
             Card.GetValue(SingletonConfig<CardManager>.Instance.GetTotalLevels(Card.EvolutionLevel) - 1, ref damage,
                 ref buffed_value, ref critical);
 
-            if (Card.CardType == Card.ECardType.Damage)
+            if (Card.CardType == Card.ECardType.Attack)
             {
                 if (mode == Mode.Upgrade)
                 {

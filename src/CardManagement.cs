@@ -1212,7 +1212,7 @@ public class CardManagement : Singleton<CardManagement>
                 case Filter.Might:
                     child_proxies.ForEach(delegate (CardButtonProxy x)
                     {
-                        if (x.Content.archetypeClass == Archetype.Class.Might)
+                        if (x.Content.archetypeClass == Archetype.Class.Melee)
                         {
                             x.gameObject.SetActive(true);
                         }
@@ -1264,7 +1264,7 @@ public class CardManagement : Singleton<CardManagement>
                 case Filter.Attack:
                     child_proxies.ForEach(delegate (CardButtonProxy x)
                     {
-                        if (x.Content.CardType == Card.ECardType.Action)
+                        if (x.Content.CardType == Card.ECardType.Attack)
                         {
                             x.gameObject.SetActive(true);
                         }
@@ -1290,7 +1290,7 @@ public class CardManagement : Singleton<CardManagement>
                 case Filter.Neutral:
                     child_proxies.ForEach(delegate (CardButtonProxy x)
                     {
-                        if (x.Content.CardElement == Archetype.Element.Normal)
+                        if (x.Content.CardElement == Card.ECardElement.Neutral)
                         {
                             x.gameObject.SetActive(true);
                         }

@@ -411,13 +411,13 @@ public class CraftingUI : Singleton<CraftingUI>
 
         // Any currency other than Gems falls back to the Money icon. The enum value is used as an
         // index into rewardSmallIcons, so the order of that array must match Reward.RewardType.
-        Reward.RewardType tempType = (craftingRequirement.baseCurrency == Globals.ECurrency.Gems) ? Reward.RewardType.Gems : Reward.RewardType.Money;
+        Reward.RewardType tempType = (craftingRequirement.baseCurrency == Globals.ECurrency.Gems) ? Reward.RewardType.Gems : Reward.RewardType.Gold;
         BaseCurrencyIcon.sprite = SingletonConfig<Globals>.Instance.rewardSmallIcons[(int)tempType];
 
         if(craftingRequirement.extraCost > 0)
         {
             ExtraCurrencyGO.SetActive(true);
-            tempType = (craftingRequirement.extraCurrency == Globals.ECurrency.Gems) ? Reward.RewardType.Gems : Reward.RewardType.Money;
+            tempType = (craftingRequirement.extraCurrency == Globals.ECurrency.Gems) ? Reward.RewardType.Gems : Reward.RewardType.Gold;
             ExtraCurrencyIcon.sprite = SingletonConfig<Globals>.Instance.rewardSmallIcons[(int)tempType];
 
         }

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AlnoTra;
 using UnityEngine;
 using UnityEngine.UI;
-using PlayFab;
 
 /// <summary>
 /// Lists today's easy quests as buttons, collectable first, then open, then collected. Selecting a

@@ -591,8 +591,8 @@ public class DeckManagementUI : MonoBehaviour
 
         List<Wildcard> wildcards = SingletonConfig<CardManager>.Instance.Wildcards;
         // RemoveAll and Sort run on the list returned by CardManager.Wildcards, so wildcards above
-        // Epic are dropped from that shared list on every refresh.
-        wildcards.RemoveAll(x => x.rarity > Card.ECardRarity.Epic);
+        // SuperRare are dropped from that shared list on every refresh.
+        wildcards.RemoveAll(x => x.rarity > Card.ECardRarity.SuperRare);
         wildcards.Sort(delegate (Wildcard x, Wildcard y) {
             // Orders by rarity, highest first; equal rarities return 1 both ways, so their
             // relative order is unspecified.

@@ -34,7 +34,7 @@ public class DungeonButton : MonoBehaviour
                     // The dungeon and game mode must be set before the crawl starts, because the
                     // run reads them.
                     Singleton<DungeonFlow>.Instance.Dungeon = value;
-                    Singleton<DungeonFlow>.Instance.GameMode = value.IsChallengeDungeon ? DungeonFlow.EGameMode.Challenge : DungeonFlow.EGameMode.Regular;
+                    Singleton<DungeonFlow>.Instance.GameMode = value.IsChallengeDungeon ? DungeonFlow.EGameMode.Challenge : DungeonFlow.EGameMode.Campaign;
 
                     Singleton<FrontEnd>.Instance.StartDungeonCrawl();
                     Singleton<DungeonFlow>.Instance.StartDungeon(0);

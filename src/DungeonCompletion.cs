@@ -33,7 +33,7 @@ public class DungeonCompletion : Singleton<DungeonCompletion>
                 Game.Instance.completionUI.gameObject.SetActive(true);
                 Game.Instance.completionUI.Show(new List<string>() { Arena.rewardCategory }, null, null);
             }
-            else if (Singleton<DungeonFlow>.Instance.GameMode != DungeonFlow.EGameMode.Regular || !Singleton<DungeonFlow>.Instance.Success)
+            else if (Singleton<DungeonFlow>.Instance.GameMode != DungeonFlow.EGameMode.Campaign || !Singleton<DungeonFlow>.Instance.Success)
             {
                 // Arena runs, non-regular runs and failed runs show the completion screen here.
                 // Successful regular runs do not.

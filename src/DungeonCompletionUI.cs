@@ -7,8 +7,6 @@ using System.Collections.Generic;
 using Onboarding;
 using UnityEngine.Events;
 using System.Linq;
-using UI.Common;
-using Controllers;
 
 public class DungeonCompletionUI : MonoBehaviour {
 	
@@ -414,7 +412,7 @@ public class DungeonCompletionUI : MonoBehaviour {
                         this.duelPlayerWinLoss1.color = Singleton<DungeonFlow>.Instance.Success ? winColor : loseColor;
                         this.duelPlayerWinLoss2.text = Singleton<DungeonFlow>.Instance.Success ? "GUILD_DUEL_LOSER".Localise() : "GUILD_DUEL_WINNER".Localise();
                         this.duelPlayerWinLoss2.color = Singleton<DungeonFlow>.Instance.Success ? loseColor : winColor;
-                        if (Controllers.SingletonConfig<Controllers.GuildController>.Instance.PlayerGuild != null)
+                        if (SingletonConfig<GuildController>.Instance.PlayerGuild != null)
                         {
                             GuildMember guild_member = SingletonConfig<GuildController>.Instance.PlayerGuild.GetMember(SingletonConfig<GuildController>.Instance.opponentPlayer.playerId);
                             if (guild_member != null)
@@ -719,7 +717,7 @@ public class DungeonCompletionUI : MonoBehaviour {
                 this.battleScore.text = (SingletonConfig<GuildWarController>.Instance.currentBattlePlayerScore - bragBonus).ToString();
 
                 // First throws if the player's guild is not among the war participants.
-                int current_guild_score = SingletonConfig<GuildWarController>.Instance.CachedGuildWar.participants.First(x => x.guildId == SingletonConfig<Controllers.GuildController>.Instance.PlayerGuild.id).score;
+                int current_guild_score = SingletonConfig<GuildWarController>.Instance.CachedGuildWar.participants.First(x => x.guildId == SingletonConfig<GuildController>.Instance.PlayerGuild.id).score;
                 this.totalGuildScore.text = current_guild_score.ToString();
                 this.wellOfWarButton.onClick.RemoveAllListeners();
                 UIDesaturate desat = this.wellOfWarButton.GetComponent<UIDesaturate>();
@@ -1070,11 +1068,11 @@ public class DungeonCompletionUI : MonoBehaviour {
 			{
 				// Show old rewards
 				if (Gauntlet.DO_DEBUG) { Debug.Log (Gauntlet.LOG_PREFIX + "Found [" + oldGauntletRewards.Count + "] old rewards to display."); }
-				rewardCollection.Initialise (oldGauntletRewards, instantClear: true, hideRewardCount: true, showOnlyStandardReward: true);
+				rewardCollection.Initialise (oldGauntletRewards, show_values: false);
 
 				// Show new rewards
 				if (Gauntlet.DO_DEBUG) { Debug.Log (Gauntlet.LOG_PREFIX + "Found [" + newGauntletRewards.Count + "] new rewards to display."); }
-				rewardCollection.Initialise (newGauntletRewards, instantClear: true, hideRewardCount: true, showOnlyStandardReward: true);
+				rewardCollection.Initialise (newGauntletRewards, show_values: false);
 			}
 			GauntletUI.DO_SHOW_AMBIGUOUS_REWARDS = false;
 

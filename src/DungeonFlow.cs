@@ -258,6 +258,7 @@ public class DungeonFlow : Singleton<DungeonFlow>
 				}
 
 				Singleton<Session>.Instance.Player.OnDungeonComplete(DungeonSequence, dungeonInstance, false);
+				SingletonConfig<QuestManager>.Instance.OnDungeonComplete(dungeonInstance, false);
 
 				if (dungeonInstance)
 				{
@@ -326,6 +327,7 @@ public class DungeonFlow : Singleton<DungeonFlow>
 						Analytics.OnCampaignWin(dungeonInstance);
 
 						Singleton<Session>.Instance.Player.OnDungeonComplete(DungeonSequence, dungeonInstance, false);
+						SingletonConfig<QuestManager>.Instance.OnDungeonComplete(dungeonInstance, false);
 
 						Analytics.OnCampaignRewards();
 
@@ -521,12 +523,12 @@ public class DungeonFlow : Singleton<DungeonFlow>
 
 	public void StartDungeon(int startingRoom = 0)
 	{
-		// DungeonEntered unlockers fire before the enter command is queued, on every entry
+		// DungeonBegin unlockers fire before the enter command is queued, on every entry
 		// whatever the game mode.
 		Onboarding.OnboardingUnlocker[] unlockers = dungeonInstance.GetComponents<Onboarding.OnboardingUnlocker>();
 		foreach (Onboarding.OnboardingUnlocker unlocker in unlockers)
 		{
-			if(unlocker.When == Onboarding.OnboardingUnlocker.EWhenUnlocked.DungeonEntered)
+			if(unlocker.When == Onboarding.OnboardingUnlocker.EWhenUnlocked.DungeonBegin)
 			{
 				unlocker.Add();
 			}

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Onboarding;
-using States;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

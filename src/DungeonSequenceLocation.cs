@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DirtyUI;
 
 /// <summary>
 /// Map marker for a dungeon sequence. It works out its lock state, draws the path to it, and drives

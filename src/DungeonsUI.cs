@@ -569,7 +569,7 @@ public class DungeonsUI : MonoBehaviour
                     }
                 }
 
-                heroScore = SingletonConfig<Arena>.Instance.GetPowerScore(heroArchetypes);
+                heroScore = SingletonConfig<Arena>.Instance.GetPowerScore(heroArchetypes, true);
             }
 
             heroPower.text = string.Format("{0}", heroScore);
@@ -1540,7 +1540,7 @@ public class DungeonsUI : MonoBehaviour
     {
         int maxStars = 0;
         int playerStars = 0;
-        playerStars = SingletonConfig<DungeonManager>.Instance.GetPlayerCollectedStars(out maxStars);
+        playerStars = SingletonConfig<DungeonManager>.Instance.GetPlayerCollectedStars(ref maxStars);
 
         this.playerStars.text = string.Format("{0}/{1}", playerStars, maxStars);
     }

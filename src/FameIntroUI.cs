@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using PelveVan;
 
 public class FameIntroUI : MonoBehaviour
 {

@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using AdvancedInspector;
-using EvtaTia;
 using TMPro;
 
 /// <summary>

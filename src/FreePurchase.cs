@@ -1,7 +1,6 @@
 using AdvancedInspector;
 using UnityEngine;
 using System.Collections.Generic;
-using EvtaTia;
 
 /// <summary>
 /// Purchase path for timed free packs. It is checked on the client, then granted by the server.

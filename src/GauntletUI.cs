@@ -291,7 +291,7 @@ public class GauntletUI : Singleton<GauntletUI>
 			Singleton<ReceivedRewardsManager>.Instance.Clear("gauntlet");
 		}
 		else if(change.To == STATE_NOT_ENOUGH_KEYS){
-			notEnoughKeysUI.Refresh(overrideIsBlocked: true);
+			notEnoughKeysUI.Refresh(isGauntlet: true);
 		}
 
 

@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using AdvancedInspector;
-using EvtaTia;
 using TMPro;
 
 /// <summary>
@@ -95,7 +94,7 @@ public class GemPackButton : StoreItemUIBase
             {
                 // The pack's own gem reward is already shown in the gems text. Only non-gem or
                 // non-basic rewards get an extra slot.
-                if (container.type != RewardContainer.Type.Basic ||
+                if (container.type != RewardContainerType.Reward ||
                     container.basicReward.rewardType != Reward.RewardType.Gems)
                 {
                     // Slots are added each time the setter runs and never removed here, so it
@@ -147,7 +146,7 @@ public class GemPackButton : StoreItemUIBase
 
             // Starts at the highest value so the first bonus always wins. The lowest Priority then
             // supplies the banner text.
-            int priorityAdjust = int.MaxValue;
+            float priorityAdjust = float.MaxValue;
             
             foreach (BonusContent bonusContent in storeItem.GetComponents<BonusContent>())
             {

@@ -1,6 +1,5 @@
 using AdvancedInspector;
 using UnityEngine;
-using EvtaTia;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using AdvancedInspector;
-using EvtaTia;
 using TMPro;
 
 /// <summary>

@@ -4,7 +4,6 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityToolbag;
 
 /// <summary>
 /// One row in the location picker: shows a title and, for dungeons only, the enemy element icons

@@ -5,7 +5,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using ModelShark;
 using TMPro;
 
 public class GuildInfoUI : GuildInfoBase

@@ -1,4 +1,3 @@
-using PlayerData;
 using System.Collections.Generic;
 using System.Linq;
 using TMPro;

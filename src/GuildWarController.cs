@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using AdvancedInspector;
 using BestHTTP;
-using Com.Prancing.TeamHeroes;
-using com.ootii.Messages;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using ModularFramework.Core;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -260,9 +259,9 @@ public class GuildWarEventPopUp : MonoBehaviour
 	private void SetUpMainScreen()
 	{
 		GuildMember guildMember = (!(SingletonConfig<GuildController>.Instance.PlayerGuild != null)) ? null : SingletonConfig<GuildController>.Instance.PlayerGuild.GetMember(Singleton<Session>.Instance.PlayerId);
-		// Only the CEO or a co-leader may sign the guild up. Players without a guild count as
+		// Only the leader or a co-leader may sign the guild up. Players without a guild count as
 		// neither.
-		bool flag = guildMember != null && ((guildMember.position == EGuildPosition.CEO) || guildMember.position == EGuildPosition.CoLeader);
+		bool flag = guildMember != null && ((guildMember.position == EGuildPosition.Leader) || guildMember.position == EGuildPosition.CoLeader);
 		if ((Object)backButton != (Object)null)
 		{
 			// Listeners are cleared before adding, because this method runs on every entry to

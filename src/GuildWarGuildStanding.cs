@@ -3,7 +3,7 @@ using UnityEngine;
 using TMPro;
 using UnityEngine.UI;
 using System;
-using GuildWar;
+using static GuildWar;
 
 /// <summary>
 /// Panel listing one guild's members and its reward tier: the player's own guild when opponentGuild

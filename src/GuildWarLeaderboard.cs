@@ -2,7 +2,7 @@ using UnityEngine;
 using TMPro;
 using UnityEngine.UI;
 
-using GuildWar;
+using static GuildWar;
 
 /// <summary>
 /// Paged guild league table. It fetches a window of numLeaderboardEntries rows starting at the

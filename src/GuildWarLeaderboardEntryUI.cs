@@ -2,7 +2,7 @@ using UnityEngine;
 using TMPro;
 using UnityEngine.UI;
 
-using GuildWar;
+using static GuildWar;
 
 /// <summary>
 /// Leaderboard row; tapping it opens the standing panel for that guild.

@@ -1,8 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
-using CommonSocial;
 
-using GuildWar;
+using static GuildWar;
 using TMPro;
 
 /// <summary>

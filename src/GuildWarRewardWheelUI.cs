@@ -3,8 +3,7 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using Spine.Unity;
-using Card;
+using static Card;
 
 /// <summary>
 /// Reward wheel screen shown after a guild war ends. Spins are only allowed while no war is active

@@ -2,7 +2,7 @@ using UnityEngine;
 using TMPro;
 using UnityEngine.UI;
 
-using GuildWar;
+using static GuildWar;
 
 /// <summary>
 /// Horizontally scrolling overview of every reward tier, centred on the player's guild tier, or on

@@ -1,4 +1,3 @@
-using I2.Loc;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -396,7 +395,7 @@ public class GuildWarUI : Singleton<GuildWarUI>
         {
             Destroy(card.gameObject);
         }
-        GameObject card_go = RewardCollection.CreateCardGO(guild_war_event.bragCard, guild_war_event.bragCard.CardRarity, true, true);
+        GameObject card_go = RewardCollection.CreateCardGO(guild_war_event.bragCard, guild_war_event.bragCard.CardRarity, true, true, 1);
         if (card_go)
         {
             card_go.transform.SetParent(helpCardPosition.transform, false);

@@ -19,7 +19,7 @@ public class HeroPackButton : StoreItemUI
                 {
                     button.onClick.AddListener(() =>
                     {
-                        StartCoroutine(storeItem.InstantiateContentUI());
+                        StartCoroutine(storeItem.LoadAndInstantiateContentUI());
                     }
                     );
                 }

@@ -243,7 +243,7 @@ public class HeroPackContentUI : StoreItemUI
                 int totalGold = 0;
                 foreach (var rc in storeItem.GetComponents<RewardContainer>())
                 {
-                    if (rc.IsBasicReward() && rc.basicReward.rewardType == RewardType.Gold)
+                    if (rc.IsBasicReward() && rc.basicReward.rewardType == Reward.RewardType.Gold)
                     {
                         // Gold entries are summed without a cap; two 500 gold containers show
                         // 1000.

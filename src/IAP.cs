@@ -2,7 +2,6 @@ using AdvancedInspector;
 using UnityEngine;
 using Newtonsoft.Json.Linq;
 using UnityEngine.Purchasing;
-using EvtaTia;
 using System.Collections.Generic;
 
 /// <summary>

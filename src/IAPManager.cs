@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Purchasing;
-using EvtaTia;
 
 using Newtonsoft.Json;
 

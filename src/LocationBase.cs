@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using PlayerData;
 
 /// <summary>
 /// Base for tappable world-map places. Subclasses supply the lock state, the text tag, tap handling

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Models;
 using Newtonsoft.Json;
 using UnityEngine;
 

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Cirrus.CirrusEvents;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Rewards;
 using UnityEngine;
 
 public class MaterialCrafting : SingletonConfig<MaterialCrafting>

@@ -59,8 +59,8 @@ public class MaterialForCraftingUI : MonoBehaviour {
     owned.text = string.Format("EVO_OWNED_MATERIALS".Localise(), GetOwnedQuantity());
 
     if (arrow != null) {
-      // The arrow shows only below Epic, so Epic and every rarity after it in the enum hide it.
-      arrow.SetActive(cardRarity < Card.ECardRarity.Epic);
+      // The arrow shows only below SuperRare, so SuperRare and every rarity after it in the enum hide it.
+      arrow.SetActive(cardRarity < Card.ECardRarity.SuperRare);
     }
 
     // The rarity enum value indexes rarityIcons directly, so that array must follow the enum

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-public class ObjectiveCollectCatacombsReward : ObjectiveGauntlet
+public class ObjectiveCollectCatacombsReward : ObjectiveCollectGauntletReward
 {
     public ObjectiveCollectCatacombsReward()
     {
@@ -15,7 +15,7 @@ public class ObjectiveCollectCatacombsReward : ObjectiveGauntlet
         }
     }
 
-    public int OnCollectGauntletRewards(int gauntlet_floor, int room)
+    public override int OnCollectGauntletRewards(int gauntlet_floor, int room)
     {
         // Only rooms at or past the target count on the matching floor give progress; room is
         // zero-based, so room 4 meets a quantity of 5.

@@ -17,7 +17,7 @@ public class ObjectiveGetStars : ObjectiveStars
 	/// </summary>
 	public override int OnCollectStars(DungeonBase collect_dungeon, DungeonBase.EDungeonDifficulty collect_difficulty, int stars)
 	{
-		if (type == Type.LOCATION)
+		if (type == EType.Location)
 		{
 			if ((bool)location)
 			{
@@ -89,7 +89,7 @@ public class ObjectiveGetStars : ObjectiveStars
 		string text = string.Empty;
 		string text2 = "DM_3STARS_SPECIFIC_DUNGEON_";
 		Quest component = GetComponent<Quest>();
-		if (type != Type.LOCATION && dungeon != null)
+		if (type != EType.Location && dungeon != null)
 		{
 			if (withBrag && brag != null)
 			{

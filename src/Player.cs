@@ -133,10 +133,7 @@ public class Player : MonoBehaviour
 		JObject data = JObject.Parse(json);
 		JsonConvert.PopulateObject(json, this);
 
-		foreach (Archetype a in Archetypes)
-		{
-			Destroy(a.gameObject);
-		}
+		Archetypes.ForEach(x => Destroy(x.gameObject));
 		Collection.ForEach(x => Destroy(x.gameObject));
 		Duplicates.ForEach(x => Destroy(x.gameObject));
 		Archetypes.Clear();
@@ -144,17 +141,16 @@ public class Player : MonoBehaviour
 		Duplicates.Clear();
 
 		List<Card.CardPersistence> cards = Read<List<Card.CardPersistence>>(data, "cards");
-		List<Card.CardPersistence> duplicates = Read<List<Card.CardPersistence>>(data, "duplicates");
 		List<Card> prefabs = new List<Card>();
-		foreach (Card.CardPersistence p in cards.Concat(duplicates))
+		foreach (Card.CardPersistence p in cards)
 		{
 			yield return StartCoroutine(FindCard(p.configId, prefabs));
 		}
-		for (int i = 0; i < cards.Count + duplicates.Count; i++)
+		for (int i = 0; i < cards.Count; i++)
 		{
 			if (prefabs[i] != null)
 			{
-				(i < cards.Count ? Collection : Duplicates).Add(CreateCard(prefabs[i], i < cards.Count ? cards[i] : duplicates[i - cards.Count]));
+				AddOwnedCard(CreateCard(prefabs[i], cards[i]));
 			}
 		}
 
@@ -166,8 +162,8 @@ public class Player : MonoBehaviour
 				Debug.LogError("Cannot find archetype " + p.id);
 				continue;
 			}
-			Archetype archetype = CreateArchetype(prefab);
-			archetype.CopyFromPersistence(this, p);
+			p.decks = p.decks ?? new List<List<string>>();
+			CreateArchetype(prefab).CopyFromPersistence(this, p);
 		}
 
 		FeederCards.Clear();
@@ -212,13 +208,17 @@ public class Player : MonoBehaviour
 			masterVolume = PlayerPrefs.GetFloat("MasterVolume", 1f);
 			musicVolume = PlayerPrefs.GetFloat("MusicVolume", 1f);
 			AudioListener.volume = masterVolume;
-			if (data["dailyLogin"] != null && DailyLogin.Instance != null)
+			if (DailyLogin.Instance != null)
 			{
-				DailyLogin.Instance.Initialise(data["dailyLogin"].ToObject<DailyLogin.DailyLoginPersistence>());
+				DailyLogin.Instance.Initialise(Read<DailyLogin.DailyLoginPersistence>(data, "dailyLogin"));
 			}
 			if (QuestManager.Instance != null)
 			{
 				QuestManager.Instance.Initialise(Read<Dictionary<string, Quest.Persistence>>(data, "activeQuests"), Read<List<string>>(data, "completedQuests"));
+			}
+			if (DailyQuests.Instance != null)
+			{
+				DailyQuests.Instance.Initialise(Read<DailyQuests.DailyQuestsPersistence>(data, "dailyQuests"));
 			}
 			if (DungeonManager.Instance != null)
 			{
@@ -326,6 +326,11 @@ public class Player : MonoBehaviour
 	{
 		bool duplicate = card.perkSlots != null && card.perkSlots.Exists(x => x != null) && Collection.Exists(x => x.Id == card.Id);
 		(duplicate ? Duplicates : Collection).Add(card);
+	}
+
+	void OnCardAdded(Card card)
+	{
+		AddOwnedCard(card);
 		if (QuestManager.Instance != null)
 		{
 			QuestManager.Instance.OnRefreshCardCount();
@@ -338,7 +343,7 @@ public class Player : MonoBehaviour
 		added.AddedTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 		added.IsNew = true;
 		Card.CardPersistence persistence = added.GetPersistentData();
-		AddOwnedCard(added);
+		OnCardAdded(added);
 		Send("add_card", new Dictionary<string, object> { { "card", persistence } }, null, immediate);
 		return added;
 	}
@@ -346,7 +351,7 @@ public class Player : MonoBehaviour
 	public Card AddCardToCollectionWithoutNotifyingServer(Card card, Card.CardPersistence persistence)
 	{
 		Card added = CreateCard(card, persistence);
-		AddOwnedCard(added);
+		OnCardAdded(added);
 		return added;
 	}
 

@@ -183,7 +183,7 @@ public class ProgressEventHeroLevelUpUI : MonoBehaviour
 
                 // SHOW ABILITY DESCRIPTION
                 ArchetypeAbility ability = archetypeLevelUpEvent.archetype.Abilities[0];
-                if (ability && ability.abilityType == ArchetypeAbility.EAbilityType.LimitBreak && ability.performerPrefab)
+                if (ability && ability.abilityType == ArchetypeAbility.AbilityType.Trait && ability.performerPrefab)
                 {
                     ArchetypeAbilityLimitBreak limitBreak = ability.performerPrefab as ArchetypeAbilityLimitBreak;
                     if (limitBreak)

@@ -66,12 +66,12 @@ public class ReceivedRewardsManager : Singleton<ReceivedRewardsManager>
         AddReward(giver, WildcardRewards, card, quantity);
     }
 
-    public void AddCraftingMaterialReward(string giver, CraftingMaterial material, int quantity)
+    public void AddCraftingMaterialReward(string giver, CraftingMaterial material, int quantity = 1)
     {
         AddReward(giver, CraftingMaterialRewards, material, quantity);
     }
 
-    public void AddArenaSeasonTitleReward(string giver, ArenaSeasonTitle title, int quantity)
+    public void AddArenaSeasonTitleReward(string giver, ArenaSeasonTitle title, int quantity = 1)
     {
         AddReward(giver, ArenaSeasonTitleRewards, title, quantity);
     }

@@ -1180,7 +1180,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
         {
             // Under ambiguous display, non-arcane materials appear as an unknown icon of their
             // rarity. "?" is passed as the name, so it goes through Localise.
-            if (DoShowAmbiguousRewards && item.crafting_material_reward.element != Element.E.ARCANE )
+            if (DoShowAmbiguousRewards && item.crafting_material_reward.element != Card.ECardElement.Neutral )
             {
                 Sprite spr = SingletonConfig<Globals>.Instance.unknownCraftSmallIcons[(int)item.crafting_material_reward.rarity];
                 go = CreateMaterialGO(spr, item.rewardQuantity, item.crafting_material_reward.materialType, "?", show_values, large, true, item.crafting_material_reward.rarity, null);
@@ -1313,7 +1313,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
         {
             // Under ambiguous display, every feeder card except the all-element one is shown as an
             // unknown card of its rarity.
-            if (DoShowAmbiguousRewards && item.feeder_card_reward.Element != Element.E.ALL)
+            if (DoShowAmbiguousRewards && item.feeder_card_reward.Element != Card.ECardElement.Neutral)
             {
 				go = CreateFeederCardGO(null, large, show_values, item.rewardQuantity, item.feeder_card_reward.rarity);
             }

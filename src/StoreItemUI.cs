@@ -1,7 +1,6 @@
 using UnityEngine;
 using TMPro;
 using UnityEngine.UI;
-using UnityEngine.Extensions;
 
 public class StoreItemUI : StoreItemUIBase {
     public TextMeshProUGUI title;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.Extensions;
 
 public abstract class StoreItemUIBase : MonoBehaviour {
 	protected StoreItem storeItem;

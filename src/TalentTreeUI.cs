@@ -172,9 +172,9 @@ public class TalentTreeUI : MonoBehaviour
 
         for (int i = 0; i < abilities.Count; ++i)
         {
-            // The Default ability has no node; it is used as the limit-break source in the upgrade
+            // The Trait ability has no node; it is used as the limit-break source in the upgrade
             // panel.
-            if (abilities[i].abilityType == ArchetypeAbility.EAbilityType.Default) { continue; }
+            if (abilities[i].abilityType == ArchetypeAbility.AbilityType.Trait) { continue; }
 
             GameObject g = Instantiate(TalentTreeNodePrefab);
             g.transform.SetParent(talentTreeTierContainers[abilities[i].unlockTier].nodeContainer, false);

@@ -101,7 +101,7 @@ public class TalentUpgradeUI : MonoBehaviour
         ArchetypeAbility abilityDefault = null;
         for (int i = 0; i < archetype.Abilities.Count; ++i)
         {
-            if (archetype.Abilities[i].abilityType == ArchetypeAbility.EAbilityType.Default)
+            if (archetype.Abilities[i].abilityType == ArchetypeAbility.AbilityType.Trait)
             {
                 abilityDefault = archetype.Abilities[i];
                 break;

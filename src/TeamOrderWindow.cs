@@ -155,7 +155,7 @@ public class TeamOrderWindow : MonoBehaviour {
 
         // In PvE, a single owned hero already in a one-slot team leaves nothing to choose, so the
         // collection is hidden.
-        if (gameMode == DungeonFlow.EGameMode.PvE && SelectedTeam != null && SelectedTeam.Count == 1 && Archetypes.Count == 1) {
+        if (gameMode == DungeonFlow.EGameMode.Campaign && SelectedTeam != null && SelectedTeam.Count == 1 && Archetypes.Count == 1) {
             return false;
         }
 
@@ -172,7 +172,7 @@ public class TeamOrderWindow : MonoBehaviour {
     }
 
     bool AllowEditingTeam() {
-        if (gameMode == DungeonFlow.EGameMode.PvE) {
+        if (gameMode == DungeonFlow.EGameMode.Campaign) {
             if (Archetypes.Count == 1) {
                 return false;
             }
@@ -244,7 +244,7 @@ public class TeamOrderWindow : MonoBehaviour {
         // are still empty or when there are more heroes than slots to choose from.
         EditingTeam = !HasCompleteTeam() || archetypes.Count > max_team_size;
 
-        if (gameMode == DungeonFlow.EGameMode.PvE) {
+        if (gameMode == DungeonFlow.EGameMode.Campaign) {
             if (max_team_size == 1
                 && Archetypes.Count == 1) {
                 // With only one archetype available, we just set that as the team
@@ -308,7 +308,7 @@ public class TeamOrderWindow : MonoBehaviour {
     List<Card.ECardElement> GetOpponentElements() {
         List<Card.ECardElement> elements = new List<Card.ECardElement>();
 
-        if (gameMode == DungeonFlow.EGameMode.PvE) {
+        if (gameMode == DungeonFlow.EGameMode.Campaign) {
             if (FrontEnd.Instance.dungeonsUI.Dungeon) {
                 return FrontEnd.Instance.dungeonsUI.Dungeon.EnemyElements;
             }

@@ -1,12 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
-using UnityEngine.Assertions;
-using UnityEngine.Analytics;
-using PlayFab;
-using PlayFab.ClientModels;
-using PlayFab.Json;
-using UI;
 
 
 namespace Onboarding

@@ -1,8 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Assertions;
-using UI;
-using PelveVan;
 
 namespace Onboarding
 {
@@ -29,7 +26,7 @@ namespace Onboarding
 				ProgressEventUI proUI = Singleton<ProgressEvents>.Instance.CurrentEventUI.GetComponent<ProgressEventUI>();
 
 				if (proUI && proUI.ProgressEvent != null &&
-					proUI.ProgressEvent.type == TriggerManager.Progress.EventType.level &&
+					proUI.ProgressEvent.type == ProgressEvents.EventType.FameLevel &&
 					proUI.mentorText)
 				{
 					// Only the first configured message is used.

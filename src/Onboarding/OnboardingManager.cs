@@ -208,7 +208,7 @@ namespace Onboarding
             Singleton<Session>.Instance.Player.AddDungeonStars(skippedDungeon, numStarsToGive);
             SingletonConfig<QuestManager>.Instance.OnCollectStars(skippedDungeon, DungeonBase.EDungeonDifficulty.NORMAL, numStarsToGive);
             Singleton<Session>.Instance.Player.OnDungeonComplete(dungseq, skippedDungeon, true);
-            SingletonConfig<QuestManager>.Instance.OnDungeonComplete(skippedDungeon);
+            SingletonConfig<QuestManager>.Instance.OnDungeonComplete(skippedDungeon, false);
           }
         }
       }

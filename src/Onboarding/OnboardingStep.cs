@@ -368,14 +368,14 @@ namespace Onboarding
         && CurrentMessage + 1 <= Messages.Count;
     }
 
-    protected OnboardingMessageUI CreateNextMessageUI( Action on_click_ok )
+    protected OnboardingMessageUI CreateNextMessageUI( Action on_click_ok = null )
     {
       // The post-increment builds the message at the current index and then advances. Once it has
       // run, CurrentMessage-1 is the index on screen.
       return CreateMessageUI( CurrentMessage++, on_click_ok );
     }
 
-    protected OnboardingMessageUI CreateMessageUI( int message_i, Action on_click_ok )
+    protected OnboardingMessageUI CreateMessageUI( int message_i, Action on_click_ok = null )
     {
       // Only one message exists per step, so the previous one is destroyed first.
       DestroyUIElement();
@@ -441,7 +441,7 @@ namespace Onboarding
         && CurrentConversation + 1 <= Converstations.Count;
     }
 
-    protected ConversationUI CreateConversationUI( int conversation_i, Action on_click_ok, Action<int> onAdvance = null )
+    protected ConversationUI CreateConversationUI( int conversation_i, Action on_click_ok = null, Action<int> onAdvance = null )
     {
       // The conversation UI comes from the manager's pool and is handed back in the close
       // callback, not destroyed.

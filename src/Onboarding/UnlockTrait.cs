@@ -68,7 +68,7 @@ namespace Onboarding
 				DisableButton(Singleton<FrontEnd>.Instance.missionsSideButton);
 				Singleton<MapHeaderUI>.Instance.store.DisableButton();
 				DisableButton(Singleton<FrontEnd>.Instance.mailBoxSideButton);
-				MapLocation[] mapLocations = Singleton<WorldMap>.Instance.mapLocations;
+				MapLocation[] mapLocations = Singleton<WorldMap>.Instance.mapLocations.ToArray();
 				foreach (MapLocation mapLocation in mapLocations)
 				{
 					mapLocation.SetTrigger("Disappear");
@@ -94,7 +94,7 @@ namespace Onboarding
 				EnableButton(Singleton<FrontEnd>.Instance.missionsSideButton);
 				Singleton<MapHeaderUI>.Instance.store.EnableButton();
 				EnableButton(Singleton<FrontEnd>.Instance.mailBoxSideButton);
-				MapLocation[] mapLocations2 = Singleton<WorldMap>.Instance.mapLocations;
+				MapLocation[] mapLocations2 = Singleton<WorldMap>.Instance.mapLocations.ToArray();
 				foreach (MapLocation mapLocation2 in mapLocations2)
 				{
 					mapLocation2.SetTrigger("Appear");

@@ -43,7 +43,7 @@ namespace Onboarding
 			if (e == "Map")
 			{
 				Singleton<FrontEnd>.Instance.HideDeckManagement = true;
-				DungeonStars dungeonStars = SingletonConfig<DungeonManager>.Instance.GetDungeonStars(dungeonToHaveCompleted);
+				DungeonStars dungeonStars = (DungeonStars)SingletonConfig<DungeonManager>.Instance.GetDungeonStars(dungeonToHaveCompleted);
 				// The step does not react to "Map" until dungeonToHaveCompleted has the THREE star
 				// flag set.
 				if ((dungeonStars & DungeonStars.THREE) == DungeonStars.NONE)
@@ -379,7 +379,7 @@ namespace Onboarding
 			}
 			if (e == "ForceQuestCollection")
 			{
-				DungeonStars dungeonStars = SingletonConfig<DungeonManager>.Instance.GetDungeonStars(dungeonToHaveCompleted);
+				DungeonStars dungeonStars = (DungeonStars)SingletonConfig<DungeonManager>.Instance.GetDungeonStars(dungeonToHaveCompleted);
 				if ((dungeonStars & DungeonStars.THREE) != DungeonStars.NONE)
 				{
 					return true;

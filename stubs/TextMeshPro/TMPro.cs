@@ -19,15 +19,10 @@ namespace TMPro
     {
         public int linkTextfirstCharacterIndex;
         public int linkTextLength;
-        internal string linkId, linkText;
-
-        public string GetLinkID() => linkId ?? string.Empty;
-        public string GetLinkText() => linkText ?? string.Empty;
     }
 
     public class TMP_TextInfo
     {
-        public int linkCount;
         public TMP_LinkInfo[] linkInfo = new TMP_LinkInfo[0];
     }
 
@@ -54,29 +49,21 @@ namespace TMPro
                 var shown = new StringBuilder();
                 string s = m_text ?? string.Empty;
                 int openAt = -1;
-                string openId = null;
                 for (int i = 0; i < s.Length; i++)
                 {
                     int close = s[i] == '<' ? s.IndexOf('>', i + 1) : -1;
                     if (close < 0 || close == i + 1) { shown.Append(s[i]); continue; }
                     string tag = s.Substring(i + 1, close - i - 1);
                     if (tag.StartsWith("link=", StringComparison.OrdinalIgnoreCase))
-                    {
-                        openId = tag.Substring(5).Trim('"', '\'');
                         openAt = shown.Length;
-                    }
-                    else if (tag.Equals("/link", StringComparison.OrdinalIgnoreCase) && openId != null)
+                    else if (tag.Equals("/link", StringComparison.OrdinalIgnoreCase) && openAt >= 0)
                     {
-                        links.Add(new TMP_LinkInfo
-                        {
-                            linkTextfirstCharacterIndex = openAt, linkTextLength = shown.Length - openAt,
-                            linkId = openId, linkText = shown.ToString(openAt, shown.Length - openAt),
-                        });
-                        openId = null;
+                        links.Add(new TMP_LinkInfo { linkTextfirstCharacterIndex = openAt, linkTextLength = shown.Length - openAt });
+                        openAt = -1;
                     }
                     i = close;
                 }
-                return new TMP_TextInfo { linkCount = links.Count, linkInfo = links.ToArray() };
+                return new TMP_TextInfo { linkInfo = links.ToArray() };
             }
         }
     }

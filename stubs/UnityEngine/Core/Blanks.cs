@@ -1,5 +1,6 @@
 // Stand-in for a scene's inspector references (engine not available here): fills empty engine-object fields with blank objects (DESIGN rule 1).
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 
 namespace UnityEngine.StandIn
@@ -35,6 +36,30 @@ namespace UnityEngine.StandIn
 			{
 				Runtime.Resume();
 			}
+		}
+
+		// Unity's serializer leaves no serialized field of a game type null: strings are "", lists and arrays
+		// empty, AnimationCurves and [Serializable] classes constructed (nested, a few levels deep).
+		internal static void Defaults(object o, int depth = 5)
+		{
+			for (var t = o.GetType(); depth > 0 && t != null && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+				foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				{
+					if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true)) || f.GetValue(o) != null)
+						continue;
+					Type ft = f.FieldType;
+					object v = null;
+					if (ft == typeof(string))
+						v = "";
+					else if (ft.IsArray && ft.GetArrayRank() == 1)
+						v = Array.CreateInstance(ft.GetElementType(), 0);
+					else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>) || ft == typeof(AnimationCurve))
+						v = Activator.CreateInstance(ft);
+					else if (ft.IsClass && !ft.IsAbstract && ft.IsSerializable && !typeof(Object).IsAssignableFrom(ft) && !typeof(Delegate).IsAssignableFrom(ft) && ft.GetConstructor(Type.EmptyTypes) != null)
+						Defaults(v = Activator.CreateInstance(ft), depth - 1);
+					if (v != null)
+						f.SetValue(o, v);
+				}
 		}
 
 		static Object Make(Type type, string name, Component owner, int depth)

@@ -70,6 +70,7 @@ namespace UnityEngine
 					if (req != null && !req.IsAbstract && GetComponent(req) == null)
 						AddComponent(req);
 			var c = (Component)Activator.CreateInstance(type, true);
+			Blanks.Defaults(c);
 			c.owner = this;
 			components.Add(c);
 			if (c is Behaviour b)

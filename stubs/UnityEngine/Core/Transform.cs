@@ -128,6 +128,7 @@ namespace UnityEngine
 			Vector3 l = lp + lr * Vector3.Scale(ls, p);
 			return parentTr == null ? l : parentTr.TransformPoint(l);
 		}
+		public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
 		public Vector3 InverseTransformPoint(Vector3 p)
 		{
 			Vector3 l = parentTr == null ? p : parentTr.InverseTransformPoint(p);

@@ -113,7 +113,7 @@ namespace UnityEngine
 
 		Dictionary<int, object> Values()
 		{
-			if (valuesOwner != this) { values = new Dictionary<int, object>(values); valuesOwner = this; }
+			if (!ReferenceEquals(valuesOwner, this)) { values = new Dictionary<int, object>(values); valuesOwner = this; }
 			return values;
 		}
 
@@ -131,9 +131,9 @@ namespace UnityEngine
 		Layer[] Layers()
 		{
 			int n = Math.Max(1, layerCount);
-			if (layerRuns == null || layersOwner != this || layerRuns.Length != n)
+			if (layerRuns == null || !ReferenceEquals(layersOwner, this) || layerRuns.Length != n)
 			{
-				var old = layersOwner == this ? null : layerRuns;
+				var old = ReferenceEquals(layersOwner, this) ? null : layerRuns;
 				layerRuns = new Layer[n];
 				for (int i = 0; i < n; i++)
 				{

@@ -76,6 +76,7 @@ namespace UnityEngine
 		public Color color { get; set; } = Color.white;
 		public float intensity { get; set; } = 1f;
 		public float range { get; set; } = 10f;
+		public float bounceIntensity { get; set; } = 1f;
 		public float spotAngle { get; set; } = 30f;
 	}
 }

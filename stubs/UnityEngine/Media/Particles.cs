@@ -44,7 +44,7 @@ namespace UnityEngine
 		public void Play(bool withChildren)
 		{
 			awoken = true;
-			if (!emitting) { emitting = played = true; cleared = false; playStart = Time.time; }
+			if (!emitting || Time.time >= EmitEndTime) { emitting = played = true; cleared = false; playStart = Time.time; }
 			if (withChildren) foreach (ParticleSystem c in Children()) if (c != this) c.Play(false);
 		}
 

@@ -30,7 +30,7 @@ namespace UnityEngine
 		// A copy made by Instantiate shares the dictionary until its first write.
 		Dictionary<int, object> Writable()
 		{
-			if (propsOwner != this) { props = new Dictionary<int, object>(props); propsOwner = this; }
+			if (!ReferenceEquals(propsOwner, this)) { props = new Dictionary<int, object>(props); propsOwner = this; }
 			return props;
 		}
 
@@ -80,7 +80,7 @@ namespace UnityEngine
 
 		void Instance()
 		{
-			if (instancedBy == this) return;
+			if (ReferenceEquals(instancedBy, this)) return;
 			var a = new Material[shared.Length];
 			for (int i = 0; i < a.Length; i++)
 				a[i] = shared[i] == null ? null : new Material(shared[i]) { name = shared[i].name + " (Instance)" };
@@ -237,11 +237,15 @@ namespace UnityEngine
 		public void Release() { pixels = new Color32[pixels.Length]; }
 	}
 
+	// A sprite always has a texture (a blank 1x1 one unless set); its rects default to the whole texture.
 	public class Sprite : Object
 	{
-		public Texture2D texture { get; set; }
-		public Rect rect { get; set; }
-		public Rect textureRect { get; set; }
+		Texture2D tex;
+		Rect? rectValue, textureRectValue;
+
+		public Texture2D texture { get => tex ??= new Texture2D(1, 1, TextureFormat.ARGB32, false) { name = name }; set => tex = value; }
+		public Rect rect { get => rectValue ?? new Rect(0f, 0f, texture.width, texture.height); set => rectValue = value; }
+		public Rect textureRect { get => textureRectValue ?? rect; set => textureRectValue = value; }
 		public Vector2 textureRectOffset { get; set; }
 	}
 

@@ -30,13 +30,11 @@ namespace UnityEngine.UI
     {
         [SerializeField] protected Material m_Material;
         [SerializeField] private Color m_Color = Color.white;
-        [SerializeField] private bool m_RaycastTarget = true;
         private readonly VertexHelper m_VertexHelper = new VertexHelper();
         private Material m_RenderMaterial;
 
         public virtual Color color { get => m_Color; set { if (m_Color != value) { m_Color = value; SetVerticesDirty(); } } }
         public virtual Material material { get => m_Material; set { if (m_Material != value) { m_Material = value; SetMaterialDirty(); } } }
-        public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         public RectTransform rectTransform => transform as RectTransform ?? GetComponent<RectTransform>();
 
         // The material after every IMaterialModifier on this object has had its turn.
@@ -75,8 +73,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        [SerializeField] private bool m_Maskable = true;
-        public bool maskable { get => m_Maskable; set { m_Maskable = value; SetMaterialDirty(); } }
         public virtual void RecalculateMasking() => SetMaterialDirty();
     }
 
@@ -85,17 +81,15 @@ namespace UnityEngine.UI
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private float m_FillAmount = 1f;
         [SerializeField] private bool m_PreserveAspect;
-        private Sprite m_OverrideSprite;
 
         public Sprite sprite { get => m_Sprite; set { if (m_Sprite != value) { m_Sprite = value; SetAllDirty(); } } }
-        public Sprite overrideSprite { get => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite; set { m_OverrideSprite = value; SetAllDirty(); } }
         public float fillAmount { get => m_FillAmount; set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
         public bool preserveAspect { get => m_PreserveAspect; set { m_PreserveAspect = value; SetVerticesDirty(); } }
 
         // Sizes the rect to the sprite's pixel size.
         public void SetNativeSize()
         {
-            var s = overrideSprite;
+            var s = m_Sprite;
             if (s == null || rectTransform == null) return;
             rectTransform.sizeDelta = new Vector2(s.rect.width, s.rect.height);
             SetAllDirty();
@@ -105,6 +99,7 @@ namespace UnityEngine.UI
     public class Text : MaskableGraphic
     {
         [SerializeField] protected string m_Text = string.Empty;
+        public int fontSize { get; set; } = 14;
 
         public virtual string text
         {

@@ -10,29 +10,16 @@ namespace UnityEngine.UI
     public struct ColorBlock
     {
         public Color normalColor;
-        public Color highlightedColor;
-        public Color pressedColor;
-        public Color disabledColor;
-
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = Color.white,
-            highlightedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
-            pressedColor = new Color(0.78f, 0.78f, 0.78f, 1f),
-            disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f),
-        };
     }
 
     // A control that can be made non-interactable, by itself or by a CanvasGroup above it.
     public class Selectable : UIBehaviour
     {
         [SerializeField] private bool m_Interactable = true;
-        [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
-        [SerializeField] private Graphic m_TargetGraphic;
+        [SerializeField] private ColorBlock m_Colors = new ColorBlock { normalColor = Color.white };
 
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
-        public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
 
         public virtual bool IsInteractable()
         {
@@ -86,12 +73,9 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        [Serializable] public class SliderEvent : UnityEvent<float> { }
-
         [SerializeField] private float m_MinValue;
         [SerializeField] private float m_MaxValue = 1f;
         [SerializeField] protected float m_Value;
-        public SliderEvent onValueChanged = new SliderEvent();
 
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value); } }
         public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value); } }
@@ -102,7 +86,6 @@ namespace UnityEngine.UI
             float v = Mathf.Clamp(input, Mathf.Min(m_MinValue, m_MaxValue), Mathf.Max(m_MinValue, m_MaxValue));
             if (m_Value == v) return;
             m_Value = v;
-            onValueChanged.Invoke(v);
         }
     }
 
@@ -131,14 +114,12 @@ namespace UnityEngine.UI
     public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
-        [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         [SerializeField] private RectTransform m_Content;
         [SerializeField] private RectTransform m_Viewport;
         [SerializeField] private bool m_Horizontal = true;
         [SerializeField] private bool m_Vertical = true;
         [SerializeField] private MovementType m_MovementType = MovementType.Elastic;
-        [SerializeField] private ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
         private Vector2 m_NormalizedPosition;
         private Vector2 m_Velocity;
         private bool m_Dragging;
@@ -148,24 +129,12 @@ namespace UnityEngine.UI
         public bool horizontal { get => m_Horizontal; set => m_Horizontal = value; }
         public bool vertical { get => m_Vertical; set => m_Vertical = value; }
         public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
-        public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public Vector2 velocity { get => m_Velocity; set => m_Velocity = value; }
 
-        public Vector2 normalizedPosition
-        {
-            get => m_NormalizedPosition;
-            set
-            {
-                if (m_MovementType != MovementType.Unrestricted) value = new Vector2(Mathf.Clamp01(value.x), Mathf.Clamp01(value.y));
-                if (m_NormalizedPosition == value) return;
-                m_NormalizedPosition = value;
-                m_OnValueChanged.Invoke(value);
-            }
-        }
-        public float horizontalNormalizedPosition { get => m_NormalizedPosition.x; set => normalizedPosition = new Vector2(value, m_NormalizedPosition.y); }
-        public float verticalNormalizedPosition { get => m_NormalizedPosition.y; set => normalizedPosition = new Vector2(m_NormalizedPosition.x, value); }
+        public float horizontalNormalizedPosition { get => m_NormalizedPosition.x; set => m_NormalizedPosition.x = Clamp(value); }
+        public float verticalNormalizedPosition { get => m_NormalizedPosition.y; set => m_NormalizedPosition.y = Clamp(value); }
 
-        public void StopMovement() => m_Velocity = Vector2.zero;
+        private float Clamp(float v) => m_MovementType == MovementType.Unrestricted ? v : Mathf.Clamp01(v);
 
         public virtual void OnBeginDrag(PointerEventData eventData)
         {
@@ -181,7 +150,6 @@ namespace UnityEngine.UI
             if (!m_Horizontal) d.x = 0;
             if (!m_Vertical) d.y = 0;
             m_Content.anchoredPosition += d;
-            m_OnValueChanged.Invoke(m_NormalizedPosition);
         }
 
         public virtual void OnEndDrag(PointerEventData eventData) => m_Dragging = false;
@@ -191,16 +159,13 @@ namespace UnityEngine.UI
     public class InputField : Selectable
     {
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
 
         [SerializeField] private Text m_TextComponent;
         [SerializeField] private LineType m_LineType = LineType.SingleLine;
         [SerializeField] protected string m_Text = string.Empty;
-        [SerializeField] private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
 
         public Text textComponent { get => m_TextComponent; set { m_TextComponent = value; if (value != null) value.text = m_Text; } }
         public LineType lineType { get => m_LineType; set => m_LineType = value; }
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
         public string text
         {
@@ -212,7 +177,6 @@ namespace UnityEngine.UI
                 if (m_Text == v) return;
                 m_Text = v;
                 if (m_TextComponent != null) m_TextComponent.text = v;
-                m_OnValueChanged.Invoke(v);
             }
         }
     }

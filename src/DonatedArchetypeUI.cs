@@ -1,0 +1,11 @@
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+// The hero lent by a guildmate, shown beside the war battle team with the button that takes it along.
+public class DonatedArchetypeUI : MonoBehaviour
+{
+    public NewHeroTeamItem teamItem;
+    public TextMeshProUGUI donor;
+    public Button button;
+}

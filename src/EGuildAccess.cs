@@ -1,0 +1,7 @@
+// Who may join a guild: anyone, nobody, or invited players (requests allowed). Order matters to GuildUI's stepping.
+public enum EGuildAccess
+{
+    Open,
+    Closed,
+    InviteOnly
+}

@@ -1,0 +1,8 @@
+// A member's rank in a guild; a larger value is a lower rank (GuildController compares them), and memberStars is indexed by it.
+public enum EGuildPosition
+{
+    Leader,
+    CoLeader,
+    Elder,
+    Member
+}

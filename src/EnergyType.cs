@@ -1,0 +1,6 @@
+// What an energy offer refills: campaign keys (stamina) or arena keys.
+public enum EnergyType
+{
+	CampaignKey,
+	ArenaKey
+}

@@ -1,0 +1,14 @@
+// One battle of a guild war: who attacked whom, who won, and the event brag it completed, if any.
+public class GuildWarBattle
+{
+    public class Side
+    {
+        public string playerId;
+        public bool winner;
+    }
+
+    public Side initiator;
+    public Side opponent;
+    public string completedBragId;
+    public long endOfBattleTimestamp;
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+using BestHTTP;
+using Newtonsoft.Json;
+
+// The other part of GuildWarController: the pull shared by Pull and PullEventData.
+public partial class GuildWarController
+{
+    // Fetches the event and war state from uri and hands it to OnPulled, which pops the connecting UI and runs
+    // the action; the connecting UI is only shown when there is an action to wait for.
+    private void Pull(string uri, Action action, bool connecting_ui)
+    {
+        if (eventPopUp == null && GuildWarUI.Instance)
+        {
+            InstantiateEventPopUp();
+        }
+        if (action != null && connecting_ui)
+        {
+            ConnectingUI.Instance.Push();
+        }
+        HTTPRequest request = new HTTPRequest(new Uri(Session.Instance.GetUri(uri)), HTTPMethods.Get, delegate (HTTPRequest finishedRequest, HTTPResponse response)
+        {
+            Dictionary<string, object> data = JsonConvert.DeserializeObject<Dictionary<string, object>>(response.DataAsText);
+            StartCoroutine(OnPulled(data, action, connecting_ui));
+        });
+        SingletonConfig<HTTPRequestManager>.Instance.AddRequest(request, true);
+    }
+}

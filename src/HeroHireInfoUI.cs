@@ -1,0 +1,32 @@
+using TMPro;
+using UnityEngine;
+
+/// <summary>
+/// Details of a hero that can be hired: name, description and its talent tree, shown without
+/// upgrades since the player does not own the hero yet.
+/// </summary>
+public class HeroHireInfoUI : MonoBehaviour
+{
+	public TextMeshProUGUI heroName;
+	public TextMeshProUGUI description;
+	public TalentTreeUI talentTree;
+
+	public void SetArchetype(Archetype a)
+	{
+		heroName.text = a.archetypeName.Localise();
+		description.text = a.description.Localise();
+		talentTree.Initialise(a, true);
+		talentTree.ResetScrollbar();
+	}
+
+	// Closes an open talent's panel first; true when Back was used up here.
+	public bool Back()
+	{
+		if (talentTree.SM.CurrentState != "Active")
+		{
+			talentTree.SM.SendEvent("Back");
+			return true;
+		}
+		return false;
+	}
+}

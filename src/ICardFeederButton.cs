@@ -1,0 +1,5 @@
+// A button or list proxy that stands for one feeder.
+public interface ICardFeederButton
+{
+	ICardFeeder Feeder { get; }
+}

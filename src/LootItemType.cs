@@ -1,0 +1,6 @@
+// What a loot table entry gives.
+public enum LootItemType
+{
+	Card,
+	Wildcard
+}

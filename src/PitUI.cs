@@ -1,0 +1,38 @@
+using System.Collections.Generic;
+
+// The Pit screen, driven by its state machine ("Inactive" when closed); holds the leaderboard reply types.
+public class PitUI : Singleton<PitUI>
+{
+	public class LeaderBoardEntry
+	{
+		public string id;
+		public string name;
+		public int rank;
+		public int score;
+		public int fameLevel;
+	}
+
+	public class LeaderboardEntries
+	{
+		public List<LeaderBoardEntry> players;
+		public int rootPlayerRank;
+		public int rootPlayerScore;
+	}
+
+	public bool showLeaderboard;
+
+	public StateMachine SM { get; private set; }
+
+	protected override bool Persistent { get { return false; } }
+
+	protected override void Awake()
+	{
+		base.Awake();
+		SM = GetComponent<StateMachine>();
+	}
+
+	public static bool IsActive()
+	{
+		return Instance != null && Instance.SM != null && Instance.SM.CurrentState != "Inactive";
+	}
+}

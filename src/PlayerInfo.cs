@@ -1,0 +1,8 @@
+// A player found by the invite search (v1/guild/getinvitableplayers).
+public class PlayerInfo
+{
+    public string playerId;
+    public string name;
+    public int fameLevel;
+    public int arenaScore;
+}

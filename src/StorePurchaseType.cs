@@ -1,0 +1,8 @@
+// How a store item is paid for; the name is sent to the server as the purchase "type".
+public enum StorePurchaseType
+{
+	Gems,
+	Fragments,
+	IAP,
+	Free
+}
