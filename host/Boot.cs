@@ -1,5 +1,5 @@
 // Builds what Unity would load: the boot scene's objects (with their state machines) and the scenes the code
-// loads by name. Objects whose class is not in the build yet are skipped.
+// loads by name; starts the game server's stand-in and points the game's hosts at it.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -9,6 +9,10 @@ namespace Host
 {
 	public static class Boot
 	{
+		// Setting: the key the server stand-in signs with (HTTPRequestManager's own key).
+		public static string SigningKey = Environment.GetEnvironmentVariable("GAME_SIGNING_KEY") ?? "YOUR_SERVER_SIGNING_KEY";
+		public static GameServer.Server Server;
+
 		// The boot scene's objects, in creation order, with the state machine table each one carries.
 		static readonly (string type, string table)[] bootObjects =
 		{
@@ -20,30 +24,57 @@ namespace Host
 			("GameFlow", "GameFlow"), ("Session", "Session"),
 		};
 
-		static readonly string[] scenes = { "empty", "startup", "eventsystem", "WorldMap_01", "frontend", "gff_hybrid_double_trouble" };
-
 		public static Type GameType(string name)
 		{
 			return typeof(StateMachine).Assembly.GetType(name);
 		}
 
+		// Starts the server stand-in unless GAME_SERVER already names one.
+		public static void StartServer()
+		{
+			if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("GAME_SERVER")))
+				return;
+			int.TryParse(Environment.GetEnvironmentVariable("GAME_SERVER_PORT"), out int port);
+			Server = new GameServer.Server(port, SigningKey, Engine.Settings.ContentPath, line => Console.WriteLine("[server] " + line));
+			Server.Start();
+			Environment.SetEnvironmentVariable("GAME_SERVER", Server.Address);
+		}
+
+		// A boot object is its prefab from content/boot when there is one (the data its scene holds), else a
+		// blank object carrying its component; inspector references still empty are filled with blanks.
+		static GameObject CreateBootObject(string typeName, string table)
+		{
+			GameObject prefab = Resources.Load<GameObject>("boot/" + typeName);
+			GameObject go = prefab != null ? UnityEngine.Object.Instantiate(prefab) : new GameObject(typeName);
+			go.name = typeName;
+			Type type = GameType(typeName);
+			if (go.GetComponent(type) == null)
+				go.AddComponent(type);
+			Blanks.Fill(go);
+			if (table != null)
+				StateMachines.Attach(go, table);
+			return go;
+		}
+
+		// The prefab names listed in content/<folder>/list.txt, in order.
+		public static string[] ContentList(string folder)
+		{
+			string path = System.IO.Path.Combine(Engine.Settings.ContentPath, folder, "list.txt");
+			return System.IO.File.Exists(path) ? System.IO.File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToArray() : new string[0];
+		}
+
 		public static void Start()
 		{
-			foreach (string scene in scenes)
-				Engine.RegisterScene(scene, () => { });
+			StartServer();
+			Scenes.Register();
 			Engine.Build(() =>
 			{
+				GameObject session = null;
 				foreach (var (typeName, table) in bootObjects)
-				{
-					Type type = GameType(typeName);
-					if (type == null)
-						continue;
-					GameObject go = new GameObject(typeName);
-					Component c = go.AddComponent(type);
-					Blanks.Fill(c);
-					if (table != null)
-						StateMachines.Attach(go, table);
-				}
+					session = CreateBootObject(typeName, table);
+				session.GetComponent<Session>().sessionObjectPrefabs = ContentList("session").Select(name => Resources.Load<GameObject>("session/" + name)).ToList();
+				foreach (GameObject prefab in session.GetComponent<Session>().sessionObjectPrefabs)
+					Scenes.Prepare(prefab);
 			});
 			Debug.Log("boot objects: " + string.Join(", ", Engine.AllLiveObjects().Where(g => g.transform.parent == null).Select(g => g.name)));
 			Commands.Pace(10);

@@ -61,6 +61,14 @@ namespace Host
 			}
 		}
 
+		// Paced frames until cond holds or maxFrames have run; answers cond.
+		public static bool PaceUntil(Func<bool> cond, int maxFrames)
+		{
+			for (int i = 0; i < maxFrames && !cond(); i++)
+				Pace(1);
+			return cond();
+		}
+
 		public static GameObject Find(string path)
 		{
 			foreach (GameObject go in Engine.AllLiveObjects())

@@ -14,13 +14,16 @@ namespace Host
 	{
 		static JObject tables;
 
+		static JObject Tables => tables ??= JObject.Parse(File.ReadAllText(Path.Combine(Engine.Settings.ContentPath, "state-machines.json")));
+
+		public static bool Has(string table) => Tables[table] != null;
+
 		public static Fsm Create(string table, string name)
 		{
-			tables ??= JObject.Parse(File.ReadAllText(Path.Combine(Engine.Settings.ContentPath, "state-machines.json")));
-			JObject t = (JObject)tables[table];
+			JObject t = (JObject)Tables[table];
 			Dictionary<string, string> local = Pairs(t["local"]);
 			FsmState[] states = ((JObject)t["states"]).Properties().Select(s => new FsmState(s.Name,
-				Pairs(s.Value).Concat(local).Select(p => new FsmTransition(p.Key, p.Value)).ToArray())).ToArray();
+				local.Concat(Pairs(s.Value)).Select(p => new FsmTransition(p.Key, p.Value)).ToArray())).ToArray();
 			return new Fsm(name, (string)t["start"], states, Pairs(t["global"]).Select(p => new FsmTransition(p.Key, p.Value)).ToArray());
 		}
 
@@ -37,7 +40,17 @@ namespace Host
 			fsm.enabled = false;
 			StateMachine sm = go.GetComponent<StateMachine>() ?? go.AddComponent<StateMachine>();
 			sm.FSM = fsm;
+			go.AddComponent<StateLog>();
 			return sm;
+		}
+	}
+
+	// Prints each state change of the state machine beside it.
+	public class StateLog : MonoBehaviour
+	{
+		void OnStateMachineStateChange(StateMachine.StateChange change)
+		{
+			Debug.Log("[state] " + change.FSM + ": " + change.From + " -> " + change.To + (change.EventTrigger == "" ? "" : " (" + change.EventTrigger + ")"));
 		}
 	}
 }

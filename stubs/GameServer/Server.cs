@@ -122,6 +122,12 @@ namespace GameServer
 					await HandleChat(context, args).ConfigureAwait(false);
 					return;
 				}
+				if (path == "prod/submissionversion")
+				{
+					// The version in store submission, as plain text (none: the client stays on production).
+					await Reply(context, 200, (string)content.Rules["submissionVersion"] ?? string.Empty).ConfigureAwait(false);
+					return;
+				}
 				string body;
 				using (StreamReader reader = new StreamReader(request.InputStream, Encoding.UTF8))
 					body = await reader.ReadToEndAsync().ConfigureAwait(false);
@@ -361,6 +367,8 @@ namespace GameServer
 					return Ok(Execute(p, json, ref note));
 				case "v1/ranking/getrange":
 					return Ok(Ranking(p, args));
+				case "v1/guild/get":
+					return Ok(new JObject { ["playerGuild"] = null, ["invitations"] = new JArray(), ["guildsToJoin"] = new JArray(), ["joinRequests"] = new JArray() });
 				case "v1/guild/getmessagesguild":
 					return Ok(new JArray(Store.GuildMessages((string)p.Profile["guildId"])));
 				case "v1/guildwars/get":

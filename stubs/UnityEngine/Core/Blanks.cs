@@ -45,7 +45,7 @@ namespace UnityEngine.StandIn
 			for (var t = o.GetType(); depth > 0 && t != null && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
 				foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
-					if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true)) || f.GetValue(o) != null)
+					if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false) || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true)) || f.GetValue(o) != null)
 						continue;
 					Type ft = f.FieldType;
 					object v = null;
@@ -55,7 +55,7 @@ namespace UnityEngine.StandIn
 						v = Array.CreateInstance(ft.GetElementType(), 0);
 					else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>) || ft == typeof(AnimationCurve))
 						v = Activator.CreateInstance(ft);
-					else if (ft.IsClass && !ft.IsAbstract && ft.IsSerializable && !typeof(Object).IsAssignableFrom(ft) && !typeof(Delegate).IsAssignableFrom(ft) && ft.GetConstructor(Type.EmptyTypes) != null)
+					else if (ft.IsClass && !ft.IsAbstract && ft.IsDefined(typeof(SerializableAttribute), false) && !typeof(Object).IsAssignableFrom(ft) && !typeof(Delegate).IsAssignableFrom(ft) && ft.GetConstructor(Type.EmptyTypes) != null)
 						Defaults(v = Activator.CreateInstance(ft), depth - 1);
 					if (v != null)
 						f.SetValue(o, v);
@@ -88,9 +88,10 @@ namespace UnityEngine.StandIn
 			return asset;
 		}
 
+		// A blank child answers GetComponent<T>() by adding T, as the scene object made for that use would hold it.
 		static GameObject Child(Component owner, string name, Type type)
 		{
-			var go = new GameObject(name, type == typeof(RectTransform) || owner.transform is RectTransform, !Runtime.IsLive(owner.gameObject));
+			var go = new GameObject(name, type == typeof(RectTransform) || owner.transform is RectTransform, !Runtime.IsLive(owner.gameObject)) { blankPrefab = true };
 			go.tr.SetParent(owner.transform, false);
 			return go;
 		}

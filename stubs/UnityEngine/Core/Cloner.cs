@@ -15,7 +15,7 @@ namespace UnityEngine.StandIn
 		static bool IsStub(Type t) => t.Assembly == typeof(Object).Assembly;
 
 		internal static bool Serialized(FieldInfo f) =>
-			!f.IsStatic && !f.IsLiteral && !f.IsInitOnly && !f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType)
+			!f.IsStatic && !f.IsLiteral && !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && !typeof(Delegate).IsAssignableFrom(f.FieldType)
 			&& (f.IsPublic || f.IsDefined(typeof(SerializeField), true) || IsStub(f.DeclaringType));
 
 		internal static FieldInfo[] Plan(Type type)
@@ -109,7 +109,7 @@ namespace UnityEngine.StandIn
 					add.Invoke(copy, new[] { CopyValue(e, map, depth + 1) });
 				return copy;
 			}
-			if (!t.IsSerializable && !IsStub(t))
+			if (!t.IsDefined(typeof(SerializableAttribute), false) && !IsStub(t))
 				return null;
 			var obj = New(t);
 			map[v] = obj;

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Debug and its logger (engine not available here): one console line per message.
 using System;
+using System.Linq;
 using UnityEngine.StandIn;
 
 namespace UnityEngine
@@ -29,11 +30,11 @@ namespace UnityEngine
 				Console.WriteLine(line);
 				Engine.Log(line);
 			}
+			// The first frame outside the framework (where the fault shows in the code).
 			static string FirstFrame(Exception ex)
 			{
-				var st = ex.StackTrace ?? "";
-				int nl = st.IndexOf('\n');
-				return (nl < 0 ? st : st.Substring(0, nl)).Trim();
+				string[] frames = (ex.StackTrace ?? "").Split('\n');
+				return (frames.FirstOrDefault(f => !f.TrimStart().StartsWith("at System.")) ?? frames[0]).Trim();
 			}
 		}
 

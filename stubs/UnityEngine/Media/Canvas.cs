@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's Canvas and CanvasGroup (engine not available here): nothing is drawn or laid out here.
 namespace UnityEngine
 {
+	[RequireComponent(typeof(RectTransform))]
 	public class Canvas : Behaviour
 	{
 		public static void ForceUpdateCanvases() { }
