@@ -75,6 +75,13 @@ namespace Host
 				session.GetComponent<Session>().sessionObjectPrefabs = ContentList("session").Select(name => Resources.Load<GameObject>("session/" + name)).ToList();
 				foreach (GameObject prefab in session.GetComponent<Session>().sessionObjectPrefabs)
 					Scenes.Prepare(prefab);
+				// Globals holds the UI prefabs the screens instantiate (cards, details windows...): blanks made for that use.
+				Blanks.Fill(Resources.Load<GameObject>("session/Globals"));
+				// Onboarding steps and progress pop-ups are prefabs of their own, each carrying its state machine.
+				Onboarding.OnboardingManager onboarding = Resources.Load<GameObject>("session/OnboardingManager").GetComponent<Onboarding.OnboardingManager>();
+				foreach (Component prefab in onboarding.steps.Concat(onboarding.unlockedSteps).Cast<Component>().Concat(UnityEngine.Object.FindObjectOfType<ProgressEvents>().ui.Select(p => p == null ? null : p.transform)))
+					if (prefab != null)
+						Scenes.Prepare(prefab.gameObject);
 			});
 			Debug.Log("boot objects: " + string.Join(", ", Engine.AllLiveObjects().Where(g => g.transform.parent == null).Select(g => g.name)));
 			Commands.Pace(10);

@@ -12,7 +12,7 @@ namespace Host
 {
 	public static class Commands
 	{
-		public const string Help = "commands: click <path> | type <path> <text> | wait <frames> | texts [path] | objects [path] | quit";
+		public const string Help = "commands: click <path> | tap <path> | type <path> <text> | wait <frames> | texts [path] | objects [path] | quit";
 
 		public static void Run(TextReader input, TextWriter output)
 		{
@@ -40,6 +40,8 @@ namespace Host
 					return "waited " + (arg ?? "1");
 				case "click":
 					return Click(arg);
+				case "tap":
+					return Tap(arg);
 				case "type":
 					return Type(arg, parts.Length > 2 ? parts[2] : "");
 				case "texts":
@@ -94,6 +96,18 @@ namespace Host
 			ExecuteEvents.Execute(go, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
 			Pace(1);
 			return "clicked " + PathOf(go.transform);
+		}
+
+		// A touch on a world object (a map building): press and release, as Unity sends them to its collider.
+		static string Tap(string path)
+		{
+			GameObject go = path == null ? null : Find(path);
+			if (go == null)
+				return "no active object at " + path;
+			go.SendMessage("OnMouseDown", SendMessageOptions.DontRequireReceiver);
+			go.SendMessage("OnMouseUp", SendMessageOptions.DontRequireReceiver);
+			Pace(1);
+			return "tapped " + PathOf(go.transform);
 		}
 
 		static string Type(string path, string text)

@@ -13,20 +13,23 @@ namespace Host
 	public static class Scenes
 	{
 		// Screens of the front end that FrontEnd, WorldMap and the map code reach as singletons.
+		// (ShopUI and CardOpeningUI are not here: the Shop loads them from its prefabs when it opens.)
 		static readonly string[] frontEndScreens =
 		{
-			"HeroManagementUI", "LetterBox", "EvolutionUI", "BountiesUI", "GauntletUI", "PitUI", "CardOpeningUI", "QuestUI",
-			"PlayerProfileUI", "MapHeaderUI", "TavernUI", "CardFusionUI", "DailyQuestsUI", "InventoryUI", "ShopUI",
+			"HeroManagementUI", "LetterBox", "EvolutionUI", "BountiesUI", "GauntletUI", "PitUI", "QuestUI",
+			"PlayerProfileUI", "MapHeaderUI", "TavernUI", "CardFusionUI", "DailyQuestsUI", "InventoryUI",
+			"ArenaUI", "GuildUI", "TouchScreenKeyboardWrapper", "MaterialCraftingUI",
 		};
 
 		public static readonly Dictionary<string, Action> Builders = new Dictionary<string, Action>
 		{
 			{ "empty", () => { } },
-			{ "startup", () => { } },
-			{ "eventsystem", () => Create("EventSystem") },
-			{ "WorldMap_01", () => Create("WorldMap") },
+			{ "startup", BuildDialogs },
+			{ "eventsystem", BuildDialogs },
+			{ "WorldMap_01", BuildWorldMap },
 			{ "frontend", BuildFrontEnd },
-			{ "gff_hybrid_double_trouble", () => { Create("Game"); Create("SynchronizedGame"); } },
+			{ "gff_hybrid_double_trouble", BuildBattle },
+			{ "battle_meadow", () => { } },
 		};
 
 		public static void Register()
@@ -35,21 +38,146 @@ namespace Host
 				Engine.RegisterScene(pair.Key, pair.Value);
 		}
 
+		// The scenes shown while (re)connecting: an EventSystem and a canvas, so the session's dialogs show and take taps.
+		static void BuildDialogs()
+		{
+			Create("EventSystem");
+			new GameObject("Canvas").AddComponent<Canvas>();
+		}
+
+		// Game and the round loop it finds with GetComponent sit on one object, the root of the battle's UI. Its
+		// camera rig eases its look-at over a curve; the speed button shows four bars; the intro shows when the
+		// fight is ready.
+		static void BuildBattle()
+		{
+			GameObject go = new GameObject("Game", typeof(RectTransform));
+			Game game = go.AddComponent<Game>();
+			game.GameManager = go.AddComponent<SynchronizedGame>();
+			Wire(game);
+			Blanks.Fill(go, 5);
+			Prepare(go);
+			GameCamera camera = game.MainCamera.gameObject.AddComponent<GameCamera>();
+			camera.LookAtCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1));
+			camera.TimeToLookAtCharacter = camera.TimeToLookAtNeutral = camera.TimeToLookAtNeutralWhenDragging = 0.3f;
+			GameObject bars = new GameObject("Bars", typeof(RectTransform));
+			bars.transform.SetParent(game.SpeedButton.transform, false);
+			Row<UnityEngine.UI.Image>(bars.transform, "Bar", 4);
+			game.IntroUI.gameObject.SetActive(false);
+			game.FloatyTextPrefabs = Enum.GetNames(typeof(Game.FloatyTextType)).Select(n => Blanks.Prefab("FloatyText" + n, true)).ToList();
+			game.tapToExit.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(game.ReportRoundResults);
+			game.tapToExit.SetActive(false);
+			DungeonCompletionUI completion = game.completionUI;
+			completion.TopStars = Row<UnityEngine.UI.Image>(completion.starsObject.transform, "TopStar", 3);
+			completion.ObjectiveStars = Row<UnityEngine.UI.Image>(completion.starsObject.transform, "ObjectiveStar", 3);
+			completion.ObjectiveText = Row<TMPro.TextMeshProUGUI>(completion.starsObject.transform, "ObjectiveText", 3);
+			completion.BackToMapButton.onClick.AddListener(completion.ReturnToFrontEnd);
+			completion.MainMenuButton.onClick.AddListener(completion.GoToMainMenu);
+			completion.PlayAgainButton.onClick.AddListener(completion.PlayAgain);
+		}
+
+		// The map holds one location per campaign sequence of the DungeonManager.
+		static void BuildWorldMap()
+		{
+			WorldMap map = Create("WorldMap").GetComponent<WorldMap>();
+			foreach (DungeonSequence sequence in DungeonManager.Instance.dungeonSequences)
+			{
+				DungeonSequenceLocation location = new GameObject(sequence.name).AddComponent<DungeonSequenceLocation>();
+				location.dungeonSequence = sequence;
+				location.transform.SetParent(map.campaignMap.transform, false);
+				Blanks.Fill(location.gameObject, 5);
+				map.dungeonSequenceLocations.Add(location);
+			}
+			// One building per place of the main map (named after it), tapped as the player taps it.
+			foreach (FrontEnd.MapLocation place in Enum.GetValues(typeof(FrontEnd.MapLocation)).Cast<FrontEnd.MapLocation>().Where(l => l <= FrontEnd.MapLocation.HeroHire))
+			{
+				MapLocation location = new GameObject(place.ToString()).AddComponent<MapLocation>();
+				location.location = place;
+				location.LocationTag = "MS_" + place.ToString().ToUpperInvariant();
+				location.transform.SetParent(map.mainMap.transform, false);
+				Blanks.Fill(location.gameObject, 2);
+				map.mapLocations.Add(location);
+			}
+		}
+
 		static void BuildFrontEnd()
 		{
 			Create("EventSystem");
-			GameObject frontEnd = Create("FrontEnd");
+			GameObject frontEnd = Create("FrontEnd", true);
 			foreach (string screen in frontEndScreens)
 				Create(screen);
+			BuildSettings();
 			FrontEnd fe = frontEnd.GetComponent<FrontEnd>();
 			fe.dungeons = fe.dungeonsUI.GetComponent<StateMachine>();
+			fe.dungeonsUI.dungeonInfoPrefab = Resources.Load<GameObject>("ui/CampaignDungeonInfo");
+			fe.dungeonsUI.objectiveStars = Row<UnityEngine.UI.Image>(fe.dungeonsUI.transform, "ObjectiveStar", 3);
+			// The hero screen's collection grid holds 2 rows of 4 cards.
+			DeckManagementUI deck = UnityEngine.Object.FindObjectOfType<HeroManagementUI>().deckManagement;
+			deck.numRows = 2;
+			deck.numColumns = 4;
+			deck.cardEntryPrefab = UIPrefab("heroes/ui/CardCollectionEntry");
+			deck.GetComponentInParent<HeroManagementUI>().cardButtonSmallPrefab = UIPrefab("heroes/ui/CardButtonSmall");
+			// The evolution screen's card sits in its details panel; the crafting pop-up starts closed.
+			EvolutionUI evolution = UnityEngine.Object.FindObjectOfType<EvolutionUI>();
+			evolution.cardDetails.transform.SetParent(evolution.detailsPanel.transform, false);
+			UnityEngine.Object.FindObjectOfType<MaterialCraftingUI>().ui.SetActive(false);
+			// The arena's chest card holds one picture per chest type.
+			UnityEngine.Object.FindObjectOfType<ArenaUI>().chestPrefab.GetComponent<ArenaChestUI>().chestImages = Enum.GetNames(typeof(ArenaChest.ChestType)).Select(n => Resources.Load<Sprite>("art/arena-chest-" + n)).ToList();
+			// The calendar lays out its day tiles (a UI root); its panel is a button that claims the day's reward.
+			Create("DailyLoginUI", true).GetComponent<DailyLoginUI>().ui.AddComponent<UnityEngine.UI.Button>();
+			GiveRewardRows();
+		}
+
+		// Each rewards panel lays its items out in one row (the layout container its prefab would list).
+		static void GiveRewardRows()
+		{
+			foreach (GameObject root in Engine.AllLiveObjects().Where(g => g.transform.parent == null).ToList())
+				foreach (RewardCollection panel in root.GetComponentsInChildren<RewardCollection>(true))
+					if (panel.RewardContainers == null || panel.RewardContainers.Count == 0)
+					{
+						GameObject row = new GameObject("rewardRow", typeof(RectTransform));
+						row.transform.SetParent(panel.transform, false);
+						panel.RewardContainers = new RewardCollection.RewardContainerDictionary();
+						panel.RewardContainers[100] = new RewardCollection.RewardContainer { Type = RewardCollection.RewardContainer.EType.Layout, Container = row, Layout = row.AddComponent<UnityEngine.UI.HorizontalLayoutGroup>() };
+					}
+		}
+
+		// The settings screen: each button or toggle the screen shows or hides sits in a row of its own.
+		static void BuildSettings()
+		{
+			Settings settings = Create("Settings").GetComponent<Settings>();
+			foreach (Component c in new Component[] { settings.quitDungeon, settings.resume, settings.languagesButton, settings.clearCacheButton, settings.downloadAllButton, settings.soakTestToggle, settings.useCollectionCardsToggle })
+			{
+				GameObject row = new GameObject(c.name + "Row");
+				row.transform.SetParent(c.transform.parent, false);
+				c.transform.SetParent(row.transform, false);
+			}
+		}
+
+		// A UI prefab from content (only the components it lists), its inspector references filled with blanks.
+		public static GameObject UIPrefab(string path)
+		{
+			GameObject prefab = Resources.Load<GameObject>(path);
+			Blanks.Fill(prefab);
+			return prefab;
 		}
 
 		// A root object carrying the named component (a game class, or an engine one such as EventSystem).
-		public static GameObject Create(string typeName)
+		// n inspector-listed objects of one kind (e.g. the three star images of a panel) under parent.
+		static T[] Row<T>(Transform parent, string name, int n) where T : Component
+		{
+			return Enumerable.Range(0, n).Select(i =>
+			{
+				GameObject go = new GameObject(name + i, typeof(RectTransform));
+				go.transform.SetParent(parent, false);
+				return go.AddComponent<T>();
+			}).ToArray();
+		}
+
+		// A UI root (rect) gives its blank children RectTransforms, as objects under a canvas have.
+		public static GameObject Create(string typeName, bool rect = false)
 		{
 			Type type = Boot.GameType(typeName) ?? typeof(EventSystem).Assembly.GetType("UnityEngine.EventSystems." + typeName);
-			GameObject go = new GameObject(typeName);
+			GameObject go = rect ? new GameObject(typeName, typeof(RectTransform)) : new GameObject(typeName);
 			Component c = go.AddComponent(type);
 			Wire(c);
 			Blanks.Fill(go, 5);

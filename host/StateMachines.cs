@@ -22,8 +22,9 @@ namespace Host
 		{
 			JObject t = (JObject)Tables[table];
 			Dictionary<string, string> local = Pairs(t["local"]);
+			// A state's own transitions override the local ones; a null target removes the local one there.
 			FsmState[] states = ((JObject)t["states"]).Properties().Select(s => new FsmState(s.Name,
-				local.Concat(Pairs(s.Value)).Select(p => new FsmTransition(p.Key, p.Value)).ToArray())).ToArray();
+				local.Where(l => s.Value[l.Key] == null).Concat(Pairs(s.Value)).Where(p => p.Value != null).Select(p => new FsmTransition(p.Key, p.Value)).ToArray())).ToArray();
 			return new Fsm(name, (string)t["start"], states, Pairs(t["global"]).Select(p => new FsmTransition(p.Key, p.Value)).ToArray());
 		}
 

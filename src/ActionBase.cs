@@ -1,12 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>
-/// What a performer does for a card: Init starts charging, "PerformAction" waits for the targets
-/// and performs, then the action shuts down, cleans up and is Complete (the idle state). The
-/// action tells its card's sequencer when the effect lands ("PerformAction", or the key of a
-/// custom event whose animation event arrives) and spawns its props on animation events.
-/// </summary>
+// A performer's action for a card: charge, wait for targets, perform, clean up; it lands the card's effect and spawns props.
 public class ActionBase : MonoBehaviour
 {
 	public enum State
@@ -89,10 +84,7 @@ public class ActionBase : MonoBehaviour
 		_TargetList = targets != null ? new List<Performer>(targets) : new List<Performer>();
 	}
 
-	/// <summary>
-	/// Input from the card: "BeginCharging", "PerformAction", or a trigger for the performer's
-	/// animator.
-	/// </summary>
+	// Input from the card: "BeginCharging", "PerformAction", or a trigger for the performer's animator.
 	public void FireEvent(string name)
 	{
 		if (name == "BeginCharging")
@@ -185,9 +177,7 @@ public class ActionBase : MonoBehaviour
 		return EffectApplied && (!Performer || Performer.IsIdle());
 	}
 
-	/// <summary>
-	/// Lands the action: the card's sequencer fires its "PerformAction" elements.
-	/// </summary>
+	// Lands the action: the card's sequencer fires its "PerformAction" elements.
 	public void ApplyEffect()
 	{
 		EffectApplied = true;
@@ -203,10 +193,7 @@ public class ActionBase : MonoBehaviour
 		}
 	}
 
-	/// <summary>
-	/// An animation event from the performer. Custom events whose value names it are sent on to
-	/// the card. Returns whether the performer should carry on handling the event.
-	/// </summary>
+	// An animation event from the performer; custom events naming it go on to the card. True: the performer carries on.
 	public virtual bool ActionEvent(string name)
 	{
 		if (CustomEvents != null)
@@ -401,9 +388,7 @@ public class ActionBase : MonoBehaviour
 		}
 	}
 
-	/// <summary>
-	/// Props that end with the action are destroyed; the rest are left to finish on their own.
-	/// </summary>
+	// Props that end with the action are destroyed; the rest finish on their own.
 	public void CleanupProps()
 	{
 		if (Props == null)

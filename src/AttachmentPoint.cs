@@ -1,7 +1,4 @@
-/// <summary>
-/// Points on a performer or in the arena that props, effects and text attach to. The first
-/// thirteen index Performer's attachment table; the rest are resolved separately.
-/// </summary>
+// Where props, effects and text attach; the first thirteen index Performer's attachment table.
 public enum AttachmentPoint
 {
 	Root,

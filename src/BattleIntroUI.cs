@@ -15,11 +15,13 @@ public class BattleIntroUI : MonoBehaviour
     }
 
     /// <summary>
-    /// Only switches to battle music.
+    /// Switches to battle music; after DisplayTime the round starts and the intro hides.
     /// </summary>
     public void Show()
     {
         Singleton<MusicManager>.Instance.PlayMusic(MusicManager.MusicType.Battle);
+        Invoke("StartGame", DisplayTime);
+        Invoke("Disable", DisplayTime);
     }
 
     public void CreateParticles()

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-/// <summary>
-/// Taps during a card opening: the first tap on an item reveals it, later taps show its details,
-/// and a tap on the background (this object's button) runs OnClickBG.
-/// </summary>
+// Card opening taps: the first tap on an item reveals it, later ones show details; the background runs OnClickBG.
 public class CardRevealHelper : MonoBehaviour
 {
 	public Action OnClickBG { get; set; }

@@ -1,11 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>
-/// The AI's rating of one card in hand: a card score from its effects' AI scores, a score per
-/// combatant it can target (hurt enemies for attacks, hurt allies for heals and shields), and the
-/// best pairing of the two.
-/// </summary>
+// The AI's rating of one card in hand: its effects' score, a score per target and the best pairing.
 public class CardScore
 {
 	public class Effect
@@ -52,8 +48,7 @@ public class CardScore
 				continue;
 			}
 			float missing = 1.0f - Mathf.Clamp01(health.HealthPercent);
-			// Weaker enemies and more hurt allies score higher; the floor keeps healthy allies
-			// valid targets for buffs.
+			// Weaker enemies and more hurt allies score higher; healthy allies keep a floor for buffs.
 			float score = combatant.Faction != Card.Owner.Faction ? 1.0f + missing : 0.1f + missing;
 			EffectScore.CombatantScores.Add(new CombatantScore(combatant, score));
 			BestScore = Mathf.Max(BestScore, Score * score);
@@ -68,9 +63,7 @@ public class CardScore
 		return Mathf.Max(0.0f, BestScore * factor);
 	}
 
-	/// <summary>
-	/// Picks a target at random, weighted by each pairing's final score.
-	/// </summary>
+	// Picks a target at random, weighted by each pairing's final score.
 	public AIAction GetWeightedBestAction()
 	{
 		List<AIAction> actions = new List<AIAction>();

@@ -2,10 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-/// <summary>
-/// The battle's card board: holds each player hero's hand, and with more than one hero a button
-/// brings the next hero's hand to the front.
-/// </summary>
+// The battle's card board: each player hero's hand, and a button bringing the next hero's hand to the front.
 public class CardUI : MonoBehaviour
 {
 	public Transform BoardContainer;

@@ -4,12 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-/// <summary>
-/// Levels one card by feeding it boosters (feeder cards) and spare duplicate cards. Tapping a
-/// booster or spare puts it into the feed; the upgrade pays the summed feeding cost in gold, sends
-/// "upgrade_card" and adds the summed experience to the card. A card that can no longer level but
-/// can evolve is sent on to the evolution screen.
-/// </summary>
+// Levels a card by feeding it boosters and spare cards for gold ("upgrade_card"); a card ready to evolve goes on to evolution.
 public class CardUpgradeUI : MonoBehaviour
 {
 	public CardDetailsSharedElements details;

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-/// <summary>
-/// A player combatant's hand on screen: one card button per slot, the limit break card in its own
-/// slot with its charge fill, and the card being dragged.
-/// </summary>
+// A player combatant's hand on screen: a card button per slot, the limit break slot with its charge fill.
 public class CombatantCardUI : MonoBehaviour
 {
 	[Serializable]
@@ -46,9 +43,7 @@ public class CombatantCardUI : MonoBehaviour
 		return slot;
 	}
 
-	/// <summary>
-	/// Shows the cards the combatant already holds, drawn before this UI existed.
-	/// </summary>
+	// Shows the cards the combatant already holds, drawn before this UI existed.
 	public void TakeControlOfCards()
 	{
 		foreach (Card card in Combatant.GetComponentsInChildren<Card>())

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>
-/// A team position. A summoner can reserve it (CombatantCastingInto) until the summoned
-/// combatant occupies it; ally positions also carry small totem slots around them.
-/// </summary>
+// A team position; a summoner may reserve it (CombatantCastingInto), and ally positions carry totem slots.
 public class CombatantSlot : GenericSlot
 {
 	public Combatant CombatantCastingInto { get; set; }

@@ -1,9 +1,6 @@
 using System;
 
-/// <summary>
-/// A camera a performer blends in for an action: the camera prefab, where it is placed, which
-/// team it hides, the animation it plays and its blend times.
-/// </summary>
+// A camera a performer blends in for an action: prefab, placement, team hidden, animation and blend times.
 [Serializable]
 public class CustomCameraBundle
 {

@@ -33,10 +33,9 @@ public class DungeonCompletion : Singleton<DungeonCompletion>
                 Game.Instance.completionUI.gameObject.SetActive(true);
                 Game.Instance.completionUI.Show(new List<string>() { Arena.rewardCategory }, null, null);
             }
-            else if (Singleton<DungeonFlow>.Instance.GameMode != DungeonFlow.EGameMode.Campaign || !Singleton<DungeonFlow>.Instance.Success)
+            else
             {
-                // Arena runs, non-regular runs and failed runs show the completion screen here.
-                // Successful regular runs do not.
+                // Every other run, won or lost, shows the completion screen here.
                 Game.Instance.completionUI.gameObject.SetActive(true);
                 Game.Instance.completionUI.Show(new List<string>() { "monster", "dungeon" }, null, null);
             }

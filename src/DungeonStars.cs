@@ -3,7 +3,5 @@
 public enum DungeonStars
 {
 	NONE = 0,
-	ONE = 0x01,
-	TWO = 0x02,
 	THREE = 0x04,
 }

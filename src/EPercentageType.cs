@@ -1,6 +1,4 @@
-/// <summary>
-/// What a percentage-based damage or heal is a percentage of.
-/// </summary>
+// What a percentage-based damage or heal is a percentage of.
 public enum EPercentageType
 {
 	BaseEffect,

@@ -1,7 +1,4 @@
-/// <summary>
-/// When an action's prop is enabled: by an animation event, or on entering the action's
-/// charging or performing state.
-/// </summary>
+// When an action's prop is enabled: by an animation event, or on entering charging or performing.
 public enum EPropEnableOn
 {
 	Event,

@@ -1,6 +1,4 @@
-/// <summary>
-/// Keys of a performer's customisation entries.
-/// </summary>
+// Keys of a performer's customisation entries.
 public enum ESkinType
 {
 	Default

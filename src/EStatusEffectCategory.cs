@@ -1,6 +1,4 @@
-/// <summary>
-/// Groups of status effects that cures and resistances act on.
-/// </summary>
+// Groups of status effects that cures and resistances act on.
 public enum EStatusEffectCategory
 {
 	StatusEffect,

@@ -1,7 +1,4 @@
-/// <summary>
-/// How a status effect ends when terminated: its charge is filled, it is removed at once, or it
-/// only shows the termination text.
-/// </summary>
+// How a status effect ends when terminated: charge filled, removed at once, or termination text only.
 public enum EStatusEffectDestroyMode
 {
 	Terminate,

@@ -1,24 +1,12 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>
-/// Config resource that effects are attached to (cards, combatants, factions): keeps the effect
-/// objects added to it until they are removed or destroyed.
-/// </summary>
+// Config resource that effects attach to (cards, combatants, factions); keeps the effects added to it.
 public abstract class EffectTarget : ConfigResource
 {
 	private List<GameObject> ActiveEffects = new List<GameObject>();
 
 	public EffectTarget ParentEffectTarget { get; set; }
-
-	protected override void Awake()
-	{
-		base.Awake();
-		if (ActiveEffects == null)
-		{
-			ActiveEffects = new List<GameObject>();
-		}
-	}
 
 	protected virtual void Update()
 	{

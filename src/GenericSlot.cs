@@ -1,8 +1,6 @@
 using UnityEngine;
 
-/// <summary>
-/// A place on the battlefield that a combatant stands in.
-/// </summary>
+// A place on the battlefield that a combatant stands in.
 public class GenericSlot : MonoBehaviour
 {
 	public virtual Combatant Occupant { get; set; }

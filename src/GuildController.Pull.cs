@@ -8,8 +8,7 @@ public partial class GuildController
 {
     RealtimeManager realtimeManager;
 
-    // Replaces the player's guild, invitations and guilds to join with the server's, takes the server's timers
-    // (a key left out keeps its value), then calls on_pulled.
+    // Replaces the player's guild, invitations and guilds to join with the server's, takes its timers, then calls on_pulled.
     public void Pull(Action on_pulled, bool connecting_ui = true)
     {
         StartTimers();

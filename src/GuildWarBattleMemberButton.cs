@@ -1,10 +1,8 @@
 using TMPro;
-using UnityEngine.UI;
 
-// A guild war opponent row: the member with their war score; tapping it opens team selection for a war battle.
+// A guild war member row: the member with their war score.
 public class GuildWarBattleMemberButton : GuildMemberInfoBase
 {
-    public Button button;
     public TextMeshProUGUI scoreText;
     public TextMeshProUGUI winsLossesText;
 
@@ -12,13 +10,5 @@ public class GuildWarBattleMemberButton : GuildMemberInfoBase
     {
         scoreText.text = string.Format("{0}", score.score);
         winsLossesText.text = string.Format("{0}/{1}", score.wins, score.losses);
-    }
-
-    public void OnTapMember()
-    {
-        if (GuildMember != null)
-        {
-            SingletonConfig<GuildController>.Instance.OpenDuelTeamSelection(GuildMember, DungeonFlow.EGameMode.GuildWarBattle);
-        }
     }
 }

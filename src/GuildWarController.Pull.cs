@@ -6,8 +6,7 @@ using Newtonsoft.Json;
 // The other part of GuildWarController: the pull shared by Pull and PullEventData.
 public partial class GuildWarController
 {
-    // Fetches the event and war state from uri and hands it to OnPulled, which pops the connecting UI and runs
-    // the action; the connecting UI is only shown when there is an action to wait for.
+    // Fetches the event and war state from uri for OnPulled; the connecting UI shows only when an action waits on it.
     private void Pull(string uri, Action action, bool connecting_ui)
     {
         if (eventPopUp == null && GuildWarUI.Instance)

@@ -1,10 +1,7 @@
 using TMPro;
 using UnityEngine;
 
-/// <summary>
-/// Details of a hero that can be hired: name, description and its talent tree, shown without
-/// upgrades since the player does not own the hero yet.
-/// </summary>
+// Details of a hero that can be hired: name, description and talent tree (without upgrades).
 public class HeroHireInfoUI : MonoBehaviour
 {
 	public TextMeshProUGUI heroName;

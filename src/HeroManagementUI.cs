@@ -5,11 +5,7 @@ using UnityEngine.UI;
 using TMPro;
 using Onboarding;
 
-/// <summary>
-/// The hero screen in the tavern: one owned hero with its training panel ("Active"), deck
-/// management ("CardManagement"), card upgrade ("CardUpgrade"), talent tree ("TalentTree") and the
-/// hire list ("Hire"); "Inactive" hides it. Each panel is shown by the state of the StateMachine.
-/// </summary>
+// The tavern's hero screen; its StateMachine state shows the training, deck, card upgrade, talent tree or hire panel.
 public class HeroManagementUI : Singleton<HeroManagementUI>
 {
 	public enum EMode
@@ -138,10 +134,7 @@ public class HeroManagementUI : Singleton<HeroManagementUI>
 		Open(mode, null);
 	}
 
-	/// <summary>
-	/// Shows the owned copy of a (or the hero shown last, or the first hero). In Hire mode an unowned
-	/// a is shown in the hire list's info panel.
-	/// </summary>
+	// Shows the owned copy of a (else the last or first hero); in Hire mode an unowned a is shown in the hire list.
 	public void Open(EMode mode, Archetype a)
 	{
 		Mode = mode;
@@ -196,10 +189,7 @@ public class HeroManagementUI : Singleton<HeroManagementUI>
 		leaveMapAlone = false;
 	}
 
-	/// <summary>
-	/// A sub-screen first unwinds its own states; the hire list sends "Back" here itself once it
-	/// closes.
-	/// </summary>
+	// A sub-screen first unwinds its own states; the hire list sends "Back" here once it closes.
 	public void Back()
 	{
 		if (SM.CurrentState == "Hire")
@@ -302,6 +292,8 @@ public class HeroManagementUI : Singleton<HeroManagementUI>
 				Refresh();
 				break;
 			case "CardManagement":
+				// The deck screen may never have been shown yet, so its machine is started here.
+				deckManagement.SM.Init();
 				if (deckManagement.SM.CurrentState == "Inactive")
 				{
 					deckManagement.SM.SendEvent("Activate");

@@ -2,10 +2,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-/// <summary>
-/// One hireable hero: portrait, name, element and hire cost. Inside the hire list its buttons go to
-/// that list (confirm, info, hire); on the tavern's hire screen the confirm button hires at once.
-/// </summary>
+// One hireable hero with its cost; its buttons go to the hire list, or hire at once on the tavern's screen.
 public class HireArchetypeDialog : MonoBehaviour, IOnDemandDisplayStatus
 {
 	public Image portrait;

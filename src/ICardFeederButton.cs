@@ -1,5 +1,4 @@
 // A button or list proxy that stands for one feeder.
 public interface ICardFeederButton
 {
-	ICardFeeder Feeder { get; }
 }

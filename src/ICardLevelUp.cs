@@ -1,6 +1,4 @@
-/// <summary>
-/// A card effect or charge whose values depend on evolution and level.
-/// </summary>
+// A card effect or charge whose values depend on evolution and level.
 public interface ICardLevelUp
 {
 	void ComputeLevelValues(int evoLevel, int level);

@@ -1,6 +1,4 @@
-/// <summary>
-/// Told by a Charge each time charge is added to it.
-/// </summary>
+// Told by a Charge each time charge is added to it.
 public interface IChargeNotify
 {
 	void OnChargeAdded(Charge charge_component, bool effective);

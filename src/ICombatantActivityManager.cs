@@ -1,6 +1,4 @@
-/// <summary>
-/// Reports how many combatants are still taking part in the battle.
-/// </summary>
+// Reports how many combatants are still taking part in the battle.
 public interface ICombatantActivityManager
 {
 	int GetActiveCombatants();

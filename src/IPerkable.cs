@@ -1,6 +1,4 @@
-/// <summary>
-/// Something a perk activator can perk up.
-/// </summary>
+// Something a perk activator can perk up.
 public interface IPerkable
 {
 	bool CanPerk();

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// The battle info box for a tapped card or combatant (Globals.characterInfoUIPrefab on the battle
-// canvas): one at a time, listing the card's effects or the combatant's status effects. The battle
-// slows to a pause while it is open.
+// The battle info box for a tapped card or combatant, one at a time; the battle pauses while it is open.
 public class InfoBoxUI : MonoBehaviour
 {
 	public static InfoBoxUI Instance { get; private set; }

@@ -2,11 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-/// <summary>
-/// The player's inventory of boosters, crafting materials and wildcards, one row per kind, shown
-/// through a filter. Loaded by InventoryUILoader, shown in the StateMachine's "Active" state and
-/// unloaded again once it is back in "Inactive".
-/// </summary>
+// The player's boosters, crafting materials and wildcards, one row per kind, shown through a filter.
 public class InventoryUI : Singleton<InventoryUI>
 {
 	public enum EFilter

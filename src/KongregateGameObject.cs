@@ -1,13 +1,12 @@
 using UnityEngine;
 
-// Starts the Kongregate service for the session. A signed-in Kongregate user completes the login
-// objective and gets this device's progress bound to the account; a guest gets neither.
+// Starts the sign-in service; a signed-in user completes the login objective and binds this device's progress.
 public class KongregateGameObject : Singleton<KongregateGameObject>
 {
 	public void Initialise(bool production)
 	{
 		KongregateAPI api = KongregateAPI.GetAPI();
-		Debug.Log("Kongregate initialised (" + (production ? "production" : "test") + "), guest: " + api.Services.IsGuest());
+		Debug.Log("Sign-in service initialised (" + (production ? "production" : "test") + "), guest: " + api.Services.IsGuest());
 		if (!api.Services.IsGuest())
 		{
 			Session.ShouldCompleteKongregateLoginObjective = true;

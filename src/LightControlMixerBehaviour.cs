@@ -1,8 +1,7 @@
 using UnityEngine;
 using UnityEngine.Playables;
 
-// Mixer of a LightControlTrack: blends the clips' light settings by weight onto the bound Light,
-// the light's own settings filling the weight no clip holds.
+// Mixer of a LightControlTrack: blends the clips' light settings by weight onto the bound Light.
 public class LightControlMixerBehaviour : PlayableBehaviour
 {
 	private Light boundLight;

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-// The player's mail box screen (driven by its StateMachine): keeps the messages, marks them read
-// and drops gifts once collected.
+// The mail box screen: keeps the messages, marks them read and drops gifts once collected.
 public class MailBoxUI : Singleton<MailBoxUI>
 {
 	[Serializable]

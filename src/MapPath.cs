@@ -1,8 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-// A path drawn on the map between locations: its images fill in over the given time, bright for
-// an open path, dull for the next one to open; Hide removes it.
+// A map path between locations: its images fill in over time, bright when open, dull when next to open.
 public class MapPath : MonoBehaviour
 {
 	public Color BrightColor = Color.white;

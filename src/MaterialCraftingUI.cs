@@ -2,11 +2,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-/// <summary>
-/// Pop-up that crafts a crafting material or a wildcard from ones of the rarity below. Shows the
-/// item, the lower item it is made from with the amount needed, the price and the amount to craft;
-/// the crafting itself is MaterialCrafting's.
-/// </summary>
+// Pop-up that crafts a material or wildcard from ones of the rarity below, through MaterialCrafting.
 public class MaterialCraftingUI : Singleton<MaterialCraftingUI>
 {
 	public GameObject ui;

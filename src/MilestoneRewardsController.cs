@@ -1,36 +1,10 @@
 using UnityEngine;
 
-// Milestone rewards screen of a ranked mode (Pit, Gauntlet): the milestone list, and over it the rewards-received popup.
+// Milestone rewards screen of a ranked mode (Pit, Gauntlet) and the rewards-received popup over it; closes them.
 public class MilestoneRewardsController : MonoBehaviour
 {
-	public GameObject uiPrefab;
-	public GameObject rewardsReceivedUIPrefab;
-
 	public GameObject UI { get; private set; }
 	public GameObject RewardsReceivedUI { get; private set; }
-
-	public void Activate(Transform parent)
-	{
-		if (UI == null)
-		{
-			UI = Instantiate(uiPrefab);
-			UI.transform.SetParent(parent, false);
-		}
-	}
-
-	public void ShowRewardsReceived(string client)
-	{
-		CloseUI();
-		RewardsReceivedUI = Instantiate(rewardsReceivedUIPrefab);
-		RewardsReceivedUI.transform.SetParent(UI != null ? UI.transform : transform, false);
-		RewardsReceivedUI ui = RewardsReceivedUI.GetComponent<RewardsReceivedUI>();
-		ui.GenerateUI(client);
-		Singleton<ReceivedRewardsManager>.Instance.Clear(client);
-		if (ui.tapToContinue)
-		{
-			ui.tapToContinue.onClick.AddListener(CloseUI);
-		}
-	}
 
 	public void CloseUI()
 	{

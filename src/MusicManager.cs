@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Audio;
 
-// Plays one music track at a time (MusicType indexes Tracks), section after section as each clip
-// ends, plus the ambient loop; owns the mixer groups UI and effect sounds are routed to.
+// Plays one music track (MusicType indexes Tracks) section by section, plus the ambient loop; owns the UI and FX groups.
 public class MusicManager : Singleton<MusicManager>
 {
 	public enum MusicType

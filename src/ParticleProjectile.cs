@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>
-/// Particle effects a weapon carries as a projectile (for example charge, flight and impact).
-/// Equip starts the first effect on the weapon; it is active until its particles are shut down.
-/// </summary>
+// Particle effects a weapon carries as a projectile; Equip starts the first, active until shut down.
 public class ParticleProjectile : MonoBehaviour
 {
 	[Serializable]

@@ -1,8 +1,6 @@
 using UnityEngine;
 
-/// <summary>
-/// The targeting line's particles: launched from a start point, they travel to the end point.
-/// </summary>
+// The targeting line's particles: launched from a start point, they travel to the end point.
 public class ParticleTargetHoming : MonoBehaviour
 {
 	public float Speed = 10.0f;

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-// The Pit, the ranked player-versus-player event: the current event, the one the player is ranked in, the player's rank and the opponent being fought.
+// The Pit, the ranked player-versus-player event: current and player's events, rank and opponent.
 public class Pit : SingletonConfig<Pit>
 {
 	public PitOpponentUI opponentPrefab;

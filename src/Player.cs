@@ -8,9 +8,7 @@ using Newtonsoft.Json.Linq;
 using Onboarding;
 using UnityEngine;
 
-// The player's profile (heroes, cards, currencies, stamina, fame, dungeon progress, onboarding...),
-// pulled from the server as JSON and kept in step with it through CommandManager commands. Owned
-// archetypes and cards are instances parented under this object.
+// The player's profile, pulled from the server as JSON and kept in step through CommandManager commands.
 [JsonObject(MemberSerialization.OptIn)]
 public class Player : MonoBehaviour
 {
@@ -126,8 +124,7 @@ public class Player : MonoBehaviour
 		HTTPRequestManager.Instance.AddRequest(request);
 	}
 
-	// Loads a profile (own or another player's). Only the session's own player feeds the daily login
-	// and quest managers and reads the audio preferences.
+	// Loads a profile; only the session's own player feeds daily login, quests and audio preferences.
 	public IEnumerator Deserialize(string json, bool session_player)
 	{
 		JObject data = JObject.Parse(json);
@@ -152,6 +149,17 @@ public class Player : MonoBehaviour
 			{
 				AddOwnedCard(CreateCard(prefabs[i], cards[i]));
 			}
+		}
+		// The deck screen pages through every hero deck card, owned or not.
+		if (session_player && CardManager.Instance != null)
+		{
+			List<Card> catalogue = new List<Card>();
+			foreach (OnDemandConfigResource resource in ConfigResourceManager.Instance.GetOnDemandResources<Card>())
+			{
+				yield return StartCoroutine(FindCard(resource.Id, catalogue));
+			}
+			CardManager.Instance.ResetHeroDeckCards();
+			CardManager.Instance.AddHeroDeckCards(catalogue.FindAll(x => x != null && x.heroDeckCard));
 		}
 
 		foreach (Archetype.ArchetypePersistence p in Read<List<Archetype.ArchetypePersistence>>(data, "archetypes"))
@@ -426,8 +434,7 @@ public class Player : MonoBehaviour
 		return archetype != null && Archetypes.Exists(x => x.Id == archetype.Id);
 	}
 
-	// Adds a hero with its initial cards as its first deck and tells the server with command
-	// cmd; on_added runs once the server has answered.
+	// Adds a hero with its initial cards as first deck and sends cmd; on_added runs once the server answers.
 	public void AddArchetype(Archetype archetype, bool immediate = false, string cmd = "add_archetype", Action on_added = null)
 	{
 		if (HasArchetype(archetype))
@@ -629,8 +636,7 @@ public class Player : MonoBehaviour
 		AddCraftingMaterials(material, amount);
 	}
 
-	// Takes the gold and runs on_spent (whose command makes the server charge the same amount);
-	// without enough gold it offers the gold conversion and returns false.
+	// Takes the gold and runs on_spent; without enough gold it offers the conversion and returns false.
 	public bool SpendGold(int amount, Action on_spent)
 	{
 		if (Gold < amount)
@@ -862,8 +868,7 @@ public class Player : MonoBehaviour
 		Send("add_dungeon_stars", new Dictionary<string, object> { { "dungeon", dungeon.Id }, { "stars", stars } });
 	}
 
-	// Marks the dungeon complete and, unless skip_rewards, gives its "dungeon" rewards for the
-	// current difficulty.
+	// Marks the dungeon complete and, unless skip_rewards, gives its rewards for the current difficulty.
 	public void OnDungeonComplete(DungeonSequence sequence, DungeonBase dungeon, bool skip_rewards)
 	{
 		if (!CompletedDungeons.Contains(dungeon.Id))

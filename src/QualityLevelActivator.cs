@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// Keeps its object active only from a minimum graphics quality level; OnUpdateQualityLevel
-// re-applies every activator after the level changes.
+// Keeps its object active only from a minimum quality level; OnUpdateQualityLevel re-applies them all.
 public class QualityLevelActivator : MonoBehaviour
 {
 	public int minimumQualityLevel;

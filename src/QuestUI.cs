@@ -3,8 +3,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-// The quest screen: regular quests and achievements in a list, one quest's lore and objectives in the details,
-// and the rewards panel after collecting. States: Inactive, QuestList, QuestDetails, ShowRewards.
+// The quest screen (states Inactive, QuestList, QuestDetails, ShowRewards): quest list, details and rewards.
 public class QuestUI : Singleton<QuestUI>
 {
 	public GameObject ui;

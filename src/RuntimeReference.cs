@@ -1,14 +1,9 @@
 using System;
-using UnityEngine;
 
 // Serializable inspector field holding a reference that is assigned at run time (not written to JSON).
 [Serializable]
 public class RuntimeReference<T> where T : UnityEngine.Object
 {
-	[SerializeField]
-	[HideInInspector]
-	string guid;
-
 	T reference;
 
 	public T Reference

@@ -1,8 +1,6 @@
 using System;
 
-/// <summary>
-/// Scales the depth of one performer bone each frame, to undo a character scale on that axis.
-/// </summary>
+// Scales the depth of one performer bone each frame, undoing a character scale on that axis.
 [Serializable]
 public class ScaleAdjuster
 {

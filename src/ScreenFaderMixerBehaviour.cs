@@ -2,8 +2,7 @@ using UnityEngine;
 using UnityEngine.Playables;
 using UnityEngine.UI;
 
-// Mixer of a ScreenFaderTrack: blends the clips' colours by weight onto the bound Image, the
-// image's own colour filling the weight no clip holds.
+// Mixer of a ScreenFaderTrack: blends the clips' colours by weight onto the bound Image.
 public class ScreenFaderMixerBehaviour : PlayableBehaviour
 {
 	private Image boundImage;

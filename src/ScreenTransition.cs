@@ -1,7 +1,6 @@
 using UnityEngine;
 
-// Covers the screen (TransitionTo) and uncovers it (TransitionFrom) with a fade; the child named
-// after the transition, if any, is the one shown. A negative time uses the default duration.
+// Covers (TransitionTo) and uncovers (TransitionFrom) the screen with a fade, showing the child named after it.
 public class ScreenTransition : MonoBehaviour
 {
 	[SerializeField] private float duration = 0.4f;

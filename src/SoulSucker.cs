@@ -1,9 +1,6 @@
 using UnityEngine;
 
-/// <summary>
-/// A soul-suck effect: starts on the target and flies back to the attachment point it is parented
-/// to, then is destroyed.
-/// </summary>
+// A soul-suck effect: starts on the target, flies back to its attachment point, then is destroyed.
 public class SoulSucker : MonoBehaviour
 {
 	public AttachmentPoint Attachment;

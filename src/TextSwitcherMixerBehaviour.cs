@@ -2,8 +2,7 @@ using UnityEngine;
 using UnityEngine.Playables;
 using UnityEngine.UI;
 
-// Mixer of a TextSwitcherTrack: blends the clips' colour and size by weight onto the bound Text and
-// shows the text of the strongest clip; with no clip active the Text's own values come back.
+// Mixer of a TextSwitcherTrack: blends colour and size by weight onto the bound Text and shows the strongest clip's text.
 public class TextSwitcherMixerBehaviour : PlayableBehaviour
 {
 	private Text boundText;

@@ -2,8 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-// Greys out the graphics under its object: each keeps its default colour, and SetDesaturation
-// blends from that colour (0) to its tinted grey (1).
+// Greys out the graphics under its object, blending each from its default colour to its tinted grey.
 public class UIDesaturate : MonoBehaviour
 {
 	public Color DesaturatedTint = new Color(0.5f, 0.5f, 0.5f, 1f);

@@ -1,7 +1,6 @@
 using UnityEngine;
 
-// Keeps a UI element over a world object (target) each frame. alpha is the element's resting
-// opacity; callers ease fader towards it.
+// Keeps a UI element over a world object; alpha is its resting opacity, which callers ease fader towards.
 public class UIMatchObjectPosition : MonoBehaviour
 {
 	public GameObject target;

@@ -1,7 +1,6 @@
 using UnityEngine;
 
-// Pulses its object's scale between its own size and MaxScale to draw the eye; Remove (or
-// destroying the component) puts the size back.
+// Pulses its object's scale up to MaxScale to draw the eye; Remove puts the size back.
 public class UIPulse : MonoBehaviour
 {
 	public float MaxScale = 1.15f;

@@ -1,7 +1,6 @@
 using UnityEngine;
 
-// Slides a UI element between its showing position and a hidden offset. Show/Hide animate and
-// tolerate repeated calls; SetState and SetInHiddenPos jump at once.
+// Slides a UI element between its showing position and a hidden offset; SetState jumps at once.
 public class UIShowHide : MonoBehaviour
 {
 	public enum EState

@@ -1,6 +1,4 @@
-/// <summary>
-/// Kind of weapon a WeaponAttacher holds; performers sort their weapons by it.
-/// </summary>
+// Kind of weapon a WeaponAttacher holds; performers sort their weapons by it.
 public enum WeaponClass
 {
 	Unarmed,

@@ -4,9 +4,7 @@ using UnityEngine;
 
 namespace AssetBundles
 {
-	// Asset bundle manager. Nothing is downloaded here: every bundle is already present (sizes 0),
-	// a bundle's assets are read from the content folder as "<bundle>/<asset>" and its scenes are
-	// loaded by name.
+	// Asset bundle manager: every bundle is present (nothing to download); assets come from the content folder, scenes by name.
 	public static class AssetBundleManager
 	{
 		static Dictionary<string, LoadedAssetBundle> loadedAssetBundles = new Dictionary<string, LoadedAssetBundle>();

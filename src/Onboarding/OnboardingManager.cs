@@ -394,6 +394,7 @@ namespace Onboarding
       }
 
       Singleton<Session>.Instance.Player.SetOnboardingStepAsComplete(s);
+      SingletonConfig<QuestManager>.Instance.OnCompleteOnboardingStep();
 
       if (s.FollowOnSteps != null)
       {

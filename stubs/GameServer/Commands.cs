@@ -7,10 +7,10 @@ using Newtonsoft.Json.Linq;
 
 namespace GameServer
 {
-	public class Commands
+	public partial class Commands
 	{
-		static readonly string[] RewardTypes = { "Gold", "Gems", "ArchetypeExperience", "CardExperience", "Fame", "CraftingMaterial", "PitKey", "DungeonKey", "RaidKey", "Fragments", "VIPTime", "ArenaTrophies", "VIPPoints" };
-		static readonly string[] ContainerTypes = { "Reward", "Card", "OnDemandCard", "FeederCard", "RandomRewardSet", "Wildcard" };
+		internal static readonly string[] RewardTypes = { "Gold", "Gems", "ArchetypeExperience", "CardExperience", "Fame", "CraftingMaterial", "PitKey", "DungeonKey", "RaidKey", "Fragments", "VIPTime", "ArenaTrophies", "VIPPoints" };
+		internal static readonly string[] ContainerTypes = { "Reward", "Card", "OnDemandCard", "FeederCard", "RandomRewardSet", "Wildcard" };
 		static readonly string[] Currencies = { "Gold", "Gems", "Fragments" };
 		static readonly string[] EnergyTypes = { "CampaignKey", "ArenaKey" };
 		static readonly string[] Difficulties = { "NORMAL", "ELITE", "EPIC" };
@@ -26,7 +26,10 @@ namespace GameServer
 			this.content = content;
 			this.log = log;
 			this.random = random;
+			StoreFront = new StoreFront(store, content, log, this);
 		}
+
+		public StoreFront StoreFront { get; }
 
 		public JObject Execute(PlayerState p, string cmd, JObject a)
 		{
@@ -38,7 +41,6 @@ namespace GameServer
 					AddCard(p, (JObject)a["card"]);
 					return new JObject();
 				case "add_archetype":
-				case "hire_archetype":
 					return AddArchetype(p, (JObject)a["archetype"], a["cards"] as JArray);
 				case "swap_cards":
 					return SwapCards(p, (string)a["archetype"], (int?)a["deck"] ?? 0, (string)a["old_card"], (string)a["new_card"]);
@@ -101,7 +103,7 @@ namespace GameServer
 					return CompleteOnboardingStep(p, a);
 				case "set_card_as_viewed":
 				{
-					JObject card = FindCard(p, (string)a["card"]);
+					JObject card = FindCard(p, (string)(a["card"] is JObject sent ? sent["id"] : a["card"]));
 					if (card != null)
 						card["isNew"] = false;
 					return new JObject();
@@ -132,9 +134,7 @@ namespace GameServer
 				case "add_quest_progress":
 					return AddQuestProgress(p, (string)a["quest"], (string)a["objective"], (int?)a["progress"] ?? 0);
 				case "complete_quest":
-					p.Map("activeQuests").Remove((string)a["quest"]);
-					AddOnce(p.List("completedQuests"), (string)a["quest"]);
-					return new JObject { ["activatedQuests"] = new JArray() };
+					return CompleteQuest(p, (string)a["quest"]);
 				case "start_daily_login":
 					store.RefreshDailyLogin(p);
 					return new JObject { ["can_collect"] = p.Map("dailyLogin")["canCollectReward"] };
@@ -142,6 +142,13 @@ namespace GameServer
 					return ClaimDailyReward(p);
 				case "claim_wildcard":
 					return ClaimWildcard(p);
+
+				// Store (StoreFront.cs)
+				case "store_item_purchase":
+				case "surface_store_item":
+				case "collect_subscription":
+				case "watch_incentivised_video":
+					return StoreFront.Execute(p, cmd, a);
 
 				// Gold conversion, profile, settings, chat
 				case "convert_gems_to_gold":
@@ -158,12 +165,18 @@ namespace GameServer
 				case "guild_send_chat_message":
 					return SendChatMessage(p, (string)a["message"], (string)a["data"]);
 			}
+			JObject heroes = ExecuteHeroes(p, cmd, a);
+			if (heroes != null)
+				return heroes;
+			JObject pvp = ExecutePvp(p, cmd, a);
+			if (pvp != null)
+				return pvp;
 			log?.Invoke("[GameServer] unknown command '" + cmd + "' " + a.ToString(Newtonsoft.Json.Formatting.None) + ": answered {}");
 			return new JObject();
 		}
 
 		#region Cards and heroes
-		static JObject NewCard(string configId, long now)
+		internal static JObject NewCard(string configId, long now)
 		{
 			return new JObject
 			{
@@ -257,7 +270,7 @@ namespace GameServer
 		}
 
 		// A Reward from content: its configured amount (baseAmountOffset) of its type, times the count.
-		void GiveReward(PlayerState p, string id, float factor, int times)
+		internal void GiveReward(PlayerState p, string id, float factor, int times)
 		{
 			JObject r = content.Find(id);
 			if (r == null)
@@ -306,7 +319,7 @@ namespace GameServer
 		}
 
 		// A RewardContainer from content; cards it gives are made here and returned for the client.
-		JArray GiveContainer(PlayerState p, string id)
+		JArray GiveContainer(PlayerState p, string id, int quantity = -1)
 		{
 			JArray added = new JArray();
 			JObject c = content.Find(id);
@@ -315,7 +328,7 @@ namespace GameServer
 				log?.Invoke("[GameServer] reward container '" + id + "' is not in content: not given");
 				return added;
 			}
-			int quantity = (int?)c["quantity"] ?? 1;
+			quantity = quantity >= 0 ? quantity : (int?)c["quantity"] ?? 1;
 			string type = Content.EnumName(c["type"], ContainerTypes);
 			string field = type == "Reward" ? "basicReward" : type == "Card" ? "card" : type == "OnDemandCard" ? "onDemandCard" : type == "FeederCard" ? "feederCard" : "wildcard";
 			string prize = content.RefId(c[field]) ?? (string)c["rewardId"];

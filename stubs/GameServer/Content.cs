@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace GameServer
@@ -11,6 +12,7 @@ namespace GameServer
 	{
 		readonly Dictionary<string, JObject> byId = new Dictionary<string, JObject>();
 		readonly Dictionary<string, string> idByPath = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+		readonly Dictionary<string, List<JObject>> siblingsById = new Dictionary<string, List<JObject>>();
 
 		public JObject NewPlayer { get; }
 		public JObject Rules { get; }
@@ -43,8 +45,16 @@ namespace GameServer
 				return;
 			if (go["components"] is JArray comps)
 			{
+				List<JObject> siblings = comps.OfType<JObject>().Select(c => (JObject)((c["fields"] as JObject)?.DeepClone() ?? new JObject())).ToList();
+				for (int i = 0; i < siblings.Count; i++)
+					siblings[i]["$type"] = (string)comps[i]["type"];
 				foreach (JToken c in comps)
+				{
 					Add(c as JObject, path);
+					string id = IdOf((c as JObject)?["fields"]?["configId"]);
+					if (id != null)
+						siblingsById[id] = siblings;
+				}
 			}
 			else if (go["type"] != null)
 			{
@@ -70,7 +80,7 @@ namespace GameServer
 				idByPath[path] = id;
 		}
 
-		static string IdOf(JToken configId)
+		internal static string IdOf(JToken configId)
 		{
 			if (configId is JObject o)
 				configId = o["value"] ?? o["Value"];
@@ -82,6 +92,12 @@ namespace GameServer
 		{
 			return id != null && byId.TryGetValue(id, out JObject entry) ? entry : null;
 		}
+
+		// Every ConfigResource of this component type.
+		public List<JObject> AllOfType(string type) => byId.Values.Where(e => (string)e["$type"] == type).ToList();
+
+		// The components (fields and "$type") of the object carrying the ConfigResource with this id.
+		public List<JObject> Siblings(string id) => id != null && siblingsById.TryGetValue(id, out List<JObject> list) ? list : new List<JObject>();
 
 		// The first ConfigResource of this component type, or null.
 		public JObject FindOfType(string type)

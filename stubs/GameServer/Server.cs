@@ -17,7 +17,7 @@ using Newtonsoft.Json.Linq;
 
 namespace GameServer
 {
-	public class Server
+	public partial class Server
 	{
 		const string SignHeader = "X-APP-Sign";
 
@@ -48,6 +48,11 @@ namespace GameServer
 		public Func<DateTimeOffset> Clock { get; set; } = () => DateTimeOffset.UtcNow;
 		// Requests whose X-APP-Sign does not match are answered 439.
 		public bool CheckRequestSignatures { get; set; } = true;
+		// Tests: while nonzero every request is answered with this status (503: down for maintenance, which the
+		// submission-version service also reports); MinVersion overrides the rules' minVersion; Rules are the content's.
+		public int ForcedStatus { get; set; }
+		public string MinVersion { get; set; }
+		public JObject Rules => content.Rules;
 
 		public void Start()
 		{
@@ -125,7 +130,7 @@ namespace GameServer
 				if (path == "prod/submissionversion")
 				{
 					// The version in store submission, as plain text (none: the client stays on production).
-					await Reply(context, 200, (string)content.Rules["submissionVersion"] ?? string.Empty).ConfigureAwait(false);
+					await Reply(context, 200, ForcedStatus == 503 ? "maintenance" : (string)content.Rules["submissionVersion"] ?? string.Empty).ConfigureAwait(false);
 					return;
 				}
 				string body;
@@ -137,6 +142,10 @@ namespace GameServer
 				if (path.EndsWith("bundle_sizes.json", StringComparison.OrdinalIgnoreCase))
 				{
 					(status, reply) = (200, new JObject());
+				}
+				else if (ForcedStatus != 0)
+				{
+					(status, reply) = (ForcedStatus, new JObject { ["error"] = "server unavailable" });
 				}
 				else if (CheckRequestSignatures && request.Headers[SignHeader] != Sign(request.HttpMethod == "GET" ? raw : body))
 				{
@@ -227,7 +236,7 @@ namespace GameServer
 					return Ok(content.Rules["configPatches"]?.DeepClone() ?? new JObject());
 				case "v1/check/version":
 				{
-					string min = (string)content.Rules["minVersion"] ?? "0.0.0";
+					string min = MinVersion ?? (string)content.Rules["minVersion"] ?? "0.0.0";
 					bool ok = Version.TryParse(Arg(args, "version"), out Version v) && v >= Version.Parse(min);
 					return ok ? Ok(new JObject { ["version"] = v.ToString() }) : (406, new JObject { ["error"] = "version below " + min });
 				}
@@ -257,7 +266,7 @@ namespace GameServer
 					abtesting["patches"] = abtesting["patches"] ?? new JObject();
 					abtesting["experiments"] = abtesting["experiments"] ?? new JObject();
 					note = " player " + p.Id;
-					return Ok(new JObject { ["sessionKey"] = session, ["abtesting"] = abtesting, ["subscriptions"] = new JArray(), ["numSessions"] = p.NumSessions });
+					return Ok(new JObject { ["sessionKey"] = session, ["abtesting"] = abtesting, ["subscriptions"] = commands.StoreFront.Subscriptions(p), ["numSessions"] = p.NumSessions });
 				}
 				case "v1/auth/socialaccountexists":
 				{
@@ -288,6 +297,8 @@ namespace GameServer
 					if (p == null)
 						return (404, new JObject { ["error"] = "unknown player" });
 					p.Rated |= path != "v1/rategame/later";
+					p.Rating = path == "v1/rategame/rate" && int.TryParse(Arg(args, "rating"), out int stars) ? stars : p.Rating;
+					p.Feedback = path == "v1/rategame/feedback" ? Arg(args, "feedback") : p.Feedback;
 					return Ok(new JObject { ["success"] = true });
 				}
 			}
@@ -304,6 +315,9 @@ namespace GameServer
 			if (p == null)
 				return (403, new JObject { ["error"] = "invalid session" });
 			p.LastHeartbeat = Store.Now;
+			JToken pvp = RoutePvp(p, path, args);
+			if (pvp != null)
+				return Ok(pvp);
 			switch (path)
 			{
 				case "v1/player/get":
@@ -317,9 +331,11 @@ namespace GameServer
 					Store.RefreshStamina(p);
 					return Ok(new JObject { ["stamina"] = p.Int("stamina"), ["secondsToMoreStamina"] = Store.SecondsToMoreStamina(p), ["energyOffers"] = p.Profile["energyOffers"] });
 				case "v1/player/regeneratesession":
+					p.Regenerations++;
 					return Ok(new JObject { ["success"] = true });
 				case "v1/player/heartbeat":
 				{
+					p.Heartbeats++;
 					string guild = (string)p.Profile["guildId"];
 					int active = string.IsNullOrEmpty(guild) ? 1 : Store.Players.Count(x => (string)x.Profile["guildId"] == guild && (Store.Now - x.LastHeartbeat).TotalSeconds < 120);
 					return Ok(new JObject { ["active_guild_members"] = active });
@@ -333,20 +349,7 @@ namespace GameServer
 					return Ok(new JObject { ["success"] = true, ["num_recipients"] = recipients });
 				}
 				case "v1/player/shop":
-					return Ok(new JObject
-					{
-						["storeItems"] = new JArray(), ["serverTimeSeconds"] = Store.Now.ToUnixTimeSeconds(),
-						["vip"] = new JObject { ["level"] = p.VipLevel, ["points"] = p.VipPoints, ["seconds_left"] = 0, ["total_seconds"] = 0 }
-					});
-				case "v1/player/arena":
-					return Ok(Arena(p));
-				case "v1/player/gauntlet":
-					return Ok(new JObject
-					{
-						["attemptsLeft"] = content.Rule("gauntlet.attempts", 3), ["eventAttempts"] = new JObject(), ["secondsToMoreAttempts"] = -1,
-						["completedFloors"] = new JArray(), ["maxScores"] = new JObject(), ["floorRewards"] = new JArray(), ["secondsToCooldown"] = 0,
-						["totalGauntetRoomsEntered"] = 0, ["totalGauntletRoomsWon"] = 0, ["currentEvent"] = null
-					});
+					return Ok(commands.StoreFront.List(p));
 				case "v1/player/goldconversion":
 				{
 					commands.RefreshGoldConversion(p);
@@ -365,8 +368,6 @@ namespace GameServer
 					return Ok(new JObject());
 				case "v1/packet/execute":
 					return Ok(Execute(p, json, ref note));
-				case "v1/ranking/getrange":
-					return Ok(Ranking(p, args));
 				case "v1/guild/get":
 					return Ok(new JObject { ["playerGuild"] = null, ["invitations"] = new JArray(), ["guildsToJoin"] = new JArray(), ["joinRequests"] = new JArray() });
 				case "v1/guild/getmessagesguild":
@@ -428,49 +429,6 @@ namespace GameServer
 			}
 			note = " [" + string.Join(", ", names) + "]";
 			return result;
-		}
-
-		JObject Arena(PlayerState p)
-		{
-			DateTimeOffset now = Store.Now;
-			DateTime day = now.UtcDateTime.Date;
-			int untilMonday = ((int)DayOfWeek.Monday - (int)day.DayOfWeek + 7) % 7;
-			DateTime nextWeek = day.AddDays(untilMonday == 0 ? 7 : untilMonday);
-			DateTime nextMonth = new DateTime(day.Year, day.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(1);
-			JObject persistence = new JObject
-			{
-				["score"] = p.ArenaScore, ["rank"] = Store.Players.Count(x => x.ArenaScore > p.ArenaScore) + 1, ["defensiveTeam"] = new JArray(),
-				["archetypeCooldowns"] = new JObject(), ["arenaVictories"] = new JObject(), ["stamina"] = p.ArenaStamina, ["secondsToMoreStamina"] = -1,
-				["availableChests"] = new JArray(), ["readyToOpenChests"] = new JObject(), ["secondsToNextChests"] = new JObject(), ["battles"] = new JArray(),
-				["inSeason"] = false, ["playerEventId"] = null, ["lastSeasonRewardsClaimed"] = null, ["playerTitle"] = null, ["numEnemyRefreshes"] = 0,
-				["currentEnemies"] = new JArray(), ["totalArenaBattles"] = 0, ["totalArenaWins"] = 0
-			};
-			return new JObject
-			{
-				["persistence"] = persistence, ["currentEnemies"] = new JArray(), ["secondsToArenaCooldown"] = 0,
-				["secondsToNextSeason"] = (int)(nextMonth - now.UtcDateTime).TotalSeconds, ["secondsToEndOfWeek"] = (int)(nextWeek - now.UtcDateTime).TotalSeconds,
-				["numPlayersInSeason"] = Store.Players.Count()
-			};
-		}
-
-		JObject Ranking(PlayerState p, Dictionary<string, string> args)
-		{
-			List<PlayerState> ranked = Store.Players.OrderByDescending(x => x.ArenaScore).ThenBy(x => x.Id).ToList();
-			int.TryParse(Arg(args, "start"), out int start);
-			int count = int.TryParse(Arg(args, "count"), out int c) ? c : 10;
-			JArray players = new JArray(ranked.Skip(Math.Max(0, start)).Take(Math.Max(0, count)).Select(x => new JObject
-			{
-				["id"] = x.Id, ["name"] = x.Profile["name"], ["score"] = (float)x.ArenaScore, ["rank"] = ranked.IndexOf(x) + 1,
-				["fameLevel"] = x.Int("fameLevel"), ["vipTime"] = false, ["playerTitle"] = null
-			}));
-			JObject reply = new JObject { ["totalPlayers"] = ranked.Count, ["players"] = players };
-			PlayerState root = Store.Get(Arg(args, "rootPlayer"));
-			if (root != null)
-			{
-				reply["rootPlayerRank"] = ranked.IndexOf(root) + 1;
-				reply["rootPlayerScore"] = root.ArenaScore;
-			}
-			return reply;
 		}
 	}
 }

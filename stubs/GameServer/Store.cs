@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 
 namespace GameServer
 {
-	public class PlayerState
+	public partial class PlayerState
 	{
 		public string Id;
 		public string DeviceId;
@@ -19,6 +19,8 @@ namespace GameServer
 		public string Language;
 		public string KongregateId;
 		public bool Rated;
+		public int Rating, Regenerations, Heartbeats;
+		public string Feedback;
 		public int VipLevel, VipPoints;
 		public int ArenaScore, ArenaStamina;
 		public int GoldTransactions;
@@ -26,6 +28,7 @@ namespace GameServer
 		public DateTimeOffset LastHeartbeat;
 		// The campaign dungeon entered and not left yet: sequence, dungeon, difficulty, cost paid.
 		public JObject OpenDungeon;
+		public readonly ShopState Shop = new ShopState();
 		// Replies already given, by packet id, so a packet sent again is not applied twice.
 		public readonly Dictionary<string, JArray> Replies = new Dictionary<string, JArray>();
 		public readonly Queue<string> ReplyOrder = new Queue<string>();
@@ -37,7 +40,7 @@ namespace GameServer
 		public JObject Archetype(string id) => List("archetypes").OfType<JObject>().FirstOrDefault(a => (string)a["id"] == id);
 	}
 
-	public class Store
+	public partial class Store
 	{
 		readonly Content content;
 		readonly Func<DateTimeOffset> clock;
@@ -111,6 +114,7 @@ namespace GameServer
 		{
 			RefreshStamina(p);
 			RefreshDailyLogin(p);
+			RefreshDailyQuests(p);
 			return p.Profile;
 		}
 

@@ -1,5 +1,5 @@
 // Stand-in for PlayMaker's action base types and variables (package not available here): plain data holders;
-// nothing runs the actions, Finish() only marks them finished.
+// a running Fsm enters them (OnEnter) and updates them (OnUpdate) until Finish().
 using System;
 using UnityEngine;
 
@@ -18,6 +18,13 @@ namespace HutongGames.PlayMaker
         public void Finish()
         {
             Finished = true;
+        }
+
+        internal void Enter(Fsm fsm)
+        {
+            Fsm = fsm;
+            Finished = false;
+            OnEnter();
         }
 
         public virtual void Reset()

@@ -1,5 +1,6 @@
 // Stand-in for PlayMaker's Fsm, FsmState, FsmTransition and FsmEvent (package not available here):
-// plain state/transition data filled in code, and Event() following a transition.
+// plain state/transition data filled in code, and Event() following a transition. A running FSM (PlayMakerFSM
+// enabled) enters states, runs their actions each frame, and sends FINISHED once every action has finished.
 using System;
 using UnityEngine;
 
@@ -73,6 +74,67 @@ namespace HutongGames.PlayMaker
             if (found != null)
             {
                 activeStateName = found.ToState;
+                if (running)
+                {
+                    EnterState();
+                }
+            }
+        }
+
+        [NonSerialized]
+        private bool running;
+
+        public void Start()
+        {
+            running = true;
+            EnterState();
+        }
+
+        // Enters the active state: each action's OnEnter in order, until one of them changes the state.
+        private void EnterState()
+        {
+            FsmState state = GetState(ActiveStateName);
+            if (state == null)
+            {
+                return;
+            }
+            foreach (FsmStateAction action in state.Actions)
+            {
+                action.Enter(this);
+                if (GetState(ActiveStateName) != state)
+                {
+                    return;
+                }
+            }
+            CheckFinished(state);
+        }
+
+        public void Update()
+        {
+            FsmState state = running ? GetState(ActiveStateName) : null;
+            if (state == null)
+            {
+                return;
+            }
+            foreach (FsmStateAction action in state.Actions)
+            {
+                if (!action.Finished)
+                {
+                    action.OnUpdate();
+                }
+                if (GetState(ActiveStateName) != state)
+                {
+                    return;
+                }
+            }
+            CheckFinished(state);
+        }
+
+        private void CheckFinished(FsmState state)
+        {
+            if (state.Actions.Length > 0 && Array.TrueForAll(state.Actions, a => a.Finished))
+            {
+                Event("FINISHED");
             }
         }
 
@@ -105,6 +167,7 @@ namespace HutongGames.PlayMaker
     {
         public string Name = string.Empty;
         public FsmTransition[] Transitions = new FsmTransition[0];
+        public FsmStateAction[] Actions = new FsmStateAction[0];
 
         public FsmState()
         {

@@ -1,4 +1,5 @@
-// Stand-in for PlayMaker's PlayMakerFSM component (package not available here): a component holding one Fsm's data.
+// Stand-in for PlayMaker's PlayMakerFSM component (package not available here): a component holding one Fsm's data,
+// which it runs while enabled (StateMachine disables it and steps the states itself).
 using HutongGames.PlayMaker;
 using UnityEngine;
 
@@ -22,5 +23,15 @@ public class PlayMakerFSM : MonoBehaviour
         {
             fsm = value;
         }
+    }
+
+    void Start()
+    {
+        Fsm.Start();
+    }
+
+    void Update()
+    {
+        Fsm.Update();
     }
 }

@@ -7,7 +7,7 @@ namespace UnityEngine.StandIn
 {
 	public static class Blanks
 	{
-		public static GameObject Prefab(string name) => new GameObject(name, false, true) { blankPrefab = true };
+		public static GameObject Prefab(string name, bool rect = false) => new GameObject(name, rect, true) { blankPrefab = true };
 
 		public static void Fill(GameObject go, int depth = 3)
 		{
@@ -23,19 +23,34 @@ namespace UnityEngine.StandIn
 			Runtime.Suspend();
 			try
 			{
-				for (var t = c.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
-					foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-						if ((f.IsPublic || f.IsDefined(typeof(SerializeField), true)) && !f.IsInitOnly && typeof(Object).IsAssignableFrom(f.FieldType) && !((f.GetValue(c) as Object) is Object v && v))
-						{
-							var blank = Make(f.FieldType, f.Name, c, depth);
-							if (blank != null)
-								f.SetValue(c, blank);
-						}
+				FillFields(c, c.GetType(), c, depth);
 			}
 			finally
 			{
 				Runtime.Resume();
 			}
+		}
+
+		// The references of target: a component, or a [Serializable] class it holds inline (whose engine and UI
+		// references the inspector also sets; their blanks go under the component's object).
+		static void FillFields(object target, Type type, Component owner, int depth)
+		{
+			bool inline = !(target is Component);
+			for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(object); t = t.BaseType)
+				foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				{
+					if (!(f.IsPublic || f.IsDefined(typeof(SerializeField), true)) || f.IsInitOnly)
+						continue;
+					if (typeof(Object).IsAssignableFrom(f.FieldType) && !((f.GetValue(target) as Object) is Object v && v) && (!inline || f.FieldType.Assembly == typeof(Object).Assembly))
+					{
+						var blank = Make(f.FieldType, f.Name, owner, depth);
+						if (blank != null)
+							f.SetValue(target, blank);
+					}
+					else if (depth > 1 && f.FieldType.IsClass && f.FieldType.IsDefined(typeof(SerializableAttribute), false) && !typeof(System.Collections.IEnumerable).IsAssignableFrom(f.FieldType)
+						&& !typeof(Object).IsAssignableFrom(f.FieldType) && f.GetValue(target) is object held)
+						FillFields(held, f.FieldType, owner, depth - 1);
+				}
 		}
 
 		// Unity's serializer leaves no serialized field of a game type null: strings are "", lists and arrays
@@ -66,12 +81,12 @@ namespace UnityEngine.StandIn
 		{
 			bool prefab = name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
 			if (type == typeof(GameObject))
-				return prefab ? Prefab(name) : Child(owner, name, type);
+				return prefab ? Prefab(name, owner.transform is RectTransform) : Child(owner, name, type);
 			if (typeof(Component).IsAssignableFrom(type))
 			{
 				if (type.IsAbstract)
 					return null;
-				GameObject go = prefab ? Prefab(name) : Child(owner, name, type);
+				GameObject go = prefab ? Prefab(name, owner.transform is RectTransform) : Child(owner, name, type);
 				var comp = go.AddComponent(type);
 				if (!(comp is Transform))
 					Fill(comp, depth - 1);

@@ -85,8 +85,9 @@ namespace UnityEngine.StandIn
 				Coroutines.Tick(false);
 				Invokes.Tick();
 				Runtime.CallAll("LateUpdate");
-				Coroutines.Tick(true);
+				// Unity destroys after the update loop, before rendering; end-of-frame coroutines come after rendering.
 				Runtime.ProcessDestroys();
+				Coroutines.Tick(true);
 				Runtime.Compact();
 			}
 			finally

@@ -67,7 +67,7 @@ namespace UnityEngine
 			}
 			foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
 				foreach (var req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-					if (req != null && !req.IsAbstract && GetComponent(req) == null)
+					if (req != null && !req.IsAbstract && !components.Exists(x => Has(x, req)))
 						AddComponent(req);
 			var c = (Component)Activator.CreateInstance(type, true);
 			Blanks.Defaults(c);
@@ -86,7 +86,7 @@ namespace UnityEngine
 				if (c is T t && Object.Alive(c))
 					return t;
 			if (blankPrefab && typeof(Component).IsAssignableFrom(typeof(T)) && !typeof(T).IsAbstract)
-				return (T)(object)AddComponent(typeof(T));
+				return (T)(object)AddBlank(typeof(T));
 			return default;
 		}
 		public Component GetComponent(Type type)
@@ -95,8 +95,28 @@ namespace UnityEngine
 				if (Has(c, type))
 					return c;
 			if (blankPrefab && typeof(Component).IsAssignableFrom(type) && !type.IsAbstract)
-				return AddComponent(type);
+				return AddBlank(type);
 			return null;
+		}
+		// A blank answers for T as an object made for that use would: T with its own references filled.
+		// Blanks made while waking other blanks are not filled further, so the chain ends.
+		static int blankNesting;
+		Component AddBlank(Type type)
+		{
+			Runtime.Suspend();
+			blankNesting++;
+			try
+			{
+				var c = AddComponent(type);
+				if (!(c is Transform) && blankNesting <= 2)
+					Blanks.Fill(c, 2);
+				return c;
+			}
+			finally
+			{
+				Runtime.Resume();
+				blankNesting--;
+			}
 		}
 		public Component GetComponent(string type)
 		{

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's Animator and its controller, state, clip and event types (engine not available here).
-// No state machine runs: parameters read back, Play/CrossFade set the layer's state, and normalizedTime advances
-// with Time.time, speed and the state's clip length (1 second without a clip).
+// No state machine runs: parameters read back, Play/CrossFade (or a trigger named after a state) set the layer's
+// state, and normalizedTime advances with Time.time, speed and the state's clip length (1 second without a clip).
 using System;
 using System.Collections.Generic;
 
@@ -124,8 +124,20 @@ namespace UnityEngine
 		public float GetFloat(string name) => Get<float>(StringToHash(name));
 		public float GetFloat(int id) => Get<float>(id);
 		public void SetBool(string name, bool value) => Values()[StringToHash(name)] = value;
-		public void SetTrigger(string name) => Values()[StringToHash(name)] = true;
-		public void SetTrigger(int id) => Values()[id] = true;
+		public void SetTrigger(string name) => SetTrigger(StringToHash(name));
+		public void SetTrigger(int id)
+		{
+			Values()[id] = true;
+			// A trigger named after a state of the controller moves that state's layer into it and is used up, as
+			// the usual Any State transition on that trigger would.
+			foreach (string s in Data != null ? Data.states : new List<string>())
+				if (StringToHash(s.Substring(s.IndexOf('.') + 1)) == id && Data.layers.IndexOf(s.Substring(0, Math.Max(0, s.IndexOf('.')))) is int layer && layer >= 0)
+				{
+					Begin(layer, s, 0f);
+					Values()[id] = false;
+					return;
+				}
+		}
 		public void ResetTrigger(string name) => Values()[StringToHash(name)] = false;
 
 		Layer[] Layers()

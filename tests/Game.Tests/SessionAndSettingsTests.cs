@@ -1,0 +1,442 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Host;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.StandIn;
+using UnityEngine.UI;
+using Xunit;
+using PlayerState = GameServer.PlayerState;
+
+namespace Game.Tests
+{
+	public class SessionAndSettingsTests
+	{
+		static SessionAndSettingsTests() { System.IO.File.WriteAllText("/tmp/j6-log.txt", ""); Engine.OnLog += l => System.IO.File.AppendAllText("/tmp/j6-log.txt", l + "\n"); }
+		static PlayerState Me => Boot.Server.Store.Get(Session.Instance.PlayerId);
+		static string SessionState => Map.State(Session.Instance);
+
+		// The message box on screen (its text), or null.
+		static string Box()
+		{
+			MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>();
+			return box == null ? null : box.body.text;
+		}
+
+		// Taps the button labelled so on the message box on screen.
+		static void Press(string label)
+		{
+			MessageBox box = UnityEngine.Object.FindObjectOfType<MessageBox>();
+			Button button = box.buttons.GetComponentsInChildren<Button>().First(b => b.GetComponentInChildren<TMP_Text>().text == label);
+			Click(button);
+		}
+
+		static void Click(Component c)
+		{
+			ExecuteEvents.Execute(c.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+			Commands.Pace(2);
+		}
+
+		// Every log line written while act runs (the server's and the Kongregate stand-in's included).
+		static List<string> Logged(Action act)
+		{
+			List<string> lines = new List<string>();
+			Action<string> add = l => { lock (lines) lines.Add(l); };
+			Engine.OnLog += add;
+			try { act(); } finally { Engine.OnLog -= add; }
+			return lines;
+		}
+
+		static void Server(Action<GameServer.Server> set, Action test)
+		{
+			try { test(); }
+			finally { set(Boot.Server); }
+		}
+
+		[Fact]
+		public void TheSessionIsRegeneratedAndAServerFailureKicksThePlayerOutUntilOkReboots()
+		{
+			Map.Boot();
+			string player = Session.Instance.PlayerId;
+			Session.Instance.SendMessage("RegenerateSession");
+			Map.Until(() => Me.Regenerations == 1, "the regenerated session on the server");
+
+			Server(s => s.ForcedStatus = 0, () =>
+			{
+				Boot.Server.ForcedStatus = 500;
+				Session.Instance.SendMessage("RegenerateSession");
+				Map.Until(() => SessionState == "KickedOut", "the kick-out");
+				Map.Until(() => Box() == "The server ran into a problem. Please try again.", "the server error message");
+				Boot.Server.ForcedStatus = 0;
+			});
+			Press("OK");
+			Map.Until(() => SessionState == "LoggedIn" && Map.Loaded(), "the map after the reboot");
+			Assert.Equal(player, Session.Instance.PlayerId);
+			Assert.Null(Box());
+		}
+
+		[Fact]
+		public void PauseAndResumeReconnectsWithAHeartbeat()
+		{
+			Map.Boot();
+			int beats = Me.Heartbeats;
+			Engine.Pause(true);
+			Assert.Equal("Paused", SessionState);
+			Engine.Pause(false);
+			Assert.Equal("Reconnect", SessionState);
+			Map.Until(() => SessionState == "LoggedIn" && Me.Heartbeats == beats + 1, "the heartbeat after reconnecting");
+			Map.Until(Map.Loaded, "the map again");
+		}
+
+		[Fact]
+		public void MaintenanceOffersRetryUntilTheServersAreBack()
+		{
+			Map.Boot();
+			Server(s => s.ForcedStatus = 0, () =>
+			{
+				Boot.Server.ForcedStatus = 503;
+				Engine.Pause(true);
+				Engine.Pause(false);
+				Map.Until(() => SessionState == "RecoverableDisconnect", "the disconnect");
+				string maintenance = "The servers are resting for maintenance. Please come back a little later.";
+				Map.Until(() => Box() == maintenance, "the maintenance message");
+				Press("Try again");
+				Map.Until(() => SessionState == "RecoverableDisconnect" && Box() == maintenance, "the maintenance message again");
+				Boot.Server.ForcedStatus = 0;
+			});
+			Press("Try again");
+			Map.Until(() => SessionState == "LoggedIn" && Map.Loaded(), "the map after the servers came back");
+		}
+
+		[Fact]
+		public void AnOutOfDateClientIsSentToTheStoreAfterAReboot()
+		{
+			Map.Boot();
+			List<string> log = null;
+			Server(s => s.MinVersion = null, () =>
+			{
+				Boot.Server.MinVersion = "9.0.0";
+				Session.Instance.Reboot();
+				Map.Until(() => SessionState == "ForceUpgrade", "the force upgrade");
+				Map.Until(() => Box() == "A newer version of the game is needed to keep playing.", "the upgrade message");
+				log = Logged(() => Press("OK"));
+			});
+			Assert.Contains(log, l => l.Contains("OpenURL: market://details?id=com.kongregate.mobile.battlehand2.google"));
+			// Coming back to the game from the store starts it again, now on a version the server takes.
+			Engine.Pause(true);
+			Engine.Pause(false);
+			Map.Until(() => SessionState == "LoggedIn" && Map.Loaded(), "the map after the upgrade");
+		}
+
+		[Fact]
+		public void MessageBoxesShowOneAtATimeAndTheirButtonsRunTheirActions()
+		{
+			Map.Boot();
+			List<string> pressed = new List<string>();
+			MessageBoxManager boxes = MessageBoxManager.Instance;
+			boxes.Enqueue("First", false, new List<MessageBox.ButtonData>
+			{
+				new MessageBox.ButtonDataAction("Go", b => pressed.Add("go")),
+				new MessageBox.ButtonDataAction("Stay", b => pressed.Add("stay"), MessageBox.ButtonData.ButtonType.Cancel),
+			});
+			boxes.Enqueue("Second", true, new List<MessageBox.ButtonData> { new MessageBox.ButtonDataAction("Fine", b => pressed.Add("fine")) });
+			bool done = false;
+			boxes.Enqueue("Third", false, null, () => done);
+			Map.Until(() => Box() == "First", "the first box");
+			Assert.Single(UnityEngine.Object.FindObjectsOfType<MessageBox>());
+			// The cancel button is laid out first, whatever its place in the list.
+			Assert.Equal(new[] { "Stay", "Go" }, UnityEngine.Object.FindObjectOfType<MessageBox>().buttons.GetComponentsInChildren<TMP_Text>().Select(t => t.text));
+			Press("Go");
+			Map.Until(() => Box() == "Second", "the second box");
+			boxes.DismissActiveMessageBox();
+			Map.Until(() => Box() == "Third", "the third box");
+			Assert.Equal(new[] { "go", "fine" }, pressed);
+			done = true;
+			Map.Until(() => Box() == null && !boxes.IsShowingMessage(), "the box that dismisses itself");
+		}
+
+		[Fact]
+		public void TappingMapPlacesOpensTheCampaignOrSaysComingSoon()
+		{
+			Map.Boot();
+			foreach (string place in new[] { "Guild", "Bounty", "Gauntlet" })
+			{
+				Assert.StartsWith("tapped", Commands.Execute("tap " + place));
+				Map.Until(() => Box() == "Coming soon", "coming soon at " + place);
+				Press("OK");
+				Map.Until(() => Box() == null, "the box closed");
+			}
+			Commands.Execute("tap Apothecary");
+			Commands.Pace(5);
+			Assert.Null(Box());
+			Assert.Equal("Inactive", FrontEnd.Instance.dungeons.CurrentState);
+			Commands.Execute("tap Campaign");
+			Map.Until(() => WorldMap.Instance.Campaign && FrontEnd.Instance.dungeons.CurrentState != "Inactive", "the campaign");
+		}
+
+		[Fact]
+		public void MapLabelsAreLocalisedFromTheEnglishPackageAndUnknownTagsShowThemselves()
+		{
+			Map.Boot();
+			Assert.True(LocalisationManager.Instance.Ready);
+			Assert.Equal("English", LocalisationManager.Instance.ActiveLanguage);
+			string[] labels = FrontEnd.Instance.worldHUD.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
+			Assert.Contains("Bounties", labels);
+			Assert.Contains("Hire Heroes", labels);
+			Assert.Contains("Apothecary", labels);
+			Assert.Equal("MS_NO_SUCH_PLACE", "MS_NO_SUCH_PLACE".Localise());
+			Assert.Equal(string.Empty, LocalisationManager.Instance.GetLocalisedText(""));
+		}
+
+		[Fact]
+		public void SettingsApplyVolumesAndQualitySaveThemOnCloseAndTellTheServerTheLanguage()
+		{
+			Map.Boot();
+			Settings settings = Settings.Instance;
+			List<string> log = Logged(() => { settings.SM.SendEvent("Activate"); Commands.Pace(2); });
+			Assert.Contains(log, l => l.Contains("[Kongregate] event nav_actions"));
+			settings.musicVolume.value = 0.25f;
+			settings.OnMusicVolumeChanged();
+			settings.masterVolume.value = 0.5f;
+			settings.OnMasterVolumeChanged();
+			settings.qualityLevel.value = 1.4f;
+			settings.OnQualityChanged();
+			Assert.Equal(0.25f, MusicManager.Instance.musicSource.volume);
+			Assert.Equal(0.5f, AudioListener.volume);
+			Assert.Equal(1, QualitySettings.GetQualityLevel());
+
+			settings.SM.SendEvent("Languages");
+			Assert.True(settings.english.isOn);
+			settings.english.isOn = false;
+			settings.french.isOn = true;
+			settings.OnLanguageChanged();
+			Map.Until(() => Me.Language == "French", "the language on the server");
+			settings.SM.SendEvent("Back");
+			settings.SM.SendEvent("Deactivate");
+
+			// The next start reads what was saved on closing.
+			Engine.Reset();
+			Boot.Start();
+			Map.Until(Map.Loaded, "the map after the restart");
+			Commands.Pace(5);
+			Assert.Equal(0.25f, Settings.Instance.musicVolume.value);
+			Assert.Equal(0.5f, Settings.Instance.masterVolume.value);
+			Assert.Equal(1, QualitySettings.GetQualityLevel());
+			Assert.Equal("French", PlayerPrefs.GetString("language"));
+		}
+
+		[Fact]
+		public void MapMusicLoopsBattleMusicEndsAndTappingPlaysAClick()
+		{
+			Map.Boot();
+			MusicManager music = MusicManager.Instance;
+			Assert.True(music.IsPlaying(MusicManager.MusicType.Map));
+			Assert.Equal("map_theme", music.musicSource.clip.name);
+			Commands.Pace(150);
+			Assert.True(music.IsPlaying(MusicManager.MusicType.Map));
+
+			music.PlayMusic(MusicManager.MusicType.Battle);
+			Assert.Equal("battle_theme", music.musicSource.clip.name);
+			Commands.Pace(150);
+			Assert.False(music.IsPlaying(MusicManager.MusicType.Battle));
+
+			Commands.Execute("tap Apothecary");
+			AudioSource click = SoundManager.Instance.GetComponentsInChildren<AudioSource>().Single();
+			Assert.Equal("button_click", click.clip.name);
+			Assert.True(click.isPlaying);
+			Map.Until(() => SoundManager.Instance.GetComponentsInChildren<AudioSource>().Length == 0, "the click's object gone");
+		}
+
+		[Fact]
+		public void RenamingThePlayerIgnoresABlankNameAndSendsTheNewOne()
+		{
+			Map.Boot();
+			PlayerProfileUI profile = PlayerProfileUI.Instance;
+			profile.GetComponent<StateMachine>().SendEvent("Activate");
+			Commands.Pace(2);
+			profile.ChangeName();
+			TouchScreenKeyboard.lastOpened.text = "   ";
+			TouchScreenKeyboard.lastOpened.Submit();
+			Commands.Pace(2);
+			Assert.Equal(string.Empty, Session.Instance.Player.PlayerName);
+			profile.ChangeName();
+			TouchScreenKeyboard.lastOpened.text = "Aria";
+			TouchScreenKeyboard.lastOpened.Submit();
+			Commands.Pace(2);
+			Assert.Equal("Aria", profile.nickname.text);
+			Map.Until(() => (string)Me.Profile["name"] == "Aria", "the name on the server");
+		}
+
+		[Fact]
+		public void HealthIsKeptMaskedAndAChangedMaskedValueKicksThePlayerOut()
+		{
+			Map.Boot();
+			HealthComponent health = new GameObject("Target").AddComponent<HealthComponent>();
+			health.MaxHealth = 120;
+			Assert.Equal(120, health.CurrentHealth);
+			health.SetHealth(75);
+			Assert.Equal(75, health.CurrentHealth);
+			Assert.Equal("LoggedIn", SessionState);
+
+			const System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+			object masked = typeof(HealthComponent).GetField("_CurrentHealth", hidden).GetValue(health);
+			byte[] stored = (byte[])typeof(SensitiveValue<int>).GetField("valueBytes", hidden).GetValue(masked);
+			Assert.NotEqual(BitConverter.GetBytes(75), stored);
+			stored[0] ^= 0x10;
+			Assert.NotEqual(75, health.CurrentHealth);
+			Assert.Equal("KickedOut", SessionState);
+			Map.Until(() => Box() == "The server ran into a problem. Please try again.", "the kick-out message");
+		}
+
+		[Fact]
+		public void PlayMakerActionsRunInTheirStatesUntilTheyFinish()
+		{
+			Engine.Reset();
+			GameObject go = new GameObject("Machine");
+			go.AddComponent<Rigidbody>();
+			HutongGames.PlayMaker.FsmVector3 shape = new HutongGames.PlayMaker.FsmVector3 { Value = new Vector3(3, 0, 4) };
+			HutongGames.PlayMaker.FsmVector3 speed = new HutongGames.PlayMaker.FsmVector3 { Value = new Vector3(30, 0, 0) };
+			var wait = new HutongGames.PlayMaker.Actions.Wait();
+			wait.Reset();
+			wait.time = 0.5f;
+			wait.finishEvent = new HutongGames.PlayMaker.FsmEvent("Done");
+			var rotate = new HutongGames.PlayMaker.Actions.Vector3RotateTowards();
+			rotate.Reset();
+			rotate.currentDirection.Value = Vector3.right;
+			rotate.targetDirection.Value = Vector3.forward;
+			rotate.rotateSpeed = 90f;
+			var wake = new HutongGames.PlayMaker.Actions.WakeUp { gameObject = new HutongGames.PlayMaker.FsmOwnerDefault() };
+			var states = new[]
+			{
+				new HutongGames.PlayMaker.FsmState("Waiting", new HutongGames.PlayMaker.FsmTransition("Done", "Shaping")) { Actions = new HutongGames.PlayMaker.FsmStateAction[] { wait } },
+				new HutongGames.PlayMaker.FsmState("Shaping", new HutongGames.PlayMaker.FsmTransition("FINISHED", "Turning")) { Actions = new HutongGames.PlayMaker.FsmStateAction[]
+				{
+					new HutongGames.PlayMaker.Actions.Vector3Normalize { vector3Variable = shape },
+					new HutongGames.PlayMaker.Actions.Vector3PerSecond { vector3Variable = speed },
+					wake, new HutongGames.PlayMaker.Actions.WakeAllRigidBodies(),
+				} },
+				new HutongGames.PlayMaker.FsmState("Turning") { Actions = new HutongGames.PlayMaker.FsmStateAction[] { rotate } },
+			};
+			go.AddComponent<PlayMakerFSM>().Fsm = new HutongGames.PlayMaker.Fsm("Test", "Waiting", states);
+			PlayMakerFSM fsm = go.GetComponent<PlayMakerFSM>();
+
+			Engine.RunFrames(10);
+			Assert.Equal("Waiting", fsm.Fsm.ActiveStateName);
+			Engine.RunFrames(6);
+			Assert.Equal("Turning", fsm.Fsm.ActiveStateName);
+			Assert.True(wake.Finished);
+			Assert.Equal(0.6f, shape.Value.x, 4);
+			Assert.Equal(0.8f, shape.Value.z, 4);
+			Assert.Equal(1f, speed.Value.x, 4);
+			Engine.RunFrames(15);
+			float angle = Vector3.Angle(Vector3.right, rotate.currentDirection.Value);
+			Assert.InRange(angle, 40f, 50f);
+			Assert.False(rotate.Finished);
+		}
+
+		[Fact]
+		public void ServerPatchesReachTheConfigResourcesTheyNameAndExperimentsReachAnalytics()
+		{
+			Newtonsoft.Json.Linq.JObject rules = Boot.Server.Rules;
+			Newtonsoft.Json.Linq.JToken patches = rules["configPatches"], abtesting = rules["abtesting"];
+			try
+			{
+				rules["configPatches"] = Newtonsoft.Json.Linq.JObject.Parse("{ 'cfg-globals': { 'raidKeySalePrice': 25 } }");
+				rules["abtesting"] = Newtonsoft.Json.Linq.JObject.Parse("{ 'patches': { 'cfg-archetypemanager': { 'classUnlockCost': 250 } }, 'experiments': { 'hire_price': 'B' } }");
+				Map.Boot();
+			}
+			finally
+			{
+				rules["configPatches"] = patches;
+				rules["abtesting"] = abtesting;
+			}
+			Assert.Equal(25, Globals.Instance.raidKeySalePrice);
+			Assert.Equal(250, ArchetypeManager.Instance.classUnlockCost);
+			Assert.Equal("B", ConfigPatchManager.Instance.Tests["hire_price"]);
+			Assert.Equal("hire_price,B", Analytics.GetCommonProps()["ab_test_active"]);
+		}
+
+		[Fact]
+		public void OnDemandReferencesLoadContentThroughTheirBundleAndAMissingAssetFailsTheDownload()
+		{
+			Map.Boot();
+			Assert.True(LocalisationManager.Instance.packageInfos[0].package.IsLoaded);
+			OnDemandGameObject box = Newtonsoft.Json.JsonConvert.DeserializeObject<OnDemandGameObject>("{ 'name': 'MessageBox', 'assetBundleName': 'ui' }");
+			Session.Instance.StartCoroutine(OnDemandReferenceLoader.Load(new List<IOnDemandReference> { box }));
+			Map.Until(() => box.Finished, "the box prefab");
+			Assert.NotNull(box.GetReference().GetComponent<MessageBox>());
+			Assert.NotNull(AssetBundles.AssetBundleManager.GetLoadedAssetBundle("ui", out _));
+			box.Unload();
+			Assert.False(box.IsLoaded);
+			Assert.Null(AssetBundles.AssetBundleManager.GetLoadedAssetBundle("ui", out _));
+
+			OnDemandGameObject missing = Newtonsoft.Json.JsonConvert.DeserializeObject<OnDemandGameObject>("{ 'name': 'NoSuchWindow', 'assetBundleName': 'ui' }");
+			Session.Instance.StartCoroutine(OnDemandReferenceLoader.Load(new List<IOnDemandReference> { missing }));
+			Map.Until(() => SessionState == "KickedOut", "the failed download");
+			Map.Until(() => Box() == "Some game data could not be fetched. Check the connection and the free space, then try again.", "the download message");
+		}
+
+		[Fact]
+		public void AKongregateGuestBindsNoAccountAndSendsNoKongregateId()
+		{
+			Map.Boot();
+			Assert.False(Session.ShouldCheckSocialAccountProgress);
+			Session.Instance.BindSocialAccountIfNeeded();
+			Session.Instance.SetKongregatePlayerId();
+			Settings.Instance.OpenKongregateWindow();
+			Commands.Pace(40);
+			Assert.Null(Boot.Server.Store.DeviceOfSocialAccount(KongregateAPI.GetAPI().Services.GetUserId().ToString()));
+			Assert.Null(Me.KongregateId);
+			Assert.False(Session.ShouldCompleteKongregateLoginObjective);
+			Assert.Null(Box());
+		}
+
+		[Fact]
+		public void TheRatingPromptShowsOnlyOnceTheServerAllowsAndTheAnswersReachIt()
+		{
+			Map.Boot();
+			RatingPrompt prompt = Shop.Instance.GetComponent<RatingPrompt>();
+			Func<int> prompts = () => FrontEnd.Instance.FrontEndCanvas.transform.Cast<Transform>().Count(t => t.name.StartsWith(Globals.Instance.ratingPromptPrefab.name));
+			prompt.RequestShow();
+			Commands.Pace(5);
+			Assert.Equal(0, prompts());
+
+			Newtonsoft.Json.Linq.JToken after = Boot.Server.Rules["rateAfterDungeons"];
+			Server(s => s.Rules["rateAfterDungeons"] = after, () =>
+			{
+				Boot.Server.Rules["rateAfterDungeons"] = 1;
+				Me.List("completedDungeons").Add("dng-meadow-1");
+				prompt.Pull();
+				Commands.Pace(20);
+			});
+			prompt.RequestShow();
+			Map.Until(() => prompts() == 1, "the rating prompt");
+			prompt.Later();
+			Commands.Pace(20);
+			Assert.False(Me.Rated);
+			prompt.Rate(2);
+			prompt.Feedback("More maps please");
+			Map.Until(() => Me.Rated && Me.Rating == 2 && Me.Feedback == "More maps please", "the rating and feedback on the server");
+		}
+
+		[Fact]
+		public void ADailyRewardReminderIsStoredWhileTheRewardWaitsAndDroppedOnPause()
+		{
+			Map.Boot();
+			const System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+			System.Collections.IDictionary stored = (System.Collections.IDictionary)typeof(NotificationManager).GetField("localNotificationConfigurations", hidden).GetValue(NotificationManager.Instance);
+			Assert.Equal(0, stored.Count);
+			// Today's reward is taken (as the server keeps it after a claim); the next login sees it waiting.
+			Newtonsoft.Json.Linq.JObject daily = Me.Map("dailyLogin");
+			((Newtonsoft.Json.Linq.JArray)daily["claimedDailyRewards"]).Add("taken");
+			daily["loginPreviousReward"] = Boot.Server.Store.Now.ToUnixTimeSeconds();
+			Engine.Pause(true);
+			Engine.Pause(false);
+			Map.Until(() => stored.Contains(DailyLogin.Instance.notificationOwner), "the reminder");
+			Engine.Pause(true);
+			Assert.Equal(0, stored.Count);
+		}
+	}
+}
