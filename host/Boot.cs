@@ -36,6 +36,8 @@ namespace Host
 				return;
 			int.TryParse(Environment.GetEnvironmentVariable("GAME_SERVER_PORT"), out int port);
 			Server = new GameServer.Server(port, SigningKey, Engine.Settings.ContentPath, line => Console.WriteLine("[server] " + line));
+			System.IO.Directory.CreateDirectory(Engine.Settings.DataPath);
+			Server.SavePath = System.IO.Path.Combine(Engine.Settings.DataPath, "server.json");
 			Server.Start();
 			Environment.SetEnvironmentVariable("GAME_SERVER", Server.Address);
 		}
@@ -67,6 +69,8 @@ namespace Host
 		{
 			StartServer();
 			Scenes.Register();
+			// The project's script execution order: state machines enter their start state before the screens use them.
+			Engine.Settings.ExecutionOrder["StateMachine"] = -100;
 			Engine.Build(() =>
 			{
 				GameObject session = null;
@@ -75,8 +79,15 @@ namespace Host
 				session.GetComponent<Session>().sessionObjectPrefabs = ContentList("session").Select(name => Resources.Load<GameObject>("session/" + name)).ToList();
 				foreach (GameObject prefab in session.GetComponent<Session>().sessionObjectPrefabs)
 					Scenes.Prepare(prefab);
-				// Globals holds the UI prefabs the screens instantiate (cards, details windows...): blanks made for that use.
-				Blanks.Fill(Resources.Load<GameObject>("session/Globals"));
+				// Globals holds the UI prefabs the screens instantiate (cards, details windows...): blank UI objects made for that use.
+				Globals globals = Resources.Load<GameObject>("session/Globals").GetComponent<Globals>();
+				foreach (System.Reflection.FieldInfo f in typeof(Globals).GetFields().Where(f => f.FieldType == typeof(GameObject) && f.GetValue(globals) == null))
+					f.SetValue(globals, Blanks.Prefab(f.Name, true));
+				Blanks.Fill(globals.gameObject);
+				// The card prefab's effects (art) that the fusion and evolution screens play on it.
+				CardButtonNew card = globals.cardPrefab.GetComponent<CardButtonNew>();
+				foreach (string effect in new[] { "Fuse", "Evolve" })
+					card.Particles[effect] = new CardParticleItem { ParticlePrefab = Blanks.Prefab(effect) };
 				// Onboarding steps and progress pop-ups are prefabs of their own, each carrying its state machine.
 				Onboarding.OnboardingManager onboarding = Resources.Load<GameObject>("session/OnboardingManager").GetComponent<Onboarding.OnboardingManager>();
 				foreach (Component prefab in onboarding.steps.Concat(onboarding.unlockedSteps).Cast<Component>().Concat(UnityEngine.Object.FindObjectOfType<ProgressEvents>().ui.Select(p => p == null ? null : p.transform)))

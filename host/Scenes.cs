@@ -18,7 +18,7 @@ namespace Host
 		{
 			"HeroManagementUI", "LetterBox", "EvolutionUI", "BountiesUI", "GauntletUI", "PitUI", "QuestUI",
 			"PlayerProfileUI", "MapHeaderUI", "TavernUI", "CardFusionUI", "DailyQuestsUI", "InventoryUI",
-			"ArenaUI", "GuildUI", "TouchScreenKeyboardWrapper", "MaterialCraftingUI",
+			"ArenaUI", "TouchScreenKeyboardWrapper", "MaterialCraftingUI",
 		};
 
 		public static readonly Dictionary<string, Action> Builders = new Dictionary<string, Action>
@@ -63,6 +63,8 @@ namespace Host
 			bars.transform.SetParent(game.SpeedButton.transform, false);
 			Row<UnityEngine.UI.Image>(bars.transform, "Bar", 4);
 			game.IntroUI.gameObject.SetActive(false);
+			game.BaseGameSpeed = 1f;
+			game.CombatantSpacing = 2f;
 			game.FloatyTextPrefabs = Enum.GetNames(typeof(Game.FloatyTextType)).Select(n => Blanks.Prefab("FloatyText" + n, true)).ToList();
 			game.tapToExit.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(game.ReportRoundResults);
 			game.tapToExit.SetActive(false);
@@ -70,15 +72,22 @@ namespace Host
 			completion.TopStars = Row<UnityEngine.UI.Image>(completion.starsObject.transform, "TopStar", 3);
 			completion.ObjectiveStars = Row<UnityEngine.UI.Image>(completion.starsObject.transform, "ObjectiveStar", 3);
 			completion.ObjectiveText = Row<TMPro.TextMeshProUGUI>(completion.starsObject.transform, "ObjectiveText", 3);
+			RewardRow(completion.rewardCollection);
+			GameObject moreLoot = new GameObject("MoreLoot", typeof(RectTransform));
+			moreLoot.transform.SetParent(completion.transform, false);
+			completion.moreLootUntil.transform.SetParent(moreLoot.transform, false);
 			completion.BackToMapButton.onClick.AddListener(completion.ReturnToFrontEnd);
 			completion.MainMenuButton.onClick.AddListener(completion.GoToMainMenu);
 			completion.PlayAgainButton.onClick.AddListener(completion.PlayAgain);
+			BuildSettings();
 		}
 
 		// The map holds one location per campaign sequence of the DungeonManager.
 		static void BuildWorldMap()
 		{
 			WorldMap map = Create("WorldMap").GetComponent<WorldMap>();
+			// The campaign buildings are tinted per element (one colour per element, as the scene holds them).
+			map.buildingElementTints = Enum.GetValues(typeof(Card.ECardElement)).Cast<object>().Select(e => Color.white).ToArray();
 			foreach (DungeonSequence sequence in DungeonManager.Instance.dungeonSequences)
 			{
 				DungeonSequenceLocation location = new GameObject(sequence.name).AddComponent<DungeonSequenceLocation>();
@@ -102,9 +111,10 @@ namespace Host
 		static void BuildFrontEnd()
 		{
 			Create("EventSystem");
-			GameObject frontEnd = Create("FrontEnd", true);
+			// The screens start before FrontEnd, whose Start opens some of them (fusion of duplicates, quests...).
 			foreach (string screen in frontEndScreens)
-				Create(screen);
+				Create(screen, true);
+			GameObject frontEnd = Create("FrontEnd", true);
 			BuildSettings();
 			FrontEnd fe = frontEnd.GetComponent<FrontEnd>();
 			fe.dungeons = fe.dungeonsUI.GetComponent<StateMachine>();
@@ -116,15 +126,62 @@ namespace Host
 			deck.numColumns = 4;
 			deck.cardEntryPrefab = UIPrefab("heroes/ui/CardCollectionEntry");
 			deck.GetComponentInParent<HeroManagementUI>().cardButtonSmallPrefab = UIPrefab("heroes/ui/CardButtonSmall");
+			// The talent tree's background picture and particles, one per element.
+			TalentTreeUI tree = deck.GetComponentInParent<HeroManagementUI>().talentTree;
+			tree.bgImages = Enum.GetNames(typeof(Card.ECardElement)).Select(n => Resources.Load<Sprite>("art/talent-bg-" + n)).ToList();
+			tree.bgParticles = Enum.GetNames(typeof(Card.ECardElement)).Select(n => Blanks.Prefab("talent-fx-" + n)).ToList();
 			// The evolution screen's card sits in its details panel; the crafting pop-up starts closed.
 			EvolutionUI evolution = UnityEngine.Object.FindObjectOfType<EvolutionUI>();
 			evolution.cardDetails.transform.SetParent(evolution.detailsPanel.transform, false);
 			UnityEngine.Object.FindObjectOfType<MaterialCraftingUI>().ui.SetActive(false);
-			// The arena's chest card holds one picture per chest type.
-			UnityEngine.Object.FindObjectOfType<ArenaUI>().chestPrefab.GetComponent<ArenaChestUI>().chestImages = Enum.GetNames(typeof(ArenaChest.ChestType)).Select(n => Resources.Load<Sprite>("art/arena-chest-" + n)).ToList();
+			BuildGuildUI();
+			BuildVillainTower();
+			// The arena's leaderboard pages 10 players; its chest card holds one picture per chest type; its reward
+			// pop-ups are the game's rewards panel.
+			ArenaUI arena = UnityEngine.Object.FindObjectOfType<ArenaUI>();
+			arena.leaderboard.numLeaderboardEntries = 10;
+			ArenaChestUI chestCard = arena.chestPrefab.GetComponent<ArenaChestUI>();
+			chestCard.chestImages = Enum.GetNames(typeof(ArenaChest.ChestType)).Select(n => Resources.Load<Sprite>("art/arena-chest-" + n)).ToList();
+			arena.rewardsPopUpPrefab = chestCard.rewardsPopUpPrefab = UnityEngine.Object.FindObjectOfType<GuildUI>().rewardsReceivedPrefab = Resources.Load<GameObject>("shop/ui/RewardsReceivedUI");
 			// The calendar lays out its day tiles (a UI root); its panel is a button that claims the day's reward.
 			Create("DailyLoginUI", true).GetComponent<DailyLoginUI>().ui.AddComponent<UnityEngine.UI.Button>();
 			GiveRewardRows();
+		}
+
+		// The guild screen's info panel is its child and points back at it; the rows it lists are UI prefabs.
+		static void BuildGuildUI()
+		{
+			GameObject go = new GameObject("GuildUI", typeof(RectTransform));
+			GuildUI ui = go.AddComponent<GuildUI>();
+			ui.guildInfo = new GameObject("guildInfo", typeof(RectTransform)).AddComponent<GuildInfoUI>();
+			ui.guildInfo.transform.SetParent(go.transform, false);
+			ui.guildInfo.guildUI = ui;
+			ui.guildButtonPrefab = Blanks.Prefab("guildButtonPrefab");
+			ui.guildButtonPrefab.AddComponent<RectTransform>();
+			// Crests are drawn from two backgrounds (with borders), two colours and two icons loaded on demand.
+			ui.crestBackgrounds = new[] { "round", "shield" }.Select(n => Resources.Load<Sprite>("art/guild-crest-" + n)).ToList();
+			ui.crestBackgroundBorders = new[] { "round", "shield" }.Select(n => Resources.Load<Sprite>("art/guild-crest-border-" + n)).ToList();
+			ui.crestBackgroundColours = new List<Color> { new Color(0.8f, 0.1f, 0.1f, 1f), new Color(0.1f, 0.2f, 0.8f, 1f) };
+			ui.crestIcons = new[] { "lion", "tower" }.Select(n => Newtonsoft.Json.JsonConvert.DeserializeObject<OnDemandSprite>("{\"name\":\"guild-crest-" + n + "\",\"assetBundleName\":\"art\",\"guid\":\"\"}")).ToList();
+			Blanks.Fill(ui.guildInfo.gameObject, 4);
+			// The panel's machine starts first: the screen's first state hides the panel.
+			Wire(ui.guildInfo);
+			Wire(ui);
+			Blanks.Fill(go, 5);
+			Prepare(go);
+		}
+
+		// The gauntlet's tower on the map: one element display by day and one by night, a sprite per element.
+		static void BuildVillainTower()
+		{
+			VillainTowerManager tower = Create("VillainTowerManager").GetComponent<VillainTowerManager>();
+			tower.elementSprites = Enum.GetNames(typeof(Card.ECardElement)).Select(n => Resources.Load<Sprite>("art/element-" + n)).ToArray();
+			foreach (string field in new[] { "elementDisplays", "elementNightDisplays" })
+			{
+				VillainTowerElementDisplay display = new GameObject(field).AddComponent<VillainTowerElementDisplay>();
+				display.transform.SetParent(tower.transform, false);
+				typeof(VillainTowerManager).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(tower, new[] { display });
+			}
 		}
 
 		// Each rewards panel lays its items out in one row (the layout container its prefab would list).
@@ -142,15 +199,17 @@ namespace Host
 		}
 
 		// The settings screen: each button or toggle the screen shows or hides sits in a row of its own.
-		static void BuildSettings()
+		static Settings BuildSettings()
 		{
 			Settings settings = Create("Settings").GetComponent<Settings>();
+			settings.quitDungeon.onClick.AddListener(settings.QuitDungeon);
 			foreach (Component c in new Component[] { settings.quitDungeon, settings.resume, settings.languagesButton, settings.clearCacheButton, settings.downloadAllButton, settings.soakTestToggle, settings.useCollectionCardsToggle })
 			{
 				GameObject row = new GameObject(c.name + "Row");
 				row.transform.SetParent(c.transform.parent, false);
 				c.transform.SetParent(row.transform, false);
 			}
+			return settings;
 		}
 
 		// A UI prefab from content (only the components it lists), its inspector references filled with blanks.
@@ -162,6 +221,15 @@ namespace Host
 		}
 
 		// A root object carrying the named component (a game class, or an engine one such as EventSystem).
+		// A reward collection lays its items out in one row (a layout container for any number of rewards).
+		static void RewardRow(RewardCollection collection)
+		{
+			GameObject row = new GameObject("Row", typeof(RectTransform));
+			row.transform.SetParent(collection.transform, false);
+			collection.RewardContainers = collection.RewardContainers ?? new RewardCollection.RewardContainerDictionary();
+			collection.RewardContainers[100] = new RewardCollection.RewardContainer { Type = RewardCollection.RewardContainer.EType.Layout, Container = row, Layout = row.AddComponent<UnityEngine.UI.HorizontalLayoutGroup>() };
+		}
+
 		// n inspector-listed objects of one kind (e.g. the three star images of a panel) under parent.
 		static T[] Row<T>(Transform parent, string name, int n) where T : Component
 		{
@@ -214,7 +282,8 @@ namespace Host
 			StateMachine sm = c.GetComponent<StateMachine>();
 			if (sm == null || sm.FSM == null || sm.FSM.Fsm.States.Length == 0)
 				sm = StateMachines.Attach(c.gameObject, StateMachines.Has(table) ? table : "Screen");
-			foreach (FieldInfo f in own)
+			// Only what the inspector sets: a private field stays for the screen's own code to fill (e.g. a lazy Init).
+			foreach (FieldInfo f in own.Where(f => f.IsPublic || f.IsDefined(typeof(SerializeField), true) || f.Name.StartsWith("<SM>")))
 				f.SetValue(c, sm);
 		}
 	}

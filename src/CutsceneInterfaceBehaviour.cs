@@ -49,6 +49,14 @@ public class CutsceneInterfaceBehaviour : PlayableBehaviour
     {
     }
 
+    // The clip's command goes to the cutscene whose director plays it, as the clip starts.
+    public override void OnBehaviourPlay (Playable playable, FrameData info)
+    {
+        PlayableDirector director = playable.GetGraph().GetResolver() as PlayableDirector;
+        if (director)
+            OnTrigger(director.GetComponent<CutsceneInterface>());
+    }
+
     public void OnTrigger (CutsceneInterface dir)
     {
         // Does nothing in edit mode, so scrubbing the timeline in the editor never fires game

@@ -54,7 +54,7 @@ namespace GameServer
 				case "v1/player/gauntlet":
 					return GauntletState(p);
 			}
-			return null;
+			return RouteGuild(p, path, args);
 		}
 
 		// Commands of the arena, guilds, bounties and gauntlet; null when cmd is none of them.
@@ -78,7 +78,7 @@ namespace GameServer
 				case "arena_get_season_results":
 					return SeasonResults(p);
 			}
-			return null;
+			return ExecuteGuild(p, cmd, a) ?? ExecuteGauntlet(p, cmd, a);
 		}
 
 		static List<string> Owned(PlayerState p, JToken ids)

@@ -17,8 +17,11 @@ namespace GameServer
 		public JObject NewPlayer { get; }
 		public JObject Rules { get; }
 
+		readonly string root;
+
 		public Content(string contentPath, Action<string> log)
 		{
+			root = contentPath;
 			NewPlayer = JObject.Parse(File.ReadAllText(Path.Combine(contentPath, "server", "new-player.json")));
 			string rules = Path.Combine(contentPath, "server", "rules.json");
 			Rules = File.Exists(rules) ? JObject.Parse(File.ReadAllText(rules)) : new JObject();
@@ -98,6 +101,15 @@ namespace GameServer
 
 		// The components (fields and "$type") of the object carrying the ConfigResource with this id.
 		public List<JObject> Siblings(string id) => id != null && siblingsById.TryGetValue(id, out List<JObject> list) ? list : new List<JObject>();
+
+		// The fields of the first component of this type in the prefab at path (also configs without a configId,
+		// such as session/Player), or an empty object.
+		public JObject Fields(string path, string type)
+		{
+			string file = Path.Combine(root, path + ".json");
+			JObject go = File.Exists(file) ? JObject.Parse(File.ReadAllText(file)) : new JObject();
+			return (go["components"] as JArray)?.OfType<JObject>().FirstOrDefault(c => (string)c["type"] == type)?["fields"] as JObject ?? new JObject();
+		}
 
 		// The first ConfigResource of this component type, or null.
 		public JObject FindOfType(string type)

@@ -73,7 +73,7 @@ namespace GameServer
 		{
 			JObject hero = p.Archetype(id), config = content.Find(id);
 			int level = (int?)hero?["level"] ?? 0, experience = (int?)hero?["experience"] ?? 0;
-			int cap = LevelValue(Config("Player")["archetypeLevelCaps"], p.Int("fameLevel"));
+			int cap = LevelValue(content.Fields("session/Player", "Player")["archetypeLevelCaps"], p.Int("fameLevel"));
 			JToken levels = config?["experienceLevels"];
 			int next = LevelValue(levels, level);
 			int cost = (int)Math.Ceiling((1f - (float)experience / next) * LevelValue(Config("ArchetypeManager")["archetypeTrainCost"], level));
@@ -220,11 +220,11 @@ namespace GameServer
 		JObject FuseDuplicateCard(PlayerState p, string cardId, string sourceId, bool duplicate, string perk)
 		{
 			JObject card = FindCard(p, cardId);
-			JObject source = duplicate ? p.List("duplicates").OfType<JObject>().FirstOrDefault(x => (string)x["id"] == sourceId) : null;
+			JObject source = duplicate && sourceId != cardId ? FindCard(p, sourceId) : null;
 			if (card == null || (string)content.Find(perk)?["$type"] != "PerkActivator" || (duplicate ? source == null || (string)source["configId"] != (string)card["configId"] : ((int?)p.Map("wildcards")[sourceId] ?? 0) <= 0))
 				return new JObject { ["success"] = false, ["totalCardsUsed"] = 0 };
 			if (duplicate)
-				source.Remove();
+				RemoveCard(p, source);
 			else
 				Count(p, "wildcards", sourceId, -1);
 			JObject used = card["numCardsUsedForPerkUpgrade"] as JObject ?? (JObject)(card["numCardsUsedForPerkUpgrade"] = new JObject());
@@ -235,7 +235,7 @@ namespace GameServer
 		// A duplicate of a maxed card gives the CardFusion config's materials, boosters and gold of its rarity.
 		JObject RecycleDuplicateCard(PlayerState p, string id)
 		{
-			JObject duplicate = p.List("duplicates").OfType<JObject>().FirstOrDefault(x => (string)x["id"] == id);
+			JObject duplicate = FindCard(p, id);
 			JObject config = duplicate == null ? null : content.Find((string)duplicate["configId"]);
 			if (config == null)
 				return new JObject { ["success"] = false, ["added_neutral_materials"] = null, ["added_elemental_materials"] = null, ["added_elemental_feeder_cards"] = null, ["added_gold"] = 0 };
@@ -248,7 +248,7 @@ namespace GameServer
 			string feeder = content.RefId(fusion["feederCardsForRecycling"]?[rarity]?["feederCards"]?[element]);
 			int neutralCount = (int?)rewards?["neutralMaterials"] ?? 0, elementalCount = (int?)rewards?["elementalMaterials"] ?? 0;
 			int feeders = (int?)rewards?["elementalFeederCards"] ?? 0, gold = (int?)rewards?["gold"] ?? 0;
-			duplicate.Remove();
+			RemoveCard(p, duplicate);
 			Count(p, "craftingMaterials", neutral, neutralCount);
 			Count(p, "craftingMaterials", elemental, elementalCount);
 			Count(p, "feederCards", feeder, feeders);

@@ -54,8 +54,13 @@ namespace GameServer
 		public string MinVersion { get; set; }
 		public JObject Rules => content.Rules;
 
+		// A file that keeps the players and their devices between runs (none: they live only in memory).
+		public string SavePath { get; set; }
+
 		public void Start()
 		{
+			if (SavePath != null)
+				Store.Load(SavePath);
 			if (listener != null)
 				return;
 			if (port == 0)
@@ -160,7 +165,11 @@ namespace GameServer
 						foreach (KeyValuePair<string, string> field in Parse(body))
 							args[field.Key] = field.Value;
 					lock (gate)
+					{
 						(status, reply) = Route(path, args, json, ref note);
+						if (SavePath != null)
+							Store.Save(SavePath);
+					}
 				}
 				await Reply(context, status, reply.ToString(Formatting.None)).ConfigureAwait(false);
 				log?.Invoke("[GameServer] " + request.HttpMethod + " /" + path + note + " -> " + status);

@@ -2,7 +2,9 @@
 // each player's profile in the shape Player.Deserialize reads, and the timers computed from the clock.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace GameServer
@@ -28,7 +30,7 @@ namespace GameServer
 		public DateTimeOffset LastHeartbeat;
 		// The campaign dungeon entered and not left yet: sequence, dungeon, difficulty, cost paid.
 		public JObject OpenDungeon;
-		public readonly ShopState Shop = new ShopState();
+		public ShopState Shop = new ShopState();
 		// Replies already given, by packet id, so a packet sent again is not applied twice.
 		public readonly Dictionary<string, JArray> Replies = new Dictionary<string, JArray>();
 		public readonly Queue<string> ReplyOrder = new Queue<string>();
@@ -56,6 +58,25 @@ namespace GameServer
 		}
 
 		public DateTimeOffset Now => clock();
+
+		// The players, their devices and social accounts, kept in a file between runs.
+		public void Save(string path)
+		{
+			File.WriteAllText(path, JsonConvert.SerializeObject(new { players, devices, socialAccounts }));
+		}
+
+		public void Load(string path)
+		{
+			if (!File.Exists(path))
+				return;
+			JObject saved = JObject.Parse(File.ReadAllText(path));
+			foreach (var p in saved["players"].ToObject<Dictionary<string, PlayerState>>())
+				players[p.Key] = p.Value;
+			foreach (var d in saved["devices"].ToObject<Dictionary<string, List<string>>>())
+				devices[d.Key] = d.Value;
+			foreach (var a in saved["socialAccounts"].ToObject<Dictionary<string, string>>())
+				socialAccounts[a.Key] = a.Value;
+		}
 		public IEnumerable<PlayerState> Players => players.Values;
 		public int MaxStamina => content.Rule("maxStamina", 20);
 		public int StaminaRefillSeconds => Math.Max(1, content.Rule("staminaRefillSeconds", 300));

@@ -18,12 +18,12 @@ namespace GameServer
 	public class ShopState
 	{
 		// Timed offers run from the moment the player is first shown them.
-		public readonly Dictionary<string, DateTimeOffset> OfferStart = new Dictionary<string, DateTimeOffset>();
-		public readonly Dictionary<string, int> Bought = new Dictionary<string, int>();
-		public readonly Dictionary<string, DateTimeOffset> NextFree = new Dictionary<string, DateTimeOffset>();
-		public readonly Dictionary<string, DateTimeOffset> Surfaced = new Dictionary<string, DateTimeOffset>();
-		public readonly Dictionary<string, List<DateTimeOffset>> Videos = new Dictionary<string, List<DateTimeOffset>>();
-		public readonly List<SubscriptionState> Subscriptions = new List<SubscriptionState>();
+		public Dictionary<string, DateTimeOffset> OfferStart = new Dictionary<string, DateTimeOffset>();
+		public Dictionary<string, int> Bought = new Dictionary<string, int>();
+		public Dictionary<string, DateTimeOffset> NextFree = new Dictionary<string, DateTimeOffset>();
+		public Dictionary<string, DateTimeOffset> Surfaced = new Dictionary<string, DateTimeOffset>();
+		public Dictionary<string, List<DateTimeOffset>> Videos = new Dictionary<string, List<DateTimeOffset>>();
+		public List<SubscriptionState> Subscriptions = new List<SubscriptionState>();
 		public DateTimeOffset VipUntil;
 		public int VipTotalSeconds;
 	}

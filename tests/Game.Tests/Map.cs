@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Host;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -16,6 +17,10 @@ namespace Game.Tests
 
 		public static void Boot()
 		{
+			// The previous run ends as the app closing would: its objects are destroyed (OnDisable/OnDestroy
+			// run), so static registries such as the camera stack let go of them.
+			foreach (GameObject go in Engine.AllLiveObjects().Where(g => g.transform.parent == null).ToList())
+				UnityEngine.Object.DestroyImmediate(go);
 			Engine.Reset();
 			Engine.Settings.DataPath = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
 			Host.Boot.Start();

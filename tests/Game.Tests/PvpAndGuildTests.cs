@@ -1,9 +1,15 @@
 using System;
 using System.Linq;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using PlayerState = GameServer.PlayerState;
 using Store = GameServer.Store;
 using Host;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
 using Xunit;
 
@@ -17,12 +23,14 @@ namespace Game.Tests
 
 		// A player past the fame locks of the arena, guilds and bounties: the map, then the server raises the
 		// stored profile and the game starts again on the same device.
-		static void Veteran()
+		static void Veteran(Action<PlayerState> history = null)
 		{
-			if (!hooked) { hooked = true; System.IO.File.WriteAllText("/tmp/j5-log.txt", ""); Engine.OnLog += l => System.IO.File.AppendAllText("/tmp/j5-log.txt", l + "\n"); }
+			string logFile = Environment.GetEnvironmentVariable("J5_LOG");
+			if (!hooked && logFile != null) { hooked = true; System.IO.File.WriteAllText(logFile, ""); Engine.OnLog += l => System.IO.File.AppendAllText(logFile, l + "\n"); }
 			Map.Boot();
 			Me.Profile["fameLevel"] = 12;
 			Me.Profile["name"] = "Hero" + Me.Id.Substring(0, 4);
+			history?.Invoke(Me);
 			Engine.Reset();
 			Boot.Start();
 			Map.Until(Map.Loaded, "the map after the second start");
@@ -36,20 +44,44 @@ namespace Game.Tests
 			return rival;
 		}
 
+		// A tap on this very object (rows of a list share their paths).
 		static void Click(Component button)
 		{
-			Assert.StartsWith("clicked", Commands.Execute("click " + PathOf(button.transform)));
+			Assert.True(button.gameObject.activeInHierarchy, button.name + " is not shown");
+			ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+			Commands.Pace(1);
 		}
 
-		static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+		// The arena's main screen, tapped on the map, with at least one other player to fight.
+		static void OpenArena()
+		{
+			Rival("Rival", 0);
+			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.KingsArena);
+			Map.Until(() => Map.State(ArenaUI.Instance) == "MainInfo", "the arena's main screen");
+		}
+
+		// Battle → the opponents the server offers → the first one's Battle → this player's hero in the team
+		// → Battle; then the win as DungeonFlow reports it at the battle's end. Answers the opponent.
+		static Matchmaking.Opponent WinArenaBattle()
+		{
+			Click(ArenaUI.Instance.mainUIBattleButton);
+			Map.Until(() => Map.State(ArenaUI.Instance) == "SelectOpponent", "the opponents");
+			ArenaOpponentUI first = ArenaUI.Instance.opponentList.GetComponentsInChildren<ArenaOpponentUI>().First();
+			Click(first.battleButton);
+			Click(FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>());
+			Click(ArenaUI.Instance.battleButton);
+			Map.Until(() => Me.ArenaEntered != null, "arena_enter on the server");
+			bool done = false;
+			Arena.Instance.OnWin(() => done = true);
+			Map.Until(() => done, "arena_battle_end");
+			return first.Opponent;
+		}
 
 		[Fact]
 		public void ArenaBattleAgainstAnotherStoredPlayerScoresOnTheServer()
 		{
 			Veteran();
-			PlayerState rival = Rival("Rival", 0);
-			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.KingsArena);
-			Map.Until(() => Map.State(ArenaUI.Instance) == "MainInfo", "the arena's main screen");
+			OpenArena();
 
 			Click(ArenaUI.Instance.mainUIBattleButton);
 			Map.Until(() => Map.State(ArenaUI.Instance) == "SelectOpponent", "the opponents");
@@ -74,6 +106,283 @@ namespace Game.Tests
 			Assert.Equal(stake, Me.ArenaScore);
 			Assert.Equal(stake, Arena.Instance.PlayerScore);
 			Assert.Equal(Me.Id, (string)Store.Get(first.Opponent.playerId).ArenaLog.Last["initiator"]["playerId"]);
+			Assert.Equal(1, Me.ArenaChests["Session"]);
+		}
+
+		[Fact]
+		public void ArenaLeaderboardShowsTheSeasonRanksAroundThePlayer()
+		{
+			Veteran();
+			// This player fought this season already (their score is kept by the season they fought in).
+			string season = "season-" + Store.Now.UtcDateTime.ToString("yyyy-MM");
+			Me.ArenaSeason = season;
+			Me.ArenaSeasonScores[season] = Me.ArenaScore = 3;
+			OpenArena();
+
+			Click(ArenaUI.Instance.leaderboardButton);
+			Map.Until(() => ArenaUI.Instance.leaderboard.leaderboardEntries.GetComponentsInChildren<ArenaLeaderboardEntryUINew>().Any(e => e.playerName.text == (string)Me.Profile["name"]), "this player on the leaderboard");
+			int rank = Store.Players.Count(x => x.ArenaSeason == Me.ArenaSeason && x.ArenaSeasonScores[Me.ArenaSeason] > Me.ArenaScore);
+			Assert.Equal(rank, Arena.Instance.PlayerRank);
+			ArenaLeaderboardEntryUINew mine = ArenaUI.Instance.leaderboard.leaderboardEntries.GetComponentsInChildren<ArenaLeaderboardEntryUINew>().First(e => e.playerName.text == (string)Me.Profile["name"]);
+			Assert.Equal("#" + (rank + 1) + " :", mine.playerRank.text);
+		}
+
+		[Fact]
+		public void ArenaSessionChestOpensWithTheServersGold()
+		{
+			Veteran();
+			// One win earlier made the session chest ready (see the battle test).
+			Me.ArenaChests["Session"] = 1;
+			OpenArena();
+			Assert.True(Arena.Instance.CanOpenChest(ArenaChest.ChestType.Session));
+
+			int gold = Me.Int("gold");
+			ArenaChestUI chest = ArenaUI.Instance.chestList.GetComponentsInChildren<ArenaChestUI>().First(c => c.Type == ArenaChest.ChestType.Session);
+			Click(chest.openButton);
+			Map.Until(() => !Arena.Instance.CanOpenChest(ArenaChest.ChestType.Session) && Me.ArenaChests["Session"] == 0, "the chest opened");
+			Map.Until(() => Session.Instance.Player.Gold == Me.Int("gold"), "the chest's gold on both sides");
+			Assert.InRange(Me.Int("gold") - gold, 20, 40);
+		}
+
+		[Fact]
+		public void ArenaRefreshPaysTheServersPriceAndTheDefensiveTeamIsKept()
+		{
+			Veteran();
+			OpenArena();
+			Click(ArenaUI.Instance.teamInfoButton);
+			Assert.Equal("TeamInfo", Map.State(ArenaUI.Instance));
+			Click(FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>());
+			Click(ArenaUI.Instance.backButton);
+			Map.Until(() => Me.ArenaTeam.Count == 1, "update_arena_defensive_team");
+			Assert.Equal(Session.Instance.Player.Archetypes[0].Id, Me.ArenaTeam[0]);
+
+			int gold = Me.Int("gold");
+			Click(ArenaUI.Instance.mainUIBattleButton);
+			Map.Until(() => Map.State(ArenaUI.Instance) == "SelectOpponent", "the opponents");
+			Click(ArenaUI.Instance.refreshButton);
+			Map.Until(() => Arena.Instance.NumEnemyRefreshes == 1, "arena_refresh_enemies");
+			Assert.Equal(gold - 50, Me.Int("gold"));
+			Assert.Equal(Me.Int("gold"), Session.Instance.Player.Gold);
+		}
+
+		[Fact]
+		public void ArenaSeasonResultsAreClaimedOnceAfterTheSeason()
+		{
+			Veteran();
+			// This player fought alone in a season that is over.
+			Me.ArenaSeason = "season-2000-01";
+			Me.ArenaSeasonScores["season-2000-01"] = 120;
+			int gems = Me.Int("gems");
+			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.KingsArena);
+			Map.Until(() => Map.State(ArenaUI.Instance) == "SeasonResults", "the season results");
+			Assert.Equal(120, Arena.Instance.LastSeasonInfo.score);
+			Assert.Equal(0, Arena.Instance.LastSeasonInfo.rank);
+			Assert.Equal("arena-title-champion", Arena.Instance.PlayerTitle.Id);
+			Assert.Equal(gems + 25, Me.Int("gems"));
+			Assert.Equal(Me.Int("gems"), Session.Instance.Player.Gems);
+
+			Click(ArenaUI.Instance.claimSeasonRewardsButton);
+			Assert.Equal("MainInfo", Map.State(ArenaUI.Instance));
+			Click(ArenaUI.Instance.backButton);
+			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.KingsArena);
+			Map.Until(() => Map.State(ArenaUI.Instance) == "MainInfo", "the arena without results the second time");
+			Assert.Equal(gems + 25, Me.Int("gems"));
+		}
+
+		[Fact]
+		public void GauntletFloorWonRoomByRoomPaysItsRewardsOnTheServer()
+		{
+			Veteran();
+			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.DoomTower);
+			Map.Until(() => Map.State(GauntletUI.Instance) == "ChooseLevel" && !FrontEnd.Instance.screenTransition.IsTransitioning(), "the tower's floors");
+			Assert.Equal(3, Gauntlet.Instance.AttemptsLeft);
+			GauntletUI.Instance.OnFloorSelected(0);
+			Assert.Equal("SetupParty", Map.State(GauntletUI.Instance));
+			Commands.Pace(2);
+			Click(FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>());
+			GauntletUI.Instance.Battle();
+			Map.Until(() => Me.GauntletRuns.TryGetValue("gauntlet-tower", out JObject run) && (string)run["state"] == "InProgress", "gauntlet_enter");
+			Assert.Equal(1, Me.GauntletAttemptsUsed);
+
+			// Each room's end, as DungeonFlow reports it: the first room is banked as pending, the second wins the floor.
+			int gold = Me.Int("gold");
+			bool first = false, second = false;
+			Gauntlet.Instance.OnRoomComplete(() => first = true);
+			Map.Until(() => first, "the first room");
+			Assert.Equal(1, (int)Me.GauntletRuns["gauntlet-tower"]["roomIdx"]);
+			Assert.Equal(gold, Me.Int("gold"));
+			Gauntlet.Instance.OnRoomComplete(() => second = true);
+			Map.Until(() => second, "gauntlet_win");
+			Assert.Equal(gold + 60, Me.Int("gold"));
+			Assert.Equal(Me.Int("gold"), Session.Instance.Player.Gold);
+			Assert.Contains(0, Me.GauntletFloorsDone);
+			Assert.Equal("NotStarted", (string)Me.GauntletRuns["gauntlet-tower"]["state"]);
+		}
+
+		// The guild screen as GuildController.ShowUI opens it (the map's guild tap only says "coming soon").
+		static void OpenGuilds()
+		{
+			GuildController.Instance.ShowUI();
+			Map.Until(() => Map.State(GuildUI.Instance) == "JoinGuild" || Map.State(GuildUI.Instance) == "Guild", "the guild screen");
+		}
+
+		// Founds a guild from the create screen: its name typed on the keyboard, then Create.
+		static string FoundGuild(string name)
+		{
+			OpenGuilds();
+			GuildUI.Instance.SM.SendEvent("CreateGuild");
+			GuildUI.Instance.EditGuildName();
+			TouchScreenKeyboard.lastOpened.text = name;
+			TouchScreenKeyboard.lastOpened.Submit();
+			Commands.Pace(2);
+			GuildUI.Instance.CreateGuild();
+			Map.Until(() => Map.State(GuildUI.Instance) == "Guild", "the new guild");
+			return GuildController.Instance.PlayerGuild.id;
+		}
+
+		// Searches the guild by name and taps Join on its row.
+		static void JoinFoundGuild(string name)
+		{
+			OpenGuilds();
+			GuildUI.Instance.SM.SendEvent("SearchGuild");
+			GuildUI.Instance.searchInput.text = name;
+			GuildUI.Instance.SM.SendEvent("SearchGuild");
+			Map.Until(() => GuildUI.Instance.guildList.GetComponentsInChildren<GuildButton>().Any(b => b.guildName.text == name), "the guild in the search results");
+			Click(GuildUI.Instance.guildList.GetComponentsInChildren<GuildButton>().First(b => b.guildName.text == name).joinButton);
+			Map.Until(() => GuildController.Instance.PlayerGuild != null, "joining");
+		}
+
+		[Fact]
+		public void GuildFoundedOnOneDeviceIsFoundAndJoinedFromAnother()
+		{
+			Veteran();
+			string founder = Me.Id;
+			int gold = Me.Int("gold");
+			string name = "Lions" + founder.Substring(0, 6);
+			string guild = FoundGuild(name);
+			Assert.Equal(guild, (string)Me.Profile["guildId"]);
+			Assert.Equal(gold - GuildController.Instance.createGuildCost, Me.Int("gold"));
+
+			Veteran();
+			JoinFoundGuild(name);
+			Assert.Equal(guild, (string)Me.Profile["guildId"]);
+			Assert.Equal(new[] { founder, Me.Id }, GuildController.Instance.PlayerGuild.members.Select(m => m.playerId).OrderBy(id => id != founder));
+			Assert.Equal(EGuildPosition.Leader, GuildController.Instance.PlayerGuild.GetMember(founder).position);
+		}
+
+		[Fact]
+		public void GuildChatMessagesReachTheOtherMemberBothWays()
+		{
+			Veteran();
+			PlayerState founder = Me;
+			string name = "Owls" + founder.Id.Substring(0, 6);
+			string guild = FoundGuild(name);
+			Veteran();
+			JoinFoundGuild(name);
+
+			// The founder is away from this device: their chat client is a plain WebSocket on the server's /chat.
+			using ClientWebSocket other = new ClientWebSocket();
+			other.ConnectAsync(new Uri(Boot.Server.Address.Replace("http", "ws") + "/chat?channel=" + guild + "&player_id=" + founder.Id + "&session_key=" + founder.SessionKey), CancellationToken.None).Wait(5000);
+			Assert.Equal(WebSocketState.Open, other.State);
+			Task<string> heard = Receive(other, "Hello owls");
+
+			GuildUI.Instance.guildInfo.SaySomething();
+			TouchScreenKeyboard.lastOpened.text = "Hello owls";
+			TouchScreenKeyboard.lastOpened.Submit();
+			Map.Until(() => heard.IsCompleted, "the founder's socket to hear the message");
+			JObject message = JObject.Parse(heard.Result);
+			Assert.Equal(Me.Id, (string)message["playerId"]);
+			Assert.Equal(guild, (string)message["guildId"]);
+			Map.Until(() => Store.GuildMessages(guild).Any(m => (string)m["message"] == "Hello owls"), "the message kept by the server");
+
+			string reply = new JObject { ["message"] = "Hoot", ["data"] = "", ["playerId"] = founder.Id, ["playerName"] = founder.Profile["name"] }.ToString();
+			other.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(reply)), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
+			Map.Until(() => GuildController.Instance.MessageChatItems.Any(i => i.Message.message == "Hoot" && i.Message.playerId == founder.Id), "the reply in this member's chat");
+		}
+
+		[Fact]
+		public void GuildLeaderInvitesPromotesAndKicks()
+		{
+			Veteran();
+			string guild = FoundGuild("Bears" + Me.Id.Substring(0, 6));
+			PlayerState invitee = Rival("Invitee" + Me.Id.Substring(0, 6), 0);
+			invitee.Profile["fameLevel"] = 12;
+
+			// The create screen goes on to the invite screen: search the player by name and invite them.
+			GuildInfoUI info = GuildUI.Instance.guildInfo;
+			Assert.Equal("InvitePlayers", Map.State(info));
+			info.searchInput.text = (string)invitee.Profile["name"];
+			info.DoSearch();
+			Map.Until(() => info.searchResultsList.GetComponentsInChildren<GuildInviteButton>().Any(b => b.Player.playerId == invitee.Id), "the player in the search results");
+			Click(info.searchResultsList.GetComponentsInChildren<GuildInviteButton>().First(b => b.Player.playerId == invitee.Id).inviteButton);
+			Map.Until(() => Store.Guild(guild)["invited"].Any(x => (string)x == invitee.Id), "guild_invite");
+
+			// Another member joined meanwhile; the leader manages them from the guild's Manage screen.
+			PlayerState member = Rival("Member" + Me.Id.Substring(0, 6), 0);
+			((JArray)Store.Guild(guild)["members"]).Add(new JObject { ["playerId"] = member.Id, ["position"] = "Member", ["giftPoints"] = 0 });
+			member.Profile["guildId"] = guild;
+			GuildUI.Instance.SM.SendEvent("Quit");
+			OpenGuilds();
+			Map.Until(() => Map.State(info) == "GuildHub", "the guild's hub");
+			info.SM.SendEvent("Manage");
+			Assert.Equal("Manage", Map.State(info));
+			info.EditMember(GuildController.Instance.PlayerGuild.GetMember(member.Id));
+			info.memberInfo.PromoteMember();
+			Map.Until(() => (string)Store.Guild(guild)["members"].Last["position"] == "Elder", "guild_change_member_position");
+			Map.Until(() => GuildController.Instance.PlayerGuild.GetMember(member.Id).position == EGuildPosition.Elder, "the promotion on this device");
+
+			info.memberInfo.KickMember();
+			Map.Until(() => member.Profile["guildId"].Type == JTokenType.Null, "guild_kick");
+			Assert.Single(Store.Guild(guild)["members"]);
+			Map.Until(() => GuildController.Instance.PlayerGuild.GetMember(member.Id) == null, "the kick on this device");
+		}
+
+		[Fact]
+		public void GuildBoostersAreRequestedDonatedAndCollectedAndFillTheGiftBox()
+		{
+			Veteran(p => p.Profile["feederCards"] = new JObject { ["feeder-boost"] = 2 });
+			string guild = FoundGuild("Wolves" + Me.Id.Substring(0, 6));
+			GuildController.Instance.RequestBoosters(Card.ECardElement.Fire);
+			Map.Until(() => GuildController.Instance.PlayerGuild.boosterCardRequests[0].id != null, "guild_request_booster_card");
+			JObject mine = (JObject)Store.Guild(guild)["boosterCardRequests"].Single();
+			Assert.Equal(GuildController.Instance.PlayerGuild.boosterCardRequests[0].id, (string)mine["id"]);
+			Assert.Equal("Fire", (string)mine["element"]);
+
+			// A guild mate (9 gift points short of one) asked for boosters too and gave one to this player's request.
+			PlayerState mate = Rival("Mate" + Me.Id.Substring(0, 6), 0);
+			((JArray)Store.Guild(guild)["members"]).Add(new JObject { ["playerId"] = mate.Id, ["position"] = "Member", ["giftPoints"] = 0 });
+			mate.Profile["guildId"] = guild;
+			((JArray)Store.Guild(guild)["boosterCardRequests"]).Add(new JObject { ["id"] = "req-" + mate.Id, ["playerId"] = mate.Id, ["element"] = "Neutral", ["chatTimeStamp"] = 0, ["donations"] = new JArray() });
+			((JArray)mine["donations"]).Add(new JObject { ["playerId"] = mate.Id, ["boosterId"] = "feeder-boost", ["collected"] = false });
+			Store.Guild(guild)["members"][0]["giftPoints"] = 9;
+			GuildUI.Instance.SM.SendEvent("Quit");
+			OpenGuilds();
+
+			GuildController.Instance.DonateBooster(GuildController.Instance.PlayerGuild.boosterCardRequests.First(r => r.playerId == mate.Id), Session.Instance.Player.FeederCards.First());
+			Map.Until(() => Store.Guild(guild)["boosterCardRequests"].Last["donations"].Any(), "guild_donate_booster_card");
+			Assert.Equal(1, (int)Me.Profile["feederCards"]["feeder-boost"]);
+			Assert.Equal(10, (int)Store.Guild(guild)["members"][0]["giftPoints"]);
+
+			int gold = Me.Int("gold");
+			GuildController.Instance.CollectBonusGift();
+			Map.Until(() => Me.Int("gold") == gold + 200, "guild_collect_bonus_gift");
+			Assert.Equal(Me.Int("gold"), Session.Instance.Player.Gold);
+
+			GuildUI.Instance.guildInfo.AwardBoosterDonations();
+			Map.Until(() => (int)Me.Profile["feederCards"]["feeder-boost"] == 2, "guild_collect_booster_card_donation");
+		}
+
+		// The first text message on the socket that holds the given text.
+		static async Task<string> Receive(ClientWebSocket socket, string text)
+		{
+			byte[] buffer = new byte[16384];
+			while (true)
+			{
+				WebSocketReceiveResult result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+				string message = Encoding.UTF8.GetString(buffer, 0, result.Count);
+				if (message.Contains(text))
+					return message;
+			}
 		}
 	}
 }

@@ -7,13 +7,14 @@ using Newtonsoft.Json.Linq;
 using Onboarding;
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests
 {
 	// Quests, daily quests, the daily login calendar, onboarding, progress pop-ups, cutscenes and conversations.
-	// The welcome step (it unlocks the calendar intro, the gold house quest, daily quests and the calendar) is
-	// test-only content: these tests put it into the onboarding before the game starts.
+	// The welcome step (it unlocks the gold house quest, daily quests and the calendar) and the calendar intro are
+	// test-only content: these tests put them into the onboarding before the game starts.
 	public class QuestsAndOnboardingTests
 	{
 		static PlayerState ServerPlayer => Host.Boot.Server.Store.Get(Session.Instance.PlayerId);
@@ -65,13 +66,114 @@ namespace Game.Tests
 			Start();
 			Map.Until(() => ServerPlayer.Map("activeQuests")["q-gold-house"] != null, "the quest on the server");
 			Quest quest = QuestManager.Instance.ActiveQuests.Single();
-			int gems = ServerPlayer.Int("gems"), gold = ServerPlayer.Int("gold");
 
 			SingletonConfig<GoldConversion>.Instance.SingleConvert();
 			Map.Until(() => (int?)ServerPlayer.Profile["activeQuests"]["q-gold-house"]?["objectives"]?["q-gold-house-convert"]?["progress"] == 1, "the progress on the server");
 			Assert.True(quest.Complete);
+			Map.Until(() => Map.State(QuestUI.Instance) == "QuestList", "the quest screen opening by itself");
+			int gems = ServerPlayer.Int("gems"), gold = ServerPlayer.Int("gold");
+
+			Commands.Execute("click QuestUI/questList/questButtonPrefab(Clone)/button");
+			Map.Until(() => Map.State(QuestUI.Instance) == "ShowRewards", "the rewards");
+			Assert.Equal(new[] { "q-gold-house" }, ServerPlayer.List("completedQuests").Select(x => (string)x));
+			Assert.Empty(ServerPlayer.Map("activeQuests"));
+			Assert.Equal(gems + 25, ServerPlayer.Int("gems"));
+			Assert.Equal(gold + 200, ServerPlayer.Int("gold"));
+			Assert.Equal(ServerPlayer.Int("gems"), Session.Instance.Player.Gems);
+			Assert.Equal(ServerPlayer.Int("gold"), Session.Instance.Player.Gold);
+			Assert.Null(QuestManager.Instance.CurrentChapter);
+		}
+
+		[Fact]
+		public void CollectingAQuestThatRaisesTheFameLevelShowsTheLevelUpPopUp()
+		{
+			Start();
+			Map.Until(() => QuestManager.Instance.ActiveQuests.Count == 1, "the quest");
+			SingletonConfig<GoldConversion>.Instance.SingleConvert();
 			Map.Until(() => Map.State(QuestUI.Instance) == "QuestList", "the quest screen");
-			System.Console.WriteLine(Commands.Execute("objects QuestUI/questList"));
+			Commands.Execute("click QuestUI/questList/questButtonPrefab(Clone)/button");
+			Map.Until(() => Map.State(ProgressEvents.Instance.CurrentEventUI?.transform) == "Active", "the level-up pop-up");
+			Assert.Equal(1, Session.Instance.Player.FameLevel);
+			Assert.StartsWith("Fame level 2!", ProgressEvents.Instance.CurrentEventUI.GetComponent<ProgressEventUI>().mainLabel.text);
+
+			// The back key (or a tap) dismisses it.
+			ProgressEvents.Instance.CurrentEventUI.GetComponent<StateMachine>().SendEvent("Deactivate");
+			Map.Until(() => !ProgressEvents.Instance.IsShowing(), "the pop-up to close");
+		}
+
+		[Fact]
+		public void TheDaySetOfDailyQuestsOpensByItselfAndCollectingOneGivesItsSubcategoryRewards()
+		{
+			Start();
+			Map.Until(() => HasCompletedStep("ob-welcome"), "the welcome step on the server");
+			Start(restart: true);
+			Assert.NotNull(ServerPlayer.Map("activeQuests")["dq-gold-house"]);
+			Assert.Equal(new[] { "dq-gold-house" }, DailyQuests.Instance.todayEasyQuests);
+			Assert.Equal("Active", Map.State(DailyQuestsUI.Instance));
+
+			SingletonConfig<GoldConversion>.Instance.SingleConvert();
+			Map.Until(() => (int?)ServerPlayer.Profile["activeQuests"]["dq-gold-house"]?["objectives"]?["dq-gold-house-convert"]?["progress"] == 1, "the progress on the server");
+			int gems = ServerPlayer.Int("gems");
+			Commands.Execute("click DailyQuestsUI/questsList/questButtonPrefab(Clone)/collectButton");
+			Map.Until(() => Map.State(DailyQuestsUI.Instance) == "ShowRewards", "the rewards");
+			Assert.Contains("dq-gold-house", ServerPlayer.List("completedQuests").Select(x => (string)x));
+			Assert.Equal(gems + 15, ServerPlayer.Int("gems"));
+			Assert.Equal(ServerPlayer.Int("gems"), Session.Instance.Player.Gems);
+			Assert.Equal(1, DailyQuests.Instance.GetNumCompletedQuests());
+			Assert.Equal(0, QuestManager.Instance.CurrentChapterNumber);
+		}
+
+		[Fact]
+		public void OnTheLastDayOfTheMonthTheCalendarOpensByItselfAndGivesTheMonthsWildcardReward()
+		{
+			Start();
+			Map.Until(() => HasCompletedStep("ob-welcome"), "the welcome step on the server");
+			JObject login = (JObject)ServerPlayer.Profile["dailyLogin"];
+			login["claimedDailyRewards"] = new JArray(Enumerable.Repeat("rc-login-gold", 27));
+			login["loginPreviousReward"] = DateTimeOffset.UtcNow.AddDays(-1).ToUnixTimeSeconds();
+			int gems = ServerPlayer.Int("gems");
+
+			Start(restart: true);
+			Assert.Equal("Active", Map.State(DailyLoginUI.Instance));
+			Assert.True(DailyLogin.Instance.IsLastDay());
+			Commands.Execute("click DailyLoginUI/claimButton");
+			Map.Until(() => Map.State(DailyLoginUI.Instance) == "RewardPopUp", "the reward pop-up");
+			Assert.Equal(new[] { 0 }, ((JArray)ServerPlayer.Profile["dailyLogin"]["claimedWildcards"]).Select(x => (int)x));
+			Assert.Equal(gems + 50, ServerPlayer.Int("gems"));
+			Assert.Equal(gems + 50, Session.Instance.Player.Gems);
+		}
+
+		[Fact]
+		public void ACutsceneBlendsItsTracksOntoItsBindingsAndHandsOverToTheMentorsConversationUntilItCompletes()
+		{
+			Map.Boot();
+			bool completed = false;
+			// As an onboarding step plays one of its cutscenes (OnboardingStep.PlayCutscene).
+			GameObject cutscene = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("cutscenes/cs-road"));
+			cutscene.GetComponent<CutsceneInterface>().OnCompleteAction = () => completed = true;
+			Image fader = cutscene.transform.Find("Fader").GetComponent<Image>();
+			Text caption = cutscene.transform.Find("Caption").GetComponent<Text>();
+			Light lamp = cutscene.transform.Find("Lamp").GetComponent<Light>();
+			Color unfaded = fader.color;
+
+			Commands.Pace(15);
+			Assert.Equal(Color.black, fader.color);
+			Assert.Equal("The road begins", caption.text);
+			Assert.Equal(3f, lamp.intensity);
+			ConversationUI conversation = cutscene.GetComponentInChildren<ConversationUI>();
+			ConversationUI.Actor mentor = conversation.ActorUI[0];
+			Map.Until(() => mentor.MessageBody.text == "Keep to the road, traveller." && mentor.Bubble.GetState() == UIShowHide.EState.Showing, "the mentor's first line");
+			Map.Until(() => fader.color == unfaded, "the fade to end");
+
+			Commands.Pace(5);
+			conversation.ShowNextItem();
+			Map.Until(() => mentor.MessageBody.text == "The gold house lies past the bridge." && mentor.Bubble.GetState() == UIShowHide.EState.Showing, "the mentor's last line");
+			Assert.Equal("Later that day", caption.text);
+			Commands.Pace(30);
+			Assert.False(completed);
+			conversation.ShowNextItem();
+			Map.Until(() => completed, "the cutscene to complete");
+			Map.Until(() => cutscene == null, "the cutscene to go");
 		}
 	}
 }

@@ -14,7 +14,6 @@ namespace Game.Tests
 {
 	public class SessionAndSettingsTests
 	{
-		static SessionAndSettingsTests() { System.IO.File.WriteAllText("/tmp/j6-log.txt", ""); Engine.OnLog += l => System.IO.File.AppendAllText("/tmp/j6-log.txt", l + "\n"); }
 		static PlayerState Me => Boot.Server.Store.Get(Session.Instance.PlayerId);
 		static string SessionState => Map.State(Session.Instance);
 
@@ -339,6 +338,7 @@ namespace Game.Tests
 		[Fact]
 		public void ServerPatchesReachTheConfigResourcesTheyNameAndExperimentsReachAnalytics()
 		{
+			Boot.StartServer();
 			Newtonsoft.Json.Linq.JObject rules = Boot.Server.Rules;
 			Newtonsoft.Json.Linq.JToken patches = rules["configPatches"], abtesting = rules["abtesting"];
 			try
@@ -427,7 +427,7 @@ namespace Game.Tests
 			Map.Boot();
 			const System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
 			System.Collections.IDictionary stored = (System.Collections.IDictionary)typeof(NotificationManager).GetField("localNotificationConfigurations", hidden).GetValue(NotificationManager.Instance);
-			Assert.Equal(0, stored.Count);
+			Assert.Empty(stored);
 			// Today's reward is taken (as the server keeps it after a claim); the next login sees it waiting.
 			Newtonsoft.Json.Linq.JObject daily = Me.Map("dailyLogin");
 			((Newtonsoft.Json.Linq.JArray)daily["claimedDailyRewards"]).Add("taken");
@@ -436,7 +436,32 @@ namespace Game.Tests
 			Engine.Pause(false);
 			Map.Until(() => stored.Contains(DailyLogin.Instance.notificationOwner), "the reminder");
 			Engine.Pause(true);
-			Assert.Equal(0, stored.Count);
+			Assert.Empty(stored);
+		}
+
+		[Fact]
+		public void TheInventoryListsWhatThePlayerHoldsByFilter()
+		{
+			Map.Boot();
+			Me.Profile["craftingMaterials"] = Newtonsoft.Json.Linq.JObject.Parse("{ 'mat-rune-common': 3 }");
+			Me.Profile["feederCards"] = Newtonsoft.Json.Linq.JObject.Parse("{ 'feeder-boost': 2 }");
+			Me.Profile["wildcards"] = Newtonsoft.Json.Linq.JObject.Parse("{ 'wc-common': 1 }");
+			Engine.Reset();
+			Boot.Start();
+			Map.Until(Map.Loaded, "the map after the restart");
+			// The mail box stays out of reach: its side button is kept disabled.
+			Assert.Equal(1f, FrontEnd.Instance.mailBoxSideButton.GetComponent<UIDesaturate>().CurrentDesaturation);
+
+			InventoryUI inventory = InventoryUI.Instance;
+			Func<string[]> rows = () => inventory.itemList.GetComponentsInChildren<InventoryItemUI>().Select(r => r.quantity.text).ToArray();
+			inventory.GetComponent<StateMachine>().SendEvent("Activate");
+			Map.Until(() => rows().Length == 3, "three rows");
+			Assert.Equal(new[] { "x2", "x3", "x1" }, rows());
+			Click(inventory.filterList.GetComponentsInChildren<InventoryFilterButtonUI>().First(b => b.filter == InventoryUI.EFilter.Materials).button);
+			Map.Until(() => rows().Length == 1, "the materials only");
+			Assert.Equal("x3", rows()[0]);
+			Click(inventory.backButton);
+			Assert.Equal("Inactive", Map.State(inventory));
 		}
 	}
 }

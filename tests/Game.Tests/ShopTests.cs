@@ -1,8 +1,12 @@
 using System.Linq;
-using PlayerState = GameServer.PlayerState;
+using System;
 using Host;
 using UnityEngine;
+using UnityEngine.Purchasing;
 using Xunit;
+using PlayerState = GameServer.PlayerState;
+using SubscriptionState = GameServer.SubscriptionState;
+using Object = UnityEngine.Object;
 
 namespace Game.Tests
 {
@@ -15,6 +19,7 @@ namespace Game.Tests
 		{
 			Shop.Instance.OpenShop(filter, "test");
 			Map.Until(() => Map.State(Shop.Instance) == "ShopOpen" && ShopUI.Instance.itemsList.gameObject.activeSelf && ShopUI.Instance.itemsList.transform.childCount == items, "the shop listing " + items + " items");
+			Commands.Pace(2);
 		}
 
 		static void Click(string path) => Assert.StartsWith("clicked", Commands.Execute("click " + path));
@@ -53,6 +58,152 @@ namespace Game.Tests
 			Commands.Pace(30);
 			Assert.Equal(cards + 3, Server.List("cards").Count);
 			Assert.Equal(cards + 3, Player.Collection.Count);
+		}
+	
+		[Fact]
+		public void RealMoneyPurchaseFailsUnpaidAndAReportedReceiptGrantsNothingWithoutTheServer()
+		{
+			Map.Boot();
+			int gems = Player.Gems;
+			OpenShop(ShopUI.ShopContentFilter.Gems, 1);
+
+			Click("GemPackButton(Clone)/buy");
+			Commands.Pace(30);
+			Assert.Equal(gems, Player.Gems);
+
+			// Only a test may report a paid purchase; the server finds no valid receipt and nothing is given.
+			UnityPurchasing.TestOnly_ReportPurchase("gems.100", "{\"Payload\":\"receipt\"}");
+			Map.Until(() => Message() == "SHOP_INVALID_RECEIPT".Localise(), "the invalid receipt message");
+			Assert.Equal(gems, Player.Gems);
+			Assert.Equal(gems, Server.Int("gems"));
+			Assert.Empty(UnityPurchasing.TestOnly_PendingTransactions);
+		}
+
+		[Fact]
+		public void ASubscriptionTheServerHoldsIsCollectedOncePerPeriod()
+		{
+			Map.Boot();
+			int gems = Player.Gems;
+			// The server's record of a subscription bought earlier (no billing service sells one here).
+			Server.Shop.Subscriptions.Add(new SubscriptionState { Id = "sub-gems", Until = DateTimeOffset.UtcNow.AddDays(30), NextCollection = DateTimeOffset.UtcNow });
+			Relogin();
+
+			Map.Until(() => Commands.Find("SubscriptionCollectionUI(Clone)/collect") != null, "the collection popup");
+			Click("SubscriptionCollectionUI(Clone)/collect");
+			Map.Until(() => Player.Gems == gems + 20, "the collected gems");
+			Assert.Equal(gems + 20, Server.Int("gems"));
+			Click("RewardsReceivedUI(Clone)/tapToContinue");
+
+			Relogin();
+			Shop.ServerSubscription sub = Assert.Single(Shop.Instance.ServerSubscriptions);
+			Assert.False(sub.collect);
+			Assert.InRange(sub.secondsToNextCollection, 86000, 86400);
+			Commands.Pace(30);
+			Assert.Null(Commands.Find("SubscriptionCollectionUI(Clone)/collect"));
+			Assert.Equal(gems + 20, Server.Int("gems"));
+		}
+
+		static void Relogin()
+		{
+			UnityEngine.StandIn.Engine.Reset();
+			Boot.Start();
+			Map.Until(Map.Loaded, "the map after logging in again");
+		}
+
+		[Fact]
+		public void VipTimeBoughtWithGemsIsKeptByTheServerAndSkipsTheVideoForTheFreePackTimer()
+		{
+			Map.Boot();
+			int gems = Player.Gems;
+			Server.Shop.NextFree["si-pack-free"] = DateTimeOffset.UtcNow.AddHours(4);
+			OpenShop(ShopUI.ShopContentFilter.VIP, 2);
+
+			Click("VIPTimeUI(Clone)/button");
+			Click("ActivateVIPUI(Clone)/buyButtons0");
+			VIP vip = Shop.Instance.GetComponent<VIP>();
+			Map.Until(() => vip.SecondsLeft > 0, "the VIP time from the server");
+			Assert.InRange(vip.SecondsLeft, 86300, 86400);
+			Assert.Equal(gems - 50, Player.Gems);
+			Assert.Equal(gems - 50, Server.Int("gems"));
+
+			// With VIP time the rewarded video is skipped: the server takes an hour off the free pack.
+			Shop.Instance.GetComponent<Advertising>().ShowRewardedVideo("free-pack-video");
+			Map.Until(() => Shop.Instance.GetSecondsToNextFree("si-pack-free") is int s && s > 0 && s <= 3 * 3600, "the shorter free pack timer");
+		}
+
+		[Fact]
+		public void StaminaOfferBuysKeysForGems()
+		{
+			Map.Boot();
+			int gems = Player.Gems;
+			Server.Profile["stamina"] = 0;
+			Globals.Instance.OpenStaminaOffer(true);
+			Map.Until(() => Commands.Find("EnergyOfferUI(Clone)/buyButton") != null, "the stamina offer");
+			Assert.Equal(0, Player.Stamina);
+
+			Click("EnergyOfferUI(Clone)/buyButton");
+			Map.Until(() => Player.Stamina == 10, "the bought stamina");
+			Assert.Equal(gems - 20, Player.Gems);
+			Assert.Equal(gems - 20, Server.Int("gems"));
+			Assert.Equal(10, Server.Int("stamina"));
+			Assert.Null(Commands.Find("EnergyOfferUI(Clone)/buyButton"));
+		}
+
+		[Fact]
+		public void SurfacedSpecialOfferSellsOnceAtItsDiscountedPrice()
+		{
+			Map.Boot();
+			int gems = Player.Gems, gold = Player.Gold;
+			Map.Until(() => Object.FindObjectOfType<SpecialOfferContent>() != null, "the surfaced special offer");
+			Assert.True(Server.Shop.Surfaced.ContainsKey("si-offer-gold"));
+
+			Click("SpecialOfferContent(Clone)/buy");
+			Map.Until(() => Player.Gold == gold + 1000, "the offer's gold");
+			Assert.Equal(gems - 40, Player.Gems);
+			Assert.Equal(gems - 40, Server.Int("gems"));
+			Assert.Equal(gold + 1000, Server.Int("gold"));
+			Click("RewardsReceivedUI(Clone)/tapToContinue");
+
+			OpenShop(ShopUI.ShopContentFilter.SpecialOffers, 1);
+			Assert.Equal(0, Shop.Instance.GetStoreItemAmountLeft("si-offer-gold"));
+			Click("SpecialOfferButton(Clone)/button");
+			Click("SpecialOfferContent(Clone)/buy");
+			Map.Until(() => Message() == "SHOP_SOLD_OUT".Localise(), "the sold-out message");
+			Assert.Equal(gems - 40, Server.Int("gems"));
+		}
+
+		[Fact]
+		public void RewardedVideoIsNeverAvailableAndTheAdPathGrantsNothing()
+		{
+			Map.Boot();
+			DateTimeOffset next = DateTimeOffset.UtcNow.AddHours(4);
+			Server.Shop.NextFree["si-pack-free"] = next;
+			OpenShop(ShopUI.ShopContentFilter.Cards, 2);
+			Advertising ads = Shop.Instance.GetComponent<Advertising>();
+
+			Assert.False(ads.IsPlacementAvailable("free-pack-video"));
+			Assert.Null(Commands.Find("FreeCardPackButton(Clone)/reduceButton"));
+			ads.ShowRewardedVideo("free-pack-video");
+			Commands.Pace(60);
+			Assert.Equal(next, Server.Shop.NextFree["si-pack-free"]);
+			Assert.Empty(Server.Shop.Videos["free-pack-video"]);
+		}
+
+		[Fact]
+		public void GoldConversionTurnsGemsIntoTheGoldTheServerRolled()
+		{
+			Map.Boot();
+			int gems = Player.Gems, gold = Player.Gold;
+			GoldConversion.Instance.Open();
+			Map.Until(() => GoldConversion.Instance.IsOpen(), "the gold conversion screen");
+			GoldConversionUI ui = Object.FindObjectOfType<GoldConversionUI>();
+
+			Click("GoldConversionUI(Clone)/convertBtn");
+			Map.Until(() => Map.State(ui) == "Result", "the conversion result", 900);
+			Assert.Equal(gems - 10, Player.Gems);
+			Assert.Equal(gems - 10, Server.Int("gems"));
+			Assert.True(Server.Int("gold") >= gold + 1000);
+			Assert.Equal(Server.Int("gold"), Player.Gold);
 		}
 	}
 }

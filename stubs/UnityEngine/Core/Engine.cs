@@ -13,6 +13,8 @@ namespace UnityEngine.StandIn
 		{
 			static string dataPath, contentPath;
 			public static float FrameStep { get; set; } = 1f / 30f;
+			// The project's script execution order: type name -> order (lower starts first, default 0).
+			public static Dictionary<string, int> ExecutionOrder { get; } = new Dictionary<string, int>();
 			public static string DataPath
 			{
 				get => dataPath ??= Environment.GetEnvironmentVariable("GAME_DATA_DIR") is string s && s.Length > 0 ? s : Path.Combine(Directory.GetCurrentDirectory(), "data");

@@ -1,6 +1,7 @@
 // Stand-in for the Unity player loop (engine not available here): lifecycle calls, destroy queue, scenes and lookups.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine.StandIn
@@ -279,7 +280,7 @@ namespace UnityEngine.StandIn
 				if (ready.Count == 0)
 					return;
 				pendingStart.RemoveAll(m => m.destroyed || m.onEnabledCalled);
-				foreach (var mb in ready)
+				foreach (var mb in ready.OrderBy(m => Engine.Settings.ExecutionOrder.TryGetValue(m.GetType().Name, out int order) ? order : 0).ToList())
 					if (!mb.destroyed && mb.onEnabledCalled && !mb.started)
 					{
 						mb.started = true;

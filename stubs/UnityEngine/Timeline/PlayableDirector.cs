@@ -1,6 +1,8 @@
 // Stand-in for UnityEngine.Playables.PlayableDirector (engine not available here): Play builds the asset's graph
 // and each Update advances time, weights timeline clips 1 inside their span and 0 outside, and processes every
-// active behaviour with its track's binding; at the end of a timeline it stops.
+// active behaviour with its track's binding; at the end of a timeline it stops. Bindings saved with the object
+// (sceneBindings) name a GameObject; the track gets its component of the track's binding type.
+using System;
 using System.Collections.Generic;
 using UnityEngine.Timeline;
 
@@ -10,6 +12,15 @@ namespace UnityEngine.Playables
     {
         [SerializeField]
         private PlayableAsset asset;
+        [Serializable]
+        public class SceneBinding
+        {
+            public Object track;
+            public Object value;
+        }
+
+        [SerializeField]
+        private List<SceneBinding> sceneBindings = new List<SceneBinding>();
         private readonly Dictionary<Object, Object> bindings = new Dictionary<Object, Object>();
         private readonly Dictionary<string, Object> references = new Dictionary<string, Object>();
         private PlayableGraph graph;
@@ -92,7 +103,17 @@ namespace UnityEngine.Playables
 
         public Object GetGenericBinding(Object key)
         {
-            return key != null && bindings.TryGetValue(key, out Object value) ? value : null;
+            if (key == null)
+            {
+                return null;
+            }
+            if (bindings.TryGetValue(key, out Object value))
+            {
+                return value;
+            }
+            SceneBinding saved = sceneBindings.Find(b => b.track == key);
+            TrackBindingTypeAttribute type = (TrackBindingTypeAttribute)Attribute.GetCustomAttribute(key.GetType(), typeof(TrackBindingTypeAttribute));
+            return saved?.value is GameObject go && type != null && typeof(Component).IsAssignableFrom(type.type) ? go.GetComponent(type.type) : saved?.value;
         }
 
         public void SetReferenceValue(string id, Object value)

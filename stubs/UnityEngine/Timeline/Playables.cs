@@ -40,6 +40,7 @@ namespace UnityEngine.Playables
         public readonly List<float> Weights = new List<float>();
         public object Tag;
         public bool Playing;
+        public PlayableGraph Graph;
     }
 
     public struct Playable
@@ -63,7 +64,7 @@ namespace UnityEngine.Playables
 
         internal static PlayableNode NewNode(PlayableGraph graph, PlayableBehaviour behaviour, int inputCount)
         {
-            PlayableNode node = new PlayableNode { Behaviour = behaviour };
+            PlayableNode node = new PlayableNode { Behaviour = behaviour, Graph = graph };
             for (int i = 0; i < inputCount; i++)
             {
                 node.Inputs.Add(null);
@@ -118,6 +119,11 @@ namespace UnityEngine.Playables
 
     public static class PlayableExtensions
     {
+        public static PlayableGraph GetGraph(this Playable playable)
+        {
+            return playable.Node?.Graph;
+        }
+
         public static int GetInputCount(this Playable playable)
         {
             return playable.Node != null ? playable.Node.Inputs.Count : 0;

@@ -80,6 +80,11 @@ namespace UnityEngine.Timeline
         }
     }
 
+    // Timeline's own track for clips of any playable asset; it binds to nothing.
+    public class PlayableTrack : TrackAsset
+    {
+    }
+
     public class TimelineAsset : PlayableAsset
     {
         [SerializeField]
