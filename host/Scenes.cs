@@ -63,23 +63,27 @@ namespace Host
 			bars.transform.SetParent(game.SpeedButton.transform, false);
 			Row<UnityEngine.UI.Image>(bars.transform, "Bar", 4);
 			game.IntroUI.gameObject.SetActive(false);
+			game.LimitBreakAnnounce.gameObject.SetActive(false);
+			game.coinTossSpeedBoostPrefab = Resources.Load<GameObject>("battle/coin-toss-boost");
 			game.BaseGameSpeed = 1f;
 			game.CombatantSpacing = 2f;
 			game.FloatyTextPrefabs = Enum.GetNames(typeof(Game.FloatyTextType)).Select(n => Blanks.Prefab("FloatyText" + n, true)).ToList();
-			game.tapToExit.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(game.ReportRoundResults);
+			Persistent.Add(game.tapToExit.AddComponent<UnityEngine.UI.Button>().onClick, game.ReportRoundResults);
+			Persistent.Add(game.AutoBattleButtonContainer.AddComponent<UnityEngine.UI.Button>().onClick, game.ToggleAIControl);
+			Persistent.Add(game.SpeedButton.AddComponent<UnityEngine.UI.Button>().onClick, game.ToggleGameSpeed);
 			game.tapToExit.SetActive(false);
 			DungeonCompletionUI completion = game.completionUI;
 			completion.TopStars = Row<UnityEngine.UI.Image>(completion.starsObject.transform, "TopStar", 3);
 			completion.ObjectiveStars = Row<UnityEngine.UI.Image>(completion.starsObject.transform, "ObjectiveStar", 3);
 			completion.ObjectiveText = Row<TMPro.TextMeshProUGUI>(completion.starsObject.transform, "ObjectiveText", 3);
-			RewardRow(completion.rewardCollection);
 			GameObject moreLoot = new GameObject("MoreLoot", typeof(RectTransform));
 			moreLoot.transform.SetParent(completion.transform, false);
 			completion.moreLootUntil.transform.SetParent(moreLoot.transform, false);
-			completion.BackToMapButton.onClick.AddListener(completion.ReturnToFrontEnd);
-			completion.MainMenuButton.onClick.AddListener(completion.GoToMainMenu);
-			completion.PlayAgainButton.onClick.AddListener(completion.PlayAgain);
+			Persistent.Add(completion.BackToMapButton.onClick, completion.ReturnToFrontEnd);
+			Persistent.Add(completion.MainMenuButton.onClick, completion.GoToMainMenu);
+			Persistent.Add(completion.PlayAgainButton.onClick, completion.PlayAgain);
 			BuildSettings();
+			GiveRewardRows();
 		}
 
 		// The map holds one location per campaign sequence of the DungeonManager.
@@ -120,6 +124,9 @@ namespace Host
 			fe.dungeons = fe.dungeonsUI.GetComponent<StateMachine>();
 			fe.dungeonsUI.dungeonInfoPrefab = Resources.Load<GameObject>("ui/CampaignDungeonInfo");
 			fe.dungeonsUI.objectiveStars = Row<UnityEngine.UI.Image>(fe.dungeonsUI.transform, "ObjectiveStar", 3);
+			Persistent.Add(fe.dungeonsUI.battleButton.onClick, fe.dungeonsUI.Battle);
+			Persistent.Add(fe.dungeonsUI.multiRaidButton.onClick, fe.dungeonsUI.OnTapMulti);
+			RewardRow(fe.dungeonsUI.rewardsReceivedPrefab.GetComponent<RaidRewardsReceivedUI>().ownRewardCollection);
 			// The hero screen's collection grid holds 2 rows of 4 cards.
 			DeckManagementUI deck = UnityEngine.Object.FindObjectOfType<HeroManagementUI>().deckManagement;
 			deck.numRows = 2;
@@ -130,6 +137,13 @@ namespace Host
 			TalentTreeUI tree = deck.GetComponentInParent<HeroManagementUI>().talentTree;
 			tree.bgImages = Enum.GetNames(typeof(Card.ECardElement)).Select(n => Resources.Load<Sprite>("art/talent-bg-" + n)).ToList();
 			tree.bgParticles = Enum.GetNames(typeof(Card.ECardElement)).Select(n => Blanks.Prefab("talent-fx-" + n)).ToList();
+			// Texts shown or hidden with a panel of their own: the trainer's talent points, the talent's extra infos.
+			foreach (Component text in new Component[] { tree.GetComponentInParent<HeroManagementUI>().trainArchetype.talentPoints, tree.upgradeUI.infoOtherAbility, tree.upgradeUI.infoCondition })
+			{
+				GameObject panel = new GameObject(text.name + "Panel", typeof(RectTransform));
+				panel.transform.SetParent(text.transform.parent, false);
+				text.transform.SetParent(panel.transform, false);
+			}
 			// The evolution screen's card sits in its details panel; the crafting pop-up starts closed.
 			EvolutionUI evolution = UnityEngine.Object.FindObjectOfType<EvolutionUI>();
 			evolution.cardDetails.transform.SetParent(evolution.detailsPanel.transform, false);
@@ -164,6 +178,11 @@ namespace Host
 			ui.crestBackgroundColours = new List<Color> { new Color(0.8f, 0.1f, 0.1f, 1f), new Color(0.1f, 0.2f, 0.8f, 1f) };
 			ui.crestIcons = new[] { "lion", "tower" }.Select(n => Newtonsoft.Json.JsonConvert.DeserializeObject<OnDemandSprite>("{\"name\":\"guild-crest-" + n + "\",\"assetBundleName\":\"art\",\"guid\":\"\"}")).ToList();
 			Blanks.Fill(ui.guildInfo.gameObject, 4);
+			// The duel screen is made from its prefab (with its state machine) when the panel's chat opens.
+			UnityEngine.Object.DestroyImmediate(ui.guildInfo.guildDuel.gameObject);
+			ui.guildInfo.guildDuel = null;
+			ui.guildInfo.guildDuelPrefab.GetComponent<GuildDuelUI>();
+			StateMachines.Attach(ui.guildInfo.guildDuelPrefab, "GuildDuelUI");
 			// The panel's machine starts first: the screen's first state hides the panel.
 			Wire(ui.guildInfo);
 			Wire(ui);
@@ -190,19 +209,14 @@ namespace Host
 			foreach (GameObject root in Engine.AllLiveObjects().Where(g => g.transform.parent == null).ToList())
 				foreach (RewardCollection panel in root.GetComponentsInChildren<RewardCollection>(true))
 					if (panel.RewardContainers == null || panel.RewardContainers.Count == 0)
-					{
-						GameObject row = new GameObject("rewardRow", typeof(RectTransform));
-						row.transform.SetParent(panel.transform, false);
-						panel.RewardContainers = new RewardCollection.RewardContainerDictionary();
-						panel.RewardContainers[100] = new RewardCollection.RewardContainer { Type = RewardCollection.RewardContainer.EType.Layout, Container = row, Layout = row.AddComponent<UnityEngine.UI.HorizontalLayoutGroup>() };
-					}
+						RewardRow(panel);
 		}
 
 		// The settings screen: each button or toggle the screen shows or hides sits in a row of its own.
 		static Settings BuildSettings()
 		{
 			Settings settings = Create("Settings").GetComponent<Settings>();
-			settings.quitDungeon.onClick.AddListener(settings.QuitDungeon);
+			Persistent.Add(settings.quitDungeon.onClick, settings.QuitDungeon);
 			foreach (Component c in new Component[] { settings.quitDungeon, settings.resume, settings.languagesButton, settings.clearCacheButton, settings.downloadAllButton, settings.soakTestToggle, settings.useCollectionCardsToggle })
 			{
 				GameObject row = new GameObject(c.name + "Row");

@@ -27,13 +27,15 @@ public class CardScore
 		Score = 0.0f;
 		BestScore = 0.0f;
 		EffectScore.CombatantScores.Clear();
-		if (!Card || Card.IsDisabled() || Card.CurrentState != Card.ECardState.Inactive)
+		// A limit break is playable only once its charge is full, and then outranks the rest of the hand.
+		Charge charge = Card ? Card.GetComponent<Charge>() : null;
+		if (!Card || Card.IsDisabled() || Card.CurrentState != Card.ECardState.Inactive || Card.LimitBreak && (!charge || charge.Value < 1.0f))
 		{
 			return;
 		}
 		foreach (CardEffectBase effect in Card.GetEffectsToCast<CardEffectBase>())
 		{
-			Score += effect.GetAIScore();
+			Score += effect.GetAIScore() * (Card.LimitBreak ? 2.0f : 1.0f);
 		}
 		Targeting targeting = Card.GetPrimaryEffect();
 		if (!targeting || !Card.Owner)

@@ -51,6 +51,11 @@ public abstract class EffectTarget : ConfigResource
 				}
 			}
 		}
+		// Effects on the parent (a card's owner, a combatant's faction) act on this target too.
+		if (ParentEffectTarget)
+		{
+			result.AddRange(ParentEffectTarget.GetActiveEffectsOfType<T>(exclude_permanent));
+		}
 		return result;
 	}
 }

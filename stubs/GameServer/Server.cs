@@ -377,10 +377,6 @@ namespace GameServer
 					return Ok(new JObject());
 				case "v1/packet/execute":
 					return Ok(Execute(p, json, ref note));
-				case "v1/guild/get":
-					return Ok(new JObject { ["playerGuild"] = null, ["invitations"] = new JArray(), ["guildsToJoin"] = new JArray(), ["joinRequests"] = new JArray() });
-				case "v1/guild/getmessagesguild":
-					return Ok(new JArray(Store.GuildMessages((string)p.Profile["guildId"])));
 				case "v1/guildwars/get":
 				case "v1/guildwars/geteventdata":
 					return Ok(new JObject { ["battleKeys"] = p.Int("battleKeys"), ["battleKeysPurchasedCurrentWar"] = p.Int("battleKeysPurchasedDuringCurrentWar") });
@@ -393,11 +389,6 @@ namespace GameServer
 				case "v1/guildwars/getwinners":
 					return Ok(new JObject { ["eventWinners"] = new JArray(), ["rank"] = 0, ["rankWithinGuild"] = 0, ["ranks"] = new JArray() });
 			}
-			// No guilds are kept: guild lists are empty and other guild reads are empty objects.
-			if (path.StartsWith("v1/guild/get"))
-				return Ok(new JArray());
-			if (path.StartsWith("v1/guild/"))
-				return Ok(new JObject());
 			return (404, new JObject { ["error"] = "no such endpoint: " + path });
 		}
 

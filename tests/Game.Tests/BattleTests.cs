@@ -38,11 +38,11 @@ namespace Game.Tests
 			OpenMeadow();
 			// The player set the auto-played fights to the fastest speed before.
 			PlayerPrefs.SetInt("CampaignAutoPlaySpeed", 3);
-			Screen.Battle();
+			Assert.StartsWith("clicked", Commands.Execute("click CampaignDungeonInfo(Clone)"));
 			Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
 			if (autoPlay)
 				Screen.OnTapAutoBattle();
-			Screen.Battle();
+			Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/battleButton"));
 			Map.Until(() => Battle != null && Hero != null && Grunt != null && Map.State(DungeonFlow.Instance) == "Room", "the fight");
 		}
 
@@ -85,13 +85,13 @@ namespace Game.Tests
 		{
 			OpenMeadow();
 			int stamina = Stored.Int("stamina");
-			Screen.Battle();
+			Assert.StartsWith("clicked", Commands.Execute("click CampaignDungeonInfo(Clone)"));
 			Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
 			Assert.Equal("arch-novice", FrontEnd.Instance.teamOrderWindow.SelectedTeam.Single().Archetype.Id);
 			Commands.Pace(1);
 			Assert.Equal("1", Screen.battleButtonstamina.text);
 
-			Screen.Battle();
+			Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/battleButton"));
 			Map.Until(() => Battle != null && Hero != null && Map.State(DungeonFlow.Instance) == "Room", "the fight");
 			Map.Until(() => Stored.Int("stamina") == stamina - 1, "the server taking the stamina");
 			Assert.Equal(DungeonFlow.EGameMode.Campaign, DungeonFlow.Instance.GameMode);
@@ -107,6 +107,7 @@ namespace Game.Tests
 			EnterMeadow(true);
 			Assert.NotNull(Hero.GetComponent<CombatantAI>());
 			Assert.NotNull(Grunt.GetComponent<CombatantAI>());
+			Assert.True(Hero.CrescendoAbility == null && !Battle.BattleCrescendoUI.activeSelf);
 			HashSet<SynchronizedGame.State> states = new HashSet<SynchronizedGame.State>();
 			HashSet<string> heroCards = new HashSet<string>(), gruntCards = new HashSet<string>();
 			int maxNotches = 0;
@@ -123,11 +124,70 @@ namespace Game.Tests
 			});
 			Assert.Subset(states, new HashSet<SynchronizedGame.State> { SynchronizedGame.State.SelectingCards, SynchronizedGame.State.Charging, SynchronizedGame.State.PerformingActions });
 			Assert.Contains("card-strike", heroCards);
-			Assert.Equal(new[] { "card-grunt-bash" }, gruntCards);
+			Assert.Contains("card-grunt-bash", gruntCards);
 			Assert.InRange(maxNotches, 1, 2);
 			Assert.True(DungeonFlow.Instance.CurrentTurn > 0);
-			Assert.Null(Grunt);
+			Assert.True(Grunt == null);
 			Assert.True(Hero.GetComponent<HealthComponent>().CurrentHealth < 100);
+		}
+
+		[Fact]
+		public void TheGruntsFuryChargesFromTheBlowsItTakesAndIsAnnouncedWhenPlayed()
+		{
+			EnterMeadow(true);
+			Map.Until(() => Grunt.LimitBreakCard != null, "the grunt's cards");
+			Card fury = Grunt.LimitBreakCard;
+			Assert.Equal("battle-card-grunt-fury", fury.Id);
+			Assert.Equal(0f, fury.GetComponent<Charge>().Value);
+			Assert.DoesNotContain(fury, Hand(Grunt));
+			float charged = 0;
+			bool played = false;
+			string announced = null;
+			FightUntilOver(() =>
+			{
+				if (Grunt && Grunt.LimitBreakCard)
+					charged = Math.Max(charged, Grunt.LimitBreakCard.GetComponent<Charge>().Value);
+				played |= Grunt && Grunt.CardInPlay && Grunt.CardInPlay.LimitBreak;
+				if (Battle.LimitBreakAnnounce.gameObject.activeSelf)
+					announced = Battle.LimitBreakAnnounce.ItemDesc.text;
+			});
+			Assert.Equal(1f, charged);
+			Assert.True(played);
+			Assert.Equal("Fury", announced);
+			Assert.True(fury == null);
+		}
+
+		[Fact]
+		public void TheNovicesPassiveGritBuffsItsAttacksFromTheFirstRound()
+		{
+			EnterMeadow(false);
+			ArchetypeAbility grit = Session.Instance.Player.Archetypes.Single(a => a.Id == "arch-novice").Abilities.Single();
+			Assert.Equal(0, grit.Level);
+			Map.Until(() => Rounds.IsPlayingRound(), "the first round");
+			CombatantAttackUp buff = Hero.GetActiveEffectsOfType<CombatantAttackUp>().Single();
+			Assert.Equal(grit.Id, buff.Ability.Id);
+			Assert.Equal(1.5f, buff.Factor);
+			Assert.Empty(Grunt.GetActiveEffectsOfType<CombatantAttackUp>());
+			Card strike = Hand(Hero).First(x => x.Id == "card-strike");
+			strike.UpdateBuffs();
+			Assert.Equal(1.5f, strike.GetEffectsToCast<DealDamage>().Single().BuffFactor);
+		}
+
+		[Fact]
+		public void BragsFollowTheFightsTurns()
+		{
+			EnterMeadow(true);
+			// Two daily challenges with their brags, as a quest objective registers them.
+			BragBase quick = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("battle/brag-quick")).GetComponent<BragBase>();
+			BragBase patient = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("battle/brag-patient")).GetComponent<BragBase>();
+			BragManager.Instance.RegisterDailyQuestBrag(quick);
+			BragManager.Instance.RegisterDailyQuestBrag(patient);
+			FightUntilOver();
+			Assert.InRange(DungeonFlow.Instance.CurrentTurn, 4, 49);
+			Assert.False(quick.Completed);
+			Assert.True(patient.Completed);
+			BragManager.Instance.DeregisterDailyQuestBrag(quick);
+			BragManager.Instance.DeregisterDailyQuestBrag(patient);
 		}
 
 		[Fact]
@@ -141,7 +201,8 @@ namespace Game.Tests
 			Assert.Equal("card-strike", Hero.CardInPlay.Id);
 			Assert.Equal(2, (int)Hero.NotchCharge.ChargeCounter.EndValue);
 			Map.Until(() => grunt.CurrentHealth < gruntHealth, "the strike landing");
-			Assert.Equal(gruntHealth - 12, grunt.CurrentHealth);
+			// 12 damage, raised by half by the novice's grit.
+			Assert.Equal(gruntHealth - 18, grunt.CurrentHealth);
 			Card strike = Hero.CardInPlay;
 			Map.Until(() => Hero.CardInPlay == null, "the strike finishing");
 			Assert.DoesNotContain(strike, Hand(Hero));
@@ -151,6 +212,15 @@ namespace Game.Tests
 			PlayCard(Hero, "card-mend", Hero);
 			Map.Until(() => hero.CurrentHealth > hurt, "the mend");
 			Assert.Equal(Math.Min(100, hurt + 14), hero.CurrentHealth);
+
+			PlayCard(Hero, "card-guard", Hero);
+			Map.Until(() => Hero.GetActiveEffectsOfType<Shield>().Count == 1, "the guard's shield");
+			Shield shield = Hero.GetActiveEffectsOfType<Shield>().Single();
+			int guarded = hero.CurrentHealth, shieldHealth = shield.CurrentHealth;
+			Assert.True(shieldHealth > 0);
+			PlayCard(Hero, "card-strike", Grunt);
+			Map.Until(() => shield == null || shield.CurrentHealth < shieldHealth, "the bash on the shield");
+			Assert.Equal(guarded, hero.CurrentHealth);
 		}
 
 		[Fact]
@@ -207,6 +277,75 @@ namespace Game.Tests
 			}
 			Map.Until(Map.Loaded, "the map");
 			Assert.Equal("Idle", Map.State(DungeonFlow.Instance));
+		}
+
+		[Fact]
+		public void ARaidClearsAThreeStarredStageWithAKeyAndPaysItsRewards()
+		{
+			Map.Boot();
+			// Stars the player won on the meadow's stage before.
+			Session.Instance.Player.AddDungeonStars(DungeonManager.Instance.dungeonSequences[0].dungeons[0], 7);
+			Assert.StartsWith("tapped", Commands.Execute("tap Campaign"));
+			Commands.Pace(10);
+			Assert.StartsWith("tapped", Commands.Execute("tap seq-meadow"));
+			Map.Until(() => Map.State(Screen) == "ShowLocation", "the meadow screen");
+			Screen.OpenNormalDungeons();
+			Screen.Battle();
+			Map.Until(() => (int?)Stored.Map("dungeonStars")["dng-meadow-1"] == 7, "the stars on the server");
+			int keys = Stored.Int("raidKeys"), gold = Stored.Int("gold"), stamina = Stored.Int("stamina");
+
+			Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/multiRaidButton"));
+			MultiRaidBattleUI raid = UnityEngine.Object.FindObjectOfType<MultiRaidBattleUI>();
+			Assert.True(raid != null);
+			Commands.Pace(1);
+			Assert.StartsWith("clicked", Commands.Execute("click raidButton"));
+			Map.Until(() => Stored.Int("gold") == gold + 30, "the raid's gold on the server");
+			Assert.Equal(keys - 1, Stored.Int("raidKeys"));
+			Assert.Equal(stamina - 1, Stored.Int("stamina"));
+			Assert.Equal(keys - 1, Session.Instance.Player.RaidKeys);
+			Assert.Equal(gold + 30, Session.Instance.Player.Gold);
+			Assert.True(BattleGame.Instance == null);
+			Map.Until(() => UnityEngine.Object.FindObjectOfType<RaidRewardsReceivedUI>() != null, "the raid's rewards");
+			Assert.Contains("x30", Commands.Execute("texts ownRewardCollection"));
+		}
+
+		[Fact]
+		public void InAnArenaFightTheCrescendoRaisesBothSidesAttackAsTurnsPass()
+		{
+			// A player past the arena's fame lock starts the game again, and a rival waits in the arena.
+			Map.Boot();
+			Stored.Profile["fameLevel"] = 12;
+			Stored.Profile["name"] = "Hero";
+			Engine.Reset();
+			Boot.Start();
+			Map.Until(Map.Loaded, "the map");
+			Boot.Server.Store.NewPlayer("device-" + Guid.NewGuid().ToString("N"), "Rival");
+			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.KingsArena);
+			Map.Until(() => Map.State(ArenaUI.Instance) == "MainInfo", "the arena");
+			Tap(ArenaUI.Instance.mainUIBattleButton);
+			Map.Until(() => Map.State(ArenaUI.Instance) == "SelectOpponent", "the opponents");
+			Tap(ArenaUI.Instance.opponentList.GetComponentsInChildren<ArenaOpponentUI>().First().battleButton);
+			Tap(FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>());
+			Tap(ArenaUI.Instance.battleButton);
+			Map.Until(() => Battle != null && Hero != null && Grunt != null && Rounds.IsPlayingRound(), "the arena fight");
+			Battle.ToggleAIControl();
+
+			Assert.Equal(DungeonFlow.EGameMode.Arena, DungeonFlow.Instance.GameMode);
+			Assert.Equal("battle-abl-crescendo", Hero.CrescendoAbility.Id);
+			Assert.Equal(0f, Hero.CrescendoBuff.PercentageValue);
+			Map.Until(() => Battle.BattleCrescendoUI.activeSelf, "the crescendo's meter");
+			Map.Until(() => DungeonFlow.Instance.CurrentTurn >= 2, "the second turn");
+			Assert.Equal(10f, Hero.CrescendoBuff.PercentageValue);
+			Assert.Equal(10f, Grunt.CrescendoBuff.PercentageValue);
+			Assert.Equal(1.1f, Hero.CrescendoBuff.Factor, 3);
+			Map.Until(() => DungeonFlow.Instance.CurrentTurn >= 4, "the fourth turn");
+			Assert.Equal(20f, Hero.CrescendoBuff.PercentageValue);
+		}
+
+		static void Tap(Component button)
+		{
+			UnityEngine.EventSystems.ExecuteEvents.Execute(button.gameObject, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current), UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+			Commands.Pace(1);
 		}
 
 		[Fact]

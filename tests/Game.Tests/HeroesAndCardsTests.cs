@@ -41,6 +41,7 @@ namespace Game.Tests
 
 		static void Click(Component c)
 		{
+			Assert.True(c.gameObject.activeInHierarchy, c.name + " is not on screen");
 			c.GetComponent<Button>().onClick.Invoke();
 			Commands.Pace(2);
 		}
@@ -229,7 +230,7 @@ namespace Game.Tests
 			Assert.StartsWith("tapped", Commands.Execute("tap Tavern"));
 			TrainArchetypeDialog train = HeroManagementUI.Instance.trainArchetype;
 			Assert.Equal("50", train.gold.text);
-			Click(train.trainButton);
+			Click("HeroManagementUI/trainArchetype/trainButton");
 			Archetype novice = Player.Archetypes[0];
 			Map.Until(() => novice.Level == 1, "the training's answer");
 			Assert.Equal(1, novice.SkillPoints);

@@ -17,16 +17,13 @@ namespace Game.Tests
 {
 	public class PvpAndGuildTests
 	{
-		static bool hooked;
 		static Store Store => Boot.Server.Store;
 		static PlayerState Me => Store.Get(Session.Instance.PlayerId);
 
-		// A player past the fame locks of the arena, guilds and bounties: the map, then the server raises the
+		// A player past the fame locks of the arena, the guilds and the gauntlet: the map, then the server raises the
 		// stored profile and the game starts again on the same device.
 		static void Veteran(Action<PlayerState> history = null)
 		{
-			string logFile = Environment.GetEnvironmentVariable("J5_LOG");
-			if (!hooked && logFile != null) { hooked = true; System.IO.File.WriteAllText(logFile, ""); Engine.OnLog += l => System.IO.File.AppendAllText(logFile, l + "\n"); }
 			Map.Boot();
 			Me.Profile["fameLevel"] = 12;
 			Me.Profile["name"] = "Hero" + Me.Id.Substring(0, 4);
@@ -58,23 +55,6 @@ namespace Game.Tests
 			Rival("Rival", 0);
 			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.KingsArena);
 			Map.Until(() => Map.State(ArenaUI.Instance) == "MainInfo", "the arena's main screen");
-		}
-
-		// Battle → the opponents the server offers → the first one's Battle → this player's hero in the team
-		// → Battle; then the win as DungeonFlow reports it at the battle's end. Answers the opponent.
-		static Matchmaking.Opponent WinArenaBattle()
-		{
-			Click(ArenaUI.Instance.mainUIBattleButton);
-			Map.Until(() => Map.State(ArenaUI.Instance) == "SelectOpponent", "the opponents");
-			ArenaOpponentUI first = ArenaUI.Instance.opponentList.GetComponentsInChildren<ArenaOpponentUI>().First();
-			Click(first.battleButton);
-			Click(FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>());
-			Click(ArenaUI.Instance.battleButton);
-			Map.Until(() => Me.ArenaEntered != null, "arena_enter on the server");
-			bool done = false;
-			Arena.Instance.OnWin(() => done = true);
-			Map.Until(() => done, "arena_battle_end");
-			return first.Opponent;
 		}
 
 		[Fact]
@@ -370,6 +350,41 @@ namespace Game.Tests
 
 			GuildUI.Instance.guildInfo.AwardBoosterDonations();
 			Map.Until(() => (int)Me.Profile["feederCards"]["feeder-boost"] == 2, "guild_collect_booster_card_donation");
+		}
+
+		[Fact]
+		public void GuildDuelAgainstAMemberIsFoughtAndReportedInTheChat()
+		{
+			Veteran();
+			string guild = FoundGuild("Hawks" + Me.Id.Substring(0, 6));
+			PlayerState mate = Rival("Duelist" + Me.Id.Substring(0, 6), 0);
+			// A duel draws two of the opponent's heroes: the mate hired a second one.
+			JObject ranger = (JObject)mate.Archetype("arch-novice").DeepClone();
+			ranger["id"] = "arch-ranger";
+			mate.List("archetypes").Add(ranger);
+			((JArray)Store.Guild(guild)["members"]).Add(new JObject { ["playerId"] = mate.Id, ["position"] = "Member", ["giftPoints"] = 0 });
+			mate.Profile["guildId"] = guild;
+			GuildUI.Instance.SM.SendEvent("Quit");
+			OpenGuilds();
+			Map.Until(() => Map.State(GuildUI.Instance.guildInfo) == "GuildHub", "the guild's hub");
+
+			// The chat tab makes the duel screen; the duel button opens it; a member's row picks them.
+			GuildInfoUI info = GuildUI.Instance.guildInfo;
+			info.SM.SendEvent("Chat");
+			Commands.Pace(2);
+			Click(info.duelButton.GetComponent<UnityEngine.UI.Button>());
+			Assert.Equal("ChooseOpponent", Map.State(info.guildDuel));
+			GuildController.Instance.OpenDuelTeamSelection(GuildController.Instance.PlayerGuild.GetMember(mate.Id));
+			Map.Until(() => Map.State(info.guildDuel) == "ChooseTeam", "the duel's team screen");
+			Commands.Pace(2);
+			Click(FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>());
+			Click(info.guildDuel.battleButton);
+			Assert.Equal(DungeonFlow.EGameMode.GuildDuel, DungeonFlow.Instance.GameMode);
+			Assert.Equal(mate.Id, DungeonFlow.Instance.OpponentTeam.player.PlayerId);
+
+			// The duel's end as DungeonFlow reports it: the result goes to the guild's chat.
+			GuildController.Instance.OnWin(() => { });
+			Map.Until(() => Store.GuildMessages(guild).Any(m => ((string)m["message"]).Contains("GUILD_SOCIAL_MESSAGE_DUEL_SUCCESS") && (string)m["playerId"] == Me.Id), "the duel's result in the guild chat");
 		}
 
 		// The first text message on the socket that holds the given text.

@@ -34,7 +34,6 @@ namespace UnityEngine
 			static string FirstFrame(Exception ex)
 			{
 				string[] frames = (ex.StackTrace ?? "").Split('\n');
-				if (Environment.GetEnvironmentVariable("J1_STACK") != null) return string.Join(" <- ", frames.Take(6).Select(f => f.Trim()));
 				return (frames.FirstOrDefault(f => !f.TrimStart().StartsWith("at System.")) ?? frames[0]).Trim();
 			}
 		}

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Events (engine not available here): UnityAction delegates and UnityEvents that invoke their listeners.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.Events
 {
@@ -17,11 +18,14 @@ namespace UnityEngine.Events
     {
         [NonSerialized] private List<Delegate> calls;
         private List<Delegate> listeners => calls ??= new List<Delegate>();
+        // Calls wired in the scene or prefab (the inspector's persistent calls): RemoveAllListeners keeps them.
+        [NonSerialized] private List<Delegate> persistentCalls;
 
         protected void Add(Delegate d) { if (d != null) listeners.Add(d); }
         protected void Remove(Delegate d) => listeners.RemoveAll(x => x.Equals(d));
         public void RemoveAllListeners() => listeners.Clear();
-        protected Delegate[] Snapshot() => listeners.ToArray();
+        protected Delegate[] Snapshot() => (persistentCalls ?? new List<Delegate>()).Concat(listeners).ToArray();
+        internal void AddPersistent(Delegate d) { if (d != null) (persistentCalls ??= new List<Delegate>()).Add(d); }
     }
 
     [Serializable]
@@ -62,5 +66,14 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0, T1, T2, T3> call) => Add(call);
         public void RemoveListener(UnityAction<T0, T1, T2, T3> call) => Remove(call);
         public void Invoke(T0 arg0, T1 arg1, T2 arg2, T3 arg3) { foreach (var d in Snapshot()) ((UnityAction<T0, T1, T2, T3>)d)(arg0, arg1, arg2, arg3); }
+    }
+}
+
+namespace UnityEngine.StandIn
+{
+    // The host's way to wire a scene object's event as the inspector would (a persistent call).
+    public static class Persistent
+    {
+        public static void Add(UnityEngine.Events.UnityEvent e, UnityEngine.Events.UnityAction call) => e.AddPersistent(call);
     }
 }
