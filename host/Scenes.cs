@@ -68,6 +68,14 @@ namespace Host
 			game.BaseGameSpeed = 1f;
 			game.CombatantSpacing = 2f;
 			game.FloatyTextPrefabs = Enum.GetNames(typeof(Game.FloatyTextType)).Select(n => Blanks.Prefab("FloatyText" + n, true)).ToList();
+			// The teams face each other in front of the main camera; the hand's card buttons are dragged onto
+			// combatants, over whom a marker per card type shows; the line drawn to the target is made of shaded sections.
+			game.MainCamera.tag = "MainCamera";
+			game.AlliesMarker.position = new Vector3(-3, 0, 10);
+			game.EnemiesMarker.position = new Vector3(3, 0, 10);
+			game.PlayerCardUI.GetComponent<CombatantCardUI>().CardButtonPrefab.AddComponent<CardButtonMovement>();
+			game.TargetingLinePrefab.GetComponent<TargetingLine>().SectionPrefab.AddComponent<MeshRenderer>().sharedMaterial = new Material();
+			game.TargetGroupPrefabs = Enum.GetNames(typeof(Card.ECardType)).Select(n => Blanks.Prefab("TargetGroup" + n)).ToList();
 			Persistent.Add(game.tapToExit.AddComponent<UnityEngine.UI.Button>().onClick, game.ReportRoundResults);
 			Persistent.Add(game.AutoBattleButtonContainer.AddComponent<UnityEngine.UI.Button>().onClick, game.ToggleAIControl);
 			Persistent.Add(game.SpeedButton.AddComponent<UnityEngine.UI.Button>().onClick, game.ToggleGameSpeed);

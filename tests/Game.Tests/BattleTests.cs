@@ -63,6 +63,25 @@ namespace Game.Tests
 			Battle.TimeLineUI.FinalisePreview(owner);
 		}
 
+		// Job 12 by hand: a finger drags the strike (its button shows 18) onto the novice, whom an attack cannot
+		// target, and nothing is played; dragged onto the grunt, it is played and lands.
+		[Fact]
+		public void ADraggedCardIsPlayedOnTheEnemyUnderTheFingerAndNotOnAnAllyItsTargetingRefuses()
+		{
+			EnterMeadow(false);
+			Map.Until(() => Battle.IsCombatantReadyToPlayCard(Hero), "the hero's turn to play");
+			int hand = Hand(Hero).Count, gruntHealth = Grunt.GetComponent<HealthComponent>().CurrentHealth;
+
+			Assert.StartsWith("dragged", Commands.Execute("drag CardButtonPrefab(Clone) \"18\" AllySlot0"));
+			Assert.Null(Hero.CardInPlay);
+			Assert.Equal(hand, Hand(Hero).Count);
+
+			Assert.StartsWith("dragged", Commands.Execute("drag CardButtonPrefab(Clone) \"18\" EnemySlot0"));
+			Assert.Equal("card-strike", Hero.CardInPlay.Id);
+			Assert.Equal(Grunt, Hero.TargetCombatant);
+			Map.Until(() => Grunt.GetComponent<HealthComponent>().CurrentHealth == gruntHealth - 18, "the strike landing");
+		}
+
 		[Fact]
 		public void TheMeadowScreenListsItsStageCostAndRewardsAndKeepsEliteLocked()
 		{

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine's colliders, Rigidbody and Physics (engine not available here): shapes that read back and
-// axis-aligned bounds from the transform; there is no physics scene, so raycasts hit nothing.
+// axis-aligned bounds from the transform; a raycast hits the nearest enabled collider of an active object whose bounds
+// the ray crosses.
 namespace UnityEngine
 {
 	public class Collider : Component
@@ -54,7 +55,16 @@ namespace UnityEngine
 		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
 		{
 			hitInfo = default;
-			return false;
+			float nearest = maxDistance;
+			foreach (Collider c in Object.FindObjectsOfType<Collider>())
+			{
+				if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && c.bounds.IntersectRay(ray, out float d) && d <= nearest)
+				{
+					nearest = d;
+					hitInfo = new RaycastHit { collider = c, point = ray.origin + ray.direction * d };
+				}
+			}
+			return hitInfo.collider != null;
 		}
 	}
 }

@@ -73,7 +73,11 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
+        [Serializable] public class SliderEvent : UnityEvent<float> { }
+
         [SerializeField] private float m_MinValue;
+        [SerializeField] private SliderEvent m_OnValueChanged = new SliderEvent();
+        public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         [SerializeField] private float m_MaxValue = 1f;
         [SerializeField] protected float m_Value;
 
@@ -86,6 +90,7 @@ namespace UnityEngine.UI
             float v = Mathf.Clamp(input, Mathf.Min(m_MinValue, m_MaxValue), Mathf.Max(m_MinValue, m_MaxValue));
             if (m_Value == v) return;
             m_Value = v;
+            m_OnValueChanged.Invoke(v);
         }
     }
 

@@ -48,6 +48,29 @@ namespace UnityEngine
 			return new Vector3(Mathf.Clamp(p.x, lo.x, hi.x), Mathf.Clamp(p.y, lo.y, hi.y), Mathf.Clamp(p.z, lo.z, hi.z));
 		}
 
+		// Slab test: the distance along the ray to where it enters the box (0 when it starts inside).
+		public bool IntersectRay(Ray ray, out float distance)
+		{
+			float near = 0f, far = float.PositiveInfinity;
+			Vector3 lows = min, highs = max, origin = ray.origin, direction = ray.direction;
+			float[] os = { origin.x, origin.y, origin.z }, ds = { direction.x, direction.y, direction.z };
+			float[] los = { lows.x, lows.y, lows.z }, his = { highs.x, highs.y, highs.z };
+			for (int i = 0; i < 3; i++)
+			{
+				float o = os[i], dir = ds[i], lo = los[i], hi = his[i];
+				if (System.Math.Abs(dir) < 1e-8f)
+				{
+					if (o < lo || o > hi) { distance = 0f; return false; }
+					continue;
+				}
+				float t1 = (lo - o) / dir, t2 = (hi - o) / dir;
+				near = System.Math.Max(near, System.Math.Min(t1, t2));
+				far = System.Math.Min(far, System.Math.Max(t1, t2));
+			}
+			distance = near;
+			return near <= far;
+		}
+
 		public override string ToString() => $"Center: {center}, Extents: {extents}";
 	}
 }
