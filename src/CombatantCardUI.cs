@@ -124,8 +124,13 @@ public class CombatantCardUI : MonoBehaviour
 		return CardSlots.Find(x => x.CardUI && x.CardUI.Card == card);
 	}
 
+	// The player's hand is drawn back up between cards, as CombatantAI does for the combatants it plays.
 	private void Update()
 	{
+		if (Combatant && Combatant.CardInPlay == null)
+		{
+			Combatant.RefillHand();
+		}
 		if (Combatant && Combatant.LimitBreakCard && LimitBreakChargeFill)
 		{
 			bool charging = false;
