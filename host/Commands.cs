@@ -1,9 +1,11 @@
 // Typed input standing in for touch and the OS: click or tap an object by its path, type into a field or the OS
 // keyboard, set a slider, drag a card, send the app to the background and back, wait, print texts.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.EventSystems;
@@ -80,12 +82,12 @@ namespace Host
 		class Words
 		{
 			readonly string line;
-			readonly System.Collections.Generic.List<System.Text.RegularExpressions.Match> words;
+			readonly List<Match> words;
 
 			public Words(string line)
 			{
 				this.line = line;
-				words = System.Text.RegularExpressions.Regex.Matches(line, "\"[^\"]*\"|\\S+").ToList();
+				words = Regex.Matches(line, "\"[^\"]*\"|\\S+").ToList();
 			}
 
 			public int Count => words.Count;
@@ -105,6 +107,7 @@ namespace Host
 				return line.Substring(words[i].Index, words[next - 1].Index + words[next - 1].Length - words[i].Index);
 			}
 		}
+
 		// Runs frames at about their real pace, so replies from the server arrive as they would.
 		public static void Pace(int frames)
 		{
@@ -136,7 +139,7 @@ namespace Host
 				label = target.Substring(quote).Trim('"');
 				path = target.Substring(0, quote).TrimEnd();
 			}
-			else if (System.Text.RegularExpressions.Regex.Match(target, "#(\\d+)$") is var m && m.Success)
+			else if (Regex.Match(target, "#(\\d+)$") is var m && m.Success)
 			{
 				n = int.Parse(m.Groups[1].Value);
 				path = target.Substring(0, m.Index);
