@@ -116,7 +116,8 @@ namespace Host
 		{
 			Create("EventSystem");
 			// The screens start before FrontEnd, whose Start opens some of them (fusion of duplicates, quests...).
-			foreach (string screen in frontEndScreens)
+			// One that keeps itself across loads (a persistent singleton) is made once, with the first front end.
+			foreach (string screen in frontEndScreens.Where(s => UnityEngine.Object.FindObjectOfType(Boot.GameType(s)) == null))
 				Create(screen, true);
 			GameObject frontEnd = Create("FrontEnd", true);
 			BuildSettings();
