@@ -134,6 +134,8 @@ namespace Host
 			deck.numColumns = 4;
 			deck.cardEntryPrefab = UIPrefab("heroes/ui/CardCollectionEntry");
 			deck.GetComponentInParent<HeroManagementUI>().cardButtonSmallPrefab = UIPrefab("heroes/ui/CardButtonSmall");
+			// The tavern's hero preview takes a look and an effect (art) per element.
+			deck.GetComponentInParent<HeroManagementUI>().elementalItems = Enum.GetNames(typeof(Card.ECardElement)).Select(n => new HeroManagementUI.ElementalItems { HeroPreviewFX = Blanks.Prefab("hero-fx-" + n) }).ToList();
 			// The talent tree's background picture and particles, one per element.
 			TalentTreeUI tree = deck.GetComponentInParent<HeroManagementUI>().talentTree;
 			tree.bgImages = Enum.GetNames(typeof(Card.ECardElement)).Select(n => Resources.Load<Sprite>("art/talent-bg-" + n)).ToList();

@@ -372,6 +372,8 @@ public class HeroManagementUI : Singleton<HeroManagementUI>
 		OnDemandGameObject model = a.combatantPrefab.performerParent;
 		yield return StartCoroutine(model.Load(this));
 		HeroPreview preview = Singleton<WorldMap>.Instance.heroPreview;
+		// The hero is placed once the tavern's preview shows (the map turns to it as the screen opens).
+		yield return new WaitUntil(() => preview == null || preview.gameObject.activeInHierarchy);
 		if (a != Archetype || model.GetReference() == null || preview == null)
 		{
 			yield break;
