@@ -40,7 +40,7 @@ namespace GameServer
 			int left = Math.Max(0, GauntletDaily - p.GauntletAttemptsUsed);
 			return new JObject
 			{
-				["attemptsLeft"] = left, ["secondsToMoreAttempts"] = left < GauntletDaily ? store.SecondsToMidnight : -1,
+				["attemptsLeft"] = left, ["secondsToMoreAttempts"] = store.SecondsToMidnight,
 				["eventAttempts"] = new JObject(p.GauntletRuns.Select(r => new JProperty(r.Key, r.Value.DeepClone()))),
 				["completedFloors"] = new JArray(p.GauntletFloorsDone), ["maxScores"] = new JObject(p.GauntletBest.Select(b => new JProperty(b.Key.ToString(), b.Value))),
 				["floorRewards"] = new JArray(), ["secondsToCooldown"] = 0, ["totalGauntetRoomsEntered"] = p.GauntletRoomsEntered,
