@@ -160,6 +160,9 @@ namespace Host
 			ArenaChestUI chestCard = arena.chestPrefab.GetComponent<ArenaChestUI>();
 			chestCard.chestImages = Enum.GetNames(typeof(ArenaChest.ChestType)).Select(n => Resources.Load<Sprite>("art/arena-chest-" + n)).ToList();
 			arena.rewardsPopUpPrefab = chestCard.rewardsPopUpPrefab = UnityEngine.Object.FindObjectOfType<GuildUI>().rewardsReceivedPrefab = Resources.Load<GameObject>("shop/ui/RewardsReceivedUI");
+			// Each panel places the week's rules in an empty slot (a plain object: no rules are found there before one is made).
+			foreach (FieldInfo slot in typeof(ArenaUI).GetFields().Where(f => f.Name.StartsWith("rulesLocation")))
+				slot.SetValue(arena, Row<RectTransform>((Transform)slot.GetValue(arena), "rules", 1)[0]);
 			// The calendar lays out its day tiles (a UI root); its panel is a button that claims the day's reward.
 			Create("DailyLoginUI", true).GetComponent<DailyLoginUI>().ui.AddComponent<UnityEngine.UI.Button>();
 			GiveRewardRows();
