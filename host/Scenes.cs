@@ -127,6 +127,7 @@ namespace Host
 			fe.dungeonsUI.objectiveStars = Row<UnityEngine.UI.Image>(fe.dungeonsUI.transform, "ObjectiveStar", 3);
 			Persistent.Add(fe.dungeonsUI.battleButton.onClick, fe.dungeonsUI.Battle);
 			Persistent.Add(fe.dungeonsUI.multiRaidButton.onClick, fe.dungeonsUI.OnTapMulti);
+			Persistent.Add(fe.dungeonsUI.moreLootButton.onClick, fe.dungeonsUI.MoreLoot);
 			RewardRow(fe.dungeonsUI.rewardsReceivedPrefab.GetComponent<RaidRewardsReceivedUI>().ownRewardCollection);
 			// The hero screen's collection grid holds 2 rows of 4 cards.
 			DeckManagementUI deck = UnityEngine.Object.FindObjectOfType<HeroManagementUI>().deckManagement;
