@@ -228,6 +228,7 @@ namespace Game.Tests
 		{
 			Map.Boot();
 			Assert.StartsWith("tapped", Commands.Execute("tap Tavern"));
+			Map.Until(() => WorldMap.Instance.heroPreview.performer != null, "the hero's model in the tavern's preview");
 			TrainArchetypeDialog train = HeroManagementUI.Instance.trainArchetype;
 			Assert.Equal("50", train.gold.text);
 			Click("HeroManagementUI/trainArchetype/trainButton");

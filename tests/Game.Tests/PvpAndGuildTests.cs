@@ -62,6 +62,9 @@ namespace Game.Tests
 		{
 			Veteran();
 			OpenArena();
+			// The week's rules show the server's current week, and no rules panel is left without one.
+			Assert.Contains("teamSize: 1v1", Commands.Execute("texts rulesLocationMainUI"));
+			Assert.All(UnityEngine.Object.FindObjectsOfType<ArenaWeekRulesUI>(), rules => Assert.NotNull(rules.Week));
 
 			Click(ArenaUI.Instance.mainUIBattleButton);
 			Map.Until(() => Map.State(ArenaUI.Instance) == "SelectOpponent", "the opponents");
@@ -175,6 +178,13 @@ namespace Game.Tests
 			Veteran();
 			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.DoomTower);
 			Map.Until(() => Map.State(GauntletUI.Instance) == "ChooseLevel" && !FrontEnd.Instance.screenTransition.IsTransitioning(), "the tower's floors");
+			// The server's time to the next attempts keeps the open tower from pulling again (about 2 s here).
+			int pulls = 0;
+			Action pulled = () => pulls++;
+			Gauntlet.OnPulledEvent += pulled;
+			Commands.Pace(400);
+			Gauntlet.OnPulledEvent -= pulled;
+			Assert.Equal(0, pulls);
 			Assert.Equal(3, Gauntlet.Instance.AttemptsLeft);
 			GauntletUI.Instance.OnFloorSelected(0);
 			Assert.Equal("SetupParty", Map.State(GauntletUI.Instance));
