@@ -124,7 +124,8 @@ namespace Host
 		{
 			Create("EventSystem");
 			// The screens start before FrontEnd, whose Start opens some of them (fusion of duplicates, quests...).
-			foreach (string screen in frontEndScreens)
+			// One that keeps itself across loads (a persistent singleton) is made once, with the first front end.
+			foreach (string screen in frontEndScreens.Where(s => UnityEngine.Object.FindObjectOfType(Boot.GameType(s)) == null))
 				Create(screen, true);
 			GameObject frontEnd = Create("FrontEnd", true);
 			BuildSettings();
@@ -134,6 +135,7 @@ namespace Host
 			fe.dungeonsUI.objectiveStars = Row<UnityEngine.UI.Image>(fe.dungeonsUI.transform, "ObjectiveStar", 3);
 			Persistent.Add(fe.dungeonsUI.battleButton.onClick, fe.dungeonsUI.Battle);
 			Persistent.Add(fe.dungeonsUI.multiRaidButton.onClick, fe.dungeonsUI.OnTapMulti);
+			Persistent.Add(fe.dungeonsUI.moreLootButton.onClick, fe.dungeonsUI.MoreLoot);
 			RewardRow(fe.dungeonsUI.rewardsReceivedPrefab.GetComponent<RaidRewardsReceivedUI>().ownRewardCollection);
 			// The hero screen's collection grid holds 2 rows of 4 cards.
 			DeckManagementUI deck = UnityEngine.Object.FindObjectOfType<HeroManagementUI>().deckManagement;
@@ -141,6 +143,8 @@ namespace Host
 			deck.numColumns = 4;
 			deck.cardEntryPrefab = UIPrefab("heroes/ui/CardCollectionEntry");
 			deck.GetComponentInParent<HeroManagementUI>().cardButtonSmallPrefab = UIPrefab("heroes/ui/CardButtonSmall");
+			// The tavern's hero preview takes a look and an effect (art) per element.
+			deck.GetComponentInParent<HeroManagementUI>().elementalItems = Enum.GetNames(typeof(Card.ECardElement)).Select(n => new HeroManagementUI.ElementalItems { HeroPreviewFX = Blanks.Prefab("hero-fx-" + n) }).ToList();
 			// The talent tree's background picture and particles, one per element.
 			TalentTreeUI tree = deck.GetComponentInParent<HeroManagementUI>().talentTree;
 			tree.bgImages = Enum.GetNames(typeof(Card.ECardElement)).Select(n => Resources.Load<Sprite>("art/talent-bg-" + n)).ToList();
@@ -165,6 +169,9 @@ namespace Host
 			ArenaChestUI chestCard = arena.chestPrefab.GetComponent<ArenaChestUI>();
 			chestCard.chestImages = Enum.GetNames(typeof(ArenaChest.ChestType)).Select(n => Resources.Load<Sprite>("art/arena-chest-" + n)).ToList();
 			arena.rewardsPopUpPrefab = chestCard.rewardsPopUpPrefab = UnityEngine.Object.FindObjectOfType<GuildUI>().rewardsReceivedPrefab = Resources.Load<GameObject>("shop/ui/RewardsReceivedUI");
+			// Each panel places the week's rules in an empty slot (a plain object: no rules are found there before one is made).
+			foreach (FieldInfo slot in typeof(ArenaUI).GetFields().Where(f => f.Name.StartsWith("rulesLocation")))
+				slot.SetValue(arena, Row<RectTransform>((Transform)slot.GetValue(arena), "rules", 1)[0]);
 			// The calendar lays out its day tiles (a UI root); its panel is a button that claims the day's reward.
 			Create("DailyLoginUI", true).GetComponent<DailyLoginUI>().ui.AddComponent<UnityEngine.UI.Button>();
 			GiveRewardRows();
