@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// A performer's action for a card: charge, wait for targets, perform, clean up; it lands the card's effect and spawns props.
+/// <summary>
+/// A performer's action for a card: charge, wait for targets, perform, clean up; it lands the
+/// card's effect and spawns props.
+/// </summary>
 public class ActionBase : MonoBehaviour
 {
 	public enum State
@@ -84,7 +87,10 @@ public class ActionBase : MonoBehaviour
 		_TargetList = targets != null ? new List<Performer>(targets) : new List<Performer>();
 	}
 
-	// Input from the card: "BeginCharging", "PerformAction", or a trigger for the performer's animator.
+	/// <summary>
+	/// Input from the card: "BeginCharging", "PerformAction", or a trigger for the performer's
+	/// animator.
+	/// </summary>
 	public void FireEvent(string name)
 	{
 		if (name == "BeginCharging")
@@ -177,7 +183,9 @@ public class ActionBase : MonoBehaviour
 		return EffectApplied && (!Performer || Performer.IsIdle());
 	}
 
-	// Lands the action: the card's sequencer fires its "PerformAction" elements.
+	/// <summary>
+	/// Lands the action: the card's sequencer fires its "PerformAction" elements.
+	/// </summary>
 	public void ApplyEffect()
 	{
 		EffectApplied = true;
@@ -193,7 +201,10 @@ public class ActionBase : MonoBehaviour
 		}
 	}
 
-	// An animation event from the performer; custom events naming it go on to the card. True: the performer carries on.
+	/// <summary>
+	/// An animation event from the performer; custom events naming it go on to the card. True: the
+	/// performer carries on.
+	/// </summary>
 	public virtual bool ActionEvent(string name)
 	{
 		if (CustomEvents != null)
@@ -388,7 +399,9 @@ public class ActionBase : MonoBehaviour
 		}
 	}
 
-	// Props that end with the action are destroyed; the rest finish on their own.
+	/// <summary>
+	/// Props that end with the action are destroyed; the rest finish on their own.
+	/// </summary>
 	public void CleanupProps()
 	{
 		if (Props == null)

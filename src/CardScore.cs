@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// The AI's rating of one card in hand: its effects' score, a score per target and the best pairing.
+/// <summary>
+/// The AI's rating of one card in hand: its effects' score, a score per target and the best
+/// pairing.
+/// </summary>
 public class CardScore
 {
 	public class Effect
@@ -65,7 +68,9 @@ public class CardScore
 		return Mathf.Max(0.0f, BestScore * factor);
 	}
 
-	// Picks a target at random, weighted by each pairing's final score.
+	/// <summary>
+	/// Picks a target at random, weighted by each pairing's final score.
+	/// </summary>
 	public AIAction GetWeightedBestAction()
 	{
 		List<AIAction> actions = new List<AIAction>();

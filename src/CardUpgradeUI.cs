@@ -4,19 +4,28 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-// Levels a card by feeding it boosters and spare cards for gold ("upgrade_card"); a card ready to evolve goes on to evolution.
+/// <summary>
+/// Levels a card by feeding it boosters and spare cards for gold ("upgrade_card"); a card ready to
+/// evolve goes on to evolution.
+/// </summary>
 public class CardUpgradeUI : MonoBehaviour
 {
 	public CardDetailsSharedElements details;
-	// Boosters and spare cards as card buttons.
+	/// <summary>
+	/// Boosters and spare cards as card buttons.
+	/// </summary>
 	public Transform collection;
-	// Boosters as inventory rows, one per kind.
+	/// <summary>
+	/// Boosters as inventory rows, one per kind.
+	/// </summary>
 	public Transform inventoryList;
 	public GameObject inventoryItemPrefab;
 	public TextMeshProUGUI experienceGain;
 	public TextMeshProUGUI goldCost;
 	public Button upgradeButton;
-	// The upgrade button of the older card management layout.
+	/// <summary>
+	/// The upgrade button of the older card management layout.
+	/// </summary>
 	public Button confirmButton;
 	public Button evolveButton;
 	public Button shopButton;
@@ -55,7 +64,9 @@ public class CardUpgradeUI : MonoBehaviour
 		return used.Count > 0;
 	}
 
-	// Boosters or cards bought while the panel is open become available to feed.
+	/// <summary>
+	/// Boosters or cards bought while the panel is open become available to feed.
+	/// </summary>
 	public void OnAddCards(List<Card> cards, List<FeederCard> feeder_cards)
 	{
 		if (Card != null)
@@ -77,7 +88,9 @@ public class CardUpgradeUI : MonoBehaviour
 		evolveButton.onClick.AddListener(() => StartCoroutine(Evolve()));
 	}
 
-	// Opens the evolution screen for the card and refreshes once it is closed again.
+	/// <summary>
+	/// Opens the evolution screen for the card and refreshes once it is closed again.
+	/// </summary>
 	public IEnumerator Evolve()
 	{
 		if (Card == null)
@@ -111,7 +124,9 @@ public class CardUpgradeUI : MonoBehaviour
 		return total;
 	}
 
-	// The player's boosters that are not in the feed yet.
+	/// <summary>
+	/// The player's boosters that are not in the feed yet.
+	/// </summary>
 	List<FeederCard> FreeBoosters()
 	{
 		List<FeederCard> boosters = new List<FeederCard>(Singleton<Session>.Instance.Player.FeederCards);

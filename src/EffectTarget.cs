@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// Config resource that effects attach to (cards, combatants, factions); keeps the effects added to it.
+/// <summary>
+/// Config resource that effects attach to (cards, combatants, factions); keeps the effects added to
+/// it.
+/// </summary>
 public abstract class EffectTarget : ConfigResource
 {
 	private List<GameObject> ActiveEffects = new List<GameObject>();

@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
 
-// A guild as the server sends it: editable settings, crest, members with their ranks and gift points, open requests.
+/// <summary>
+/// A guild as the server sends it: editable settings, crest, members with their ranks and gift
+/// points, open requests.
+/// </summary>
 public class Guild
 {
     public string id;
@@ -62,7 +65,9 @@ public class Guild
         SortMembers();
     }
 
-    // Highest rank first; members of one rank keep their order.
+    /// <summary>
+    /// Highest rank first; members of one rank keep their order.
+    /// </summary>
     public void SortMembers()
     {
         members = members.OrderBy(x => x.position).ToList();
@@ -77,21 +82,27 @@ public class Guild
         }
     }
 
-    // Leaders, co-leaders and elders may invite and answer join requests.
+    /// <summary>
+    /// Leaders, co-leaders and elders may invite and answer join requests.
+    /// </summary>
     public bool CanInvite(string player_id)
     {
         GuildMember member = GetMember(player_id);
         return member != null && member.position <= EGuildPosition.Elder;
     }
 
-    // Leaders and co-leaders may change the guild's settings.
+    /// <summary>
+    /// Leaders and co-leaders may change the guild's settings.
+    /// </summary>
     public bool CanEdit(string player_id)
     {
         GuildMember member = GetMember(player_id);
         return member != null && member.position <= EGuildPosition.CoLeader;
     }
 
-    // A leader or co-leader may manage members ranked below them.
+    /// <summary>
+    /// A leader or co-leader may manage members ranked below them.
+    /// </summary>
     public bool CanEdit(string player_id, string other_id)
     {
         GuildMember other = GetMember(other_id);
@@ -129,7 +140,9 @@ public class Guild
         return member != null ? member.name : "???";
     }
 
-    // Copies the settings a leader can edit (Manage screen), so an unsaved edit can be undone.
+    /// <summary>
+    /// Copies the settings a leader can edit (Manage screen), so an unsaved edit can be undone.
+    /// </summary>
     public void CopyEditableData(Guild other)
     {
         motto = other.motto;

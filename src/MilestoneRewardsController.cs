@@ -1,6 +1,9 @@
 using UnityEngine;
 
-// Milestone rewards screen of a ranked mode (Pit, Gauntlet) and the rewards-received popup over it; closes them.
+/// <summary>
+/// Milestone rewards screen of a ranked mode (Pit, Gauntlet) and the rewards-received popup over
+/// it; closes them.
+/// </summary>
 public class MilestoneRewardsController : MonoBehaviour
 {
 	public GameObject UI { get; private set; }

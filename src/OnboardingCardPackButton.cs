@@ -5,7 +5,9 @@ using UnityEngine;
 /// </summary>
 public class OnboardingCardPackButton : CardPackButton
 {
-    // The pack's quantity options are its "get" toggles.
+    /// <summary>
+    /// The pack's quantity options are its "get" toggles.
+    /// </summary>
     private System.Collections.Generic.List<UnityEngine.UI.Toggle> displayQuantities { get { return get; } }
 
     public override StoreItem StoreItem

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-// Particle effects a weapon carries as a projectile; Equip starts the first, active until shut down.
+/// <summary>
+/// Particle effects a weapon carries as a projectile; Equip starts the first, active until shut
+/// down.
+/// </summary>
 public class ParticleProjectile : MonoBehaviour
 {
 	[Serializable]

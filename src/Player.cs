@@ -8,7 +8,10 @@ using Newtonsoft.Json.Linq;
 using Onboarding;
 using UnityEngine;
 
-// The player's profile, pulled from the server as JSON and kept in step through CommandManager commands.
+/// <summary>
+/// The player's profile, pulled from the server as JSON and kept in step through CommandManager
+/// commands.
+/// </summary>
 [JsonObject(MemberSerialization.OptIn)]
 public class Player : MonoBehaviour
 {
@@ -85,7 +88,9 @@ public class Player : MonoBehaviour
 	}
 
 	#region Server
-	// Fetches this player's profile, loads it and moves the game flow on from LoadPlayer.
+	/// <summary>
+	/// Fetches this player's profile, loads it and moves the game flow on from LoadPlayer.
+	/// </summary>
 	public void Pull()
 	{
 		string uri = string.Format("v1/player/get?player={0}&sessionKey={1}", Session.Instance.PlayerId, Session.Instance.SessionKey);
@@ -102,7 +107,9 @@ public class Player : MonoBehaviour
 		GameFlow.Instance.GetComponent<StateMachine>().SendEvent("Success");
 	}
 
-	// Fetches stamina, its refill timer and the energy offers on hand.
+	/// <summary>
+	/// Fetches stamina, its refill timer and the energy offers on hand.
+	/// </summary>
 	public void PullStamina(Action on_pulled = null)
 	{
 		if (on_pulled != null)
@@ -124,7 +131,10 @@ public class Player : MonoBehaviour
 		HTTPRequestManager.Instance.AddRequest(request);
 	}
 
-	// Loads a profile; only the session's own player feeds daily login, quests and audio preferences.
+	/// <summary>
+	/// Loads a profile; only the session's own player feeds daily login, quests and audio
+	/// preferences.
+	/// </summary>
 	public IEnumerator Deserialize(string json, bool session_player)
 	{
 		JObject data = JObject.Parse(json);
@@ -254,7 +264,10 @@ public class Player : MonoBehaviour
 		}
 	}
 
-	// Queues one command; on_response gets the command's "resp" object and says whether it is valid.
+	/// <summary>
+	/// Queues one command; on_response gets the command's "resp" object and says whether it is
+	/// valid.
+	/// </summary>
 	void Send(string cmd, Dictionary<string, object> args, Func<JObject, bool> on_response = null, bool immediate = false)
 	{
 		CommandManager.Command command = new CommandManager.Command();
@@ -329,7 +342,9 @@ public class Player : MonoBehaviour
 		return archetype;
 	}
 
-	// A second copy of a card with perks waits in Duplicates to be fused or recycled.
+	/// <summary>
+	/// A second copy of a card with perks waits in Duplicates to be fused or recycled.
+	/// </summary>
 	void AddOwnedCard(Card card)
 	{
 		bool duplicate = card.perkSlots != null && card.perkSlots.Exists(x => x != null) && Collection.Exists(x => x.Id == card.Id);
@@ -391,7 +406,9 @@ public class Player : MonoBehaviour
 		return Archetypes.Exists(x => x.CanEquip(card));
 	}
 
-	// Puts new_card in the deck at deck_card's place (either argument may be the deck card).
+	/// <summary>
+	/// Puts new_card in the deck at deck_card's place (either argument may be the deck card).
+	/// </summary>
 	public bool SwapCards(Archetype archetype, Card deck_card, Card new_card, int deck_index)
 	{
 		if (archetype == null || deck_index < 0 || deck_index >= archetype.Decks.Count)
@@ -434,7 +451,10 @@ public class Player : MonoBehaviour
 		return archetype != null && Archetypes.Exists(x => x.Id == archetype.Id);
 	}
 
-	// Adds a hero with its initial cards as first deck and sends cmd; on_added runs once the server answers.
+	/// <summary>
+	/// Adds a hero with its initial cards as first deck and sends cmd; on_added runs once the
+	/// server answers.
+	/// </summary>
 	public void AddArchetype(Archetype archetype, bool immediate = false, string cmd = "add_archetype", Action on_added = null)
 	{
 		if (HasArchetype(archetype))
@@ -474,7 +494,9 @@ public class Player : MonoBehaviour
 		}, immediate);
 	}
 
-	// Hiring is paid by the caller (SpendGold); the server charges the same with "hire_archetype".
+	/// <summary>
+	/// Hiring is paid by the caller (SpendGold); the server charges the same with "hire_archetype".
+	/// </summary>
 	public void HireArchetype(Archetype archetype, Action on_hired)
 	{
 		int cost = ArchetypeManager.Instance.archetypeHireCost.ComputeLevelValue(Archetypes.Count);
@@ -615,7 +637,9 @@ public class Player : MonoBehaviour
 		return material != null && craftingMaterialCounts.TryGetValue(material.Id, out count) ? count : 0;
 	}
 
-	// Adds (or with a negative amount takes away) materials; the callers send the server command.
+	/// <summary>
+	/// Adds (or with a negative amount takes away) materials; the callers send the server command.
+	/// </summary>
 	public void AddCraftingMaterials(CraftingMaterial material, int amount)
 	{
 		if (!craftingMaterials.Exists(x => x.Id == material.Id))
@@ -636,7 +660,10 @@ public class Player : MonoBehaviour
 		AddCraftingMaterials(material, amount);
 	}
 
-	// Takes the gold and runs on_spent; without enough gold it offers the conversion and returns false.
+	/// <summary>
+	/// Takes the gold and runs on_spent; without enough gold it offers the conversion and returns
+	/// false.
+	/// </summary>
 	public bool SpendGold(int amount, Action on_spent)
 	{
 		if (Gold < amount)
@@ -657,7 +684,9 @@ public class Player : MonoBehaviour
 		return true;
 	}
 
-	// Debug grant: the server decides what is given and answers with the new balances.
+	/// <summary>
+	/// Debug grant: the server decides what is given and answers with the new balances.
+	/// </summary>
 	public void GimmeStuff()
 	{
 		Send("admin_gimme_stuff", null, resp =>
@@ -711,7 +740,9 @@ public class Player : MonoBehaviour
 		secondsToMoreStamina = seconds_to_more;
 	}
 
-	// One stamina point comes back every staminaPointRefillTime seconds until the maximum.
+	/// <summary>
+	/// One stamina point comes back every staminaPointRefillTime seconds until the maximum.
+	/// </summary>
 	void TickStamina(int seconds)
 	{
 		if (secondsToMoreStamina < 0)
@@ -730,7 +761,9 @@ public class Player : MonoBehaviour
 		}
 	}
 
-	// Buys the offer's energy; the server confirms the cost and the new stamina.
+	/// <summary>
+	/// Buys the offer's energy; the server confirms the cost and the new stamina.
+	/// </summary>
 	public bool BuyStamina(EnergyOffer offer)
 	{
 		int balance = offer.currency == Globals.ECurrency.Gold ? Gold : offer.currency == Globals.ECurrency.Gems ? Gems : Fragments;
@@ -831,7 +864,9 @@ public class Player : MonoBehaviour
 		return (GetDungeonStars(dungeon) & (int)star) != 0;
 	}
 
-	// Each difficulty has its own three star bits (see DungeonFlow.GetStarRating).
+	/// <summary>
+	/// Each difficulty has its own three star bits (see DungeonFlow.GetStarRating).
+	/// </summary>
 	public bool HasOneStarredDungeon(DungeonBase dungeon, DungeonBase.EDungeonDifficulty difficulty)
 	{
 		return ((GetDungeonStars(dungeon) >> (3 * (int)difficulty)) & 7) != 0;
@@ -842,7 +877,9 @@ public class Player : MonoBehaviour
 		return ((GetDungeonStars(dungeon) >> (3 * (int)difficulty)) & 7) == 7;
 	}
 
-	// Stars earned in all dungeons except the listed ones.
+	/// <summary>
+	/// Stars earned in all dungeons except the listed ones.
+	/// </summary>
 	public int GetTotalStarCount(List<string> excluded_dungeons)
 	{
 		int count = 0;
@@ -868,7 +905,10 @@ public class Player : MonoBehaviour
 		Send("add_dungeon_stars", new Dictionary<string, object> { { "dungeon", dungeon.Id }, { "stars", stars } });
 	}
 
-	// Marks the dungeon complete and, unless skip_rewards, gives its rewards for the current difficulty.
+	/// <summary>
+	/// Marks the dungeon complete and, unless skip_rewards, gives its rewards for the current
+	/// difficulty.
+	/// </summary>
 	public void OnDungeonComplete(DungeonSequence sequence, DungeonBase dungeon, bool skip_rewards)
 	{
 		if (!CompletedDungeons.Contains(dungeon.Id))
@@ -884,7 +924,9 @@ public class Player : MonoBehaviour
 		});
 	}
 
-	// Raid: gives the dungeon's rewards without a battle.
+	/// <summary>
+	/// Raid: gives the dungeon's rewards without a battle.
+	/// </summary>
 	public void GiveDungeonRewards(DungeonBase dungeon, List<string> archetypes, Action on_given)
 	{
 		DungeonBase.EDungeonDifficulty difficulty = DungeonFlow.Instance.Difficulty;
@@ -930,13 +972,17 @@ public class Player : MonoBehaviour
 		}
 	}
 
-	// A missing step is no requirement.
+	/// <summary>
+	/// A missing step is no requirement.
+	/// </summary>
 	public bool HasCompletedOnboardingStep(OnboardingStep step)
 	{
 		return step == null || CompletedOnboardingSteps.Contains(step.Id);
 	}
 
-	// OnboardingManager sends complete_onboarding_step itself.
+	/// <summary>
+	/// OnboardingManager sends complete_onboarding_step itself.
+	/// </summary>
 	public void SetOnboardingStepAsComplete(OnboardingStep step)
 	{
 		if (!CompletedOnboardingSteps.Contains(step.Id))
