@@ -1336,8 +1336,8 @@ public class Card : EffectTarget, ICardFeeder
             effect.AdditionalModifiers = new List<string>();
         }
 
-        List<CardStatsModifier> CardStatChanges = GetActiveEffectsOfType<CardStatsModifier>();
-        List<AddModifiers> ModifierAdders = GetActiveEffectsOfType<AddModifiers>();
+        List<CardStatsModifier> CardStatChanges = GetActiveEffectsOfTypeWithParent<CardStatsModifier>();
+        List<AddModifiers> ModifierAdders = GetActiveEffectsOfTypeWithParent<AddModifiers>();
 
         var damage_effects = GetEffectsToCast<DealDamage>();
         foreach (DealDamage _damage in damage_effects)
@@ -1350,7 +1350,7 @@ public class Card : EffectTarget, ICardFeeder
             // still apply.
             if (Owner)
             {
-                List<HealthModificationScaler> HealthScalers = GetActiveEffectsOfType<HealthModificationScaler>();
+                List<HealthModificationScaler> HealthScalers = GetActiveEffectsOfTypeWithParent<HealthModificationScaler>();
 
                 foreach (HealthModificationScaler scaler in HealthScalers)
                 {

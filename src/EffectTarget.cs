@@ -54,10 +54,19 @@ public abstract class EffectTarget : ConfigResource
 				}
 			}
 		}
-		// Effects on the parent (a card's owner, a combatant's faction) act on this target too.
+		return result;
+	}
+
+	/// <summary>
+	/// This target's active effects of type T, then its parent's (a card's owner, a combatant's
+	/// faction), as a card's buffs count its owner's.
+	/// </summary>
+	public List<T> GetActiveEffectsOfTypeWithParent<T>(bool exclude_permanent = false) where T : CardEffectBase
+	{
+		List<T> result = GetActiveEffectsOfType<T>(exclude_permanent);
 		if (ParentEffectTarget)
 		{
-			result.AddRange(ParentEffectTarget.GetActiveEffectsOfType<T>(exclude_permanent));
+			result.AddRange(ParentEffectTarget.GetActiveEffectsOfTypeWithParent<T>(exclude_permanent));
 		}
 		return result;
 	}
