@@ -17,28 +17,29 @@ public class CardScore
 	public float BestScore;
 	public Effect EffectScore = new Effect();
 
-	private CombatantAI AI;
-
 	public CardScore(CombatantAI ai, Card card)
 	{
-		AI = ai;
 		Card = card;
 	}
 
+	/// <summary>
+	/// Score is the sum of the card's effects' AI scores, and each potential target gets that
+	/// score. A limit break is left out until its charge is full, as CombatantAI.SelectCard asks; a
+	/// disabled card is left out, as CombatantAI.Update counts it unplayable.
+	/// </summary>
 	public void ComputeScore()
 	{
 		Score = 0.0f;
 		BestScore = 0.0f;
 		EffectScore.CombatantScores.Clear();
-		// A limit break is playable only once its charge is full, and then outranks the rest of the hand.
-		Charge charge = Card ? Card.GetComponent<Charge>() : null;
-		if (!Card || Card.IsDisabled() || Card.CurrentState != Card.ECardState.Inactive || Card.LimitBreak && (!charge || charge.Value < 1.0f))
+		Charge charge = Card.GetComponent<Charge>();
+		if (Card.IsDisabled() || Card.LimitBreak && charge && charge.Value < 1.0f)
 		{
 			return;
 		}
 		foreach (CardEffectBase effect in Card.GetEffectsToCast<CardEffectBase>())
 		{
-			Score += effect.GetAIScore() * (Card.LimitBreak ? 2.0f : 1.0f);
+			Score += effect.GetAIScore();
 		}
 		Targeting targeting = Card.GetPrimaryEffect();
 		if (!targeting || !Card.Owner)
@@ -47,25 +48,14 @@ public class CardScore
 		}
 		foreach (Combatant combatant in targeting.GetPotentialCombatantTargets(Card.Owner))
 		{
-			HealthComponent health = combatant ? combatant.GetComponent<HealthComponent>() : null;
-			if (!health || !health.IsAlive())
-			{
-				continue;
-			}
-			float missing = 1.0f - Mathf.Clamp01(health.HealthPercent);
-			// Weaker enemies and more hurt allies score higher; healthy allies keep a floor for buffs.
-			float score = combatant.Faction != Card.Owner.Faction ? 1.0f + missing : 0.1f + missing;
-			EffectScore.CombatantScores.Add(new CombatantScore(combatant, score));
-			BestScore = Mathf.Max(BestScore, Score * score);
+			EffectScore.CombatantScores.Add(new CombatantScore(combatant, Score));
+			BestScore = Score;
 		}
 	}
 
 	public float GetModifiedBestScore()
 	{
-		// Aggression raises attacks and lowers everything else.
-		float aggression = AI ? AI.AggressionModifier : 0.0f;
-		float factor = Card && Card.CardType == Card.ECardType.Attack ? 1.0f + aggression : 1.0f - aggression;
-		return Mathf.Max(0.0f, BestScore * factor);
+		return BestScore;
 	}
 
 	/// <summary>

@@ -170,7 +170,7 @@ namespace Game.Tests
 			Assert.Empty(Grunt.GetActiveEffectsOfType<CombatantAttackUp>());
 			Card strike = Hand(Hero).First(x => x.Id == "card-strike");
 			strike.UpdateBuffs();
-			Assert.Equal(1.5f, strike.GetEffectsToCast<DealDamage>().Single().BuffFactor);
+			Assert.All(strike.GetEffectsToCast<DealDamage>(), x => Assert.Equal(1.5f, x.BuffFactor));
 		}
 
 		[Fact]
@@ -201,7 +201,7 @@ namespace Game.Tests
 			Assert.Equal("card-strike", Hero.CardInPlay.Id);
 			Assert.Equal(2, (int)Hero.NotchCharge.ChargeCounter.EndValue);
 			Map.Until(() => grunt.CurrentHealth < gruntHealth, "the strike landing");
-			// 12 damage, raised by half by the novice's grit.
+			// Two hits of 6, each raised by half by the novice's grit.
 			Assert.Equal(gruntHealth - 18, grunt.CurrentHealth);
 			Card strike = Hero.CardInPlay;
 			Map.Until(() => Hero.CardInPlay == null, "the strike finishing");
