@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -243,6 +244,11 @@ public class CardUpgradeUI : MonoBehaviour
 			{
 				Singleton<ConnectingUI>.Instance.Pop();
 
+				JObject command_response = (response as JArray)[0]["resp"] as JObject;
+				if (!(bool)command_response["success"])
+				{
+					return true;
+				}
 				foreach (ICardFeeder f in feed)
 				{
 					if (f is FeederCard)
@@ -255,7 +261,8 @@ public class CardUpgradeUI : MonoBehaviour
 					}
 				}
 				int level_before = card.Level;
-				card.Experience += experience;
+				card.Level = (int)command_response["level"];
+				card.Experience = (int)command_response["experience"];
 
 				SingletonConfig<QuestManager>.Instance.OnUpgradeCard(card, card.Level - level_before);
 				Analytics.OnUpgradeCard(card, feeder_counts, card_counts, gold, experience);

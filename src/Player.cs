@@ -181,7 +181,9 @@ public class Player : MonoBehaviour
 				continue;
 			}
 			p.decks = p.decks ?? new List<List<string>>();
-			CreateArchetype(prefab).CopyFromPersistence(this, p);
+			Archetype archetype = CreateArchetype(prefab);
+			Archetypes.Add(archetype);
+			archetype.CopyFromPersistence(this, p);
 		}
 
 		FeederCards.Clear();
@@ -337,9 +339,7 @@ public class Player : MonoBehaviour
 	{
 		GameObject go = Instantiate(prefab.gameObject);
 		go.transform.SetParent(transform);
-		Archetype archetype = go.GetComponent<Archetype>();
-		Archetypes.Add(archetype);
-		return archetype;
+		return go.GetComponent<Archetype>();
 	}
 
 	/// <summary>
@@ -452,8 +452,8 @@ public class Player : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Adds a hero with its initial cards as first deck and sends cmd; on_added runs once the
-	/// server answers.
+	/// Sends cmd for a hero with its initial cards as first deck; once the server takes them, they
+	/// are the player's and on_added runs.
 	/// </summary>
 	public void AddArchetype(Archetype archetype, bool immediate = false, string cmd = "add_archetype", Action on_added = null)
 	{
@@ -480,12 +480,19 @@ public class Player : MonoBehaviour
 			Card added = CreateCard(card, null);
 			added.AddedTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 			cards.Add(added.GetPersistentData());
-			Collection.Add(added);
 			deck.Add(added);
 		}
 		archetype.Decks.Add(deck);
 		Send(cmd, new Dictionary<string, object> { { "archetype", archetype.GetPersistentData() }, { "cards", cards } }, resp =>
 		{
+			if (!(bool)resp["success"])
+			{
+				Destroy(archetype.gameObject);
+				deck.ForEach(x => Destroy(x.gameObject));
+				return true;
+			}
+			Archetypes.Add(archetype);
+			Collection.AddRange(deck);
 			if (on_added != null)
 			{
 				on_added();
