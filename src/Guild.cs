@@ -83,12 +83,13 @@ public class Guild
     }
 
     /// <summary>
-    /// Leaders, co-leaders and elders may invite and answer join requests.
+    /// Leaders and co-leaders may invite and answer join requests; no caller gives elders this
+    /// right.
     /// </summary>
     public bool CanInvite(string player_id)
     {
         GuildMember member = GetMember(player_id);
-        return member != null && member.position <= EGuildPosition.Elder;
+        return member != null && member.position <= EGuildPosition.CoLeader;
     }
 
     /// <summary>
