@@ -144,7 +144,7 @@ public class QuestManager : SingletonConfig<QuestManager>
         // Recorded before the server answers, so the activation pass at the end already treats
         // this quest as a met prerequisite and no longer counts it in its category.
         CompletedQuests.Add(q.Id);
-        if (q.IsRegularQuest())
+        if (q.questCategory != Quest.ECategory.Achievement)
         {
             CompletedChapterQuests.Add(q.Id);
         }

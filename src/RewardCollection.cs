@@ -1178,7 +1178,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
         }
         else if (item.crafting_material_reward != null)
         {
-            // Under ambiguous display, non-arcane materials appear as an unknown icon of their
+            // Under ambiguous display, non-neutral materials appear as an unknown icon of their
             // rarity. "?" is passed as the name, so it goes through Localise.
             if (DoShowAmbiguousRewards && item.crafting_material_reward.element != Card.ECardElement.Neutral )
             {

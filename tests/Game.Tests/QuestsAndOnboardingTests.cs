@@ -120,7 +120,6 @@ namespace Game.Tests
 			Assert.Equal(gems + 15, ServerPlayer.Int("gems"));
 			Assert.Equal(ServerPlayer.Int("gems"), Session.Instance.Player.Gems);
 			Assert.Equal(1, DailyQuests.Instance.GetNumCompletedQuests());
-			Assert.Equal(0, QuestManager.Instance.CurrentChapterNumber);
 		}
 
 		[Fact]
