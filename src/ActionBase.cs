@@ -359,18 +359,7 @@ public class ActionBase : MonoBehaviour
 		}
 		foreach (GameObject inst in Props[name].PropInstances)
 		{
-			if (inst)
-			{
-				ParticleSystemAutoDestroy psad = inst.GetComponent<ParticleSystemAutoDestroy>();
-				if (psad)
-				{
-					psad.ShutDown();
-				}
-				else
-				{
-					Destroy(inst);
-				}
-			}
+			CardButtonMovement.ShutdownEffect(inst);
 		}
 		Props[name].PropInstances.Clear();
 		Props[name].InstanceFlags.Clear();

@@ -222,7 +222,7 @@ public class CardButtonMovement : MonoBehaviour, IPointerClickHandler, IPointerD
 	/// Effects with ParticleSystemAutoDestroy are shut down through it instead of being destroyed
 	/// at once; null is ignored.
 	/// </summary>
-	private void ShutdownEffect(GameObject effect)
+	public static void ShutdownEffect(GameObject effect)
 	{
 		if (effect)
 		{

@@ -177,7 +177,11 @@ public class Combatant : EffectTarget
     public Combatant TargetCombatant { get; set; }
 
     public int Faction { get; set; }
-    public static class EFaction { public const int Faction2 = 1; public const int Enemy = Faction2; }
+    public static class EFaction
+    {
+        public const int Faction2 = 1;
+        public const int Enemy = Faction2;
+    }
 
     public CombatantUI UI
     {

@@ -40,18 +40,7 @@ public class ParticleProjectile : MonoBehaviour
 	{
 		foreach (GameObject inst in Instances)
 		{
-			if (inst)
-			{
-				ParticleSystemAutoDestroy psad = inst.GetComponent<ParticleSystemAutoDestroy>();
-				if (psad)
-				{
-					psad.ShutDown();
-				}
-				else
-				{
-					Destroy(inst);
-				}
-			}
+			CardButtonMovement.ShutdownEffect(inst);
 		}
 		Instances.Clear();
 	}

@@ -41,13 +41,32 @@ public class StoreItem : ConfigResource {
     public string Category { get { return category; } }
 
     public void GetContent(out Dictionary<Card, int> cards, out Dictionary<FeederCard, int> feederCards, out Dictionary<Wildcard, int> wildcards, out Dictionary<CraftingMaterial, int> materials, out int gold) {
-        cards = new Dictionary<Card, int>(); feederCards = new Dictionary<FeederCard, int>(); wildcards = new Dictionary<Wildcard, int>(); materials = new Dictionary<CraftingMaterial, int>(); gold = 0;
+        cards = new Dictionary<Card, int>();
+        feederCards = new Dictionary<FeederCard, int>();
+        wildcards = new Dictionary<Wildcard, int>();
+        materials = new Dictionary<CraftingMaterial, int>();
+        gold = 0;
         foreach(RewardContainer rc in GetComponents<RewardContainer>()) {
-            if(rc.IsCard()) { cards.TryGetValue(rc.card, out int n); cards[rc.card] = n + rc.quantity; }
-            else if(rc.IsFeederCard()) { feederCards.TryGetValue(rc.feederCard, out int n); feederCards[rc.feederCard] = n + rc.quantity; }
-            else if(rc.IsWildcard()) { wildcards.TryGetValue(rc.wildcard, out int n); wildcards[rc.wildcard] = n + rc.quantity; }
-            else if(rc.IsBasicReward() && rc.basicReward.IsCraftingMaterialReward()) { materials.TryGetValue(rc.basicReward.craftingMaterial, out int n); materials[rc.basicReward.craftingMaterial] = n + rc.basicReward.GetReward(); }
-            else if(rc.IsBasicReward() && rc.basicReward.rewardType == Reward.RewardType.Gold) { gold += rc.basicReward.GetReward(); }
+            int n;
+            if(rc.IsCard()) {
+                cards.TryGetValue(rc.card, out n);
+                cards[rc.card] = n + rc.quantity;
+            }
+            else if(rc.IsFeederCard()) {
+                feederCards.TryGetValue(rc.feederCard, out n);
+                feederCards[rc.feederCard] = n + rc.quantity;
+            }
+            else if(rc.IsWildcard()) {
+                wildcards.TryGetValue(rc.wildcard, out n);
+                wildcards[rc.wildcard] = n + rc.quantity;
+            }
+            else if(rc.IsBasicReward() && rc.basicReward.IsCraftingMaterialReward()) {
+                materials.TryGetValue(rc.basicReward.craftingMaterial, out n);
+                materials[rc.basicReward.craftingMaterial] = n + rc.basicReward.GetReward();
+            }
+            else if(rc.IsBasicReward() && rc.basicReward.rewardType == Reward.RewardType.Gold) {
+                gold += rc.basicReward.GetReward();
+            }
         }
     }
 
