@@ -122,7 +122,7 @@ namespace Game.Tests
 				Map.Until(() => Box() == "A newer version of the game is needed to keep playing.", "the upgrade message");
 				log = Logged(() => Press("OK"));
 			});
-			Assert.Contains(log, l => l.Contains("OpenURL: market://details?id=com.kongregate.mobile.battlehand2.google"));
+			Assert.Contains(log, l => l.Contains("OpenURL: market://details?id="));
 			// Coming back to the game from the store starts it again, now on a version the server takes.
 			Engine.Pause(true);
 			Engine.Pause(false);

@@ -43,7 +43,6 @@ namespace UnityEngine
 
 		public static void Log(object message) => unityLogger.Log(LogType.Log, message);
 		public static void Log(object message, Object context) => unityLogger.Log(LogType.Log, message);
-		public static void LogFormat(string format, params object[] args) => unityLogger.Log(LogType.Log, string.Format(format, args));
 		public static void LogWarning(object message) => unityLogger.Log(LogType.Warning, message);
 		public static void LogWarning(object message, Object context) => unityLogger.Log(LogType.Warning, message);
 		public static void LogError(object message) => unityLogger.Log(LogType.Error, message);

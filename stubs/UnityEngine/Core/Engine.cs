@@ -104,17 +104,6 @@ namespace UnityEngine.StandIn
 				Step();
 		}
 
-		public static bool RunUntil(Func<bool> cond, int maxFrames)
-		{
-			for (int i = 0; i < maxFrames; i++)
-			{
-				if (cond())
-					return true;
-				Step();
-			}
-			return cond();
-		}
-
 		public static void Pause(bool paused) => Runtime.CallAll("OnApplicationPause", paused);
 		public static void Quit()
 		{

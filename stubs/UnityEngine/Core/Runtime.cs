@@ -302,19 +302,6 @@ namespace UnityEngine.StandIn
 			all.RemoveAll(g => g.destroyed);
 		}
 
-		internal static int RootIndex(GameObject go)
-		{
-			int i = 0;
-			foreach (var g in all)
-			{
-				if (g == go)
-					return i;
-				if (!g.destroyed && g.tr.parentTr == null && g.sceneData == go.sceneData)
-					i++;
-			}
-			return 0;
-		}
-
 		internal static List<GameObject> Roots(SceneData s) => all.FindAll(g => !g.destroyed && g.tr.parentTr == null && g.sceneData == s);
 
 		internal static IEnumerable<Object> FindAll(Type type, bool includeInactive)

@@ -16,9 +16,7 @@ namespace UnityEngine.SceneManagement
 		public string name => data?.name;
 		public bool isLoaded => data != null && data.isLoaded;
 		public int handle => data?.handle ?? 0;
-		public int rootCount => data == null ? 0 : Runtime.Roots(data).Count;
 		public bool IsValid() => data != null;
-		public GameObject[] GetRootGameObjects() => data == null ? new GameObject[0] : Runtime.Roots(data).ToArray();
 		public bool Equals(Scene o) => data == o.data;
 		public override bool Equals(object o) => o is Scene s && Equals(s);
 		public override int GetHashCode() => handle;
@@ -30,9 +28,6 @@ namespace UnityEngine.SceneManagement
 	{
 		public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
 		public static event UnityAction<Scene> sceneUnloaded;
-
-		public static Scene GetActiveScene() => new Scene(Runtime.Current());
-		public static Scene GetSceneByName(string name) => new Scene(Runtime.scenes.Find(s => s.name == name));
 
 		public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
 		public static void LoadScene(string sceneName, LoadSceneMode mode) => Scenes.Queue(sceneName, mode, null);

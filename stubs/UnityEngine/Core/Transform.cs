@@ -89,7 +89,6 @@ namespace UnityEngine
 			}
 			return cur;
 		}
-		public int GetSiblingIndex() => parentTr != null ? parentTr.children.IndexOf(this) : Runtime.RootIndex(owner);
 		public void SetSiblingIndex(int index)
 		{
 			if (parentTr == null)

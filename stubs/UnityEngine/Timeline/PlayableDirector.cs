@@ -21,7 +21,6 @@ namespace UnityEngine.Playables
 
         [SerializeField]
         private List<SceneBinding> sceneBindings = new List<SceneBinding>();
-        private readonly Dictionary<Object, Object> bindings = new Dictionary<Object, Object>();
         private readonly Dictionary<string, Object> references = new Dictionary<string, Object>();
         private PlayableGraph graph;
         private Playable root;
@@ -96,20 +95,11 @@ namespace UnityEngine.Playables
             time = 0;
         }
 
-        public void SetGenericBinding(Object key, Object value)
-        {
-            bindings[key] = value;
-        }
-
         public Object GetGenericBinding(Object key)
         {
             if (key == null)
             {
                 return null;
-            }
-            if (bindings.TryGetValue(key, out Object value))
-            {
-                return value;
             }
             SceneBinding saved = sceneBindings.Find(b => b.track == key);
             TrackBindingTypeAttribute type = (TrackBindingTypeAttribute)Attribute.GetCustomAttribute(key.GetType(), typeof(TrackBindingTypeAttribute));

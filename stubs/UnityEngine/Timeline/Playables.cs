@@ -134,11 +134,6 @@ namespace UnityEngine.Playables
             return playable.Node.Weights[inputIndex];
         }
 
-        public static void SetInputWeight(this Playable playable, int inputIndex, float weight)
-        {
-            playable.Node.Weights[inputIndex] = weight;
-        }
-
         public static Playable GetInput(this Playable playable, int inputIndex)
         {
             return new Playable(playable.Node.Inputs[inputIndex]);

@@ -45,13 +45,6 @@ namespace UnityEngine.Timeline
             return clips;
         }
 
-        public TimelineClip CreateClip(PlayableAsset asset, double start, double duration)
-        {
-            TimelineClip clip = new TimelineClip { asset = asset, start = start, duration = duration };
-            clips.Add(clip);
-            return clip;
-        }
-
         public virtual Playable CreateTrackMixer(PlayableGraph graph, GameObject go, int inputCount)
         {
             return Playable.Create(graph, inputCount);
@@ -89,16 +82,6 @@ namespace UnityEngine.Timeline
     {
         [SerializeField]
         private List<TrackAsset> tracks = new List<TrackAsset>();
-
-        public IEnumerable<TrackAsset> GetOutputTracks()
-        {
-            return tracks;
-        }
-
-        public void AddTrack(TrackAsset track)
-        {
-            tracks.Add(track);
-        }
 
         public double duration
         {

@@ -18,7 +18,6 @@ namespace UnityEngine.UI
         private readonly List<int> indices = new List<int>();
 
         public int currentVertCount => positions.Count;
-        public int currentIndexCount => indices.Count;
 
         public void Clear() { positions.Clear(); colors.Clear(); indices.Clear(); }
         public void AddVert(Vector3 position, Color color) { positions.Add(position); colors.Add(color); }
