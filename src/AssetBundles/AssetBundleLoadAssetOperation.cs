@@ -1,6 +1,8 @@
 namespace AssetBundles
 {
-	// Loading of one asset from a bundle; here the asset is read from the content folder at once.
+	/// <summary>
+	/// Loading of one asset from a bundle; here the asset is read from the content folder at once.
+	/// </summary>
 	public class AssetBundleLoadAssetOperation : AssetBundleLoadOperation
 	{
 		protected UnityEngine.Object asset;

@@ -3,7 +3,9 @@ using UnityEngine.SceneManagement;
 
 namespace AssetBundles
 {
-	// Loading of a scene held in a bundle: the scene is loaded by name.
+	/// <summary>
+	/// Loading of a scene held in a bundle: the scene is loaded by name.
+	/// </summary>
 	public class AssetBundleLoadLevelOperation : AssetBundleLoadOperation
 	{
 		AsyncOperation request;

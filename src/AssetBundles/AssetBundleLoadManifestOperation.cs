@@ -1,6 +1,8 @@
 namespace AssetBundles
 {
-	// Loading of the bundle manifest; no manifest is downloaded here, so it completes at once.
+	/// <summary>
+	/// Loading of the bundle manifest; no manifest is downloaded here, so it completes at once.
+	/// </summary>
 	public class AssetBundleLoadManifestOperation : AssetBundleLoadAssetOperation
 	{
 		public AssetBundleLoadManifestOperation() : base(null)

@@ -2,7 +2,9 @@ using System.Collections;
 
 namespace AssetBundles
 {
-	// Base of the asset bundle operations: a coroutine-friendly enumerator that runs until IsDone.
+	/// <summary>
+	/// Base of the asset bundle operations: a coroutine-friendly enumerator that runs until IsDone.
+	/// </summary>
 	public abstract class AssetBundleLoadOperation : IEnumerator
 	{
 		public object Current

@@ -4,7 +4,10 @@ using UnityEngine;
 
 namespace AssetBundles
 {
-	// Asset bundle manager: every bundle is present (nothing to download); assets come from the content folder, scenes by name.
+	/// <summary>
+	/// Asset bundle manager: every bundle is present (nothing to download); assets come from the
+	/// content folder, scenes by name.
+	/// </summary>
 	public static class AssetBundleManager
 	{
 		static Dictionary<string, LoadedAssetBundle> loadedAssetBundles = new Dictionary<string, LoadedAssetBundle>();
@@ -48,7 +51,9 @@ namespace AssetBundles
 			return new AssetBundleLoadManifestOperation();
 		}
 
-		// True when the bundle still has to be downloaded; every bundle is present here.
+		/// <summary>
+		/// True when the bundle still has to be downloaded; every bundle is present here.
+		/// </summary>
 		public static bool IsDownload(string assetBundleName)
 		{
 			return false;

@@ -1,6 +1,8 @@
 namespace AssetBundles
 {
-	// A bundle in use, counted per load so that the last unload releases it.
+	/// <summary>
+	/// A bundle in use, counted per load so that the last unload releases it.
+	/// </summary>
 	public class LoadedAssetBundle
 	{
 		public string name;

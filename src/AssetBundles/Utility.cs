@@ -2,10 +2,14 @@ using System.Runtime.InteropServices;
 
 namespace AssetBundles
 {
-	// Helpers of the asset bundle package.
+	/// <summary>
+	/// Helpers of the asset bundle package.
+	/// </summary>
 	public static class Utility
 	{
-		// Name of the platform folder the bundles are built for.
+		/// <summary>
+		/// Name of the platform folder the bundles are built for.
+		/// </summary>
 		public static string GetPlatformName()
 		{
 			if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))

@@ -1,6 +1,8 @@
 namespace Onboarding
 {
-	// An onboarding step that decides which of the player's cards the battle shows.
+	/// <summary>
+	/// An onboarding step that decides which of the player's cards the battle shows.
+	/// </summary>
 	public interface ICardController
 	{
 		bool CanShowCards();

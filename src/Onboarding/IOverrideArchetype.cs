@@ -2,7 +2,10 @@ using System.Collections.Generic;
 
 namespace Onboarding
 {
-	// An onboarding step that alters a combatant's private copy of its archetype and picks its abilities.
+	/// <summary>
+	/// An onboarding step that alters a combatant's private copy of its archetype and picks its
+	/// abilities.
+	/// </summary>
 	public interface IOverrideArchetype
 	{
 		void OverrideArchetype(Archetype archetype);

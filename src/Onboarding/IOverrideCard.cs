@@ -1,6 +1,8 @@
 namespace Onboarding
 {
-	// An onboarding step that alters each card the player draws.
+	/// <summary>
+	/// An onboarding step that alters each card the player draws.
+	/// </summary>
 	public interface IOverrideCard
 	{
 		void OverrideCard(Card card);

@@ -3,7 +3,9 @@ using UnityEngine;
 
 namespace Onboarding
 {
-	// An onboarding step that hands out fixed decks; an empty list keeps the normal deck.
+	/// <summary>
+	/// An onboarding step that hands out fixed decks; an empty list keeps the normal deck.
+	/// </summary>
 	public interface IOverrideDeck
 	{
 		List<GameObject> GetPlayerDeck(Archetype a);

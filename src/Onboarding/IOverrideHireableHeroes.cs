@@ -1,6 +1,8 @@
 namespace Onboarding
 {
-	// Marks an onboarding step that controls which heroes can be hired while it is active.
+	/// <summary>
+	/// Marks an onboarding step that controls which heroes can be hired while it is active.
+	/// </summary>
 	public interface IOverrideHireableHeroes
 	{
 		bool IsAllowedToHire(Archetype a);

@@ -1,6 +1,8 @@
 namespace Onboarding
 {
-	// An onboarding step that restricts the tavern (hire or upgrade screen) to one archetype.
+	/// <summary>
+	/// An onboarding step that restricts the tavern (hire or upgrade screen) to one archetype.
+	/// </summary>
 	public interface IOverrideTavernHeroes
 	{
 		bool RestrictTavernHeroes(bool hiring);

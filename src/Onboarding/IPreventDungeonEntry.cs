@@ -1,6 +1,8 @@
 namespace Onboarding
 {
-	// An onboarding step that may refuse entry to a dungeon and explain why.
+	/// <summary>
+	/// An onboarding step that may refuse entry to a dungeon and explain why.
+	/// </summary>
 	public interface IPreventDungeonEntry
 	{
 		bool CanEnterDungeon(DungeonBase d);
