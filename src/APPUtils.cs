@@ -1,7 +1,12 @@
-// Small maths helpers.
+/// <summary>
+/// Small maths helpers.
+/// </summary>
 public static class APPUtils
 {
-	// Maps value linearly from [inMin, inMax] to [outMin, outMax]; an empty input range gives outMin.
+	/// <summary>
+	/// Maps value linearly from [inMin, inMax] to [outMin, outMax]; an empty input range gives
+	/// outMin.
+	/// </summary>
 	public static float LMap(float value, float inMin, float inMax, float outMin, float outMax)
 	{
 		if (inMax == inMin)

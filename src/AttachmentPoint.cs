@@ -1,4 +1,6 @@
-// Where props, effects and text attach; the first thirteen index Performer's attachment table.
+/// <summary>
+/// Where props, effects and text attach; the first thirteen index Performer's attachment table.
+/// </summary>
 public enum AttachmentPoint
 {
 	Root,

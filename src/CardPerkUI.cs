@@ -1,7 +1,10 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-// One perk icon on a card button: lit while the card holds the perk, with a particle effect the button can show.
+/// <summary>
+/// One perk icon on a card button: lit while the card holds the perk, with a particle effect the
+/// button can show.
+/// </summary>
 public class CardPerkUI : MonoBehaviour
 {
 	public Image perkIcon;

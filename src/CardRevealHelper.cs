@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-// Card opening taps: the first tap on an item reveals it, later ones show details; the background runs OnClickBG.
+/// <summary>
+/// Card opening taps: the first tap on an item reveals it, later ones show details; the background
+/// runs OnClickBG.
+/// </summary>
 public class CardRevealHelper : MonoBehaviour
 {
 	public Action OnClickBG { get; set; }

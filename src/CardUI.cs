@@ -2,7 +2,10 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-// The battle's card board: each player hero's hand, and a button bringing the next hero's hand to the front.
+/// <summary>
+/// The battle's card board: each player hero's hand, and a button bringing the next hero's hand to
+/// the front.
+/// </summary>
 public class CardUI : MonoBehaviour
 {
 	public Transform BoardContainer;

@@ -1,6 +1,9 @@
 using Newtonsoft.Json;
 
-// A run of regular quests (quests = how many); finishing its last quest gives the Reward components beside it.
+/// <summary>
+/// A run of regular quests (quests = how many); finishing its last quest gives the Reward
+/// components beside it.
+/// </summary>
 public class Chapter : ConfigResource
 {
 	[JsonProperty]

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-// A player combatant's hand on screen: a card button per slot, the limit break slot with its charge fill.
+/// <summary>
+/// A player combatant's hand on screen: a card button per slot, the limit break slot with its
+/// charge fill.
+/// </summary>
 public class CombatantCardUI : MonoBehaviour
 {
 	[Serializable]
@@ -43,7 +46,9 @@ public class CombatantCardUI : MonoBehaviour
 		return slot;
 	}
 
-	// Shows the cards the combatant already holds, drawn before this UI existed.
+	/// <summary>
+	/// Shows the cards the combatant already holds, drawn before this UI existed.
+	/// </summary>
 	public void TakeControlOfCards()
 	{
 		foreach (Card card in Combatant.GetComponentsInChildren<Card>())

@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// A team position; a summoner may reserve it (CombatantCastingInto), and ally positions carry totem slots.
+/// <summary>
+/// A team position; a summoner may reserve it (CombatantCastingInto), and ally positions carry
+/// totem slots.
+/// </summary>
 public class CombatantSlot : GenericSlot
 {
 	public Combatant CombatantCastingInto { get; set; }

@@ -1,6 +1,9 @@
 using System;
 
-// A camera a performer blends in for an action: prefab, placement, team hidden, animation and blend times.
+/// <summary>
+/// A camera a performer blends in for an action: prefab, placement, team hidden, animation and
+/// blend times.
+/// </summary>
 [Serializable]
 public class CustomCameraBundle
 {

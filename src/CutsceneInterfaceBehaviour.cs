@@ -49,7 +49,9 @@ public class CutsceneInterfaceBehaviour : PlayableBehaviour
     {
     }
 
-    // The clip's command goes to the cutscene whose director plays it, as the clip starts.
+    /// <summary>
+    /// The clip's command goes to the cutscene whose director plays it, as the clip starts.
+    /// </summary>
     public override void OnBehaviourPlay (Playable playable, FrameData info)
     {
         PlayableDirector director = playable.GetGraph().GetResolver() as PlayableDirector;

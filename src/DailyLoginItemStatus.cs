@@ -1,4 +1,6 @@
-// Where a day of the login calendar stands against today.
+/// <summary>
+/// Where a day of the login calendar stands against today.
+/// </summary>
 public enum DailyLoginItemStatus
 {
 	Past,

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using UnityEngine;
 
-// The daily quest pool and its rewards per subcategory, plus today's set (quest ids and time left) from the player profile.
+/// <summary>
+/// The daily quest pool and its rewards per subcategory, plus today's set (quest ids and time left)
+/// from the player profile.
+/// </summary>
 public class DailyQuests : SingletonConfig<DailyQuests>
 {
 	public class DailyQuestsPersistence
@@ -78,7 +81,9 @@ public class DailyQuests : SingletonConfig<DailyQuests>
 		return todayEasyQuests.Count;
 	}
 
-	// Collected quests, the ones the QuestManager has recorded as completed.
+	/// <summary>
+	/// Collected quests, the ones the QuestManager has recorded as completed.
+	/// </summary>
 	public int GetNumCompletedQuests()
 	{
 		return todayEasyQuests.FindAll(x => SingletonConfig<QuestManager>.Instance.CompletedQuests.Contains(x)).Count;
@@ -104,7 +109,9 @@ public class DailyQuests : SingletonConfig<DailyQuests>
 		return TodaysActiveQuests().Exists(x => x.Complete);
 	}
 
-	// Opens by itself once per set, while the set has unseen quests.
+	/// <summary>
+	/// Opens by itself once per set, while the set has unseen quests.
+	/// </summary>
 	public bool ShouldShowDailyQuests()
 	{
 		return IsActive() && ThereAreNewQuests() && Singleton<DailyQuestsUI>.Instance != null && !Singleton<DailyQuestsUI>.Instance.IsActive();

@@ -1,6 +1,8 @@
 using UnityEngine;
 
-// Marks a map object shown only by day (DayTime true) or only by night; WorldMap switches them.
+/// <summary>
+/// Marks a map object shown only by day (DayTime true) or only by night; WorldMap switches them.
+/// </summary>
 public class DayNightActivation : MonoBehaviour
 {
 	public bool DayTime;

@@ -2,7 +2,10 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-// The hero lent by a guildmate, shown beside the war battle team with the button that takes it along.
+/// <summary>
+/// The hero lent by a guildmate, shown beside the war battle team with the button that takes it
+/// along.
+/// </summary>
 public class DonatedArchetypeUI : MonoBehaviour
 {
     public NewHeroTeamItem teamItem;

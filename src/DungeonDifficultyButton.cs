@@ -1,6 +1,8 @@
 using UnityEngine;
 
-// A difficulty button of the dungeons screen, with the lock shown over it.
+/// <summary>
+/// A difficulty button of the dungeons screen, with the lock shown over it.
+/// </summary>
 public class DungeonDifficultyButton : MonoBehaviour
 {
 	public GameObject Lock;

@@ -1,4 +1,6 @@
-// Star bits of a dungeon's standard difficulty, as in DungeonManager.EDungeonStars.
+/// <summary>
+/// Star bits of a dungeon's standard difficulty, as in DungeonManager.EDungeonStars.
+/// </summary>
 [System.Flags]
 public enum DungeonStars
 {

@@ -1,7 +1,9 @@
 using System;
 using UnityEngine;
 
-// A length of time set in the inspector or from config, read back in whole seconds.
+/// <summary>
+/// A length of time set in the inspector or from config, read back in whole seconds.
+/// </summary>
 [Serializable]
 public class Duration
 {

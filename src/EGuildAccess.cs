@@ -1,4 +1,7 @@
-// Who may join a guild: anyone, nobody, or invited players (requests allowed). Order matters to GuildUI's stepping.
+/// <summary>
+/// Who may join a guild: anyone, nobody, or invited players (requests allowed). Order matters to
+/// GuildUI's stepping.
+/// </summary>
 public enum EGuildAccess
 {
     Open,

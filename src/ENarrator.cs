@@ -1,4 +1,7 @@
-// Who speaks an onboarding message or conversation line; the value indexes OnboardingManager.Narrators.
+/// <summary>
+/// Who speaks an onboarding message or conversation line; the value indexes
+/// OnboardingManager.Narrators.
+/// </summary>
 public enum ENarrator
 {
 	Guide,

@@ -1,4 +1,6 @@
-// What a percentage-based damage or heal is a percentage of.
+/// <summary>
+/// What a percentage-based damage or heal is a percentage of.
+/// </summary>
 public enum EPercentageType
 {
 	BaseEffect,

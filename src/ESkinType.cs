@@ -1,4 +1,6 @@
-// Keys of a performer's customisation entries.
+/// <summary>
+/// Keys of a performer's customisation entries.
+/// </summary>
 public enum ESkinType
 {
 	Default

@@ -1,4 +1,6 @@
-// Groups of status effects that cures and resistances act on.
+/// <summary>
+/// Groups of status effects that cures and resistances act on.
+/// </summary>
 public enum EStatusEffectCategory
 {
 	StatusEffect,

@@ -1,6 +1,8 @@
 using UnityEngine;
 
-// A place on the battlefield that a combatant stands in.
+/// <summary>
+/// A place on the battlefield that a combatant stands in.
+/// </summary>
 public class GenericSlot : MonoBehaviour
 {
 	public virtual Combatant Occupant { get; set; }

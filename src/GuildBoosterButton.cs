@@ -1,7 +1,9 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-// One element choice in the "request boosters" window.
+/// <summary>
+/// One element choice in the "request boosters" window.
+/// </summary>
 public class GuildBoosterButton : MonoBehaviour
 {
     public Image icon;

@@ -1,4 +1,7 @@
-// One booster card given to a guild member's request; collected once the requester has received it.
+/// <summary>
+/// One booster card given to a guild member's request; collected once the requester has received
+/// it.
+/// </summary>
 public class GuildBoosterCardDonation
 {
     public string playerId;

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 
-// A member's request for booster cards of one element, with the donations received so far.
+/// <summary>
+/// A member's request for booster cards of one element, with the donations received so far.
+/// </summary>
 public class GuildBoosterCardRequest
 {
     public string id;

@@ -1,7 +1,10 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-// A booster request in the guild chat: who asks, for which element, how many were given; donate or view buttons.
+/// <summary>
+/// A booster request in the guild chat: who asks, for which element, how many were given; donate or
+/// view buttons.
+/// </summary>
 public class GuildBoosterRequestMessageUI : GuildChatBase
 {
     public Text playerName;
@@ -32,7 +35,9 @@ public class GuildBoosterRequestMessageUI : GuildChatBase
         }
     }
 
-    // Another member's request, still short of cards, that the server has registered.
+    /// <summary>
+    /// Another member's request, still short of cards, that the server has registered.
+    /// </summary>
     public bool CanDonateTo()
     {
         GuildBoosterCardRequest request = boosterRequest.Request;

@@ -2,7 +2,10 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-// A row in the guild list (search results, guilds to join, invitations) with its join and deny buttons.
+/// <summary>
+/// A row in the guild list (search results, guilds to join, invitations) with its join and deny
+/// buttons.
+/// </summary>
 public class GuildButton : MonoBehaviour
 {
     public Button button;

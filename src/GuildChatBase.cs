@@ -2,7 +2,10 @@ using System;
 using TMPro;
 using UnityEngine;
 
-// A line in the guild chat with an age label ("5 min ago") that is refreshed as the line grows older.
+/// <summary>
+/// A line in the guild chat with an age label ("5 min ago") that is refreshed as the line grows
+/// older.
+/// </summary>
 public abstract class GuildChatBase : MonoBehaviour
 {
     public TextMeshProUGUI timeStamp;

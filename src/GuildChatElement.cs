@@ -1,7 +1,9 @@
 using System;
 using UnityEngine.UI;
 
-// A player's line in the guild chat: sender name, text and age.
+/// <summary>
+/// A player's line in the guild chat: sender name, text and age.
+/// </summary>
 public class GuildChatElement : GuildChatBase
 {
     public Text playerName;

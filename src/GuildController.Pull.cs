@@ -3,12 +3,18 @@ using System.Collections.Generic;
 using BestHTTP;
 using Newtonsoft.Json.Linq;
 
-// The other part of GuildController: pulling the player's guild state (v1/guild/get) and running the guild timers.
+/// <summary>
+/// The other part of GuildController: pulling the player's guild state (v1/guild/get) and running
+/// the guild timers.
+/// </summary>
 public partial class GuildController
 {
     RealtimeManager realtimeManager;
 
-    // Replaces the player's guild, invitations and guilds to join with the server's, takes its timers, then calls on_pulled.
+    /// <summary>
+    /// Replaces the player's guild, invitations and guilds to join with the server's, takes its
+    /// timers, then calls on_pulled.
+    /// </summary>
     public void Pull(Action on_pulled, bool connecting_ui = true)
     {
         StartTimers();
@@ -58,7 +64,10 @@ public partial class GuildController
         SingletonConfig<HTTPRequestManager>.Instance.AddRequest(request);
     }
 
-    // The countdowns tick once a second from the first pull on; the heartbeat keeps the online count current.
+    /// <summary>
+    /// The countdowns tick once a second from the first pull on; the heartbeat keeps the online
+    /// count current.
+    /// </summary>
     void StartTimers()
     {
         if (realtimeManager != null)

@@ -2,7 +2,9 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-// Panel showing one guild's settings and crest; assigning Guild refreshes the panel.
+/// <summary>
+/// Panel showing one guild's settings and crest; assigning Guild refreshes the panel.
+/// </summary>
 public class GuildInfoBase : MonoBehaviour
 {
     public Text title;

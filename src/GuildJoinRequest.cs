@@ -1,4 +1,6 @@
-// A player's request to join a guild, shown in the guild chat until accepted or denied.
+/// <summary>
+/// A player's request to join a guild, shown in the guild chat until accepted or denied.
+/// </summary>
 public class GuildJoinRequest
 {
     public string playerId;

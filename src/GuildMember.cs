@@ -1,4 +1,6 @@
-// One member of a guild as the server sends it (members lists, v1/guild/getmembers).
+/// <summary>
+/// One member of a guild as the server sends it (members lists, v1/guild/getmembers).
+/// </summary>
 public class GuildMember
 {
     public string playerId;

@@ -2,7 +2,10 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 
-// One war between guilds inside a guild war event, as the server sends it (v1/guildwars/get "currentWar").
+/// <summary>
+/// One war between guilds inside a guild war event, as the server sends it (v1/guildwars/get
+/// "currentWar").
+/// </summary>
 public class GuildWar
 {
     public class GuildWarGuildMemberScore
@@ -29,7 +32,9 @@ public class GuildWar
         }
     }
 
-    // A guild taking part; guild and scores are filled in by GuildWarController from the pull.
+    /// <summary>
+    /// A guild taking part; guild and scores are filled in by GuildWarController from the pull.
+    /// </summary>
     public class GuildWarParticipant
     {
         public string guildId;
@@ -40,14 +45,19 @@ public class GuildWar
         [JsonIgnore]
         public Dictionary<string, GuildWarGuildMemberScore> scores = new Dictionary<string, GuildWarGuildMemberScore>();
 
-        // The members' battle points, before the guild's win bonus.
+        /// <summary>
+        /// The members' battle points, before the guild's win bonus.
+        /// </summary>
         public int GetTotalBattleScore()
         {
             return scores.Values.Sum(x => x.score);
         }
     }
 
-    // A member's request for a hero from a guildmate; donorId and archetypeId are set once someone donates.
+    /// <summary>
+    /// A member's request for a hero from a guildmate; donorId and archetypeId are set once someone
+    /// donates.
+    /// </summary>
     public class GuildWarArchetypeRequest
     {
         public string requesterId;
@@ -66,7 +76,9 @@ public class GuildWar
     public List<GuildWarParticipant> participants = new List<GuildWarParticipant>();
     public List<GuildWarBattle> battles = new List<GuildWarBattle>();
 
-    // The higher score wins; on a draw the first participant is taken as winner.
+    /// <summary>
+    /// The higher score wins; on a draw the first participant is taken as winner.
+    /// </summary>
     public GuildWarParticipant Winner
     {
         get { return participants.Count > 1 && participants[1].score > participants[0].score ? participants[1] : participants[0]; }

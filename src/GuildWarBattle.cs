@@ -1,4 +1,6 @@
-// One battle of a guild war: who attacked whom, who won, and the event brag it completed, if any.
+/// <summary>
+/// One battle of a guild war: who attacked whom, who won, and the event brag it completed, if any.
+/// </summary>
 public class GuildWarBattle
 {
     public class Side

@@ -2,7 +2,10 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-// A row of the guild war battle log; GuildWarUI switches off the content of rows scrolled out of view.
+/// <summary>
+/// A row of the guild war battle log; GuildWarUI switches off the content of rows scrolled out of
+/// view.
+/// </summary>
 public class GuildWarBattleInfoUI : MonoBehaviour
 {
     public GameObject content;

@@ -1,6 +1,8 @@
 using TMPro;
 
-// A guild war member row: the member with their war score.
+/// <summary>
+/// A guild war member row: the member with their war score.
+/// </summary>
 public class GuildWarBattleMemberButton : GuildMemberInfoBase
 {
     public TextMeshProUGUI scoreText;

@@ -3,10 +3,15 @@ using System.Collections.Generic;
 using BestHTTP;
 using Newtonsoft.Json;
 
-// The other part of GuildWarController: the pull shared by Pull and PullEventData.
+/// <summary>
+/// The other part of GuildWarController: the pull shared by Pull and PullEventData.
+/// </summary>
 public partial class GuildWarController
 {
-    // Fetches the event and war state from uri for OnPulled; the connecting UI shows only when an action waits on it.
+    /// <summary>
+    /// Fetches the event and war state from uri for OnPulled; the connecting UI shows only when an
+    /// action waits on it.
+    /// </summary>
     private void Pull(string uri, Action action, bool connecting_ui)
     {
         if (eventPopUp == null && GuildWarUI.Instance)

@@ -1,7 +1,9 @@
 using TMPro;
 using UnityEngine;
 
-// Details of a hero that can be hired: name, description and talent tree (without upgrades).
+/// <summary>
+/// Details of a hero that can be hired: name, description and talent tree (without upgrades).
+/// </summary>
 public class HeroHireInfoUI : MonoBehaviour
 {
 	public TextMeshProUGUI heroName;
@@ -16,7 +18,9 @@ public class HeroHireInfoUI : MonoBehaviour
 		talentTree.ResetScrollbar();
 	}
 
-	// Closes an open talent's panel first; true when Back was used up here.
+	/// <summary>
+	/// Closes an open talent's panel first; true when Back was used up here.
+	/// </summary>
 	public bool Back()
 	{
 		if (talentTree.SM.CurrentState != "Active")

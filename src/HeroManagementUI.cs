@@ -5,7 +5,10 @@ using UnityEngine.UI;
 using TMPro;
 using Onboarding;
 
-// The tavern's hero screen; its StateMachine state shows the training, deck, card upgrade, talent tree or hire panel.
+/// <summary>
+/// The tavern's hero screen; its StateMachine state shows the training, deck, card upgrade, talent
+/// tree or hire panel.
+/// </summary>
 public class HeroManagementUI : Singleton<HeroManagementUI>
 {
 	public enum EMode
@@ -43,7 +46,9 @@ public class HeroManagementUI : Singleton<HeroManagementUI>
 	public Button talentsButton;
 	public Button fusionButton;
 	public Button hireButton;
-	// Indexed by Card.ECardElement.
+	/// <summary>
+	/// Indexed by Card.ECardElement.
+	/// </summary>
 	public List<ElementalItems> elementalItems;
 
 	public StateMachine SM { get; private set; }
@@ -113,7 +118,9 @@ public class HeroManagementUI : Singleton<HeroManagementUI>
 		return SM.CurrentState != "Inactive";
 	}
 
-	// Open and on screen, i.e. not covered by a card opening.
+	/// <summary>
+	/// Open and on screen, i.e. not covered by a card opening.
+	/// </summary>
 	public bool IsActive()
 	{
 		return IsOpen() && ui.activeSelf;
@@ -134,7 +141,10 @@ public class HeroManagementUI : Singleton<HeroManagementUI>
 		Open(mode, null);
 	}
 
-	// Shows the owned copy of a (else the last or first hero); in Hire mode an unowned a is shown in the hire list.
+	/// <summary>
+	/// Shows the owned copy of a (else the last or first hero); in Hire mode an unowned a is shown
+	/// in the hire list.
+	/// </summary>
 	public void Open(EMode mode, Archetype a)
 	{
 		Mode = mode;
@@ -175,13 +185,17 @@ public class HeroManagementUI : Singleton<HeroManagementUI>
 		SM.SendEvent("CardUpgrade");
 	}
 
-	// Closes the screen and leaves the tavern view of the map.
+	/// <summary>
+	/// Closes the screen and leaves the tavern view of the map.
+	/// </summary>
 	public void Close()
 	{
 		SM.SendEvent("Deactivate");
 	}
 
-	// Closes the screen but leaves the map where it is, for callers that move the map themselves.
+	/// <summary>
+	/// Closes the screen but leaves the map where it is, for callers that move the map themselves.
+	/// </summary>
 	public void Deactivate()
 	{
 		leaveMapAlone = true;
@@ -189,7 +203,9 @@ public class HeroManagementUI : Singleton<HeroManagementUI>
 		leaveMapAlone = false;
 	}
 
-	// A sub-screen first unwinds its own states; the hire list sends "Back" here once it closes.
+	/// <summary>
+	/// A sub-screen first unwinds its own states; the hire list sends "Back" here once it closes.
+	/// </summary>
 	public void Back()
 	{
 		if (SM.CurrentState == "Hire")
@@ -330,7 +346,10 @@ public class HeroManagementUI : Singleton<HeroManagementUI>
 		}
 	}
 
-	// Heroes on sale that the player does not own, narrowed by an onboarding step if one is active.
+	/// <summary>
+	/// Heroes on sale that the player does not own, narrowed by an onboarding step if one is
+	/// active.
+	/// </summary>
 	List<Archetype> GetHireableArchetypes()
 	{
 		IOverrideHireableHeroes step = SingletonConfig<OnboardingManager>.Instance.GetStep(typeof(IOverrideHireableHeroes)) as IOverrideHireableHeroes;
@@ -366,7 +385,9 @@ public class HeroManagementUI : Singleton<HeroManagementUI>
 		}
 	}
 
-	// Loads the hero's model and puts it in the tavern preview with its element's look.
+	/// <summary>
+	/// Loads the hero's model and puts it in the tavern preview with its element's look.
+	/// </summary>
 	IEnumerator ShowHero(Archetype a)
 	{
 		OnDemandGameObject model = a.combatantPrefab.performerParent;

@@ -2,7 +2,10 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-// One hireable hero with its cost; its buttons go to the hire list, or hire at once on the tavern's screen.
+/// <summary>
+/// One hireable hero with its cost; its buttons go to the hire list, or hire at once on the
+/// tavern's screen.
+/// </summary>
 public class HireArchetypeDialog : MonoBehaviour, IOnDemandDisplayStatus
 {
 	public Image portrait;
@@ -58,7 +61,9 @@ public class HireArchetypeDialog : MonoBehaviour, IOnDemandDisplayStatus
 		});
 	}
 
-	// The tavern's own hire: gold first, then the hire; the tavern then shows the new hero.
+	/// <summary>
+	/// The tavern's own hire: gold first, then the hire; the tavern then shows the new hero.
+	/// </summary>
 	void Hire()
 	{
 		Archetype a = Archetype;

@@ -1,4 +1,6 @@
-// A button or list proxy that stands for one feeder.
+/// <summary>
+/// A button or list proxy that stands for one feeder.
+/// </summary>
 public interface ICardFeederButton
 {
 }

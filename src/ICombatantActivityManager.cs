@@ -1,4 +1,6 @@
-// Reports how many combatants are still taking part in the battle.
+/// <summary>
+/// Reports how many combatants are still taking part in the battle.
+/// </summary>
 public interface ICombatantActivityManager
 {
 	int GetActiveCombatants();

@@ -1,4 +1,6 @@
-// A UI element whose on-demand graphics may still be loading; callers hide it until it is ready.
+/// <summary>
+/// A UI element whose on-demand graphics may still be loading; callers hide it until it is ready.
+/// </summary>
 public interface IOnDemandDisplayStatus
 {
 	bool isReadyToDisplay { get; }

@@ -1,7 +1,9 @@
 using System.Collections;
 using UnityEngine;
 
-// A reference to an asset that is loaded from its bundle only when needed (see OnDemandReference).
+/// <summary>
+/// A reference to an asset that is loaded from its bundle only when needed (see OnDemandReference).
+/// </summary>
 public interface IOnDemandReference
 {
 	string GUID { get; }

@@ -1,4 +1,6 @@
-// Something a perk activator can perk up.
+/// <summary>
+/// Something a perk activator can perk up.
+/// </summary>
 public interface IPerkable
 {
 	bool CanPerk();

@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// The battle info box for a tapped card or combatant, one at a time; the battle pauses while it is open.
+/// <summary>
+/// The battle info box for a tapped card or combatant, one at a time; the battle pauses while it is
+/// open.
+/// </summary>
 public class InfoBoxUI : MonoBehaviour
 {
 	public static InfoBoxUI Instance { get; private set; }

@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 
-// The performer's battle intro: no charging and no card; it performs at once and ends back at idle.
+/// <summary>
+/// The performer's battle intro: no charging and no card; it performs at once and ends back at
+/// idle.
+/// </summary>
 public class IntroAction : ActionBase
 {
 	public override void Init(Performer performer, List<Performer> targets)

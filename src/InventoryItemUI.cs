@@ -2,7 +2,9 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-// One inventory row: the item's streamed icon, its name and how many the player holds.
+/// <summary>
+/// One inventory row: the item's streamed icon, its name and how many the player holds.
+/// </summary>
 public class InventoryItemUI : MonoBehaviour
 {
 	public Image icon;

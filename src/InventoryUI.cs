@@ -2,7 +2,10 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-// The player's boosters, crafting materials and wildcards, one row per kind, shown through a filter.
+/// <summary>
+/// The player's boosters, crafting materials and wildcards, one row per kind, shown through a
+/// filter.
+/// </summary>
 public class InventoryUI : Singleton<InventoryUI>
 {
 	public enum EFilter
@@ -107,7 +110,9 @@ public class InventoryUI : Singleton<InventoryUI>
 		go.GetComponent<InventoryItemUI>().SetItem(sprite, name, amount);
 	}
 
-	// One entry per Id, in first-seen order.
+	/// <summary>
+	/// One entry per Id, in first-seen order.
+	/// </summary>
 	static List<T> Kinds<T>(List<T> items) where T : ConfigResource
 	{
 		List<T> kinds = new List<T>();

@@ -1,6 +1,9 @@
 using UnityEngine;
 
-// Starts the sign-in service; a signed-in user completes the login objective and binds this device's progress.
+/// <summary>
+/// Starts the sign-in service; a signed-in user completes the login objective and binds this
+/// device's progress.
+/// </summary>
 public class KongregateGameObject : Singleton<KongregateGameObject>
 {
 	public void Initialise(bool production)

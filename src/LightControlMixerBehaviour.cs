@@ -1,7 +1,9 @@
 using UnityEngine;
 using UnityEngine.Playables;
 
-// Mixer of a LightControlTrack: blends the clips' light settings by weight onto the bound Light.
+/// <summary>
+/// Mixer of a LightControlTrack: blends the clips' light settings by weight onto the bound Light.
+/// </summary>
 public class LightControlMixerBehaviour : PlayableBehaviour
 {
 	private Light boundLight;

@@ -1,4 +1,6 @@
-// What a loot table entry gives.
+/// <summary>
+/// What a loot table entry gives.
+/// </summary>
 public enum LootItemType
 {
 	Card,

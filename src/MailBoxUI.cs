@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 
-// The mail box screen: keeps the messages, marks them read and drops gifts once collected.
+/// <summary>
+/// The mail box screen: keeps the messages, marks them read and drops gifts once collected.
+/// </summary>
 public class MailBoxUI : Singleton<MailBoxUI>
 {
 	[Serializable]

@@ -2,7 +2,9 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-// The front end's top bar: store button, currency buttons and the player's fame badge.
+/// <summary>
+/// The front end's top bar: store button, currency buttons and the player's fame badge.
+/// </summary>
 public class MapHeaderUI : Singleton<MapHeaderUI>
 {
 	public GameObject store;

@@ -1,7 +1,10 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-// A map path between locations: its images fill in over time, bright when open, dull when next to open.
+/// <summary>
+/// A map path between locations: its images fill in over time, bright when open, dull when next to
+/// open.
+/// </summary>
 public class MapPath : MonoBehaviour
 {
 	public Color BrightColor = Color.white;

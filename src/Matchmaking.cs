@@ -5,7 +5,10 @@ using UnityEngine;
 using BestHTTP;
 using Newtonsoft.Json.Linq;
 
-// Finds arena opponents: reads the enemies the server matched for the player and builds a Player for each.
+/// <summary>
+/// Finds arena opponents: reads the enemies the server matched for the player and builds a Player
+/// for each.
+/// </summary>
 public class Matchmaking : Singleton<Matchmaking>
 {
 	public class Opponent

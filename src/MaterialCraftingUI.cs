@@ -2,7 +2,10 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-// Pop-up that crafts a material or wildcard from ones of the rarity below, through MaterialCrafting.
+/// <summary>
+/// Pop-up that crafts a material or wildcard from ones of the rarity below, through
+/// MaterialCrafting.
+/// </summary>
 public class MaterialCraftingUI : Singleton<MaterialCraftingUI>
 {
 	public GameObject ui;
@@ -50,7 +53,9 @@ public class MaterialCraftingUI : Singleton<MaterialCraftingUI>
 		Open(SingletonConfig<MaterialCrafting>.Instance.GetWildcardRequirement(wc.rarity), 1);
 	}
 
-	// required: how many the player needs; the amount starts at what is missing.
+	/// <summary>
+	/// required: how many the player needs; the amount starts at what is missing.
+	/// </summary>
 	public void Initialise(CraftingMaterial mat, int required)
 	{
 		material = mat;

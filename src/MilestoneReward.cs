@@ -1,7 +1,9 @@
 using System.Linq;
 using Newtonsoft.Json;
 
-// A reward tier reached at a score; its prizes are the reward components beside it.
+/// <summary>
+/// A reward tier reached at a score; its prizes are the reward components beside it.
+/// </summary>
 public class MilestoneReward : ConfigResource
 {
 	[JsonProperty]

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Audio;
 
-// Plays one music track (MusicType indexes Tracks) section by section, plus the ambient loop; owns the UI and FX groups.
+/// <summary>
+/// Plays one music track (MusicType indexes Tracks) section by section, plus the ambient loop; owns
+/// the UI and FX groups.
+/// </summary>
 public class MusicManager : Singleton<MusicManager>
 {
 	public enum MusicType

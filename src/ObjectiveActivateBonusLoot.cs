@@ -1,4 +1,6 @@
-// Daily quest goal: switch on bonus loot (a VIP perk) a number of times.
+/// <summary>
+/// Daily quest goal: switch on bonus loot (a VIP perk) a number of times.
+/// </summary>
 public class ObjectiveActivateBonusLoot : ObjectiveBase
 {
 	public override string Description

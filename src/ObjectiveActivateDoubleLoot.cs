@@ -1,4 +1,6 @@
-// Daily quest goal: switch on double loot (a VIP perk) a number of times.
+/// <summary>
+/// Daily quest goal: switch on double loot (a VIP perk) a number of times.
+/// </summary>
 public class ObjectiveActivateDoubleLoot : ObjectiveBase
 {
 	public override string Description

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
-// One goal of a Quest, a component beside it: counts progress up to quantity; subclasses turn game events into progress.
+/// <summary>
+/// One goal of a Quest, a component beside it: counts progress up to quantity; subclasses turn game
+/// events into progress.
+/// </summary>
 public abstract class ObjectiveBase : ConfigResource
 {
 	public const string LINE_BREAK = "\n";
@@ -54,7 +57,10 @@ public abstract class ObjectiveBase : ConfigResource
 		}
 	}
 
-	// Adds to progress, kept within 0..quantity; returns the change actually made (0 once complete).
+	/// <summary>
+	/// Adds to progress, kept within 0..quantity; returns the change actually made (0 once
+	/// complete).
+	/// </summary>
 	protected int AddProgress(int amount)
 	{
 		if (Complete)
@@ -72,14 +78,18 @@ public abstract class ObjectiveBase : ConfigResource
 		return quest != null && quest.IsDailyQuest();
 	}
 
-	// Progress toasts are shown only for quests still running.
+	/// <summary>
+	/// Progress toasts are shown only for quests still running.
+	/// </summary>
 	public bool IsValidToDisplayProgressNotification()
 	{
 		Quest quest = GetComponent<Quest>();
 		return quest != null && !SingletonConfig<QuestManager>.Instance.CompletedQuests.Contains(quest.Id);
 	}
 
-	// The owned hero a SpecificArchetype quest asks for, or null.
+	/// <summary>
+	/// The owned hero a SpecificArchetype quest asks for, or null.
+	/// </summary>
 	protected Archetype GetRequiredPartyArchetype()
 	{
 		Quest quest = GetComponent<Quest>();
@@ -90,7 +100,9 @@ public abstract class ObjectiveBase : ConfigResource
 		return Singleton<Session>.Instance.Player.Archetypes.Find(x => x.Id == quest.archetype.Id);
 	}
 
-	// Puts the heroes the quest's party rule needs at the front of the saved campaign team.
+	/// <summary>
+	/// Puts the heroes the quest's party rule needs at the front of the saved campaign team.
+	/// </summary>
 	protected void SetUpTeam()
 	{
 		Quest quest = GetComponent<Quest>();

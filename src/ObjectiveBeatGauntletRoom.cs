@@ -1,4 +1,6 @@
-// Gauntlet goal: beat a number of rooms, on one floor when specificFloor is set.
+/// <summary>
+/// Gauntlet goal: beat a number of rooms, on one floor when specificFloor is set.
+/// </summary>
 public class ObjectiveBeatGauntletRoom : ObjectiveGauntlet
 {
 	public override string Description

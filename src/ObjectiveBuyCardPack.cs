@@ -1,4 +1,6 @@
-// Goal: buy a number of card packs in the shop.
+/// <summary>
+/// Goal: buy a number of card packs in the shop.
+/// </summary>
 public class ObjectiveBuyCardPack : ObjectiveBase
 {
 	public override string Description

@@ -1,4 +1,6 @@
-// Gauntlet goal: collect room rewards a number of times, on one floor when specificFloor is set.
+/// <summary>
+/// Gauntlet goal: collect room rewards a number of times, on one floor when specificFloor is set.
+/// </summary>
 public class ObjectiveCollectGauntletReward : ObjectiveGauntlet
 {
 	public override string Description

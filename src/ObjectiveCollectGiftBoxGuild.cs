@@ -1,4 +1,6 @@
-// Guild goal: collect the guild gift box a number of times.
+/// <summary>
+/// Guild goal: collect the guild gift box a number of times.
+/// </summary>
 public class ObjectiveCollectGiftBoxGuild : ObjectiveBase
 {
 	public override string Description

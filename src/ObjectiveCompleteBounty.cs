@@ -1,4 +1,6 @@
-// Goal: complete a number of bounties.
+/// <summary>
+/// Goal: complete a number of bounties.
+/// </summary>
 public class ObjectiveCompleteBounty : ObjectiveBase
 {
 	public override string Description

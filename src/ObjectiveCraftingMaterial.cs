@@ -1,6 +1,8 @@
 using Newtonsoft.Json;
 
-// Goal: collect a number of one crafting material.
+/// <summary>
+/// Goal: collect a number of one crafting material.
+/// </summary>
 public class ObjectiveCraftingMaterial : ObjectiveBase
 {
 	[JsonProperty]

@@ -1,6 +1,8 @@
 using Newtonsoft.Json;
 
-// Guild goal: donate booster cards to guild members, of one element when specificElement is set.
+/// <summary>
+/// Guild goal: donate booster cards to guild members, of one element when specificElement is set.
+/// </summary>
 public class ObjectiveDonateBoostersGuild : ObjectiveBase
 {
 	[JsonProperty]

@@ -1,6 +1,8 @@
 using Newtonsoft.Json;
 
-// Goal: collect a number of feeder cards, of one rarity when specificRarity is set.
+/// <summary>
+/// Goal: collect a number of feeder cards, of one rarity when specificRarity is set.
+/// </summary>
 public class ObjectiveFeederCards : ObjectiveBase
 {
 	[JsonProperty]

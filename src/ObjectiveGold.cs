@@ -1,4 +1,6 @@
-// Base for gold goals; subclasses decide how a gold pickup becomes progress.
+/// <summary>
+/// Base for gold goals; subclasses decide how a gold pickup becomes progress.
+/// </summary>
 public abstract class ObjectiveGold : ObjectiveBase
 {
 	public abstract int OnCollectGold(int amount);

@@ -1,4 +1,6 @@
-// Goal: send heroes on a number of bounties.
+/// <summary>
+/// Goal: send heroes on a number of bounties.
+/// </summary>
 public class ObjectiveStartBounty : ObjectiveBase
 {
 	public override string Description

@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// Layout of an offer's content: one reward tile per card, feeder card, wildcard and material, then the gold.
+/// <summary>
+/// Layout of an offer's content: one reward tile per card, feeder card, wildcard and material, then
+/// the gold.
+/// </summary>
 public class OfferContentUI : MonoBehaviour
 {
 	public Transform layout;

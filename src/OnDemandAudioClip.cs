@@ -1,5 +1,7 @@
 using UnityEngine;
 
-// On-demand reference to an audio clip.
+/// <summary>
+/// On-demand reference to an audio clip.
+/// </summary>
 [System.Serializable]
 public class OnDemandAudioClip : OnDemandReference<AudioClip, AudioClip> { }

@@ -1,5 +1,7 @@
 using UnityEngine;
 
-// On-demand reference to a prefab.
+/// <summary>
+/// On-demand reference to a prefab.
+/// </summary>
 [System.Serializable]
 public class OnDemandGameObject : OnDemandReference<GameObject, GameObject> { }

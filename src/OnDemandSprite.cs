@@ -1,5 +1,7 @@
 using UnityEngine;
 
-// On-demand reference to a sprite.
+/// <summary>
+/// On-demand reference to a sprite.
+/// </summary>
 [System.Serializable]
 public class OnDemandSprite : OnDemandReference<Sprite, Sprite> { }

@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
 
-// The dungeon of a player-versus-player fight: one room, whose enemies are the opponent team's heroes.
+/// <summary>
+/// The dungeon of a player-versus-player fight: one room, whose enemies are the opponent team's
+/// heroes.
+/// </summary>
 public class PVPDungeon : DungeonBase
 {
 	public override int GetRoomCount()

@@ -1,6 +1,8 @@
 using UnityEngine;
 
-// The targeting line's particles: launched from a start point, they travel to the end point.
+/// <summary>
+/// The targeting line's particles: launched from a start point, they travel to the end point.
+/// </summary>
 public class ParticleTargetHoming : MonoBehaviour
 {
 	public float Speed = 10.0f;

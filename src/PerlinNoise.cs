@@ -1,6 +1,8 @@
 using System;
 
-// Seeded one-dimensional gradient (Perlin) noise, summed over octaves for camera shake.
+/// <summary>
+/// Seeded one-dimensional gradient (Perlin) noise, summed over octaves for camera shake.
+/// </summary>
 public class PerlinNoise
 {
 	private readonly int[] permutation = new int[512];

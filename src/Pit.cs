@@ -1,6 +1,8 @@
 using UnityEngine;
 
-// The Pit, the ranked player-versus-player event: current and player's events, rank and opponent.
+/// <summary>
+/// The Pit, the ranked player-versus-player event: current and player's events, rank and opponent.
+/// </summary>
 public class Pit : SingletonConfig<Pit>
 {
 	public PitOpponentUI opponentPrefab;

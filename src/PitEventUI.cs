@@ -1,6 +1,8 @@
 using UnityEngine;
 
-// Panel of the current Pit event; it counts as open while its object is active.
+/// <summary>
+/// Panel of the current Pit event; it counts as open while its object is active.
+/// </summary>
 public class PitEventUI : MonoBehaviour
 {
 	static PitEventUI instance;

@@ -2,7 +2,10 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-// Opponent card of a duel: the opponent's name and two of their heroes, drawn at random; refresh draws again.
+/// <summary>
+/// Opponent card of a duel: the opponent's name and two of their heroes, drawn at random; refresh
+/// draws again.
+/// </summary>
 public class PitOpponentUI : MonoBehaviour
 {
 	public Text playerName;

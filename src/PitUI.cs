@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 
-// The Pit screen, driven by its state machine ("Inactive" when closed); holds the leaderboard reply types.
+/// <summary>
+/// The Pit screen, driven by its state machine ("Inactive" when closed); holds the leaderboard
+/// reply types.
+/// </summary>
 public class PitUI : Singleton<PitUI>
 {
 	public class LeaderBoardEntry

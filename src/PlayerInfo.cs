@@ -1,4 +1,6 @@
-// A player found by the invite search (v1/guild/getinvitableplayers).
+/// <summary>
+/// A player found by the invite search (v1/guild/getinvitableplayers).
+/// </summary>
 public class PlayerInfo
 {
     public string playerId;

@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// Keeps its object active only from a minimum quality level; OnUpdateQualityLevel re-applies them all.
+/// <summary>
+/// Keeps its object active only from a minimum quality level; OnUpdateQualityLevel re-applies them
+/// all.
+/// </summary>
 public class QualityLevelActivator : MonoBehaviour
 {
 	public int minimumQualityLevel;

@@ -3,7 +3,10 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-// The quest screen (states Inactive, QuestList, QuestDetails, ShowRewards): quest list, details and rewards.
+/// <summary>
+/// The quest screen (states Inactive, QuestList, QuestDetails, ShowRewards): quest list, details
+/// and rewards.
+/// </summary>
 public class QuestUI : Singleton<QuestUI>
 {
 	public GameObject ui;
@@ -27,7 +30,10 @@ public class QuestUI : Singleton<QuestUI>
 		get { return _SM; }
 	}
 
-	// Set when a regular quest completes in the front end; the screen opens as soon as it can be shown.
+	/// <summary>
+	/// Set when a regular quest completes in the front end; the screen opens as soon as it can be
+	/// shown.
+	/// </summary>
 	public bool WantsToOpen { get; set; }
 
 	protected override bool Persistent { get { return false; } }
@@ -67,7 +73,9 @@ public class QuestUI : Singleton<QuestUI>
 			&& (Singleton<DailyQuestsUI>.Instance == null || !Singleton<DailyQuestsUI>.Instance.IsActive());
 	}
 
-	// A completed quest marked forceCollection keeps the screen open until it is collected.
+	/// <summary>
+	/// A completed quest marked forceCollection keeps the screen open until it is collected.
+	/// </summary>
 	public bool ShouldForceCollection()
 	{
 		return SingletonConfig<QuestManager>.Instance.ActiveQuests.Exists(x => x.ForceCollection && x.Complete && !x.IsDailyQuest());

@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
-// Ranked reward tiers from the top down; each tier covers the next tierSize ranks (ranks are zero-based).
+/// <summary>
+/// Ranked reward tiers from the top down; each tier covers the next tierSize ranks (ranks are
+/// zero-based).
+/// </summary>
 public class RankedRewards : ConfigResource
 {
 	[JsonProperty("rewardIds"), JsonConverter(typeof(ConfigResourceListConverter))]

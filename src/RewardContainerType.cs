@@ -1,4 +1,6 @@
-// Which prize field of a RewardContainer is in use.
+/// <summary>
+/// Which prize field of a RewardContainer is in use.
+/// </summary>
 public enum RewardContainerType
 {
 	Reward,

@@ -1,6 +1,9 @@
 using System;
 
-// Serializable inspector field holding a reference that is assigned at run time (not written to JSON).
+/// <summary>
+/// Serializable inspector field holding a reference that is assigned at run time (not written to
+/// JSON).
+/// </summary>
 [Serializable]
 public class RuntimeReference<T> where T : UnityEngine.Object
 {

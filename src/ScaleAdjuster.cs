@@ -1,6 +1,8 @@
 using System;
 
-// Scales the depth of one performer bone each frame, undoing a character scale on that axis.
+/// <summary>
+/// Scales the depth of one performer bone each frame, undoing a character scale on that axis.
+/// </summary>
 [Serializable]
 public class ScaleAdjuster
 {

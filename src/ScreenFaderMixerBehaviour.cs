@@ -2,7 +2,9 @@ using UnityEngine;
 using UnityEngine.Playables;
 using UnityEngine.UI;
 
-// Mixer of a ScreenFaderTrack: blends the clips' colours by weight onto the bound Image.
+/// <summary>
+/// Mixer of a ScreenFaderTrack: blends the clips' colours by weight onto the bound Image.
+/// </summary>
 public class ScreenFaderMixerBehaviour : PlayableBehaviour
 {
 	private Image boundImage;

@@ -1,6 +1,9 @@
 using UnityEngine;
 
-// Covers (TransitionTo) and uncovers (TransitionFrom) the screen with a fade, showing the child named after it.
+/// <summary>
+/// Covers (TransitionTo) and uncovers (TransitionFrom) the screen with a fade, showing the child
+/// named after it.
+/// </summary>
 public class ScreenTransition : MonoBehaviour
 {
 	[SerializeField] private float duration = 0.4f;

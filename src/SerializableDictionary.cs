@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 
-// A dictionary that can be stored as a serialized field.
+/// <summary>
+/// A dictionary that can be stored as a serialized field.
+/// </summary>
 [Serializable]
 public class SerializableDictionary<TKey, TValue> : Dictionary<TKey, TValue> { }

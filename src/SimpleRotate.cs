@@ -1,6 +1,8 @@
 using UnityEngine;
 
-// Spins its object around a local axis at a constant speed (degrees per second).
+/// <summary>
+/// Spins its object around a local axis at a constant speed (degrees per second).
+/// </summary>
 public class SimpleRotate : MonoBehaviour
 {
 	public Vector3 Axis = Vector3.up;

@@ -1,6 +1,8 @@
 using UnityEngine;
 
-// A soul-suck effect: starts on the target, flies back to its attachment point, then is destroyed.
+/// <summary>
+/// A soul-suck effect: starts on the target, flies back to its attachment point, then is destroyed.
+/// </summary>
 public class SoulSucker : MonoBehaviour
 {
 	public AttachmentPoint Attachment;

@@ -2,7 +2,10 @@ using UnityEngine;
 using UnityEngine.Playables;
 using UnityEngine.UI;
 
-// Mixer of a TextSwitcherTrack: blends colour and size by weight onto the bound Text and shows the strongest clip's text.
+/// <summary>
+/// Mixer of a TextSwitcherTrack: blends colour and size by weight onto the bound Text and shows the
+/// strongest clip's text.
+/// </summary>
 public class TextSwitcherMixerBehaviour : PlayableBehaviour
 {
 	private Text boundText;

@@ -2,7 +2,10 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-// Greys out the graphics under its object, blending each from its default colour to its tinted grey.
+/// <summary>
+/// Greys out the graphics under its object, blending each from its default colour to its tinted
+/// grey.
+/// </summary>
 public class UIDesaturate : MonoBehaviour
 {
 	public Color DesaturatedTint = new Color(0.5f, 0.5f, 0.5f, 1f);

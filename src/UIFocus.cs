@@ -1,6 +1,8 @@
 using UnityEngine;
 
-// Onboarding focus frame: covers a target RectTransform, grown by a padding on each side.
+/// <summary>
+/// Onboarding focus frame: covers a target RectTransform, grown by a padding on each side.
+/// </summary>
 public class UIFocus : MonoBehaviour
 {
 	private readonly Vector3[] corners = new Vector3[4];

@@ -1,6 +1,9 @@
 using UnityEngine;
 
-// Keeps a UI element over a world object; alpha is its resting opacity, which callers ease fader towards.
+/// <summary>
+/// Keeps a UI element over a world object; alpha is its resting opacity, which callers ease fader
+/// towards.
+/// </summary>
 public class UIMatchObjectPosition : MonoBehaviour
 {
 	public GameObject target;

@@ -1,6 +1,8 @@
 using UnityEngine;
 
-// Pops its object in when enabled: the scale grows from zero past full size and settles back.
+/// <summary>
+/// Pops its object in when enabled: the scale grows from zero past full size and settles back.
+/// </summary>
 public class UIPop : MonoBehaviour
 {
 	public float Duration = 0.3f;

@@ -1,6 +1,8 @@
 using UnityEngine;
 
-// Pulses its object's scale up to MaxScale to draw the eye; Remove puts the size back.
+/// <summary>
+/// Pulses its object's scale up to MaxScale to draw the eye; Remove puts the size back.
+/// </summary>
 public class UIPulse : MonoBehaviour
 {
 	public float MaxScale = 1.15f;

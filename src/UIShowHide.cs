@@ -1,6 +1,8 @@
 using UnityEngine;
 
-// Slides a UI element between its showing position and a hidden offset; SetState jumps at once.
+/// <summary>
+/// Slides a UI element between its showing position and a hidden offset; SetState jumps at once.
+/// </summary>
 public class UIShowHide : MonoBehaviour
 {
 	public enum EState

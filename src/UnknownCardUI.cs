@@ -1,7 +1,9 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-// Face-down reward card: only its rarity is known and shown.
+/// <summary>
+/// Face-down reward card: only its rarity is known and shown.
+/// </summary>
 public class UnknownCardUI : MonoBehaviour
 {
 	public Image rarityIcon;

@@ -1,4 +1,6 @@
-// Kind of weapon a WeaponAttacher holds; performers sort their weapons by it.
+/// <summary>
+/// Kind of weapon a WeaponAttacher holds; performers sort their weapons by it.
+/// </summary>
 public enum WeaponClass
 {
 	Unarmed,

@@ -3,7 +3,10 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-// Pop-up with one wildcard and its description. Whoever opens it sets onClose, which Close (the back key) runs.
+/// <summary>
+/// Pop-up with one wildcard and its description. Whoever opens it sets onClose, which Close (the
+/// back key) runs.
+/// </summary>
 public class WildCardDetails : MonoBehaviour, IBackButtonClosable
 {
 	public WildcardButton wildcardButton;
