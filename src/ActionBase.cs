@@ -7,6 +7,9 @@ using UnityEngine;
 /// </summary>
 public class ActionBase : MonoBehaviour
 {
+	/// <summary>
+	/// The action's steps, from charging through the performance to shutting down its props.
+	/// </summary>
 	public enum State
 	{
 		Complete,

@@ -7,6 +7,9 @@ using UnityEngine;
 /// </summary>
 public class CardScore
 {
+	/// <summary>
+	/// The scores of the combatants the card's primary effect can target.
+	/// </summary>
 	public class Effect
 	{
 		public List<CombatantScore> CombatantScores = new List<CombatantScore>();

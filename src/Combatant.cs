@@ -177,6 +177,9 @@ public class Combatant : EffectTarget
     public Combatant TargetCombatant { get; set; }
 
     public int Faction { get; set; }
+    /// <summary>
+    /// Faction numbers other code compares Faction with; the second faction is the enemy's.
+    /// </summary>
     public static class EFaction
     {
         public const int Faction2 = 1;

@@ -9,6 +9,9 @@ using UnityEngine.UI;
 /// </summary>
 public class CombatantCardUI : MonoBehaviour
 {
+	/// <summary>
+	/// One place in the hand, holding the button of the card shown there.
+	/// </summary>
 	[Serializable]
 	public class CardSlot
 	{

@@ -7,6 +7,9 @@ using System;
 [Serializable]
 public class CustomCameraBundle
 {
+	/// <summary>
+	/// What the camera is placed against: the whole battle, the performing character or one team.
+	/// </summary>
 	public enum EAttachTo
 	{
 		Battle,
@@ -15,6 +18,9 @@ public class CustomCameraBundle
 		EnemyTeam
 	}
 
+	/// <summary>
+	/// The team hidden during the camera's shot, seen from the performer's side.
+	/// </summary>
 	public enum ETeam
 	{
 		Ally,

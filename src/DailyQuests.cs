@@ -9,6 +9,9 @@ using UnityEngine;
 /// </summary>
 public class DailyQuests : SingletonConfig<DailyQuests>
 {
+	/// <summary>
+	/// Today's set as the player profile holds it: quest ids and the seconds to the next set.
+	/// </summary>
 	public class DailyQuestsPersistence
 	{
 		public List<string> easyQuests;
@@ -16,6 +19,9 @@ public class DailyQuests : SingletonConfig<DailyQuests>
 		public long secondsToNextDailyQuests;
 	}
 
+	/// <summary>
+	/// The rewards given for collecting a daily quest of one subcategory.
+	/// </summary>
 	[Serializable]
 	public class SubcategoryRewards
 	{

@@ -26,5 +26,8 @@ public class EnergyOffer : ConfigResource
     [JsonConverter(typeof(ConfigResourceConverter))]
     public Reward bonusReward;
 
+    /// <summary>
+    /// What an offer refills: stamina or arena keys.
+    /// </summary>
     public enum Context { STAMINA, ARENA_KEYS }
 }

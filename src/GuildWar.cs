@@ -8,6 +8,9 @@ using Newtonsoft.Json;
 /// </summary>
 public class GuildWar
 {
+    /// <summary>
+    /// One member's standing in the war: score, wins and losses, and spins.
+    /// </summary>
     public class GuildWarGuildMemberScore
     {
         public int score;

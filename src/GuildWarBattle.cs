@@ -3,6 +3,9 @@
 /// </summary>
 public class GuildWarBattle
 {
+    /// <summary>
+    /// One player of the battle and whether that player won.
+    /// </summary>
     public class Side
     {
         public string playerId;

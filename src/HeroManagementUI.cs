@@ -11,6 +11,9 @@ using Onboarding;
 /// </summary>
 public class HeroManagementUI : Singleton<HeroManagementUI>
 {
+	/// <summary>
+	/// Which panel the screen opens on.
+	/// </summary>
 	public enum EMode
 	{
 		HireAndTrain,
@@ -19,6 +22,9 @@ public class HeroManagementUI : Singleton<HeroManagementUI>
 		TalentTree
 	}
 
+	/// <summary>
+	/// The hero preview's background, fog and effect for one card element.
+	/// </summary>
 	[System.Serializable]
 	public class ElementalItems
 	{

@@ -8,6 +8,9 @@ using UnityEngine.UI;
 /// </summary>
 public class InventoryUI : Singleton<InventoryUI>
 {
+	/// <summary>
+	/// Which kind of item the list shows.
+	/// </summary>
 	public enum EFilter
 	{
 		All,

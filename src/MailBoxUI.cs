@@ -6,6 +6,9 @@ using System.Collections.Generic;
 /// </summary>
 public class MailBoxUI : Singleton<MailBoxUI>
 {
+	/// <summary>
+	/// A mail as the server sends it: text, type, rewards, time left and whether it was read.
+	/// </summary>
 	[Serializable]
 	public class Message
 	{

@@ -11,6 +11,9 @@ using Newtonsoft.Json.Linq;
 /// </summary>
 public class Matchmaking : Singleton<Matchmaking>
 {
+	/// <summary>
+	/// A found opponent with the scores a win or a loss against it would give.
+	/// </summary>
 	public class Opponent
 	{
 		public Player player;

@@ -9,6 +9,9 @@ using UnityEngine.Audio;
 /// </summary>
 public class MusicManager : Singleton<MusicManager>
 {
+	/// <summary>
+	/// The music to play: a screen's loop, the move into battle or a sting.
+	/// </summary>
 	public enum MusicType
 	{
 		Map,

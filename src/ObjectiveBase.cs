@@ -10,6 +10,9 @@ public abstract class ObjectiveBase : ConfigResource
 {
 	public const string LINE_BREAK = "\n";
 
+	/// <summary>
+	/// An objective's saved progress, by its config id.
+	/// </summary>
 	public class Persistence
 	{
 		public string configId;

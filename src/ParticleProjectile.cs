@@ -8,6 +8,9 @@ using UnityEngine;
 /// </summary>
 public class ParticleProjectile : MonoBehaviour
 {
+	/// <summary>
+	/// A particle prefab the projectile shows, with the sounds played on impact.
+	/// </summary>
 	[Serializable]
 	public class Effect
 	{

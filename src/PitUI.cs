@@ -6,6 +6,9 @@ using System.Collections.Generic;
 /// </summary>
 public class PitUI : Singleton<PitUI>
 {
+	/// <summary>
+	/// One player's row in the leaderboard.
+	/// </summary>
 	public class LeaderBoardEntry
 	{
 		public string id;
@@ -15,6 +18,9 @@ public class PitUI : Singleton<PitUI>
 		public int fameLevel;
 	}
 
+	/// <summary>
+	/// The leaderboard as the server sends it, with the player's own rank and score.
+	/// </summary>
 	public class LeaderboardEntries
 	{
 		public List<LeaderBoardEntry> players;

@@ -15,6 +15,9 @@ using UnityEngine;
 [JsonObject(MemberSerialization.OptIn)]
 public class Player : MonoBehaviour
 {
+	/// <summary>
+	/// The server types the profile screens compare with.
+	/// </summary>
 	public static class ServerState
 	{
 		public const Session.ServerType Offline = Session.ServerType.Local;

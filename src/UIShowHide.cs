@@ -5,6 +5,9 @@ using UnityEngine;
 /// </summary>
 public class UIShowHide : MonoBehaviour
 {
+	/// <summary>
+	/// Where the element is in its show and hide transitions.
+	/// </summary>
 	public enum EState
 	{
 		Hidden,
