@@ -266,8 +266,8 @@ public class FrontEnd : Singleton<FrontEnd>
 				&& (Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Campaign
 				||  Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Invalid))
 				{
-					// Campaign or Invalid resumes with the stored sequence. Campaign also reactivates
-					// the dungeons state machine.
+					// Campaign or Invalid resumes with the stored sequence. Campaign also
+					// reactivates the dungeons state machine.
 					Singleton<WorldMap>.Instance.OnEnterMap(Singleton<DungeonFlow>.Instance.GameMode, Singleton<DungeonFlow>.Instance.DungeonSequence);
 					if (Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Campaign)
 					{

@@ -305,7 +305,8 @@ public class HeroManagementUI : Singleton<HeroManagementUI>
 		switch (change.To)
 		{
 			case "Active":
-				// Leaving the hire list without a hero to show (or in hire-only mode) closes the screen.
+				// Leaving the hire list without a hero to show (or in hire-only mode) closes the
+				// screen.
 				if (change.From == "Hire" && (Mode == EMode.Hire || Archetype == null))
 				{
 					SM.SendEvent("Back");

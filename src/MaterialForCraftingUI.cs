@@ -59,7 +59,8 @@ public class MaterialForCraftingUI : MonoBehaviour {
     owned.text = string.Format("EVO_OWNED_MATERIALS".Localise(), GetOwnedQuantity());
 
     if (arrow != null) {
-      // The arrow shows only below SuperRare, so SuperRare and every rarity after it in the enum hide it.
+      // The arrow shows only below SuperRare, so SuperRare and every rarity after it in the enum
+      // hide it.
       arrow.SetActive(cardRarity < Card.ECardRarity.SuperRare);
     }
 
