@@ -177,7 +177,14 @@ public class Combatant : EffectTarget
     public Combatant TargetCombatant { get; set; }
 
     public int Faction { get; set; }
-    public static class EFaction { public const int Faction2 = 1; public const int Enemy = Faction2; }
+    /// <summary>
+    /// Faction numbers other code compares Faction with; the second faction is the enemy's.
+    /// </summary>
+    public static class EFaction
+    {
+        public const int Faction2 = 1;
+        public const int Enemy = Faction2;
+    }
 
     public CombatantUI UI
     {

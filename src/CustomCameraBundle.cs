@@ -1,9 +1,15 @@
 using System;
 
-// A camera a performer blends in for an action: prefab, placement, team hidden, animation and blend times.
+/// <summary>
+/// A camera a performer blends in for an action: prefab, placement, team hidden, animation and
+/// blend times.
+/// </summary>
 [Serializable]
 public class CustomCameraBundle
 {
+	/// <summary>
+	/// What the camera is placed against: the whole battle, the performing character or one team.
+	/// </summary>
 	public enum EAttachTo
 	{
 		Battle,
@@ -12,6 +18,9 @@ public class CustomCameraBundle
 		EnemyTeam
 	}
 
+	/// <summary>
+	/// The team hidden during the camera's shot, seen from the performer's side.
+	/// </summary>
 	public enum ETeam
 	{
 		Ally,

@@ -1,9 +1,14 @@
 using System;
 using System.Collections.Generic;
 
-// The mail box screen: keeps the messages, marks them read and drops gifts once collected.
+/// <summary>
+/// The mail box screen: keeps the messages, marks them read and drops gifts once collected.
+/// </summary>
 public class MailBoxUI : Singleton<MailBoxUI>
 {
+	/// <summary>
+	/// A mail as the server sends it: text, type, rewards, time left and whether it was read.
+	/// </summary>
 	[Serializable]
 	public class Message
 	{

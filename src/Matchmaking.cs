@@ -5,9 +5,15 @@ using UnityEngine;
 using BestHTTP;
 using Newtonsoft.Json.Linq;
 
-// Finds arena opponents: reads the enemies the server matched for the player and builds a Player for each.
+/// <summary>
+/// Finds arena opponents: reads the enemies the server matched for the player and builds a Player
+/// for each.
+/// </summary>
 public class Matchmaking : Singleton<Matchmaking>
 {
+	/// <summary>
+	/// A found opponent with the scores a win or a loss against it would give.
+	/// </summary>
 	public class Opponent
 	{
 		public Player player;

@@ -3,9 +3,15 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Audio;
 
-// Plays one music track (MusicType indexes Tracks) section by section, plus the ambient loop; owns the UI and FX groups.
+/// <summary>
+/// Plays one music track (MusicType indexes Tracks) section by section, plus the ambient loop; owns
+/// the UI and FX groups.
+/// </summary>
 public class MusicManager : Singleton<MusicManager>
 {
+	/// <summary>
+	/// The music to play: a screen's loop, the move into battle or a sting.
+	/// </summary>
 	public enum MusicType
 	{
 		Map,

@@ -2,9 +2,15 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-// Particle effects a weapon carries as a projectile; Equip starts the first, active until shut down.
+/// <summary>
+/// Particle effects a weapon carries as a projectile; Equip starts the first, active until shut
+/// down.
+/// </summary>
 public class ParticleProjectile : MonoBehaviour
 {
+	/// <summary>
+	/// A particle prefab the projectile shows, with the sounds played on impact.
+	/// </summary>
 	[Serializable]
 	public class Effect
 	{
@@ -37,18 +43,7 @@ public class ParticleProjectile : MonoBehaviour
 	{
 		foreach (GameObject inst in Instances)
 		{
-			if (inst)
-			{
-				ParticleSystemAutoDestroy psad = inst.GetComponent<ParticleSystemAutoDestroy>();
-				if (psad)
-				{
-					psad.ShutDown();
-				}
-				else
-				{
-					Destroy(inst);
-				}
-			}
+			CardButtonMovement.ShutdownEffect(inst);
 		}
 		Instances.Clear();
 	}

@@ -1,8 +1,14 @@
 using System.Collections.Generic;
 
-// The Pit screen, driven by its state machine ("Inactive" when closed); holds the leaderboard reply types.
+/// <summary>
+/// The Pit screen, driven by its state machine ("Inactive" when closed); holds the leaderboard
+/// reply types.
+/// </summary>
 public class PitUI : Singleton<PitUI>
 {
+	/// <summary>
+	/// One player's row in the leaderboard.
+	/// </summary>
 	public class LeaderBoardEntry
 	{
 		public string id;
@@ -12,6 +18,9 @@ public class PitUI : Singleton<PitUI>
 		public int fameLevel;
 	}
 
+	/// <summary>
+	/// The leaderboard as the server sends it, with the player's own rank and score.
+	/// </summary>
 	public class LeaderboardEntries
 	{
 		public List<LeaderBoardEntry> players;

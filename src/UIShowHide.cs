@@ -1,8 +1,13 @@
 using UnityEngine;
 
-// Slides a UI element between its showing position and a hidden offset; SetState jumps at once.
+/// <summary>
+/// Slides a UI element between its showing position and a hidden offset; SetState jumps at once.
+/// </summary>
 public class UIShowHide : MonoBehaviour
 {
+	/// <summary>
+	/// Where the element is in its show and hide transitions.
+	/// </summary>
 	public enum EState
 	{
 		Hidden,
