@@ -153,7 +153,7 @@ namespace Host
 			// The arena's leaderboard pages 10 players; its chest card holds one picture per chest type; its reward
 			// pop-ups are the game's rewards panel.
 			ArenaUI arena = UnityEngine.Object.FindObjectOfType<ArenaUI>();
-			arena.leaderboard.numLeaderboardEntries = 10;
+			arena.leaderboard.numLeaderboardEntries = arena.arenaSeasonResults.GetComponent<ArenaSeasonResultsUI>().leaderboard.numLeaderboardEntries = 10;
 			ArenaChestUI chestCard = arena.chestPrefab.GetComponent<ArenaChestUI>();
 			chestCard.chestImages = Enum.GetNames(typeof(ArenaChest.ChestType)).Select(n => Resources.Load<Sprite>("art/arena-chest-" + n)).ToList();
 			arena.rewardsPopUpPrefab = chestCard.rewardsPopUpPrefab = UnityEngine.Object.FindObjectOfType<GuildUI>().rewardsReceivedPrefab = Resources.Load<GameObject>("shop/ui/RewardsReceivedUI");

@@ -24,7 +24,7 @@ namespace GameServer
 		// The season last fought in (playerEventId), the season whose rewards were claimed, the title won.
 		public string ArenaSeason, ArenaSeasonClaimed, ArenaTitle;
 		public readonly Dictionary<string, int> ArenaSeasonScores = new Dictionary<string, int>();
-		public readonly JArray ArenaLog = new JArray();
+		public JArray ArenaLog = new JArray();
 		// Victories per chest type and the reset period they count in; chests ready to open per type.
 		public readonly Dictionary<string, int> ArenaVictories = new Dictionary<string, int>();
 		public readonly Dictionary<string, long> ArenaVictoryPeriod = new Dictionary<string, long>();
@@ -105,8 +105,16 @@ namespace GameServer
 
 		long ChestPeriod(int type) => store.Now.ToUnixTimeSeconds() / ChestPeriodSeconds(type);
 
+		// A score belongs to the season it was won in: a player whose last season is over starts the new one at 0.
+		void StartSeason(PlayerState p)
+		{
+			if (p.ArenaSeason != SeasonId(store.Now))
+				p.ArenaScore = 0;
+		}
+
 		void RefreshArena(PlayerState p)
 		{
+			StartSeason(p);
 			int max = (int?)ArenaConfig["maxStaminaRefill"] ?? content.Rule("arena.stamina", 5);
 			int refill = Math.Max(1, (int?)ArenaConfig["staminaRefillTime"] ?? 3600);
 			if (p.ArenaStamina >= max)
@@ -192,6 +200,7 @@ namespace GameServer
 		{
 			if (p.ArenaEnemies == null || p.ArenaEnemies.Count == 0)
 			{
+				store.Players.ToList().ForEach(StartSeason);
 				p.ArenaEnemies = store.Players.Where(x => x != p && x.List("archetypes").Count >= ArenaTeamSize)
 					.OrderBy(x => p.ArenaRefreshed.Contains(x.Id)).ThenBy(x => Math.Abs(x.ArenaScore - p.ArenaScore)).ThenBy(x => x.Id).Take(3).Select(x => x.Id).ToList();
 			}

@@ -72,10 +72,10 @@ namespace GameServer
 				case "complete_dungeon":
 					AddOnce(p.List("completedDungeons"), (string)a["dungeon"]);
 					p.Add("totalCampaignDungeonsWon", 1);
-					GiveRewards(p, a["rewards"], 1f);
+					GiveRewards(p, a["rewards"], 1f, p.FightTeam ?? Ids(p.Map("teamOrders")["Campaign"]));
 					return new JObject();
 				case "give_dungeon_rewards":
-					GiveRewards(p, a["rewards"], 1f);
+					GiveRewards(p, a["rewards"], 1f, Ids(a["archetypes"]));
 					return new JObject();
 				case "introduce_location":
 					AddOnce(p.List("introducedLocations"), (string)a["location"]);
@@ -90,7 +90,8 @@ namespace GameServer
 				case "leave_dungeon_sequence":
 					return LeaveDungeon(p, a);
 				case "kill_enemy":
-					GiveRewards(p, a["rewards"], (float?)a["factor"] ?? 1f);
+					p.FightTeam = Ids(a["archetypes"]);
+					GiveRewards(p, a["rewards"], (float?)a["factor"] ?? 1f, p.FightTeam);
 					return new JObject();
 				case "raid_dungeon":
 				{
@@ -164,6 +165,15 @@ namespace GameServer
 					return new JObject();
 				case "guild_send_chat_message":
 					return SendChatMessage(p, (string)a["message"], (string)a["data"]);
+				case "report_cheat":
+				{
+					PlayerState reported = store.Get((string)a["playerId"]);
+					if (reported == null)
+						return new JObject { ["success"] = false, ["error"] = "unknown player" };
+					AddOnce(reported.CheatReports, p.Id);
+					log?.Invoke("[GameServer] " + p.Id + " reported " + reported.Id + " (" + a["name"] + ") for cheating");
+					return new JObject { ["success"] = true };
+				}
 			}
 			JObject heroes = ExecuteHeroes(p, cmd, a);
 			if (heroes != null)
@@ -171,8 +181,8 @@ namespace GameServer
 			JObject pvp = ExecutePvp(p, cmd, a);
 			if (pvp != null)
 				return pvp;
-			log?.Invoke("[GameServer] unknown command '" + cmd + "' " + a.ToString(Newtonsoft.Json.Formatting.None) + ": answered {}");
-			return new JObject();
+			log?.Invoke("[GameServer] unknown command '" + cmd + "' " + a.ToString(Newtonsoft.Json.Formatting.None) + ": answered as a failure");
+			return new JObject { ["success"] = false, ["error"] = "unknown command " + cmd };
 		}
 
 		#region Cards and heroes
@@ -263,14 +273,20 @@ namespace GameServer
 		#endregion
 
 		#region Rewards
-		void GiveRewards(PlayerState p, JToken ids, float factor)
+		// team: the heroes a fight's experience goes to (null: every hero, as outside a fight).
+		void GiveRewards(PlayerState p, JToken ids, float factor, List<string> team = null)
 		{
 			foreach (string id in content.RefIds(ids))
-				GiveReward(p, id, factor, 1);
+				GiveReward(p, id, factor, 1, team);
+		}
+
+		List<JObject> Heroes(PlayerState p, List<string> team)
+		{
+			return p.List("archetypes").OfType<JObject>().Where(h => team == null || team.Contains((string)h["id"])).ToList();
 		}
 
 		// A Reward from content: its configured amount (baseAmountOffset) of its type, times the count.
-		internal void GiveReward(PlayerState p, string id, float factor, int times)
+		internal void GiveReward(PlayerState p, string id, float factor, int times, List<string> team = null)
 		{
 			JObject r = content.Find(id);
 			if (r == null)
@@ -291,7 +307,15 @@ namespace GameServer
 					p.Add("totalGemsEarned", amount);
 					break;
 				case "Fame":
-					p.Add("fame", amount);
+					AddFame(p, amount);
+					break;
+				case "ArchetypeExperience":
+					Heroes(p, team).ForEach(h => AddHeroExperience(p, h, amount));
+					break;
+				case "CardExperience":
+					foreach (JObject hero in Heroes(p, team))
+						foreach (string card in Ids((hero["decks"] as JArray)?[(int?)hero["attackDeckIndex"] ?? 0]))
+							AddCardExperience(FindCard(p, card), amount);
 					break;
 				case "CraftingMaterial":
 					Count(p, "craftingMaterials", content.RefId(r["craftingMaterial"]), amount);
@@ -419,16 +443,17 @@ namespace GameServer
 			return new JObject { ["cost"] = cost, ["stamina"] = p.Int("stamina"), ["secondsToMoreStamina"] = store.SecondsToMoreStamina(p) };
 		}
 
+		// A refusal costs nothing (Player.BuyStamina takes the cost answered and fails when it is not the offer's).
 		JObject BuyEnergyOffer(PlayerState p, string id)
 		{
 			JObject offer = content.Find(id);
 			if (offer == null)
-				return new JObject { ["cost"] = -1, ["stamina"] = p.Int("stamina"), ["error"] = "unknown offer" };
+				return new JObject { ["cost"] = 0, ["stamina"] = p.Int("stamina"), ["error"] = "unknown offer" };
 			int cost = (int?)offer["cost"] ?? 0;
 			string currency = Content.EnumName(offer["currency"], Currencies).ToLowerInvariant();
 			bool arena = Content.EnumName(offer["type"], EnergyTypes) == "ArenaKey";
 			if (p.Int(currency) < cost)
-				return new JObject { ["cost"] = -1, ["stamina"] = arena ? p.ArenaStamina : p.Int("stamina"), ["error"] = "not enough " + currency };
+				return new JObject { ["cost"] = 0, ["stamina"] = arena ? p.ArenaStamina : p.Int("stamina"), ["error"] = "not enough " + currency };
 			p.Add(currency, -cost);
 			p.Add(currency == "gold" ? "totalGoldSpent" : currency == "gems" ? "totalGemsSpent" : "totalFragmentsSpent", cost);
 			if (arena)
@@ -503,23 +528,64 @@ namespace GameServer
 			return new JObject { ["wildcard_reward_id"] = id, ["seconds_to_next_daily_bonus"] = d["secondsToNextDailyBonus"] };
 		}
 
-		// Single: one reel of gemCostSingle * gemToGoldRatio gold; multi: multiUseMultiplier reels for
-		// that many times the gems. Each reel's gold is multiplied by 1 or by one of the multipliers.
+		JObject GoldConfig => content.FindOfType("GoldConversion") ?? new JObject();
+		int GoldRule(string name, int fallback) => (int?)GoldConfig[name] ?? fallback;
+
+		// The gems of the day's n-th conversion (from 0): fixed, plus a rise per conversion made and per its square.
+		int GoldConversionCost(int n) => GoldRule("gemCostFixed", 0) + GoldRule("gemCostCumulativeSingleMultiplier", 0) * n + GoldRule("gemCostCumulativeSquaredMultiplier", 0) * n * n;
+
+		// The config's maxTransactions and the extra attempts of the player's VIP level.
+		int MaxGoldConversions(PlayerState p)
+		{
+			JArray extra = content.FindOfType("VIP")?["extraGoldConversionAttempts"] as JArray;
+			int level = StoreFront.VipLevel(p).Item1;
+			return GoldRule("maxTransactions", 0) + (extra != null && level < extra.Count ? (int)extra[level] : 0);
+		}
+
+		// The reels' multipliers (keys of multiplierProbabilities), smallest first.
+		List<int> GoldMultipliers => (GoldConfig["multiplierProbabilities"] as JObject)?.Properties().Select(x => int.Parse(x.Name)).OrderBy(x => x).ToList() ?? new List<int>();
+
+		// The v1/player/goldconversion reply.
+		public JObject GoldConversionState(PlayerState p)
+		{
+			RefreshGoldConversion(p);
+			JObject reply = new JObject
+			{
+				["transactions"] = p.GoldTransactions, ["maxTransactions"] = MaxGoldConversions(p), ["seconds_to_refresh"] = SecondsToGoldRefresh,
+				["gemCostSingle"] = GoldConversionCost(p.GoldTransactions), ["gemToGoldRatio"] = GoldRule("gemToGoldRatio", 0), ["multiUseMultiplier"] = GoldRule("multiUseMultiplier", 1)
+			};
+			int i = 0;
+			foreach (int m in GoldMultipliers)
+				reply["multipliers_" + i++] = m;
+			return reply;
+		}
+
+		// Single: one reel of gold for the conversion's gems times gemToGoldRatio; multi: multiUseMultiplier reels for
+		// that many times the gems. Reel i gets a multiplier with chanceOfMultiplier[i] percent (the last entry for
+		// later reels), picked by the weights of multiplierProbabilities. The reply's gemCostSingle is the next cost.
 		JObject ConvertGemsToGold(PlayerState p, string mode)
 		{
 			RefreshGoldConversion(p);
-			int single = content.Rule("goldConversion.gemCostSingle", 10);
-			int reels = mode == "multi" ? Math.Max(1, content.Rule("goldConversion.multiUseMultiplier", 5)) : 1;
+			int single = GoldConversionCost(p.GoldTransactions);
+			int reels = mode == "multi" ? Math.Max(1, GoldRule("multiUseMultiplier", 1)) : 1;
 			int cost = single * reels;
 			JArray executions = new JArray();
 			int gold = 0;
-			if (p.Int("gems") >= cost && p.GoldTransactions < content.Rule("goldConversion.maxTransactions", 5))
+			if (p.Int("gems") >= cost && p.GoldTransactions < MaxGoldConversions(p))
 			{
-				int[] multipliers = (content.Rules.SelectToken("goldConversion.multipliers") as JArray)?.Select(x => (int)x).ToArray() ?? new int[0];
+				JArray chances = GoldConfig["chanceOfMultiplier"] as JArray ?? new JArray();
+				JObject weights = GoldConfig["multiplierProbabilities"] as JObject ?? new JObject();
 				for (int i = 0; i < reels; i++)
 				{
-					int baseGold = single * content.Rule("goldConversion.gemToGoldRatio", 100);
-					int multi = multipliers.Length > 0 && random.Next(4) == 0 ? multipliers[random.Next(multipliers.Length)] : 1;
+					int baseGold = single * GoldRule("gemToGoldRatio", 0);
+					int chance = chances.Count == 0 ? 0 : (int)chances[Math.Min(i, chances.Count - 1)];
+					int multi = 1;
+					if (weights.Count > 0 && random.Next(100) < chance)
+					{
+						double pick = random.NextDouble() * weights.Properties().Sum(x => (double)x.Value);
+						JProperty chosen = weights.Properties().SkipWhile(x => (pick -= (double)x.Value) >= 0).FirstOrDefault() ?? weights.Properties().Last();
+						multi = int.Parse(chosen.Name);
+					}
 					executions.Add(new JObject { ["gold"] = baseGold, ["multi"] = multi });
 					gold += baseGold * multi;
 				}
@@ -533,15 +599,19 @@ namespace GameServer
 			{
 				cost = 0;
 			}
-			return new JObject { ["gemCostSingle"] = single, ["gold"] = gold, ["gems"] = cost, ["executions"] = executions, ["multi"] = mode == "multi" };
+			return new JObject { ["gemCostSingle"] = GoldConversionCost(p.GoldTransactions), ["gold"] = gold, ["gems"] = cost, ["executions"] = executions, ["multi"] = mode == "multi" };
 		}
 
+		long GoldRefreshSeconds => Math.Max(1, GoldRule("transactionRefreshInterval", 86400));
+		int SecondsToGoldRefresh => (int)(GoldRefreshSeconds - store.Now.ToUnixTimeSeconds() % GoldRefreshSeconds);
+
+		// The conversions count within periods of transactionRefreshInterval seconds.
 		public void RefreshGoldConversion(PlayerState p)
 		{
-			DateTime today = store.Now.UtcDateTime.Date;
-			if (p.GoldTransactionsDay != today)
+			long period = store.Now.ToUnixTimeSeconds() / GoldRefreshSeconds;
+			if (p.GoldTransactionsPeriod != period)
 			{
-				p.GoldTransactionsDay = today;
+				p.GoldTransactionsPeriod = period;
 				p.GoldTransactions = 0;
 			}
 		}

@@ -31,6 +31,8 @@ namespace GameServer
 					return FuseDuplicateCard(p, (string)a["card_id"], (string)a["duplicate_id"], (bool?)a["using_duplicate"] ?? true, (string)a["perk"]);
 				case "recycle_duplicate_card":
 					return RecycleDuplicateCard(p, (string)a["duplicate"]);
+				case "craft_wildcard":
+					return CraftWildcard(p, (string)a["wildcard_id"], a["used_cards"] as JArray, Ids(a["used_wc"]));
 				case "craft_material":
 					return CraftMaterial(p, Content.EnumName(a["crafting_type"], "Material", "Wildcard"), (string)a["material_id"], (int?)a["amount"] ?? 1);
 			}
@@ -73,7 +75,7 @@ namespace GameServer
 		{
 			JObject hero = p.Archetype(id), config = content.Find(id);
 			int level = (int?)hero?["level"] ?? 0, experience = (int?)hero?["experience"] ?? 0;
-			int cap = LevelValue(content.Fields("session/Player", "Player")["archetypeLevelCaps"], p.Int("fameLevel"));
+			int cap = ArchetypeLevelCap(p);
 			JToken levels = config?["experienceLevels"];
 			int next = LevelValue(levels, level);
 			int cost = (int)Math.Ceiling((1f - (float)experience / next) * LevelValue(Config("ArchetypeManager")["archetypeTrainCost"], level));
@@ -83,6 +85,42 @@ namespace GameServer
 			hero["experience"] = 0;
 			hero["skillPoints"] = ((int?)hero["skillPoints"] ?? 0) + 1;
 			return new JObject { ["success"] = true, ["gold"] = cost, ["level"] = level + 1 };
+		}
+
+		int ArchetypeLevelCap(PlayerState p) => LevelValue(content.Fields("session/Player", "Player")["archetypeLevelCaps"], p.Int("fameLevel"));
+
+		// Adds experience to a hero, levelling it up as Archetype.Experience does: at the level cap of the player's
+		// fame the experience stops at the next level's cost.
+		void AddHeroExperience(PlayerState p, JObject hero, int amount)
+		{
+			JToken levels = content.Find((string)hero["id"])?["experienceLevels"];
+			int level = (int?)hero["level"] ?? 0, experience = ((int?)hero["experience"] ?? 0) + amount;
+			while (levels != null && LevelValue(levels, level) > 0 && experience >= LevelValue(levels, level))
+			{
+				if (level >= ArchetypeLevelCap(p))
+				{
+					experience = LevelValue(levels, level);
+					break;
+				}
+				experience -= LevelValue(levels, level);
+				level++;
+				hero["skillPoints"] = ((int?)hero["skillPoints"] ?? 0) + 1;
+			}
+			hero["level"] = level;
+			hero["experience"] = experience;
+		}
+
+		// Adds fame, raising the fame level by the Player config's fameLevels up to fameLevelCap, as Player.Fame does.
+		void AddFame(PlayerState p, int amount)
+		{
+			JObject player = content.Fields("session/Player", "Player");
+			int cap = (int?)player["fameLevelCap"] ?? 0;
+			p.Add("fame", amount);
+			while (p.Int("fameLevel") < cap && LevelValue(player["fameLevels"], p.Int("fameLevel")) > 0 && p.Int("fame") >= LevelValue(player["fameLevels"], p.Int("fameLevel")))
+			{
+				p.Add("fame", -LevelValue(player["fameLevels"], p.Int("fameLevel")));
+				p.Add("fameLevel", 1);
+			}
 		}
 
 		JObject UpgradeAbility(PlayerState p, string archetype, string id)
@@ -167,7 +205,17 @@ namespace GameServer
 			feeders.ForEach(f => Count(p, "feederCards", f, -1));
 			foreach (JObject spare in spares)
 				RemoveCard(p, spare);
-			int exp = ((int?)card["experience"] ?? 0) + experience, lvl = (int?)card["level"] ?? 0, evo = (int?)card["evolutionLevel"] ?? 0;
+			AddCardExperience(card, experience);
+			return new JObject { ["success"] = true, ["gold"] = gold, ["level"] = card["level"], ["experience"] = card["experience"] };
+		}
+
+		// Adds experience to a card, levelling it up (or, taken away, down) as Card.Experience does.
+		void AddCardExperience(JObject card, int amount)
+		{
+			JObject config = card == null ? null : content.Find((string)card["configId"]);
+			if (config == null)
+				return;
+			int exp = ((int?)card["experience"] ?? 0) + amount, lvl = (int?)card["level"] ?? 0, evo = (int?)card["evolutionLevel"] ?? 0;
 			card["experience"] = exp;
 			while (CardCanLevelUp(card, config) && exp >= CardExperienceToNext(config, evo, lvl))
 			{
@@ -175,7 +223,12 @@ namespace GameServer
 				card["level"] = ++lvl;
 				card["experience"] = exp;
 			}
-			return new JObject { ["success"] = true, ["gold"] = gold, ["level"] = lvl, ["experience"] = exp };
+			while (lvl > 0 && exp < 0)
+			{
+				card["level"] = --lvl;
+				exp += CardExperienceToNext(config, evo, lvl);
+				card["experience"] = exp;
+			}
 		}
 
 		static void RemoveCard(PlayerState p, JObject card)
@@ -286,6 +339,35 @@ namespace GameServer
 			Count(p, map, fromId, -count);
 			Count(p, map, id, amount);
 			return new JObject { ["success"] = true, ["materials"] = new JObject { [fromId] = count }, ["cost"] = cost, ["currency"] = currency };
+		}
+		// A wildcard made from the Crafting config's number of cards for its rarity (owned cards and wildcards), for the
+		// requirement's base and extra cost in gold or gems.
+		JObject CraftWildcard(PlayerState p, string id, JArray usedCards, List<string> usedWildcards)
+		{
+			string rarity = Content.EnumName(content.Find(id)?["rarity"], Rarities);
+			JToken need = (Config("Crafting")["craftingRequirements"] as JArray)?.FirstOrDefault(r => Content.EnumName(r["rarity"], Rarities) == rarity);
+			List<JObject> cards = (usedCards ?? new JArray()).Select(c => FindCard(p, (string)(c is JObject o ? o["id"] : c))).ToList();
+			JObject costs = new JObject();
+			foreach (string side in new[] { "base", "extra" })
+			{
+				string currency = Content.EnumName(need?[side + "Currency"], Currencies).ToLowerInvariant();
+				if (currency != "fragments" && ((int?)need?[side + "Cost"] ?? 0) > 0)
+					costs[currency] = ((int?)costs[currency] ?? 0) + (int)need[side + "Cost"];
+			}
+			bool owned = cards.All(c => c != null) && cards.Distinct().Count() == cards.Count
+				&& usedWildcards.GroupBy(w => w).All(g => ((int?)p.Map("wildcards")[g.Key] ?? 0) >= g.Count());
+			if ((string)content.Find(id)?["$type"] != "Wildcard" || need == null || cards.Count + usedWildcards.Count != ((int?)need["numCardsRequired"] ?? 0)
+				|| !owned || costs.Properties().Any(c => p.Int(c.Name) < (int)c.Value))
+				return new JObject { ["success"] = false, ["wildcard_id"] = id };
+			cards.ForEach(c => RemoveCard(p, c));
+			usedWildcards.ForEach(w => Count(p, "wildcards", w, -1));
+			Count(p, "wildcards", id, 1);
+			foreach (JProperty c in costs.Properties())
+			{
+				p.Add(c.Name, -(int)c.Value);
+				p.Add(c.Name == "gold" ? "totalGoldSpent" : "totalGemsSpent", (int)c.Value);
+			}
+			return new JObject { ["success"] = true, ["wildcard_id"] = id, ["gold"] = costs["gold"] ?? 0, ["gems"] = costs["gems"] ?? 0 };
 		}
 		#endregion
 	}

@@ -360,19 +360,7 @@ namespace GameServer
 				case "v1/player/shop":
 					return Ok(commands.StoreFront.List(p));
 				case "v1/player/goldconversion":
-				{
-					commands.RefreshGoldConversion(p);
-					JObject reply = new JObject
-					{
-						["transactions"] = p.GoldTransactions, ["maxTransactions"] = content.Rule("goldConversion.maxTransactions", 5),
-						["seconds_to_refresh"] = Store.SecondsToMidnight, ["gemCostSingle"] = content.Rule("goldConversion.gemCostSingle", 10),
-						["gemToGoldRatio"] = content.Rule("goldConversion.gemToGoldRatio", 100), ["multiUseMultiplier"] = content.Rule("goldConversion.multiUseMultiplier", 5)
-					};
-					int i = 0;
-					foreach (JToken m in content.Rules.SelectToken("goldConversion.multipliers") as JArray ?? new JArray())
-						reply["multipliers_" + i++] = m;
-					return Ok(reply);
-				}
+					return Ok(commands.GoldConversionState(p));
 				case "v1/player/challenges":
 					return Ok(new JObject());
 				case "v1/packet/execute":

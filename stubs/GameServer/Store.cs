@@ -23,13 +23,17 @@ namespace GameServer
 		public bool Rated;
 		public int Rating, Regenerations, Heartbeats;
 		public string Feedback;
-		public int VipLevel, VipPoints;
+		public int VipPoints;
 		public int ArenaScore, ArenaStamina;
 		public int GoldTransactions;
-		public DateTime GoldTransactionsDay;
+		public long GoldTransactionsPeriod;
 		public DateTimeOffset LastHeartbeat;
 		// The campaign dungeon entered and not left yet: sequence, dungeon, difficulty, cost paid.
 		public JObject OpenDungeon;
+		// The heroes of the last fight (kill_enemy), whose experience the dungeon's completion adds to.
+		public List<string> FightTeam;
+		// The players who reported this one for cheating in a fight.
+		public JArray CheatReports = new JArray();
 		public ShopState Shop = new ShopState();
 		// Replies already given, by packet id, so a packet sent again is not applied twice.
 		public readonly Dictionary<string, JArray> Replies = new Dictionary<string, JArray>();
@@ -59,10 +63,10 @@ namespace GameServer
 
 		public DateTimeOffset Now => clock();
 
-		// The players, their devices and social accounts, kept in a file between runs.
+		// The players, their devices and social accounts, the guilds and their chat, kept in a file between runs.
 		public void Save(string path)
 		{
-			File.WriteAllText(path, JsonConvert.SerializeObject(new { players, devices, socialAccounts }));
+			File.WriteAllText(path, JsonConvert.SerializeObject(new { players, devices, socialAccounts, guilds = Guilds, guildMessages }));
 		}
 
 		public void Load(string path)
@@ -76,6 +80,10 @@ namespace GameServer
 				devices[d.Key] = d.Value;
 			foreach (var a in saved["socialAccounts"].ToObject<Dictionary<string, string>>())
 				socialAccounts[a.Key] = a.Value;
+			foreach (var g in saved["guilds"]?.ToObject<Dictionary<string, JObject>>() ?? new Dictionary<string, JObject>())
+				Guilds[g.Key] = g.Value;
+			foreach (var m in saved["guildMessages"]?.ToObject<Dictionary<string, List<JObject>>>() ?? new Dictionary<string, List<JObject>>())
+				guildMessages[m.Key] = m.Value;
 		}
 		public IEnumerable<PlayerState> Players => players.Values;
 		public int MaxStamina => content.Rule("maxStamina", 20);

@@ -238,9 +238,20 @@ namespace GameServer
 
 		public bool VipActive(PlayerState p) => p.Shop.VipUntil > store.Now;
 
+		// The level reached with the points earned and the points left over, as VIP.AddPoints counts them from 0 with
+		// the VIP config's pointsToNextLevel (the last entry is never spent).
+		public (int, int) VipLevel(PlayerState p)
+		{
+			List<int> costs = content.FindOfType("VIP")?["pointsToNextLevel"]?.ToObject<List<int>>() ?? new List<int>();
+			int level = 0, points = p.VipPoints;
+			while (level < costs.Count - 1 && points >= costs[level])
+				points -= costs[level++];
+			return (level, points);
+		}
+
 		JObject Vip(PlayerState p) => new JObject
 		{
-			["level"] = p.VipLevel, ["points"] = p.VipPoints, ["seconds_left"] = VipActive(p) ? (int)(p.Shop.VipUntil - store.Now).TotalSeconds : 0,
+			["level"] = VipLevel(p).Item1, ["points"] = VipLevel(p).Item2, ["seconds_left"] = VipActive(p) ? (int)(p.Shop.VipUntil - store.Now).TotalSeconds : 0,
 			["total_seconds"] = p.Shop.VipTotalSeconds
 		};
 
