@@ -1,14 +1,24 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BestHTTP;
 using UnityEngine;
 
 namespace AssetBundles
 {
-	// Asset bundle manager: every bundle is present (nothing to download); assets come from the content folder, scenes by name.
+	/// <summary>
+	/// Asset bundle manager: a remote bundle (ContentDownloader's) is downloaded once into the cache folder that
+	/// Caching clears; assets come from the content folder, scenes by name.
+	/// </summary>
 	public static class AssetBundleManager
 	{
 		static Dictionary<string, LoadedAssetBundle> loadedAssetBundles = new Dictionary<string, LoadedAssetBundle>();
+		static Dictionary<string, string> downloadingErrors = new Dictionary<string, string>();
+		// Bundles being downloaded, with their sizes from bundle_sizes.json.
+		static Dictionary<string, long> downloadingSizes = new Dictionary<string, long>();
 		static long manualTotalDownloadSize;
+		static long downloadedSize;
 
 		public static string BaseDownloadingURL { get; set; }
 
@@ -16,15 +26,31 @@ namespace AssetBundles
 
 		public static bool ManualDownloadSizeMode { get; set; }
 
+		/// <summary>
+		/// The bytes to download: the size set in manual mode, else the sizes of the bundles being downloaded.
+		/// Setting it starts counting the downloaded bytes anew.
+		/// </summary>
 		public static long TotalDownloadSize
 		{
-			get { return ManualDownloadSizeMode ? manualTotalDownloadSize : 0; }
-			set { manualTotalDownloadSize = value; }
+			get { return ManualDownloadSizeMode ? manualTotalDownloadSize : downloadingSizes.Values.Sum(); }
+			set
+			{
+				manualTotalDownloadSize = value;
+				downloadedSize = 0;
+			}
 		}
 
+		/// <summary>
+		/// The bytes of the bundles downloaded since the total was set.
+		/// </summary>
 		public static long DownloadedSize
 		{
-			get { return TotalDownloadSize; }
+			get { return downloadedSize; }
+		}
+
+		static string CachePath(string assetBundleName)
+		{
+			return Path.Combine(Application.persistentDataPath, "cache", assetBundleName);
 		}
 
 		public static void SetSourceAssetBundleDirectory(string relativePath)
@@ -48,15 +74,17 @@ namespace AssetBundles
 			return new AssetBundleLoadManifestOperation();
 		}
 
-		// True when the bundle still has to be downloaded; every bundle is present here.
+		/// <summary>
+		/// True when the bundle is a remote one not in the cache yet.
+		/// </summary>
 		public static bool IsDownload(string assetBundleName)
 		{
-			return false;
+			return ContentDownloader.Instance != null && ContentDownloader.Instance.IsRemoteBundle(assetBundleName) && !File.Exists(CachePath(assetBundleName));
 		}
 
 		public static LoadedAssetBundle GetLoadedAssetBundle(string assetBundleName, out string error)
 		{
-			error = null;
+			downloadingErrors.TryGetValue(assetBundleName ?? string.Empty, out error);
 			LoadedAssetBundle bundle;
 			loadedAssetBundles.TryGetValue(assetBundleName ?? string.Empty, out bundle);
 			return bundle;
@@ -87,8 +115,41 @@ namespace AssetBundles
 
 		public static AssetBundleLoadOperation DownloadAsync(string assetBundleName)
 		{
-			LoadAssetBundle(assetBundleName);
+			if (!IsDownload(assetBundleName))
+			{
+				LoadAssetBundle(assetBundleName);
+			}
+			else if (!downloadingSizes.ContainsKey(assetBundleName))
+			{
+				Download(assetBundleName);
+			}
 			return new AssetBundleDownloadOperation(assetBundleName);
+		}
+
+		// Fetches the bundle from the asset server into the cache; the bundle loads once it is there.
+		static void Download(string assetBundleName)
+		{
+			downloadingErrors.Remove(assetBundleName);
+			if (!ManualDownloadSizeMode && downloadingSizes.Count == 0)
+			{
+				downloadedSize = 0;
+			}
+			downloadingSizes[assetBundleName] = ContentDownloader.Instance.GetBundleSize(assetBundleName);
+			HTTPRequest request = new HTTPRequest(new Uri(GetBundleUrl(assetBundleName)), HTTPMethods.Get, (req, response) =>
+			{
+				downloadingSizes.Remove(assetBundleName);
+				if (response == null || !response.IsSuccess)
+				{
+					downloadingErrors[assetBundleName] = "Downloading bundle " + assetBundleName + " failed: " + (response == null ? "no response" : response.StatusCode + " " + response.Message);
+					return;
+				}
+				Directory.CreateDirectory(Path.GetDirectoryName(CachePath(assetBundleName)));
+				File.WriteAllBytes(CachePath(assetBundleName), response.Data);
+				downloadedSize += response.Data.Length;
+				Debug.Log("Downloaded bundle " + assetBundleName + " (" + response.Data.Length + " bytes)");
+				LoadAssetBundle(assetBundleName);
+			});
+			request.Send();
 		}
 
 		public static AssetBundleLoadAssetOperation LoadAssetAsync(string assetBundleName, string assetName, Type type)

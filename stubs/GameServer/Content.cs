@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -88,6 +89,50 @@ namespace GameServer
 			if (configId is JObject o)
 				configId = o["value"] ?? o["Value"];
 			return configId != null && configId.Type == JTokenType.String ? (string)configId : null;
+		}
+
+		// The asset bundles the client downloads: the bundles ContentDownloader's config lists that are not local, each
+		// a zip of the content folder of its name.
+		readonly Dictionary<string, byte[]> bundles = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+
+		public byte[] Bundle(string name)
+		{
+			lock (bundles)
+			{
+				if (bundles.Count == 0)
+				{
+					JObject config = Fields("boot/ContentDownloader", "ContentDownloader");
+					List<string> local = config["localBundles"]?.ToObject<List<string>>() ?? new List<string>();
+					foreach (string bundle in config["bundles"]?.ToObject<List<string>>() ?? new List<string>())
+					{
+						if (!local.Contains(bundle) && Directory.Exists(Path.Combine(root, bundle)))
+							bundles[bundle] = Zip(Path.Combine(root, bundle));
+					}
+				}
+				return name != null && bundles.TryGetValue(name, out byte[] bytes) ? bytes : null;
+			}
+		}
+
+		// bundle_sizes.json: each bundle's size in bytes.
+		public JObject BundleSizes()
+		{
+			Bundle(null);
+			return new JObject(bundles.Select(b => new JProperty(b.Key, (long)b.Value.Length)));
+		}
+
+		static byte[] Zip(string folder)
+		{
+			using MemoryStream memory = new MemoryStream();
+			using (ZipArchive zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
+			{
+				foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+				{
+					using Stream entry = zip.CreateEntry(Path.GetRelativePath(folder, file).Replace('\\', '/')).Open();
+					using FileStream input = File.OpenRead(file);
+					input.CopyTo(entry);
+				}
+			}
+			return memory.ToArray();
 		}
 
 		// The fields of the ConfigResource with this id, or null.

@@ -144,9 +144,18 @@ namespace GameServer
 				int status;
 				JToken reply;
 				string note = string.Empty;
-				if (path.EndsWith("bundle_sizes.json", StringComparison.OrdinalIgnoreCase))
+				string file = path.Substring(path.LastIndexOf('/') + 1);
+				byte[] bundle = request.HttpMethod == "GET" && !path.StartsWith("v1/") ? content.Bundle(file) : null;
+				if (bundle != null)
 				{
-					(status, reply) = (200, new JObject());
+					// An asset bundle, from the asset server's folder (any path but an endpoint's, ending in its name).
+					await Reply(context, 200, bundle, "application/octet-stream").ConfigureAwait(false);
+					log?.Invoke("[GameServer] GET /" + path + " -> 200 (" + bundle.Length + " bytes)");
+					return;
+				}
+				if (file.Equals("bundle_sizes.json", StringComparison.OrdinalIgnoreCase))
+				{
+					(status, reply) = (200, content.BundleSizes());
 				}
 				else if (ForcedStatus != 0)
 				{
@@ -187,15 +196,20 @@ namespace GameServer
 			}
 		}
 
-		async Task Reply(HttpListenerContext context, int status, string text)
+		Task Reply(HttpListenerContext context, int status, string text)
 		{
-			byte[] bytes = Encoding.UTF8.GetBytes(text);
+			context.Response.StatusCode = status;
+			if (status == 439)
+				context.Response.StatusDescription = "Rejected";
+			context.Response.Headers[SignHeader] = Sign(text);
+			return Reply(context, status, Encoding.UTF8.GetBytes(text), "application/json");
+		}
+
+		async Task Reply(HttpListenerContext context, int status, byte[] bytes, string type)
+		{
 			HttpListenerResponse response = context.Response;
 			response.StatusCode = status;
-			if (status == 439)
-				response.StatusDescription = "Rejected";
-			response.ContentType = "application/json";
-			response.Headers[SignHeader] = Sign(text);
+			response.ContentType = type;
 			response.ContentLength64 = bytes.Length;
 			await response.OutputStream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
 			response.Close();

@@ -1,5 +1,6 @@
 // Stand-in for the Kongregate SDK entry point (sign-in and analytics service, not rebuilt here):
-// it answers as a guest (not signed in, user id 0), has no purchases, and only logs what it is sent.
+// it answers as a guest (not signed in, user id 0) unless the setting GAME_KONGREGATE_USER gives the
+// id of a signed-in user; it has no purchases, and only logs what it is sent.
 using System;
 using System.Collections.Generic;
 
@@ -22,25 +23,29 @@ public class KongregateAPI : KongregateAPIQualifiedName
 		UnityEngine.Debug.Log("[Kongregate] " + text);
 	}
 
+	// Setting: the signed-in user's id (none or not a number: a guest).
+	static long UserId => long.TryParse(Environment.GetEnvironmentVariable("GAME_KONGREGATE_USER"), out long id) && id > 0 ? id : 0;
+
 	public class ServicesApi
 	{
 		public bool IsGuest()
 		{
-			return true;
+			return UserId == 0;
 		}
 
 		public long GetUserId()
 		{
-			return 0;
+			return UserId;
 		}
 	}
 
 	public class AnalyticsApi
 	{
-		// A guest has no Kongregate analytics identity, so every automatic property is empty.
+		// A signed-in user's "player_id" is their user id; a guest has no analytics identity, and no other
+		// automatic property is kept here.
 		public string GetAutoStringProperty(string name)
 		{
-			return string.Empty;
+			return name == "player_id" && UserId != 0 ? UserId.ToString() : string.Empty;
 		}
 
 		public void AddEvent(string name, Dictionary<string, object> payload)
@@ -69,7 +74,7 @@ public class KongregateAPI : KongregateAPIQualifiedName
 
 	public class MobileApi
 	{
-		// No Kongregate window exists here; a guest stays a guest.
+		// No Kongregate window exists here; a guest stays a guest (signing in is the setting).
 		public void OpenKongregateWindow()
 		{
 			Log("OpenKongregateWindow: not available, still a guest");
