@@ -57,12 +57,9 @@ namespace Game.Tests
 			Map.Until(() => Map.State(ArenaUI.Instance) == "MainInfo", "the arena's main screen");
 		}
 
-		[Fact]
-		public void ArenaBattleAgainstAnotherStoredPlayerScoresOnTheServer()
+		// Picks the first opponent offered and enters the battle with the first hero.
+		static ArenaOpponentUI EnterArenaBattle()
 		{
-			Veteran();
-			OpenArena();
-
 			Click(ArenaUI.Instance.mainUIBattleButton);
 			Map.Until(() => Map.State(ArenaUI.Instance) == "SelectOpponent", "the opponents");
 			ArenaOpponentUI first = ArenaUI.Instance.opponentList.GetComponentsInChildren<ArenaOpponentUI>().First();
@@ -77,6 +74,15 @@ namespace Game.Tests
 			Assert.Equal(4, Me.ArenaStamina);
 			Assert.Equal(DungeonFlow.EGameMode.Arena, DungeonFlow.Instance.GameMode);
 			Assert.Equal(first.Opponent.player.Archetypes[0].Id, DungeonFlow.Instance.OpponentTeam.Members[0].Archetype.Id);
+			return first;
+		}
+
+		[Fact]
+		public void ArenaBattleAgainstAnotherStoredPlayerScoresOnTheServer()
+		{
+			Veteran();
+			OpenArena();
+			ArenaOpponentUI first = EnterArenaBattle();
 
 			// The battle's end reports the win as DungeonFlow does.
 			int stake = first.Opponent.winScore;
@@ -278,6 +284,37 @@ namespace Game.Tests
 			string reply = new JObject { ["message"] = "Hoot", ["data"] = "", ["playerId"] = founder.Id, ["playerName"] = founder.Profile["name"] }.ToString();
 			other.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(reply)), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
 			Map.Until(() => GuildController.Instance.MessageChatItems.Any(i => i.Message.message == "Hoot" && i.Message.playerId == founder.Id), "the reply in this member's chat");
+		}
+
+		[Fact]
+		public void AGuildItsChatAndAnArenaAttackSurviveARestartOfTheServer()
+		{
+			Veteran();
+			string guild = FoundGuild("Bears" + Me.Id.Substring(0, 6));
+			GuildUI.Instance.guildInfo.SaySomething();
+			TouchScreenKeyboard.lastOpened.text = "Hold the gate";
+			TouchScreenKeyboard.lastOpened.Submit();
+			Map.Until(() => Store.GuildMessages(guild).Any(m => (string)m["message"] == "Hold the gate"), "the message on the server");
+			Click(GuildUI.Instance.backButton);
+			OpenArena();
+			string defender = EnterArenaBattle().Opponent.playerId;
+			bool done = false;
+			Arena.Instance.OnWin(() => done = true);
+			Map.Until(() => done, "arena_battle_end");
+
+			// The server stops and a new one starts from the saved file; the game logs in again.
+			string save = Boot.Server.SavePath;
+			int port = new Uri(Boot.Server.Address).Port;
+			Boot.Server.Stop();
+			Boot.Server = new GameServer.Server(port, Boot.SigningKey, Engine.Settings.ContentPath) { SavePath = save };
+			Boot.Server.Start();
+			Engine.Reset();
+			Boot.Start();
+			Map.Until(Map.Loaded, "the map after the server's restart");
+			Assert.Equal(Me.Id, (string)Store.Get(defender).ArenaLog.Single()["initiator"]["playerId"]);
+			OpenGuilds();
+			Assert.Equal(guild, GuildController.Instance.PlayerGuild.id);
+			Map.Until(() => GuildController.Instance.MessageChatItems.Any(i => i.Message.message == "Hold the gate"), "the message in the chat again");
 		}
 
 		[Fact]

@@ -95,6 +95,10 @@ namespace Game.Tests
 			Map.Until(() => Map.State(ProgressEvents.Instance.CurrentEventUI?.transform) == "Active", "the level-up pop-up");
 			Assert.Equal(1, Session.Instance.Player.FameLevel);
 			Assert.StartsWith("Fame level 2!", ProgressEvents.Instance.CurrentEventUI.GetComponent<ProgressEventUI>().mainLabel.text);
+			// The server raises the stored level by the same table: 120 fame is level 1 and 20 over (100 to the next).
+			Map.Until(() => ServerPlayer.Int("fameLevel") == 1, "the fame level on the server");
+			Assert.Equal(20, ServerPlayer.Int("fame"));
+			Assert.Equal(Session.Instance.Player.Fame, ServerPlayer.Int("fame"));
 
 			// The back key (or a tap) dismisses it.
 			ProgressEvents.Instance.CurrentEventUI.GetComponent<StateMachine>().SendEvent("Deactivate");

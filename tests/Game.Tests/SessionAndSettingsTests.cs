@@ -227,6 +227,32 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void DownloadAllFetchesTheMissingBundlesAndClearCacheEmptiesTheCacheAtTheNextStart()
+		{
+			Map.Boot();
+			string cache = System.IO.Path.Combine(Application.persistentDataPath, "cache");
+			Settings.Instance.SM.SendEvent("Activate");
+			Commands.Pace(2);
+			Assert.False(ContentDownloader.Instance.AllDownloaded);
+			Click(Settings.Instance.downloadAllButton);
+			Press("Yes");
+			Map.Until(() => ContentDownloader.Instance.AllDownloaded, "the bundles in the cache");
+			Assert.Equal(ContentDownloader.Instance.GetBundleSize("shop"), new System.IO.FileInfo(System.IO.Path.Combine(cache, "shop")).Length);
+			Assert.False(System.IO.File.Exists(System.IO.Path.Combine(cache, "localisation")));
+			Assert.Equal(new[] { "shop", "cards", "gauntlet", "audio", "narrators" }.Sum(ContentDownloader.Instance.GetBundleSize), AssetBundles.AssetBundleManager.DownloadedSize);
+			Map.Until(() => !Settings.Instance.downloadAllButton.gameObject.activeInHierarchy, "Download All to hide");
+
+			Click(Settings.Instance.clearCacheButton);
+			Press("Yes");
+			Assert.Equal(1, PlayerPrefs.GetInt("clean_cache"));
+			Engine.Reset();
+			Boot.Start();
+			Map.Until(Map.Loaded, "the map after the restart");
+			Assert.False(System.IO.Directory.Exists(cache));
+			Assert.False(ContentDownloader.Instance.AllDownloaded);
+		}
+
+		[Fact]
 		public void MapMusicLoopsBattleMusicEndsAndTappingPlaysAClick()
 		{
 			Map.Boot();

@@ -125,6 +125,12 @@ namespace Game.Tests
 			Assert.InRange(vip.SecondsLeft, 86300, 86400);
 			Assert.Equal(gems - 50, Player.Gems);
 			Assert.Equal(gems - 50, Server.Int("gems"));
+			// Its 150 VIP points reach the second level (100 points), which a refresh of the shop keeps.
+			Assert.Equal(1, vip.CurrentLevel);
+			bool pulled = false;
+			Shop.Instance.Pull(() => pulled = true);
+			Map.Until(() => pulled, "the shop's refresh");
+			Assert.Equal(1, vip.CurrentLevel);
 
 			// With VIP time the rewarded video is skipped: the server takes an hour off the free pack.
 			Shop.Instance.GetComponent<Advertising>().ShowRewardedVideo("free-pack-video");
@@ -147,6 +153,25 @@ namespace Game.Tests
 			Assert.Equal(gems - 20, Server.Int("gems"));
 			Assert.Equal(10, Server.Int("stamina"));
 			Assert.Null(Commands.Find("EnergyOfferUI(Clone)/buyButton"));
+		}
+
+		[Fact]
+		public void AStaminaBuyTheServerRefusesTakesNoGems()
+		{
+			Map.Boot();
+			int gems = Player.Gems;
+			// The gems were spent on another device: the server holds fewer than the offer's price.
+			Server.Profile["gems"] = 5;
+			Server.Profile["stamina"] = 0;
+			Globals.Instance.OpenStaminaOffer(true);
+			Map.Until(() => Commands.Find("EnergyOfferUI(Clone)/buyButton") != null, "the stamina offer");
+
+			Click("EnergyOfferUI(Clone)/buyButton");
+			Map.Until(() => Map.State(Session.Instance) == "KickedOut", "the refusal");
+			Assert.Equal(gems, Player.Gems);
+			Assert.Equal(0, Player.Stamina);
+			Assert.Equal(5, Server.Int("gems"));
+			Assert.Equal(0, Server.Int("stamina"));
 		}
 
 		[Fact]
@@ -197,13 +222,20 @@ namespace Game.Tests
 			GoldConversion.Instance.Open();
 			Map.Until(() => GoldConversion.Instance.IsOpen(), "the gold conversion screen");
 			GoldConversionUI ui = Object.FindObjectOfType<GoldConversionUI>();
-
-			Click("GoldConversionUI(Clone)/convertBtn");
-			Map.Until(() => Map.State(ui) == "Result", "the conversion result", 900);
-			Assert.Equal(gems - 10, Player.Gems);
-			Assert.Equal(gems - 10, Server.Int("gems"));
-			Assert.True(Server.Int("gold") >= gold + 1000);
-			Assert.Equal(Server.Int("gold"), Player.Gold);
+			// The config's cost rises with each conversion of the day: 10, then 10 + 2 + 1; each gem is 100 gold at least.
+			int spent = 0;
+			foreach (int cost in new[] { 10, 13 })
+			{
+				Assert.EndsWith(": " + cost, Commands.Execute("texts GoldConversionUI(Clone)/gemCostValueText"));
+				Click("GoldConversionUI(Clone)/convertBtn");
+				Map.Until(() => Map.State(ui) == "Result", "the conversion result", 900);
+				spent += cost;
+				Assert.Equal(gems - spent, Player.Gems);
+				Assert.Equal(gems - spent, Server.Int("gems"));
+				Assert.True(Server.Int("gold") >= gold + spent * 100);
+				Assert.Equal(Server.Int("gold"), Player.Gold);
+				Click("GoldConversionUI(Clone)/backBtns0");
+			}
 		}
 	}
 }
