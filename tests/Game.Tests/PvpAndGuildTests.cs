@@ -157,10 +157,13 @@ namespace Game.Tests
 			Veteran();
 			// This player fought alone in a season that is over.
 			Me.ArenaSeason = "season-2000-01";
-			Me.ArenaSeasonScores["season-2000-01"] = 120;
+			Me.ArenaSeasonScores["season-2000-01"] = Me.ArenaScore = 120;
 			int gems = Me.Int("gems");
 			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.KingsArena);
 			Map.Until(() => Map.State(ArenaUI.Instance) == "SeasonResults", "the season results");
+			// The results' leaderboard lists that season's players; the score starts again at 0 in this season.
+			Map.Until(() => Arena.Instance.LeaderboardEntries?.Count == 1, "the season's leaderboard");
+			Assert.Equal(0, Arena.Instance.PlayerScore);
 			Assert.Equal(120, Arena.Instance.LastSeasonInfo.score);
 			Assert.Equal(0, Arena.Instance.LastSeasonInfo.rank);
 			Assert.Equal("arena-title-champion", Arena.Instance.PlayerTitle.Id);
