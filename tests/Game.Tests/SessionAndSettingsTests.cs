@@ -420,6 +420,34 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void ASignedInKongregateUserIsOfferedTheSavedHeroOnASecondDeviceAndTakesItUp()
+		{
+			string user = new System.Random().Next(1, int.MaxValue).ToString();
+			Environment.SetEnvironmentVariable("GAME_KONGREGATE_USER", user);
+			try
+			{
+				Map.Boot();
+				string hero = Session.Instance.PlayerId, device = Session.Instance.DeviceId;
+				Map.Until(() => Boot.Server.Store.DeviceOfSocialAccount(user) == device && Me.KongregateId == user, "the account linked to this device");
+				Assert.Null(Box());
+
+				// Another device signed in to the same account.
+				Map.Boot();
+				Assert.NotEqual(hero, Session.Instance.PlayerId);
+				Map.Until(() => Box() == "Continue with the saved hero?", "the offer of the saved hero");
+				Press("Yes");
+				Map.Until(() => Map.Loaded() && Session.Instance.PlayerId == hero, "the saved hero on this device");
+				Assert.Equal(device, Session.Instance.DeviceId);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("GAME_KONGREGATE_USER", null);
+				// The sign-in's flag lasts the app's run, which ends here.
+				Session.ShouldCompleteKongregateLoginObjective = false;
+			}
+		}
+
+		[Fact]
 		public void TheRatingPromptShowsOnlyOnceTheServerAllowsAndTheAnswersReachIt()
 		{
 			Map.Boot();
