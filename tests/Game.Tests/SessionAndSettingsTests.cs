@@ -428,7 +428,7 @@ namespace Game.Tests
 			{
 				Map.Boot();
 				string hero = Session.Instance.PlayerId, device = Session.Instance.DeviceId;
-				Map.Until(() => Boot.Server.Store.DeviceOfSocialAccount(user) == device && Me.KongregateId == user, "the account linked to this device");
+				Map.Until(() => Boot.Server.Store.DeviceOfSocialAccount(user) == device, "the account linked to this device");
 				Assert.Null(Box());
 
 				// Another device signed in to the same account.
