@@ -132,7 +132,10 @@ public class CombatantCardUI : MonoBehaviour
 		return CardSlots.Find(x => x.CardUI && x.CardUI.Card == card);
 	}
 
-	// The player's hand is drawn back up between cards, as CombatantAI does for the combatants it plays.
+	/// <summary>
+	/// The player's hand is drawn back up between cards, as CombatantAI does for the combatants it
+	/// plays.
+	/// </summary>
 	private void Update()
 	{
 		if (Combatant && Combatant.CardInPlay == null)

@@ -227,6 +227,32 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void DownloadAllFetchesTheMissingBundlesAndClearCacheEmptiesTheCacheAtTheNextStart()
+		{
+			Map.Boot();
+			string cache = System.IO.Path.Combine(Application.persistentDataPath, "cache");
+			Settings.Instance.SM.SendEvent("Activate");
+			Commands.Pace(2);
+			Assert.False(ContentDownloader.Instance.AllDownloaded);
+			Click(Settings.Instance.downloadAllButton);
+			Press("Yes");
+			Map.Until(() => ContentDownloader.Instance.AllDownloaded, "the bundles in the cache");
+			Assert.Equal(ContentDownloader.Instance.GetBundleSize("shop"), new System.IO.FileInfo(System.IO.Path.Combine(cache, "shop")).Length);
+			Assert.False(System.IO.File.Exists(System.IO.Path.Combine(cache, "localisation")));
+			Assert.Equal(new[] { "shop", "cards", "gauntlet", "audio", "narrators" }.Sum(ContentDownloader.Instance.GetBundleSize), AssetBundles.AssetBundleManager.DownloadedSize);
+			Map.Until(() => !Settings.Instance.downloadAllButton.gameObject.activeInHierarchy, "Download All to hide");
+
+			Click(Settings.Instance.clearCacheButton);
+			Press("Yes");
+			Assert.Equal(1, PlayerPrefs.GetInt("clean_cache"));
+			Engine.Reset();
+			Boot.Start();
+			Map.Until(Map.Loaded, "the map after the restart");
+			Assert.False(System.IO.Directory.Exists(cache));
+			Assert.False(ContentDownloader.Instance.AllDownloaded);
+		}
+
+		[Fact]
 		public void MapMusicLoopsBattleMusicEndsAndTappingPlaysAClick()
 		{
 			Map.Boot();
@@ -391,6 +417,34 @@ namespace Game.Tests
 			Assert.Null(Me.KongregateId);
 			Assert.False(Session.ShouldCompleteKongregateLoginObjective);
 			Assert.Null(Box());
+		}
+
+		[Fact]
+		public void ASignedInKongregateUserIsOfferedTheSavedHeroOnASecondDeviceAndTakesItUp()
+		{
+			string user = new System.Random().Next(1, int.MaxValue).ToString();
+			Environment.SetEnvironmentVariable("GAME_KONGREGATE_USER", user);
+			try
+			{
+				Map.Boot();
+				string hero = Session.Instance.PlayerId, device = Session.Instance.DeviceId;
+				Map.Until(() => Boot.Server.Store.DeviceOfSocialAccount(user) == device, "the account linked to this device");
+				Assert.Null(Box());
+
+				// Another device signed in to the same account.
+				Map.Boot();
+				Assert.NotEqual(hero, Session.Instance.PlayerId);
+				Map.Until(() => Box() == "Continue with the saved hero?", "the offer of the saved hero");
+				Press("Yes");
+				Map.Until(() => Map.Loaded() && Session.Instance.PlayerId == hero, "the saved hero on this device");
+				Assert.Equal(device, Session.Instance.DeviceId);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("GAME_KONGREGATE_USER", null);
+				// The sign-in's flag lasts the app's run, which ends here.
+				Session.ShouldCompleteKongregateLoginObjective = false;
+			}
 		}
 
 		[Fact]
