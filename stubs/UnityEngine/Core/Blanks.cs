@@ -82,6 +82,9 @@ namespace UnityEngine.StandIn
 			bool prefab = name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
 			if (type == typeof(GameObject))
 				return prefab ? Prefab(name, owner.transform is RectTransform) : Child(owner, name, type);
+			// A field typed as any layout group holds a concrete one in the scene: a vertical list stands in.
+			if (type == typeof(UI.LayoutGroup) || type == typeof(UI.HorizontalOrVerticalLayoutGroup))
+				type = typeof(UI.VerticalLayoutGroup);
 			if (typeof(Component).IsAssignableFrom(type))
 			{
 				if (type.IsAbstract)
