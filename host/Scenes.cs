@@ -17,7 +17,7 @@ namespace Host
 		static readonly string[] frontEndScreens =
 		{
 			"HeroManagementUI", "LetterBox", "EvolutionUI", "BountiesUI", "GauntletUI", "PitUI", "QuestUI",
-			"PlayerProfileUI", "MapHeaderUI", "TavernUI", "CardFusionUI", "DailyQuestsUI", "InventoryUI",
+			"PlayerProfileUI", "MapHeaderUI", "TavernUI", "CardFusionUI", "DailyQuestsUI", "InventoryUILoader",
 			"ArenaUI", "TouchScreenKeyboardWrapper", "MaterialCraftingUI",
 		};
 
@@ -82,6 +82,8 @@ namespace Host
 			Persistent.Add(completion.BackToMapButton.onClick, completion.ReturnToFrontEnd);
 			Persistent.Add(completion.MainMenuButton.onClick, completion.GoToMainMenu);
 			Persistent.Add(completion.PlayAgainButton.onClick, completion.PlayAgain);
+			game.BattleCrescendoUI.AddComponent<BattleCrescendoUI>();
+			Blanks.Fill(game.BattleCrescendoUI, 3);
 			BuildSettings();
 			GiveRewardRows();
 		}
@@ -159,7 +161,48 @@ namespace Host
 			arena.rewardsPopUpPrefab = chestCard.rewardsPopUpPrefab = UnityEngine.Object.FindObjectOfType<GuildUI>().rewardsReceivedPrefab = Resources.Load<GameObject>("shop/ui/RewardsReceivedUI");
 			// The calendar lays out its day tiles (a UI root); its panel is a button that claims the day's reward.
 			Create("DailyLoginUI", true).GetComponent<DailyLoginUI>().ui.AddComponent<UnityEngine.UI.Button>();
+			WireFrontEnd(fe);
 			GiveRewardRows();
+		}
+
+		// The front end's controls, wired as the scene's inspector wires them to the screens' handlers.
+		static void WireFrontEnd(FrontEnd fe)
+		{
+			Persistent.Add(UnityEngine.Object.FindObjectOfType<MapHeaderUI>().store.AddComponent<UnityEngine.UI.Button>().onClick, () => Shop.Instance.OpenShop(null, "main_area"));
+			Persistent.Add(fe.missionsSideButton.AddComponent<UnityEngine.UI.Button>().onClick, () => QuestUI.Instance.GetComponent<StateMachine>().SendEvent("Activate"));
+			// The inventory screen is a prefab its loader makes when the side button opens it.
+			InventoryUILoader inventory = UnityEngine.Object.FindObjectOfType<InventoryUILoader>();
+			inventory.ui = Newtonsoft.Json.JsonConvert.DeserializeObject<OnDemandGameObject>("{\"name\":\"InventoryUI\",\"assetBundleName\":\"ui\",\"guid\":\"\"}");
+			StateMachines.Attach(UIPrefab("ui/InventoryUI"), "InventoryUI");
+			Persistent.Add(fe.inventorySideButton.AddComponent<UnityEngine.UI.Button>().onClick, inventory.Open);
+			// The campaign screen: difficulty tabs, the stage's objectives, the sequence arrows, auto-play and the
+			// multi-raid window (a prefab).
+			DungeonsUI dungeons = fe.dungeonsUI;
+			Persistent.Add(dungeons.normalButton.AddComponent<UnityEngine.UI.Button>().onClick, dungeons.OpenNormalDungeons);
+			Persistent.Add(dungeons.eliteButton.AddComponent<UnityEngine.UI.Button>().onClick, dungeons.OpenEliteDungeons);
+			Persistent.Add(dungeons.epicButton.AddComponent<UnityEngine.UI.Button>().onClick, dungeons.OpenEpicDungeons);
+			Persistent.Add(dungeons.autoBattleButtonContainer.AddComponent<UnityEngine.UI.Button>().onClick, dungeons.OnTapAutoBattle);
+			Persistent.Add(Row<UnityEngine.UI.Button>(dungeons.ui.transform, "infoButton", 1)[0].onClick, dungeons.OnTapInfo);
+			Persistent.Add(Row<UnityEngine.UI.Button>(dungeons.ui.transform, "previousButton", 1)[0].onClick, dungeons.PreviousDungeonSequence);
+			Persistent.Add(Row<UnityEngine.UI.Button>(dungeons.ui.transform, "nextButton", 1)[0].onClick, dungeons.NextDungeonSequence);
+			dungeons.multiRaidBattlePrefab = UIPrefab("ui/MultiRaidBattleUI");
+			// The profile opens from its button; its name plate is the button that changes the name.
+			PlayerProfileUI profile = UnityEngine.Object.FindObjectOfType<PlayerProfileUI>();
+			Persistent.Add(profile.activationButton.onClick, () => profile.GetComponent<StateMachine>().SendEvent("Activate"));
+			Persistent.Add(profile.changeNameButton.gameObject.AddComponent<UnityEngine.UI.Button>().onClick, profile.ChangeName);
+			// The hero screen holds one deck slot per deck its heroes can hold.
+			HeroManagementUI heroes = UnityEngine.Object.FindObjectOfType<HeroManagementUI>();
+			Row<UnityEngine.UI.Button>(heroes.cardDecksContainer.transform, "Deck", Math.Max(1, Session.Instance.Player.Archetypes.Max(a => a.Decks.Count)));
+			EvolutionUI evolution = UnityEngine.Object.FindObjectOfType<EvolutionUI>();
+			Persistent.Add(evolution.evolveButton.onClick, evolution.Evolve);
+			Persistent.Add(evolution.backButton.onClick, evolution.Deactivate);
+			GauntletTeamSelectUI gauntletTeam = UnityEngine.Object.FindObjectOfType<GauntletUI>().GetComponentInChildren<GauntletTeamSelectUI>(true);
+			Component autoSwitch = (Component)typeof(GauntletTeamSelectUI).GetField("autoBattleOnOffImage", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(gauntletTeam);
+			Persistent.Add(autoSwitch.gameObject.AddComponent<UnityEngine.UI.Button>().onClick, gauntletTeam.OnTapAutoBattle);
+			// The pop-up of rewards (special offers, subscriptions...) lists them in its own collection.
+			RewardCollection popUpRewards = Resources.Load<GameObject>("shop/ui/RewardsReceivedUI").GetComponent<RewardsReceivedUI>().ownRewardCollection;
+			if (popUpRewards.RewardContainers == null || popUpRewards.RewardContainers.Count == 0)
+				RewardRow(popUpRewards);
 		}
 
 		// The guild screen's info panel is its child and points back at it; the rows it lists are UI prefabs.
@@ -212,11 +255,24 @@ namespace Host
 						RewardRow(panel);
 		}
 
-		// The settings screen: each button or toggle the screen shows or hides sits in a row of its own.
+		// The settings screen: the pause button opens it; its controls sit in its panel, each button or toggle the
+		// screen shows or hides in a row of its own; sliders and toggles call their handlers.
 		static Settings BuildSettings()
 		{
 			Settings settings = Create("Settings").GetComponent<Settings>();
 			Persistent.Add(settings.quitDungeon.onClick, settings.QuitDungeon);
+			Persistent.Add(settings.pauseButton.onClick, () => settings.SM.SendEvent("Activate"));
+			Persistent.Add(settings.kongButton.onClick, settings.OpenKongregateWindow);
+			Persistent.Add(settings.reportCheat.onClick, settings.ReportCheat);
+			Persistent.Add(settings.masterVolume.onValueChanged, settings.OnMasterVolumeChanged);
+			Persistent.Add(settings.musicVolume.onValueChanged, settings.OnMusicVolumeChanged);
+			Persistent.Add(settings.qualityLevel.onValueChanged, settings.OnQualityChanged);
+			Persistent.Add(settings.powerSaveToggle.onValueChanged, settings.OnPowerSaveChanged);
+			Persistent.Add(settings.soakTestToggle.onValueChanged, settings.OnSoakTestChanged);
+			Persistent.Add(settings.useCollectionCardsToggle.onValueChanged, settings.OnUseCollectionCardsChanged);
+			foreach (Transform child in settings.transform.Cast<Transform>().ToList())
+				if (!new[] { settings.ui, settings.pauseButton.gameObject, settings.gemsDisplay, settings.gemsValueText.gameObject }.Contains(child.gameObject))
+					child.SetParent(settings.ui.transform, false);
 			foreach (Component c in new Component[] { settings.quitDungeon, settings.resume, settings.languagesButton, settings.clearCacheButton, settings.downloadAllButton, settings.soakTestToggle, settings.useCollectionCardsToggle })
 			{
 				GameObject row = new GameObject(c.name + "Row");

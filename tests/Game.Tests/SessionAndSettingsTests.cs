@@ -452,16 +452,18 @@ namespace Game.Tests
 			// The mail box stays out of reach: its side button is kept disabled.
 			Assert.Equal(1f, FrontEnd.Instance.mailBoxSideButton.GetComponent<UIDesaturate>().CurrentDesaturation);
 
+			// The side button has the loader make the screen from its prefab and open it.
+			Assert.StartsWith("clicked", Commands.Execute("click FrontEnd/inventorySideButton"));
+			Map.Until(() => Map.State(InventoryUI.Instance) == "Active", "the inventory");
 			InventoryUI inventory = InventoryUI.Instance;
 			Func<string[]> rows = () => inventory.itemList.GetComponentsInChildren<InventoryItemUI>().Select(r => r.quantity.text).ToArray();
-			inventory.GetComponent<StateMachine>().SendEvent("Activate");
 			Map.Until(() => rows().Length == 3, "three rows");
 			Assert.Equal(new[] { "x2", "x3", "x1" }, rows());
 			Click(inventory.filterList.GetComponentsInChildren<InventoryFilterButtonUI>().First(b => b.filter == InventoryUI.EFilter.Materials).button);
 			Map.Until(() => rows().Length == 1, "the materials only");
 			Assert.Equal("x3", rows()[0]);
 			Click(inventory.backButton);
-			Assert.Equal("Inactive", Map.State(inventory));
+			Map.Until(() => InventoryUI.Instance == null, "the inventory closed and unloaded");
 		}
 	}
 }

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.UI's controls (engine not available here): Selectable, Button, Toggle, Slider, Scrollbar,
-// ScrollRect and InputField. Values set read back and value changes invoke the control's UnityEvent listeners.
+// Stand-in for UnityEngine.UI's controls (engine not available here): Selectable, Button, Toggle and ToggleGroup, Slider,
+// Scrollbar, ScrollRect and InputField. Values set read back and value changes invoke the control's UnityEvent listeners.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -47,12 +47,17 @@ namespace UnityEngine.UI
         }
     }
 
+    // A toggle of a group: turning it on turns the group's other toggles (those under the group's object) off, and a
+    // click doesn't turn it off unless the group allows none on.
     public class Toggle : Selectable, IPointerClickHandler
     {
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
 
         [SerializeField] private bool m_IsOn;
+        [SerializeField] private ToggleGroup m_Group;
         public ToggleEvent onValueChanged = new ToggleEvent();
+
+        public ToggleGroup group { get => m_Group; set => m_Group = value; }
 
         public bool isOn
         {
@@ -61,21 +66,34 @@ namespace UnityEngine.UI
             {
                 if (m_IsOn == value) return;
                 m_IsOn = value;
+                if (value && m_Group != null)
+                    foreach (var other in m_Group.GetComponentsInChildren<Toggle>(true))
+                        if (other != this && other.m_Group == m_Group) other.isOn = false;
                 onValueChanged.Invoke(m_IsOn);
             }
         }
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            if (IsActive() && IsInteractable()) isOn = !isOn;
+            if (IsActive() && IsInteractable() && !(m_IsOn && m_Group != null && !m_Group.allowSwitchOff)) isOn = !isOn;
         }
+    }
+
+    public class ToggleGroup : UIBehaviour
+    {
+        [SerializeField] private bool m_AllowSwitchOff;
+        public bool allowSwitchOff { get => m_AllowSwitchOff; set => m_AllowSwitchOff = value; }
     }
 
     public class Slider : Selectable
     {
+        [Serializable] public class SliderEvent : UnityEvent<float> { }
+
         [SerializeField] private float m_MinValue;
         [SerializeField] private float m_MaxValue = 1f;
         [SerializeField] protected float m_Value;
+        [SerializeField] private SliderEvent m_OnValueChanged = new SliderEvent();
+        public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value); } }
         public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value); } }
@@ -86,6 +104,7 @@ namespace UnityEngine.UI
             float v = Mathf.Clamp(input, Mathf.Min(m_MinValue, m_MaxValue), Mathf.Max(m_MinValue, m_MaxValue));
             if (m_Value == v) return;
             m_Value = v;
+            m_OnValueChanged.Invoke(v);
         }
     }
 
