@@ -171,10 +171,14 @@ namespace Host
 			Persistent.Add(UnityEngine.Object.FindObjectOfType<MapHeaderUI>().store.AddComponent<UnityEngine.UI.Button>().onClick, () => Shop.Instance.OpenShop(null, "main_area"));
 			Persistent.Add(fe.missionsSideButton.AddComponent<UnityEngine.UI.Button>().onClick, () => QuestUI.Instance.GetComponent<StateMachine>().SendEvent("Activate"));
 			// The inventory screen is a prefab its loader makes when the side button opens it.
-			InventoryUILoader inventory = UnityEngine.Object.FindObjectOfType<InventoryUILoader>();
-			inventory.ui = Newtonsoft.Json.JsonConvert.DeserializeObject<OnDemandGameObject>("{\"name\":\"InventoryUI\",\"assetBundleName\":\"ui\",\"guid\":\"\"}");
-			StateMachines.Attach(UIPrefab("ui/InventoryUI"), "InventoryUI");
-			Persistent.Add(fe.inventorySideButton.AddComponent<UnityEngine.UI.Button>().onClick, inventory.Open);
+			// (The loader outlives the scene: a later load's copy gives way to the first.)
+			foreach (InventoryUILoader loader in UnityEngine.Object.FindObjectsOfType<InventoryUILoader>())
+				if (loader.ui == null || loader.ui.IsNull)
+					loader.ui = Newtonsoft.Json.JsonConvert.DeserializeObject<OnDemandGameObject>("{\"name\":\"InventoryUI\",\"assetBundleName\":\"ui\",\"guid\":\"\"}");
+			GameObject inventoryPrefab = UIPrefab("ui/InventoryUI");
+			if (inventoryPrefab.GetComponent<StateMachine>() == null)
+				StateMachines.Attach(inventoryPrefab, "InventoryUI");
+			Persistent.Add(fe.inventorySideButton.AddComponent<UnityEngine.UI.Button>().onClick, () => InventoryUILoader.Instance.Open());
 			// The campaign screen: difficulty tabs, the stage's objectives, the sequence arrows, auto-play and the
 			// multi-raid window (a prefab).
 			DungeonsUI dungeons = fe.dungeonsUI;
@@ -182,10 +186,11 @@ namespace Host
 			Persistent.Add(dungeons.eliteButton.AddComponent<UnityEngine.UI.Button>().onClick, dungeons.OpenEliteDungeons);
 			Persistent.Add(dungeons.epicButton.AddComponent<UnityEngine.UI.Button>().onClick, dungeons.OpenEpicDungeons);
 			Persistent.Add(dungeons.autoBattleButtonContainer.AddComponent<UnityEngine.UI.Button>().onClick, dungeons.OnTapAutoBattle);
-			Persistent.Add(Row<UnityEngine.UI.Button>(dungeons.ui.transform, "infoButton", 1)[0].onClick, dungeons.OnTapInfo);
-			Persistent.Add(Row<UnityEngine.UI.Button>(dungeons.ui.transform, "previousButton", 1)[0].onClick, dungeons.PreviousDungeonSequence);
-			Persistent.Add(Row<UnityEngine.UI.Button>(dungeons.ui.transform, "nextButton", 1)[0].onClick, dungeons.NextDungeonSequence);
+			Persistent.Add(NewButton(dungeons.transform, "infoButton").onClick, dungeons.OnTapInfo);
+			Persistent.Add(NewButton(dungeons.transform, "previousButton").onClick, dungeons.PreviousDungeonSequence);
+			Persistent.Add(NewButton(dungeons.transform, "nextButton").onClick, dungeons.NextDungeonSequence);
 			dungeons.multiRaidBattlePrefab = UIPrefab("ui/MultiRaidBattleUI");
+			dungeons.objectivesScreenPrefab = Resources.Load<GameObject>("ui/CampaignObjectivesPopUp");
 			// The profile opens from its button; its name plate is the button that changes the name.
 			PlayerProfileUI profile = UnityEngine.Object.FindObjectOfType<PlayerProfileUI>();
 			Persistent.Add(profile.activationButton.onClick, () => profile.GetComponent<StateMachine>().SendEvent("Activate"));
@@ -298,6 +303,14 @@ namespace Host
 			row.transform.SetParent(collection.transform, false);
 			collection.RewardContainers = collection.RewardContainers ?? new RewardCollection.RewardContainerDictionary();
 			collection.RewardContainers[100] = new RewardCollection.RewardContainer { Type = RewardCollection.RewardContainer.EType.Layout, Container = row, Layout = row.AddComponent<UnityEngine.UI.HorizontalLayoutGroup>() };
+		}
+
+		// A button the scene holds under parent that no script field lists (its inspector wires it).
+		static UnityEngine.UI.Button NewButton(Transform parent, string name)
+		{
+			GameObject go = new GameObject(name, typeof(RectTransform));
+			go.transform.SetParent(parent, false);
+			return go.AddComponent<UnityEngine.UI.Button>();
 		}
 
 		// n inspector-listed objects of one kind (e.g. the three star images of a panel) under parent.
