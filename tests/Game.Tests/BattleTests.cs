@@ -41,7 +41,7 @@ namespace Game.Tests
 			Assert.StartsWith("clicked", Commands.Execute("click CampaignDungeonInfo(Clone)"));
 			Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
 			if (autoPlay)
-				Screen.OnTapAutoBattle();
+				Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/autoBattleButtonContainer"));
 			Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/battleButton"));
 			Map.Until(() => Battle != null && Hero != null && Grunt != null && Map.State(DungeonFlow.Instance) == "Room", "the fight");
 		}
@@ -280,7 +280,7 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void ARaidClearsAThreeStarredStageWithAKeyAndPaysItsRewards()
+		public void AMultiRaidOfThreeClearsAThreeStarredStageThreeTimesWithAKeyEachAndPaysTheirRewards()
 		{
 			Map.Boot();
 			// Stars the player won on the meadow's stage before.
@@ -289,8 +289,8 @@ namespace Game.Tests
 			Commands.Pace(10);
 			Assert.StartsWith("tapped", Commands.Execute("tap seq-meadow"));
 			Map.Until(() => Map.State(Screen) == "ShowLocation", "the meadow screen");
-			Screen.OpenNormalDungeons();
-			Screen.Battle();
+			Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/normalButton"));
+			Assert.StartsWith("clicked", Commands.Execute("click CampaignDungeonInfo(Clone)"));
 			Map.Until(() => (int?)Stored.Map("dungeonStars")["dng-meadow-1"] == 7, "the stars on the server");
 			int keys = Stored.Int("raidKeys"), gold = Stored.Int("gold"), stamina = Stored.Int("stamina");
 
@@ -298,12 +298,16 @@ namespace Game.Tests
 			MultiRaidBattleUI raid = UnityEngine.Object.FindObjectOfType<MultiRaidBattleUI>();
 			Assert.True(raid != null);
 			Commands.Pace(1);
+			for (int i = 0; i < 2; i++)
+				Assert.StartsWith("clicked", Commands.Execute("click plusButton"));
+			Commands.Pace(1);
+			Assert.Equal("3", raid.amountSelected.text);
 			Assert.StartsWith("clicked", Commands.Execute("click raidButton"));
-			Map.Until(() => Stored.Int("gold") == gold + 30, "the raid's gold on the server");
-			Assert.Equal(keys - 1, Stored.Int("raidKeys"));
-			Assert.Equal(stamina - 1, Stored.Int("stamina"));
-			Assert.Equal(keys - 1, Session.Instance.Player.RaidKeys);
-			Assert.Equal(gold + 30, Session.Instance.Player.Gold);
+			Map.Until(() => Stored.Int("gold") == gold + 90, "the three raids' gold on the server", 2000);
+			Assert.Equal(keys - 3, Stored.Int("raidKeys"));
+			Assert.Equal(stamina - 3, Stored.Int("stamina"));
+			Assert.Equal(keys - 3, Session.Instance.Player.RaidKeys);
+			Assert.Equal(gold + 90, Session.Instance.Player.Gold);
 			Assert.True(BattleGame.Instance == null);
 			Map.Until(() => UnityEngine.Object.FindObjectOfType<RaidRewardsReceivedUI>() != null, "the raid's rewards");
 			Assert.Contains("x30", Commands.Execute("texts ownRewardCollection"));

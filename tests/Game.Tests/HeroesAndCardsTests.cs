@@ -79,6 +79,28 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void TheDeckSlotButtonsChooseTheDeckShown()
+		{
+			BootWith(p => ((JArray)p.Archetype("arch-novice")["decks"]).Add(new JArray("start-3")));
+			DeckManagementUI deck = OpenDeckManagement();
+			Click("cardDecksContainer/Deck1");
+			Assert.Equal(1, HeroManagementUI.Instance.SelectedDeck);
+			Assert.Equal(new[] { "start-3" }, deck.cardsInDeckLayout.GetComponentsInChildren<CardButtonSmall>().Select(b => b.Card.PersistenceId));
+			Click("cardDecksContainer/Deck0");
+			Assert.Equal(4, deck.cardsInDeckLayout.GetComponentsInChildren<CardButtonSmall>().Length);
+		}
+
+		[Fact]
+		public void TheTavernsHireScreenListsTheHeroesNotYetHired()
+		{
+			Map.Boot();
+			Assert.StartsWith("tapped", Commands.Execute("tap HeroHire"));
+			Assert.Equal("HireScreen", Map.State(TavernUI.Instance));
+			HeroCollectionItem hero = Assert.Single(TavernUI.Instance.archetypesList.GetComponentsInChildren<HeroCollectionItem>());
+			Assert.Equal("arch-ranger", hero.Archetype.Id);
+		}
+
+		[Fact]
 		public void TappingADeckCardShowsItsDetailsWithUpgradeButNoUseButton()
 		{
 			Map.Boot();
@@ -129,7 +151,7 @@ namespace Game.Tests
 			Click(details.upgradeButton);
 			Assert.Equal("Details", Map.State(EvolutionUI.Instance));
 			Assert.Equal("100", EvolutionUI.Instance.evolveCost.text);
-			EvolutionUI.Instance.Evolve();
+			Click("EvolutionUI/evolveButton");
 			Map.Until(() => Map.State(EvolutionUI.Instance) == "Results", "the evolution's answer");
 			Card strike = Player.Collection.Single(c => c.PersistenceId == "start-1");
 			Assert.Equal(1, strike.EvolutionLevel);
@@ -301,14 +323,15 @@ namespace Game.Tests
 		public void ABoughtPackOpensAndRevealsTheCardsTheServerAddedOneTapEach()
 		{
 			Map.Boot();
-			Shop.Instance.OpenShop(ShopUI.ShopContentFilter.Cards, "test");
+			Click("MapHeaderUI/store");
+			Map.Until(() => Commands.Find("ShopUI(Clone)/cardsTab") != null, "the shop");
+			Click("ShopUI(Clone)/cardsTab");
 			Map.Until(() => Commands.Find("CardPackButton(Clone)/buyGems") != null, "the card pack in the shop");
 			Commands.Pace(2);
 			Click("CardPackButton(Clone)/buyGems");
 			CardOpeningUI opening = CardOpeningUI.Instance;
 			Map.Until(() => Map.State(opening) == "OpenPack", "the pack");
-			opening.SM.SendEvent("Open");
-			Commands.Pace(1);
+			Click("CardOpeningUI(Clone)/CardPackImage");
 			Assert.Equal("ShowCards", Map.State(opening));
 			CardButtonNew[] cards = opening.CardLayout.GetComponentsInChildren<CardButtonNew>();
 			Assert.Equal(new[] { "card-guard", "card-strike" }, cards.Select(c => c.Card.Id).OrderBy(x => x));
@@ -316,8 +339,9 @@ namespace Game.Tests
 			foreach (CardButtonNew card in cards)
 				Click(card);
 			Assert.True(opening.tapToContinue.activeSelf);
-			Click(opening.RevealHelper);
+			Click("CardOpeningUI(Clone)/RevealHelper");
 			Assert.Equal("Inactive", Map.State(opening));
+			Map.Until(() => Commands.Find("CardPackButton(Clone)/buyGems") != null, "the shop again");
 			Assert.Equal(2, Stored.List("cards").Count(c => (bool?)c["isNew"] == true));
 		}
 

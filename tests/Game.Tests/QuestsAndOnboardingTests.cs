@@ -61,6 +61,16 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void TheMissionsSideButtonOpensTheQuestList()
+		{
+			Start();
+			Map.Until(() => QuestManager.Instance.ActiveQuests.Count == 1, "the quest");
+			Assert.StartsWith("clicked", Commands.Execute("click FrontEnd/missionsSideButton"));
+			Assert.Equal("QuestList", Map.State(QuestUI.Instance));
+			Map.Until(() => QuestUI.Instance.questList.GetComponentsInChildren<QuestButton>().SingleOrDefault()?.Quest.Id == "q-gold-house", "the quest listed");
+		}
+
+		[Fact]
 		public void TheGoldHouseQuestProgressesOnTheServerAndCollectingItGivesItsRewardsAndTheChapters()
 		{
 			Start();
@@ -166,12 +176,12 @@ namespace Game.Tests
 			Map.Until(() => fader.color == unfaded, "the fade to end");
 
 			Commands.Pace(5);
-			conversation.ShowNextItem();
+			Assert.StartsWith("clicked", Commands.Execute("click ConversationUI(Clone)"));
 			Map.Until(() => mentor.MessageBody.text == "The gold house lies past the bridge." && mentor.Bubble.GetState() == UIShowHide.EState.Showing, "the mentor's last line");
 			Assert.Equal("Later that day", caption.text);
 			Commands.Pace(30);
 			Assert.False(completed);
-			conversation.ShowNextItem();
+			Assert.StartsWith("clicked", Commands.Execute("click ConversationUI(Clone)"));
 			Map.Until(() => completed, "the cutscene to complete");
 			Map.Until(() => cutscene == null, "the cutscene to go");
 		}

@@ -194,14 +194,17 @@ namespace Game.Tests
 		{
 			Map.Boot();
 			Settings settings = Settings.Instance;
-			List<string> log = Logged(() => { settings.SM.SendEvent("Activate"); Commands.Pace(2); });
+			// Its rows stay out of reach until the pause button opens it.
+			Assert.StartsWith("no active object", Commands.Execute("click Settings/ui/powerSaveToggle"));
+			List<string> log = Logged(() => Commands.Execute("click Settings/pauseButton"));
 			Assert.Contains(log, l => l.Contains("[Kongregate] event nav_actions"));
+			Assert.StartsWith("clicked", Commands.Execute("click Settings/ui/powerSaveToggle"));
+			Assert.Equal(1, PlayerPrefs.GetInt("PowerSave"));
+			Assert.Equal(15, Application.targetFrameRate);
+			// The sliders as a drag leaves them.
 			settings.musicVolume.value = 0.25f;
-			settings.OnMusicVolumeChanged();
 			settings.masterVolume.value = 0.5f;
-			settings.OnMasterVolumeChanged();
 			settings.qualityLevel.value = 1.4f;
-			settings.OnQualityChanged();
 			Assert.Equal(0.25f, MusicManager.Instance.musicSource.volume);
 			Assert.Equal(0.5f, AudioListener.volume);
 			Assert.Equal(1, QualitySettings.GetQualityLevel());
@@ -253,14 +256,15 @@ namespace Game.Tests
 		{
 			Map.Boot();
 			PlayerProfileUI profile = PlayerProfileUI.Instance;
-			profile.GetComponent<StateMachine>().SendEvent("Activate");
+			Assert.StartsWith("clicked", Commands.Execute("click PlayerProfileUI/activationButton"));
+			Assert.Equal("Active", Map.State(profile));
 			Commands.Pace(2);
-			profile.ChangeName();
+			Assert.StartsWith("clicked", Commands.Execute("click PlayerProfileUI/changeNameButton"));
 			TouchScreenKeyboard.lastOpened.text = "   ";
 			TouchScreenKeyboard.lastOpened.Submit();
 			Commands.Pace(2);
 			Assert.Equal(string.Empty, Session.Instance.Player.PlayerName);
-			profile.ChangeName();
+			Assert.StartsWith("clicked", Commands.Execute("click PlayerProfileUI/changeNameButton"));
 			TouchScreenKeyboard.lastOpened.text = "Aria";
 			TouchScreenKeyboard.lastOpened.Submit();
 			Commands.Pace(2);
@@ -413,11 +417,13 @@ namespace Game.Tests
 			});
 			prompt.RequestShow();
 			Map.Until(() => prompts() == 1, "the rating prompt");
-			prompt.Later();
-			Commands.Pace(20);
-			Assert.False(Me.Rated);
-			prompt.Rate(2);
-			prompt.Feedback("More maps please");
+			Commands.Pace(2);
+			// Two stars of five: a feedback box takes the stars' place instead of the store opening.
+			Assert.StartsWith("clicked", Commands.Execute("click stars/star2"));
+			Map.Until(() => Commands.Find("panel/feedback") != null, "the feedback box");
+			Assert.StartsWith("typed", Commands.Execute("type panel/feedback More maps please"));
+			Assert.StartsWith("clicked", Commands.Execute("click panel/submit"));
+			Assert.Equal(0, prompts());
 			Map.Until(() => Me.Rated && Me.Rating == 2 && Me.Feedback == "More maps please", "the rating and feedback on the server");
 		}
 

@@ -54,7 +54,8 @@ namespace UnityEngine.UI
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
 
         [SerializeField] private bool m_IsOn;
-        [SerializeField] private ToggleGroup m_Group;
+        // Copied and read from prefab files as the other fields, but no blank is made for it: a toggle needs no group.
+        private ToggleGroup m_Group;
         public ToggleEvent onValueChanged = new ToggleEvent();
 
         public ToggleGroup group { get => m_Group; set => m_Group = value; }
