@@ -339,6 +339,8 @@ namespace Game.Tests
 			Assert.Equal(0f, Hero.CrescendoBuff.PercentageValue);
 			Map.Until(() => Battle.BattleCrescendoUI.activeSelf, "the crescendo's meter");
 			Map.Until(() => DungeonFlow.Instance.CurrentTurn >= 2, "the second turn");
+			BattleCrescendoUI meter = Battle.BattleCrescendoUI.GetComponent<BattleCrescendoUI>();
+			Assert.True(meter.TurnsContainer.activeSelf && meter.TurnsText.text != "" && meter.Text.text != "");
 			Assert.Equal(10f, Hero.CrescendoBuff.PercentageValue);
 			Assert.Equal(10f, Grunt.CrescendoBuff.PercentageValue);
 			Assert.Equal(1.1f, Hero.CrescendoBuff.Factor, 3);
