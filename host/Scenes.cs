@@ -82,6 +82,7 @@ namespace Host
 			Persistent.Add(completion.BackToMapButton.onClick, completion.ReturnToFrontEnd);
 			Persistent.Add(completion.MainMenuButton.onClick, completion.GoToMainMenu);
 			Persistent.Add(completion.PlayAgainButton.onClick, completion.PlayAgain);
+			// The crescendo meter's object carries the component that fills it.
 			game.BattleCrescendoUI.AddComponent<BattleCrescendoUI>();
 			Blanks.Fill(game.BattleCrescendoUI, 3);
 			BuildSettings();
@@ -195,7 +196,7 @@ namespace Host
 			PlayerProfileUI profile = UnityEngine.Object.FindObjectOfType<PlayerProfileUI>();
 			Persistent.Add(profile.activationButton.onClick, () => profile.GetComponent<StateMachine>().SendEvent("Activate"));
 			Persistent.Add(profile.changeNameButton.gameObject.AddComponent<UnityEngine.UI.Button>().onClick, profile.ChangeName);
-			// The hero screen holds one deck slot per deck its heroes can hold.
+			// The hero screen holds a deck slot for each deck its heroes hold (as many as the hero with the most).
 			HeroManagementUI heroes = UnityEngine.Object.FindObjectOfType<HeroManagementUI>();
 			Row<UnityEngine.UI.Button>(heroes.cardDecksContainer.transform, "Deck", Math.Max(1, Session.Instance.Player.Archetypes.Max(a => a.Decks.Count)));
 			EvolutionUI evolution = UnityEngine.Object.FindObjectOfType<EvolutionUI>();

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Events (engine not available here): UnityAction delegates and UnityEvents that invoke their listeners.
+// Stand-in for UnityEngine.Events (engine not available here): UnityAction delegates and UnityEvents that invoke their listeners
+// and the calls a scene or prefab wires.
 using System;
 using System.Collections.Generic;
 using System.Linq;
