@@ -194,14 +194,17 @@ namespace Game.Tests
 		{
 			Map.Boot();
 			Settings settings = Settings.Instance;
-			List<string> log = Logged(() => { settings.SM.SendEvent("Activate"); Commands.Pace(2); });
+			// Its rows stay out of reach until the pause button opens it.
+			Assert.StartsWith("no active object", Commands.Execute("click Settings/ui/powerSaveToggle"));
+			List<string> log = Logged(() => Commands.Execute("click Settings/pauseButton"));
 			Assert.Contains(log, l => l.Contains("[Kongregate] event nav_actions"));
+			Assert.StartsWith("clicked", Commands.Execute("click Settings/ui/powerSaveToggle"));
+			Assert.Equal(1, PlayerPrefs.GetInt("PowerSave"));
+			Assert.Equal(15, Application.targetFrameRate);
+			// The sliders as a drag leaves them.
 			settings.musicVolume.value = 0.25f;
-			settings.OnMusicVolumeChanged();
 			settings.masterVolume.value = 0.5f;
-			settings.OnMasterVolumeChanged();
 			settings.qualityLevel.value = 1.4f;
-			settings.OnQualityChanged();
 			Assert.Equal(0.25f, MusicManager.Instance.musicSource.volume);
 			Assert.Equal(0.5f, AudioListener.volume);
 			Assert.Equal(1, QualitySettings.GetQualityLevel());
@@ -279,14 +282,15 @@ namespace Game.Tests
 		{
 			Map.Boot();
 			PlayerProfileUI profile = PlayerProfileUI.Instance;
-			profile.GetComponent<StateMachine>().SendEvent("Activate");
+			Assert.StartsWith("clicked", Commands.Execute("click PlayerProfileUI/activationButton"));
+			Assert.Equal("Active", Map.State(profile));
 			Commands.Pace(2);
-			profile.ChangeName();
+			Assert.StartsWith("clicked", Commands.Execute("click PlayerProfileUI/changeNameButton"));
 			TouchScreenKeyboard.lastOpened.text = "   ";
 			TouchScreenKeyboard.lastOpened.Submit();
 			Commands.Pace(2);
 			Assert.Equal(string.Empty, Session.Instance.Player.PlayerName);
-			profile.ChangeName();
+			Assert.StartsWith("clicked", Commands.Execute("click PlayerProfileUI/changeNameButton"));
 			TouchScreenKeyboard.lastOpened.text = "Aria";
 			TouchScreenKeyboard.lastOpened.Submit();
 			Commands.Pace(2);
@@ -467,11 +471,13 @@ namespace Game.Tests
 			});
 			prompt.RequestShow();
 			Map.Until(() => prompts() == 1, "the rating prompt");
-			prompt.Later();
-			Commands.Pace(20);
-			Assert.False(Me.Rated);
-			prompt.Rate(2);
-			prompt.Feedback("More maps please");
+			Commands.Pace(2);
+			// Two stars of five: a feedback box takes the stars' place instead of the store opening.
+			Assert.StartsWith("clicked", Commands.Execute("click stars/star2"));
+			Map.Until(() => Commands.Find("panel/feedback") != null, "the feedback box");
+			Assert.StartsWith("typed", Commands.Execute("type panel/feedback More maps please"));
+			Assert.StartsWith("clicked", Commands.Execute("click panel/submit"));
+			Assert.Equal(0, prompts());
 			Map.Until(() => Me.Rated && Me.Rating == 2 && Me.Feedback == "More maps please", "the rating and feedback on the server");
 		}
 
@@ -506,16 +512,18 @@ namespace Game.Tests
 			// The mail box stays out of reach: its side button is kept disabled.
 			Assert.Equal(1f, FrontEnd.Instance.mailBoxSideButton.GetComponent<UIDesaturate>().CurrentDesaturation);
 
+			// The side button has the loader make the screen from its prefab and open it.
+			Assert.StartsWith("clicked", Commands.Execute("click FrontEnd/inventorySideButton"));
+			Map.Until(() => Map.State(InventoryUI.Instance) == "Active", "the inventory");
 			InventoryUI inventory = InventoryUI.Instance;
 			Func<string[]> rows = () => inventory.itemList.GetComponentsInChildren<InventoryItemUI>().Select(r => r.quantity.text).ToArray();
-			inventory.GetComponent<StateMachine>().SendEvent("Activate");
 			Map.Until(() => rows().Length == 3, "three rows");
 			Assert.Equal(new[] { "x2", "x3", "x1" }, rows());
 			Click(inventory.filterList.GetComponentsInChildren<InventoryFilterButtonUI>().First(b => b.filter == InventoryUI.EFilter.Materials).button);
 			Map.Until(() => rows().Length == 1, "the materials only");
 			Assert.Equal("x3", rows()[0]);
 			Click(inventory.backButton);
-			Assert.Equal("Inactive", Map.State(inventory));
+			Map.Until(() => InventoryUI.Instance == null, "the inventory closed and unloaded");
 		}
 	}
 }
