@@ -65,6 +65,13 @@ namespace Host
 			return System.IO.File.Exists(path) ? System.IO.File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToArray() : new string[0];
 		}
 
+		// The card prefab's effects (art) that the screens and fights play on it: blank placeholders.
+		public static void CardParticles(CardButtonNew card)
+		{
+			foreach (string effect in new[] { "Fuse", "Evolve", "Buffed", "Debuffed", "Haste", "Slow", "Tap", "Targeted", "TargetedFriendly" })
+				card.Particles[effect] = new CardParticleItem { ParticlePrefab = Blanks.Prefab(effect) };
+		}
+
 		public static void Start()
 		{
 			StartServer();
@@ -84,10 +91,7 @@ namespace Host
 				foreach (System.Reflection.FieldInfo f in typeof(Globals).GetFields().Where(f => f.FieldType == typeof(GameObject) && f.GetValue(globals) == null))
 					f.SetValue(globals, Blanks.Prefab(f.Name, true));
 				Blanks.Fill(globals.gameObject);
-				// The card prefab's effects (art) that the fusion and evolution screens play on it.
-				CardButtonNew card = globals.cardPrefab.GetComponent<CardButtonNew>();
-				foreach (string effect in new[] { "Fuse", "Evolve" })
-					card.Particles[effect] = new CardParticleItem { ParticlePrefab = Blanks.Prefab(effect) };
+				CardParticles(globals.cardPrefab.GetComponent<CardButtonNew>());
 				// Onboarding steps and progress pop-ups are prefabs of their own, each carrying its state machine.
 				Onboarding.OnboardingManager onboarding = Resources.Load<GameObject>("session/OnboardingManager").GetComponent<Onboarding.OnboardingManager>();
 				foreach (Component prefab in onboarding.steps.Concat(onboarding.unlockedSteps).Cast<Component>().Concat(UnityEngine.Object.FindObjectOfType<ProgressEvents>().ui.Select(p => p == null ? null : p.transform)))

@@ -65,6 +65,7 @@ namespace Host
 			game.IntroUI.gameObject.SetActive(false);
 			game.LimitBreakAnnounce.gameObject.SetActive(false);
 			game.coinTossSpeedBoostPrefab = Resources.Load<GameObject>("battle/coin-toss-boost");
+			Boot.CardParticles(game.PlayerCardUI.GetComponent<CombatantCardUI>().CardButtonPrefab.GetComponent<CardButtonNew>());
 			game.BaseGameSpeed = 1f;
 			game.CombatantSpacing = 2f;
 			game.FloatyTextPrefabs = Enum.GetNames(typeof(Game.FloatyTextType)).Select(n => Blanks.Prefab("FloatyText" + n, true)).ToList();
