@@ -13,22 +13,18 @@ using Xunit;
 namespace Game.Tests
 {
 	// Quests, daily quests, the daily login calendar, onboarding, progress pop-ups, cutscenes and conversations.
-	// The welcome step (it unlocks the gold house quest, daily quests and the calendar) and the calendar intro are
-	// test-only content: these tests put them into the onboarding before the game starts.
+	// The start's onboarding: the welcome step (it unlocks the quests, daily quests and the calendar), the calendar
+	// intro, then the mentor's conversation, the new hero pick and the road's cutscene, each after the one before.
 	public class QuestsAndOnboardingTests
 	{
 		static PlayerState ServerPlayer => Host.Boot.Server.Store.Get(Session.Instance.PlayerId);
 
-		// A new device, or the same device again (restart), started with the welcome step in the onboarding.
-		static void Start(bool restart = false, bool calendarIntro = false)
+		// A new device, or the same device again (restart).
+		static void Start(bool restart = false)
 		{
 			Engine.Reset();
 			if (!restart)
 				Engine.Settings.DataPath = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
-			OnboardingManager onboarding = Resources.Load<GameObject>("session/OnboardingManager").GetComponent<OnboardingManager>();
-			onboarding.steps.Add(Resources.Load<GameObject>("onboarding/ob-welcome").GetComponent<OnboardingStep>());
-			if (calendarIntro)
-				onboarding.steps.Add(Resources.Load<GameObject>("onboarding/ob-calendar").GetComponent<OnboardingStep>());
 			Host.Boot.Start();
 			Map.Until(Map.Loaded, "the map");
 			Commands.Pace(30);
@@ -36,10 +32,18 @@ namespace Game.Tests
 
 		static bool HasCompletedStep(string step) => ServerPlayer.List("completedOnboardingSteps").Any(x => (string)x == step);
 
+		// The calendar intro's "claim now" closes it (the player's first tap on a new device).
+		static void DismissCalendarIntro()
+		{
+			Map.Until(() => Map.State(DailyLoginUI.Instance) == "Onboarding", "the calendar intro");
+			Commands.Execute("click DailyLoginUI/onboardingClaimNowButton");
+			Map.Until(() => HasCompletedStep("ob-calendar"), "the calendar step on the server");
+		}
+
 		[Fact]
 		public void TheCalendarIntroShowsTheCalendarTodaysClaimReachesTheServerAndNeitherStepComesBack()
 		{
-			Start(calendarIntro: true);
+			Start();
 			Map.Until(() => HasCompletedStep("ob-welcome"), "the welcome step on the server");
 			Map.Until(() => Map.State(DailyLoginUI.Instance) == "Onboarding", "the calendar intro");
 			Assert.Equal("Active", Map.State(OnboardingManager.Instance.GetStep<OnboardingCalendarIntro>()));
@@ -54,8 +58,8 @@ namespace Game.Tests
 			Assert.Equal(gold + 100, ServerPlayer.Int("gold"));
 			Assert.Equal(gold + 100, Session.Instance.Player.Gold);
 
-			Start(restart: true, calendarIntro: true);
-			Assert.Equal(0, OnboardingManager.Instance.transform.childCount);
+			Start(restart: true);
+			Assert.Null(OnboardingManager.Instance.GetStep<OnboardingCalendarIntro>());
 			Assert.Equal("Inactive", Map.State(DailyLoginUI.Instance));
 			Assert.Equal(2, ServerPlayer.List("completedOnboardingSteps").Count);
 		}
@@ -65,7 +69,7 @@ namespace Game.Tests
 		{
 			Start();
 			Map.Until(() => ServerPlayer.Map("activeQuests")["q-gold-house"] != null, "the quest on the server");
-			Quest quest = QuestManager.Instance.ActiveQuests.Single();
+			Quest quest = QuestManager.Instance.ActiveQuests.Single(q => q.Id == "q-gold-house");
 
 			SingletonConfig<GoldConversion>.Instance.SingleConvert();
 			Map.Until(() => (int?)ServerPlayer.Profile["activeQuests"]["q-gold-house"]?["objectives"]?["q-gold-house-convert"]?["progress"] == 1, "the progress on the server");
@@ -76,7 +80,7 @@ namespace Game.Tests
 			Commands.Execute("click QuestUI/questList/questButtonPrefab(Clone)/button");
 			Map.Until(() => Map.State(QuestUI.Instance) == "ShowRewards", "the rewards");
 			Assert.Equal(new[] { "q-gold-house" }, ServerPlayer.List("completedQuests").Select(x => (string)x));
-			Assert.Empty(ServerPlayer.Map("activeQuests"));
+			Assert.Equal(new[] { "q-meadow" }, ServerPlayer.Map("activeQuests").Properties().Select(q => q.Name));
 			Assert.Equal(gems + 25, ServerPlayer.Int("gems"));
 			Assert.Equal(gold + 200, ServerPlayer.Int("gold"));
 			Assert.Equal(ServerPlayer.Int("gems"), Session.Instance.Player.Gems);
@@ -88,7 +92,7 @@ namespace Game.Tests
 		public void CollectingAQuestThatRaisesTheFameLevelShowsTheLevelUpPopUp()
 		{
 			Start();
-			Map.Until(() => QuestManager.Instance.ActiveQuests.Count == 1, "the quest");
+			Map.Until(() => QuestManager.Instance.ActiveQuests.Count == 2, "the quests");
 			SingletonConfig<GoldConversion>.Instance.SingleConvert();
 			Map.Until(() => Map.State(QuestUI.Instance) == "QuestList", "the quest screen");
 			Commands.Execute("click QuestUI/questList/questButtonPrefab(Clone)/button");
@@ -108,7 +112,7 @@ namespace Game.Tests
 			Map.Until(() => HasCompletedStep("ob-welcome"), "the welcome step on the server");
 			Start(restart: true);
 			Assert.NotNull(ServerPlayer.Map("activeQuests")["dq-gold-house"]);
-			Assert.Equal(new[] { "dq-gold-house" }, DailyQuests.Instance.todayEasyQuests);
+			Assert.Equal(new[] { "dq-gold-house", "dq-meadow" }, DailyQuests.Instance.todayEasyQuests);
 			Assert.Equal("Active", Map.State(DailyQuestsUI.Instance));
 
 			SingletonConfig<GoldConversion>.Instance.SingleConvert();
@@ -127,7 +131,7 @@ namespace Game.Tests
 		public void OnTheLastDayOfTheMonthTheCalendarOpensByItselfAndGivesTheMonthsWildcardReward()
 		{
 			Start();
-			Map.Until(() => HasCompletedStep("ob-welcome"), "the welcome step on the server");
+			DismissCalendarIntro();
 			JObject login = (JObject)ServerPlayer.Profile["dailyLogin"];
 			login["claimedDailyRewards"] = new JArray(Enumerable.Repeat("rc-login-gold", 27));
 			login["loginPreviousReward"] = DateTimeOffset.UtcNow.AddDays(-1).ToUnixTimeSeconds();
@@ -174,6 +178,53 @@ namespace Game.Tests
 			conversation.ShowNextItem();
 			Map.Until(() => completed, "the cutscene to complete");
 			Map.Until(() => cutscene == null, "the cutscene to go");
+		}
+
+		// A tap on the conversation (its tap area shows the next line).
+		static void TapThrough(ConversationUI conversation, string line)
+		{
+			ConversationUI.Actor guide = conversation.ActorUI[0];
+			Map.Until(() => guide.MessageBody.text == line.Localise() && guide.Bubble.GetState() == UIShowHide.EState.Showing, line);
+			Commands.Pace(5);
+			conversation.ShowNextItem();
+		}
+
+		[Fact]
+		public void AfterTheCalendarTheMentorsConversationGivesTwoCleavesThenTheNewHeroPickThenTheRoadsCutscene()
+		{
+			Start();
+			DismissCalendarIntro();
+			Map.Until(() => OnboardingManager.Instance.ActiveConversation != null, "the mentor's conversation");
+			ConversationUI talk = OnboardingManager.Instance.ActiveConversation;
+			TapThrough(talk, "OB_MENTOR_1");
+			TapThrough(talk, "OB_MENTOR_2");
+			Map.Until(() => HasCompletedStep("ob-mentor"), "the mentor's step on the server");
+			Assert.Equal(3, ServerPlayer.List("cards").Count(c => (string)c["configId"] == "card-cleave"));
+			Map.Until(() => Session.Instance.Player.Duplicates.Count == 2, "the two cleaves as duplicates");
+
+			// The next start offers the new hero.
+			Start(restart: true);
+			Map.Until(() => ProgressEvents.Instance.CurrentEventUI != null && ProgressEvents.Instance.CurrentEventUI.GetComponent<NewArchetypesEventUI>() != null, "the new hero notice");
+			NewArchetypesEventUI notice = ProgressEvents.Instance.CurrentEventUI.GetComponent<NewArchetypesEventUI>();
+			Commands.Pace(2);
+			notice.IconList.GetComponentInChildren<Button>().onClick.Invoke();
+			Map.Until(() => HasCompletedStep("ob-new-hero") && ServerPlayer.List("archetypes").Count == 2, "the ranger on the server");
+			Archetype ranger = Session.Instance.Player.Archetypes[1];
+			Assert.Equal("arch-ranger", ranger.Id);
+			Assert.Equal(3, ranger.Decks[0].Count);
+			Assert.All(ranger.Decks[0], card => Assert.True(ranger.CanEquip(card)));
+
+			// The start after that plays the road: its cutscene runs to its end, then the fight begins.
+			Engine.Reset();
+			Host.Boot.Start();
+			Map.Until(() => UnityEngine.Object.FindObjectOfType<CutsceneInterface>() != null, "the road's cutscene");
+			CutsceneInterface cutscene = UnityEngine.Object.FindObjectOfType<CutsceneInterface>();
+			Map.Until(() => cutscene.GetComponentInChildren<ConversationUI>() != null, "the cutscene's conversation");
+			ConversationUI road = cutscene.GetComponentInChildren<ConversationUI>();
+			TapThrough(road, "CS_ROAD_MENTOR_1");
+			TapThrough(road, "CS_ROAD_MENTOR_2");
+			Map.Until(() => cutscene == null, "the cutscene to end");
+			Map.Until(() => Map.State(DungeonFlow.Instance) == "Room", "the fight");
 		}
 	}
 }
