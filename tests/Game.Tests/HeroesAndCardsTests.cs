@@ -16,12 +16,6 @@ namespace Game.Tests
 		static PlayerState Stored => Host.Boot.Server.Store.Get(Session.Instance.PlayerId);
 		static Player Player => Session.Instance.Player;
 
-		static JObject NewCard(string configId, string id)
-		{
-			return new JObject { ["configId"] = configId, ["id"] = id, ["level"] = 0, ["experience"] = 0, ["evolutionLevel"] = 0, ["addedTime"] = 0,
-				["isNew"] = false, ["perkProbabilitiesIncrease"] = new JObject(), ["numCardsUsedForPerkUpgrade"] = new JObject() };
-		}
-
 		// A new device boots to the map; its stored profile gets what the test needs and the game starts again with it.
 		static void BootWith(Action<PlayerState> change)
 		{
@@ -64,9 +58,9 @@ namespace Game.Tests
 		[Fact]
 		public void PuttingACollectionCardIntoTheDeckSwapsItOnTheServer()
 		{
-			BootWith(p => p.List("cards").Add(NewCard("card-cleave", "c-cleave")));
+			Map.Boot();
 			DeckManagementUI deck = OpenDeckManagement();
-			CardButtonNew cleave = deck.cardCollectionLayout.GetComponentsInChildren<CardButtonNew>().Single(b => b.Card.PersistenceId == "c-cleave");
+			CardButtonNew cleave = deck.cardCollectionLayout.GetComponentsInChildren<CardButtonNew>().Single(b => b.Card.PersistenceId == "start-5");
 			Click(cleave);
 			CardDetails details = deck.cardDetailsPosition.GetComponentInChildren<CardDetails>();
 			Click(details.useButton);
@@ -74,8 +68,8 @@ namespace Game.Tests
 			CardButtonSmall strike = deck.cardsInDeckLayout.GetComponentsInChildren<CardButtonSmall>().First(b => b.Card.PersistenceId == "start-2");
 			Click(strike);
 			Assert.Equal("Active", deck.SM.CurrentState);
-			Map.Until(() => (string)Stored.Archetype("arch-novice")["decks"][0][1] == "c-cleave", "the server's deck to hold the cleave card");
-			Assert.Contains(Player.Archetypes[0].Decks[0], c => c.PersistenceId == "c-cleave");
+			Map.Until(() => (string)Stored.Archetype("arch-novice")["decks"][0][1] == "start-5", "the server's deck to hold the cleave card");
+			Assert.Contains(Player.Archetypes[0].Decks[0], c => c.PersistenceId == "start-5");
 		}
 
 		[Fact]
@@ -94,7 +88,7 @@ namespace Game.Tests
 		[Fact]
 		public void FeedingTwoBoostersToACardLevelsItUpAndTheServerChargesTheFeedingCost()
 		{
-			BootWith(p => p.Map("feederCards")["feeder-boost"] = 2);
+			Map.Boot();
 			CardDetails details = TapDeckCard(OpenDeckManagement(), "start-1");
 			Click(details.upgradeButton);
 			Assert.Equal("CardUpgrade", Map.State(HeroManagementUI.Instance));
@@ -109,50 +103,28 @@ namespace Game.Tests
 			Assert.Equal(20, strike.Experience);
 			Assert.Empty(Player.FeederCards);
 			Assert.Equal(420, Player.Gold);
-			Assert.Equal(1, (int)Stored.Profile["cards"][0]["level"]);
-			Assert.Equal(20, (int)Stored.Profile["cards"][0]["experience"]);
+			Assert.Equal(1, (int)Stored.Profile["cards"].Single(c => (string)c["id"] == "start-1")["level"]);
+			Assert.Equal(20, (int)Stored.Profile["cards"].Single(c => (string)c["id"] == "start-1")["experience"]);
 			Assert.Equal(0, (int)Stored.Map("feederCards")["feeder-boost"]);
 			Assert.Equal(420, Stored.Int("gold"));
 		}
 
-		[Fact]
-		public void AMaxedCardEvolvesForGoldAndMaterials()
+		// The start's maxed guard (outside the deck): its details offer evolution.
+		static void OpenMaxedGuardsEvolution()
 		{
-			BootWith(p =>
-			{
-				p.Profile["cards"][0]["level"] = 9;
-				p.Profile["cards"][0]["experience"] = 550;
-				p.Map("craftingMaterials")["mat-evo-uncommon"] = 2;
-			});
-			CardDetails details = TapDeckCard(OpenDeckManagement(), "start-1");
+			Map.Boot();
+			DeckManagementUI deck = OpenDeckManagement();
+			Click(deck.cardCollectionLayout.GetComponentsInChildren<CardButtonNew>().Single(b => b.Card.PersistenceId == "start-6"));
+			CardDetails details = deck.cardDetailsPosition.GetComponentInChildren<CardDetails>();
 			Assert.Equal("CM_EVOLVE".Localise(), details.upgradeButton.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
 			Click(details.upgradeButton);
 			Assert.Equal("Details", Map.State(EvolutionUI.Instance));
-			Assert.Equal("100", EvolutionUI.Instance.evolveCost.text);
-			EvolutionUI.Instance.Evolve();
-			Map.Until(() => Map.State(EvolutionUI.Instance) == "Results", "the evolution's answer");
-			Card strike = Player.Collection.Single(c => c.PersistenceId == "start-1");
-			Assert.Equal(1, strike.EvolutionLevel);
-			Assert.Equal(0, strike.Level);
-			Assert.Equal(400, Player.Gold);
-			Assert.Equal(0, Player.GetCraftingMaterial(ConfigResourceManager.Instance.GetResource<CraftingMaterial>("mat-evo-uncommon")));
-			JObject stored = (JObject)Stored.Profile["cards"][0];
-			Assert.Equal(1, (int)stored["evolutionLevel"]);
-			Assert.Equal(0, (int)stored["level"]);
-			Assert.Equal(0, (int)Stored.Map("craftingMaterials")["mat-evo-uncommon"]);
-			Assert.Equal(400, Stored.Int("gold"));
 		}
 
 		[Fact]
 		public void TheEvolutionScreenCraftsTheMissingMaterialFromLowerOnes()
 		{
-			BootWith(p =>
-			{
-				p.Profile["cards"][0]["level"] = 9;
-				p.Profile["cards"][0]["experience"] = 550;
-				p.Map("craftingMaterials")["mat-evo-common"] = 7;
-			});
-			Click(TapDeckCard(OpenDeckManagement(), "start-1").upgradeButton);
+			OpenMaxedGuardsEvolution();
 			Click(EvolutionUI.Instance.materialRequirements.GetComponentInChildren<EvolutionMaterialUI>().craftButton);
 			MaterialCraftingUI crafting = MaterialCraftingUI.Instance;
 			Assert.True(crafting.IsOpen());
@@ -166,36 +138,66 @@ namespace Game.Tests
 			Assert.Equal(2, (int)Stored.Map("craftingMaterials")["mat-evo-uncommon"]);
 			Assert.Equal(1, (int)Stored.Map("craftingMaterials")["mat-evo-common"]);
 			Assert.Equal(460, Stored.Int("gold"));
+
+			// With the material made, the card evolves for its gold.
+			Assert.Equal("100", EvolutionUI.Instance.evolveCost.text);
+			EvolutionUI.Instance.Evolve();
+			Map.Until(() => Map.State(EvolutionUI.Instance) == "Results", "the evolution's answer");
+			Card guard = Player.Collection.Single(c => c.PersistenceId == "start-6");
+			Assert.Equal(1, guard.EvolutionLevel);
+			Assert.Equal(0, guard.Level);
+			Assert.Equal(360, Player.Gold);
+			Assert.Equal(0, Player.GetCraftingMaterial(uncommon));
+			JObject stored = (JObject)Stored.Profile["cards"].Single(c => (string)c["id"] == "start-6");
+			Assert.Equal(1, (int)stored["evolutionLevel"]);
+			Assert.Equal(0, (int)stored["level"]);
+			Assert.Equal(0, (int)Stored.Map("craftingMaterials")["mat-evo-uncommon"]);
+			Assert.Equal(360, Stored.Int("gold"));
+		}
+
+		[Fact]
+		public void TheDeckScreensCraftButtonMakesAnUncommonWildcardFromThreeCommonOnes()
+		{
+			Map.Boot();
+			Click(OpenDeckManagement().craftWCButton);
+			MaterialCraftingUI crafting = MaterialCraftingUI.Instance;
+			Assert.True(crafting.IsOpen());
+			Assert.Equal("50", crafting.costText.text);
+			Click(crafting.craftButton);
+			Map.Until(() => Player.Wildcards.Any(w => w.Id == "wc-uncommon"), "the crafting's answer");
+			Assert.Equal(new[] { "wc-uncommon" }, Player.Wildcards.Select(w => w.Id));
+			Assert.Equal(450, Player.Gold);
+			Assert.Equal(1, (int)Stored.Map("wildcards")["wc-uncommon"]);
+			Assert.Equal(0, (int)Stored.Map("wildcards")["wc-common"]);
+			Assert.Equal(450, Stored.Int("gold"));
 		}
 
 		[Fact]
 		public void DuplicatesOfAPerkCardFuseIntoItsPerkUntilMaxedThenTheNextIsRecycled()
 		{
-			BootWith(p =>
-			{
-				JObject card = NewCard("card-cleave", "c-1");
-				card["numCardsUsedForPerkUpgrade"]["perk-cleave-crit"] = 2;
-				p.List("cards").Add(card);
-				p.List("cards").Add(NewCard("card-cleave", "c-2"));
-				p.List("cards").Add(NewCard("card-cleave", "c-3"));
-			});
+			// The mentor gives two more of the start's part-fused cleave; the next start offers them for fusion.
+			Map.Boot();
+			Map.MeetTheMentor();
+			Engine.Reset();
+			Host.Boot.Start();
+			Map.Until(Map.Loaded, "the map after the restart");
 			CardFusionUI fusion = CardFusionUI.Instance;
 			Assert.Equal(2, Player.Duplicates.Count);
 			Map.Until(() => Map.State(fusion) == "Fusion", "the fusion screen to open on the map");
 			PerkSlotInfo slot = fusion.perkSlots.GetComponentInChildren<PerkSlotInfo>();
 			Click(slot.perkButton.GetComponent<Button>());
-			Card cleave = Player.Collection.Single(c => c.PersistenceId == "c-1");
+			Card cleave = Player.Collection.Single(c => c.PersistenceId == "start-5");
 			Map.Until(() => Player.Duplicates.Count == 1, "the fusion's answer");
 			Assert.Equal(30f, cleave.perkSlots[0].CurrentProbability, 1);
-			Assert.Equal(3, (int)Stored.Profile["cards"].Single(c => (string)c["id"] == "c-1")["numCardsUsedForPerkUpgrade"]["perk-cleave-crit"]);
+			Assert.Equal(3, (int)Stored.Profile["cards"].Single(c => (string)c["id"] == "start-5")["numCardsUsedForPerkUpgrade"]["perk-cleave-crit"]);
 			Map.Until(() => Map.State(fusion) == "Recycle", "the maxed card's next duplicate to be offered for recycling");
 			Click(fusion.tapToContinue);
 			Map.Until(() => Player.Duplicates.Count == 0, "the recycling's answer");
-			Assert.Equal(2, Player.FeederCards.Count);
+			Assert.Equal(4, Player.FeederCards.Count);
 			Assert.Equal(650, Player.Gold);
-			Assert.Null(Stored.Profile["cards"].FirstOrDefault(c => (string)c["id"] == "c-3"));
-			Assert.Equal(2, (int)Stored.Map("feederCards")["feeder-boost"]);
-			Assert.Equal(4, (int)Stored.Map("craftingMaterials")["mat-evo-common"]);
+			Assert.Single(Stored.Profile["cards"], c => (string)c["configId"] == "card-cleave");
+			Assert.Equal(4, (int)Stored.Map("feederCards")["feeder-boost"]);
+			Assert.Equal(11, (int)Stored.Map("craftingMaterials")["mat-evo-common"]);
 			Assert.Equal(650, Stored.Int("gold"));
 		}
 
@@ -243,58 +245,30 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void ATalentPointAndRunesUpgradeTheRangersTalent()
+		public void ATalentPointFromTrainingAndTheStartsRunesUpgradeTheNovicesTalent()
 		{
-			BootWith(p =>
-			{
-				JObject ranger = (JObject)p.Archetype("arch-novice").DeepClone();
-				ranger["id"] = "arch-ranger";
-				ranger["skillPoints"] = 1;
-				ranger["decks"] = new JArray(new JArray());
-				p.List("archetypes").Add(ranger);
-				p.Map("craftingMaterials")["mat-rune-common"] = 3;
-			});
+			Map.Boot();
 			Assert.StartsWith("tapped", Commands.Execute("tap Tavern"));
-			Click(HeroManagementUI.Instance.heroList.GetComponentsInChildren<HeroCollectionItem>().Single(h => h.Archetype.Id == "arch-ranger").GetComponentInChildren<Button>());
+			Click("HeroManagementUI/trainArchetype/trainButton");
+			Archetype novice = Player.Archetypes[0];
+			Map.Until(() => novice.SkillPoints == 1, "the training's answer");
 			Click("HeroManagementUI/talentsButton");
 			Assert.Equal("TalentTree", Map.State(HeroManagementUI.Instance));
 			TalentTreeUI tree = HeroManagementUI.Instance.talentTree;
 			Click(tree.content.GetComponentsInChildren<TalentTreeNodeUI>().Single().GetComponentInChildren<Button>());
 			Assert.Equal("Upgrade", tree.SM.CurrentState);
-			Assert.Equal("100", tree.upgradeUI.goldCost.text);
-			Assert.Equal("2", tree.upgradeUI.materialCost.text);
+			Assert.Equal("150", tree.upgradeUI.goldCost.text);
+			Assert.Equal("3", tree.upgradeUI.materialCost.text);
 			Click(tree.upgradeUI.upgradeButton);
-			ArchetypeAbility focus = Player.Archetypes.Single(a => a.Id == "arch-ranger").Abilities.Single();
-			Map.Until(() => focus.Level == 0, "the talent upgrade's answer");
-			Assert.Equal(0, focus.Archetype.SkillPoints);
-			Assert.Equal(1, focus.Archetype.SkillLevel);
-			Assert.Equal(400, Player.Gold);
-			JObject stored = Stored.Archetype("arch-ranger");
-			Assert.Equal(0, (int)stored["abilityLevels"]["abl-ranger-focus"]);
+			ArchetypeAbility grit = novice.Abilities.Single();
+			Map.Until(() => grit.Level == 1, "the talent upgrade's answer");
+			Assert.Equal(0, novice.SkillPoints);
+			Assert.Equal(300, Player.Gold);
+			JObject stored = Stored.Archetype("arch-novice");
+			Assert.Equal(1, (int)stored["abilityLevels"]["battle-abl-novice-grit"]);
 			Assert.Equal(0, (int)stored["skillPoints"]);
-			Assert.Equal(1, (int)Stored.Map("craftingMaterials")["mat-rune-common"]);
-			Assert.Equal(400, Stored.Int("gold"));
-		}
-
-		[Fact]
-		public void PickingAnUnlockedHeroFromTheMapNoticeAddsItForFree()
-		{
-			Map.Boot();
-			Archetype ranger = ArchetypeManager.Instance.archetypes.Single(a => a.Id == "arch-ranger");
-			// What the UnlockArchetypes onboarding step queues when it reaches the map.
-			ProgressEvents.Instance.Add(new ProgressEvents.ProgressEventNewArchetypesUnlocked(new System.Collections.Generic.List<Archetype> { ranger }));
-			ProgressEvents.Instance.Show();
-			Map.Until(() => ProgressEvents.Instance.CurrentEventUI != null, "the new heroes notice");
-			NewArchetypesEventUI notice = ProgressEvents.Instance.CurrentEventUI.GetComponent<NewArchetypesEventUI>();
-			Commands.Pace(2);
-			Assert.Equal("NEW_HERO_UNLOCKED".Localise(), notice.bodyText.text);
-			Click(notice.IconList.GetComponentInChildren<Button>());
-			Map.Until(() => Player.Archetypes.Count == 2 && Stored.List("archetypes").Count == 2, "the ranger to be added");
-			Assert.Equal(500, Player.Gold);
-			Assert.Equal(500, Stored.Int("gold"));
-			Assert.Equal(3, ((JArray)Stored.Archetype("arch-ranger")["decks"][0]).Count);
-			Commands.Pace(2);
-			Assert.True(ProgressEvents.Instance.CurrentEventUI == null, "the notice closes");
+			Assert.Equal(0, (int)Stored.Map("craftingMaterials")["mat-rune-common"]);
+			Assert.Equal(300, Stored.Int("gold"));
 		}
 
 		[Fact]
@@ -325,11 +299,11 @@ namespace Game.Tests
 		[Fact]
 		public void ACardSeenLosesItsNewBadgeOnTheServer()
 		{
-			BootWith(p => p.Profile["cards"][2]["isNew"] = true);
+			BootWith(p => p.Profile["cards"].Single(c => (string)c["id"] == "start-3")["isNew"] = true);
 			Card guard = Player.Collection.Single(c => c.PersistenceId == "start-3");
 			Assert.True(guard.IsNew);
 			guard.IsNew = false;
-			Map.Until(() => (bool)Stored.Profile["cards"][2]["isNew"] == false, "the server to mark the card as seen");
+			Map.Until(() => (bool)Stored.Profile["cards"].Single(c => (string)c["id"] == "start-3")["isNew"] == false, "the server to mark the card as seen");
 		}
 
 		[Fact]

@@ -28,6 +28,45 @@ namespace Game.Tests
 			Commands.Pace(30);
 		}
 
+		static bool HasCompletedStep(string step) => Host.Boot.Server.Store.Get(Session.Instance.PlayerId).List("completedOnboardingSteps").Any(x => (string)x == step);
+
+		// The calendar intro's "claim now" closes it (a new device's first tap).
+		public static void DismissCalendarIntro()
+		{
+			Until(() => State(DailyLoginUI.Instance) == "Onboarding", "the calendar intro");
+			Commands.Execute("click DailyLoginUI/onboardingClaimNowButton");
+			Until(() => HasCompletedStep("ob-calendar"), "the calendar step on the server");
+		}
+
+		// The calendar left open by the intro: a tap claims today's reward, a tap on its pop-up closes it.
+		public static void CloseCalendar()
+		{
+			Commands.Execute("click DailyLoginUI/ui");
+			Until(() => State(DailyLoginUI.Instance) == "RewardPopUp", "today's reward");
+			Commands.Execute("click rewardPopUp/dimmer");
+			Until(() => State(DailyLoginUI.Instance) == "Inactive", "the calendar to close");
+		}
+
+		// A tap on a conversation showing this line (its tap area shows the next line).
+		public static void TapThrough(ConversationUI conversation, string line)
+		{
+			ConversationUI.Actor guide = conversation.ActorUI[0];
+			Until(() => guide.MessageBody.text == line.Localise() && guide.Bubble.GetState() == UIShowHide.EState.Showing, line);
+			Commands.Pace(5);
+			conversation.ShowNextItem();
+		}
+
+		// After the calendar intro, the mentor's conversation, tapped through to its end (its step gives two cleaves).
+		public static void MeetTheMentor()
+		{
+			DismissCalendarIntro();
+			Until(() => Onboarding.OnboardingManager.Instance.ActiveConversation != null, "the mentor's conversation");
+			ConversationUI talk = Onboarding.OnboardingManager.Instance.ActiveConversation;
+			TapThrough(talk, "OB_MENTOR_1");
+			TapThrough(talk, "OB_MENTOR_2");
+			Until(() => HasCompletedStep("ob-mentor"), "the mentor's step on the server");
+		}
+
 		// Paced frames until cond holds (fails the test after maxFrames).
 		public static void Until(Func<bool> cond, string what, int maxFrames = 600)
 		{

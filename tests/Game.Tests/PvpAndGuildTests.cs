@@ -320,7 +320,8 @@ namespace Game.Tests
 		[Fact]
 		public void GuildBoostersAreRequestedDonatedAndCollectedAndFillTheGiftBox()
 		{
-			Veteran(p => p.Profile["feederCards"] = new JObject { ["feeder-boost"] = 2 });
+			// The start's two boosters: one is donated, one comes back with the mate's donation.
+			Veteran();
 			string guild = FoundGuild("Wolves" + Me.Id.Substring(0, 6));
 			GuildController.Instance.RequestBoosters(Card.ECardElement.Fire);
 			Map.Until(() => GuildController.Instance.PlayerGuild.boosterCardRequests[0].id != null, "guild_request_booster_card");

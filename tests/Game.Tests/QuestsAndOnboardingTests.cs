@@ -32,14 +32,6 @@ namespace Game.Tests
 
 		static bool HasCompletedStep(string step) => ServerPlayer.List("completedOnboardingSteps").Any(x => (string)x == step);
 
-		// The calendar intro's "claim now" closes it (the player's first tap on a new device).
-		static void DismissCalendarIntro()
-		{
-			Map.Until(() => Map.State(DailyLoginUI.Instance) == "Onboarding", "the calendar intro");
-			Commands.Execute("click DailyLoginUI/onboardingClaimNowButton");
-			Map.Until(() => HasCompletedStep("ob-calendar"), "the calendar step on the server");
-		}
-
 		[Fact]
 		public void TheCalendarIntroShowsTheCalendarTodaysClaimReachesTheServerAndNeitherStepComesBack()
 		{
@@ -131,7 +123,7 @@ namespace Game.Tests
 		public void OnTheLastDayOfTheMonthTheCalendarOpensByItselfAndGivesTheMonthsWildcardReward()
 		{
 			Start();
-			DismissCalendarIntro();
+			Map.DismissCalendarIntro();
 			JObject login = (JObject)ServerPlayer.Profile["dailyLogin"];
 			login["claimedDailyRewards"] = new JArray(Enumerable.Repeat("rc-login-gold", 27));
 			login["loginPreviousReward"] = DateTimeOffset.UtcNow.AddDays(-1).ToUnixTimeSeconds();
@@ -180,25 +172,11 @@ namespace Game.Tests
 			Map.Until(() => cutscene == null, "the cutscene to go");
 		}
 
-		// A tap on the conversation (its tap area shows the next line).
-		static void TapThrough(ConversationUI conversation, string line)
-		{
-			ConversationUI.Actor guide = conversation.ActorUI[0];
-			Map.Until(() => guide.MessageBody.text == line.Localise() && guide.Bubble.GetState() == UIShowHide.EState.Showing, line);
-			Commands.Pace(5);
-			conversation.ShowNextItem();
-		}
-
 		[Fact]
 		public void AfterTheCalendarTheMentorsConversationGivesTwoCleavesThenTheNewHeroPickThenTheRoadsCutscene()
 		{
 			Start();
-			DismissCalendarIntro();
-			Map.Until(() => OnboardingManager.Instance.ActiveConversation != null, "the mentor's conversation");
-			ConversationUI talk = OnboardingManager.Instance.ActiveConversation;
-			TapThrough(talk, "OB_MENTOR_1");
-			TapThrough(talk, "OB_MENTOR_2");
-			Map.Until(() => HasCompletedStep("ob-mentor"), "the mentor's step on the server");
+			Map.MeetTheMentor();
 			Assert.Equal(3, ServerPlayer.List("cards").Count(c => (string)c["configId"] == "card-cleave"));
 			Map.Until(() => Session.Instance.Player.Duplicates.Count == 2, "the two cleaves as duplicates");
 
@@ -221,8 +199,8 @@ namespace Game.Tests
 			CutsceneInterface cutscene = UnityEngine.Object.FindObjectOfType<CutsceneInterface>();
 			Map.Until(() => cutscene.GetComponentInChildren<ConversationUI>() != null, "the cutscene's conversation");
 			ConversationUI road = cutscene.GetComponentInChildren<ConversationUI>();
-			TapThrough(road, "CS_ROAD_MENTOR_1");
-			TapThrough(road, "CS_ROAD_MENTOR_2");
+			Map.TapThrough(road, "CS_ROAD_MENTOR_1");
+			Map.TapThrough(road, "CS_ROAD_MENTOR_2");
 			Map.Until(() => cutscene == null, "the cutscene to end");
 			Map.Until(() => Map.State(DungeonFlow.Instance) == "Room", "the fight");
 		}

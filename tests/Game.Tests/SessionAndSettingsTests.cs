@@ -396,21 +396,20 @@ namespace Game.Tests
 		[Fact]
 		public void TheRatingPromptShowsOnlyOnceTheServerAllowsAndTheAnswersReachIt()
 		{
+			// The calendar (today's reward claimed) is closed first: the prompt waits while it shows.
 			Map.Boot();
+			Map.DismissCalendarIntro();
+			Map.CloseCalendar();
 			RatingPrompt prompt = Shop.Instance.GetComponent<RatingPrompt>();
 			Func<int> prompts = () => FrontEnd.Instance.FrontEndCanvas.transform.Cast<Transform>().Count(t => t.name.StartsWith(Globals.Instance.ratingPromptPrefab.name));
 			prompt.RequestShow();
 			Commands.Pace(5);
 			Assert.Equal(0, prompts());
 
-			Newtonsoft.Json.Linq.JToken after = Boot.Server.Rules["rateAfterDungeons"];
-			Server(s => s.Rules["rateAfterDungeons"] = after, () =>
-			{
-				Boot.Server.Rules["rateAfterDungeons"] = 1;
-				Me.List("completedDungeons").Add("dng-meadow-1");
-				prompt.Pull();
-				Commands.Pace(20);
-			});
+			// After one dungeon (the rules' rateAfterDungeons) the server allows it.
+			Me.List("completedDungeons").Add("dng-meadow-1");
+			prompt.Pull();
+			Commands.Pace(20);
 			prompt.RequestShow();
 			Map.Until(() => prompts() == 1, "the rating prompt");
 			prompt.Later();
@@ -442,24 +441,19 @@ namespace Game.Tests
 		[Fact]
 		public void TheInventoryListsWhatThePlayerHoldsByFilter()
 		{
+			// A new player holds the start's boosters, materials and wildcards.
 			Map.Boot();
-			Me.Profile["craftingMaterials"] = Newtonsoft.Json.Linq.JObject.Parse("{ 'mat-rune-common': 3 }");
-			Me.Profile["feederCards"] = Newtonsoft.Json.Linq.JObject.Parse("{ 'feeder-boost': 2 }");
-			Me.Profile["wildcards"] = Newtonsoft.Json.Linq.JObject.Parse("{ 'wc-common': 1 }");
-			Engine.Reset();
-			Boot.Start();
-			Map.Until(Map.Loaded, "the map after the restart");
 			// The mail box stays out of reach: its side button is kept disabled.
 			Assert.Equal(1f, FrontEnd.Instance.mailBoxSideButton.GetComponent<UIDesaturate>().CurrentDesaturation);
 
 			InventoryUI inventory = InventoryUI.Instance;
 			Func<string[]> rows = () => inventory.itemList.GetComponentsInChildren<InventoryItemUI>().Select(r => r.quantity.text).ToArray();
 			inventory.GetComponent<StateMachine>().SendEvent("Activate");
-			Map.Until(() => rows().Length == 3, "three rows");
-			Assert.Equal(new[] { "x2", "x3", "x1" }, rows());
+			Map.Until(() => rows().Length == 4, "four rows");
+			Assert.Equal(new[] { "x2", "x3", "x3", "x7" }, rows().OrderBy(r => r));
 			Click(inventory.filterList.GetComponentsInChildren<InventoryFilterButtonUI>().First(b => b.filter == InventoryUI.EFilter.Materials).button);
-			Map.Until(() => rows().Length == 1, "the materials only");
-			Assert.Equal("x3", rows()[0]);
+			Map.Until(() => rows().Length == 2, "the materials only");
+			Assert.Equal(new[] { "x3", "x7" }, rows().OrderBy(r => r));
 			Click(inventory.backButton);
 			Assert.Equal("Inactive", Map.State(inventory));
 		}

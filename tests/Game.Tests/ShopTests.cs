@@ -152,10 +152,13 @@ namespace Game.Tests
 		[Fact]
 		public void SurfacedSpecialOfferSellsOnceAtItsDiscountedPrice()
 		{
+			// The offer surfaces once nothing else shows: the calendar and the mentor's conversation are done.
 			Map.Boot();
+			Map.MeetTheMentor();
+			Map.CloseCalendar();
 			int gems = Player.Gems, gold = Player.Gold;
 			Map.Until(() => Object.FindObjectOfType<SpecialOfferContent>() != null, "the surfaced special offer");
-			Assert.True(Server.Shop.Surfaced.ContainsKey("si-offer-gold"));
+			Map.Until(() => Server.Shop.Surfaced.ContainsKey("si-offer-gold"), "the surfacing on the server");
 
 			Click("SpecialOfferContent(Clone)/buy");
 			Map.Until(() => Player.Gold == gold + 1000, "the offer's gold");
