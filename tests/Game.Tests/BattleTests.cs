@@ -21,21 +21,21 @@ namespace Game.Tests
 		static Combatant Hero => Battle.GetAllies(0).FirstOrDefault();
 		static Combatant Grunt => Battle.GetEnemies(0).FirstOrDefault();
 
-		// The player taps the campaign building, then the meadow on the campaign map.
-		static void OpenMeadow()
+		// The player taps the campaign building, then the meadow (or another place) on the campaign map.
+		static void OpenMeadow(string place = "seq-meadow")
 		{
 			Map.Boot();
 			UnityEngine.Random.InitState(3);
 			Assert.StartsWith("tapped", Commands.Execute("tap Campaign"));
 			Commands.Pace(10);
-			Assert.StartsWith("tapped", Commands.Execute("tap seq-meadow"));
+			Assert.StartsWith("tapped", Commands.Execute("tap " + place));
 			Map.Until(() => Map.State(Screen) == "ShowLocation", "the meadow screen");
 		}
 
 		// Picks the team, then enters the fight; the game scene is up once both teams stand.
-		static void EnterMeadow(bool autoPlay)
+		static void EnterMeadow(bool autoPlay, string place = "seq-meadow")
 		{
-			OpenMeadow();
+			OpenMeadow(place);
 			// The player set the auto-played fights to the fastest speed before.
 			PlayerPrefs.SetInt("CampaignAutoPlaySpeed", 3);
 			Assert.StartsWith("clicked", Commands.Execute("click CampaignDungeonInfo(Clone)"));
@@ -254,12 +254,8 @@ namespace Game.Tests
 		[Fact]
 		public void LosingShowsTheDefeatClosesTheEntryAndReturnsToTheMap()
 		{
-			EnterMeadow(true);
-			// A hero at death's door (one hit point at most) against a grunt that will not fall.
-			Hero.GetComponent<HealthComponent>().MaxHealth = 1;
-			Hero.GetComponent<HealthComponent>().SetHealth(1, true);
-			Grunt.GetComponent<HealthComponent>().MaxHealth = 1000;
-			Grunt.GetComponent<HealthComponent>().SetHealth(1000, true);
+			// The hills' stage holds a grunt far above a new hero's level.
+			EnterMeadow(true, "seq-hills");
 			FightUntilOver();
 			Assert.NotNull(Grunt);
 			Assert.True(Battle.HasFactionLost(0));
@@ -268,7 +264,7 @@ namespace Game.Tests
 			Assert.False(DungeonFlow.Instance.Success);
 			Assert.True(Battle.completionUI.lossLogo.activeSelf);
 			Map.Until(() => Stored.OpenDungeon == null, "the server closing the entry");
-			Assert.DoesNotContain("dng-meadow-1", Stored.List("completedDungeons").Select(x => (string)x));
+			Assert.DoesNotContain("dng-hills-1", Stored.List("completedDungeons").Select(x => (string)x));
 
 			for (int i = 0; i < 5 && Battle; i++)
 			{
