@@ -22,9 +22,15 @@ namespace Game.Tests
 		static Combatant Grunt => Battle.GetEnemies(0).FirstOrDefault();
 
 		// The player taps the campaign building, then the meadow (or another place) on the campaign map.
-		static void OpenMeadow(string place = "seq-meadow")
+		static void OpenMeadow(string place = "seq-meadow", bool secondStart = false)
 		{
 			Map.Boot();
+			if (secondStart)
+			{
+				Engine.Reset();
+				Boot.Start();
+				Map.Until(Map.Loaded, "the map at the second start");
+			}
 			UnityEngine.Random.InitState(3);
 			Assert.StartsWith("tapped", Commands.Execute("tap Campaign"));
 			Commands.Pace(10);
@@ -33,9 +39,9 @@ namespace Game.Tests
 		}
 
 		// Picks the team, then enters the fight; the game scene is up once both teams stand.
-		static void EnterMeadow(bool autoPlay, string place = "seq-meadow")
+		static void EnterMeadow(bool autoPlay, string place = "seq-meadow", bool secondStart = false)
 		{
-			OpenMeadow(place);
+			OpenMeadow(place, secondStart);
 			// The player set the auto-played fights to the fastest speed before.
 			PlayerPrefs.SetInt("CampaignAutoPlaySpeed", 3);
 			Assert.StartsWith("clicked", Commands.Execute("click CampaignDungeonInfo(Clone)"));
@@ -176,12 +182,13 @@ namespace Game.Tests
 		[Fact]
 		public void BragsFollowTheFightsTurns()
 		{
-			EnterMeadow(true);
-			// Two daily challenges with their brags, as a quest objective registers them.
+			// From the second start the day's meadow quest registers its brag (win within 50 turns); a quicker
+			// challenge (within 3 turns) is registered beside it.
+			EnterMeadow(true, secondStart: true);
+			BragBase patient = UnityEngine.Object.FindObjectsOfType<ObjectiveCompleteDungeon>().Single(o => o.withBrag).brag;
+			Assert.Equal("battle-brag-patient", patient.Id);
 			BragBase quick = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("battle/brag-quick")).GetComponent<BragBase>();
-			BragBase patient = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("battle/brag-patient")).GetComponent<BragBase>();
 			BragManager.Instance.RegisterDailyQuestBrag(quick);
-			BragManager.Instance.RegisterDailyQuestBrag(patient);
 			FightUntilOver();
 			Assert.InRange(DungeonFlow.Instance.CurrentTurn, 4, 49);
 			Assert.False(quick.Completed);
