@@ -21,21 +21,27 @@ namespace Game.Tests
 		static Combatant Hero => Battle.GetAllies(0).FirstOrDefault();
 		static Combatant Grunt => Battle.GetEnemies(0).FirstOrDefault();
 
-		// The player taps the campaign building, then the meadow on the campaign map.
-		static void OpenMeadow()
+		// The player taps the campaign building, then the meadow (or another place) on the campaign map.
+		static void OpenMeadow(string place = "seq-meadow", bool secondStart = false)
 		{
 			Map.Boot();
+			if (secondStart)
+			{
+				Engine.Reset();
+				Boot.Start();
+				Map.Until(Map.Loaded, "the map at the second start");
+			}
 			UnityEngine.Random.InitState(3);
 			Assert.StartsWith("tapped", Commands.Execute("tap Campaign"));
 			Commands.Pace(10);
-			Assert.StartsWith("tapped", Commands.Execute("tap seq-meadow"));
+			Assert.StartsWith("tapped", Commands.Execute("tap " + place));
 			Map.Until(() => Map.State(Screen) == "ShowLocation", "the meadow screen");
 		}
 
 		// Picks the team, then enters the fight; the game scene is up once both teams stand.
-		static void EnterMeadow(bool autoPlay)
+		static void EnterMeadow(bool autoPlay, string place = "seq-meadow", bool secondStart = false)
 		{
-			OpenMeadow();
+			OpenMeadow(place, secondStart);
 			// The player set the auto-played fights to the fastest speed before.
 			PlayerPrefs.SetInt("CampaignAutoPlaySpeed", 3);
 			Assert.StartsWith("clicked", Commands.Execute("click CampaignDungeonInfo(Clone)"));
@@ -195,12 +201,13 @@ namespace Game.Tests
 		[Fact]
 		public void BragsFollowTheFightsTurns()
 		{
-			EnterMeadow(true);
-			// Two daily challenges with their brags, as a quest objective registers them.
+			// From the second start the day's meadow quest registers its brag (win within 50 turns); a quicker
+			// challenge (within 3 turns) is registered beside it.
+			EnterMeadow(true, secondStart: true);
+			BragBase patient = UnityEngine.Object.FindObjectsOfType<ObjectiveCompleteDungeon>().Single(o => o.withBrag).brag;
+			Assert.Equal("battle-brag-patient", patient.Id);
 			BragBase quick = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("battle/brag-quick")).GetComponent<BragBase>();
-			BragBase patient = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("battle/brag-patient")).GetComponent<BragBase>();
 			BragManager.Instance.RegisterDailyQuestBrag(quick);
-			BragManager.Instance.RegisterDailyQuestBrag(patient);
 			FightUntilOver();
 			Assert.InRange(DungeonFlow.Instance.CurrentTurn, 4, 49);
 			Assert.False(quick.Completed);
@@ -277,12 +284,8 @@ namespace Game.Tests
 		[Fact]
 		public void LosingShowsTheDefeatClosesTheEntryAndReturnsToTheMap()
 		{
-			EnterMeadow(true);
-			// A hero at death's door (one hit point at most) against a grunt that will not fall.
-			Hero.GetComponent<HealthComponent>().MaxHealth = 1;
-			Hero.GetComponent<HealthComponent>().SetHealth(1, true);
-			Grunt.GetComponent<HealthComponent>().MaxHealth = 1000;
-			Grunt.GetComponent<HealthComponent>().SetHealth(1000, true);
+			// The hills' stage holds a grunt far above a new hero's level.
+			EnterMeadow(true, "seq-hills");
 			FightUntilOver();
 			Assert.NotNull(Grunt);
 			Assert.True(Battle.HasFactionLost(0));
@@ -291,7 +294,7 @@ namespace Game.Tests
 			Assert.False(DungeonFlow.Instance.Success);
 			Assert.True(Battle.completionUI.lossLogo.activeSelf);
 			Map.Until(() => Stored.OpenDungeon == null, "the server closing the entry");
-			Assert.DoesNotContain("dng-meadow-1", Stored.List("completedDungeons").Select(x => (string)x));
+			Assert.DoesNotContain("dng-hills-1", Stored.List("completedDungeons").Select(x => (string)x));
 
 			for (int i = 0; i < 5 && Battle; i++)
 			{
