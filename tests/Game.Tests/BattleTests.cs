@@ -272,10 +272,11 @@ namespace Game.Tests
 			Assert.Equal("Idle", Map.State(DungeonFlow.Instance));
 			Map.Until(() => Stored.Int("gold") == gold + 30, "the dungeon's gold on the server");
 			Assert.Contains("dng-meadow-1", Stored.List("completedDungeons").Select(x => (string)x));
-			// The fighting hero's 30 experience is kept as the client counted it (30 of the 100 to the next level).
-			Assert.Equal(30, Session.Instance.Player.Archetypes[0].Experience);
-			Assert.Equal(30, (int)Stored.Archetype("arch-novice")["experience"]);
-			Assert.Equal(0, (int)Stored.Archetype("arch-novice")["level"]);
+			// The fighting hero's 100 experience is kept as the client counted it (the 100 to the next level).
+			Assert.Equal(1, Session.Instance.Player.Archetypes[0].Level);
+			Assert.Equal(0, Session.Instance.Player.Archetypes[0].Experience);
+			Assert.Equal(0, (int)Stored.Archetype("arch-novice")["experience"]);
+			Assert.Equal(1, (int)Stored.Archetype("arch-novice")["level"]);
 			Assert.Equal(Session.Instance.Player.GetDungeonStars(Screen.Dungeon), (int)Stored.Map("dungeonStars")["dng-meadow-1"]);
 			Assert.True(Session.Instance.Player.HasOneStarredDungeon(Screen.Dungeon, DungeonBase.EDungeonDifficulty.NORMAL));
 			Map.Until(() => Stored.OpenDungeon == null, "the server closing the entry");

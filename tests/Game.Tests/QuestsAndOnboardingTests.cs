@@ -60,10 +60,10 @@ namespace Game.Tests
 		public void TheMissionsSideButtonOpensTheQuestList()
 		{
 			Start();
-			Map.Until(() => QuestManager.Instance.ActiveQuests.Count == 1, "the quest");
+			Map.Until(() => QuestManager.Instance.ActiveQuests.Count == 2, "the quests");
 			Assert.StartsWith("clicked", Commands.Execute("click FrontEnd/missionsSideButton"));
 			Assert.Equal("QuestList", Map.State(QuestUI.Instance));
-			Map.Until(() => QuestUI.Instance.questList.GetComponentsInChildren<QuestButton>().SingleOrDefault()?.Quest.Id == "q-gold-house", "the quest listed");
+			Map.Until(() => QuestUI.Instance.questList.GetComponentsInChildren<QuestButton>().Any(b => b.Quest.Id == "q-gold-house"), "the quest listed");
 		}
 
 		[Fact]
@@ -200,6 +200,7 @@ namespace Game.Tests
 			Commands.Pace(2);
 			notice.IconList.GetComponentInChildren<Button>().onClick.Invoke();
 			Map.Until(() => HasCompletedStep("ob-new-hero") && ServerPlayer.List("archetypes").Count == 2, "the ranger on the server");
+			Map.Until(() => Session.Instance.Player.Archetypes.Count == 2, "the ranger once the server took it");
 			Archetype ranger = Session.Instance.Player.Archetypes[1];
 			Assert.Equal("arch-ranger", ranger.Id);
 			Assert.Equal(3, ranger.Decks[0].Count);
