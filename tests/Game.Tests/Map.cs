@@ -15,13 +15,18 @@ namespace Game.Tests
 
 		public static bool Loaded() => State(GameFlow.Instance) == "FrontEnd" && FrontEnd.Instance != null && WorldMap.Instance != null;
 
-		public static void Boot()
+		// The previous run ends as the app closing would: its objects are destroyed (OnDisable/OnDestroy
+		// run), so static registries such as the camera stack let go of them.
+		public static void Close()
 		{
-			// The previous run ends as the app closing would: its objects are destroyed (OnDisable/OnDestroy
-			// run), so static registries such as the camera stack let go of them.
 			foreach (GameObject go in Engine.AllLiveObjects().Where(g => g.transform.parent == null).ToList())
 				UnityEngine.Object.DestroyImmediate(go);
 			Engine.Reset();
+		}
+
+		public static void Boot()
+		{
+			Close();
 			Engine.Settings.DataPath = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
 			Host.Boot.Start();
 			Assert.True(Commands.PaceUntil(Loaded, 600), "the map did not load; GameFlow is in " + State(GameFlow.Instance));
