@@ -167,12 +167,12 @@ namespace Host
 			BuildGuildUI();
 			BuildVillainTower();
 			// The arena's leaderboard pages 10 players; its chest card holds one picture per chest type; its reward
-			// pop-ups are the game's rewards panel.
+			// pop-ups (and the card fusion's) are the game's rewards panel.
 			ArenaUI arena = UnityEngine.Object.FindObjectOfType<ArenaUI>();
 			arena.leaderboard.numLeaderboardEntries = arena.arenaSeasonResults.GetComponent<ArenaSeasonResultsUI>().leaderboard.numLeaderboardEntries = 10;
 			ArenaChestUI chestCard = arena.chestPrefab.GetComponent<ArenaChestUI>();
 			chestCard.chestImages = Enum.GetNames(typeof(ArenaChest.ChestType)).Select(n => Resources.Load<Sprite>("art/arena-chest-" + n)).ToList();
-			arena.rewardsPopUpPrefab = chestCard.rewardsPopUpPrefab = UnityEngine.Object.FindObjectOfType<GuildUI>().rewardsReceivedPrefab = Resources.Load<GameObject>("shop/ui/RewardsReceivedUI");
+			arena.rewardsPopUpPrefab = chestCard.rewardsPopUpPrefab = UnityEngine.Object.FindObjectOfType<GuildUI>().rewardsReceivedPrefab = UnityEngine.Object.FindObjectOfType<CardFusionUI>().rewardsPopUpPrefab = Resources.Load<GameObject>("shop/ui/RewardsReceivedUI");
 			// Each panel places the week's rules in an empty slot (a plain object: no rules are found there before one is made).
 			foreach (FieldInfo slot in typeof(ArenaUI).GetFields().Where(f => f.Name.StartsWith("rulesLocation")))
 				slot.SetValue(arena, Row<RectTransform>((Transform)slot.GetValue(arena), "rules", 1)[0]);

@@ -213,7 +213,7 @@ namespace Game.Tests
 			Assert.Equal(30f, cleave.perkSlots[0].CurrentProbability, 1);
 			Assert.Equal(3, (int)Stored.Profile["cards"].Single(c => (string)c["id"] == "start-5")["numCardsUsedForPerkUpgrade"]["perk-cleave-crit"]);
 			Map.Until(() => Map.State(fusion) == "Recycle", "the maxed card's next duplicate to be offered for recycling");
-			Click(fusion.tapToContinue);
+			Click("CardFusionUI/dismissButton");
 			Map.Until(() => Player.Duplicates.Count == 0, "the recycling's answer");
 			Assert.Equal(4, Player.FeederCards.Count);
 			Assert.Equal(650, Player.Gold);

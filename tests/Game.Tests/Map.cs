@@ -53,7 +53,7 @@ namespace Game.Tests
 			ConversationUI.Actor guide = conversation.ActorUI[0];
 			Until(() => guide.MessageBody.text == line.Localise() && guide.Bubble.GetState() == UIShowHide.EState.Showing, line);
 			Commands.Pace(5);
-			conversation.ShowNextItem();
+			Assert.StartsWith("clicked", Commands.Execute("click " + conversation.name));
 		}
 
 		// After the calendar intro, the mentor's conversation, tapped through to its end (its step gives two cleaves).

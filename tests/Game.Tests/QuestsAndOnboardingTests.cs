@@ -196,9 +196,8 @@ namespace Game.Tests
 			// The next start offers the new hero.
 			Start(restart: true);
 			Map.Until(() => ProgressEvents.Instance.CurrentEventUI != null && ProgressEvents.Instance.CurrentEventUI.GetComponent<NewArchetypesEventUI>() != null, "the new hero notice");
-			NewArchetypesEventUI notice = ProgressEvents.Instance.CurrentEventUI.GetComponent<NewArchetypesEventUI>();
 			Commands.Pace(2);
-			notice.IconList.GetComponentInChildren<Button>().onClick.Invoke();
+			Assert.StartsWith("clicked", Commands.Execute("click NewArchetypesEvent(Clone)/Icons/NewHeroIcon(Clone)"));
 			Map.Until(() => HasCompletedStep("ob-new-hero") && ServerPlayer.List("archetypes").Count == 2, "the ranger on the server");
 			Map.Until(() => Session.Instance.Player.Archetypes.Count == 2, "the ranger once the server took it");
 			Archetype ranger = Session.Instance.Player.Archetypes[1];
