@@ -27,7 +27,7 @@ namespace Game.Tests
 			Map.Boot();
 			if (secondStart)
 			{
-				Engine.Reset();
+				Map.Close();
 				Boot.Start();
 				Map.Until(Map.Loaded, "the map at the second start");
 			}
@@ -347,7 +347,7 @@ namespace Game.Tests
 			Map.Boot();
 			Stored.Profile["fameLevel"] = 12;
 			Stored.Profile["name"] = "Hero";
-			Engine.Reset();
+			Map.Close();
 			Boot.Start();
 			Map.Until(Map.Loaded, "the map");
 			Boot.Server.Store.NewPlayer("device-" + Guid.NewGuid().ToString("N"), "Rival");

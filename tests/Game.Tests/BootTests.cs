@@ -16,7 +16,7 @@ namespace Game.Tests
 			Assert.Equal("LoggedIn", Map.State(Session.Instance));
 			string player = Session.Instance.PlayerId;
 
-			Engine.Reset();
+			Map.Close();
 			Boot.Start();
 			Assert.True(Commands.PaceUntil(Map.Loaded, 600), "second start reached " + Map.State(GameFlow.Instance));
 			Assert.Equal(player, Session.Instance.PlayerId);

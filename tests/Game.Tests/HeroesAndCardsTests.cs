@@ -21,7 +21,7 @@ namespace Game.Tests
 		{
 			Map.Boot();
 			change(Stored);
-			Engine.Reset();
+			Map.Close();
 			Host.Boot.Start();
 			Map.Until(Map.Loaded, "the map after the restart");
 			Commands.Pace(30);
@@ -200,7 +200,7 @@ namespace Game.Tests
 			// The mentor gives two more of the start's part-fused cleave; the next start offers them for fusion.
 			Map.Boot();
 			Map.MeetTheMentor();
-			Engine.Reset();
+			Map.Close();
 			Host.Boot.Start();
 			Map.Until(Map.Loaded, "the map after the restart");
 			CardFusionUI fusion = CardFusionUI.Instance;

@@ -17,15 +17,20 @@ namespace Game.Tests
 
 		public static void Boot()
 		{
-			// The previous run ends as the app closing would: its objects are destroyed (OnDisable/OnDestroy
-			// run), so static registries such as the camera stack let go of them.
-			foreach (GameObject go in Engine.AllLiveObjects().Where(g => g.transform.parent == null).ToList())
-				UnityEngine.Object.DestroyImmediate(go);
-			Engine.Reset();
+			Close();
 			Engine.Settings.DataPath = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
 			Host.Boot.Start();
 			Assert.True(Commands.PaceUntil(Loaded, 600), "the map did not load; GameFlow is in " + State(GameFlow.Instance));
 			Commands.Pace(30);
+		}
+
+		// The previous run ends as the app closing would: its objects are destroyed (OnDisable/OnDestroy run), so
+		// static registries such as the camera stack let go of them.
+		public static void Close()
+		{
+			foreach (GameObject go in Engine.AllLiveObjects().Where(g => g.transform.parent == null).ToList())
+				UnityEngine.Object.DestroyImmediate(go);
+			Engine.Reset();
 		}
 
 		static bool HasCompletedStep(string step) => Host.Boot.Server.Store.Get(Session.Instance.PlayerId).List("completedOnboardingSteps").Any(x => (string)x == step);

@@ -28,7 +28,7 @@ namespace Game.Tests
 			Me.Profile["fameLevel"] = 12;
 			Me.Profile["name"] = "Hero" + Me.Id.Substring(0, 4);
 			history?.Invoke(Me);
-			Engine.Reset();
+			Map.Close();
 			Boot.Start();
 			Map.Until(Map.Loaded, "the map after the second start");
 			Commands.Pace(20);
@@ -321,7 +321,7 @@ namespace Game.Tests
 			Boot.Server.Stop();
 			Boot.Server = new GameServer.Server(port, Boot.SigningKey, Engine.Settings.ContentPath) { SavePath = save };
 			Boot.Server.Start();
-			Engine.Reset();
+			Map.Close();
 			Boot.Start();
 			Map.Until(Map.Loaded, "the map after the server's restart");
 			Assert.Equal(Me.Id, (string)Store.Get(defender).ArenaLog.Single()["initiator"]["playerId"]);

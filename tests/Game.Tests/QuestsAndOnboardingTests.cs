@@ -22,7 +22,7 @@ namespace Game.Tests
 		// A new device, or the same device again (restart).
 		static void Start(bool restart = false)
 		{
-			Engine.Reset();
+			Map.Close();
 			if (!restart)
 				Engine.Settings.DataPath = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
 			Host.Boot.Start();
@@ -206,7 +206,7 @@ namespace Game.Tests
 			Assert.All(ranger.Decks[0], card => Assert.True(ranger.CanEquip(card)));
 
 			// The start after that plays the road: its cutscene runs to its end, then the fight begins.
-			Engine.Reset();
+			Map.Close();
 			Host.Boot.Start();
 			Map.Until(() => UnityEngine.Object.FindObjectOfType<CutsceneInterface>() != null, "the road's cutscene");
 			CutsceneInterface cutscene = UnityEngine.Object.FindObjectOfType<CutsceneInterface>();

@@ -219,7 +219,7 @@ namespace Game.Tests
 			settings.SM.SendEvent("Deactivate");
 
 			// The next start reads what was saved on closing.
-			Engine.Reset();
+			Map.Close();
 			Boot.Start();
 			Map.Until(Map.Loaded, "the map after the restart");
 			Commands.Pace(5);
@@ -248,7 +248,7 @@ namespace Game.Tests
 			Click(Settings.Instance.clearCacheButton);
 			Press("Yes");
 			Assert.Equal(1, PlayerPrefs.GetInt("clean_cache"));
-			Engine.Reset();
+			Map.Close();
 			Boot.Start();
 			Map.Until(Map.Loaded, "the map after the restart");
 			Assert.False(System.IO.Directory.Exists(cache));
@@ -322,7 +322,7 @@ namespace Game.Tests
 		[Fact]
 		public void PlayMakerActionsRunInTheirStatesUntilTheyFinish()
 		{
-			Engine.Reset();
+			Map.Close();
 			GameObject go = new GameObject("Machine");
 			go.AddComponent<Rigidbody>();
 			HutongGames.PlayMaker.FsmVector3 shape = new HutongGames.PlayMaker.FsmVector3 { Value = new Vector3(3, 0, 4) };

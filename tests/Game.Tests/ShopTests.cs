@@ -105,7 +105,7 @@ namespace Game.Tests
 
 		static void Relogin()
 		{
-			UnityEngine.StandIn.Engine.Reset();
+			Map.Close();
 			Boot.Start();
 			Map.Until(Map.Loaded, "the map after logging in again");
 		}

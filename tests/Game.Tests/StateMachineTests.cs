@@ -19,7 +19,7 @@ namespace Game.Tests
 		[Fact]
 		public void SessionTableSwitchesOnKnownEventsAndIgnoresUnknownOnes()
 		{
-			Engine.Reset();
+			Map.Close();
 			GameObject go = new GameObject("Session");
 			Observer observer = go.AddComponent<Observer>();
 			StateMachine sm = StateMachines.Attach(go, "Session");
