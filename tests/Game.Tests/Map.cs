@@ -15,15 +15,6 @@ namespace Game.Tests
 
 		public static bool Loaded() => State(GameFlow.Instance) == "FrontEnd" && FrontEnd.Instance != null && WorldMap.Instance != null;
 
-		// The previous run ends as the app closing would: its objects are destroyed (OnDisable/OnDestroy
-		// run), so static registries such as the camera stack let go of them.
-		public static void Close()
-		{
-			foreach (GameObject go in Engine.AllLiveObjects().Where(g => g.transform.parent == null).ToList())
-				UnityEngine.Object.DestroyImmediate(go);
-			Engine.Reset();
-		}
-
 		public static void Boot()
 		{
 			Close();
@@ -31,6 +22,15 @@ namespace Game.Tests
 			Host.Boot.Start();
 			Assert.True(Commands.PaceUntil(Loaded, 600), "the map did not load; GameFlow is in " + State(GameFlow.Instance));
 			Commands.Pace(30);
+		}
+
+		// The previous run ends as the app closing would: its objects are destroyed (OnDisable/OnDestroy run), so
+		// static registries such as the camera stack let go of them.
+		public static void Close()
+		{
+			foreach (GameObject go in Engine.AllLiveObjects().Where(g => g.transform.parent == null).ToList())
+				UnityEngine.Object.DestroyImmediate(go);
+			Engine.Reset();
 		}
 
 		static bool HasCompletedStep(string step) => Host.Boot.Server.Store.Get(Session.Instance.PlayerId).List("completedOnboardingSteps").Any(x => (string)x == step);
@@ -58,7 +58,7 @@ namespace Game.Tests
 			ConversationUI.Actor guide = conversation.ActorUI[0];
 			Until(() => guide.MessageBody.text == line.Localise() && guide.Bubble.GetState() == UIShowHide.EState.Showing, line);
 			Commands.Pace(5);
-			conversation.ShowNextItem();
+			Assert.StartsWith("clicked", Commands.Execute("click " + conversation.name));
 		}
 
 		// After the calendar intro, the mentor's conversation, tapped through to its end (its step gives two cleaves).
