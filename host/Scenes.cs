@@ -284,6 +284,7 @@ namespace Host
 			Settings settings = Create("Settings").GetComponent<Settings>();
 			Persistent.Add(settings.quitDungeon.onClick, settings.QuitDungeon);
 			Persistent.Add(settings.pauseButton.onClick, () => settings.SM.SendEvent("Activate"));
+			Persistent.Add(settings.resume.onClick, () => settings.SM.SendEvent("Deactivate"));
 			Persistent.Add(settings.kongButton.onClick, settings.OpenKongregateWindow);
 			Persistent.Add(settings.reportCheat.onClick, settings.ReportCheat);
 			Persistent.Add(settings.masterVolume.onValueChanged, settings.OnMasterVolumeChanged);
