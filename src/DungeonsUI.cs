@@ -612,13 +612,13 @@ public class DungeonsUI : MonoBehaviour
     /// </summary>
     public void PreviousDungeonSequence()
     {
-        int index = SingletonConfig<DungeonManager>.Instance.dungeonSequences.IndexOf(dungeonSequence);
+        int index = SingletonConfig<DungeonManager>.Instance.dungeonSequences.FindIndex(x => x.Id == dungeonSequence.Id);
         this.DungeonSequence = SingletonConfig<DungeonManager>.Instance.dungeonSequences[index - 1];
     }
 
     public void NextDungeonSequence()
     {
-        int index = SingletonConfig<DungeonManager>.Instance.dungeonSequences.IndexOf(dungeonSequence);
+        int index = SingletonConfig<DungeonManager>.Instance.dungeonSequences.FindIndex(x => x.Id == dungeonSequence.Id);
         this.DungeonSequence = SingletonConfig<DungeonManager>.Instance.dungeonSequences[index + 1];
     }
 
