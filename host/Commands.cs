@@ -112,6 +112,17 @@ namespace Host
 
 		static string Type(string path, string text)
 		{
+			// The on-screen keyboard the game opened (TouchScreenKeyboardWrapper): typed and confirmed.
+			if (path == "keyboard")
+			{
+				TouchScreenKeyboard keyboard = TouchScreenKeyboard.lastOpened;
+				if (keyboard == null || !keyboard.active)
+					return "no keyboard open";
+				keyboard.text = text;
+				keyboard.Submit();
+				Pace(2);
+				return "typed on the keyboard";
+			}
 			GameObject go = path == null ? null : Find(path);
 			InputField field = go == null ? null : go.GetComponent<InputField>();
 			if (field == null)

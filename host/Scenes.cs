@@ -18,7 +18,7 @@ namespace Host
 		{
 			"HeroManagementUI", "LetterBox", "EvolutionUI", "BountiesUI", "GauntletUI", "PitUI", "QuestUI",
 			"PlayerProfileUI", "MapHeaderUI", "TavernUI", "CardFusionUI", "DailyQuestsUI", "InventoryUI",
-			"ArenaUI", "TouchScreenKeyboardWrapper", "MaterialCraftingUI",
+			"ArenaUI", "TouchScreenKeyboardWrapper", "MaterialCraftingUI", "GuildWarUI",
 		};
 
 		public static readonly Dictionary<string, Action> Builders = new Dictionary<string, Action>
@@ -188,6 +188,76 @@ namespace Host
 			Wire(ui);
 			Blanks.Fill(go, 5);
 			Prepare(go);
+			WireGuildControls(ui, ui.guildInfo);
+			BuildGuildWarUI();
+		}
+
+		// The guild screens' buttons call what their prefabs' buttons call: the screen's methods, or an event to its
+		// state machine (the tabs). Each sits in the panel that shows it; rows made from prefabs pick their member.
+		static void WireGuildControls(GuildUI ui, GuildInfoUI info)
+		{
+			UnityEngine.UI.Button Make(GameObject parent, string name)
+			{
+				GameObject child = new GameObject(name, typeof(RectTransform));
+				child.transform.SetParent(parent.transform, false);
+				return child.AddComponent<UnityEngine.UI.Button>();
+			}
+			UnityEngine.UI.Button On(Component c) => c.GetComponent<UnityEngine.UI.Button>() ?? c.gameObject.AddComponent<UnityEngine.UI.Button>();
+			foreach (Component c in new Component[] { ui.searchInput, ui.searchButton })
+				c.transform.SetParent(ui.searchGuild.transform, false);
+			foreach (var (name, screenEvent) in new[] { ("createGuildTab", "CreateGuild"), ("searchGuildTab", "SearchGuild") })
+				Persistent.Add(Make(ui.joinGuildTabs, name).onClick, () => ui.SM.SendEvent(screenEvent));
+			Persistent.Add(On(ui.guildsTabDesat).onClick, ui.ShowGuildsToJoin);
+			Persistent.Add(On(ui.guildInvitationsTabDesat).onClick, ui.ShowInvites);
+			Persistent.Add(ui.searchButton.onClick, () => ui.SM.SendEvent("SearchGuild"));
+			Persistent.Add(Make(ui.createGuild, "createButton").onClick, ui.CreateGuild);
+			Persistent.Add(ui.backButton.onClick, ui.Back);
+			Persistent.Add(On(info.title).onClick, ui.EditGuildName);
+			Persistent.Add(On(info.motto).onClick, ui.EditGuildMotto);
+			Persistent.Add(On(info.messageAllButton.transform).onClick, ui.MessageAll);
+			Persistent.Add(Make(info.guildHubElements, "leaveButton").onClick, ui.LeaveGuild);
+			Persistent.Add(info.joinButton.onClick, info.JoinGuild);
+			Persistent.Add(info.searchButton.onClick, info.DoSearch);
+			Persistent.Add(info.saySomethingButton.onClick, info.SaySomething);
+			Persistent.Add(info.requestButton.onClick, () => info.requestingBoosters = true);
+			Persistent.Add(info.giftCollectButton.onClick, info.CollectBonusGift);
+			foreach (var (tab, infoEvent) in new[] { (info.chatTabDesat, "Chat"), (info.myGuildTabDesat, "OpenGuild"), (info.searchTabDesat, "InvitePlayers"), (info.guildTabDesat, "SearchGuild") })
+				Persistent.Add(On(tab).onClick, () => info.SM.SendEvent(infoEvent));
+			Persistent.Add(Make(info.guildHubElements, "manageButton").onClick, () => info.SM.SendEvent("Manage"));
+			Persistent.Add(On(info.inviteButton.transform).onClick, () => info.SM.SendEvent("InvitePlayers"));
+			Persistent.Add(On(info.saveButton.transform).onClick, () => info.SM.SendEvent("Save"));
+			Persistent.Add(On(info.denyButton.transform).onClick, () => info.SM.SendEvent("Deny"));
+			info.memberInfo.transform.SetParent(info.memberInfoElements.transform, false);
+			Persistent.Add(info.memberInfo.kickButton.onClick, info.memberInfo.KickMember);
+			Persistent.Add(info.memberInfo.PromoteButton.onClick, info.memberInfo.PromoteMember);
+			Persistent.Add(info.memberInfo.demoteButton.onClick, info.memberInfo.DemoteMember);
+			GuildMemberButton member = info.guildMemberButtonPrefab.GetComponent<GuildMemberButton>();
+			Persistent.Add(member.button.onClick, member.OnTapMember);
+			GuildDuelMemberButton duelist = info.guildDuelPrefab.GetComponent<GuildDuelUI>().guildDuelMemberButtonPrefab.GetComponent<GuildDuelMemberButton>();
+			Persistent.Add(duelist.button.onClick, duelist.OnTapMember);
+		}
+
+		// The guild war screen's pop-ups are prefabs carrying their screen and its state machine (the event's
+		// announcement, its rewards, the reward wheel, the battle screen, the keys offer); the map's guild wars
+		// side button is a button.
+		static void BuildGuildWarUI()
+		{
+			GuildWarUI war = UnityEngine.Object.FindObjectOfType<GuildWarUI>();
+			foreach (var (prefab, type, table) in new (GameObject, Type, string)[]
+			{
+				(war.EventPopUpPrefab, typeof(GuildWarEventPopUp), "GuildWarEventPopUp"), (war.RewardsUIPrefab, typeof(GuildWarRewardsUI), null),
+				(war.RewardWheelUIPrefab, typeof(GuildWarRewardWheelUI), "GuildWarRewardWheelUI"), (war.battleUIPrefab, typeof(GuildDuelUI), "GuildDuelUI"),
+				(typeof(GuildWarUI).GetField("battleKeysPopupPrefab", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(war) as GameObject, typeof(MessageBoxBattleKeys), null),
+			})
+			{
+				prefab.GetComponent(type);
+				if (table != null)
+					StateMachines.Attach(prefab, table);
+			}
+			// The leaderboard and the guild's standing sit in the tabs that show them.
+			war.leaderboard.transform.SetParent(war.leaderboardElements.transform, false);
+			war.guildStanding.transform.SetParent(war.guildStandingElements.transform, false);
+			UnityEngine.Object.FindObjectOfType<FrontEnd>().guildWarsSideButton.AddComponent<UnityEngine.UI.Button>();
 		}
 
 		// The gauntlet's tower on the map: one element display by day and one by night, a sprite per element.

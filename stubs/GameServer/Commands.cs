@@ -171,6 +171,9 @@ namespace GameServer
 			JObject pvp = ExecutePvp(p, cmd, a);
 			if (pvp != null)
 				return pvp;
+			JObject war = ExecuteGuildWar(p, cmd, a);
+			if (war != null)
+				return war;
 			log?.Invoke("[GameServer] unknown command '" + cmd + "' " + a.ToString(Newtonsoft.Json.Formatting.None) + ": answered {}");
 			return new JObject();
 		}

@@ -327,6 +327,9 @@ namespace GameServer
 			JToken pvp = RoutePvp(p, path, args);
 			if (pvp != null)
 				return Ok(pvp);
+			JToken war = commands.RouteGuildWar(p, path, args);
+			if (war != null)
+				return Ok(war);
 			switch (path)
 			{
 				case "v1/player/get":
@@ -377,17 +380,6 @@ namespace GameServer
 					return Ok(new JObject());
 				case "v1/packet/execute":
 					return Ok(Execute(p, json, ref note));
-				case "v1/guildwars/get":
-				case "v1/guildwars/geteventdata":
-					return Ok(new JObject { ["battleKeys"] = p.Int("battleKeys"), ["battleKeysPurchasedCurrentWar"] = p.Int("battleKeysPurchasedDuringCurrentWar") });
-				case "v1/guildwars/getmyguildmembersrange":
-					return Ok(new JObject { ["ranks"] = new JArray(), ["rankWithinGuild"] = 0 });
-				case "v1/guildwars/getguildmembersrange":
-					return Ok(new JObject { ["ranks"] = new JArray() });
-				case "v1/guildwars/getrange":
-					return Ok(new JObject { ["leaderboardEntries"] = new JArray(), ["rank"] = 0 });
-				case "v1/guildwars/getwinners":
-					return Ok(new JObject { ["eventWinners"] = new JArray(), ["rank"] = 0, ["rankWithinGuild"] = 0, ["ranks"] = new JArray() });
 			}
 			return (404, new JObject { ["error"] = "no such endpoint: " + path });
 		}

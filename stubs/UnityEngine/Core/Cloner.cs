@@ -57,6 +57,8 @@ namespace UnityEngine.StandIn
 			(src as ISerializationCallbackReceiver)?.OnBeforeSerialize();
 			foreach (var f in Plan(src.GetType()))
 				f.SetValue(dst, CopyValue(f.GetValue(src), map, depth));
+			if (src is Events.UnityEventBase e)
+				e.CopyPersistentTo((Events.UnityEventBase)dst, o => map.TryGetValue(o, out var m) ? m : o);
 			(dst as ISerializationCallbackReceiver)?.OnAfterDeserialize();
 		}
 

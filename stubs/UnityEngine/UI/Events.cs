@@ -26,6 +26,12 @@ namespace UnityEngine.Events
         public void RemoveAllListeners() => listeners.Clear();
         protected Delegate[] Snapshot() => (persistentCalls ?? new List<Delegate>()).Concat(listeners).ToArray();
         internal void AddPersistent(Delegate d) { if (d != null) (persistentCalls ??= new List<Delegate>()).Add(d); }
+        // A copy made by Instantiate keeps the persistent calls; a call on an object of the copied tree goes to its copy.
+        internal void CopyPersistentTo(UnityEventBase copy, Func<object, object> remap)
+        {
+            foreach (var d in persistentCalls ?? new List<Delegate>())
+                copy.AddPersistent(d.Target is UnityEngine.Object o && remap(o) is UnityEngine.Object to && to != o ? Delegate.CreateDelegate(d.GetType(), to, d.Method) : d);
+        }
     }
 
     [Serializable]
