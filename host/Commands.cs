@@ -12,7 +12,7 @@ namespace Host
 {
 	public static class Commands
 	{
-		public const string Help = "commands: click <path> | tap <path> | type <path> <text> | wait <frames> | texts [path] | objects [path] | quit";
+		public const string Help = "commands: click <path> [n] | tap <path> | type <path> <text> | wait <frames> | texts [path] | objects [path] | quit";
 
 		public static void Run(TextReader input, TextWriter output)
 		{
@@ -39,7 +39,7 @@ namespace Host
 					Pace(int.Parse(arg ?? "1"));
 					return "waited " + (arg ?? "1");
 				case "click":
-					return Click(arg);
+					return Click(arg, parts.Length > 2 && int.TryParse(parts[2], out int nth) ? nth : 1);
 				case "tap":
 					return Tap(arg);
 				case "type":
@@ -71,11 +71,12 @@ namespace Host
 			return cond();
 		}
 
-		public static GameObject Find(string path)
+		// The nth (from 1) active object whose path ends with path (rows of a list share their paths).
+		public static GameObject Find(string path, int nth = 1)
 		{
 			foreach (GameObject go in Engine.AllLiveObjects())
 			{
-				if (go.activeInHierarchy && PathOf(go.transform).EndsWith(path, StringComparison.Ordinal))
+				if (go.activeInHierarchy && PathOf(go.transform).EndsWith(path, StringComparison.Ordinal) && --nth == 0)
 					return go;
 			}
 			return null;
@@ -86,9 +87,9 @@ namespace Host
 			return t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 		}
 
-		static string Click(string path)
+		static string Click(string path, int nth)
 		{
-			GameObject go = path == null ? null : Find(path);
+			GameObject go = path == null ? null : Find(path, nth);
 			if (go == null)
 				return "no active object at " + path;
 			if (go.GetComponent<IPointerClickHandler>() == null)

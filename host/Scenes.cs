@@ -254,6 +254,8 @@ namespace Host
 				if (table != null)
 					StateMachines.Attach(prefab, table);
 			}
+			GuildWarBattleMemberButton opponent = war.battleUIPrefab.GetComponent<GuildDuelUI>().guildWarBattleMemberButtonPrefab.GetComponent<GuildWarBattleMemberButton>();
+			Persistent.Add(opponent.button.onClick, opponent.OnTapMember);
 			// The leaderboard and the guild's standing sit in the tabs that show them.
 			war.leaderboard.transform.SetParent(war.leaderboardElements.transform, false);
 			war.guildStanding.transform.SetParent(war.guildStandingElements.transform, false);
