@@ -254,8 +254,14 @@ namespace Host
 				if (table != null)
 					StateMachines.Attach(prefab, table);
 			}
+			// The reward wheel turns for a second per stage (start, keep spinning until the server answers, stop).
+			SpinningWheel wheel = war.RewardWheelUIPrefab.GetComponent<GuildWarRewardWheelUI>().wheel;
+			wheel.startNumSpins = wheel.continueNumSpins = wheel.stopNumSpins = 1;
+			wheel.startTotalTime = wheel.continueTotalTime = wheel.stopTotalTime = 1;
 			GuildWarBattleMemberButton opponent = war.battleUIPrefab.GetComponent<GuildDuelUI>().guildWarBattleMemberButtonPrefab.GetComponent<GuildWarBattleMemberButton>();
 			Persistent.Add(opponent.button.onClick, opponent.OnTapMember);
+			foreach (var (tab, warEvent) in new[] { (war.battleTab, "ShowBattlelog"), (war.guildTab, "ShowGuild"), (war.leaderboardTab, "ShowLeaderboard"), (war.rewardsTab, "ShowRewards") })
+				Persistent.Add(tab.gameObject.AddComponent<UnityEngine.UI.Button>().onClick, () => war.SM.SendEvent(warEvent));
 			// The leaderboard and the guild's standing sit in the tabs that show them.
 			war.leaderboard.transform.SetParent(war.leaderboardElements.transform, false);
 			war.guildStanding.transform.SetParent(war.guildStandingElements.transform, false);
