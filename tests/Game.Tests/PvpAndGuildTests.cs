@@ -199,23 +199,35 @@ namespace Game.Tests
 			Assert.Equal("NotStarted", (string)Me.GauntletRuns["gauntlet-tower"]["state"]);
 		}
 
-		// The guild screen as GuildController.ShowUI opens it (the map's guild tap only says "coming soon").
+		// The guild screen as GuildController.ShowUI opens it (a leader's way back to their guild screen).
 		static void OpenGuilds()
 		{
 			GuildController.Instance.ShowUI();
 			Map.Until(() => Map.State(GuildUI.Instance) == "JoinGuild" || Map.State(GuildUI.Instance) == "Guild", "the guild screen");
 		}
 
-		// Founds a guild from the create screen: its name typed on the keyboard, then Create.
+		static void Tap(string line) => Assert.StartsWith("clicked", Commands.Execute("click " + line));
+
+		// The way in: the map's guild wars button shows the event's announcement, whose Join Guild button opens the
+		// guild screen.
+		static void EnterGuildsFromTheWarAnnouncement()
+		{
+			Map.Until(() => GuildWarController.Instance.GetRelevantEvent() != null, "the guild war event");
+			Tap("guildWarsSideButton");
+			Map.Until(() => GuildWarController.Instance.IsEventPopUpActive(), "the event's announcement");
+			Commands.Pace(2);
+			Tap("joinGuildButton");
+			Map.Until(() => Map.State(GuildUI.Instance) == "JoinGuild", "the guild screen");
+		}
+
+		// Founds a guild from the create tab: its name typed on the keyboard, then Create.
 		static string FoundGuild(string name)
 		{
-			OpenGuilds();
-			GuildUI.Instance.SM.SendEvent("CreateGuild");
-			GuildUI.Instance.EditGuildName();
-			TouchScreenKeyboard.lastOpened.text = name;
-			TouchScreenKeyboard.lastOpened.Submit();
-			Commands.Pace(2);
-			GuildUI.Instance.CreateGuild();
+			EnterGuildsFromTheWarAnnouncement();
+			Tap("createGuildTab");
+			Tap("guildInfo/title");
+			Assert.StartsWith("typed", Commands.Execute("type keyboard " + name));
+			Tap("createGuild/createButton");
 			Map.Until(() => Map.State(GuildUI.Instance) == "Guild", "the new guild");
 			return GuildController.Instance.PlayerGuild.id;
 		}
@@ -223,13 +235,24 @@ namespace Game.Tests
 		// Searches the guild by name and taps Join on its row.
 		static void JoinFoundGuild(string name)
 		{
-			OpenGuilds();
-			GuildUI.Instance.SM.SendEvent("SearchGuild");
-			GuildUI.Instance.searchInput.text = name;
-			GuildUI.Instance.SM.SendEvent("SearchGuild");
+			EnterGuildsFromTheWarAnnouncement();
+			Tap("searchGuildTab");
+			Assert.StartsWith("typed", Commands.Execute("type searchGuild/searchInput " + name));
+			Tap("searchGuild/searchButton");
 			Map.Until(() => GuildUI.Instance.guildList.GetComponentsInChildren<GuildButton>().Any(b => b.guildName.text == name), "the guild in the search results");
 			Click(GuildUI.Instance.guildList.GetComponentsInChildren<GuildButton>().First(b => b.guildName.text == name).joinButton);
 			Map.Until(() => GuildController.Instance.PlayerGuild != null, "joining");
+		}
+
+		[Fact]
+		public void AGuildWithoutANameIsRefusedWithTheCodesOwnMessage()
+		{
+			Veteran();
+			EnterGuildsFromTheWarAnnouncement();
+			Tap("createGuildTab");
+			Tap("createGuild/createButton");
+			Map.Until(() => Commands.Execute("texts MessageBox(Clone)/Panel/Body").Contains("GUILD_GIVE_YOUR_GUILD_A_NAME"), "the code's message");
+			Assert.Null(Me.Profile["guildId"]?.Type == JTokenType.String ? Me.Profile["guildId"] : null);
 		}
 
 		[Fact]
@@ -266,9 +289,9 @@ namespace Game.Tests
 			Assert.Equal(WebSocketState.Open, other.State);
 			Task<string> heard = Receive(other, "Hello owls");
 
-			GuildUI.Instance.guildInfo.SaySomething();
-			TouchScreenKeyboard.lastOpened.text = "Hello owls";
-			TouchScreenKeyboard.lastOpened.Submit();
+			Tap("chatTabDesat");
+			Tap("saySomethingButton");
+			Assert.StartsWith("typed", Commands.Execute("type keyboard Hello owls"));
 			Map.Until(() => heard.IsCompleted, "the founder's socket to hear the message");
 			JObject message = JObject.Parse(heard.Result);
 			Assert.Equal(Me.Id, (string)message["playerId"]);
@@ -291,8 +314,8 @@ namespace Game.Tests
 			// The create screen goes on to the invite screen: search the player by name and invite them.
 			GuildInfoUI info = GuildUI.Instance.guildInfo;
 			Assert.Equal("InvitePlayers", Map.State(info));
-			info.searchInput.text = (string)invitee.Profile["name"];
-			info.DoSearch();
+			Assert.StartsWith("typed", Commands.Execute("type guildInfo/searchInput " + invitee.Profile["name"]));
+			Tap("guildInfo/searchButton");
 			Map.Until(() => info.searchResultsList.GetComponentsInChildren<GuildInviteButton>().Any(b => b.Player.playerId == invitee.Id), "the player in the search results");
 			Click(info.searchResultsList.GetComponentsInChildren<GuildInviteButton>().First(b => b.Player.playerId == invitee.Id).inviteButton);
 			Map.Until(() => Store.Guild(guild)["invited"].Any(x => (string)x == invitee.Id), "guild_invite");
@@ -304,14 +327,15 @@ namespace Game.Tests
 			GuildUI.Instance.SM.SendEvent("Quit");
 			OpenGuilds();
 			Map.Until(() => Map.State(info) == "GuildHub", "the guild's hub");
-			info.SM.SendEvent("Manage");
+			Tap("manageButton");
 			Assert.Equal("Manage", Map.State(info));
-			info.EditMember(GuildController.Instance.PlayerGuild.GetMember(member.Id));
-			info.memberInfo.PromoteMember();
+			Click(info.guildMemberList.GetComponentsInChildren<GuildMemberButton>().First(b => b.GuildMember.playerId == member.Id).button);
+			Commands.Pace(10);
+			Tap("PromoteButton");
 			Map.Until(() => (string)Store.Guild(guild)["members"].Last["position"] == "Elder", "guild_change_member_position");
 			Map.Until(() => GuildController.Instance.PlayerGuild.GetMember(member.Id).position == EGuildPosition.Elder, "the promotion on this device");
 
-			info.memberInfo.KickMember();
+			Tap("kickButton");
 			Map.Until(() => member.Profile["guildId"].Type == JTokenType.Null, "guild_kick");
 			Assert.Single(Store.Guild(guild)["members"]);
 			Map.Until(() => GuildController.Instance.PlayerGuild.GetMember(member.Id) == null, "the kick on this device");
@@ -322,7 +346,8 @@ namespace Game.Tests
 		{
 			Veteran(p => p.Profile["feederCards"] = new JObject { ["feeder-boost"] = 2 });
 			string guild = FoundGuild("Wolves" + Me.Id.Substring(0, 6));
-			GuildController.Instance.RequestBoosters(Card.ECardElement.Fire);
+			Tap("requestButton");
+			Tap("requestBoosterButtonPrefab(Clone) 2");
 			Map.Until(() => GuildController.Instance.PlayerGuild.boosterCardRequests[0].id != null, "guild_request_booster_card");
 			JObject mine = (JObject)Store.Guild(guild)["boosterCardRequests"].Single();
 			Assert.Equal(GuildController.Instance.PlayerGuild.boosterCardRequests[0].id, (string)mine["id"]);
@@ -338,18 +363,19 @@ namespace Game.Tests
 			GuildUI.Instance.SM.SendEvent("Quit");
 			OpenGuilds();
 
-			GuildController.Instance.DonateBooster(GuildController.Instance.PlayerGuild.boosterCardRequests.First(r => r.playerId == mate.Id), Session.Instance.Player.FeederCards.First());
+			// The chat tab collects the donation made to this player's request.
+			Tap("chatTabDesat");
+			Map.Until(() => (int)Me.Profile["feederCards"]["feeder-boost"] == 3, "guild_collect_booster_card_donation");
+			Click(GuildUI.Instance.guildInfo.chatHistoryItems.GetComponentsInChildren<GuildBoosterRequestMessageUI>().First(u => u.BoosterRequest.Request.playerId == mate.Id).donateButton);
+			Tap("donateBoosterList/feederCardRewardUIPrefab(Clone)/removeButton");
 			Map.Until(() => Store.Guild(guild)["boosterCardRequests"].Last["donations"].Any(), "guild_donate_booster_card");
-			Assert.Equal(1, (int)Me.Profile["feederCards"]["feeder-boost"]);
+			Assert.Equal(2, (int)Me.Profile["feederCards"]["feeder-boost"]);
 			Assert.Equal(10, (int)Store.Guild(guild)["members"][0]["giftPoints"]);
 
 			int gold = Me.Int("gold");
-			GuildController.Instance.CollectBonusGift();
+			Tap("giftCollectButton");
 			Map.Until(() => Me.Int("gold") == gold + 200, "guild_collect_bonus_gift");
 			Assert.Equal(Me.Int("gold"), Session.Instance.Player.Gold);
-
-			GuildUI.Instance.guildInfo.AwardBoosterDonations();
-			Map.Until(() => (int)Me.Profile["feederCards"]["feeder-boost"] == 2, "guild_collect_booster_card_donation");
 		}
 
 		[Fact]
@@ -370,11 +396,11 @@ namespace Game.Tests
 
 			// The chat tab makes the duel screen; the duel button opens it; a member's row picks them.
 			GuildInfoUI info = GuildUI.Instance.guildInfo;
-			info.SM.SendEvent("Chat");
+			Tap("chatTabDesat");
 			Commands.Pace(2);
-			Click(info.duelButton.GetComponent<UnityEngine.UI.Button>());
+			Tap("duelButton");
 			Assert.Equal("ChooseOpponent", Map.State(info.guildDuel));
-			GuildController.Instance.OpenDuelTeamSelection(GuildController.Instance.PlayerGuild.GetMember(mate.Id));
+			Tap("guildDuelMemberButtonPrefab(Clone)/button");
 			Map.Until(() => Map.State(info.guildDuel) == "ChooseTeam", "the duel's team screen");
 			Commands.Pace(2);
 			Click(FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>());
