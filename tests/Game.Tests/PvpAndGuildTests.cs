@@ -413,6 +413,68 @@ namespace Game.Tests
 			Map.Until(() => Store.GuildMessages(guild).Any(m => ((string)m["message"]).Contains("GUILD_SOCIAL_MESSAGE_DUEL_SUCCESS") && (string)m["playerId"] == Me.Id), "the duel's result in the guild chat");
 		}
 
+		[Fact]
+		public void GuildSignedUpFromTheAnnouncementFightsAWarBattleAgainstAPairedGuildAndScores()
+		{
+			// The event is announced (the schedule starts ten seconds ago); a rival leads another signed-up guild.
+			Veteran(p =>
+			{
+				Store.GuildWarEvents.Clear();
+				Store.GuildWarsSince = Store.Now.AddSeconds(-10);
+			});
+			string guild = FoundGuild("Foxes" + Me.Id.Substring(0, 6));
+			PlayerState rival = Rival("Lynx" + Me.Id.Substring(0, 6), 0);
+			string other = "g-" + rival.Id;
+			Store.Guilds[other] = new JObject
+			{
+				["id"] = other, ["name"] = "Lynxes", ["motto"] = "", ["crestBG"] = 0, ["crestBGColor"] = 0, ["crestIcon"] = 0, ["language"] = "English", ["minFameLevel"] = 0,
+				["accessType"] = "Open", ["members"] = new JArray(new JObject { ["playerId"] = rival.Id, ["position"] = "Leader", ["giftPoints"] = 0 }),
+				["invited"] = new JArray(), ["joinRequests"] = new JArray(), ["boosterCardRequests"] = new JArray()
+			};
+			rival.Profile["guildId"] = other;
+			JObject ranger = (JObject)rival.Archetype("arch-novice").DeepClone();
+			ranger["id"] = "arch-ranger";
+			rival.List("archetypes").Add(ranger);
+			Tap("GuildUI/backButton");
+			Tap("GuildUI/backButton");
+			Tap("guildWarsSideButton");
+			Map.Until(() => GuildWarController.Instance.IsEventPopUpActive(), "the event's announcement");
+			Commands.Pace(2);
+			Tap("signUpButton");
+			JObject ev = Store.GuildWarEvents.Values.Single();
+			Map.Until(() => ev["signedUp"].Any(g => (string)g == guild), "guild_war_event_sign_up");
+			((JArray)ev["signedUp"]).Add(other);
+
+			// The event runs: the two signed-up guilds are paired in a war; the battle log shows it.
+			Store.GuildWarsSince = Store.Now.AddSeconds(-200);
+			Tap("guildWarsSideButton");
+			Map.Until(() => GuildWarController.Instance.ThereIsAnActiveGuildWarEvent(), "the running event");
+			Tap("guildWarsSideButton");
+			Map.Until(() => Map.State(GuildWarUI.Instance) == "Battlelog" && GuildWarUI.Instance.guild2Name.text == "Lynxes", "the war in the battle log");
+			Commands.Pace(30);
+			Tap("GuildWarUI/attackButton");
+			Assert.Equal("ChooseOpponent", Map.State(GuildWarUI.Instance.battleUI));
+			Tap("guildWarBattleMemberButtonPrefab(Clone)/button");
+			Map.Until(() => Map.State(GuildWarUI.Instance.battleUI) == "ChooseTeam", "the war battle's team screen");
+			Commands.Pace(2);
+			Click(FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>());
+			Tap("battleUIPrefab(Clone)/battleButton");
+			Assert.Equal(DungeonFlow.EGameMode.GuildWarBattle, DungeonFlow.Instance.GameMode);
+			Assert.Equal(rival.Id, DungeonFlow.Instance.OpponentTeam.player.PlayerId);
+
+			// The battle's end as DungeonFlow reports it: a win with full health in three turns against the leader.
+			int keys = Me.Int("battleKeys");
+			GuildWarController.Instance.OnWin(100, 3, () => { });
+			Map.Until(() => ((int?)ev["scores"][guild]?[Me.Id]?["score"] ?? 0) > 0, "guild_war_battle_end");
+			// Win 10, full health 3, three turns 2, the opponent leads their guild 5, and the event's brag if completed.
+			JObject battle = (JObject)ev["wars"].Single()["battles"].Single();
+			int score = 10 + 3 + 2 + 5 + (battle["completedBragId"].Type == JTokenType.Null ? 0 : 5);
+			Assert.Equal(score, (int)ev["scores"][guild][Me.Id]["score"]);
+			Assert.Equal(Me.Id, (string)battle["initiator"]["playerId"]);
+			Assert.Equal(keys - 1 + (battle["completedBragId"].Type == JTokenType.Null ? 0 : 1), Me.Int("battleKeys"));
+			Map.Until(() => GuildWarController.Instance.EventScore == score && GuildWarController.Instance.Rank == 0, "the guild first on the event's leaderboard");
+		}
+
 		// The first text message on the socket that holds the given text.
 		static async Task<string> Receive(ClientWebSocket socket, string text)
 		{
