@@ -315,6 +315,7 @@ namespace Game.Tests
 			GuildInfoUI info = GuildUI.Instance.guildInfo;
 			Assert.Equal("InvitePlayers", Map.State(info));
 			Assert.StartsWith("typed", Commands.Execute("type guildInfo/searchInput " + invitee.Profile["name"]));
+			Map.Until(() => Commands.Find("guildInfo/searchButton") != null, "the player search's button");
 			Tap("guildInfo/searchButton");
 			Map.Until(() => info.searchResultsList.GetComponentsInChildren<GuildInviteButton>().Any(b => b.Player.playerId == invitee.Id), "the player in the search results");
 			Click(info.searchResultsList.GetComponentsInChildren<GuildInviteButton>().First(b => b.Player.playerId == invitee.Id).inviteButton);
@@ -473,6 +474,9 @@ namespace Game.Tests
 			Assert.Equal(Me.Id, (string)battle["initiator"]["playerId"]);
 			Assert.Equal(keys - 1 + (battle["completedBragId"].Type == JTokenType.Null ? 0 : 1), Me.Int("battleKeys"));
 			Map.Until(() => GuildWarController.Instance.EventScore == score && GuildWarController.Instance.Rank == 0, "the guild first on the event's leaderboard");
+			// The schedule starts anew for the other tests.
+			Store.GuildWarsSince = null;
+			Store.GuildWarEvents.Clear();
 		}
 
 		// The first text message on the socket that holds the given text.
