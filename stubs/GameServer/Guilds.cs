@@ -169,7 +169,7 @@ namespace GameServer
 				case "guild_invite":
 				{
 					PlayerState invited = store.Get((string)a["invitedPlayer"]);
-					bool ok = mine && Rank(g, p.Id) <= 2 && invited != null && store.GuildOf(invited) == null && (bool?)invited.Profile["blockInvites"] != true;
+					bool ok = mine && Rank(g, p.Id) <= 1 && invited != null && store.GuildOf(invited) == null && (bool?)invited.Profile["blockInvites"] != true;
 					if (ok && !Ids(g["invited"]).Contains(invited.Id))
 						((JArray)g["invited"]).Add(invited.Id);
 					return Success(ok);
