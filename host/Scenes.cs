@@ -75,6 +75,9 @@ namespace Host
 			game.AlliesMarker.position = new Vector3(-3, 0, 10);
 			game.EnemiesMarker.position = new Vector3(3, 0, 10);
 			game.PlayerCardUI.GetComponent<CombatantCardUI>().CardButtonPrefab.AddComponent<CardButtonMovement>();
+			// The hand's limit-break place holds a card button of its own, shown with the charge fill.
+			CombatantCardUI hand = game.PlayerCardUI.GetComponent<CombatantCardUI>();
+			hand.LimitBreakSlot.CardUI = UnityEngine.Object.Instantiate(hand.CardButtonPrefab, hand.LimitBreakContent.transform, false).GetComponent<CardButtonNew>();
 			game.TargetingLinePrefab.GetComponent<TargetingLine>().SectionPrefab.AddComponent<MeshRenderer>().sharedMaterial = new Material();
 			game.TargetGroupPrefabs = Enum.GetNames(typeof(Card.ECardType)).Select(n => Blanks.Prefab("TargetGroup" + n)).ToList();
 			Persistent.Add(game.tapToExit.AddComponent<UnityEngine.UI.Button>().onClick, game.ReportRoundResults);

@@ -186,7 +186,7 @@ namespace Game.Tests
 		public void TheNovicesPassiveGritBuffsItsAttacksFromTheFirstRound()
 		{
 			EnterMeadow(false);
-			ArchetypeAbility grit = Session.Instance.Player.Archetypes.Single(a => a.Id == "arch-novice").Abilities.Single();
+			ArchetypeAbility grit = Session.Instance.Player.Archetypes.Single(a => a.Id == "arch-novice").Abilities.Single(a => a.Id == "battle-abl-novice-grit");
 			Assert.Equal(0, grit.Level);
 			Map.Until(() => Rounds.IsPlayingRound(), "the first round");
 			CombatantAttackUp buff = Hero.GetActiveEffectsOfType<CombatantAttackUp>().Single();

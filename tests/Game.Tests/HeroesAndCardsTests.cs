@@ -283,7 +283,7 @@ namespace Game.Tests
 			Assert.Equal("150", tree.upgradeUI.goldCost.text);
 			Assert.Equal("3", tree.upgradeUI.materialCost.text);
 			Click(tree.upgradeUI.upgradeButton);
-			ArchetypeAbility grit = novice.Abilities.Single();
+			ArchetypeAbility grit = novice.Abilities.Single(a => a.Id == "battle-abl-novice-grit");
 			Map.Until(() => grit.Level == 1, "the talent upgrade's answer");
 			Assert.Equal(0, novice.SkillPoints);
 			Assert.Equal(300, Player.Gold);
