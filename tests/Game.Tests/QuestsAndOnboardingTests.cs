@@ -1,6 +1,8 @@
+extern alias GameCode;
 using System;
 using System.IO;
 using System.Linq;
+using BattleGame = GameCode::Game;
 using PlayerState = GameServer.PlayerState;
 using Host;
 using Newtonsoft.Json.Linq;
@@ -216,6 +218,30 @@ namespace Game.Tests
 			Map.TapThrough(road, "CS_ROAD_MENTOR_2");
 			Map.Until(() => cutscene == null, "the cutscene to end");
 			Map.Until(() => Map.State(DungeonFlow.Instance) == "Room", "the fight");
+
+			// The fight as its messages ask: the guard onto the hero, OK under the timeline, the strike onto the
+			// grunt, then the novice's charged limit break onto the grunt; it ends, the cutscene closes it, the map is back.
+			BHH_IntroDungeon fight = OnboardingManager.Instance.GetStep<BHH_IntroDungeon>();
+			Combatant hero = DungeonFlow.Instance.PlayerTeam.GetFirstActiveMember().Combatant;
+			Map.Until(() => Commands.Execute("texts OnboardingUILayer").Contains("OB_ROAD_DRAG".Localise()), "the first card's message");
+			Assert.StartsWith("dragged", Commands.Execute("drag CardButtonPrefab(Clone) \"15\" AllySlot0"));
+			Map.Until(() => Map.State(fight) == "Timeline", "the timeline's message");
+			Assert.StartsWith("clicked", Commands.Execute("click OnboardingMessageUI(Clone)/Container/OK"));
+			Map.Until(() => Map.State(fight) == "Fight" && BattleGame.Instance.IsCombatantReadyToPlayCard(hero), "the strike's turn");
+			Assert.StartsWith("dragged", Commands.Execute("drag CardButtonPrefab(Clone) \"18\" EnemySlot0"));
+			Map.Until(() => Map.State(fight) == "LimitBreak" && BattleGame.Instance.IsCombatantReadyToPlayCard(hero), "the limit break's turn");
+			Assert.StartsWith("dragged", Commands.Execute("drag PlayerCardUI(Clone)/LimitBreakContent/CardButtonPrefab(Clone) EnemySlot0"));
+			Map.Until(() => Map.State(fight) == "WaitForBattleOver", "the limit break played");
+			Map.Until(() => BattleGame.Instance.tapToExit.activeSelf, "the end of the fight");
+			Assert.StartsWith("clicked", Commands.Execute("click tapToExit"));
+			Map.Until(() => HasCompletedStep("ob-road"), "the road's step on the server");
+			Map.Until(() => UnityEngine.Object.FindObjectOfType<CutsceneInterface>() != null, "the closing cutscene");
+			cutscene = UnityEngine.Object.FindObjectOfType<CutsceneInterface>();
+			Map.Until(() => cutscene.GetComponentInChildren<ConversationUI>() != null, "its conversation");
+			road = cutscene.GetComponentInChildren<ConversationUI>();
+			Map.TapThrough(road, "CS_ROAD_MENTOR_1");
+			Map.TapThrough(road, "CS_ROAD_MENTOR_2");
+			Map.Until(Map.Loaded, "the map again");
 		}
 	}
 }
