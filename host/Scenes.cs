@@ -132,6 +132,9 @@ namespace Host
 			foreach (string screen in frontEndScreens.Where(s => UnityEngine.Object.FindObjectOfType(Boot.GameType(s)) == null))
 				Create(screen, true);
 			GameObject frontEnd = Create("FrontEnd", true);
+			// The guild war screen sits in the front end's scene (not kept across loads), as the guild screen whose
+			// crests it shows: a battle's scene load closes it, and the front end reopens its battle log after.
+			UnityEngine.Object.FindObjectOfType<GuildWarUI>().transform.SetParent(frontEnd.transform, false);
 			BuildSettings();
 			FrontEnd fe = frontEnd.GetComponent<FrontEnd>();
 			fe.dungeons = fe.dungeonsUI.GetComponent<StateMachine>();
