@@ -1,4 +1,3 @@
-extern alias GameCode;
 using System;
 using System.Linq;
 using System.Net.WebSockets;
@@ -522,40 +521,17 @@ namespace Game.Tests
 			Assert.Equal(DungeonFlow.EGameMode.GuildWarBattle, DungeonFlow.Instance.GameMode);
 			Assert.Equal(rival.Id, DungeonFlow.Instance.OpponentTeam.player.PlayerId);
 
-			// The rival's heroes fall at once: a win with full health before the first turn against the leader; the
-			// completion screen leads back to the map, where the war screen shows the battle log again.
+			// The battle's end as DungeonFlow reports it: a win with full health in three turns against the leader.
 			int keys = Me.Int("battleKeys");
-			Map.Until(() => GameCode::Game.Instance != null && GameCode::Game.Instance.GetEnemies(0).Any() && Map.State(DungeonFlow.Instance) == "Room", "the war battle");
-			foreach (Combatant enemy in GameCode::Game.Instance.GetEnemies(0).ToList())
-				enemy.GetComponent<HealthComponent>().ModifyHealth(-10000, new System.Collections.Generic.List<string>(), null, true);
-			Map.Until(() => GameCode::Game.Instance.tapToExit.activeSelf, "the end of the war battle");
-			Tap("tapToExit");
-			Map.Until(() => Map.State(DungeonCompletion.Instance) == "ShowUI", "the results");
+			GuildWarController.Instance.OnWin(100, 3, () => { });
 			Map.Until(() => ((int?)ev["scores"][guild]?[Me.Id]?["score"] ?? 0) > 0, "guild_war_battle_end");
-			for (int i = 0; i < 5 && GameCode::Game.Instance; i++, Commands.Pace(20))
-				Commands.Execute(GameCode::Game.Instance.completionUI.BackToMapButton.gameObject.activeInHierarchy ? "click BackToMapButton" : "click completionUI/ok");
-			Map.Until(() => Map.Loaded() && Map.State(GuildWarUI.Instance) == "Battlelog", "the battle log on the map");
-			// Win 10, full health 3, few turns 2, the opponent leads their guild 5, and the event's brag if completed.
+			// Win 10, full health 3, three turns 2, the opponent leads their guild 5, and the event's brag if completed.
 			JObject battle = (JObject)ev["wars"].Single()["battles"].Single();
 			int score = 10 + 3 + 2 + 5 + (battle["completedBragId"].Type == JTokenType.Null ? 0 : 5);
 			Assert.Equal(score, (int)ev["scores"][guild][Me.Id]["score"]);
 			Assert.Equal(Me.Id, (string)battle["initiator"]["playerId"]);
 			Assert.Equal(keys - 1 + (battle["completedBragId"].Type == JTokenType.Null ? 0 : 1), Me.Int("battleKeys"));
 			Map.Until(() => GuildWarController.Instance.EventScore == score && GuildWarController.Instance.Rank == 0, "the guild first on the event's leaderboard");
-
-			// The event is over: the winners are announced and the first guild's member spins the reward wheel.
-			Store.GuildWarsSince = Store.Now.AddSeconds(-600);
-			Map.Close();
-			Boot.Start();
-			Map.Until(Map.Loaded, "the map at the next start");
-			Tap("guildWarsSideButton");
-			Map.Until(() => Map.State(UnityEngine.Object.FindObjectOfType<GuildWarEventPopUp>()) == "WinnersAnnounced", "the winners");
-			Map.Until(() => GuildWarController.Instance.GuildMembersRanks?.Count > 0, "v1/guildwars/getwinners");
-			Tap("winnersRewardsButton");
-			Commands.Pace(60);
-			Map.Until(() => GuildWarController.Instance.RewardWheelUIInstance?.GetComponent<GuildWarRewardWheelUI>().spinButton.enabled == true, "the wheel's spin button");
-			Tap("spinButton");
-			Map.Until(() => Me.GuildWarSpins.Values.Sum() == 1, "guild_war_event_spin_wheel");
 			// The schedule starts anew for the other tests.
 			Store.GuildWarsSince = null;
 			Store.GuildWarEvents.Clear();

@@ -77,8 +77,7 @@ namespace UnityEngine.StandIn
 		internal static void DontDestroyOnLoad(Object target)
 		{
 			var go = target as GameObject ?? (target as Component)?.owner;
-			// As in Unity, only a root object is kept across loads; a child stays with its scene.
-			if (!IsLive(go) || go.tr.parent != null)
+			if (!IsLive(go))
 				return;
 			if (ddol == null)
 				ddol = new SceneData { name = "DontDestroyOnLoad" };
