@@ -264,26 +264,20 @@ namespace Host
 		// state machine (the tabs). Each sits in the panel that shows it; rows made from prefabs pick their member.
 		static void WireGuildControls(GuildUI ui, GuildInfoUI info)
 		{
-			UnityEngine.UI.Button Make(GameObject parent, string name)
-			{
-				GameObject child = new GameObject(name, typeof(RectTransform));
-				child.transform.SetParent(parent.transform, false);
-				return child.AddComponent<UnityEngine.UI.Button>();
-			}
 			UnityEngine.UI.Button On(Component c) => c.GetComponent<UnityEngine.UI.Button>() ?? c.gameObject.AddComponent<UnityEngine.UI.Button>();
 			foreach (Component c in new Component[] { ui.searchInput, ui.searchButton })
 				c.transform.SetParent(ui.searchGuild.transform, false);
 			foreach (var (name, screenEvent) in new[] { ("createGuildTab", "CreateGuild"), ("searchGuildTab", "SearchGuild") })
-				Persistent.Add(Make(ui.joinGuildTabs, name).onClick, () => ui.SM.SendEvent(screenEvent));
+				Persistent.Add(NewButton(ui.joinGuildTabs.transform, name).onClick, () => ui.SM.SendEvent(screenEvent));
 			Persistent.Add(On(ui.guildsTabDesat).onClick, ui.ShowGuildsToJoin);
 			Persistent.Add(On(ui.guildInvitationsTabDesat).onClick, ui.ShowInvites);
 			Persistent.Add(ui.searchButton.onClick, () => ui.SM.SendEvent("SearchGuild"));
-			Persistent.Add(Make(ui.createGuild, "createButton").onClick, ui.CreateGuild);
+			Persistent.Add(NewButton(ui.createGuild.transform, "createButton").onClick, ui.CreateGuild);
 			Persistent.Add(ui.backButton.onClick, ui.Back);
 			Persistent.Add(On(info.title).onClick, ui.EditGuildName);
 			Persistent.Add(On(info.motto).onClick, ui.EditGuildMotto);
 			Persistent.Add(On(info.messageAllButton.transform).onClick, ui.MessageAll);
-			Persistent.Add(Make(info.guildHubElements, "leaveButton").onClick, ui.LeaveGuild);
+			Persistent.Add(NewButton(info.guildHubElements.transform, "leaveButton").onClick, ui.LeaveGuild);
 			Persistent.Add(info.joinButton.onClick, info.JoinGuild);
 			Persistent.Add(info.searchButton.onClick, info.DoSearch);
 			Persistent.Add(info.saySomethingButton.onClick, info.SaySomething);
@@ -291,7 +285,7 @@ namespace Host
 			Persistent.Add(info.giftCollectButton.onClick, info.CollectBonusGift);
 			foreach (var (tab, infoEvent) in new[] { (info.chatTabDesat, "Chat"), (info.myGuildTabDesat, "OpenGuild"), (info.searchTabDesat, "InvitePlayers"), (info.guildTabDesat, "SearchGuild") })
 				Persistent.Add(On(tab).onClick, () => info.SM.SendEvent(infoEvent));
-			Persistent.Add(Make(info.guildHubElements, "manageButton").onClick, () => info.SM.SendEvent("Manage"));
+			Persistent.Add(NewButton(info.guildHubElements.transform, "manageButton").onClick, () => info.SM.SendEvent("Manage"));
 			Persistent.Add(On(info.inviteButton.transform).onClick, () => info.SM.SendEvent("InvitePlayers"));
 			Persistent.Add(On(info.saveButton.transform).onClick, () => info.SM.SendEvent("Save"));
 			Persistent.Add(On(info.denyButton.transform).onClick, () => info.SM.SendEvent("Deny"));
