@@ -135,6 +135,9 @@ namespace Host
 			foreach (string screen in frontEndScreens.Where(s => UnityEngine.Object.FindObjectOfType(Boot.GameType(s)) == null))
 				Create(screen, true);
 			GameObject frontEnd = Create("FrontEnd", true);
+			// The guild war screen sits in the front end's scene (not kept across loads), as the guild screen whose
+			// crests it shows: a battle's scene load closes it, and the front end reopens its battle log after.
+			UnityEngine.Object.FindObjectOfType<GuildWarUI>().transform.SetParent(frontEnd.transform, false);
 			BuildSettings();
 			FrontEnd fe = frontEnd.GetComponent<FrontEnd>();
 			fe.dungeons = fe.dungeonsUI.GetComponent<StateMachine>();
@@ -320,6 +323,8 @@ namespace Host
 			SpinningWheel wheel = war.RewardWheelUIPrefab.GetComponent<GuildWarRewardWheelUI>().wheel;
 			wheel.startNumSpins = wheel.continueNumSpins = wheel.stopNumSpins = 1;
 			wheel.startTotalTime = wheel.continueTotalTime = wheel.stopTotalTime = 1;
+			// Its slices hold a reward each: as many as the largest reward tier's rewards.
+			wheel.slices = Row<UnityEngine.UI.Image>(wheel.transform, "Slice", 2).Select(x => x.gameObject).ToList();
 			GuildWarBattleMemberButton opponent = war.battleUIPrefab.GetComponent<GuildDuelUI>().guildWarBattleMemberButtonPrefab.GetComponent<GuildWarBattleMemberButton>();
 			Persistent.Add(opponent.button.onClick, opponent.OnTapMember);
 			foreach (var (tab, warEvent) in new[] { (war.battleTab, "ShowBattlelog"), (war.guildTab, "ShowGuild"), (war.leaderboardTab, "ShowLeaderboard"), (war.rewardsTab, "ShowRewards") })

@@ -74,7 +74,7 @@ namespace GameServer
 				JObject m = JObject.Parse(text);
 				if (string.IsNullOrEmpty((string)m["id"]))
 					m["id"] = Guid.NewGuid().ToString("N");
-				m["timestamp"] = clock().ToUnixTimeSeconds();
+				m["timestamp"] = clock().ToUnixTimeMilliseconds();
 				m["guildId"] = channel;
 				return m.ToString(Newtonsoft.Json.Formatting.None);
 			}

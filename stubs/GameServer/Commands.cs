@@ -626,7 +626,7 @@ namespace GameServer
 				return new JObject { ["success"] = false };
 			store.GuildMessages(guild).Add(new JObject
 			{
-				["id"] = Guid.NewGuid().ToString("N"), ["timestamp"] = store.Now.ToUnixTimeSeconds(), ["guildId"] = guild,
+				["id"] = Guid.NewGuid().ToString("N"), ["timestamp"] = store.Now.ToUnixTimeMilliseconds(), ["guildId"] = guild,
 				["message"] = message ?? string.Empty, ["data"] = data ?? string.Empty, ["playerName"] = p.Profile["name"], ["playerId"] = p.Id
 			});
 			return new JObject { ["success"] = true };

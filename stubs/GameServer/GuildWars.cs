@@ -119,10 +119,11 @@ namespace GameServer
 				&& !wars.Any(w => (int)w["$index"] == c.WarIndex && w["participants"].Any(x => (string)x["guildId"] == g)));
 			if (other == null)
 				return null;
-			long start = store.Now.ToUnixTimeSeconds() - c.IntoEvent % c.Period;
+			// Start and end in milliseconds: the client shows them as the battle log's timestamps.
+			long start = (store.Now.ToUnixTimeSeconds() - c.IntoEvent % c.Period) * 1000;
 			war = new JObject
 			{
-				["id"] = c.Key + "-" + c.WarIndex + "-" + wars.Count, ["startTime"] = start, ["endTime"] = start + (long?)c.Event["warDurationSeconds"] ?? 0,
+				["id"] = c.Key + "-" + c.WarIndex + "-" + wars.Count, ["startTime"] = start, ["endTime"] = start + ((long?)c.Event["warDurationSeconds"] ?? 0) * 1000,
 				["participants"] = new JArray(new[] { guild, other }.Select(g => new JObject { ["guildId"] = g, ["score"] = 0, ["rank"] = 0 })),
 				["battles"] = new JArray(), ["$index"] = c.WarIndex, ["$scores"] = new JObject()
 			};
@@ -141,7 +142,7 @@ namespace GameServer
 			List<JObject> parts = w["participants"].OfType<JObject>().OrderByDescending(x => (int)x["score"]).ToList();
 			foreach (JObject part in parts)
 				part["rank"] = parts.IndexOf(part);
-			w["ended"] = store.Now.ToUnixTimeSeconds() >= (long)war["endTime"];
+			w["ended"] = store.Now.ToUnixTimeMilliseconds() >= (long)war["endTime"];
 			return w;
 		}
 
@@ -407,7 +408,7 @@ namespace GameServer
 			((JArray)war["battles"]).Add(new JObject
 			{
 				["initiator"] = new JObject { ["playerId"] = p.Id, ["winner"] = win }, ["opponent"] = new JObject { ["playerId"] = opponent, ["winner"] = !win },
-				["completedBragId"] = reply["brag_bonus"] != null ? brag : null, ["endOfBattleTimestamp"] = store.Now.ToUnixTimeSeconds()
+				["completedBragId"] = reply["brag_bonus"] != null ? brag : null, ["endOfBattleTimestamp"] = store.Now.ToUnixTimeMilliseconds()
 			});
 			UseDonatedHero(p, (string)a["donated_archetype"]);
 			p.Add("totalGuildPointsEarned", points);

@@ -297,7 +297,7 @@ namespace GameServer
 		{
 			store.GuildMessages((string)g["id"]).Add(new JObject
 			{
-				["id"] = Guid.NewGuid().ToString("N"), ["timestamp"] = store.Now.ToUnixTimeSeconds(), ["guildId"] = g["id"],
+				["id"] = Guid.NewGuid().ToString("N"), ["timestamp"] = store.Now.ToUnixTimeMilliseconds(), ["guildId"] = g["id"],
 				["message"] = message, ["data"] = data, ["playerName"] = p.Profile["name"], ["playerId"] = p.Id
 			});
 		}

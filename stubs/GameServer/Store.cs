@@ -63,10 +63,11 @@ namespace GameServer
 
 		public DateTimeOffset Now => clock();
 
-		// The players, their devices and social accounts, the guilds and their chat, kept in a file between runs.
+		// The players, their devices and social accounts, the guilds and their chat, the guild wars' events and
+		// schedule, kept in a file between runs.
 		public void Save(string path)
 		{
-			File.WriteAllText(path, JsonConvert.SerializeObject(new { players, devices, socialAccounts, guilds = Guilds, guildMessages }));
+			File.WriteAllText(path, JsonConvert.SerializeObject(new { players, devices, socialAccounts, guilds = Guilds, guildMessages, guildWarEvents = GuildWarEvents, guildWarsSince = GuildWarsSince }));
 		}
 
 		public void Load(string path)
@@ -84,6 +85,9 @@ namespace GameServer
 				Guilds[g.Key] = g.Value;
 			foreach (var m in saved["guildMessages"]?.ToObject<Dictionary<string, List<JObject>>>() ?? new Dictionary<string, List<JObject>>())
 				guildMessages[m.Key] = m.Value;
+			foreach (var e in saved["guildWarEvents"]?.ToObject<Dictionary<string, JObject>>() ?? new Dictionary<string, JObject>())
+				GuildWarEvents[e.Key] = e.Value;
+			GuildWarsSince = saved["guildWarsSince"]?.ToObject<DateTimeOffset?>();
 		}
 		public IEnumerable<PlayerState> Players => players.Values;
 		public int MaxStamina => content.Rule("maxStamina", 20);

@@ -62,7 +62,7 @@ namespace Game.Tests
 		// As a card dragged onto a target: the target is set and the owner uses the card.
 		static void PlayCard(Combatant owner, string card, Combatant target)
 		{
-			Map.Until(() => Battle.IsCombatantReadyToPlayCard(owner), owner.name + "'s turn to play");
+			Map.Until(() => Battle.IsCombatantReadyToPlayCard(owner) && Hand(owner).Any(x => x.Id == card), owner.name + "'s turn to play " + card);
 			Card c = Hand(owner).First(x => x.Id == card);
 			owner.TargetCombatant = target;
 			owner.SendMessage("UseCard", c);

@@ -1,3 +1,4 @@
+extern alias GameCode;
 using System;
 using System.Linq;
 using System.Net.WebSockets;
@@ -225,6 +226,22 @@ namespace Game.Tests
 			Map.Until(() => Map.State(GuildUI.Instance) == "JoinGuild" || Map.State(GuildUI.Instance) == "Guild", "the guild screen");
 		}
 
+		// The opponent's heroes fall at once (a win with full health before the first turn); the end of the fight
+		// is tapped, and once the server has the result the completion screen leads back to the map.
+		static void WinTheFightAndGoBackToTheMap(Func<bool> reported, string report)
+		{
+			Map.Until(() => GameCode::Game.Instance != null && GameCode::Game.Instance.GetEnemies(0).Any() && Map.State(DungeonFlow.Instance) == "Room", "the fight");
+			foreach (Combatant enemy in GameCode::Game.Instance.GetEnemies(0).ToList())
+				enemy.GetComponent<HealthComponent>().ModifyHealth(-10000, new System.Collections.Generic.List<string>(), null, true);
+			Map.Until(() => GameCode::Game.Instance.tapToExit.activeSelf, "the end of the fight");
+			Tap("tapToExit");
+			Map.Until(() => Map.State(DungeonCompletion.Instance) == "ShowUI", "the results");
+			Map.Until(reported, report);
+			for (int i = 0; i < 5 && GameCode::Game.Instance; i++, Commands.Pace(20))
+				Commands.Execute(GameCode::Game.Instance.completionUI.BackToMapButton.gameObject.activeInHierarchy ? "click BackToMapButton" : "click completionUI/ok");
+			Map.Until(Map.Loaded, "the map after the fight");
+		}
+
 		static void Tap(string line) => Assert.StartsWith("clicked", Commands.Execute("click " + line));
 
 		// Types on the keyboard the game opened and presses its Done key.
@@ -334,9 +351,9 @@ namespace Game.Tests
 		{
 			Veteran();
 			string guild = FoundGuild("Bears" + Me.Id.Substring(0, 6));
-			GuildUI.Instance.guildInfo.SaySomething();
-			TouchScreenKeyboard.lastOpened.text = "Hold the gate";
-			TouchScreenKeyboard.lastOpened.Submit();
+			Tap("chatTabDesat");
+			Tap("saySomethingButton");
+			TypeOnKeyboard("Hold the gate");
 			Map.Until(() => Store.GuildMessages(guild).Any(m => (string)m["message"] == "Hold the gate"), "the message on the server");
 			Click(GuildUI.Instance.backButton);
 			OpenArena();
@@ -363,10 +380,11 @@ namespace Game.Tests
 		[Fact]
 		public void GuildLeaderInvitesPromotesAndKicks()
 		{
+			// The player to invite is stored before the guild screen's own searches run on the server.
 			Veteran();
-			string guild = FoundGuild("Bears" + Me.Id.Substring(0, 6));
 			PlayerState invitee = Rival("Invitee" + Me.Id.Substring(0, 6), 0);
 			invitee.Profile["fameLevel"] = 12;
+			string guild = FoundGuild("Bears" + Me.Id.Substring(0, 6));
 
 			// The create screen goes on to the invite screen: search the player by name and invite them.
 			GuildInfoUI info = GuildUI.Instance.guildInfo;
@@ -467,9 +485,8 @@ namespace Game.Tests
 			Assert.Equal(DungeonFlow.EGameMode.GuildDuel, DungeonFlow.Instance.GameMode);
 			Assert.Equal(mate.Id, DungeonFlow.Instance.OpponentTeam.player.PlayerId);
 
-			// The duel's end as DungeonFlow reports it: the result goes to the guild's chat.
-			GuildController.Instance.OnWin(() => { });
-			Map.Until(() => Store.GuildMessages(guild).Any(m => ((string)m["message"]).Contains("GUILD_SOCIAL_MESSAGE_DUEL_SUCCESS") && (string)m["playerId"] == Me.Id), "the duel's result in the guild chat");
+			// The duel is won: the result goes to the guild's chat.
+			WinTheFightAndGoBackToTheMap(() => Store.GuildMessages(guild).Any(m => ((string)m["message"]).Contains("GUILD_SOCIAL_MESSAGE_DUEL_SUCCESS") && (string)m["playerId"] == Me.Id), "the duel's result in the guild chat");
 		}
 
 		[Fact]
@@ -521,17 +538,31 @@ namespace Game.Tests
 			Assert.Equal(DungeonFlow.EGameMode.GuildWarBattle, DungeonFlow.Instance.GameMode);
 			Assert.Equal(rival.Id, DungeonFlow.Instance.OpponentTeam.player.PlayerId);
 
-			// The battle's end as DungeonFlow reports it: a win with full health in three turns against the leader.
+			// A win against the rival, their guild's leader; back on the map the war screen shows the battle log again.
 			int keys = Me.Int("battleKeys");
-			GuildWarController.Instance.OnWin(100, 3, () => { });
-			Map.Until(() => ((int?)ev["scores"][guild]?[Me.Id]?["score"] ?? 0) > 0, "guild_war_battle_end");
-			// Win 10, full health 3, three turns 2, the opponent leads their guild 5, and the event's brag if completed.
+			WinTheFightAndGoBackToTheMap(() => ((int?)ev["scores"][guild]?[Me.Id]?["score"] ?? 0) > 0, "guild_war_battle_end");
+			Map.Until(() => Map.Loaded() && Map.State(GuildWarUI.Instance) == "Battlelog", "the battle log on the map");
+			// Win 10, full health 3, few turns 2, the opponent leads their guild 5, and the event's brag if completed.
 			JObject battle = (JObject)ev["wars"].Single()["battles"].Single();
 			int score = 10 + 3 + 2 + 5 + (battle["completedBragId"].Type == JTokenType.Null ? 0 : 5);
 			Assert.Equal(score, (int)ev["scores"][guild][Me.Id]["score"]);
 			Assert.Equal(Me.Id, (string)battle["initiator"]["playerId"]);
 			Assert.Equal(keys - 1 + (battle["completedBragId"].Type == JTokenType.Null ? 0 : 1), Me.Int("battleKeys"));
 			Map.Until(() => GuildWarController.Instance.EventScore == score && GuildWarController.Instance.Rank == 0, "the guild first on the event's leaderboard");
+
+			// The event is over: the winners are announced and the first guild's member spins the reward wheel.
+			Store.GuildWarsSince = Store.Now.AddSeconds(-600);
+			Map.Close();
+			Boot.Start();
+			Map.Until(Map.Loaded, "the map at the next start");
+			Tap("guildWarsSideButton");
+			Map.Until(() => Map.State(UnityEngine.Object.FindObjectOfType<GuildWarEventPopUp>()) == "WinnersAnnounced", "the winners");
+			Map.Until(() => GuildWarController.Instance.GuildMembersRanks?.Count > 0, "v1/guildwars/getwinners");
+			Tap("winnersRewardsButton");
+			Commands.Pace(60);
+			Map.Until(() => GuildWarController.Instance.RewardWheelUIInstance?.GetComponent<GuildWarRewardWheelUI>().spinButton.enabled == true, "the wheel's spin button");
+			Tap("spinButton");
+			Map.Until(() => Me.GuildWarSpins.Values.Sum() == 1, "guild_war_event_spin_wheel");
 			// The schedule starts anew for the other tests.
 			Store.GuildWarsSince = null;
 			Store.GuildWarEvents.Clear();

@@ -77,7 +77,8 @@ namespace UnityEngine.StandIn
 		internal static void DontDestroyOnLoad(Object target)
 		{
 			var go = target as GameObject ?? (target as Component)?.owner;
-			if (!IsLive(go))
+			// As in Unity, only a root object is kept across loads; a child stays with its scene.
+			if (!IsLive(go) || go.tr.parent != null)
 				return;
 			if (ddol == null)
 				ddol = new SceneData { name = "DontDestroyOnLoad" };
