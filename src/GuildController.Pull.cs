@@ -32,7 +32,7 @@ public partial class GuildController
             Guild guild = guild_token == null || guild_token.Type == JTokenType.Null ? null : guild_token.ToObject<Guild>();
             // The guild panel showing the player's guild follows it to the new copy.
             GuildInfoUI info = Singleton<GuildUI>.Instance ? Singleton<GuildUI>.Instance.guildInfo : null;
-            bool showing_player_guild = info && playerGuild != null && info.Guild == playerGuild;
+            bool showing_player_guild = info && playerGuild != null && info.Guild != null && info.Guild.id == playerGuild.id;
             PlayerGuild = guild;
             if (showing_player_guild && guild != null)
             {

@@ -2,6 +2,7 @@ extern alias GameCode;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using PlayerState = GameServer.PlayerState;
 using Host;
 using UnityEngine;
@@ -22,10 +23,12 @@ namespace Game.Tests
 		static Combatant Grunt => Battle.GetEnemies(0).FirstOrDefault();
 
 		// The player taps the campaign building, then the meadow (or another place) on the campaign map.
-		static void OpenMeadow(string place = "seq-meadow", bool secondStart = false)
+		static void OpenMeadow(string place = "seq-meadow", bool secondStart = false, string[] deck = null)
 		{
 			Map.Boot();
-			if (secondStart)
+			if (deck != null)
+				Stored.Archetype("arch-novice")["decks"][0] = new JArray(deck);
+			if (secondStart || deck != null)
 			{
 				Map.Close();
 				Boot.Start();
@@ -39,9 +42,9 @@ namespace Game.Tests
 		}
 
 		// Picks the team, then enters the fight; the game scene is up once both teams stand.
-		static void EnterMeadow(bool autoPlay, string place = "seq-meadow", bool secondStart = false)
+		static void EnterMeadow(bool autoPlay, string place = "seq-meadow", bool secondStart = false, string[] deck = null)
 		{
-			OpenMeadow(place, secondStart);
+			OpenMeadow(place, secondStart, deck);
 			// The player set the auto-played fights to the fastest speed before.
 			PlayerPrefs.SetInt("CampaignAutoPlaySpeed", 3);
 			Assert.StartsWith("clicked", Commands.Execute("click CampaignDungeonInfo(Clone)"));
@@ -219,7 +222,9 @@ namespace Game.Tests
 		[Fact]
 		public void PlayedCardsChargeTheirNotchesThenStrikeShieldAndHeal()
 		{
-			EnterMeadow(false);
+			// A deck of two cards stays whole in the hand (a larger one gives up a slot to the limit break and
+			// draws at random): the strike and the mend, then in a second fight the guard and the strike.
+			EnterMeadow(false, deck: new[] { "start-1", "start-4" });
 			HealthComponent grunt = Grunt.GetComponent<HealthComponent>(), hero = Hero.GetComponent<HealthComponent>();
 			int gruntHealth = grunt.CurrentHealth;
 
@@ -239,6 +244,8 @@ namespace Game.Tests
 			Map.Until(() => hero.CurrentHealth > hurt, "the mend");
 			Assert.Equal(Math.Min(100, hurt + 14), hero.CurrentHealth);
 
+			EnterMeadow(false, deck: new[] { "start-1", "start-3" });
+			hero = Hero.GetComponent<HealthComponent>();
 			PlayCard(Hero, "card-guard", Hero);
 			Map.Until(() => Hero.GetActiveEffectsOfType<Shield>().Count == 1, "the guard's shield");
 			Shield shield = Hero.GetActiveEffectsOfType<Shield>().Single();

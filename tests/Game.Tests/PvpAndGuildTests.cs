@@ -219,11 +219,16 @@ namespace Game.Tests
 			Assert.Equal("NotStarted", (string)Me.GauntletRuns["gauntlet-tower"]["state"]);
 		}
 
-		// The guild screen as GuildController.ShowUI opens it (a leader's way back to their guild screen).
-		static void OpenGuilds()
+		// A guild mate's device tells the guild's chat to pull, as GuildController does after a change; this device
+		// then pulls the guild again.
+		static void PullSentBy(PlayerState mate, string guild, Func<bool> pulled)
 		{
-			GuildController.Instance.ShowUI();
-			Map.Until(() => Map.State(GuildUI.Instance) == "JoinGuild" || Map.State(GuildUI.Instance) == "Guild", "the guild screen");
+			Store.NewSession(mate);
+			using ClientWebSocket socket = new ClientWebSocket();
+			socket.ConnectAsync(new Uri(Boot.Server.Address.Replace("http", "ws") + "/chat?channel=" + guild + "&player_id=" + mate.Id + "&session_key=" + mate.SessionKey), CancellationToken.None).Wait(5000);
+			string pull = new JObject { ["message"] = "", ["data"] = "pull", ["playerId"] = mate.Id, ["playerName"] = mate.Profile["name"] }.ToString();
+			socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(pull)), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
+			Map.Until(pulled, "the guild pulled again");
 		}
 
 		// The opponent's heroes fall at once (a win with full health before the first turn); the end of the fight
@@ -372,7 +377,14 @@ namespace Game.Tests
 			Boot.Start();
 			Map.Until(Map.Loaded, "the map after the server's restart");
 			Assert.Equal(Me.Id, (string)Store.Get(defender).ArenaLog.Single()["initiator"]["playerId"]);
-			OpenGuilds();
+			// The leader's way back into the guild screen: the war announcement's sign-up, then Tell the Guild.
+			Tap("guildWarsSideButton");
+			Map.Until(() => GuildWarController.Instance.IsEventPopUpActive(), "the event's announcement");
+			Commands.Pace(2);
+			Tap("signUpButton");
+			Commands.Pace(2);
+			Tap("tellGuildButton");
+			Map.Until(() => Map.State(GuildUI.Instance) == "Guild", "the guild screen");
 			Assert.Equal(guild, GuildController.Instance.PlayerGuild.id);
 			Map.Until(() => GuildController.Instance.MessageChatItems.Any(i => i.Message.message == "Hold the gate"), "the message in the chat again");
 		}
@@ -400,8 +412,8 @@ namespace Game.Tests
 			PlayerState member = Rival("Member" + Me.Id.Substring(0, 6), 0);
 			((JArray)Store.Guild(guild)["members"]).Add(new JObject { ["playerId"] = member.Id, ["position"] = "Member", ["giftPoints"] = 0 });
 			member.Profile["guildId"] = guild;
-			GuildUI.Instance.SM.SendEvent("Quit");
-			OpenGuilds();
+			PullSentBy(member, guild, () => GuildController.Instance.PlayerGuild.GetMember(member.Id) != null);
+			Tap("myGuildTabDesat");
 			Map.Until(() => Map.State(info) == "GuildHub", "the guild's hub");
 			Tap("manageButton");
 			Assert.Equal("Manage", Map.State(info));
@@ -437,8 +449,7 @@ namespace Game.Tests
 			((JArray)Store.Guild(guild)["boosterCardRequests"]).Add(new JObject { ["id"] = "req-" + mate.Id, ["playerId"] = mate.Id, ["element"] = "Neutral", ["chatTimeStamp"] = 0, ["donations"] = new JArray() });
 			((JArray)mine["donations"]).Add(new JObject { ["playerId"] = mate.Id, ["boosterId"] = "feeder-boost", ["collected"] = false });
 			Store.Guild(guild)["members"][0]["giftPoints"] = 9;
-			GuildUI.Instance.SM.SendEvent("Quit");
-			OpenGuilds();
+			PullSentBy(mate, guild, () => GuildController.Instance.PlayerGuild.boosterCardRequests.Any(r => r.playerId == mate.Id));
 
 			// The chat tab collects the donation made to this player's request.
 			Tap("chatTabDesat");
@@ -467,9 +478,7 @@ namespace Game.Tests
 			mate.List("archetypes").Add(ranger);
 			((JArray)Store.Guild(guild)["members"]).Add(new JObject { ["playerId"] = mate.Id, ["position"] = "Member", ["giftPoints"] = 0 });
 			mate.Profile["guildId"] = guild;
-			GuildUI.Instance.SM.SendEvent("Quit");
-			OpenGuilds();
-			Map.Until(() => Map.State(GuildUI.Instance.guildInfo) == "GuildHub", "the guild's hub");
+			PullSentBy(mate, guild, () => GuildController.Instance.PlayerGuild.GetMember(mate.Id) != null);
 
 			// The chat tab makes the duel screen; the duel button opens it; a member's row picks them.
 			GuildInfoUI info = GuildUI.Instance.guildInfo;
@@ -561,8 +570,12 @@ namespace Game.Tests
 			Tap("winnersRewardsButton");
 			Commands.Pace(60);
 			Map.Until(() => GuildWarController.Instance.RewardWheelUIInstance?.GetComponent<GuildWarRewardWheelUI>().spinButton.enabled == true, "the wheel's spin button");
+			int gold = Me.Int("gold"), gems = Me.Int("gems");
 			Tap("spinButton");
 			Map.Until(() => Me.GuildWarSpins.Values.Sum() == 1, "guild_war_event_spin_wheel");
+			// The reward the wheel stopped on is paid and shown in the wheel's pop-up.
+			Map.Until(() => Commands.Execute("texts rewardPopUp/ownRewardCollection").Contains("quantity: x"), "the wheel's reward pop-up");
+			Assert.True(Me.Int("gold") > gold || Me.Int("gems") > gems);
 			// The schedule starts anew for the other tests.
 			Store.GuildWarsSince = null;
 			Store.GuildWarEvents.Clear();
