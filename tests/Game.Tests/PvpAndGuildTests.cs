@@ -354,7 +354,12 @@ namespace Game.Tests
 		[Fact]
 		public void AGuildItsChatAndAnArenaAttackSurviveARestartOfTheServer()
 		{
-			Veteran();
+			// A guild war event is announced (the schedule starts ten seconds ago): its sign-up leads back in later.
+			Veteran(p =>
+			{
+				Store.GuildWarEvents.Clear();
+				Store.GuildWarsSince = Store.Now.AddSeconds(-10);
+			});
 			string guild = FoundGuild("Bears" + Me.Id.Substring(0, 6));
 			Tap("chatTabDesat");
 			Tap("saySomethingButton");
@@ -387,6 +392,9 @@ namespace Game.Tests
 			Map.Until(() => Map.State(GuildUI.Instance) == "Guild", "the guild screen");
 			Assert.Equal(guild, GuildController.Instance.PlayerGuild.id);
 			Map.Until(() => GuildController.Instance.MessageChatItems.Any(i => i.Message.message == "Hold the gate"), "the message in the chat again");
+			// The schedule starts anew for the other tests.
+			Store.GuildWarsSince = null;
+			Store.GuildWarEvents.Clear();
 		}
 
 		[Fact]
