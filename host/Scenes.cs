@@ -320,12 +320,13 @@ namespace Host
 					StateMachines.Attach(prefab, table);
 			}
 			// The reward wheel turns for a second per stage (start, keep spinning until the server answers, stop).
-			SpinningWheel wheel = war.RewardWheelUIPrefab.GetComponent<GuildWarRewardWheelUI>().wheel;
+			GuildWarRewardWheelUI wheelUI = war.RewardWheelUIPrefab.GetComponent<GuildWarRewardWheelUI>();
+			SpinningWheel wheel = wheelUI.wheel;
 			wheel.startNumSpins = wheel.continueNumSpins = wheel.stopNumSpins = 1;
 			wheel.startTotalTime = wheel.continueTotalTime = wheel.stopTotalTime = 1;
 			// Its slices hold a reward each: as many as the largest reward tier's rewards.
 			wheel.slices = Row<UnityEngine.UI.Image>(wheel.transform, "Slice", 2).Select(x => x.gameObject).ToList();
-			RewardRow(war.RewardWheelUIPrefab.GetComponent<GuildWarRewardWheelUI>().rewardPopUp.ownRewardCollection);
+			RewardRow(wheelUI.rewardPopUp.ownRewardCollection);
 			GuildWarBattleMemberButton opponent = war.battleUIPrefab.GetComponent<GuildDuelUI>().guildWarBattleMemberButtonPrefab.GetComponent<GuildWarBattleMemberButton>();
 			Persistent.Add(opponent.button.onClick, opponent.OnTapMember);
 			foreach (var (tab, warEvent) in new[] { (war.battleTab, "ShowBattlelog"), (war.guildTab, "ShowGuild"), (war.leaderboardTab, "ShowLeaderboard"), (war.rewardsTab, "ShowRewards") })

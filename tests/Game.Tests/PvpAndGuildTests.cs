@@ -219,6 +219,13 @@ namespace Game.Tests
 			Assert.Equal("NotStarted", (string)Me.GauntletRuns["gauntlet-tower"]["state"]);
 		}
 
+		// The guild war schedule starts at since (or at the server's next read of it), with no events kept.
+		static void ScheduleGuildWars(DateTimeOffset? since)
+		{
+			Store.GuildWarEvents.Clear();
+			Store.GuildWarsSince = since;
+		}
+
 		// A guild mate's device tells the guild's chat to pull, as GuildController does after a change; this device
 		// then pulls the guild again.
 		static void PullSentBy(PlayerState mate, string guild, Func<bool> pulled)
@@ -355,11 +362,7 @@ namespace Game.Tests
 		public void AGuildItsChatAndAnArenaAttackSurviveARestartOfTheServer()
 		{
 			// A guild war event is announced (the schedule starts ten seconds ago): its sign-up leads back in later.
-			Veteran(p =>
-			{
-				Store.GuildWarEvents.Clear();
-				Store.GuildWarsSince = Store.Now.AddSeconds(-10);
-			});
+			Veteran(p => ScheduleGuildWars(Store.Now.AddSeconds(-10)));
 			string guild = FoundGuild("Bears" + Me.Id.Substring(0, 6));
 			Tap("chatTabDesat");
 			Tap("saySomethingButton");
@@ -393,8 +396,7 @@ namespace Game.Tests
 			Assert.Equal(guild, GuildController.Instance.PlayerGuild.id);
 			Map.Until(() => GuildController.Instance.MessageChatItems.Any(i => i.Message.message == "Hold the gate"), "the message in the chat again");
 			// The schedule starts anew for the other tests.
-			Store.GuildWarsSince = null;
-			Store.GuildWarEvents.Clear();
+			ScheduleGuildWars(null);
 		}
 
 		[Fact]
@@ -510,11 +512,7 @@ namespace Game.Tests
 		public void GuildSignedUpFromTheAnnouncementFightsAWarBattleAgainstAPairedGuildAndScores()
 		{
 			// The event is announced (the schedule starts ten seconds ago); a rival leads another signed-up guild.
-			Veteran(p =>
-			{
-				Store.GuildWarEvents.Clear();
-				Store.GuildWarsSince = Store.Now.AddSeconds(-10);
-			});
+			Veteran(p => ScheduleGuildWars(Store.Now.AddSeconds(-10)));
 			string guild = FoundGuild("Foxes" + Me.Id.Substring(0, 6));
 			PlayerState rival = Rival("Lynx" + Me.Id.Substring(0, 6), 0);
 			string other = "g-" + rival.Id;
@@ -585,8 +583,7 @@ namespace Game.Tests
 			Map.Until(() => Commands.Execute("texts rewardPopUp/ownRewardCollection").Contains("quantity: x"), "the wheel's reward pop-up");
 			Assert.True(Me.Int("gold") > gold || Me.Int("gems") > gems);
 			// The schedule starts anew for the other tests.
-			Store.GuildWarsSince = null;
-			Store.GuildWarEvents.Clear();
+			ScheduleGuildWars(null);
 		}
 
 		// The first text message on the socket that holds the given text.
