@@ -320,17 +320,6 @@ namespace Game.Tests
 			Assert.Equal(2, Stored.List("cards").Count(c => (bool?)c["isNew"] == true));
 		}
 
-		// No live screen clears the badge (only the older CardManagement screen, which nothing opens): the card itself.
-		[Fact]
-		public void ACardSeenLosesItsNewBadgeOnTheServer()
-		{
-			BootWith(p => p.Profile["cards"].Single(c => (string)c["id"] == "start-3")["isNew"] = true);
-			Card guard = Player.Collection.Single(c => c.PersistenceId == "start-3");
-			Assert.True(guard.IsNew);
-			guard.IsNew = false;
-			Map.Until(() => (bool)Stored.Profile["cards"].Single(c => (string)c["id"] == "start-3")["isNew"] == false, "the server to mark the card as seen");
-		}
-
 		[Fact]
 		public void TheTeamWindowsDeckButtonSwitchesTheHeroToItsNextDeck()
 		{

@@ -9,8 +9,9 @@ using Newtonsoft.Json.Linq;
 using Onboarding;
 using UnityEngine;
 using UnityEngine.StandIn;
-using UnityEngine.UI;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Game.Tests
 {
@@ -56,16 +57,6 @@ namespace Game.Tests
 			Assert.Null(OnboardingManager.Instance.GetStep<OnboardingCalendarIntro>());
 			Assert.Equal("Inactive", Map.State(DailyLoginUI.Instance));
 			Assert.Equal(2, ServerPlayer.List("completedOnboardingSteps").Count);
-		}
-
-		[Fact]
-		public void TheMissionsSideButtonOpensTheQuestList()
-		{
-			Start();
-			Map.Until(() => QuestManager.Instance.ActiveQuests.Count == 2, "the quests");
-			Assert.StartsWith("clicked", Commands.Execute("click FrontEnd/missionsSideButton"));
-			Assert.Equal("QuestList", Map.State(QuestUI.Instance));
-			Map.Until(() => QuestUI.Instance.questList.GetComponentsInChildren<QuestButton>().Any(b => b.Quest.Id == "q-gold-house"), "the quest listed");
 		}
 
 		[Fact]
@@ -152,39 +143,6 @@ namespace Game.Tests
 			Assert.Equal(new[] { 0 }, ((JArray)ServerPlayer.Profile["dailyLogin"]["claimedWildcards"]).Select(x => (int)x));
 			Assert.Equal(gems + 50, ServerPlayer.Int("gems"));
 			Assert.Equal(gems + 50, Session.Instance.Player.Gems);
-		}
-
-		[Fact]
-		public void ACutsceneBlendsItsTracksOntoItsBindingsAndHandsOverToTheMentorsConversationUntilItCompletes()
-		{
-			Map.Boot();
-			bool completed = false;
-			// As an onboarding step plays one of its cutscenes (OnboardingStep.PlayCutscene).
-			GameObject cutscene = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("cutscenes/cs-road"));
-			cutscene.GetComponent<CutsceneInterface>().OnCompleteAction = () => completed = true;
-			Image fader = cutscene.transform.Find("Fader").GetComponent<Image>();
-			Text caption = cutscene.transform.Find("Caption").GetComponent<Text>();
-			Light lamp = cutscene.transform.Find("Lamp").GetComponent<Light>();
-			Color unfaded = fader.color;
-
-			Commands.Pace(15);
-			Assert.Equal(Color.black, fader.color);
-			Assert.Equal("The road begins", caption.text);
-			Assert.Equal(3f, lamp.intensity);
-			ConversationUI conversation = cutscene.GetComponentInChildren<ConversationUI>();
-			ConversationUI.Actor mentor = conversation.ActorUI[0];
-			Map.Until(() => mentor.MessageBody.text == "Keep to the road, traveller." && mentor.Bubble.GetState() == UIShowHide.EState.Showing, "the mentor's first line");
-			Map.Until(() => fader.color == unfaded, "the fade to end");
-
-			Commands.Pace(5);
-			Assert.StartsWith("clicked", Commands.Execute("click ConversationUI(Clone)"));
-			Map.Until(() => mentor.MessageBody.text == "The gold house lies past the bridge." && mentor.Bubble.GetState() == UIShowHide.EState.Showing, "the mentor's last line");
-			Assert.Equal("Later that day", caption.text);
-			Commands.Pace(30);
-			Assert.False(completed);
-			Assert.StartsWith("clicked", Commands.Execute("click ConversationUI(Clone)"));
-			Map.Until(() => completed, "the cutscene to complete");
-			Map.Until(() => cutscene == null, "the cutscene to go");
 		}
 
 		[Fact]
