@@ -81,24 +81,15 @@ namespace Game.Tests
 			Assert.Equal(ServerPlayer.Int("gems"), Session.Instance.Player.Gems);
 			Assert.Equal(ServerPlayer.Int("gold"), Session.Instance.Player.Gold);
 			Assert.Null(QuestManager.Instance.CurrentChapter);
-		}
 
-		[Fact]
-		public void CollectingAQuestThatRaisesTheFameLevelShowsTheLevelUpPopUp()
-		{
-			Start();
-			Map.Until(() => QuestManager.Instance.ActiveQuests.Count == 2, "the quests");
-			SingletonConfig<GoldConversion>.Instance.SingleConvert();
-			Map.Until(() => Map.State(QuestUI.Instance) == "QuestList", "the quest screen");
-			Commands.Execute("click QuestUI/questList/questButtonPrefab(Clone)/button");
+			// Its fame raises the level: the level-up pop-up shows, and the server raises the stored level by the same
+			// table (120 fame is level 1 and 20 over, 100 to the next).
 			Map.Until(() => Map.State(ProgressEvents.Instance.CurrentEventUI?.transform) == "Active", "the level-up pop-up");
 			Assert.Equal(1, Session.Instance.Player.FameLevel);
 			Assert.StartsWith("Fame level 2!", ProgressEvents.Instance.CurrentEventUI.GetComponent<ProgressEventUI>().mainLabel.text);
-			// The server raises the stored level by the same table: 120 fame is level 1 and 20 over (100 to the next).
 			Map.Until(() => ServerPlayer.Int("fameLevel") == 1, "the fame level on the server");
 			Assert.Equal(20, ServerPlayer.Int("fame"));
 			Assert.Equal(Session.Instance.Player.Fame, ServerPlayer.Int("fame"));
-
 			// The back key (or a tap) dismisses it.
 			ProgressEvents.Instance.CurrentEventUI.GetComponent<StateMachine>().SendEvent("Deactivate");
 			Map.Until(() => !ProgressEvents.Instance.IsShowing(), "the pop-up to close");
