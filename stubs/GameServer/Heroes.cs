@@ -31,8 +31,6 @@ namespace GameServer
 					return FuseDuplicateCard(p, (string)a["card_id"], (string)a["duplicate_id"], (bool?)a["using_duplicate"] ?? true, (string)a["perk"]);
 				case "recycle_duplicate_card":
 					return RecycleDuplicateCard(p, (string)a["duplicate"]);
-				case "craft_wildcard":
-					return CraftWildcard(p, (string)a["wildcard_id"], a["used_cards"] as JArray, Ids(a["used_wc"]));
 				case "craft_material":
 					return CraftMaterial(p, Content.EnumName(a["crafting_type"], "Material", "Wildcard"), (string)a["material_id"], (int?)a["amount"] ?? 1);
 			}
@@ -339,35 +337,6 @@ namespace GameServer
 			Count(p, map, fromId, -count);
 			Count(p, map, id, amount);
 			return new JObject { ["success"] = true, ["materials"] = new JObject { [fromId] = count }, ["cost"] = cost, ["currency"] = currency };
-		}
-		// A wildcard made from the Crafting config's number of cards for its rarity (owned cards and wildcards), for the
-		// requirement's base and extra cost in gold or gems.
-		JObject CraftWildcard(PlayerState p, string id, JArray usedCards, List<string> usedWildcards)
-		{
-			string rarity = Content.EnumName(content.Find(id)?["rarity"], Rarities);
-			JToken need = (Config("Crafting")["craftingRequirements"] as JArray)?.FirstOrDefault(r => Content.EnumName(r["rarity"], Rarities) == rarity);
-			List<JObject> cards = (usedCards ?? new JArray()).Select(c => FindCard(p, (string)(c is JObject o ? o["id"] : c))).ToList();
-			JObject costs = new JObject();
-			foreach (string side in new[] { "base", "extra" })
-			{
-				string currency = Content.EnumName(need?[side + "Currency"], Currencies).ToLowerInvariant();
-				if (currency != "fragments" && ((int?)need?[side + "Cost"] ?? 0) > 0)
-					costs[currency] = ((int?)costs[currency] ?? 0) + (int)need[side + "Cost"];
-			}
-			bool owned = cards.All(c => c != null) && cards.Distinct().Count() == cards.Count
-				&& usedWildcards.GroupBy(w => w).All(g => ((int?)p.Map("wildcards")[g.Key] ?? 0) >= g.Count());
-			if ((string)content.Find(id)?["$type"] != "Wildcard" || need == null || cards.Count + usedWildcards.Count != ((int?)need["numCardsRequired"] ?? 0)
-				|| !owned || costs.Properties().Any(c => p.Int(c.Name) < (int)c.Value))
-				return new JObject { ["success"] = false, ["wildcard_id"] = id };
-			cards.ForEach(c => RemoveCard(p, c));
-			usedWildcards.ForEach(w => Count(p, "wildcards", w, -1));
-			Count(p, "wildcards", id, 1);
-			foreach (JProperty c in costs.Properties())
-			{
-				p.Add(c.Name, -(int)c.Value);
-				p.Add(c.Name == "gold" ? "totalGoldSpent" : "totalGemsSpent", (int)c.Value);
-			}
-			return new JObject { ["success"] = true, ["wildcard_id"] = id, ["gold"] = costs["gold"] ?? 0, ["gems"] = costs["gems"] ?? 0 };
 		}
 		#endregion
 	}
