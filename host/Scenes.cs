@@ -315,6 +315,7 @@ namespace Host
 				(typeof(GuildWarUI).GetField("battleKeysPopupPrefab", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(war) as GameObject, typeof(MessageBoxBattleKeys), null),
 			})
 			{
+				// Asked for its screen, a blank prefab adds it (references filled), so the prefab holds it beside its machine.
 				prefab.GetComponent(type);
 				if (table != null)
 					StateMachines.Attach(prefab, table);
