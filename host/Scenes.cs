@@ -326,7 +326,8 @@ namespace Host
 			wheel.startNumSpins = wheel.continueNumSpins = wheel.stopNumSpins = 1;
 			wheel.startTotalTime = wheel.continueTotalTime = wheel.stopTotalTime = 1;
 			// Its slices hold a reward each: as many as the largest reward tier's rewards.
-			wheel.slices = Row<UnityEngine.UI.Image>(wheel.transform, "Slice", 2).Select(x => x.gameObject).ToList();
+			int slices = Resources.LoadAll<GuildWarEventRewardsTier>("guild").Max(t => t.rewards.Count);
+			wheel.slices = Row<UnityEngine.UI.Image>(wheel.transform, "Slice", slices).Select(x => x.gameObject).ToList();
 			RewardRow(wheelUI.rewardPopUp.ownRewardCollection);
 			GuildWarBattleMemberButton opponent = war.battleUIPrefab.GetComponent<GuildDuelUI>().guildWarBattleMemberButtonPrefab.GetComponent<GuildWarBattleMemberButton>();
 			Persistent.Add(opponent.button.onClick, opponent.OnTapMember);
