@@ -218,9 +218,10 @@ namespace Host
 			PlayerProfileUI profile = UnityEngine.Object.FindObjectOfType<PlayerProfileUI>();
 			Persistent.Add(profile.activationButton.onClick, () => profile.GetComponent<StateMachine>().SendEvent("Activate"));
 			Persistent.Add(profile.changeNameButton.gameObject.AddComponent<UnityEngine.UI.Button>().onClick, profile.ChangeName);
-			// The hero screen holds a deck slot for each deck its heroes hold (as many as the hero with the most).
+			// The hero screen's prefab holds a fixed row of deck slots: three, the decks the team window's switch is written
+			// for (NewHeroTeamItem.ToggleDeck); a slot past the hero's decks shows none (DeckManagementUI.RefreshDeck).
 			HeroManagementUI heroes = UnityEngine.Object.FindObjectOfType<HeroManagementUI>();
-			Row<UnityEngine.UI.Button>(heroes.cardDecksContainer.transform, "Deck", Math.Max(1, Session.Instance.Player.Archetypes.Max(a => a.Decks.Count)));
+			Row<UnityEngine.UI.Button>(heroes.cardDecksContainer.transform, "Deck", 3);
 			EvolutionUI evolution = UnityEngine.Object.FindObjectOfType<EvolutionUI>();
 			Persistent.Add(evolution.evolveButton.onClick, evolution.Evolve);
 			Persistent.Add(evolution.backButton.onClick, evolution.Deactivate);
