@@ -63,8 +63,10 @@ namespace GameServer
 		#region Heroes
 		JObject HireArchetype(PlayerState p, JObject archetype, JArray cards)
 		{
-			int cost = LevelValue(Config("ArchetypeManager")["archetypeHireCost"], p.List("archetypes").Count);
-			if (archetype == null || p.Archetype((string)archetype["id"]) != null || !Pay(p, cost))
+			int owned = p.List("archetypes").Count, cost = LevelValue(Config("ArchetypeManager")["archetypeHireCost"], owned);
+			// The next hire's fame level requirement is indexed by the heroes owned, as HireHeroUI reads it.
+			int fame = (int?)Config("ArchetypeManager")["archetypeHireFameLevelRequirements"]?.ElementAtOrDefault(owned) ?? 0;
+			if (archetype == null || p.Archetype((string)archetype["id"]) != null || fame > p.Int("fameLevel") || !Pay(p, cost))
 				return new JObject { ["success"] = false };
 			return AddArchetype(p, archetype, cards);
 		}

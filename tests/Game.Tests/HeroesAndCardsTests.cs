@@ -226,7 +226,8 @@ namespace Game.Tests
 		[Fact]
 		public void HiringTheRangerInTheTavernPaysGoldAndGivesItsStartingDeck()
 		{
-			BootWith(p => p.Profile["gold"] = 1000);
+			// The second hero's fame level requirement (2) is met.
+			BootWith(p => { p.Profile["gold"] = 1000; p.Profile["fameLevel"] = 2; });
 			Assert.StartsWith("tapped", Commands.Execute("tap Tavern"));
 			Click("HeroManagementUI/hireButton");
 			HireHeroUI hire = HeroManagementUI.Instance.hireScreen;
