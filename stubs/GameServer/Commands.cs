@@ -623,6 +623,9 @@ namespace GameServer
 		{
 			string guild = (string)p.Profile["guildId"];
 			if (string.IsNullOrEmpty(guild))
+				guild = p.LeftGuild;
+			p.LeftGuild = null;
+			if (string.IsNullOrEmpty(guild))
 				return new JObject { ["success"] = false };
 			store.GuildMessages(guild).Add(new JObject
 			{

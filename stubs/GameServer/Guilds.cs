@@ -21,6 +21,8 @@ namespace GameServer
 	{
 		public DateTimeOffset NextBoosterRequest, NextMessageAll, GiftPointsSince, DonationsSince;
 		public int DonationsMade;
+		// The guild just left: LeaveGuild tells it after the leave's reply, as its last message there.
+		public string LeftGuild;
 	}
 
 	public partial class Commands
@@ -178,7 +180,8 @@ namespace GameServer
 					(g?["invited"] as JArray)?.FirstOrDefault(x => (string)x == p.Id)?.Remove();
 					return Success(g != null);
 				case "guild_leave":
-					return Success(mine && RemoveMember(g, p));
+					p.LeftGuild = mine && RemoveMember(g, p) ? (string)g["id"] : null;
+					return Success(p.LeftGuild != null);
 				case "guild_kick":
 				{
 					PlayerState kicked = store.Get((string)a["kicked_id"]);
