@@ -311,7 +311,7 @@ namespace GameServer
 				return new JObject
 				{
 					["id"] = id, ["name"] = g?["name"] ?? string.Empty, ["rank"] = ranked.IndexOf(id), ["score"] = GuildScore(ev, id), ["wins"] = wins, ["losses"] = wars.Count - wins,
-					["crest_bg"] = g?["crestBG"] ?? 0, ["crest_bgBorder"] = g?["crestBG"] ?? 0, ["crest_icon"] = g?["crestIcon"] ?? 0
+					["crest_bg"] = g?["crestBG"] ?? 0, ["crest_bgBorder"] = g?["crestBGColor"] ?? 0, ["crest_icon"] = g?["crestIcon"] ?? 0
 				};
 			}));
 		}
@@ -483,7 +483,7 @@ namespace GameServer
 				.FirstOrDefault(r => (string)r["requesterId"] == p.Id && (string)r["archetypeId"] == archetype && !(bool)r["used"]);
 			if (request != null)
 				request["used"] = true;
-			return true;
+			return request != null;
 		}
 
 		// Once the winners are out, a member with spins left spins their guild's reward tier: one of its rewards, given.
