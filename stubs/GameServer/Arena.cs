@@ -439,7 +439,7 @@ namespace GameServer
 			JArray players = new JArray(ranked.Skip(start).Take(Math.Max(0, count)).Select(x => new JObject
 			{
 				["id"] = x.Id, ["name"] = x.Profile["name"], ["score"] = (float)x.ArenaSeasonScores[season ?? SeasonId(store.Now)], ["rank"] = ranked.IndexOf(x),
-				["fameLevel"] = x.Int("fameLevel"), ["vipTime"] = false, ["playerTitle"] = x.ArenaTitle
+				["fameLevel"] = x.Int("fameLevel"), ["vipTime"] = StoreFront.VipActive(x), ["playerTitle"] = x.ArenaTitle
 			}));
 			JObject reply = new JObject { ["totalPlayers"] = ranked.Count, ["players"] = players };
 			if (root != null)
