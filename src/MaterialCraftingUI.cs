@@ -80,6 +80,8 @@ public class MaterialCraftingUI : Singleton<MaterialCraftingUI>
 	{
 		amount = Mathf.Max(1, value);
 		Card.ECardRarity lower = requirement.rarity - 1;
+		Player player = Singleton<Session>.Instance.Player;
+		int held = 0;
 		if (material != null)
 		{
 			target.Initialise(material, true);
@@ -89,22 +91,35 @@ public class MaterialCraftingUI : Singleton<MaterialCraftingUI>
 			if (from != null)
 			{
 				source.Initialise(from);
+				held = player.GetCraftingMaterial(from);
 			}
 		}
 		else
 		{
 			target.Initialise(wildcard, true);
 			source.Initialise(SingletonConfig<CardManager>.Instance.GetWildcard(lower));
+			held = player.Wildcards.FindAll(x => x.rarity == lower).Count;
 		}
 		target.SetNewAmount(amount);
 		source.SetRequired(requirement.numMaterialsRequired * amount);
 		amountText.text = amount.ToString();
-		costText.text = (requirement.baseCost * amount).ToString();
+		int cost = requirement.baseCost * amount;
+		costText.text = cost.ToString();
+		// Crafts only with the lower materials and the currency its rows show as needed.
+		int balance = requirement.baseCurrency == Globals.ECurrency.Gems ? player.Gems : player.Gold;
+		craftButton.interactable = held >= requirement.numMaterialsRequired * amount && balance >= cost;
 	}
 
 	void Craft()
 	{
-		System.Action done = () => SetAmount(amount);
+		System.Action done = () =>
+		{
+			SetAmount(amount);
+			if (EvolutionUI.Instance && EvolutionUI.Instance.SM.CurrentState == "Details")
+			{
+				EvolutionUI.Instance.RefreshUI();
+			}
+		};
 		if (material != null)
 		{
 			SingletonConfig<MaterialCrafting>.Instance.CraftMaterial(material, amount, done);
