@@ -15,15 +15,17 @@ namespace GameServer
 		internal static string QuestCategory(JObject quest) => Content.EnumName(quest?["questCategory"], QuestCategories);
 
 		// Only an active quest whose objectives are all done (stored progress up to each one's quantity, as
-		// Quest.Complete reads it) completes, once: its Reward components are given; a regular quest that ends a
-		// chapter also gives the chapter's; a daily quest gives its subcategory's reward containers.
+		// Quest.Complete reads it; a complete-all objective's is the day's other easy quests, as DailyQuestsUI sets
+		// it) completes, once: its Reward components are given; a regular quest that ends a chapter also gives the
+		// chapter's; a daily quest gives its subcategory's reward containers.
 		JObject CompleteQuest(PlayerState p, string id)
 		{
 			JObject reply = new JObject { ["activatedQuests"] = new JArray() };
 			JObject quest = content.Find(id);
 			if (id == null || !(p.Map("activeQuests")[id] is JObject active) || quest == null)
 				return reply;
-			if (content.Siblings(id).Any(x => ((string)x["$type"]).StartsWith("Objective") && ((int?)active["objectives"]?[Content.IdOf(x["configId"])]?["progress"] ?? 0) < ((int?)x["quantity"] ?? 1)))
+			int Needed(JObject o) => (string)o["$type"] == "ObjectiveCompleteAllDailyQuests" ? ((p.Map("dailyQuests")["easyQuests"] as JArray)?.Count ?? 0) - 1 : (int?)o["quantity"] ?? 1;
+			if (content.Siblings(id).Any(x => ((string)x["$type"]).StartsWith("Objective") && ((int?)active["objectives"]?[Content.IdOf(x["configId"])]?["progress"] ?? 0) < Needed(x)))
 				return new JObject { ["success"] = false };
 			p.Map("activeQuests").Remove(id);
 			AddOnce(p.List("completedQuests"), id);
