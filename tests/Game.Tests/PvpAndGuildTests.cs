@@ -514,6 +514,7 @@ namespace Game.Tests
 			// The event is announced (the schedule starts ten seconds ago); a rival leads another signed-up guild.
 			Veteran(p => ScheduleGuildWars(Store.Now.AddSeconds(-10)));
 			string guild = FoundGuild("Foxes" + Me.Id.Substring(0, 6));
+			Store.Guild(guild)["crestBGColor"] = 1;
 			PlayerState rival = Rival("Lynx" + Me.Id.Substring(0, 6), 0);
 			string other = "g-" + rival.Id;
 			Store.Guilds[other] = new JObject
@@ -573,6 +574,8 @@ namespace Game.Tests
 			Tap("guildWarsSideButton");
 			Map.Until(() => Map.State(UnityEngine.Object.FindObjectOfType<GuildWarEventPopUp>()) == "WinnersAnnounced", "the winners");
 			Map.Until(() => GuildWarController.Instance.GuildMembersRanks?.Count > 0, "v1/guildwars/getwinners");
+			// The winners' crest border is the guild's crest colour, as the battle log reads it.
+			Assert.Equal(1, GuildWarController.Instance.EventWinners.Single(w => w.id == guild).crest_bgBorder);
 			Tap("winnersRewardsButton");
 			Commands.Pace(60);
 			Map.Until(() => GuildWarController.Instance.RewardWheelUIInstance?.GetComponent<GuildWarRewardWheelUI>().spinButton.enabled == true, "the wheel's spin button");
