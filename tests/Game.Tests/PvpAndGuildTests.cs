@@ -306,7 +306,7 @@ namespace Game.Tests
 			EnterGuildsFromTheWarAnnouncement();
 			Tap("createGuildTab");
 			Tap("createGuild/createButton");
-			Map.Until(() => Commands.Execute("texts MessageBox(Clone)/Panel/Body").Contains("GUILD_GIVE_YOUR_GUILD_A_NAME"), "the code's message");
+			Map.Until(() => Commands.Execute("texts MessageBox(Clone)/Panel/Body").Contains("GUILD_GIVE_YOUR_GUILD_A_NAME".Localise()), "the code's message");
 			Assert.Null(Me.Profile["guildId"]?.Type == JTokenType.String ? Me.Profile["guildId"] : null);
 		}
 

@@ -438,7 +438,9 @@ namespace Game.Tests
 				// Another device signed in to the same account.
 				Map.Boot();
 				Assert.NotEqual(hero, Session.Instance.PlayerId);
-				Map.Until(() => Box() == "Continue with the saved hero?", "the offer of the saved hero");
+				// The offer names the saved hero's player and fame level (shown one up from the stored 0).
+				string offer = string.Format("FE_LOAD_EXISTING_SAVE".Localise(), Boot.Server.Store.Get(hero).Profile["name"], 1);
+				Map.Until(() => Box() == offer, "the offer of the saved hero");
 				Press("Yes");
 				Map.Until(() => Map.Loaded() && Session.Instance.PlayerId == hero, "the saved hero on this device");
 				Assert.Equal(device, Session.Instance.DeviceId);
