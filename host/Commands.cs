@@ -27,7 +27,12 @@ namespace Host
 				if (line.Length == 0 || line.StartsWith("#"))
 					continue;
 				if (line == "quit")
+				{
+					// The app closes as Unity's would: OnApplicationQuit runs, and the requests it sends go out.
+					Engine.Quit();
+					Pace(30);
 					break;
+				}
 				// A fault of the start itself is logged like the game's own, and the next line is read.
 				try
 				{
