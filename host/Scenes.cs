@@ -227,6 +227,10 @@ namespace Host
 			GauntletTeamSelectUI gauntletTeam = UnityEngine.Object.FindObjectOfType<GauntletUI>().GetComponentInChildren<GauntletTeamSelectUI>(true);
 			Component autoSwitch = (Component)typeof(GauntletTeamSelectUI).GetField("autoBattleOnOffImage", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(gauntletTeam);
 			Persistent.Add(autoSwitch.gameObject.AddComponent<UnityEngine.UI.Button>().onClick, gauntletTeam.OnTapAutoBattle);
+			// The tower's rewards pop-up lays its rewards out in its grid.
+			RewardCollection towerRewards = Resources.Load<GameObject>("ui/GauntletRewardsReceivedUI").GetComponent<RewardsReceivedUI>().ownRewardCollection;
+			UnityEngine.UI.GridLayoutGroup grid = towerRewards.GetComponentInChildren<UnityEngine.UI.GridLayoutGroup>(true);
+			towerRewards.RewardContainers = new RewardCollection.RewardContainerDictionary { [100] = new RewardCollection.RewardContainer { Container = grid.gameObject, Layout = grid } };
 			// The pop-up of rewards (special offers, subscriptions...) lists them in its own collection.
 			RewardCollection popUpRewards = Resources.Load<GameObject>("shop/ui/RewardsReceivedUI").GetComponent<RewardsReceivedUI>().ownRewardCollection;
 			if (popUpRewards.RewardContainers == null || popUpRewards.RewardContainers.Count == 0)
