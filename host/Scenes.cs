@@ -227,6 +227,10 @@ namespace Host
 			GauntletTeamSelectUI gauntletTeam = UnityEngine.Object.FindObjectOfType<GauntletUI>().GetComponentInChildren<GauntletTeamSelectUI>(true);
 			Component autoSwitch = (Component)typeof(GauntletTeamSelectUI).GetField("autoBattleOnOffImage", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(gauntletTeam);
 			Persistent.Add(autoSwitch.gameObject.AddComponent<UnityEngine.UI.Button>().onClick, gauntletTeam.OnTapAutoBattle);
+			// The tower's out-of-keys panel holds its buy button and its OK, one of the screen's back buttons.
+			GauntletUI gauntlet = gauntletTeam.GetComponentInParent<GauntletUI>();
+			gauntlet.buyKeyButton = gauntlet.notEnoughKeysUI.buyKeyButton;
+			gauntlet.backButtons = new[] { gauntlet.notEnoughKeysUI.okButton };
 			// The tower's rewards pop-up lays its rewards out in its grid.
 			RewardCollection towerRewards = Resources.Load<GameObject>("ui/GauntletRewardsReceivedUI").GetComponent<RewardsReceivedUI>().ownRewardCollection;
 			UnityEngine.UI.GridLayoutGroup grid = towerRewards.GetComponentInChildren<UnityEngine.UI.GridLayoutGroup>(true);
