@@ -196,27 +196,43 @@ namespace Game.Tests
 			Gauntlet.OnPulledEvent -= pulled;
 			Assert.Equal(0, pulls);
 			Assert.Equal(3, Gauntlet.Instance.AttemptsLeft);
-			GauntletUI.Instance.OnFloorSelected(0);
+			Assert.StartsWith("clicked", Commands.Execute("click floorPrefab(Clone)"));
 			Assert.Equal("SetupParty", Map.State(GauntletUI.Instance));
 			Commands.Pace(2);
 			Click(FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>());
-			GauntletUI.Instance.Battle();
+			Assert.StartsWith("clicked", Commands.Execute("click autoBattleOnOffImage"));
+			Assert.StartsWith("clicked", Commands.Execute("click startFloorButton"));
 			Map.Until(() => Me.GauntletRuns.TryGetValue("gauntlet-tower", out JObject run) && (string)run["state"] == "InProgress", "gauntlet_enter");
 			Assert.Equal(1, Me.GauntletAttemptsUsed);
 
-			// Each room's end, as DungeonFlow reports it: the first room is banked as pending, the second wins the floor.
+			// Each room is fought to its end on auto: the first is banked as pending, the second wins the floor.
 			int gold = Me.Int("gold");
-			bool first = false, second = false;
-			Gauntlet.Instance.OnRoomComplete(() => first = true);
-			Map.Until(() => first, "the first room");
+			WinTheTowersRoom();
 			Assert.Equal(1, (int)Me.GauntletRuns["gauntlet-tower"]["roomIdx"]);
 			Assert.Equal(gold, Me.Int("gold"));
-			Gauntlet.Instance.OnRoomComplete(() => second = true);
-			Map.Until(() => second, "gauntlet_win");
+			Map.Until(() => Map.State(GauntletUI.Instance) == "SetupParty", "the tower's next room");
+			Assert.StartsWith("clicked", Commands.Execute("click autoBattleOnOffImage"));
+			Assert.StartsWith("clicked", Commands.Execute("click continueFloorButton"));
+			WinTheTowersRoom();
+			Map.Until(() => Me.GauntletFloorsDone.Contains(0), "gauntlet_win");
 			Assert.Equal(gold + 60, Me.Int("gold"));
 			Assert.Equal(Me.Int("gold"), Session.Instance.Player.Gold);
-			Assert.Contains(0, Me.GauntletFloorsDone);
 			Assert.Equal("NotStarted", (string)Me.GauntletRuns["gauntlet-tower"]["state"]);
+			// Back on the map, the pop-up shows the floor's rewards.
+			Map.Until(() => Commands.Execute("texts GauntletRewardsReceivedUI(Clone)").Contains("x60"), "the tower's rewards pop-up", 900);
+		}
+
+		// The tower's room is fought on auto until the hero stands alone; its end is tapped, and the results lead back
+		// to the map.
+		static void WinTheTowersRoom()
+		{
+			Map.Until(() => GameCode::Game.Instance != null && Map.State(DungeonFlow.Instance) == "Room", "the room's fight");
+			Map.Until(() => GameCode::Game.Instance.tapToExit.activeSelf, "the end of the room's fight", 2400);
+			Tap("tapToExit");
+			Map.Until(() => Map.State(DungeonCompletion.Instance) == "ShowUI", "the room's results");
+			for (int i = 0; i < 5 && GameCode::Game.Instance; i++, Commands.Pace(20))
+				Commands.Execute("click completionUI/ok");
+			Map.Until(Map.Loaded, "the map after the room");
 		}
 
 		// The guild war schedule starts at since (or at the server's next read of it), with no events kept.
