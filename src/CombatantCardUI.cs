@@ -142,6 +142,21 @@ public class CombatantCardUI : MonoBehaviour
 		{
 			Combatant.RefillHand();
 		}
+		// A card the game disables (an onboarding step, an effect preventing it) is greyed and can't be dragged.
+		foreach (CardSlot slot in CardSlots)
+		{
+			Button button = slot.CardUI && slot.CardUI.Card ? slot.CardUI.GetComponent<Button>() : null;
+			if (button)
+			{
+				button.interactable = !slot.CardUI.Card.IsDisabled();
+			}
+		}
+		// A card pressed before its owner's turn is never lifted (CardButtonMovement moves it only when the owner
+		// is ready): the hand lets go of it as of a press that never became a drag.
+		if (DraggedCard && Combatant && !Game.Instance.IsCombatantReadyToPlayCard(Combatant) && !ActionDebugger.IsActive())
+		{
+			DraggedCard = null;
+		}
 		if (Combatant && Combatant.LimitBreakCard && LimitBreakChargeFill)
 		{
 			bool charging = false;
