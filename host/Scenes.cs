@@ -94,9 +94,11 @@ namespace Host
 			Persistent.Add(completion.BackToMapButton.onClick, completion.ReturnToFrontEnd);
 			Persistent.Add(completion.MainMenuButton.onClick, completion.GoToMainMenu);
 			Persistent.Add(completion.PlayAgainButton.onClick, completion.PlayAgain);
-			// The crescendo meter's object carries the component that fills it.
-			game.BattleCrescendoUI.AddComponent<BattleCrescendoUI>();
+			// The crescendo meter's object carries the component that fills it; the turns' text sits in the
+			// container the meter hides after the last step.
+			BattleCrescendoUI meter = game.BattleCrescendoUI.AddComponent<BattleCrescendoUI>();
 			Blanks.Fill(game.BattleCrescendoUI, 3);
+			meter.TurnsText.transform.SetParent(meter.TurnsContainer.transform, false);
 			BuildSettings();
 			GiveRewardRows();
 		}
