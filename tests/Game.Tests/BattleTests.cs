@@ -91,6 +91,24 @@ namespace Game.Tests
 			Map.Until(() => Grunt.GetComponent<HealthComponent>().CurrentHealth == gruntHealth - 18, "the strike landing");
 		}
 
+		// A card dragged before the hero's turn is not played, and the hand lets go of it: once the turn comes, a
+		// drag plays its card (a hand still holding the first card refused it and opened the card's info box, which
+		// paused the fight for good).
+		[Fact]
+		public void ACardDraggedBeforeTheHerosTurnIsRefusedAndALaterDragPlays()
+		{
+			EnterMeadow(false);
+			Map.Until(() => Commands.Find("CardButtonPrefab(Clone) \"18\"") != null, "the hand");
+			Assert.False(Battle.IsCombatantReadyToPlayCard(Hero));
+			Assert.StartsWith("dragged", Commands.Execute("drag CardButtonPrefab(Clone) \"18\" EnemySlot0"));
+			Assert.Null(Hero.CardInPlay);
+
+			Map.Until(() => Battle.IsCombatantReadyToPlayCard(Hero), "the hero's turn to play");
+			int gruntHealth = Grunt.GetComponent<HealthComponent>().CurrentHealth;
+			Assert.StartsWith("dragged", Commands.Execute("drag CardButtonPrefab(Clone) \"18\" EnemySlot0"));
+			Map.Until(() => Grunt.GetComponent<HealthComponent>().CurrentHealth == gruntHealth - 18, "the strike landing");
+		}
+
 		[Fact]
 		public void TheMeadowScreenListsItsStageCostAndRewardsAndKeepsEliteLocked()
 		{
