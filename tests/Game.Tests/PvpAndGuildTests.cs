@@ -88,11 +88,9 @@ namespace Game.Tests
 			Assert.All(UnityEngine.Object.FindObjectsOfType<ArenaWeekRulesUI>(), rules => Assert.NotNull(rules.Week));
 			ArenaOpponentUI first = EnterArenaBattle();
 
-			// The battle's end reports the win as DungeonFlow does.
+			// The fight is won and its end tapped: the battle's end reports the win.
 			int stake = first.Opponent.winScore;
-			bool done = false;
-			Arena.Instance.OnWin(() => done = true);
-			Map.Until(() => done, "arena_battle_end");
+			WinTheFightAndGoBackToTheMap(() => Me.ArenaScore == stake, "arena_battle_end");
 			Assert.Equal(stake, Me.ArenaScore);
 			Assert.Equal(stake, Arena.Instance.PlayerScore);
 			Assert.Equal(Me.Id, (string)Store.Get(first.Opponent.playerId).ArenaLog.Last["initiator"]["playerId"]);
@@ -371,9 +369,7 @@ namespace Game.Tests
 			Click(GuildUI.Instance.backButton);
 			OpenArena();
 			string defender = EnterArenaBattle().Opponent.playerId;
-			bool done = false;
-			Arena.Instance.OnWin(() => done = true);
-			Map.Until(() => done, "arena_battle_end");
+			WinTheFightAndGoBackToTheMap(() => Store.Get(defender).ArenaLog.Count > 0, "arena_battle_end");
 
 			// The server stops and a new one starts from the saved file; the game logs in again.
 			string save = Boot.Server.SavePath;
