@@ -140,6 +140,8 @@ namespace Host
 			// The guild war screen sits in the front end's scene (not kept across loads), as the guild screen whose
 			// crests it shows: a battle's scene load closes it, and the front end reopens its battle log after.
 			UnityEngine.Object.FindObjectOfType<GuildWarUI>().transform.SetParent(frontEnd.transform, false);
+			// So does the daily quests panel, which checks the front end's screens while it is open.
+			UnityEngine.Object.FindObjectOfType<DailyQuestsUI>().transform.SetParent(frontEnd.transform, false);
 			BuildSettings();
 			FrontEnd fe = frontEnd.GetComponent<FrontEnd>();
 			fe.dungeons = fe.dungeonsUI.GetComponent<StateMachine>();
