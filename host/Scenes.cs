@@ -94,9 +94,11 @@ namespace Host
 			Persistent.Add(completion.BackToMapButton.onClick, completion.ReturnToFrontEnd);
 			Persistent.Add(completion.MainMenuButton.onClick, completion.GoToMainMenu);
 			Persistent.Add(completion.PlayAgainButton.onClick, completion.PlayAgain);
-			// The crescendo meter's object carries the component that fills it.
-			game.BattleCrescendoUI.AddComponent<BattleCrescendoUI>();
+			// The crescendo meter's object carries the component that fills it; the turns' text sits in the
+			// container the meter hides after the last step.
+			BattleCrescendoUI meter = game.BattleCrescendoUI.AddComponent<BattleCrescendoUI>();
 			Blanks.Fill(game.BattleCrescendoUI, 3);
+			meter.TurnsText.transform.SetParent(meter.TurnsContainer.transform, false);
 			BuildSettings();
 			GiveRewardRows();
 		}
@@ -138,6 +140,8 @@ namespace Host
 			// The guild war screen sits in the front end's scene (not kept across loads), as the guild screen whose
 			// crests it shows: a battle's scene load closes it, and the front end reopens its battle log after.
 			UnityEngine.Object.FindObjectOfType<GuildWarUI>().transform.SetParent(frontEnd.transform, false);
+			// So does the daily quests panel, which checks the front end's screens while it is open.
+			UnityEngine.Object.FindObjectOfType<DailyQuestsUI>().transform.SetParent(frontEnd.transform, false);
 			BuildSettings();
 			FrontEnd fe = frontEnd.GetComponent<FrontEnd>();
 			fe.dungeons = fe.dungeonsUI.GetComponent<StateMachine>();
