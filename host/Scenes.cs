@@ -144,6 +144,10 @@ namespace Host
 			fe.dungeonsUI.dungeonInfoPrefab = Resources.Load<GameObject>("ui/CampaignDungeonInfo");
 			fe.dungeonsUI.objectiveStars = Row<UnityEngine.UI.Image>(fe.dungeonsUI.transform, "ObjectiveStar", 3);
 			Persistent.Add(fe.dungeonsUI.battleButton.onClick, fe.dungeonsUI.Battle);
+			// The team window's battle button and items start hidden, as the window starts shut (the screen's
+			// activation shows them while it is open).
+			fe.dungeonsUI.battleButton.gameObject.SetActive(false);
+			fe.dungeonsUI.chooseTeamItems.SetActive(false);
 			Persistent.Add(fe.dungeonsUI.multiRaidButton.onClick, fe.dungeonsUI.OnTapMulti);
 			Persistent.Add(fe.dungeonsUI.moreLootButton.onClick, fe.dungeonsUI.MoreLoot);
 			RewardRow(fe.dungeonsUI.rewardsReceivedPrefab.GetComponent<RaidRewardsReceivedUI>().ownRewardCollection);
@@ -169,7 +173,11 @@ namespace Host
 			// The evolution screen's card sits in its details panel; the crafting pop-up starts closed.
 			EvolutionUI evolution = UnityEngine.Object.FindObjectOfType<EvolutionUI>();
 			evolution.cardDetails.transform.SetParent(evolution.detailsPanel.transform, false);
-			UnityEngine.Object.FindObjectOfType<MaterialCraftingUI>().ui.SetActive(false);
+			// Its controls sit in its shown part.
+			MaterialCraftingUI crafting = UnityEngine.Object.FindObjectOfType<MaterialCraftingUI>();
+			foreach (Transform child in crafting.transform.Cast<Transform>().Where(t => t.gameObject != crafting.ui).ToList())
+				child.SetParent(crafting.ui.transform, false);
+			crafting.ui.SetActive(false);
 			BuildGuildUI();
 			BuildVillainTower();
 			// The arena's leaderboard pages 10 players; its chest card holds one picture per chest type; its reward
