@@ -15,7 +15,7 @@ namespace Host
 {
 	public static class Commands
 	{
-		public const string Help = "commands: click <target> | tap <target> | type <target> <text> | slider <target> <value> | drag <card> <target> | keyboard <text> | submit | pause | resume | wait <frames> | texts [path] | objects [path] | quit (a target: <path>, <path>#<n> for the n-th object at that path, or <path> \"<label>\" for the one showing that text)";
+		public const string Help = "commands: click <target> | tap <target> | type <target> <text> | slider <target> <value> | drag <card> <target> | keyboard <text> | submit | back | pause | resume | wait <frames> | texts [path] | objects [path] | quit (a target: <path>, <path>#<n> for the n-th object at that path, or <path> \"<label>\" for the one showing that text)";
 
 		public static void Run(TextReader input, TextWriter output)
 		{
@@ -64,6 +64,12 @@ namespace Host
 					return Keyboard(words.Rest(1), false);
 				case "submit":
 					return Keyboard(null, true);
+				case "back":
+					// The device's back key (Escape) is released for one frame.
+					Input.injectedKeysUp.Add(KeyCode.Escape);
+					Pace(1);
+					Input.injectedKeysUp.Clear();
+					return "pressed back";
 				case "pause":
 				case "resume":
 					Engine.Pause(words[0] == "pause");

@@ -222,9 +222,11 @@ namespace Host
 			Persistent.Add(NewButton(dungeons.transform, "nextButton").onClick, dungeons.NextDungeonSequence);
 			dungeons.multiRaidBattlePrefab = UIPrefab("ui/MultiRaidBattleUI");
 			dungeons.objectivesScreenPrefab = Resources.Load<GameObject>("ui/CampaignObjectivesPopUp");
-			// The profile opens from its button; its name plate is the button that changes the name.
+			// The profile opens from its button and closes from its panel's close button; its name plate is the
+			// button that changes the name.
 			PlayerProfileUI profile = UnityEngine.Object.FindObjectOfType<PlayerProfileUI>();
 			Persistent.Add(profile.activationButton.onClick, () => profile.GetComponent<StateMachine>().SendEvent("Activate"));
+			Persistent.Add(NewButton(profile.ui.transform, "closeButton").onClick, () => profile.GetComponent<StateMachine>().SendEvent("Deactivate"));
 			Persistent.Add(profile.changeNameButton.gameObject.AddComponent<UnityEngine.UI.Button>().onClick, profile.ChangeName);
 			// The hero screen holds a deck slot for each deck its heroes hold (as many as the hero with the most).
 			HeroManagementUI heroes = UnityEngine.Object.FindObjectOfType<HeroManagementUI>();

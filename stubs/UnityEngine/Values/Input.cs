@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine's Input, Touch, KeyCode, TouchPhase and TouchScreenKeyboard (engine not available here).
-// Nothing is pressed; a host may put touches in Input.injectedTouches and finish an open keyboard with Submit().
+// Nothing is pressed; a host may put touches in Input.injectedTouches, keys released this frame in Input.injectedKeysUp,
+// and finish an open keyboard with Submit().
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -20,13 +21,14 @@ namespace UnityEngine
 	public static class Input
 	{
 		public static readonly List<Touch> injectedTouches = new List<Touch>();
+		public static readonly HashSet<KeyCode> injectedKeysUp = new HashSet<KeyCode>();
 
 		public static bool multiTouchEnabled { get; set; } = true;
 		public static int touchCount => injectedTouches.Count;
 		public static Touch GetTouch(int index) => injectedTouches[index];
 		public static Vector3 mousePosition => Vector3.zero;
 		public static bool GetKeyDown(KeyCode key) => false;
-		public static bool GetKeyUp(KeyCode key) => false;
+		public static bool GetKeyUp(KeyCode key) => injectedKeysUp.Contains(key);
 		public static bool GetMouseButtonDown(int button) => false;
 		public static bool GetMouseButtonUp(int button) => false;
 	}
