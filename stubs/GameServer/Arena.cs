@@ -147,6 +147,9 @@ namespace GameServer
 		JObject Arena(PlayerState p)
 		{
 			RefreshArena(p);
+			// A new arena player defends with their first team-size heroes until they pick a team.
+			if (p.ArenaTeam.Count == 0)
+				p.ArenaTeam = p.List("archetypes").Take(ArenaTeamSize).Select(x => (string)x["id"]).ToList();
 			DateTimeOffset now = store.Now;
 			string season = SeasonId(now);
 			int secondsToEnd = (int)(SeasonEnd(now) - now).TotalSeconds;
