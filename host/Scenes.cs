@@ -341,7 +341,8 @@ namespace Host
 			Persistent.Add(opponent.button.onClick, opponent.OnTapMember);
 			foreach (var (tab, warEvent) in new[] { (war.battleTab, "ShowBattlelog"), (war.guildTab, "ShowGuild"), (war.leaderboardTab, "ShowLeaderboard"), (war.rewardsTab, "ShowRewards") })
 				Persistent.Add(tab.gameObject.AddComponent<UnityEngine.UI.Button>().onClick, () => war.SM.SendEvent(warEvent));
-			// The leaderboard and the guild's standing sit in the tabs that show them.
+			// The leaderboard (10 guilds a page, as the arena's) and the guild's standing sit in the tabs that show them.
+			war.leaderboard.numLeaderboardEntries = 10;
 			war.leaderboard.transform.SetParent(war.leaderboardElements.transform, false);
 			war.guildStanding.transform.SetParent(war.guildStandingElements.transform, false);
 			UnityEngine.Object.FindObjectOfType<FrontEnd>().guildWarsSideButton.AddComponent<UnityEngine.UI.Button>();
