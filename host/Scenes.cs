@@ -310,6 +310,29 @@ namespace Host
 			Persistent.Add(member.button.onClick, member.OnTapMember);
 			GuildDuelMemberButton duelist = info.guildDuelPrefab.GetComponent<GuildDuelUI>().guildDuelMemberButtonPrefab.GetComponent<GuildDuelMemberButton>();
 			Persistent.Add(duelist.button.onClick, duelist.OnTapMember);
+			// The pickers: arrows beside the membership type and each minimum fame level (the guild's, the guild and
+			// player searches'), a tap on a language or the crest opens its picker; the language picker holds a toggle
+			// per language package (labelled with its own name) and a confirm button, the crest window its grid.
+			Persistent.Add(NewButton(info.accessType.transform, "nextButton").onClick, ui.NextMembershipType);
+			Persistent.Add(NewButton(info.accessType.transform, "prevButton").onClick, ui.PrevMembershipType);
+			foreach (Component fame in new Component[] { info.minFameLevel, ui.searchMinFameText, info.playerSearchMinFameText })
+			{
+				Persistent.Add(NewButton(fame.transform, "nextButton").onClick, ui.NextMinFameLevel);
+				Persistent.Add(NewButton(fame.transform, "prevButton").onClick, ui.PrevMinFameLevel);
+			}
+			foreach (Component language in new Component[] { info.language, ui.searchGuildLanguage, info.playerSearchLanguage })
+				Persistent.Add(On(language).onClick, ui.ChooseLanguage);
+			ui.anyLanguageToggle.transform.SetParent(ui.languages.transform, false);
+			foreach (LocalisationManager.LocalisationPackageInfo package in LocalisationManager.Instance.packageInfos)
+			{
+				UnityEngine.UI.Toggle toggle = Row<UnityEngine.UI.Toggle>(ui.languages.transform, package.language, 1)[0];
+				Row<UnityEngine.UI.Text>(toggle.transform, "label", 1)[0].text = package.languageString;
+			}
+			Persistent.Add(NewButton(ui.languages.transform, "confirmButton").onClick, ui.ConfirmLanguageChoice);
+			Persistent.Add(On(info.crest).onClick, ui.EditCrest);
+			ui.crestList.SetParent(ui.selectCrestWindow.transform, false);
+			ui.guildCrestPrefab.GetComponent<GuildCrest>();
+			Blanks.Fill(ui.guildCrestPrefab);
 		}
 
 		// The guild war screen's pop-ups are prefabs carrying their screen and its state machine (the event's
