@@ -30,13 +30,19 @@ public partial class GuildController
 
             JToken guild_token = data["playerGuild"];
             Guild guild = guild_token == null || guild_token.Type == JTokenType.Null ? null : guild_token.ToObject<Guild>();
-            // The guild panel showing the player's guild follows it to the new copy.
+            // The guild panel showing the player's guild follows it to the new copy; when the guild is
+            // gone (the player was kicked), the open screen goes back to the join list.
             GuildInfoUI info = Singleton<GuildUI>.Instance ? Singleton<GuildUI>.Instance.guildInfo : null;
             bool showing_player_guild = info && playerGuild != null && info.Guild != null && info.Guild.id == playerGuild.id;
             PlayerGuild = guild;
             if (showing_player_guild && guild != null)
             {
                 info.Guild = guild;
+            }
+            else if (showing_player_guild && Singleton<GuildUI>.Instance.IsActive())
+            {
+                Singleton<GuildUI>.Instance.SM.SendEvent("Quit");
+                Singleton<GuildUI>.Instance.SM.SendEvent("Activate");
             }
 
             GuildInvitations = data["invitations"] != null ? data["invitations"].ToObject<List<Guild>>() : new List<Guild>();
