@@ -454,21 +454,50 @@ namespace Game.Tests
 		[Fact]
 		public void TheRatingPromptShowsOnlyOnceTheServerAllowsAndTheAnswersReachIt()
 		{
-			// The calendar (today's reward claimed) is closed first: the prompt waits while it shows.
+			// The calendar (today's reward claimed) is closed first: the prompt waits while it shows. The next start
+			// brings the day's daily quests, which the player then did (their objectives done on the server).
 			Map.Boot();
 			Map.DismissCalendarIntro();
 			Map.CloseCalendar();
-			RatingPrompt prompt = Shop.Instance.GetComponent<RatingPrompt>();
 			Func<int> prompts = () => FrontEnd.Instance.FrontEndCanvas.transform.Cast<Transform>().Count(t => t.name.StartsWith(Globals.Instance.ratingPromptPrefab.name));
-			prompt.RequestShow();
-			Commands.Pace(5);
+			Action restart = () =>
+			{
+				Map.Close();
+				Boot.Start();
+				Map.Until(Map.Loaded, "the map at the next start");
+				Commands.Pace(30);
+			};
+			Map.Until(() => Me.List("completedOnboardingSteps").Any(x => (string)x == "ob-welcome"), "the welcome step on the server");
+			restart();
+			foreach (string quest in new[] { "dq-gold-house", "dq-meadow" })
+			{
+				string objective = quest == "dq-meadow" ? "dq-meadow-win" : "dq-gold-house-convert";
+				Me.Map("activeQuests")[quest]["objectives"] = new Newtonsoft.Json.Linq.JObject { [objective] = new Newtonsoft.Json.Linq.JObject { ["configId"] = objective, ["progress"] = 1 } };
+			}
+
+			// The daily quests open by themselves; both are collected and the screen closed: no dungeon is done yet,
+			// so the server does not allow the prompt.
+			restart();
+			Assert.Equal("Active", Map.State(DailyQuestsUI.Instance));
+			for (int i = 0; i < 2; i++)
+			{
+				Assert.StartsWith("clicked", Commands.Execute("click DailyQuestsUI/questsList/questButtonPrefab(Clone)/collectButton"));
+				Map.Until(() => Map.State(DailyQuestsUI.Instance) == "ShowRewards", "the quest's rewards");
+				Assert.StartsWith("clicked", Commands.Execute("click DailyQuestsUI/ui"));
+			}
+			Assert.True(DailyQuests.Instance.AllQuestsCompleted());
+			Assert.StartsWith("clicked", Commands.Execute("click DailyQuestsUI/ui"));
+			Assert.Equal("Inactive", Map.State(DailyQuestsUI.Instance));
+			Commands.Pace(20);
 			Assert.Equal(0, prompts());
 
-			// After one dungeon (the rules' rateAfterDungeons) the server allows it.
+			// After one dungeon (the rules' rateAfterDungeons) the server allows it: at the next start the daily
+			// quests, opened from their side button, close onto the prompt.
 			Me.List("completedDungeons").Add("dng-meadow-1");
-			prompt.Pull();
-			Commands.Pace(20);
-			prompt.RequestShow();
+			restart();
+			Assert.StartsWith("clicked", Commands.Execute("click dailyQuestsSideButton"));
+			Map.Until(() => Map.State(DailyQuestsUI.Instance) == "Active", "the daily quests");
+			Assert.StartsWith("clicked", Commands.Execute("click DailyQuestsUI/ui"));
 			Map.Until(() => prompts() == 1, "the rating prompt");
 			Commands.Pace(2);
 			// Two stars of five: a feedback box takes the stars' place instead of the store opening.
