@@ -148,6 +148,10 @@ namespace Host
 			fe.dungeonsUI.dungeonInfoPrefab = Resources.Load<GameObject>("ui/CampaignDungeonInfo");
 			fe.dungeonsUI.objectiveStars = Row<UnityEngine.UI.Image>(fe.dungeonsUI.transform, "ObjectiveStar", 3);
 			Persistent.Add(fe.dungeonsUI.battleButton.onClick, fe.dungeonsUI.Battle);
+			// The team window's battle button and items start hidden, as the window starts shut (the screen's
+			// activation shows them while it is open).
+			fe.dungeonsUI.battleButton.gameObject.SetActive(false);
+			fe.dungeonsUI.chooseTeamItems.SetActive(false);
 			Persistent.Add(fe.dungeonsUI.multiRaidButton.onClick, fe.dungeonsUI.OnTapMulti);
 			Persistent.Add(fe.dungeonsUI.moreLootButton.onClick, fe.dungeonsUI.MoreLoot);
 			RewardRow(fe.dungeonsUI.rewardsReceivedPrefab.GetComponent<RaidRewardsReceivedUI>().ownRewardCollection);
@@ -173,7 +177,11 @@ namespace Host
 			// The evolution screen's card sits in its details panel; the crafting pop-up starts closed.
 			EvolutionUI evolution = UnityEngine.Object.FindObjectOfType<EvolutionUI>();
 			evolution.cardDetails.transform.SetParent(evolution.detailsPanel.transform, false);
-			UnityEngine.Object.FindObjectOfType<MaterialCraftingUI>().ui.SetActive(false);
+			// Its controls sit in its shown part.
+			MaterialCraftingUI crafting = UnityEngine.Object.FindObjectOfType<MaterialCraftingUI>();
+			foreach (Transform child in crafting.transform.Cast<Transform>().Where(t => t.gameObject != crafting.ui).ToList())
+				child.SetParent(crafting.ui.transform, false);
+			crafting.ui.SetActive(false);
 			BuildGuildUI();
 			BuildVillainTower();
 			// The arena's leaderboard pages 10 players; its chest card holds one picture per chest type; its reward
@@ -218,9 +226,11 @@ namespace Host
 			Persistent.Add(NewButton(dungeons.transform, "nextButton").onClick, dungeons.NextDungeonSequence);
 			dungeons.multiRaidBattlePrefab = UIPrefab("ui/MultiRaidBattleUI");
 			dungeons.objectivesScreenPrefab = Resources.Load<GameObject>("ui/CampaignObjectivesPopUp");
-			// The profile opens from its button; its name plate is the button that changes the name.
+			// The profile opens from its button and closes from its panel's close button; its name plate is the
+			// button that changes the name.
 			PlayerProfileUI profile = UnityEngine.Object.FindObjectOfType<PlayerProfileUI>();
 			Persistent.Add(profile.activationButton.onClick, () => profile.GetComponent<StateMachine>().SendEvent("Activate"));
+			Persistent.Add(NewButton(profile.ui.transform, "closeButton").onClick, () => profile.GetComponent<StateMachine>().SendEvent("Deactivate"));
 			Persistent.Add(profile.changeNameButton.gameObject.AddComponent<UnityEngine.UI.Button>().onClick, profile.ChangeName);
 			// The hero screen's prefab holds a fixed row of deck slots: three, the decks the team window's switch is written
 			// for (NewHeroTeamItem.ToggleDeck); a slot past the hero's decks shows none (DeckManagementUI.RefreshDeck).
@@ -313,6 +323,29 @@ namespace Host
 			Persistent.Add(member.button.onClick, member.OnTapMember);
 			GuildDuelMemberButton duelist = info.guildDuelPrefab.GetComponent<GuildDuelUI>().guildDuelMemberButtonPrefab.GetComponent<GuildDuelMemberButton>();
 			Persistent.Add(duelist.button.onClick, duelist.OnTapMember);
+			// The pickers: arrows beside the membership type and each minimum fame level (the guild's, the guild and
+			// player searches'), a tap on a language or the crest opens its picker; the language picker holds a toggle
+			// per language package (labelled with its own name) and a confirm button, the crest window its grid.
+			Persistent.Add(NewButton(info.accessType.transform, "nextButton").onClick, ui.NextMembershipType);
+			Persistent.Add(NewButton(info.accessType.transform, "prevButton").onClick, ui.PrevMembershipType);
+			foreach (Component fame in new Component[] { info.minFameLevel, ui.searchMinFameText, info.playerSearchMinFameText })
+			{
+				Persistent.Add(NewButton(fame.transform, "nextButton").onClick, ui.NextMinFameLevel);
+				Persistent.Add(NewButton(fame.transform, "prevButton").onClick, ui.PrevMinFameLevel);
+			}
+			foreach (Component language in new Component[] { info.language, ui.searchGuildLanguage, info.playerSearchLanguage })
+				Persistent.Add(On(language).onClick, ui.ChooseLanguage);
+			ui.anyLanguageToggle.transform.SetParent(ui.languages.transform, false);
+			foreach (LocalisationManager.LocalisationPackageInfo package in LocalisationManager.Instance.packageInfos)
+			{
+				UnityEngine.UI.Toggle toggle = Row<UnityEngine.UI.Toggle>(ui.languages.transform, package.language, 1)[0];
+				Row<UnityEngine.UI.Text>(toggle.transform, "label", 1)[0].text = package.languageString;
+			}
+			Persistent.Add(NewButton(ui.languages.transform, "confirmButton").onClick, ui.ConfirmLanguageChoice);
+			Persistent.Add(On(info.crest).onClick, ui.EditCrest);
+			ui.crestList.SetParent(ui.selectCrestWindow.transform, false);
+			ui.guildCrestPrefab.GetComponent<GuildCrest>();
+			Blanks.Fill(ui.guildCrestPrefab);
 		}
 
 		// The guild war screen's pop-ups are prefabs carrying their screen and its state machine (the event's
@@ -346,7 +379,8 @@ namespace Host
 			Persistent.Add(opponent.button.onClick, opponent.OnTapMember);
 			foreach (var (tab, warEvent) in new[] { (war.battleTab, "ShowBattlelog"), (war.guildTab, "ShowGuild"), (war.leaderboardTab, "ShowLeaderboard"), (war.rewardsTab, "ShowRewards") })
 				Persistent.Add(tab.gameObject.AddComponent<UnityEngine.UI.Button>().onClick, () => war.SM.SendEvent(warEvent));
-			// The leaderboard and the guild's standing sit in the tabs that show them.
+			// The leaderboard (10 guilds a page, as the arena's) and the guild's standing sit in the tabs that show them.
+			war.leaderboard.numLeaderboardEntries = 10;
 			war.leaderboard.transform.SetParent(war.leaderboardElements.transform, false);
 			war.guildStanding.transform.SetParent(war.guildStandingElements.transform, false);
 			UnityEngine.Object.FindObjectOfType<FrontEnd>().guildWarsSideButton.AddComponent<UnityEngine.UI.Button>();
