@@ -187,7 +187,7 @@ namespace Game.Tests
 			Assert.Equal("50", crafting.costText.text);
 			Click(crafting.craftButton);
 			Map.Until(() => Player.Wildcards.Any(w => w.Id == "wc-uncommon"), "the crafting's answer");
-			Assert.Equal(new[] { "wc-uncommon" }, Player.Wildcards.Select(w => w.Id));
+			Assert.Equal(new[] { "wc-rare", "wc-uncommon" }, Player.Wildcards.Select(w => w.Id).OrderBy(id => id));
 			Assert.Equal(450, Player.Gold);
 			Assert.Equal(1, (int)Stored.Map("wildcards")["wc-uncommon"]);
 			Assert.Equal(0, (int)Stored.Map("wildcards")["wc-common"]);
@@ -221,6 +221,23 @@ namespace Game.Tests
 			Assert.Equal(4, (int)Stored.Map("feederCards")["feeder-boost"]);
 			Assert.Equal(11, (int)Stored.Map("craftingMaterials")["mat-evo-common"]);
 			Assert.Equal(650, Stored.Int("gold"));
+		}
+
+		[Fact]
+		public void TheHeroScreensFusionButtonFusesTheStartsRareWildcardIntoTheCleavesPerk()
+		{
+			Map.Boot();
+			DeckManagementUI deck = OpenDeckManagement();
+			Click("HeroManagementUI/fusionButton");
+			Assert.Equal("WildcardFusion", Map.State(deck));
+			Click(deck.cardCollectionLayout.GetComponentsInChildren<CardButtonNew>().Single(b => b.Card.PersistenceId == "start-5"));
+			CardFusionUI fusion = CardFusionUI.Instance;
+			Map.Until(() => fusion.perkSlots.GetComponentInChildren<PerkSlotInfo>() != null, "the cleave's perks");
+			Click(fusion.perkSlots.GetComponentInChildren<PerkSlotInfo>().perkButton.GetComponent<Button>());
+			Map.Until(() => !Player.Wildcards.Any(w => w.Id == "wc-rare"), "the fusion's answer");
+			Assert.Equal(30f, Player.Collection.Single(c => c.PersistenceId == "start-5").perkSlots[0].CurrentProbability, 1);
+			Assert.Equal(0, (int)Stored.Map("wildcards")["wc-rare"]);
+			Assert.Equal(3, (int)Stored.Profile["cards"].Single(c => (string)c["id"] == "start-5")["numCardsUsedForPerkUpgrade"]["perk-cleave-crit"]);
 		}
 
 		[Fact]

@@ -542,8 +542,8 @@ namespace Game.Tests
 			Map.Until(() => Map.State(InventoryUI.Instance) == "Active", "the inventory");
 			InventoryUI inventory = InventoryUI.Instance;
 			Func<string[]> rows = () => inventory.itemList.GetComponentsInChildren<InventoryItemUI>().Select(r => r.quantity.text).ToArray();
-			Map.Until(() => rows().Length == 4, "four rows");
-			Assert.Equal(new[] { "x2", "x3", "x3", "x7" }, rows().OrderBy(r => r));
+			Map.Until(() => rows().Length == 5, "five rows");
+			Assert.Equal(new[] { "x1", "x2", "x3", "x3", "x7" }, rows().OrderBy(r => r));
 			Click(inventory.filterList.GetComponentsInChildren<InventoryFilterButtonUI>().First(b => b.filter == InventoryUI.EFilter.Materials).button);
 			Map.Until(() => rows().Length == 2, "the materials only");
 			Assert.Equal(new[] { "x3", "x7" }, rows().OrderBy(r => r));
