@@ -2,6 +2,7 @@ extern alias GameCode;
 using System;
 using System.Linq;
 using System.Net.WebSockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -243,9 +244,11 @@ namespace Game.Tests
 		}
 
 		// A guild mate's device tells the guild's chat to pull, as GuildController does after a change; this device
-		// then pulls the guild again.
+		// then pulls the guild again. The chat relays a message only to the sockets open on the channel at that moment,
+		// so this device's socket (opened as the guild was joined) is waited for first.
 		static void PullSentBy(PlayerState mate, string guild, Func<bool> pulled)
 		{
+			Map.Until(() => typeof(Chat).GetField("webSocket", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null) is BestHTTP.WebSocket.WebSocket ws && ws.IsOpen && ws.Uri.Query.Contains("channel=" + guild + "&"), "this device's guild chat");
 			Store.NewSession(mate);
 			using ClientWebSocket socket = new ClientWebSocket();
 			socket.ConnectAsync(new Uri(Boot.Server.Address.Replace("http", "ws") + "/chat?channel=" + guild + "&player_id=" + mate.Id + "&session_key=" + mate.SessionKey), CancellationToken.None).Wait(5000);
