@@ -404,6 +404,9 @@ namespace Game.Tests
 			Boot.Start();
 			Map.Until(Map.Loaded, "the map after the server's restart");
 			Assert.Equal(Me.Id, (string)Store.Get(defender).ArenaLog.Single()["initiator"]["playerId"]);
+			// The announcement offers the sign-up only to the leader of the guild pulled when it opens: the map's own
+			// guild pull is waited for.
+			Map.Until(() => GuildController.Instance.PlayerGuild?.id == guild, "the guild pulled on the map");
 			// The leader's way back into the guild screen: the war announcement's sign-up, then Tell the Guild.
 			Tap("guildWarsSideButton");
 			Map.Until(() => GuildWarController.Instance.IsEventPopUpActive(), "the event's announcement");
