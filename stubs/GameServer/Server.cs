@@ -45,6 +45,9 @@ namespace GameServer
 
 		public string Address => "http://127.0.0.1:" + port;
 		public Store Store { get; }
+		// Tests: the lock the server's threads hold while they read, change and save the store; a test holds it to
+		// read or change the store while the game's requests are answered.
+		public object Gate => gate;
 		public Func<DateTimeOffset> Clock { get; set; } = () => DateTimeOffset.UtcNow;
 		// Requests whose X-APP-Sign does not match are answered 439.
 		public bool CheckRequestSignatures { get; set; } = true;

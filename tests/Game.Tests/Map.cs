@@ -72,10 +72,11 @@ namespace Game.Tests
 			Until(() => HasCompletedStep("ob-mentor"), "the mentor's step on the server");
 		}
 
-		// Paced frames until cond holds (fails the test after maxFrames).
+		// Paced frames until cond holds (fails the test after maxFrames). cond is read under the server's lock, as it
+		// may read the server's store while the server's threads change it.
 		public static void Until(Func<bool> cond, string what, int maxFrames = 600)
 		{
-			Assert.True(Commands.PaceUntil(cond, maxFrames), "timed out waiting for " + what);
+			Assert.True(Commands.PaceUntil(() => { lock (Host.Boot.Server?.Gate ?? typeof(Map)) return cond(); }, maxFrames), "timed out waiting for " + what);
 		}
 	}
 }

@@ -239,8 +239,11 @@ namespace Game.Tests
 		// The guild war schedule starts at since (or at the server's next read of it), with no events kept.
 		static void ScheduleGuildWars(DateTimeOffset? since)
 		{
-			Store.GuildWarEvents.Clear();
-			Store.GuildWarsSince = since;
+			lock (Boot.Server.Gate)
+			{
+				Store.GuildWarEvents.Clear();
+				Store.GuildWarsSince = since;
+			}
 		}
 
 		// A guild mate's device tells the guild's chat to pull, as GuildController does after a change; this device
@@ -426,8 +429,12 @@ namespace Game.Tests
 		{
 			// The player to invite is stored before the guild screen's own searches run on the server.
 			Veteran();
-			PlayerState invitee = Rival("Invitee" + Me.Id.Substring(0, 6), 0);
-			invitee.Profile["fameLevel"] = 12;
+			PlayerState invitee;
+			lock (Boot.Server.Gate)
+			{
+				invitee = Rival("Invitee" + Me.Id.Substring(0, 6), 0);
+				invitee.Profile["fameLevel"] = 12;
+			}
 			string guild = FoundGuild("Bears" + Me.Id.Substring(0, 6));
 
 			// The create screen goes on to the invite screen: search the player by name and invite them.
@@ -441,9 +448,13 @@ namespace Game.Tests
 			Map.Until(() => Store.Guild(guild)["invited"].Any(x => (string)x == invitee.Id), "guild_invite");
 
 			// Another member joined meanwhile; the leader manages them from the guild's Manage screen.
-			PlayerState member = Rival("Member" + Me.Id.Substring(0, 6), 0);
-			((JArray)Store.Guild(guild)["members"]).Add(new JObject { ["playerId"] = member.Id, ["position"] = "Member", ["giftPoints"] = 0 });
-			member.Profile["guildId"] = guild;
+			PlayerState member;
+			lock (Boot.Server.Gate)
+			{
+				member = Rival("Member" + Me.Id.Substring(0, 6), 0);
+				((JArray)Store.Guild(guild)["members"]).Add(new JObject { ["playerId"] = member.Id, ["position"] = "Member", ["giftPoints"] = 0 });
+				member.Profile["guildId"] = guild;
+			}
 			PullSentBy(member, guild, () => GuildController.Instance.PlayerGuild.GetMember(member.Id) != null);
 			Tap("myGuildTabDesat");
 			Map.Until(() => Map.State(info) == "GuildHub", "the guild's hub");
@@ -475,12 +486,16 @@ namespace Game.Tests
 			Assert.Equal("Fire", (string)mine["element"]);
 
 			// A guild mate (9 gift points short of one) asked for boosters too and gave one to this player's request.
-			PlayerState mate = Rival("Mate" + Me.Id.Substring(0, 6), 0);
-			((JArray)Store.Guild(guild)["members"]).Add(new JObject { ["playerId"] = mate.Id, ["position"] = "Member", ["giftPoints"] = 0 });
-			mate.Profile["guildId"] = guild;
-			((JArray)Store.Guild(guild)["boosterCardRequests"]).Add(new JObject { ["id"] = "req-" + mate.Id, ["playerId"] = mate.Id, ["element"] = "Neutral", ["chatTimeStamp"] = 0, ["donations"] = new JArray() });
-			((JArray)mine["donations"]).Add(new JObject { ["playerId"] = mate.Id, ["boosterId"] = "feeder-boost", ["collected"] = false });
-			Store.Guild(guild)["members"][0]["giftPoints"] = 9;
+			PlayerState mate;
+			lock (Boot.Server.Gate)
+			{
+				mate = Rival("Mate" + Me.Id.Substring(0, 6), 0);
+				((JArray)Store.Guild(guild)["members"]).Add(new JObject { ["playerId"] = mate.Id, ["position"] = "Member", ["giftPoints"] = 0 });
+				mate.Profile["guildId"] = guild;
+				((JArray)Store.Guild(guild)["boosterCardRequests"]).Add(new JObject { ["id"] = "req-" + mate.Id, ["playerId"] = mate.Id, ["element"] = "Neutral", ["chatTimeStamp"] = 0, ["donations"] = new JArray() });
+				((JArray)mine["donations"]).Add(new JObject { ["playerId"] = mate.Id, ["boosterId"] = "feeder-boost", ["collected"] = false });
+				Store.Guild(guild)["members"][0]["giftPoints"] = 9;
+			}
 			PullSentBy(mate, guild, () => GuildController.Instance.PlayerGuild.boosterCardRequests.Any(r => r.playerId == mate.Id));
 
 			// The chat tab collects the donation made to this player's request.
@@ -503,13 +518,17 @@ namespace Game.Tests
 		{
 			Veteran();
 			string guild = FoundGuild("Hawks" + Me.Id.Substring(0, 6));
-			PlayerState mate = Rival("Duelist" + Me.Id.Substring(0, 6), 0);
-			// A duel draws two of the opponent's heroes: the mate hired a second one.
-			JObject ranger = (JObject)mate.Archetype("arch-novice").DeepClone();
-			ranger["id"] = "arch-ranger";
-			mate.List("archetypes").Add(ranger);
-			((JArray)Store.Guild(guild)["members"]).Add(new JObject { ["playerId"] = mate.Id, ["position"] = "Member", ["giftPoints"] = 0 });
-			mate.Profile["guildId"] = guild;
+			PlayerState mate;
+			lock (Boot.Server.Gate)
+			{
+				mate = Rival("Duelist" + Me.Id.Substring(0, 6), 0);
+				// A duel draws two of the opponent's heroes: the mate hired a second one.
+				JObject ranger = (JObject)mate.Archetype("arch-novice").DeepClone();
+				ranger["id"] = "arch-ranger";
+				mate.List("archetypes").Add(ranger);
+				((JArray)Store.Guild(guild)["members"]).Add(new JObject { ["playerId"] = mate.Id, ["position"] = "Member", ["giftPoints"] = 0 });
+				mate.Profile["guildId"] = guild;
+			}
 			PullSentBy(mate, guild, () => GuildController.Instance.PlayerGuild.GetMember(mate.Id) != null);
 
 			// The chat tab makes the duel screen; the duel button opens it; a member's row picks them.
@@ -536,31 +555,40 @@ namespace Game.Tests
 			// The event is announced (the schedule starts ten seconds ago); a rival leads another signed-up guild.
 			Veteran(p => ScheduleGuildWars(Store.Now.AddSeconds(-10)));
 			string guild = FoundGuild("Foxes" + Me.Id.Substring(0, 6));
-			Store.Guild(guild)["crestBGColor"] = 1;
-			PlayerState rival = Rival("Lynx" + Me.Id.Substring(0, 6), 0);
-			string other = "g-" + rival.Id;
-			Store.Guilds[other] = new JObject
+			PlayerState rival;
+			string other;
+			lock (Boot.Server.Gate)
 			{
-				["id"] = other, ["name"] = "Lynxes", ["motto"] = "", ["crestBG"] = 0, ["crestBGColor"] = 0, ["crestIcon"] = 0, ["language"] = "English", ["minFameLevel"] = 0,
-				["accessType"] = "Open", ["members"] = new JArray(new JObject { ["playerId"] = rival.Id, ["position"] = "Leader", ["giftPoints"] = 0 }),
-				["invited"] = new JArray(), ["joinRequests"] = new JArray(), ["boosterCardRequests"] = new JArray()
-			};
-			rival.Profile["guildId"] = other;
-			JObject ranger = (JObject)rival.Archetype("arch-novice").DeepClone();
-			ranger["id"] = "arch-ranger";
-			rival.List("archetypes").Add(ranger);
+				Store.Guild(guild)["crestBGColor"] = 1;
+				rival = Rival("Lynx" + Me.Id.Substring(0, 6), 0);
+				other = "g-" + rival.Id;
+				Store.Guilds[other] = new JObject
+				{
+					["id"] = other, ["name"] = "Lynxes", ["motto"] = "", ["crestBG"] = 0, ["crestBGColor"] = 0, ["crestIcon"] = 0, ["language"] = "English", ["minFameLevel"] = 0,
+					["accessType"] = "Open", ["members"] = new JArray(new JObject { ["playerId"] = rival.Id, ["position"] = "Leader", ["giftPoints"] = 0 }),
+					["invited"] = new JArray(), ["joinRequests"] = new JArray(), ["boosterCardRequests"] = new JArray()
+				};
+				rival.Profile["guildId"] = other;
+				JObject ranger = (JObject)rival.Archetype("arch-novice").DeepClone();
+				ranger["id"] = "arch-ranger";
+				rival.List("archetypes").Add(ranger);
+			}
 			Tap("GuildUI/backButton");
 			Tap("GuildUI/backButton");
 			Tap("guildWarsSideButton");
 			Map.Until(() => GuildWarController.Instance.IsEventPopUpActive(), "the event's announcement");
 			Commands.Pace(2);
 			Tap("signUpButton");
-			JObject ev = Store.GuildWarEvents.Values.Single();
+			JObject ev;
+			lock (Boot.Server.Gate)
+				ev = Store.GuildWarEvents.Values.Single();
 			Map.Until(() => ev["signedUp"].Any(g => (string)g == guild), "guild_war_event_sign_up");
-			((JArray)ev["signedUp"]).Add(other);
+			lock (Boot.Server.Gate)
+				((JArray)ev["signedUp"]).Add(other);
 
 			// The event runs: the two signed-up guilds are paired in a war; the battle log shows it.
-			Store.GuildWarsSince = Store.Now.AddSeconds(-200);
+			lock (Boot.Server.Gate)
+				Store.GuildWarsSince = Store.Now.AddSeconds(-200);
 			Tap("guildWarsSideButton");
 			Map.Until(() => GuildWarController.Instance.ThereIsAnActiveGuildWarEvent(), "the running event");
 			Tap("guildWarsSideButton");
@@ -589,7 +617,8 @@ namespace Game.Tests
 			Map.Until(() => GuildWarController.Instance.EventScore == score && GuildWarController.Instance.Rank == 0, "the guild first on the event's leaderboard");
 
 			// The event is over: the winners are announced and the first guild's member spins the reward wheel.
-			Store.GuildWarsSince = Store.Now.AddSeconds(-600);
+			lock (Boot.Server.Gate)
+				Store.GuildWarsSince = Store.Now.AddSeconds(-600);
 			Map.Close();
 			Boot.Start();
 			Map.Until(Map.Loaded, "the map at the next start");
