@@ -370,12 +370,16 @@ namespace Game.Tests
 		{
 			// A player past the arena's fame lock starts the game again, and a rival waits in the arena.
 			Map.Boot();
-			Stored.Profile["fameLevel"] = 12;
-			Stored.Profile["name"] = "Hero";
+			lock (Boot.Server.Gate)
+			{
+				Stored.Profile["fameLevel"] = 12;
+				Stored.Profile["name"] = "Hero";
+			}
 			Map.Close();
 			Boot.Start();
 			Map.Until(Map.Loaded, "the map");
-			Boot.Server.Store.NewPlayer("device-" + Guid.NewGuid().ToString("N"), "Rival");
+			lock (Boot.Server.Gate)
+				Boot.Server.Store.NewPlayer("device-" + Guid.NewGuid().ToString("N"), "Rival");
 			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.KingsArena);
 			Map.Until(() => Map.State(ArenaUI.Instance) == "MainInfo", "the arena");
 			Tap(ArenaUI.Instance.mainUIBattleButton);

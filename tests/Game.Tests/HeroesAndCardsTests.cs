@@ -20,7 +20,8 @@ namespace Game.Tests
 		static void BootWith(Action<PlayerState> change)
 		{
 			Map.Boot();
-			change(Stored);
+			lock (Host.Boot.Server.Gate)
+				change(Stored);
 			Map.Close();
 			Host.Boot.Start();
 			Map.Until(Map.Loaded, "the map after the restart");

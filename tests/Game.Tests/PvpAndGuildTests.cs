@@ -27,9 +27,12 @@ namespace Game.Tests
 		static void Veteran(Action<PlayerState> history = null)
 		{
 			Map.Boot();
-			Me.Profile["fameLevel"] = 12;
-			Me.Profile["name"] = "Hero" + Me.Id.Substring(0, 4);
-			history?.Invoke(Me);
+			lock (Boot.Server.Gate)
+			{
+				Me.Profile["fameLevel"] = 12;
+				Me.Profile["name"] = "Hero" + Me.Id.Substring(0, 4);
+				history?.Invoke(Me);
+			}
 			Map.Close();
 			Boot.Start();
 			Map.Until(Map.Loaded, "the map after the second start");
@@ -38,9 +41,12 @@ namespace Game.Tests
 
 		static PlayerState Rival(string name, int score)
 		{
-			PlayerState rival = Store.NewPlayer("device-" + Guid.NewGuid().ToString("N"), name);
-			rival.ArenaScore = score;
-			return rival;
+			lock (Boot.Server.Gate)
+			{
+				PlayerState rival = Store.NewPlayer("device-" + Guid.NewGuid().ToString("N"), name);
+				rival.ArenaScore = score;
+				return rival;
+			}
 		}
 
 		// A tap on this very object (rows of a list share their paths).

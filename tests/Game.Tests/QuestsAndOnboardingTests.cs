@@ -121,9 +121,12 @@ namespace Game.Tests
 		{
 			Start();
 			Map.DismissCalendarIntro();
-			JObject login = (JObject)ServerPlayer.Profile["dailyLogin"];
-			login["claimedDailyRewards"] = new JArray(Enumerable.Repeat("rc-login-gold", 27));
-			login["loginPreviousReward"] = DateTimeOffset.UtcNow.AddDays(-1).ToUnixTimeSeconds();
+			lock (Boot.Server.Gate)
+			{
+				JObject login = (JObject)ServerPlayer.Profile["dailyLogin"];
+				login["claimedDailyRewards"] = new JArray(Enumerable.Repeat("rc-login-gold", 27));
+				login["loginPreviousReward"] = DateTimeOffset.UtcNow.AddDays(-1).ToUnixTimeSeconds();
+			}
 			int gems = ServerPlayer.Int("gems");
 
 			Start(restart: true);

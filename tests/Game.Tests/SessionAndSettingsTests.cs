@@ -474,7 +474,8 @@ namespace Game.Tests
 			foreach (string quest in new[] { "dq-gold-house", "dq-meadow" })
 			{
 				string objective = quest == "dq-meadow" ? "dq-meadow-win" : "dq-gold-house-convert";
-				Me.Map("activeQuests")[quest]["objectives"] = new Newtonsoft.Json.Linq.JObject { [objective] = new Newtonsoft.Json.Linq.JObject { ["configId"] = objective, ["progress"] = 1 } };
+				lock (Boot.Server.Gate)
+					Me.Map("activeQuests")[quest]["objectives"] = new Newtonsoft.Json.Linq.JObject { [objective] = new Newtonsoft.Json.Linq.JObject { ["configId"] = objective, ["progress"] = 1 } };
 			}
 
 			// The daily quests open by themselves; both are collected and the screen closed: no dungeon is done yet,
@@ -519,9 +520,12 @@ namespace Game.Tests
 			System.Collections.IDictionary stored = (System.Collections.IDictionary)typeof(NotificationManager).GetField("localNotificationConfigurations", hidden).GetValue(NotificationManager.Instance);
 			Assert.Empty(stored);
 			// Today's reward is taken (as the server keeps it after a claim); the next login sees it waiting.
-			Newtonsoft.Json.Linq.JObject daily = Me.Map("dailyLogin");
-			((Newtonsoft.Json.Linq.JArray)daily["claimedDailyRewards"]).Add("taken");
-			daily["loginPreviousReward"] = Boot.Server.Store.Now.ToUnixTimeSeconds();
+			lock (Boot.Server.Gate)
+			{
+				Newtonsoft.Json.Linq.JObject daily = Me.Map("dailyLogin");
+				((Newtonsoft.Json.Linq.JArray)daily["claimedDailyRewards"]).Add("taken");
+				daily["loginPreviousReward"] = Boot.Server.Store.Now.ToUnixTimeSeconds();
+			}
 			Engine.Pause(true);
 			Engine.Pause(false);
 			Map.Until(() => stored.Contains(DailyLogin.Instance.notificationOwner), "the reminder");

@@ -142,7 +142,8 @@ namespace Game.Tests
 		{
 			Map.Boot();
 			int gems = Player.Gems;
-			Server.Profile["stamina"] = 0;
+			lock (Boot.Server.Gate)
+				Server.Profile["stamina"] = 0;
 			Globals.Instance.OpenStaminaOffer(true);
 			Map.Until(() => Commands.Find("EnergyOfferUI(Clone)/buyButton") != null, "the stamina offer");
 			Assert.Equal(0, Player.Stamina);
@@ -161,8 +162,11 @@ namespace Game.Tests
 			Map.Boot();
 			int gems = Player.Gems;
 			// The gems were spent on another device: the server holds fewer than the offer's price.
-			Server.Profile["gems"] = 5;
-			Server.Profile["stamina"] = 0;
+			lock (Boot.Server.Gate)
+			{
+				Server.Profile["gems"] = 5;
+				Server.Profile["stamina"] = 0;
+			}
 			Globals.Instance.OpenStaminaOffer(true);
 			Map.Until(() => Commands.Find("EnergyOfferUI(Clone)/buyButton") != null, "the stamina offer");
 
