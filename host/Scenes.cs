@@ -344,8 +344,8 @@ namespace Host
 			Persistent.Add(NewButton(ui.languages.transform, "confirmButton").onClick, ui.ConfirmLanguageChoice);
 			Persistent.Add(On(info.crest).onClick, ui.EditCrest);
 			ui.crestList.SetParent(ui.selectCrestWindow.transform, false);
-			ui.guildCrestPrefab.GetComponent<GuildCrest>();
-			Blanks.Fill(ui.guildCrestPrefab);
+			// The crest prefab's crest (a blank prefab adds the component asked for) gets its references.
+			Blanks.Fill(ui.guildCrestPrefab.GetComponent<GuildCrest>());
 		}
 
 		// The guild war screen's pop-ups are prefabs carrying their screen and its state machine (the event's
