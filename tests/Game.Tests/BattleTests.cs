@@ -27,7 +27,8 @@ namespace Game.Tests
 		{
 			Map.Boot();
 			if (deck != null)
-				Stored.Archetype("arch-novice")["decks"][0] = new JArray(deck);
+				lock (Boot.Server.Gate)
+					Stored.Archetype("arch-novice")["decks"][0] = new JArray(deck);
 			if (secondStart || deck != null)
 			{
 				Map.Close();

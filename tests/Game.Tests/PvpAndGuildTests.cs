@@ -110,8 +110,11 @@ namespace Game.Tests
 			Veteran();
 			// This player fought this season already (their score is kept by the season they fought in).
 			string season = "season-" + Store.Now.UtcDateTime.ToString("yyyy-MM");
-			Me.ArenaSeason = season;
-			Me.ArenaSeasonScores[season] = Me.ArenaScore = 3;
+			lock (Boot.Server.Gate)
+			{
+				Me.ArenaSeason = season;
+				Me.ArenaSeasonScores[season] = Me.ArenaScore = 3;
+			}
 			OpenArena();
 
 			Click(ArenaUI.Instance.leaderboardButton);
@@ -127,7 +130,8 @@ namespace Game.Tests
 		{
 			Veteran();
 			// One win earlier made the session chest ready (see the battle test).
-			Me.ArenaChests["Session"] = 1;
+			lock (Boot.Server.Gate)
+				Me.ArenaChests["Session"] = 1;
 			OpenArena();
 			Assert.True(Arena.Instance.CanOpenChest(ArenaChest.ChestType.Session));
 
@@ -165,8 +169,11 @@ namespace Game.Tests
 		{
 			Veteran();
 			// This player fought alone in a season that is over.
-			Me.ArenaSeason = "season-2000-01";
-			Me.ArenaSeasonScores["season-2000-01"] = Me.ArenaScore = 120;
+			lock (Boot.Server.Gate)
+			{
+				Me.ArenaSeason = "season-2000-01";
+				Me.ArenaSeasonScores["season-2000-01"] = Me.ArenaScore = 120;
+			}
 			int gems = Me.Int("gems");
 			FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.KingsArena);
 			Map.Until(() => Map.State(ArenaUI.Instance) == "SeasonResults", "the season results");

@@ -496,7 +496,8 @@ namespace Game.Tests
 
 			// After one dungeon (the rules' rateAfterDungeons) the server allows it: at the next start the daily
 			// quests, opened from their side button, close onto the prompt.
-			Me.List("completedDungeons").Add("dng-meadow-1");
+			lock (Boot.Server.Gate)
+				Me.List("completedDungeons").Add("dng-meadow-1");
 			restart();
 			Assert.StartsWith("clicked", Commands.Execute("click dailyQuestsSideButton"));
 			Map.Until(() => Map.State(DailyQuestsUI.Instance) == "Active", "the daily quests");
