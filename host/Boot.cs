@@ -21,7 +21,7 @@ namespace Host
 			("KongregateGameObject", null), ("MusicManager", null), ("SoundManager", null), ("NotificationManager", null),
 			("ReceivedRewardsManager", null), ("PendingRewardsManager", null), ("BragManager", null), ("ProgressEvents", null),
 			("ButtonInputManager", null), ("DungeonFlow", "DungeonFlow"), ("DungeonCompletion", "DungeonCompletion"),
-			("GameFlow", "GameFlow"), ("Session", "Session"),
+			("Session", "Session"),
 		};
 
 		public static Type GameType(string name)
@@ -92,6 +92,9 @@ namespace Host
 					f.SetValue(globals, Blanks.Prefab(f.Name, true));
 				Blanks.Fill(globals.gameObject);
 				CardParticles(globals.cardPrefab.GetComponent<CardButtonNew>());
+				// The location picker's row is the button that goes to its place.
+				GoToDungeonButton row = globals.goToRelevantDungeonUIPrefab.GetComponent<GoToRelevantDungeonUI>().dungeonButtonPrefab.GetComponent<GoToDungeonButton>();
+				Persistent.Add(row.gameObject.AddComponent<UnityEngine.UI.Button>().onClick, row.Go);
 				// Onboarding steps and progress pop-ups are prefabs of their own, each carrying its state machine.
 				Onboarding.OnboardingManager onboarding = Resources.Load<GameObject>("session/OnboardingManager").GetComponent<Onboarding.OnboardingManager>();
 				foreach (Component prefab in onboarding.steps.Concat(onboarding.unlockedSteps).Cast<Component>().Concat(UnityEngine.Object.FindObjectOfType<ProgressEvents>().ui.Select(p => p == null ? null : p.transform)))

@@ -94,6 +94,9 @@ namespace Host
 			Persistent.Add(completion.BackToMapButton.onClick, completion.ReturnToFrontEnd);
 			Persistent.Add(completion.MainMenuButton.onClick, completion.GoToMainMenu);
 			Persistent.Add(completion.PlayAgainButton.onClick, completion.PlayAgain);
+			// The revive's price sits on its button, the stamina count in the stamina row the screen shows and hides.
+			completion.ReviveGemsText.transform.SetParent(completion.ReviveButton.transform, false);
+			completion.StaminaValue.transform.SetParent(completion.Stamina.transform, false);
 			// The crescendo meter's object carries the component that fills it; the turns' text sits in the
 			// container the meter hides after the last step.
 			BattleCrescendoUI meter = game.BattleCrescendoUI.AddComponent<BattleCrescendoUI>();
@@ -177,11 +180,7 @@ namespace Host
 			// The evolution screen's card sits in its details panel; the crafting pop-up starts closed.
 			EvolutionUI evolution = UnityEngine.Object.FindObjectOfType<EvolutionUI>();
 			evolution.cardDetails.transform.SetParent(evolution.detailsPanel.transform, false);
-			// Its controls sit in its shown part.
-			MaterialCraftingUI crafting = UnityEngine.Object.FindObjectOfType<MaterialCraftingUI>();
-			foreach (Transform child in crafting.transform.Cast<Transform>().Where(t => t.gameObject != crafting.ui).ToList())
-				child.SetParent(crafting.ui.transform, false);
-			crafting.ui.SetActive(false);
+			UnityEngine.Object.FindObjectOfType<MaterialCraftingUI>().ui.SetActive(false);
 			BuildGuildUI();
 			BuildVillainTower();
 			// The arena's leaderboard pages 10 players; its chest card holds one picture per chest type; its reward
@@ -197,7 +196,43 @@ namespace Host
 			// The calendar lays out its day tiles (a UI root); its panel is a button that claims the day's reward.
 			Create("DailyLoginUI", true).GetComponent<DailyLoginUI>().ui.AddComponent<UnityEngine.UI.Button>();
 			WireFrontEnd(fe);
+			NestControls();
 			GiveRewardRows();
+		}
+
+		// The front end's screens that show and hide one part of themselves, and the parts that show while it is
+		// hidden: the profile's button that opens it, the campaign map's stars and way out, the calendar's onboarding
+		// window.
+		static readonly string[] shownParts = { "HeroManagementUI", "EvolutionUI", "BountiesUI", "GauntletUI", "QuestUI", "PlayerProfileUI", "TavernUI", "CardFusionUI", "DailyQuestsUI", "ArenaUI", "MaterialCraftingUI", "GuildWarUI", "GuildUI", "DailyLoginUI", "DungeonsUI" };
+		static readonly string[] shownWhileHidden = { "activationButton", "playerStarsGO", "mainBackButton", "onboardingWindow" };
+
+		// The front end's screens nest their controls; so do panels within them: the hire list sits in the part shown
+		// while a hero can be hired, the calendar's claim button in its onboarding window, the campaign's stars count
+		// in their row.
+		static void NestControls()
+		{
+			foreach (string name in shownParts)
+				Nest((Component)UnityEngine.Object.FindObjectOfType(Boot.GameType(name)));
+			HireHeroUI hire = UnityEngine.Object.FindObjectOfType<HeroManagementUI>().hireScreen;
+			FieldInfo Hire(string field) => typeof(HireHeroUI).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic);
+			((CanvasGroup)Hire("heroList").GetValue(hire)).transform.SetParent(((GameObject)Hire("HeroAvailable").GetValue(hire)).transform, false);
+			DailyLoginUI calendar = UnityEngine.Object.FindObjectOfType<DailyLoginUI>();
+			calendar.onboardingClaimNowButton.transform.SetParent(calendar.onboardingWindow.transform, false);
+			DungeonsUI dungeons = UnityEngine.Object.FindObjectOfType<DungeonsUI>();
+			dungeons.playerStars.transform.SetParent(dungeons.playerStarsGO.transform, false);
+			// The campaign starts shut: its screen shows its parts again only once it opens.
+			foreach (GameObject part in new[] { dungeons.ui, dungeons.playerStarsGO, dungeons.mainBackButton.gameObject })
+				part.SetActive(false);
+		}
+
+		// A screen's controls sit in the part it shows and hides (its `ui`, as its prefab nests them), so a shut screen
+		// shows and offers none of them; only those that show while it is hidden stay beside that part.
+		static void Nest(Component screen)
+		{
+			GameObject shown = (GameObject)(screen.GetType().GetField("ui") ?? screen.GetType().GetField("UI")).GetValue(screen);
+			HashSet<GameObject> beside = new HashSet<GameObject>(shownWhileHidden.Select(f => screen.GetType().GetField(f)).Where(f => f != null).Select(f => f.GetValue(screen) is Component c ? c.gameObject : (GameObject)f.GetValue(screen)));
+			foreach (Transform child in screen.transform.Cast<Transform>().Where(t => t.gameObject != shown && !beside.Contains(t.gameObject)).ToList())
+				child.SetParent(shown.transform, false);
 		}
 
 		// The front end's controls, wired as the scene's inspector wires them to the screens' handlers.
@@ -275,7 +310,7 @@ namespace Host
 			// The duel screen is made from its prefab (with its state machine) when the panel's chat opens.
 			UnityEngine.Object.DestroyImmediate(ui.guildInfo.guildDuel.gameObject);
 			ui.guildInfo.guildDuel = null;
-			ui.guildInfo.guildDuelPrefab.GetComponent<GuildDuelUI>();
+			Nest(ui.guildInfo.guildDuelPrefab.GetComponent<GuildDuelUI>());
 			StateMachines.Attach(ui.guildInfo.guildDuelPrefab, "GuildDuelUI");
 			// The panel's machine starts first: the screen's first state hides the panel.
 			Wire(ui.guildInfo);
@@ -375,6 +410,10 @@ namespace Host
 			int slices = Resources.LoadAll<GuildWarEventRewardsTier>("guild").Max(t => t.rewards.Count);
 			wheel.slices = Row<UnityEngine.UI.Image>(wheel.transform, "Slice", slices).Select(x => x.gameObject).ToList();
 			RewardRow(wheelUI.rewardPopUp.ownRewardCollection);
+			// The battle screen's lent hero shows in a team item as the team window's do, its hero details filled.
+			Blanks.Fill(war.battleUIPrefab.GetComponent<GuildDuelUI>().donatedArchetypeUI.teamItem);
+			foreach (Component screen in new Component[] { war.EventPopUpPrefab.GetComponent<GuildWarEventPopUp>(), war.battleUIPrefab.GetComponent<GuildDuelUI>() })
+				Nest(screen);
 			GuildWarBattleMemberButton opponent = war.battleUIPrefab.GetComponent<GuildDuelUI>().guildWarBattleMemberButtonPrefab.GetComponent<GuildWarBattleMemberButton>();
 			Persistent.Add(opponent.button.onClick, opponent.OnTapMember);
 			foreach (var (tab, warEvent) in new[] { (war.battleTab, "ShowBattlelog"), (war.guildTab, "ShowGuild"), (war.leaderboardTab, "ShowLeaderboard"), (war.rewardsTab, "ShowRewards") })

@@ -40,6 +40,10 @@ namespace Game.Tests
 			Commands.Pace(10);
 			Assert.StartsWith("tapped", Commands.Execute("tap " + place));
 			Map.Until(() => Map.State(Screen) == "ShowLocation", "the meadow screen");
+			// The campaign's first opening announces its new place; the back key dismisses it and the place's screen shows.
+			if (ProgressEvents.Instance.IsShowing())
+				Assert.Equal("pressed back", Commands.Execute("back"));
+			Map.Until(() => Screen.ui.activeInHierarchy, "the meadow screen to show");
 		}
 
 		// Picks the team, then enters the fight; the game scene is up once both teams stand.
@@ -51,8 +55,8 @@ namespace Game.Tests
 			Assert.StartsWith("clicked", Commands.Execute("click CampaignDungeonInfo(Clone)"));
 			Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
 			if (autoPlay)
-				Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/autoBattleButtonContainer"));
-			Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/battleButton"));
+				Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/ui/autoBattleButtonContainer"));
+			Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/ui/battleButton"));
 			Map.Until(() => Battle != null && Hero != null && Grunt != null && Map.State(DungeonFlow.Instance) == "Room", "the fight");
 		}
 
@@ -138,7 +142,7 @@ namespace Game.Tests
 			Commands.Pace(1);
 			Assert.Equal("1", Screen.battleButtonstamina.text);
 
-			Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/battleButton"));
+			Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/ui/battleButton"));
 			Map.Until(() => Battle != null && Hero != null && Map.State(DungeonFlow.Instance) == "Room", "the fight");
 			Map.Until(() => Stored.Int("stamina") == stamina - 1, "the server taking the stamina");
 			Assert.Equal(DungeonFlow.EGameMode.Campaign, DungeonFlow.Instance.GameMode);
@@ -342,12 +346,15 @@ namespace Game.Tests
 			Commands.Pace(10);
 			Assert.StartsWith("tapped", Commands.Execute("tap seq-meadow"));
 			Map.Until(() => Map.State(Screen) == "ShowLocation", "the meadow screen");
-			Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/normalButton"));
+			if (ProgressEvents.Instance.IsShowing())
+				Assert.Equal("pressed back", Commands.Execute("back"));
+			Map.Until(() => Screen.ui.activeInHierarchy, "the meadow screen to show");
+			Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/ui/normalButton"));
 			Assert.StartsWith("clicked", Commands.Execute("click CampaignDungeonInfo(Clone)"));
 			Map.Until(() => (int?)Stored.Map("dungeonStars")["dng-meadow-1"] == 7, "the stars on the server");
 			int keys = Stored.Int("raidKeys"), gold = Stored.Int("gold"), stamina = Stored.Int("stamina");
 
-			Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/multiRaidButton"));
+			Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/ui/multiRaidButton"));
 			MultiRaidBattleUI raid = UnityEngine.Object.FindObjectOfType<MultiRaidBattleUI>();
 			Assert.True(raid != null);
 			Commands.Pace(1);

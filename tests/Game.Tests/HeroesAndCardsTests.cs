@@ -45,7 +45,7 @@ namespace Game.Tests
 		static DeckManagementUI OpenDeckManagement()
 		{
 			Assert.StartsWith("tapped", Commands.Execute("tap Tavern"));
-			Click("HeroManagementUI/cardsButton");
+			Click("HeroManagementUI/ui/cardsButton");
 			Assert.Equal("CardManagement", Map.State(HeroManagementUI.Instance));
 			return HeroManagementUI.Instance.deckManagement;
 		}
@@ -164,7 +164,7 @@ namespace Game.Tests
 
 			// With the material made, the card evolves for its gold.
 			Assert.Equal("100", EvolutionUI.Instance.evolveCost.text);
-			Click("EvolutionUI/evolveButton");
+			Click("EvolutionUI/ui/evolveButton");
 			Map.Until(() => Map.State(EvolutionUI.Instance) == "Results", "the evolution's answer");
 			Card guard = Player.Collection.Single(c => c.PersistenceId == "start-6");
 			Assert.Equal(1, guard.EvolutionLevel);
@@ -204,6 +204,9 @@ namespace Game.Tests
 			Map.Close();
 			Host.Boot.Start();
 			Map.Until(Map.Loaded, "the map after the restart");
+			// The fusion screen shows once today's reward is claimed and the calendar closed.
+			Map.CloseCalendar();
+			int gold = Player.Gold;
 			CardFusionUI fusion = CardFusionUI.Instance;
 			Assert.Equal(2, Player.Duplicates.Count);
 			Map.Until(() => Map.State(fusion) == "Fusion", "the fusion screen to open on the map");
@@ -214,22 +217,24 @@ namespace Game.Tests
 			Assert.Equal(30f, cleave.perkSlots[0].CurrentProbability, 1);
 			Assert.Equal(3, (int)Stored.Profile["cards"].Single(c => (string)c["id"] == "start-5")["numCardsUsedForPerkUpgrade"]["perk-cleave-crit"]);
 			Map.Until(() => Map.State(fusion) == "Recycle", "the maxed card's next duplicate to be offered for recycling");
-			Click("CardFusionUI/dismissButton");
+			Click("CardFusionUI/ui/dismissButton");
 			Map.Until(() => Player.Duplicates.Count == 0, "the recycling's answer");
 			Assert.Equal(4, Player.FeederCards.Count);
-			Assert.Equal(650, Player.Gold);
+			Assert.Equal(gold + 150, Player.Gold);
 			Assert.Single(Stored.Profile["cards"], c => (string)c["configId"] == "card-cleave");
 			Assert.Equal(4, (int)Stored.Map("feederCards")["feeder-boost"]);
 			Assert.Equal(11, (int)Stored.Map("craftingMaterials")["mat-evo-common"]);
-			Assert.Equal(650, Stored.Int("gold"));
+			Assert.Equal(gold + 150, Stored.Int("gold"));
 		}
 
 		[Fact]
 		public void TheHeroScreensFusionButtonFusesTheStartsRareWildcardIntoTheCleavesPerk()
 		{
 			Map.Boot();
+			Map.DismissCalendarIntro();
+			Map.CloseCalendar();
 			DeckManagementUI deck = OpenDeckManagement();
-			Click("HeroManagementUI/fusionButton");
+			Click("HeroManagementUI/ui/fusionButton");
 			Assert.Equal("WildcardFusion", Map.State(deck));
 			Click(deck.cardCollectionLayout.GetComponentsInChildren<CardButtonNew>().Single(b => b.Card.PersistenceId == "start-5"));
 			CardFusionUI fusion = CardFusionUI.Instance;
@@ -247,7 +252,7 @@ namespace Game.Tests
 			// The second hero's fame level requirement (2) is met.
 			BootWith(p => { p.Profile["gold"] = 1000; p.Profile["fameLevel"] = 2; });
 			Assert.StartsWith("tapped", Commands.Execute("tap Tavern"));
-			Click("HeroManagementUI/hireButton");
+			Click("HeroManagementUI/ui/hireButton");
 			HireHeroUI hire = HeroManagementUI.Instance.hireScreen;
 			Assert.Equal("Active", hire.SM.CurrentState);
 			HireArchetypeDialog ranger = hire.GetComponentsInChildren<HireArchetypeDialog>().Single();
@@ -274,7 +279,7 @@ namespace Game.Tests
 			Map.Until(() => WorldMap.Instance.heroPreview.performer != null, "the hero's model in the tavern's preview");
 			TrainArchetypeDialog train = HeroManagementUI.Instance.trainArchetype;
 			Assert.Equal("50", train.gold.text);
-			Click("HeroManagementUI/trainArchetype/trainButton");
+			Click("HeroManagementUI/ui/trainArchetype/trainButton");
 			Archetype novice = Player.Archetypes[0];
 			Map.Until(() => novice.Level == 1, "the training's answer");
 			Assert.Equal(1, novice.SkillPoints);
@@ -291,10 +296,10 @@ namespace Game.Tests
 		{
 			Map.Boot();
 			Assert.StartsWith("tapped", Commands.Execute("tap Tavern"));
-			Click("HeroManagementUI/trainArchetype/trainButton");
+			Click("HeroManagementUI/ui/trainArchetype/trainButton");
 			Archetype novice = Player.Archetypes[0];
 			Map.Until(() => novice.SkillPoints == 1, "the training's answer");
-			Click("HeroManagementUI/talentsButton");
+			Click("HeroManagementUI/ui/talentsButton");
 			Assert.Equal("TalentTree", Map.State(HeroManagementUI.Instance));
 			TalentTreeUI tree = HeroManagementUI.Instance.talentTree;
 			Click(tree.content.GetComponentsInChildren<TalentTreeNodeUI>().Single().GetComponentInChildren<Button>());

@@ -39,13 +39,14 @@ namespace Game.Tests
 		public static void DismissCalendarIntro()
 		{
 			Until(() => State(DailyLoginUI.Instance) == "Onboarding", "the calendar intro");
-			Commands.Execute("click DailyLoginUI/onboardingClaimNowButton");
+			Commands.Execute("click onboardingWindow/onboardingClaimNowButton");
 			Until(() => HasCompletedStep("ob-calendar"), "the calendar step on the server");
 		}
 
-		// The calendar left open by the intro: a tap claims today's reward, a tap on its pop-up closes it.
+		// The calendar left open by the intro or opened at a start: a tap claims today's reward, a tap on its pop-up closes it.
 		public static void CloseCalendar()
 		{
+			Until(() => State(DailyLoginUI.Instance) == "Active", "the calendar");
 			Commands.Execute("click DailyLoginUI/ui");
 			Until(() => State(DailyLoginUI.Instance) == "RewardPopUp", "today's reward");
 			Commands.Execute("click rewardPopUp/dimmer");

@@ -582,8 +582,8 @@ namespace Game.Tests
 				ranger["id"] = "arch-ranger";
 				rival.List("archetypes").Add(ranger);
 			}
-			Tap("GuildUI/backButton");
-			Tap("GuildUI/backButton");
+			Tap("GuildUI/ui/backButton");
+			Map.Until(() => GuildUI.Instance.SM.CurrentState == "Inactive", "the guild screen to close");
 			Tap("guildWarsSideButton");
 			Map.Until(() => GuildWarController.Instance.IsEventPopUpActive(), "the event's announcement");
 			Commands.Pace(2);
@@ -603,13 +603,13 @@ namespace Game.Tests
 			Tap("guildWarsSideButton");
 			Map.Until(() => Map.State(GuildWarUI.Instance) == "Battlelog" && GuildWarUI.Instance.guild2Name.text == "Lynxes", "the war in the battle log");
 			Commands.Pace(30);
-			Tap("GuildWarUI/attackButton");
+			Tap("GuildWarUI/ui/attackButton");
 			Assert.Equal("ChooseOpponent", Map.State(GuildWarUI.Instance.battleUI));
 			Tap("guildWarBattleMemberButtonPrefab(Clone)/button");
 			Map.Until(() => Map.State(GuildWarUI.Instance.battleUI) == "ChooseTeam", "the war battle's team screen");
 			Commands.Pace(2);
 			Click(FrontEnd.Instance.teamOrderWindow.CollectionList.GetComponentInChildren<HeroTeamMemberDragDrop>());
-			Tap("battleUIPrefab(Clone)/battleButton");
+			Tap("battleUIPrefab(Clone)/ui/battleButton");
 			Assert.Equal(DungeonFlow.EGameMode.GuildWarBattle, DungeonFlow.Instance.GameMode);
 			Assert.Equal(rival.Id, DungeonFlow.Instance.OpponentTeam.player.PlayerId);
 

@@ -43,7 +43,7 @@ namespace Game.Tests
 			Map.Until(() => Map.State(DailyLoginUI.Instance) == "Onboarding", "the calendar intro");
 			Assert.Equal("Active", Map.State(OnboardingManager.Instance.GetStep<OnboardingCalendarIntro>()));
 
-			Commands.Execute("click DailyLoginUI/onboardingClaimNowButton");
+			Commands.Execute("click onboardingWindow/onboardingClaimNowButton");
 			Map.Until(() => HasCompletedStep("ob-calendar"), "the calendar step on the server");
 			int gold = ServerPlayer.Int("gold");
 			Assert.Equal("Active", Map.State(DailyLoginUI.Instance));
@@ -72,7 +72,7 @@ namespace Game.Tests
 			Map.Until(() => Map.State(QuestUI.Instance) == "QuestList", "the quest screen opening by itself");
 			int gems = ServerPlayer.Int("gems"), gold = ServerPlayer.Int("gold");
 
-			Commands.Execute("click QuestUI/questList/questButtonPrefab(Clone)/button");
+			Commands.Execute("click QuestUI/ui/questList/questButtonPrefab(Clone)/button");
 			Map.Until(() => Map.State(QuestUI.Instance) == "ShowRewards", "the rewards");
 			Assert.Equal(new[] { "q-gold-house" }, ServerPlayer.List("completedQuests").Select(x => (string)x));
 			Assert.Equal(new[] { "q-meadow" }, ServerPlayer.Map("activeQuests").Properties().Select(q => q.Name));
@@ -108,7 +108,7 @@ namespace Game.Tests
 			SingletonConfig<GoldConversion>.Instance.SingleConvert();
 			Map.Until(() => (int?)ServerPlayer.Profile["activeQuests"]["dq-gold-house"]?["objectives"]?["dq-gold-house-convert"]?["progress"] == 1, "the progress on the server");
 			int gems = ServerPlayer.Int("gems");
-			Commands.Execute("click DailyQuestsUI/questsList/questButtonPrefab(Clone)/collectButton");
+			Commands.Execute("click DailyQuestsUI/ui/questsList/questButtonPrefab(Clone)/collectButton");
 			Map.Until(() => Map.State(DailyQuestsUI.Instance) == "ShowRewards", "the rewards");
 			Assert.Contains("dq-gold-house", ServerPlayer.List("completedQuests").Select(x => (string)x));
 			Assert.Equal(gems + 15, ServerPlayer.Int("gems"));
@@ -132,7 +132,7 @@ namespace Game.Tests
 			Start(restart: true);
 			Assert.Equal("Active", Map.State(DailyLoginUI.Instance));
 			Assert.True(DailyLogin.Instance.IsLastDay());
-			Commands.Execute("click DailyLoginUI/claimButton");
+			Commands.Execute("click DailyLoginUI/ui/claimButton");
 			Map.Until(() => Map.State(DailyLoginUI.Instance) == "RewardPopUp", "the reward pop-up");
 			Assert.Equal(new[] { 0 }, ((JArray)ServerPlayer.Profile["dailyLogin"]["claimedWildcards"]).Select(x => (int)x));
 			Assert.Equal(gems + 50, ServerPlayer.Int("gems"));

@@ -77,16 +77,20 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void PauseAndResumeReconnectsWithAHeartbeat()
+		public void PauseAndResumeReconnectsWithAHeartbeatAndKeepsTheLoadedGame()
 		{
 			Map.Boot();
+			FrontEnd map = FrontEnd.Instance;
 			int beats = Me.Heartbeats;
 			Engine.Pause(true);
 			Assert.Equal("Paused", SessionState);
 			Engine.Pause(false);
 			Assert.Equal("Reconnect", SessionState);
 			Map.Until(() => SessionState == "LoggedIn" && Me.Heartbeats == beats + 1, "the heartbeat after reconnecting");
-			Map.Until(Map.Loaded, "the map again");
+			// The player is not loaded again: the game flow stays in the front end and the map on screen stays.
+			Assert.Equal("FrontEnd", Map.State(GameFlow.Instance));
+			Commands.Pace(60);
+			Assert.Same(map, FrontEnd.Instance);
 		}
 
 		[Fact]
@@ -285,12 +289,12 @@ namespace Game.Tests
 			Assert.StartsWith("clicked", Commands.Execute("click PlayerProfileUI/activationButton"));
 			Assert.Equal("Active", Map.State(profile));
 			Commands.Pace(2);
-			Assert.StartsWith("clicked", Commands.Execute("click PlayerProfileUI/changeNameButton"));
+			Assert.StartsWith("clicked", Commands.Execute("click PlayerProfileUI/ui/changeNameButton"));
 			TouchScreenKeyboard.lastOpened.text = "   ";
 			TouchScreenKeyboard.lastOpened.Submit();
 			Commands.Pace(2);
 			Assert.Equal(string.Empty, Session.Instance.Player.PlayerName);
-			Assert.StartsWith("clicked", Commands.Execute("click PlayerProfileUI/changeNameButton"));
+			Assert.StartsWith("clicked", Commands.Execute("click PlayerProfileUI/ui/changeNameButton"));
 			TouchScreenKeyboard.lastOpened.text = "Aria";
 			TouchScreenKeyboard.lastOpened.Submit();
 			Commands.Pace(2);
@@ -484,7 +488,7 @@ namespace Game.Tests
 			Assert.Equal("Active", Map.State(DailyQuestsUI.Instance));
 			for (int i = 0; i < 2; i++)
 			{
-				Assert.StartsWith("clicked", Commands.Execute("click DailyQuestsUI/questsList/questButtonPrefab(Clone)/collectButton"));
+				Assert.StartsWith("clicked", Commands.Execute("click DailyQuestsUI/ui/questsList/questButtonPrefab(Clone)/collectButton"));
 				Map.Until(() => Map.State(DailyQuestsUI.Instance) == "ShowRewards", "the quest's rewards");
 				Assert.StartsWith("clicked", Commands.Execute("click DailyQuestsUI/ui"));
 			}
@@ -518,17 +522,19 @@ namespace Game.Tests
 		{
 			Map.Boot();
 			const System.Reflection.BindingFlags hidden = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-			System.Collections.IDictionary stored = (System.Collections.IDictionary)typeof(NotificationManager).GetField("localNotificationConfigurations", hidden).GetValue(NotificationManager.Instance);
-			Assert.Empty(stored);
-			// Today's reward is taken (as the server keeps it after a claim); the next login sees it waiting.
+			System.Collections.IDictionary Stored() => (System.Collections.IDictionary)typeof(NotificationManager).GetField("localNotificationConfigurations", hidden).GetValue(NotificationManager.Instance);
+			Assert.Empty(Stored());
+			// Today's reward is taken (as the server keeps it after a claim); the next start sees it waiting.
 			lock (Boot.Server.Gate)
 			{
 				Newtonsoft.Json.Linq.JObject daily = Me.Map("dailyLogin");
 				((Newtonsoft.Json.Linq.JArray)daily["claimedDailyRewards"]).Add("taken");
 				daily["loginPreviousReward"] = Boot.Server.Store.Now.ToUnixTimeSeconds();
 			}
-			Engine.Pause(true);
-			Engine.Pause(false);
+			Map.Close();
+			Boot.Start();
+			Map.Until(Map.Loaded, "the map at the next start");
+			System.Collections.IDictionary stored = Stored();
 			Map.Until(() => stored.Contains(DailyLogin.Instance.notificationOwner), "the reminder");
 			Engine.Pause(true);
 			Assert.Empty(stored);
