@@ -87,7 +87,9 @@ namespace GameServer
 				case "gauntlet_enter":
 				{
 					int floor = (int?)sent?["floorIdx"] ?? 0;
-					if (inProgress || eventId != GauntletEventId || GauntletFloor(eventId, floor) == null || p.GauntletAttemptsUsed >= GauntletDaily)
+					// A floor opens at its fame level, once the floor below it is done.
+					bool open = p.Int("fameLevel") >= ((int?)GauntletFloor(eventId, floor)?["fameLevelRequired"] ?? 0) && (floor == 0 || p.GauntletFloorsDone.Contains(floor - 1));
+					if (inProgress || eventId != GauntletEventId || GauntletFloor(eventId, floor) == null || !open || p.GauntletAttemptsUsed >= GauntletDaily)
 						return new JObject { ["success"] = false };
 					p.GauntletAttemptsUsed++;
 					p.GauntletRoomsEntered++;
@@ -124,7 +126,11 @@ namespace GameServer
 					if (ok && cmd == "gauntlet_win" && !p.GauntletFloorsDone.Contains((int)run["floorIdx"]))
 						p.GauntletFloorsDone.Add((int)run["floorIdx"]);
 					if (ok)
+					{
+						// The run's completed floors open the next floor on the client.
+						run["completedFloors"] = new JArray(p.GauntletFloorsDone);
 						EndRun(run);
+					}
 					return new JObject { ["success"] = ok, ["rewards"] = rewards, ["elements"] = new JArray() };
 				}
 				case "gauntlet_lose":
