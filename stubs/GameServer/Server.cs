@@ -312,7 +312,10 @@ namespace GameServer
 				{
 					PlayerState p = Store.Get(Arg(args, "player"));
 					int after = content.Rule("rateAfterDungeons", 0);
-					bool allowed = p != null && !p.Rated && after > 0 && p.List("completedDungeons").Count >= after;
+					// The prompt's config: no prompt within its cooldown after a "later", nor once put off its maximum times.
+					JObject config = content.Find("cfg-rating-prompt") ?? new JObject();
+					bool due = p != null && p.RatingLaters < ((int?)config["maximum"] ?? int.MaxValue) && (now - p.RatingLaterAt).TotalMilliseconds >= ((long?)config["cooldownMS"] ?? 0);
+					bool allowed = due && !p.Rated && after > 0 && p.List("completedDungeons").Count >= after;
 					return Ok(new JObject { ["allowed"] = allowed });
 				}
 				case "v1/rategame/later":
@@ -323,6 +326,11 @@ namespace GameServer
 					if (p == null)
 						return (404, new JObject { ["error"] = "unknown player" });
 					p.Rated |= path != "v1/rategame/later";
+					if (path == "v1/rategame/later")
+					{
+						p.RatingLaters++;
+						p.RatingLaterAt = now;
+					}
 					p.Rating = path == "v1/rategame/rate" && int.TryParse(Arg(args, "rating"), out int stars) ? stars : p.Rating;
 					p.Feedback = path == "v1/rategame/feedback" ? Arg(args, "feedback") : p.Feedback;
 					return Ok(new JObject { ["success"] = true });

@@ -22,6 +22,9 @@ namespace GameServer
 		public string KongregateId;
 		public bool Rated;
 		public int Rating, Regenerations, Heartbeats;
+		// The rating prompt put off ("later"): how often, and the last time.
+		public int RatingLaters;
+		public DateTimeOffset RatingLaterAt;
 		public string Feedback;
 		public int VipPoints;
 		public int ArenaScore, ArenaStamina;
