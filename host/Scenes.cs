@@ -200,9 +200,9 @@ namespace Host
 			GiveRewardRows();
 		}
 
-		// The front end's screens that show and hide one part of themselves, and the parts that show while it is
-		// hidden: the profile's button that opens it, the campaign map's stars and way out, the calendar's onboarding
-		// window.
+		// The front end's screens that show and hide one part of themselves, and the parts that show while their
+		// screen's part is hidden: the profile's button that opens it, the campaign map's stars and way out, the
+		// calendar's onboarding window.
 		static readonly string[] shownParts = { "HeroManagementUI", "EvolutionUI", "BountiesUI", "GauntletUI", "QuestUI", "PlayerProfileUI", "TavernUI", "CardFusionUI", "DailyQuestsUI", "ArenaUI", "MaterialCraftingUI", "GuildWarUI", "GuildUI", "DailyLoginUI", "DungeonsUI" };
 		static readonly string[] shownWhileHidden = { "activationButton", "playerStarsGO", "mainBackButton", "onboardingWindow" };
 
@@ -230,7 +230,7 @@ namespace Host
 		static void Nest(Component screen)
 		{
 			GameObject shown = (GameObject)(screen.GetType().GetField("ui") ?? screen.GetType().GetField("UI")).GetValue(screen);
-			HashSet<GameObject> beside = new HashSet<GameObject>(shownWhileHidden.Select(f => screen.GetType().GetField(f)).Where(f => f != null).Select(f => f.GetValue(screen) is Component c ? c.gameObject : (GameObject)f.GetValue(screen)));
+			HashSet<GameObject> beside = new HashSet<GameObject>(shownWhileHidden.Select(f => screen.GetType().GetField(f)?.GetValue(screen)).Select(v => v is Component c ? c.gameObject : v as GameObject));
 			foreach (Transform child in screen.transform.Cast<Transform>().Where(t => t.gameObject != shown && !beside.Contains(t.gameObject)).ToList())
 				child.SetParent(shown.transform, false);
 		}

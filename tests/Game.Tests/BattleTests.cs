@@ -36,11 +36,17 @@ namespace Game.Tests
 				Map.Until(Map.Loaded, "the map at the second start");
 			}
 			UnityEngine.Random.InitState(3);
+			TapThePlace(place);
+		}
+
+		// The campaign building, then the place on the campaign map. The campaign's first opening announces its new
+		// place; the back key dismisses it and the place's screen shows.
+		static void TapThePlace(string place)
+		{
 			Assert.StartsWith("tapped", Commands.Execute("tap Campaign"));
 			Commands.Pace(10);
 			Assert.StartsWith("tapped", Commands.Execute("tap " + place));
 			Map.Until(() => Map.State(Screen) == "ShowLocation", "the meadow screen");
-			// The campaign's first opening announces its new place; the back key dismisses it and the place's screen shows.
 			if (ProgressEvents.Instance.IsShowing())
 				Assert.Equal("pressed back", Commands.Execute("back"));
 			Map.Until(() => Screen.ui.activeInHierarchy, "the meadow screen to show");
@@ -342,13 +348,7 @@ namespace Game.Tests
 			Map.Boot();
 			// Stars the player won on the meadow's stage before.
 			Session.Instance.Player.AddDungeonStars(DungeonManager.Instance.dungeonSequences[0].dungeons[0], 7);
-			Assert.StartsWith("tapped", Commands.Execute("tap Campaign"));
-			Commands.Pace(10);
-			Assert.StartsWith("tapped", Commands.Execute("tap seq-meadow"));
-			Map.Until(() => Map.State(Screen) == "ShowLocation", "the meadow screen");
-			if (ProgressEvents.Instance.IsShowing())
-				Assert.Equal("pressed back", Commands.Execute("back"));
-			Map.Until(() => Screen.ui.activeInHierarchy, "the meadow screen to show");
+			TapThePlace("seq-meadow");
 			Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/ui/normalButton"));
 			Assert.StartsWith("clicked", Commands.Execute("click CampaignDungeonInfo(Clone)"));
 			Map.Until(() => (int?)Stored.Map("dungeonStars")["dng-meadow-1"] == 7, "the stars on the server");
