@@ -208,7 +208,7 @@ namespace Host
 
 		// The front end's screens nest their controls; so do panels within them: the hire list sits in the part shown
 		// while a hero can be hired, the calendar's claim button in its onboarding window, the campaign's stars count
-		// in their row.
+		// in their row, and the parts of its stage list and team window.
 		static void NestControls()
 		{
 			foreach (string name in shownParts)
@@ -220,6 +220,13 @@ namespace Host
 			calendar.onboardingClaimNowButton.transform.SetParent(calendar.onboardingWindow.transform, false);
 			DungeonsUI dungeons = UnityEngine.Object.FindObjectOfType<DungeonsUI>();
 			dungeons.playerStars.transform.SetParent(dungeons.playerStarsGO.transform, false);
+			// The stage's stamina cost sits on its battle button, the power scores among the team window's items; the
+			// lore text and the stage list in the parts shown while that window is shut.
+			dungeons.battleButtonstamina.transform.SetParent(dungeons.battleButton.transform, false);
+			foreach (Component power in new Component[] { dungeons.heroPower, dungeons.enemyPower })
+				power.transform.SetParent(dungeons.chooseTeamItems.transform, false);
+			dungeons.loreText.transform.SetParent(dungeons.lore.transform, false);
+			dungeons.dungeonList.transform.SetParent(dungeons.dungeonListElements.transform, false);
 			// The campaign starts shut: its screen shows its parts again only once it opens.
 			foreach (GameObject part in new[] { dungeons.ui, dungeons.playerStarsGO, dungeons.mainBackButton.gameObject })
 				part.SetActive(false);

@@ -137,7 +137,7 @@ public class DungeonsUI : MonoBehaviour
         // the tap falls through to the later branches.
         if (Singleton<FrontEnd>.Instance.teamOrderWindow.IsOpen() &&
             Singleton<QuestUI>.Instance.GetComponent<StateMachine>().CurrentState == "Inactive" &&
-            Singleton<InventoryUI>.Instance.GetComponent<StateMachine>().CurrentState == "Inactive")
+            (!Singleton<InventoryUI>.Instance || Singleton<InventoryUI>.Instance.GetComponent<StateMachine>().CurrentState == "Inactive"))
         {
             Singleton<FrontEnd>.Instance.teamOrderWindow.Close();
             // The title and rewards must be rebuilt for list mode, because team mode showed a

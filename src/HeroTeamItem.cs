@@ -83,7 +83,7 @@ public class HeroTeamItem : MonoBehaviour
             Icon.sprite = Archetype.archetypeIcon;
             if (HeroName != null)
             {
-                HeroName.text = Archetype.archetypeName;
+                HeroName.text = Archetype.archetypeName.Localise();
             }
             HeroLevel.text = (Archetype.Level + 1).ToString();
             if (gauntlet_active)

@@ -71,7 +71,7 @@ public class NewArchetypesEventUI : MonoBehaviour
         var text = newObj.GetComponentInChildren<TextMeshProUGUI>();
         if (text)
         {
-          text.text = archetype.archetypeName;
+          text.text = archetype.archetypeName.Localise();
         }
       }
     }

@@ -198,6 +198,21 @@ namespace GameServer
 			return null;
 		}
 
+		// The config patches with this cycle's event given its start and end (milliseconds since 1970), the dates that
+		// its countdowns count to.
+		public JObject WithEventDates(JObject patches)
+		{
+			WarClock c = Clock();
+			if (c == null)
+				return patches;
+			long start = (store.Now.ToUnixTimeSeconds() - c.T + c.Announce) * 1000;
+			JObject patch = patches[c.EventId] as JObject ?? new JObject();
+			patch["start"] = start;
+			patch["end"] = start + c.Length * 1000;
+			patches[c.EventId] = patch;
+			return patches;
+		}
+
 		// The three event slots, their timers, the player's guild's sign-up, war, scores, keys and hero requests.
 		JObject EventData(PlayerState p, WarClock c, bool full)
 		{

@@ -259,7 +259,7 @@ namespace GameServer
 				case "ping":
 					return Ok(new JObject { ["time"] = now.ToUnixTimeSeconds() });
 				case "v1/config/patch":
-					return Ok(content.Rules["configPatches"]?.DeepClone() ?? new JObject());
+					return Ok(commands.WithEventDates(content.Rules["configPatches"]?.DeepClone() as JObject ?? new JObject()));
 				case "v1/check/version":
 				{
 					string min = MinVersion ?? (string)content.Rules["minVersion"] ?? "0.0.0";

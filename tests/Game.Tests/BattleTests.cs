@@ -138,6 +138,23 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void BackOnAStagesTeamWindowShowsThePlacesStagesAndLoreAgain()
+		{
+			OpenMeadow("seq-hills");
+			Assert.StartsWith("clicked", Commands.Execute("click CampaignDungeonInfo(Clone)"));
+			Assert.True(FrontEnd.Instance.teamOrderWindow.IsOpen());
+			Assert.StartsWith("clicked", Commands.Execute("click dungeonsUI/ui/backButton"));
+			Assert.False(FrontEnd.Instance.teamOrderWindow.IsOpen());
+			Commands.Pace(1);
+			Assert.Equal("Hills", Screen.title.text);
+			Assert.Contains("#1:", Commands.Execute("texts dungeonList"));
+			// The lore shows its text, not its tag.
+			string lore = Commands.Execute("texts lore/loreText");
+			Assert.Contains("loreText: ", lore);
+			Assert.DoesNotContain("_LORE", lore);
+		}
+
+		[Fact]
 		public void TheTeamWindowTakesTheSavedTeamAndEnteringPaysTheStaminaAndLoadsTheFight()
 		{
 			OpenMeadow();

@@ -1,9 +1,11 @@
 extern alias GameCode;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net.WebSockets;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -587,6 +589,11 @@ namespace Game.Tests
 			Tap("guildWarsSideButton");
 			Map.Until(() => GuildWarController.Instance.IsEventPopUpActive(), "the event's announcement");
 			Commands.Pace(2);
+			// Its dates are those its countdown counts to: the start, and the end an event's length (300 s) after it.
+			DateTime ShownDate(string text) => DateTime.ParseExact(Regex.Match(Commands.Execute("texts " + text), @"\d\d/\d\d/\d\d at \d+:\d\d:\d\d").Value, "dd/MM/yy 'at' H:mm:ss", CultureInfo.InvariantCulture);
+			DateTime start = DateTime.Now.AddSeconds(GuildWarController.Instance.SecondsToEventStart);
+			Assert.InRange(ShownDate("startText"), start.AddSeconds(-2), start.AddSeconds(2));
+			Assert.Equal(ShownDate("startText").AddSeconds(300), ShownDate("endText"));
 			Tap("signUpButton");
 			JObject ev;
 			lock (Boot.Server.Gate)

@@ -151,6 +151,7 @@ namespace Game.Tests
 			Start(restart: true);
 			Map.Until(() => ProgressEvents.Instance.CurrentEventUI != null && ProgressEvents.Instance.CurrentEventUI.GetComponent<NewArchetypesEventUI>() != null, "the new hero notice");
 			Commands.Pace(2);
+			Assert.Contains("NewHeroIcon(Clone)/Name: Ranger", Commands.Execute("texts NewArchetypesEvent(Clone)/Icons"));
 			Assert.StartsWith("clicked", Commands.Execute("click NewArchetypesEvent(Clone)/Icons/NewHeroIcon(Clone)"));
 			Map.Until(() => HasCompletedStep("ob-new-hero") && ServerPlayer.List("archetypes").Count == 2, "the ranger on the server");
 			Map.Until(() => Session.Instance.Player.Archetypes.Count == 2, "the ranger once the server took it");
