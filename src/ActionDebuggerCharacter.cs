@@ -401,6 +401,7 @@ public class ActionDebuggerCharacter : MonoBehaviour
                 if (!loader.Update())
                 {
                     Debug.LogError("Error loading character");
+                    yield break;
                 }
                 else
                 {
@@ -430,6 +431,7 @@ public class ActionDebuggerCharacter : MonoBehaviour
                 if (!second_stage_loader.Update())
                 {
                     Debug.LogError("Error loading character");
+                    yield break;
                 }
                 else
                 {
@@ -550,6 +552,7 @@ public class ActionDebuggerCharacter : MonoBehaviour
                 if (!loader.Update())
                 {
                     Debug.LogError("Error loading character");
+                    yield break;
                 }
                 else
                 {
@@ -577,6 +580,7 @@ public class ActionDebuggerCharacter : MonoBehaviour
                 if (!second_stage_loader.Update())
                 {
                     Debug.LogError("Error loading character");
+                    yield break;
                 }
                 else
                 {
