@@ -301,8 +301,7 @@ public static class Analytics {
 						loadouts_payload[base_key + "_level"] = m.Archetype.Level + 1;
 						loadouts_payload[base_key + "_class"] = m.Archetype.archetypeClass.ToString();
 						// Card usage is looked up by this team-slot index. OnHeroCastCard files
-						// cards by the hero's index in the player's archetype list, so the two may
-						// not match.
+						// cards by the same team-slot index.
 						if(currentPlayPayload.ContainsKey(base_key + "_cards")) {
 							// This sorts by use count, with the most used card first.
 							Comparison<CardUsage> comparison = (CardUsage x, CardUsage y) =>
@@ -657,14 +656,22 @@ public static class Analytics {
 			return;
 		}
 		// This finds the team member by archetype id. When there is no match, Find returns null
-		// and tm.Archetype throws.
+		// and the cast is ignored.
 		CombatTeamMember tm = Singleton<DungeonFlow>.Instance.PlayerTeam.Members.Find(x => {
-			return x.Archetype.Id == a.Id;
+			return x != null && x.Archetype != null && x.Archetype.Id == a.Id;
 		});
-		if(tm.Archetype != null) {
-			// The key uses the hero's index in the player's archetype list. OnPlayEnds reads the
-			// key back by team-slot index.
-			int idx = Singleton<Session>.Instance.Player.Archetypes.IndexOf(tm.Archetype);
+		if(tm != null && tm.Archetype != null) {
+			// The key uses the hero's team-slot index, counting only members with an archetype.
+			// OnPlayEnds reads the key back by the same index.
+			int idx = 0;
+			foreach(CombatTeamMember m in Singleton<DungeonFlow>.Instance.PlayerTeam.Members) {
+				if(m == tm) {
+					break;
+				}
+				if(m != null && m.Archetype != null) {
+					idx++;
+				}
+			}
 			string key = string.Format("hero_{0}_cards", idx);
 			if(!currentPlayPayload.ContainsKey(key)) {
 				currentPlayPayload[key] = new List<CardUsage>();
@@ -679,9 +686,9 @@ public static class Analytics {
 			if(cu == null) {
 				cu = new CardUsage();
 				cu.card = card_name;
-				// A new entry starts at 1 and then goes up again below, so a card's first cast is
-				// stored as 2.
-				cu.count = 1;
+				// A new entry starts at 0 and then goes up below, so a card's first cast is
+				// stored as 1.
+				cu.count = 0;
 				cu.level = c.Level;
 				cu.evoLevel = c.EvolutionLevel;
 				lst.Add(cu);
