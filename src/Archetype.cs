@@ -96,7 +96,7 @@ public class Archetype : TimedResource
 
         p.decks = new List<List<string>>();
 
-        foreach (var ability in abilities)
+        foreach (var ability in Abilities)
         {
             // Abilities at level -1 were never acquired (Awake sets new instances to -1) and are
             // left out of the saved levels.
