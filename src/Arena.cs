@@ -1015,7 +1015,7 @@ public class Arena : SingletonConfig<Arena>
 
 	/// <summary>
 	/// Pushes the connecting overlay. GiveRewards pops it after the rewards are granted. When the
-	/// request fails or no chest matches, no pop is made.
+	/// server refuses the chest or no chest matches, the response handler pops it instead.
 	/// </summary>
 	public void OpenChest(ArenaChest.ChestType type, System.Action action = null)
 	{
@@ -1055,11 +1055,13 @@ public class Arena : SingletonConfig<Arena>
 				else
 				{
 					Debug.LogError("No " + type + " chest found for reward tier: " + rewardTierId);
+					ConnectingUI.Instance.Pop();
 				}
 			}
 			else
 			{
 				Debug.LogError("Couldn't open " + type + " chest: " + Id);
+				ConnectingUI.Instance.Pop();
 			}
 
 			return true;
