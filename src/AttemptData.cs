@@ -129,7 +129,7 @@ public class AttemptData
 
 		foreach (var a in archetypes)
 		{
-			persistence.archetypes.Add(a.Id);
+			persistence.archetypes.Add(a != null ? a.Id : null);
 		}
 
 		foreach (var i in archetypeHealthValues)
@@ -187,7 +187,7 @@ public class AttemptData
 		{
 			if (archetypeHealthValues.Count <= i)
 			{
-				archetypeHealthValues.Add(archetypes[i].Health);
+				archetypeHealthValues.Add(archetypes[i] != null ? archetypes[i].Health : 0);
 			}
 		}
 
