@@ -452,10 +452,12 @@ public class BountyButton : MonoBehaviour
         {
             UpdateBarFill();
             UpdateDuration();
-            // Adds a new RealtimeManager on each non-completed call, so calling this repeatedly
-            // stacks timers.
-            TimeManager = gameObject.AddComponent<RealtimeManager>();
-            TimeManager.Add(UpdateRemainingDuration);
+            // Adds a RealtimeManager only when none is running, so repeated calls reuse one timer.
+            if (TimeManager == null)
+            {
+                TimeManager = gameObject.AddComponent<RealtimeManager>();
+                TimeManager.Add(UpdateRemainingDuration);
+            }
         }
 
         SetDirty();
