@@ -115,7 +115,10 @@ public class CampaignDungeonInfoUI : MonoBehaviour
                 sat = gameObject.AddComponent<UIDesaturate>();
             }
             sat.SetDesaturation(1.0f);
-            dungeonButton.interactable = false;
+            if (dungeonButton)
+            {
+                dungeonButton.interactable = false;
+            }
             starsGO.SetActive(false);
             onboardingTick.SetActive(true);
         }
