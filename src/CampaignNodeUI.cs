@@ -147,13 +147,24 @@ public class CampaignNodeUI : MonoBehaviour
 			button.onClick.RemoveAllListeners();
 			button.onClick.AddListener(() => { OnTapped(); });
 
+			UIDesaturate desaturate = gameObject.GetComponent<UIDesaturate>();
 			if (!SingletonConfig<DungeonManager>.Instance.IsDungeonOpen(dungeon, Singleton<DungeonFlow>.Instance.Difficulty))
 			{
-				// Each Initialise on a closed dungeon adds another UIDesaturate. Nothing here
-				// removes it or re-enables the button when the dungeon opens later.
-				UIDesaturate desaturate = gameObject.AddComponent<UIDesaturate>();
+				// A single UIDesaturate is reused across Initialise calls.
+				if (desaturate == null)
+				{
+					desaturate = gameObject.AddComponent<UIDesaturate>();
+				}
 				desaturate.SetDesaturation(1f);
 				button.interactable = false;
+			}
+			else
+			{
+				if (desaturate)
+				{
+					desaturate.SetDesaturation(0f);
+				}
+				button.interactable = true;
 			}
 		}
 
