@@ -464,10 +464,10 @@ public class Card : EffectTarget, ICardFeeder
         // level, so reversing the order would level up from a stale level.
         this.level = persistence.level;
         this.id = persistence.id;
-        this.Experience = persistence.experience;
-        // EvolutionLevel is also set after Experience, so the level-up loop in the setter runs
-        // with the evolution tier the card held before the load.
+        // EvolutionLevel is also set before Experience, so the level-up loop in the setter runs
+        // with the loaded evolution tier.
         this.EvolutionLevel = persistence.evolutionLevel;
+        this.Experience = persistence.experience;
         this.AddedTime = persistence.addedTime;
         // Loading isNew=false onto a card that currently reads true goes through the setter and
         // queues a set_card_as_viewed command.
@@ -752,8 +752,8 @@ public class Card : EffectTarget, ICardFeeder
 
         // Each evolution tier already completed adds the feed value of a max-level card once. For
         // example, at EvolutionLevel 2 a max-level feed value of 100 adds 200. For non-hero cards
-        // EvolutionLevel is -1, so this term becomes negative.
-        int sac_exp_value_max_lvl = (int)(experienceFeedLevels.ComputeLevelValue(max_level) * EvolutionLevel);
+        // EvolutionLevel is -1, so this term is zero.
+        int sac_exp_value_max_lvl = (int)(experienceFeedLevels.ComputeLevelValue(max_level) * Mathf.Max(EvolutionLevel, 0));
         int sac_exp_value = (int)(experienceFeedLevels.ComputeLevelValue(Level));
 
         // Source of experience (this card being sacrificed)
@@ -786,12 +786,10 @@ public class Card : EffectTarget, ICardFeeder
             total_exp += this.experienceLevels.ComputeLevelValue(lvl);
         }
 
-        int numlevels = SingletonConfig<CardManager>.Instance.GetTotalLevels(EvolutionLevel);
-        // Then adds the full cost of every earlier tier, using this tier's level count for each
-        // one.
+        // Then adds the full cost of every earlier tier, using each tier's own level count.
         for (int i = 0; i < this.EvolutionLevel; i++)
         {
-            for (int j = 0; j < numlevels; j++)
+            for (int j = 0; j < SingletonConfig<CardManager>.Instance.GetTotalLevels(i); j++)
             {
                 int lvl = CardManager.GetComputedCardLevel(i, j);
                 total_exp += this.experienceLevels.ComputeLevelValue(lvl);

@@ -170,7 +170,7 @@ namespace GameServer
 			float factor = element != "Neutral" && element == Content.EnumName(targetConfig?["CardElement"], Elements) ? (float?)Config("CardManager")["MatchingCardElementFeederScalar"] ?? 1 : 1;
 			int evolution = (bool?)config["heroDeckCard"] == true ? (int?)feeder["evolutionLevel"] ?? 0 : -1;
 			int level = (int?)feeder["level"] ?? 0;
-			return (int)((LevelValue(config["experienceFeedLevels"], CardTotalLevels(evolution) - 1) * evolution + LevelValue(config["experienceFeedLevels"], level)) * factor);
+			return (int)((LevelValue(config["experienceFeedLevels"], CardTotalLevels(evolution) - 1) * Math.Max(evolution, 0) + LevelValue(config["experienceFeedLevels"], level)) * factor);
 		}
 
 		// Feeds boosters and spare cards to the card: their experience is added (levelling it up as the client
