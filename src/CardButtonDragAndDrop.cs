@@ -177,6 +177,7 @@ public class CardButtonDragAndDrop : MonoBehaviour
 				rr.gameObject.transform.parent.parent != null &&
 				rr.gameObject.transform.parent.parent.parent != null &&
 				rr.gameObject.transform.parent.parent.parent.gameObject != this.gameObject &&
+				rr.gameObject.transform.parent.parent.parent.gameObject != data.pointerDrag &&
 				rr.gameObject.transform.parent.parent.parent.GetComponent<CardButtonNew>() != null &&
 				rr.gameObject.transform.parent.parent.parent.GetComponent<CardButtonDragAndDrop>() != null)
 			{
