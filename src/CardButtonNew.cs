@@ -830,7 +830,7 @@ public class CardButtonNew : MonoBehaviour, IOnDemandDisplayStatus
 
         // "this != null" uses Unity's overloaded check and is false once the button is destroyed.
         // The captured card is used because Card may have changed during the load.
-        if (this != null && card.OnDemandIconImage.GetReference() != null)
+        if (this != null && Card == card && card.OnDemandIconImage.GetReference() != null)
         {
             Icon.sprite = card.OnDemandIconImage.GetReference();
             DesaturationHelper.SetDefaultColor(Icon, Color.white);
@@ -938,8 +938,12 @@ public class CardButtonNew : MonoBehaviour, IOnDemandDisplayStatus
     {
         GameObject effect = CreateParticleEffect(name, persistent);
         // The effect is reparented to the main canvas with its world position kept. The dictionary
-        // slot is then cleared so that shutdown calls never touch it. This method does not check
-        // for a null result from CreateParticleEffect.
+        // slot is then cleared so that shutdown calls never touch it. A null result from
+        // CreateParticleEffect is returned as is.
+        if (effect == null)
+        {
+            return null;
+        }
         effect.transform.SetParent(Game.Instance.MainCanvas.transform, true);
         if (Particles.ContainsKey(name))
         {
