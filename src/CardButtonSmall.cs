@@ -100,7 +100,7 @@ public class CardButtonSmall : MonoBehaviour {
         } else {
           TypeIcon.enabled = false;
         }
-      } else {
+      } else if (TypeIcon) {
         TypeIcon.enabled = false;
       }
     }
@@ -162,7 +162,7 @@ public class CardButtonSmall : MonoBehaviour {
   IEnumerator LoadCardImageAndSetSprite(IEnumerator load_coroutine, Card card) {
     yield return load_coroutine;
     // this != null guards against the button being destroyed while the load was pending.
-    if (this != null && card.OnDemandIconImage.GetReference() != null) {
+    if (this != null && card == Card && card.OnDemandIconImage.GetReference() != null) {
       Icon.sprite = card.OnDemandIconImage.GetReference();
       Icon.color = new Color(1f, 1f, 1f, 1f);
     }
