@@ -113,7 +113,7 @@ public class CardButtonSuperSmall : MonoBehaviour {
   IEnumerator LoadCardImageAndSetSprite(IEnumerator load_coroutine, Card card) {
     yield return load_coroutine;
     // Skips assignment if the button was destroyed during loading.
-    if (this != null && card.OnDemandIconImage.GetReference() != null) {
+    if (this != null && Card == card && card.OnDemandIconImage.GetReference() != null) {
       Icon.sprite = card.OnDemandIconImage.GetReference();
       Icon.color = new Color(1f, 1f, 1f, 1f);
     }
