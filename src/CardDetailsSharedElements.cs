@@ -111,7 +111,10 @@ public class CardDetailsSharedElements
         cachedLevel = Card.Level;
         totalCountingExperience = 0;
         UpdateExperienceWidgets();
-        experienceParticles.Stop();
+        if (experienceParticles != null)
+        {
+            experienceParticles.Stop();
+        }
     }
 
     private void UpdateExperienceWidgets()
@@ -189,7 +192,10 @@ public class CardDetailsSharedElements
             // Stops only the named experience tween so that restarting does not stack two counters
             // on the same object.
             iTween.StopByName(cardButton.gameObject, "experience");
-            experienceParticles.Play();
+            if (experienceParticles != null)
+            {
+                experienceParticles.Play();
+            }
             // Must be cleared before the tween starts; see the delta logic in OnUpdateExperience.
             totalCountingExperience = 0;
             iTween.ValueTo(cardButton.gameObject, iTween.Hash("name", "experience", "from", 0,
