@@ -525,9 +525,10 @@ public abstract class CardEffectBase : EvolutionTarget
 			// sickness one level, then removes itself.
 			if (StatusEffectType == Card.ECardEffect.Radiation)
 			{
-				radiationSickness = active_effect2.GetComponent<RadiationSickness>();
-				if (radiationSickness != null)
+				RadiationSickness foundSickness = active_effect2.GetComponent<RadiationSickness>();
+				if (foundSickness != null)
 				{
+					radiationSickness = foundSickness;
 					radiationSickness.ComputeLevelValues(0, radiationSickness.Level + 1);
 					list.Add(this);
 				}
