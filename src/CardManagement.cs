@@ -534,7 +534,7 @@ public class CardManagement : Singleton<CardManagement>
                             break;
                         }
                     }
-                    if (b == null)
+                    if (b == null && deck_screen_buttons.Count > 0)
                     {
                         GameObject card_proxy = CreateDuplicateButton(card, deckScreenCollectionList);
                         deck_screen_buttons.Add(card_proxy.GetComponent<CardButtonProxy>());
@@ -559,7 +559,10 @@ public class CardManagement : Singleton<CardManagement>
                 }
                 else
                 {
-                    CreateNonDuplicateButton(card, deckScreenCollectionList);
+                    if (deck_screen_buttons.Count > 0)
+                    {
+                        CreateNonDuplicateButton(card, deckScreenCollectionList);
+                    }
                     if (collection_screen_buttons.Count > 0)
                     {
                         CreateNonDuplicateButton(card, collectionScreenCollectionList);
