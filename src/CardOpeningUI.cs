@@ -243,9 +243,9 @@ public class CardOpeningUI : Singleton<CardOpeningUI> {
 				var Height = Mathf.Cos (ratio * Mathf.PI) - 0.5f;
 				iTween.MoveTo (ObjTarget, iTween.Hash ("position", new Vector3 (startX, Height * ArcHeight * lengthRatio, 0), "islocal", true, "easetype", iTween.EaseType.easeOutQuad, "time", PackSpreadTime));
 				var angle = cardObjects.Count == 1 ? 0 : MaxArcAngle * ratio;
-				// angle is multiplied by Rad2Deg, so MaxArcAngle is treated as radians here; the
-				// default of 45 at ratio 0.5 gives about 1289 degrees.
-				ObjTarget.transform.localRotation = Quaternion.Euler (0, 0, angle * Mathf.Rad2Deg);
+				// angle is already in degrees, so MaxArcAngle is treated as degrees here; the
+				// default of 45 at ratio 0.5 gives 22.5 degrees.
+				ObjTarget.transform.localRotation = Quaternion.Euler (0, 0, angle);
 			}
 
 			if (PackOpenForegroundEffectPrefab) {

@@ -334,6 +334,8 @@ namespace Game.Tests
 			Assert.Equal("ShowCards", Map.State(opening));
 			CardButtonNew[] cards = opening.CardLayout.GetComponentsInChildren<CardButtonNew>();
 			Assert.Equal(new[] { "card-guard", "card-strike" }, cards.Select(c => c.Card.Id).OrderBy(x => x));
+			// The two cards fan out to either end of the arc, tilted by half its angle.
+			Assert.All(cards, c => Assert.Equal(opening.MaxArcAngle / 2, Math.Min(c.transform.parent.localEulerAngles.z, 360 - c.transform.parent.localEulerAngles.z), 2));
 			Assert.True(opening.swipeToReveal.activeSelf);
 			foreach (CardButtonNew card in cards)
 				Click(card);
