@@ -131,8 +131,8 @@ public class CardSequenceElement {
   }
 
   private bool CanFire () {
-    // A rule with no target effects never fires, even when WhatToTrigger is Action.
-    if (TargetEffects.Count == 0)
+    // A rule with no target effects never fires, unless WhatToTrigger is Action.
+    if (WhatToTrigger != OutputTriggerType.Action && TargetEffects.Count == 0)
       return false;
     if (Fired)
       return false;
