@@ -330,7 +330,7 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 				{
 					return false;
 				}
-				if ((bool)components[num].chargeToLevelUp && components[num].chargeToLevelUp.Id == component2.Id)
+				if ((bool)components[num].chargeToLevelUp && (bool)component2 && components[num].chargeToLevelUp.Id == component2.Id)
 				{
 					return false;
 				}
