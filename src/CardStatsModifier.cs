@@ -211,7 +211,7 @@ public class CardStatsModifier : CardEffectBase, IDataChanged, ICardLevelUp
                         ModifierTypes.Add("SHIELD");
                         ModifierTypes.Add("ATTACK");
                     }
-                    else if (c.DefenseType == Card.ECardDefenseType.Heal)
+                    else if (c.DefenseType == Card.ECardDefenseType.Shield)
                     {
                         ModifierTypes.Add("ATTACK");
                         ModifierTypes.Add("HEAL");
@@ -227,7 +227,7 @@ public class CardStatsModifier : CardEffectBase, IDataChanged, ICardLevelUp
                     {
                         ModifierTypes.Add("HEAL");
                     }
-                    else if (c.DefenseType == Card.ECardDefenseType.Heal)
+                    else if (c.DefenseType == Card.ECardDefenseType.Shield)
                     {
                         ModifierTypes.Add("SHIELD");
                     }
