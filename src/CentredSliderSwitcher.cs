@@ -25,12 +25,12 @@ public class CentredSliderSwitcher : MonoBehaviour {
 			float t = (_slider.value - _slider.minValue) / (_slider.maxValue - _slider.minValue);
 			// Only one side is filled at a time, so the fill grows outward from the centre.
 			if (t < 0.5f) {
-                _fillLeft.fillAmount = 1 - t;
+                _fillLeft.fillAmount = 1 - t * 2;
                 _fillRight.fillAmount = 0;
 			}
 			else {
 				_fillLeft.fillAmount = 0;
-                _fillRight.fillAmount = t;
+                _fillRight.fillAmount = t * 2 - 1;
 			}
 		}
 	}
