@@ -169,8 +169,11 @@ public class Chat
                         }
                     }
           
-                    GuildUI.Instance.guildInfo.ActivateChatHistoryItems(true);
-                    GuildUI.Instance.guildInfo.JumpToBottomOfChat();                    
+                    if (GuildUI.Instance && GuildUI.Instance.guildInfo)
+                    {
+                        GuildUI.Instance.guildInfo.ActivateChatHistoryItems(true);
+                        GuildUI.Instance.guildInfo.JumpToBottomOfChat();
+                    }
 				} 
 			}));
 
