@@ -22,9 +22,9 @@ public class ClickableLink : MonoBehaviour, IPointerClickHandler {
             if (linkIndex > -1) {
                 TMP_LinkInfo linkInfo = text.textInfo.linkInfo[linkIndex];
 
-                // Zero-length links are skipped so Substring is never given an empty range.
+                // Zero-length links are skipped so an empty link text is never logged.
                 if (linkInfo.linkTextLength > 0) {
-                    string linkText = text.text.Substring(linkInfo.linkTextfirstCharacterIndex, linkInfo.linkTextLength);
+                    string linkText = linkInfo.GetLinkText();
                     Debug.Log("Clicked: " + linkText);
                 }
             }

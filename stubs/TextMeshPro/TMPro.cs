@@ -19,6 +19,9 @@ namespace TMPro
     {
         public int linkTextfirstCharacterIndex;
         public int linkTextLength;
+        internal string shownText;
+
+        public string GetLinkText() => shownText.Substring(linkTextfirstCharacterIndex, linkTextLength);
     }
 
     public class TMP_TextInfo
@@ -63,7 +66,8 @@ namespace TMPro
                     }
                     i = close;
                 }
-                return new TMP_TextInfo { linkInfo = links.ToArray() };
+                string all = shown.ToString();
+                return new TMP_TextInfo { linkInfo = links.ConvertAll(l => { l.shownText = all; return l; }).ToArray() };
             }
         }
     }
