@@ -81,7 +81,7 @@ public class CoinTossSequence : MonoBehaviour {
             if (effectInstance) {
                 GameObject.Destroy(effectInstance.gameObject);
             }
-            Finished = true;
+            Finished = false;
             Playing = false;
             BG.gameObject.SetActive(false);
             if (onFinished != null) {
