@@ -1236,11 +1236,12 @@ public class Combatant : EffectTarget
                 // Clear out old card
                 for (int i = ActiveDeck.Count - 1; i >= 0; --i)
                 {
-                    // Every copy of the card's prefab is removed from the deck, since the card
-                    // comes back as a hand card instead.
+                    // The last copy of the card's prefab, added when the card was discarded, is
+                    // removed from the deck, since the card comes back as a hand card instead.
                     if (ActiveDeck[i] == this.CardInPlay.Prefab)
                     {
                         ActiveDeck.RemoveAt(i);
+                        break;
                     }
                 }
 
@@ -1304,14 +1305,14 @@ public class Combatant : EffectTarget
                         CardUI.CreateCard(new_card, false);
                     }
                 }
-                in_play_perks = card_go.GetComponents<PerkActivator>();
-                foreach (PerkActivator perk in in_play_perks)
+                var new_perks = card_go.GetComponents<PerkActivator>();
+                for (int i = 0; i < new_perks.Length && i < in_play_perks.Length; ++i)
                 {
-                    if (perk_activators.Contains(perk))
+                    if (perk_activators.Contains(in_play_perks[i]))
                     {
                         // Perks that were active on the cancelled card are forced onto the new
                         // copy, keeping its randomised perk result.
-                        perk.ForcePerk(false);
+                        new_perks[i].ForcePerk(false);
                     }
                 }
             }
@@ -1886,8 +1887,8 @@ public class Combatant : EffectTarget
             }
             else if (PlayerTurnInfo != null)
             {
-                // The turn item is removed from the panel, but the reference is not cleared, so it
-                // is not added again.
+                // RemoveItem destroys the turn item, so the reference reads as null from the next
+                // frame and the item can be added again.
                 Game.Instance.InfoPanel.RemoveItem(PlayerTurnInfo);
             }
         }
@@ -2247,13 +2248,9 @@ public class Combatant : EffectTarget
                     // modify current health too
 
                     int absolute_health_to_add = 0;
-                    foreach (var h2p in hps)
-                    {
-                        absolute_health_to_add += h2p.GetDirectedAmount();
-                        absolute_health_to_add += Mathf.RoundToInt(health.UnmodifiedMaxHealth * h2p.GetDirectedPercent() * 0.01f);
-                    }
-                    // On increase, current health goes up by the sum over every active modifier,
-                    // not just the new one.
+                    absolute_health_to_add += hp.GetDirectedAmount();
+                    absolute_health_to_add += Mathf.RoundToInt(health.UnmodifiedMaxHealth * hp.GetDirectedPercent() * 0.01f);
+                    // On increase, current health goes up by the new modifier's amount only.
                     health.RawModifyHealth(absolute_health_to_add);
                 }
             }
@@ -2336,16 +2333,21 @@ public class Combatant : EffectTarget
         {
             List<ModifyMaxHealth> hps = GetActiveEffectsOfType<ModifyMaxHealth>(false);
             int accumulated_delta = 0;
+            int accumulated_percentage = 0;
             foreach (var h2p in hps)
             {
                 accumulated_delta += h2p.GetDirectedAmount();
+                accumulated_percentage += h2p.GetDirectedPercent();
             }
 
             var health = GetComponent<HealthComponent>();
             if (health)
             {
-                // Only flat amounts are summed on removal, so percentage offsets are dropped from
-                // the maximum here.
+                // Flat amounts and percentage offsets of the remaining effects are both summed.
+                if (accumulated_percentage != 0)
+                {
+                    accumulated_delta += Mathf.RoundToInt(health.UnmodifiedMaxHealth * accumulated_percentage * 0.01f);
+                }
                 health.MaxHealthOffset = accumulated_delta;
             }
         }
