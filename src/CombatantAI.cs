@@ -442,8 +442,8 @@ public class CombatantAI : MonoBehaviour
     {
         List<Card> cardsInHand = this.Combatant.GetComponentsInChildren<Card>().ToList();
         // A card is kept only if it has no Charge, or its Charge is at least 1, and it is Inactive
-        // and IsDisabled() returns true.
-        cardsInHand = cardsInHand.FindAll(x => (x.GetComponent<Charge>() == null || x.GetComponent<Charge>().Value >= 1.0f) && x.IsDisabled() && x.CurrentState == Card.ECardState.Inactive);
+        // and IsDisabled() returns false.
+        cardsInHand = cardsInHand.FindAll(x => (x.GetComponent<Charge>() == null || x.GetComponent<Charge>().Value >= 1.0f) && !x.IsDisabled() && x.CurrentState == Card.ECardState.Inactive);
         if (cardsInHand.Count > 0)
         {
             // Picks an item evenly at random by counting down. Example: with 3 cards and
