@@ -239,6 +239,9 @@ public class CombatantLog : MonoBehaviour {
             var log_item = LogItems.Peek();
             if (log_item != null && !log_item.Created) {
                 log_item.Create(this);
+                if (!log_item.Anchor) {
+                    LogItems.Dequeue();
+                }
             }
         }
     }
