@@ -501,6 +501,7 @@ public class ConversationUI : MonoBehaviour
 			if (!loader.Update())
 			{
 				Debug.LogError("Error loading conversation");
+				yield break;
 			}
 			else
 			{
@@ -784,7 +785,7 @@ public class ConversationUI : MonoBehaviour
 		{
 			// With an explicit close button, the final item stays on screen until Close is called
 			// from outside.
-			if (NextButton.activeSelf && CurrentItem == Items.Count - 1)
+			if (NextButton && NextButton.activeSelf && CurrentItem == Items.Count - 1)
 			{
 				return;
 			}
@@ -820,6 +821,11 @@ public class ConversationUI : MonoBehaviour
 				if (this.CutsceneInterface)
 				{
 					this.CutsceneInterface.NextShot();
+				}
+
+				if (CurrentItem >= 0 && Items[CurrentItem].Type != Item.EType.NextShot)
+				{
+					ActorUI[(int) Items[CurrentItem].Side].Bubble.Hide();
 				}
 
 				CurrentItem = next;
@@ -882,7 +888,7 @@ public class ConversationUI : MonoBehaviour
 					CurrentState = EState.ShowingNewItem;
 				}
 
-				if (NextButton.activeSelf && CurrentItem == Items.Count - 1)
+				if (NextButton && NextButton.activeSelf && CurrentItem == Items.Count - 1)
 				{
 					NextButton.GetComponent<UIShowHide>().Show();
 				}
@@ -900,7 +906,7 @@ public class ConversationUI : MonoBehaviour
 					ShowNextItem();
 				}
 			}
-			else if (!NextButton.activeSelf)
+			else if (!NextButton || !NextButton.activeSelf)
 			{
 				// Without an explicit close button, running past the last item closes the
 				// conversation.
