@@ -314,6 +314,7 @@ public class DailyLogin : SingletonConfig<DailyLogin>
 			int currentMonth = GetCurrentMonth();
 			// monthlyRewards must have an entry at index currentMonth.
 			playerInfo.monthlyRewards[currentMonth] = true;
+			playerInfo.claimedWildcards.Add(currentMonth);
 			playerInfo.canCollectReward = false;
 
 			if (reward != null)

@@ -135,6 +135,7 @@ namespace Game.Tests
 			Commands.Execute("click DailyLoginUI/ui/claimButton");
 			Map.Until(() => Map.State(DailyLoginUI.Instance) == "RewardPopUp", "the reward pop-up");
 			Assert.Equal(new[] { 0 }, ((JArray)ServerPlayer.Profile["dailyLogin"]["claimedWildcards"]).Select(x => (int)x));
+			Assert.True(DailyLogin.Instance.CurrentDayAlreadyClaimed());
 			Assert.Equal(gems + 50, ServerPlayer.Int("gems"));
 			Assert.Equal(gems + 50, Session.Instance.Player.Gems);
 		}
