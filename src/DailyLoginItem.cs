@@ -100,7 +100,7 @@ public class DailyLoginItem : MonoBehaviour
 
 	public void DeactivateEffects()
 	{
-		if (effects.activeInHierarchy)
+		if (effects.activeSelf)
 		{
 			effects.SetActive(false);
 		}
