@@ -201,12 +201,12 @@ public class DailyLoginUI : Singleton<DailyLoginUI>
         {
             rewardPopUp.GenerateUI(rewardCategory);
 
-            // Closing the popup closes the calendar and destroys the popup component. If there are
+            // Closing the popup closes the calendar and hides the popup. If there are
             // duplicate cards and the fusion screen exists, the fusion screen then opens with
             // them.
             rewardPopUp.GetComponent<RewardsReceivedUI>().SetupDismissButtons(() => {
                 Deactivate();
-                Destroy(rewardPopUp);
+                rewardPopUp.gameObject.SetActive(false);
                 if (Singleton<CardFusionUI>.Instance != null)
                 {
                     if(Singleton<Session>.Instance.Player.Duplicates.Count > 0)
@@ -405,6 +405,7 @@ public class DailyLoginUI : Singleton<DailyLoginUI>
             // container.
             if (cardContainer && cardContainer.transform.childCount == 1)
             {
+                claimButton.onClick.RemoveAllListeners();
                 claimButton.onClick.AddListener(() =>
                     {
                         SingletonConfig<DailyLogin>.Instance.ClaimRareWildcardReward();
