@@ -153,8 +153,8 @@ public abstract class DropRateBasedReward<T> : ConfigResource, ISerializationCal
                         }
                     }
                     // If nothing matched, because of float rounding or null entries, the last
-                    // entry is counted instead. Its reward may itself be null.
-                    if (!rewarded)
+                    // entry is counted instead. Its reward may itself be null, and then the roll gives nothing.
+                    if (!rewarded && dropRates[dropRates.Count - 1].reward != null)
                     {
                         if (!rewards.ContainsKey(dropRates[dropRates.Count - 1].reward))
                         {
