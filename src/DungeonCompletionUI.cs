@@ -761,6 +761,7 @@ public class DungeonCompletionUI : MonoBehaviour {
             // the buttons and tap-to-continue are hidden while NumberOfRuns > 0.
             if(Singleton<DungeonFlow>.Instance.NumberOfRuns > 0 && Singleton<DungeonFlow>.Instance.Success )
             {
+                CancelInvoke("OnClickedOk");
                 Invoke("OnClickedOk", 3);
             }
 
@@ -973,6 +974,7 @@ public class DungeonCompletionUI : MonoBehaviour {
 		{
 			Destroy(child.gameObject);
 		}
+		dyanmicText.Clear();
 
 		rewardLayoutTitleBackground.sprite = rewardLayoutTitleGained;
 		rewardLayoutTitleText.text = "REWARDS".Localise("REWARDS");
@@ -1049,7 +1051,7 @@ public class DungeonCompletionUI : MonoBehaviour {
                     text.transform.SetParent(textList, false);
 
                     // Dynamic messages are stored so Update can reevaluate them every frame. The
-                    // dictionary is never cleared here.
+                    // dictionary is cleared at the start of each Show.
                     dyanmicText[text.GetComponent<TextMeshProUGUI>()] = message;
                 }
 			}
