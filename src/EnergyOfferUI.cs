@@ -122,8 +122,8 @@ public class EnergyOfferUI : MonoBehaviour
                     // Clamped so stamina above the cap reads as nothing left to refill.
                     energyToFullSets = energyToFullSets > 0 ? energyToFullSets : 0;
                     // Time to full is the wait for the next point plus one refill period per
-                    // missing point; for 10s left, 60s per point and 3 missing, 190s.
-                    spr = Singleton<Session>.Instance.Player.SecondsToMoreStamina + Singleton<Session>.Instance.Player.staminaPointRefillTime * energyToFullSets;
+                    // missing point after it; for 10s left, 60s per point and 3 missing, 130s.
+                    spr = Singleton<Session>.Instance.Player.SecondsToMoreStamina + Singleton<Session>.Instance.Player.staminaPointRefillTime * (energyToFullSets - 1);
                 }
                 break;
             case EnergyType.ArenaKey:
@@ -131,7 +131,7 @@ public class EnergyOfferUI : MonoBehaviour
                     remaining = SingletonConfig<Arena>.Instance.SecondsToMoreStamina;
                     energyToFullSets = SingletonConfig<Arena>.Instance.maxStaminaRefill - SingletonConfig<Arena>.Instance.Stamina;
                     energyToFullSets = energyToFullSets > 0 ? energyToFullSets : 0;
-                    spr = SingletonConfig<Arena>.Instance.SecondsToMoreStamina + SingletonConfig<Arena>.Instance.staminaRefillTime * energyToFullSets;
+                    spr = SingletonConfig<Arena>.Instance.SecondsToMoreStamina + SingletonConfig<Arena>.Instance.staminaRefillTime * (energyToFullSets - 1);
                 }
                 break;
         }

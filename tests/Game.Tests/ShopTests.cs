@@ -147,6 +147,9 @@ namespace Game.Tests
 			Globals.Instance.OpenStaminaOffer(true);
 			Map.Until(() => Commands.Find("EnergyOfferUI(Clone)/buyButton") != null, "the stamina offer");
 			Assert.Equal(0, Player.Stamina);
+			// A full set takes the next key's wait, then a refill period for each key missing after it.
+			string[] waits = System.Text.RegularExpressions.Regex.Matches(Commands.Execute("texts EnergyOfferUI(Clone)/description"), @"\d\d:\d\d:\d\d").Select(m => m.Value).ToArray();
+			Assert.Equal(TimeSpan.Parse(waits[0]) + TimeSpan.FromSeconds(Player.staminaPointRefillTime * (Player.MaxStamina - 1)), TimeSpan.Parse(waits[1]));
 
 			Click("EnergyOfferUI(Clone)/buyButton");
 			Map.Until(() => Player.Stamina == 10, "the bought stamina");
