@@ -1794,7 +1794,7 @@ public partial class Game : MonoBehaviour
 			bool waitingAnimations = Singleton<DungeonFlow>.Instance.PlayerTeam.IsWaitingForDeathAnimation();
 			if (Singleton<DungeonFlow>.Instance.GameMode == DungeonFlow.EGameMode.Arena)
 			{
-				waitingAnimations = waitingAnimations && Singleton<DungeonFlow>.Instance.OpponentTeam.IsWaitingForDeathAnimation();
+				waitingAnimations = waitingAnimations || Singleton<DungeonFlow>.Instance.OpponentTeam.IsWaitingForDeathAnimation();
 			}
 
 			if (!waitingAnimations)
