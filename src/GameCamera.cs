@@ -566,12 +566,12 @@ public class GameCamera : MonoBehaviour {
                             // Eases the yaw part of the way toward the look point, at most
                             // MaxAdjustTowardActivePlayer. For example, with 0.2 at full idle, a
                             // 10 degree gap closes by 2 degrees each frame.
-                            cur_rot.y = Mathf.Lerp(cur_rot.y, look_rot.y, this.MaxAdjustTowardActivePlayer * this.IdleWeight);
+                            cur_rot.y = Mathf.LerpAngle(cur_rot.y, look_rot.y, this.MaxAdjustTowardActivePlayer * this.IdleWeight);
                             t.rotation = Quaternion.Euler(cur_rot);
 
                             //look for corresp translation
                             float newrot = t.rotation.eulerAngles.y;
-                            float dif = newrot - oldrot;
+                            float dif = Mathf.DeltaAngle(oldrot, newrot);
 
                             // Moves the camera sideways in proportion to the change in yaw, so
                             // turning also shifts the view.
