@@ -237,9 +237,8 @@ public class GoldConversion : SingletonConfig<GoldConversion>
         {
             Pull(() =>
             {
-                // The limit checked here is the serialized field, not the value last pulled from
-                // the server.
-                if (NumTransactions < maxTransactions)
+                // The limit checked here is the value last pulled from the server.
+                if (NumTransactions < MaxTransactions)
                 {
                     Transform parent = null;
                     // The front-end shop layer takes priority. The in-game canvas is only used
