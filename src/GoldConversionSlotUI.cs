@@ -49,6 +49,7 @@ public class GoldConversionSlotUI : MonoBehaviour
     private float startDelay;
     private float stopDelay;
     private int stopIdx; //multiplier to land on at end of stopping
+    private bool resultPending; //ShowResult was called since the last StartSpinning
     private int displayGold; //base gold ($) awarded with multiplier
     public int GoldDisplayValue { get { return displayGold; } }
 
@@ -82,6 +83,7 @@ public class GoldConversionSlotUI : MonoBehaviour
         currentState = SlotState.SPINNING_UP;
         startDelay = delay;
         slotYVelocity = 0f;
+        resultPending = false;
 
         if (startDelay <= 0f)
             OnStartBegin();
@@ -95,6 +97,7 @@ public class GoldConversionSlotUI : MonoBehaviour
             currentState = SlotState.STOPPING;
 
         this.stopDelay = delay;
+        resultPending = true;
 
         //set the idx to stop at
         stopIdx = 0;
@@ -197,11 +200,13 @@ public class GoldConversionSlotUI : MonoBehaviour
                 return;
         }
 
-        // The reel counts as up to speed within 0.02 of the target. A stop delay already set means
+        // The reel counts as up to speed within 0.02 of the target. A pending result means
         // ShowResult came in during spin-up.
         if (Mathf.Abs(slotYVelocity - slotYTargetVelocity) < 0.02f)
         {
-            currentState = (stopDelay > 0) ? SlotState.STOPPING : SlotState.SPINNING; //if "stop" was called during spinup
+            currentState = (stopDelay > 0 || resultPending) ? SlotState.STOPPING : SlotState.SPINNING; //if "stop" was called during spinup
+            if (currentState == SlotState.STOPPING && stopDelay <= 0f)
+                OnStopBegin();
         }
     }
 
