@@ -355,6 +355,9 @@ namespace Game.Tests
 			string guild = FoundGuild(name);
 			Assert.Equal(guild, (string)Me.Profile["guildId"]);
 			Assert.Equal(gold - GuildController.Instance.createGuildCost, Me.Int("gold"));
+			// The guild's crest shows its background with that background's border.
+			Assert.Equal("guild-crest-round", GuildUI.Instance.guildInfo.crest.bg.sprite.name);
+			Assert.Equal("guild-crest-border-round", GuildUI.Instance.guildInfo.crest.bgBorder.sprite.name);
 
 			Veteran();
 			JoinFoundGuild(name);
