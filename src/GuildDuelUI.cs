@@ -157,6 +157,7 @@ public class GuildDuelUI : MonoBehaviour
         {
             Singleton<FrontEnd>.Instance.teamOrderWindow.Close();
             SingletonConfig<GuildController>.Instance.ClearDuelPlayers();
+            ExtraArchetype = null;
         }
 
         if (change.To == "ChooseTeam")
