@@ -100,7 +100,7 @@ public class GuildWarEvent : TimedResource
 	 * */
 	public int GetNumberOfRanksForTier(int tier)
 	{
-		if (tier > RewardTiers.Count + 1 || tier < 0) {
+		if (tier >= RewardTiers.Count || tier < 0) {
 			return 0;
 		}
 		GuildWarEventRewardsTier current = RewardTiers [tier];
