@@ -415,10 +415,9 @@ public class HealthComponent : MonoBehaviour
         RawModifyHealth(delta);
 
         // see if this killed them
-        if ((int)_CurrentHealth <= 0)
+        if ((int)_CurrentHealth <= 0 && health_before_hit > 0)
         {
-            // Kill credit goes to quests each time health ends at zero, even on later hits to an
-            // already dead target.
+            // Kill credit goes to quests only on the hit that takes health to zero.
             if (Singleton<DungeonFlow>.Instance.PlayerTeam.IsMember(damage_dealer))
             {
                 SingletonConfig<QuestManager>.Instance.OnKill(damage_dealer, Combatant);
