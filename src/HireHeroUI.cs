@@ -42,7 +42,7 @@ public class HireHeroUI : MonoBehaviour
 		// or ready items drop out, and the list fades in only once all are gone.
 		for (int i = loadingItems.Count - 1; i >= 0; i--)
 		{
-			if (loadingItems[i] == null || loadingItems[i].isReadyToDisplay)
+			if (loadingItems[i] == null || (loadingItems[i] is UnityEngine.Object && (UnityEngine.Object)loadingItems[i] == null) || loadingItems[i].isReadyToDisplay)
 			{
 				loadingItems.RemoveAt(i);
 			}
