@@ -125,13 +125,13 @@ public class LevelUpDataWithBaseIntValue
 	private int? globalsValue;
 
 	/// <summary>
-	/// The category base from Globals is fetched on the first call and cached; later changes to
-	/// Globals are not seen.
+	/// The category base from Globals is fetched on the first call made while Globals exists and
+	/// cached; later changes to Globals are not seen.
 	/// </summary>
 	public int GetBaseValue()
 	{
 		Globals globals = Globals.GetGlobals();
-		if (globalsValue == null)
+		if (globalsValue == null && globals != null)
 		{
 			int globals_base_value = 0;
 			globals.GetBaseIntValue(levelUpData.Category, ref globals_base_value);
