@@ -1,5 +1,6 @@
 using UnityEngine;
 using TMPro;
+using System.Collections;
 
 [ExecuteInEditMode]
 public class LimitBreakAnnounceUI : MonoBehaviour
@@ -73,11 +74,10 @@ public class LimitBreakAnnounceUI : MonoBehaviour
                 "delay", 0.0f,
                 "easetype", iTween.EaseType.easeOutQuint
             ));
-            // Hide and DoEffect are queued with Invoke, which follows scaled time, while the
-            // tweens ignore timescale; with a paused timescale the banner slides in but never
-            // leaves.
-            Invoke("Hide", SlideTime + DisplayTime);
-            Invoke("DoEffect", SlideTime);
+            // Hide and DoEffect are queued on unscaled time, matching the tweens, so the banner
+            // also leaves while the timescale is paused.
+            StartCoroutine(InvokeRealtime(Hide, SlideTime + DisplayTime));
+            StartCoroutine(InvokeRealtime(DoEffect, SlideTime));
         }
     }
 
@@ -131,8 +131,8 @@ public class LimitBreakAnnounceUI : MonoBehaviour
                 "delay", 0.0f,
                 "easetype", iTween.EaseType.easeOutQuint
             ));
-            Invoke("Hide", SlideTime + DisplayTime);
-            Invoke("DoEffect", SlideTime);
+            StartCoroutine(InvokeRealtime(Hide, SlideTime + DisplayTime));
+            StartCoroutine(InvokeRealtime(DoEffect, SlideTime));
         }
     }
 
@@ -210,5 +210,11 @@ public class LimitBreakAnnounceUI : MonoBehaviour
     void OnComplete()
     {
         gameObject.SetActive(false);
+    }
+
+    private IEnumerator InvokeRealtime(System.Action action, float delay)
+    {
+        yield return new WaitForSecondsRealtime(delay);
+        action();
     }
 }
