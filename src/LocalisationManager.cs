@@ -226,7 +226,7 @@ public class LocalisationManager : Singleton<LocalisationManager>
         if (Singleton<ConnectingUI>.Instance)
         {
             // Push and Pop must stay balanced. The early yield break below for an already-active
-            // language returns without reaching the Pop at the end.
+            // language pops before returning.
             Singleton<ConnectingUI>.Instance.Push();
         }
 
@@ -240,6 +240,10 @@ public class LocalisationManager : Singleton<LocalisationManager>
             {
                 // Asking for the language that is already active does nothing: no package is
                 // reloaded and SwitchingLanguage is never set.
+                if (Singleton<ConnectingUI>.Instance)
+                {
+                    Singleton<ConnectingUI>.Instance.Pop();
+                }
                 yield break;
             }
 
@@ -360,7 +364,7 @@ public class LocalisationManager : Singleton<LocalisationManager>
         {
             case SystemLanguage.PortugueseBrazilian:
                 return "Brazilian Portuguese"; //We need this because "PortugueseBrazilian".ToString() conversion is something invalid for STRING sheet id for directus.
-            case SystemLanguage.TraditionalChinese:
+            case SystemLanguage.ChineseTraditional:
                 return "TraditionalChinese"; //We need this because "TraditionalChinese".ToString() conversion is "ChineseTraditional" which is invalid for STRING sheet id for directus.
             default:
                 return applicationLanguage.ToString();

@@ -35,5 +35,5 @@ namespace UnityEngine
 		public Vector3 point { get; set; }
 	}
 
-	public enum SystemLanguage { English, PortugueseBrazilian, TraditionalChinese, Unknown }
+	public enum SystemLanguage { English, PortugueseBrazilian, ChineseTraditional, Unknown }
 }
