@@ -110,6 +110,9 @@ public class MessageBox : MonoBehaviour {
     }
 
     if (BoxData.buttonsAndMessages == null) {
+      if (BoxData.customContent) {
+        BoxData.customContent.transform.SetParent(customContentContainer.transform, false);
+      }
       return;
     }
 
