@@ -46,7 +46,6 @@ public class MilestoneRewardUI : MonoBehaviour, IOnDemandDisplayStatus
         UIDesaturate mgImgDesat = GetComponent<UIDesaturate>();
         itemDesaturations.Add(mgImgDesat);
 
-        float inactiveDesat = 0.0f;
         mgImgDesat.AddMissingDefaultStateItems();
         mgImgDesat.SetDesaturation(inactiveDesat);
 
@@ -133,7 +132,7 @@ public class MilestoneRewardUI : MonoBehaviour, IOnDemandDisplayStatus
                 
                 foreach(DropRateBasedReward<CraftingMaterial>.DropRate rate in reward.dropRates)
                 {
-                    if(CrafingMaterialRewards.ContainsKey(rate.reward) == false)
+                    if(rate.reward != null && CrafingMaterialRewards.ContainsKey(rate.reward) == false)
                     {
                         CrafingMaterialRewards.Add(rate.reward, -1);
                     }
