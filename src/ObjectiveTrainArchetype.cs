@@ -73,6 +73,11 @@ public class ObjectiveTrainArchetype : ObjectiveBase
             int overflow = this.AddProgress(1);
             return overflow;
         }
+        else if(GetComponent<Quest>().partyRequirement == Quest.PartyRequirement.None)
+        {
+            int overflow = this.AddProgress(1);
+            return overflow;
+        }
 
         return 0;
     }
