@@ -187,6 +187,8 @@ public class OnDemandReference<REFERENCED_TYPE, LOADED_TYPE> : IOnDemandReferenc
 
         if (request == null)
         {
+            Unload();
+            finished = true;
             yield break;
         }
 
