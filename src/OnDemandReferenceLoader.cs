@@ -74,6 +74,10 @@ public class OnDemandReferenceLoader
             {
                 i.Load(owner);
             }
+            else
+            {
+                loadedItems.Add(i);
+            }
         }
     }
 
