@@ -90,7 +90,7 @@ namespace Onboarding
         private IEnumerator OpenEvolution()
         {
             yield return new WaitForEndOfFrame();
-            StartCoroutine(Singleton<HeroManagementUI>.Instance.cardUpgrade.Evolve());
+            Singleton<HeroManagementUI>.Instance.cardUpgrade.StartCoroutine(Singleton<HeroManagementUI>.Instance.cardUpgrade.Evolve());
             EnableButton(Singleton<HeroManagementUI>.Instance.backButton.gameObject);
             EnableButton(Singleton<HeroManagementUI>.Instance.cardUpgrade.shopButton.gameObject);
             Singleton<HeroManagementUI>.Instance.cardUpgrade.evolveButton.onClick.RemoveAllListeners();
