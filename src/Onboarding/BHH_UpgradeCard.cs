@@ -193,6 +193,8 @@ public class BHH_UpgradeCard : OnboardingStep, IDisableMapItems
             EnableButton(Singleton<HeroManagementUI>.Instance.talentsButton.gameObject);
             EnableButton(Singleton<HeroManagementUI>.Instance.trainArchetype.trainButton.gameObject);
             EnableButton(Singleton<HeroManagementUI>.Instance.fusionButton.gameObject);
+            EnableButton(Singleton<HeroManagementUI>.Instance.deckManagement.leftArrowButton.gameObject);
+            EnableButton(Singleton<HeroManagementUI>.Instance.deckManagement.rightArrowButton.gameObject);
             EnableButton(Singleton<HeroManagementUI>.Instance.cardsButton.gameObject);
             EnableButton(Singleton<HeroManagementUI>.Instance.hireButton.gameObject);
         }
