@@ -107,6 +107,13 @@ namespace Onboarding
 				SingletonConfig<OnboardingManager>.Instance.CompleteStep(this);
 				Destroy(gameObject);
 				Singleton<MapHeaderUI>.Instance.store.EnableButton();
+				if (SingletonConfig<OnboardingManager>.Instance.GetStep<BuyCardsBHH>() == null)
+				{
+					foreach (UnityEngine.UI.Button b in Singleton<MapHeaderUI>.Instance.currencyButtons)
+					{
+						b.interactable = true;
+					}
+				}
 				SingletonConfig<Shop>.Instance.GetComponent<RatingPrompt>().RequestShow();
 
 			}
