@@ -13,10 +13,10 @@ namespace Onboarding {
 	/// </summary>
 	public class ElementalFirstDungeon : OnboardingStep, IOverrideDeck, IModifyPlayerCapabilities, ICardController {
 		
-		[JsonProperty("questCompletesStep"), JsonConverter(typeof (ConfigResourceConverter))]		
+		[JsonProperty("dungeonSequence"), JsonConverter(typeof (ConfigResourceConverter))]		
 		public DungeonSequence dungeonSequence;
 		
-		[JsonProperty("questCompletesStep"), JsonConverter(typeof (ConfigResourceConverter))]		
+		[JsonProperty("dungeon"), JsonConverter(typeof (ConfigResourceConverter))]		
 		public Dungeon dungeon;
 		
 		public GameObject amethystIntroBackground;
