@@ -259,9 +259,9 @@ namespace Onboarding {
 			UIPulse p1 = CardManagement.Instance.editDeckButton.GetComponent<UIPulse>();
 			if (p1 != null) p1.Remove();
 			foreach(Transform hero in CardManagement.Instance.heroes) {
-				hero.gameObject.AddComponent<UIPulse>();
-				p1 = hero.GetComponent<UIPulse>();
-				if (p1 != null) p1.Remove();
+				foreach(UIPulse heroPulse in hero.GetComponents<UIPulse>()) {
+					heroPulse.Remove();
+				}
 			}
 			// Sent twice to back out of both the deck screen and card management.
 			CardManagement.Instance.GetComponent<StateMachine>().SendEvent("Back");
