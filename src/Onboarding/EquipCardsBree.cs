@@ -250,11 +250,11 @@ namespace Onboarding
 			}
 			else if (change.To == "EditedDeck")
 			{
-				// Once the swap is made, every lock, pulse and desaturation added above is undone
-				// so the screen behaves normally again.
+				// Once the swap is made, the card and hero locks, pulses and desaturation added
+				// above are undone; sort, deck management and upgrade come back in Finished.
 				DestroyUIElement();
 
-				foreach (CardButtonNew cardButton in Singleton<CardManagement>.Instance.deckScreenCollectionList.GetComponentsInChildren<CardButtonNew>())
+				foreach (CardButtonNew cardButton in Singleton<CardManagement>.Instance.deckScreenCollectionList.GetComponentsInChildren<CardButtonNew>(true))
 				{
 					CardButtonDragAndDrop dragAndDrop = cardButton.GetComponent<CardButtonDragAndDrop>();
 					if (dragAndDrop != null)
@@ -272,7 +272,7 @@ namespace Onboarding
 					EnableButton(cardButton.gameObject);
 				}
 
-				foreach (CardButtonNew cardButton in Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>())
+				foreach (CardButtonNew cardButton in Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>(true))
 				{
 					CardButtonDragAndDrop dragAndDrop = cardButton.GetComponent<CardButtonDragAndDrop>();
 					if (dragAndDrop != null)
@@ -320,6 +320,8 @@ namespace Onboarding
 			else if (change.To == "Finished")
 			{
 				EnableButton(Singleton<CardManagement>.Instance.sortButton.gameObject);
+				Singleton<CardManagement>.Instance.deckManagementUI.GetComponent<Button>().interactable = true;
+				Singleton<CardManagement>.Instance.upgradeUI.GetComponent<Button>().interactable = true;
 
 				RemovePulse(Singleton<CardManagement>.Instance.doneButton.gameObject);
 
