@@ -777,7 +777,7 @@ namespace Onboarding
     public GameObject GetPooledUI(GameObject prefab)
     {
       // Pooled by prefab name, so two prefabs with the same name share one instance.
-      if (PooledUIObjects.ContainsKey(prefab.name))
+      if (PooledUIObjects.ContainsKey(prefab.name) && PooledUIObjects[prefab.name] != null)
       {
         GameObject o = PooledUIObjects[prefab.name];
         o.SetActive(true);
