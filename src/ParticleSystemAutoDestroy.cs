@@ -158,8 +158,11 @@ public class ParticleSystemAutoDestroy : MonoBehaviour
             ParticleSystem p = Particles[i];
             p.Play();
             p.playbackSpeed = 1f;
+            if (p.loop)
+                IsLooping = true;
         }
 
+        TimeToLive = PlayTime + FadeOutTime + 0.2f;
         FadingOutLights = false;
     }
 
