@@ -3437,13 +3437,13 @@ public bool Alive
 			bool only_apply_shared_materials = false;
 			CustomisationEntry CharInfo = Customisation[ESkinType.Default];
 			// Materials are applied only if the first entry is valid and there are at least as
-			// many skinned renderers as entries; extra renderers would index past the list.
+			// many skinned renderers as entries; extra renderers keep their current materials.
 			if (CharInfo.materialsPerSMR != null && CharInfo.materialsPerSMR.Count > 0 &&
 			    CharInfo.materialsPerSMR[0] != null && CharInfo.materialsPerSMR[0].materials != null && CharInfo.materialsPerSMR[0].materials.Count > 0 && CharInfo.materialsPerSMR[0].materials[0] != null &&
 			    SMRs.Length >= CharInfo.materialsPerSMR.Count)
 			{
 				DefaultMaterial = CharInfo.materialsPerSMR[0].materials[0];
-				for (int i = 0; i < SMRs.Length; ++i)
+				for (int i = 0; i < CharInfo.materialsPerSMR.Count; ++i)
 				{
 					if (only_apply_shared_materials)
 					{
@@ -3532,7 +3532,7 @@ public bool Alive
 			    CharInfo.materialsPerSMR[0] != null && CharInfo.materialsPerSMR[0].materials != null && CharInfo.materialsPerSMR[0].materials.Count > 0 && CharInfo.materialsPerSMR[0].materials[0] != null &&
 			    SMRs.Length >= CharInfo.materialsPerSMR.Count)
 			{
-				for (int i = 0; i < SMRs.Length; ++i)
+				for (int i = 0; i < CharInfo.materialsPerSMR.Count; ++i)
 				{
 					if (only_apply_shared_materials)
 					{
