@@ -234,9 +234,9 @@ public class PerkActivator : EvolutionTarget, ICardLevelUp
     public LevelUpData levelUpData;
     public void ComputeLevelValues(int evoLevel, int level)
     {
-        // The current probability, truncated to int, is the base fed to the level computation, so
+        // The base probability, truncated to int, is the base fed to the level computation, so
         // repeated calls build on the previous result.
-        Probability = levelUpData.ComputeLevelValue(level, EvolutionProbability);
+        Probability = levelUpData.ComputeLevelValue(level, (int)Probability);
     }
 
     public LevelUpData GetData()
