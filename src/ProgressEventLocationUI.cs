@@ -62,7 +62,7 @@ public class ProgressEventLocationUI : ProgressEventUI
         Onboarding.OnboardingManager.Instance.SendEvent("LocationProgressEventDismiss");
 
         ProgressEvents.ProgressEventLocation locationEvent = ProgressEvent as ProgressEvents.ProgressEventLocation;
-        if (locationEvent != null)
+        if (locationEvent != null && locationEvent.locationObject)
         {
             RemovePulse(locationEvent.locationObject);
 
