@@ -52,7 +52,7 @@ public struct ReactableEvent
         this.target     = target;
         statusEffect    = status_effect;
         attackType      = Card.ECardAttackType.None;
-        this.value      = 0;
+        this.value      = Mathf.RoundToInt(value);
     }
 
     
