@@ -715,7 +715,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
                             level_up_canvas = FindObjectOfType<Canvas>();
                         }
 
-                        if( level_up_canvas )
+                        if( level_up_canvas && card != null )
                         {
                             GameObject details_go = Instantiate(SingletonConfig<Globals>.Instance.cardDetailsWindow);
                             details_go.transform.SetParent(level_up_canvas.transform, false);
@@ -1577,10 +1577,13 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
 
     public void Reveal( float reward_appear_time, float per_reward_delay, AudioSource reward_audio, Transform scale_layout, System.Action on_finished, float initial_delay = 0f, int startIdx = 0 )
     {
-        // Reselects the container rather than reusing the one picked by Initialise. With a size of
-        // 0, the first key in ascending order that is 0 or more wins, so any key of 0 or more
-        // picks the smallest key.
-        EnsureActiveContainer(0);
+        // Reuses the container picked by Initialise, and selects one only when none is set. With a
+        // size of 0, the first key in ascending order that is 0 or more wins, so any key of 0 or
+        // more picks the smallest key.
+        if (ActiveContainer == null)
+        {
+            EnsureActiveContainer(0);
+        }
 
         //find all the children of the active container
         RectTransform containerRT = ActiveContainer.Layout.transform as RectTransform;
