@@ -198,8 +198,12 @@ public class RewardItem
 
 	public static bool operator ==(RewardItem a, RewardItem b)
 	{
-		// Reference fields compare with their own == operators. Throws if either side is null,
-		// since both are dereferenced.
+		// Reference fields compare with their own == operators. A null side equals only another
+		// null side.
+		if (object.ReferenceEquals(a, null) || object.ReferenceEquals(b, null))
+		{
+			return object.ReferenceEquals(a, b);
+		}
 		return a.rewardQuantity == b.rewardQuantity && a.reward == b.reward && a.previewable_card_reward == b.previewable_card_reward && a.feeder_card_reward == b.feeder_card_reward && a.wildcard_reward == b.wildcard_reward && a.previewable_feeder_card_reward == b.previewable_feeder_card_reward && a.crafting_material_reward == b.crafting_material_reward && a.card_reward == b.card_reward && a.previewable_crafting_material_reward == b.previewable_crafting_material_reward && a.material_reward_component == b.material_reward_component && a.arena_season_title == b.arena_season_title;
 	}
 
@@ -208,6 +212,10 @@ public class RewardItem
 	/// </summary>
 	public static bool operator !=(RewardItem a, RewardItem b)
 	{
+		if (object.ReferenceEquals(a, null) || object.ReferenceEquals(b, null))
+		{
+			return !object.ReferenceEquals(a, b);
+		}
 		return a.rewardQuantity != b.rewardQuantity || a.reward != b.reward || a.previewable_card_reward != b.previewable_card_reward || a.feeder_card_reward != b.feeder_card_reward || a.wildcard_reward != b.wildcard_reward || a.previewable_feeder_card_reward != b.previewable_feeder_card_reward || a.crafting_material_reward != b.crafting_material_reward || a.card_reward != b.card_reward || a.previewable_crafting_material_reward != b.previewable_crafting_material_reward || a.material_reward_component != b.material_reward_component || a.arena_season_title != b.arena_season_title;
 	}
 }
