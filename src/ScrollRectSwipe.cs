@@ -27,7 +27,7 @@ public class ScrollRectSwipe : MonoBehaviour, IPointerDownHandler, IPointerUpHan
 
 	Vector2 GetTouchPosition()
 	{
-		return Input.GetTouch(0).position;
+		return TouchCount > 0 ? Input.GetTouch(0).position : (Vector2)Input.mousePosition;
 	}
 
 	void DetectSwipe()
