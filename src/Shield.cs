@@ -372,7 +372,7 @@ public class Shield : CardEffectBase, ICardLevelUp, IPerkable
             Combatant targetCombatant = target.GetComponent<Combatant>();
             if (targetCombatant)
             {
-                SingletonConfig<QuestManager>.Instance.OnShield(Owner, BuffedValue, targetCombatant);
+                SingletonConfig<QuestManager>.Instance.OnShield(Owner, _TotalHealth, targetCombatant);
             }
         }
     }
