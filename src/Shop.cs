@@ -187,7 +187,7 @@ public class Shop : SingletonConfig<Shop>
 			// Keeps the smallest positive secondsLeft, with zero meaning no minimum yet, so
 			// expired entries are skipped. For example, 0, 300 and 120 give 120, and all zeros
 			// give 0.
-			if(c.secondsLeft < ret || ret == 0 && c.secondsLeft > 0)
+			if(c.secondsLeft > 0 && (ret == 0 || c.secondsLeft < ret))
 			{
 				ret = c.secondsLeft;
 			}
@@ -205,12 +205,14 @@ public class Shop : SingletonConfig<Shop>
 		}
 		
 		int ret = 0;
+		int min_left = 0;
 		foreach (ServerBonusContent c in server_item.bonusContent)
 		{
 			// Uses the same selection as GetBonusContentMinSecondsLeft but returns the chosen
 			// entry's totalSeconds, so callers can pair the two values as a progress ratio.
-			if (c.secondsLeft < ret || ret == 0 && c.secondsLeft > 0)
+			if (c.secondsLeft > 0 && (min_left == 0 || c.secondsLeft < min_left))
 			{
+				min_left = c.secondsLeft;
 				ret = c.totalSeconds;
 			}
 		}
