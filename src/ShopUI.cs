@@ -227,13 +227,23 @@ public class ShopUI : Singleton<ShopUI>
 	}
 
 	private bool ready = false;
+	private bool refreshing = false;
+
+	private void OnDisable()
+	{
+		refreshing = false;
+	}
 
 	/// <summary>
-	/// Overlapping calls start independent coroutines; each pushes and pops ConnectingUI once, so
-	/// the counts stay balanced, but items from both may end up in the list.
+	/// Overlapping calls run one after another; each pushes and pops ConnectingUI once, so
+	/// the counts stay balanced.
 	/// </summary>
 	private IEnumerator DoRefresh()
 	{
+		while (refreshing)
+			yield return null;
+		refreshing = true;
+
 		ready = false;
 
 		ConnectingUI.Instance.Push();
@@ -300,6 +310,7 @@ public class ShopUI : Singleton<ShopUI>
 		ConnectingUI.Instance.Pop();
 
 		ready = true;
+		refreshing = false;
 	}
 
 	public void Refresh()
