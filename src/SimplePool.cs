@@ -88,8 +88,7 @@ public class SimplePool
 	/// </summary>
 	public void Drain()
 	{
-		// Drain leaves both lists holding destroyed references; Create after Drain may hand one of
-		// those out.
+		// Drain destroys every tracked object and empties both lists so the pool can be reused.
 		for( int i = 0; i < this.pool.Count; ++i)
 		{
 			GameObject.Destroy(this.pool[i]);
@@ -99,5 +98,8 @@ public class SimplePool
 		{
 			GameObject.Destroy(this.instances[i]);
 		}
+
+		this.pool.Clear();
+		this.instances.Clear();
 	}
 }
