@@ -181,7 +181,7 @@ public class TalentTreeUI : MonoBehaviour
 
             // uiRow runs 1..4 over 75% of nodesHeight. Row 1 maps to +0.375*nodesHeight, row 4 to
             // -0.375*nodesHeight, and rows 2 and 3 sit a third of the way apart.
-            float yPos = Mathf.Lerp((nodesHeight * 0.75f) * 0.5f, -(nodesHeight * 0.75f) * 0.5f, 1.0f - ((abilities[i].uiRow - 1) / (4.0f - 1)));
+            float yPos = Mathf.Lerp((nodesHeight * 0.75f) * 0.5f, -(nodesHeight * 0.75f) * 0.5f, (abilities[i].uiRow - 1) / (4.0f - 1));
             g.transform.localPosition = new Vector3(g.transform.localPosition.x, yPos, 0);
             // Ability Ids must be unique, because Dictionary.Add throws on a duplicate.
             nodeRTs.Add(abilities[i].Id, g.transform as RectTransform);
