@@ -115,6 +115,7 @@ public class TalentUpgradeUI : MonoBehaviour
             {
                 // The limit-break card is instantiated under this panel on every Initialise and
                 // destroyed in OnDisable.
+                if (superPowerCard) { Destroy(superPowerCard.gameObject); }
                 GameObject newGo = GameObject.Instantiate(lb.Card.gameObject);
                 newGo.transform.SetParent(transform, false);
                 superPowerCard = newGo.GetComponent<Card>();
