@@ -987,9 +987,11 @@ public class TeamOrderWindow : MonoBehaviour {
         if (SelectedTeam != null) {
             var team = new List<Archetype>();
 
-            // The order is saved slot by slot, so position in the list is team position.
+            // Filled slots are saved in slot order, and empty slots are skipped.
             foreach (var a in SelectedTeam) {
-                team.Add(a.Archetype);
+                if (a != null) {
+                    team.Add(a.Archetype);
+                }
             }
 
             Session.Instance.Player.SetTeamOrder(GameMode, team);
