@@ -148,10 +148,10 @@ public class TouchCamera : MonoBehaviour {
 
 	// Touch
 	private void LateUpdate() {
-		// Selection is re-allowed only once there is no touch and the inertia has fully stopped,
-		// so a tap that ends a fling doesn't select.
+		// Selection is re-allowed only once there is no touch and the inertia has dropped below
+		// the small-drag threshold, so a tap that ends a fling doesn't select.
 		if (TouchCount == 0 || DisableMovement) {
-			if (inertia.sqrMagnitude <= 0) {
+			if (inertia.sqrMagnitude < 0.05564f) {
 				PreventSelection = false;
 			}
 		}
@@ -257,6 +257,7 @@ public class TouchCamera : MonoBehaviour {
 					oldTouchPositions [0] = newTouchPosition;
 				}
 			} else {
+				oldTouchPositions[0] = null;
 				ConstrainPosition();
 			}
 		}
@@ -265,6 +266,7 @@ public class TouchCamera : MonoBehaviour {
 	public void InterpolateTo(Vector3 pos, Quaternion rotation, float time, iTween.EaseType ease_type = iTween.EaseType.easeOutCubic) {
 		// Zero or negative time snaps at once and leaves Zooming untouched.
 		if (time <= 0) {
+			iTween.Stop(gameObject);
 			transform.position = pos;
 			transform.rotation = rotation;
 		} else {
