@@ -130,7 +130,7 @@ public class WeaponAttacher : MonoBehaviour
             }
         }
 
-        if(SecondaryWeapon)
+        if(SecondaryWeapon && SecondaryWeapon.MeleeWeaponTrail == null)
             SecondaryWeapon.CreateWeaponTrail();
     }
 
