@@ -281,8 +281,6 @@ public class WorldMap : Singleton<WorldMap>
             	DayTime = false;
             else
             	DayTime = true;
-
-            DayTime = true;
             
             // An active challenge flagged alwaysNightTime overrides the clock, so those challenges
             // always run at night.
