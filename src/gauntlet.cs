@@ -504,7 +504,7 @@ public class Gauntlet : SingletonConfig<Gauntlet>
 			// An attempt can belong to an earlier event than the one the server now offers. In
 			// that case its event asset is loaded and instantiated separately, so rooms and floors
 			// still resolve for the run in progress.
-			if (CurrentAttempt.eventId == CurrentEvent.Id)
+			if (CurrentEvent != null && CurrentAttempt.eventId == CurrentEvent.Id)
 			{
 				if (DO_DEBUG)
 					Debug.Log(LOG_PREFIX + "Assigned current event to attempt event.");
@@ -772,7 +772,7 @@ public class Gauntlet : SingletonConfig<Gauntlet>
 		CurrentAttempt.state = AttemptState.InProgress;
 		CurrentAttempt.archetypeHealthValues.Clear();
 		foreach (Archetype archetype in CurrentAttempt.archetypes)
-			CurrentAttempt.archetypeHealthValues.Add(archetype.Health);
+			CurrentAttempt.archetypeHealthValues.Add(archetype != null ? archetype.Health : 0);
 
 		Singleton<PendingRewardsManager>.Instance.Clear();
 		ProcessRewards(CurrentAttempt.accumulatedRewards, CurrentAttempt.accumulatedRewardElements, true);
@@ -946,9 +946,9 @@ public class Gauntlet : SingletonConfig<Gauntlet>
 	public void OnBeatWave(int wave)
 	{
 		int total_wave = wave;
-		// Adds the given wave to the waves of rooms 0 through roomIdx inclusive. With rooms of 3
-		// and 4 waves, roomIdx 1 and wave 2, the total is 9.
-		for (int i = 0; i <= CurrentAttempt.roomIdx; ++i)
+		// Adds the given wave to the waves of rooms before roomIdx. With rooms of 3
+		// and 4 waves, roomIdx 1 and wave 2, the total is 5.
+		for (int i = 0; i < CurrentAttempt.roomIdx; ++i)
 			total_wave += CurrentAttemptFloorRooms[i].GetRoomCount();
 
 		SingletonConfig<QuestManager>.Instance.OnBeatGauntletWave(total_wave, CurrentAttempt.floorIdx);
@@ -1315,7 +1315,7 @@ public class Gauntlet : SingletonConfig<Gauntlet>
 		attempt.archetypeHealthValues.Clear();
 		for (int a = 0; a < attempt.archetypes.Count; ++a)
 		{
-			attempt.archetypeHealthValues.Add(attempt.archetypes[a].Health);
+			attempt.archetypeHealthValues.Add(attempt.archetypes[a] != null ? attempt.archetypes[a].Health : 0);
 		}
 		attempt.state = AttemptState.NotStarted;
 
