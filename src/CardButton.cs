@@ -914,7 +914,7 @@ public class CardButton : MonoBehaviour, IOnDemandDisplayStatus
     {
         yield return load_coroutine;
         // Unity's null check catches a button destroyed while the load ran on Session.
-        if (this != null && card.OnDemandIconImage.GetReference() != null)
+        if (this != null && Card == card && card.OnDemandIconImage.GetReference() != null)
         {
             Icon.sprite = card.OnDemandIconImage.GetReference();
 			DesaturationHelper.SetDefaultColor(Icon, Color.white);
@@ -1028,9 +1028,12 @@ public class CardButton : MonoBehaviour, IOnDemandDisplayStatus
 
     public GameObject CreateDetatchedParticleEffect(string name, bool persistent = true)
     {
-        // The name must yield a new instance. A null result (unknown name, no prefab, or a live
-        // persistent instance) throws on the next line.
+        // A null result (unknown name, no prefab, or a live persistent instance) is returned as is.
         GameObject gameObject = CreateParticleEffect(name, persistent);
+        if (gameObject == null)
+        {
+            return null;
+        }
         gameObject.transform.SetParent(Game.Instance.MainCanvas.transform, true);
 
         if (Particles.ContainsKey(name))
