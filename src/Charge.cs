@@ -238,7 +238,10 @@ public abstract class Charge : ConfigResource, ICardLevelUp
 
         Globals g = Globals.GetGlobals();
         int baseValue = 0;
-        g.GetBaseIntValue(levelUpData.Category, ref baseValue);
+        if (g != null)
+        {
+            g.GetBaseIntValue(levelUpData.Category, ref baseValue);
+        }
 
         ep = levelUpData.ComputeLevelValue(level, ep + baseValue);
         EndValue = ep;
@@ -248,7 +251,10 @@ public abstract class Charge : ConfigResource, ICardLevelUp
     {
         Globals g = Globals.GetGlobals();
         int baseValue = 0;
-        g.GetBaseIntValue(levelUpData.Category, ref baseValue);
+        if (g != null)
+        {
+            g.GetBaseIntValue(levelUpData.Category, ref baseValue);
+        }
 
         // This uses the current EndValue, not BaseEndValue, as the input.
         return string.Format(GetDurationTag().Localise(), levelUpData.ComputeLevelValue(level, EndValue +  + baseValue).ToString());
