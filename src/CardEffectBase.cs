@@ -109,7 +109,7 @@ public abstract class CardEffectBase : EvolutionTarget
 		{
 			// Only an empty override, not a null one, falls back to the ability name, and only
 			// when the ability asks for it.
-			if (infoOverride == string.Empty && (bool)Ability && Ability.overrideEffectInfo)
+			if (infoOverride == string.Empty && Ability && Ability.overrideEffectInfo)
 			{
 				return Ability.abilityName;
 			}
@@ -125,7 +125,7 @@ public abstract class CardEffectBase : EvolutionTarget
 	{
 		get
 		{
-			if ((bool)Sequencer && Sequencer.Card)
+			if (Sequencer && Sequencer.Card)
 			{
 				return Sequencer.Card;
 			}
@@ -160,13 +160,13 @@ public abstract class CardEffectBase : EvolutionTarget
 		}
 		// The prefab is only resolved if the level loader has already registered its GUID;
 		// otherwise statusEffectPrefab stays null and CreateStatusEffect does nothing.
-		if ((bool)Singleton<AsyncLevelLoader>.Instance && onDemandGameObject != null && !onDemandGameObject.IsNull && 
+		if (Singleton<AsyncLevelLoader>.Instance && onDemandGameObject != null && !onDemandGameObject.IsNull && 
 			Singleton<AsyncLevelLoader>.Instance.OnDemandReferences.ContainsKey(onDemandGameObject.GUID))
 		{
-			OnDemandGameObject onDemandGameObject2 = Singleton<AsyncLevelLoader>.Instance.OnDemandReferences[onDemandGameObject.GUID] as OnDemandGameObject;
-			if (onDemandGameObject2 != null)
+			OnDemandGameObject registeredReference = Singleton<AsyncLevelLoader>.Instance.OnDemandReferences[onDemandGameObject.GUID] as OnDemandGameObject;
+			if (registeredReference != null)
 			{
-				statusEffectPrefab = onDemandGameObject2.GetReference();
+				statusEffectPrefab = registeredReference.GetReference();
 			}
 		}
 	}
@@ -196,34 +196,34 @@ public abstract class CardEffectBase : EvolutionTarget
 	/// </summary>
 	public virtual bool IsValidTarget(GameObject target, ref string text_tag, Card card)
 	{
-		Charge component = GetComponent<Charge>();
-		Combatant component2 = target.GetComponent<Combatant>();
-		if ((bool)component2)
+		Charge charge = GetComponent<Charge>();
+		Combatant targetCombatant = target.GetComponent<Combatant>();
+		if (targetCombatant)
 		{
 			// Shield blocking applies only to attack or debuff cards aimed at a combatant of
 			// another faction.
-			if ((bool)card && (card.CardType == Card.ECardType.Attack || card.CardType == Card.ECardType.DeBuff) && (bool)Owner && component2.Faction != Owner.Faction)
+			if (card && (card.CardType == Card.ECardType.Attack || card.CardType == Card.ECardType.DeBuff) && Owner && targetCombatant.Faction != Owner.Faction)
 			{
-				bool flag = this as DealDamageBase != null;
-				if ((component2.CurrentShield != null))
+				bool isDamageEffect = this as DealDamageBase != null;
+				if ((targetCombatant.CurrentShield != null))
 				{
-					Tags component3 = card.GetComponent<Tags>();
-					bool flag2 = false;
-					if ((bool)component3)
+					Tags cardTags = card.GetComponent<Tags>();
+					bool pierced = false;
+					if (cardTags)
 					{
 						// A card whose Tags hold the upper-cased Pierce name gets past a breakable
 						// shield; an unbreakable shield blocks it anyway.
-						if (component3.Names.Contains(Card.ECardDamageType.Pierce.ToString().ToUpper()))
+						if (cardTags.Names.Contains(Card.ECardDamageType.Pierce.ToString().ToUpper()))
 						{
-							flag2 = true;
+							pierced = true;
 						}
 					}
-					if (!flag2 || component2.CurrentShield.Unbreakable)
+					if (!pierced || targetCombatant.CurrentShield.Unbreakable)
 					{
 						// With the shield not pierced, non-damage effects are always blocked.
 						// Damage effects that carry a status type are blocked unless the card
 						// manager lists that type as not blocked by shields.
-						if (!flag)
+						if (!isDamageEffect)
 						{
 							return false;
 						}
@@ -234,28 +234,28 @@ public abstract class CardEffectBase : EvolutionTarget
 					}
 				}
 			}
-			if ((bool)component2.CurrentShield)
+			if (targetCombatant.CurrentShield)
 			{
 				Shield shield = this as Shield;
 				// A shield from an ability does not replace a stronger current shield. For
 				// example, 20 is refused against a shield at 30 health.
-				if (shield != null && Ability != null && shield.BuffedValue < component2.CurrentShield.CurrentHealth)
+				if (shield != null && Ability != null && shield.BuffedValue < targetCombatant.CurrentShield.CurrentHealth)
 				{
 					return false;
 				}
 			}
-			HealthComponent component4 = target.GetComponent<HealthComponent>();
+			HealthComponent targetHealth = target.GetComponent<HealthComponent>();
 			// Only Resurrect may target a combatant that is resurrecting.
-			if ((bool)component4 && component4.Resurrecting && this as Resurrect == null)
+			if (targetHealth && targetHealth.Resurrecting && this as Resurrect == null)
 			{
 				return false;
 			}
 			// The roll repeats once per element of the target, so each extra element is another
 			// chance to resist. Resistance is compared with a 0–100 roll, so a value of 100 or
 			// more always resists and 0 or less never does.
-			foreach (Card.ECardElement current in component2.Elements)
+			foreach (Card.ECardElement element in targetCombatant.Elements)
 			{
-				List<ModifyResistance> activeEffectsOfType = component2.GetActiveEffectsOfType<ModifyResistance>(exclude_permanent: true);
+				List<ModifyResistance> activeEffectsOfType = targetCombatant.GetActiveEffectsOfType<ModifyResistance>(exclude_permanent: true);
 				int resistanceTo = ModifyResistance.GetResistanceTo(activeEffectsOfType, this);
 				if (resistanceTo >= Random.value * 100f)
 				{
@@ -265,7 +265,7 @@ public abstract class CardEffectBase : EvolutionTarget
 			}
 			return true;
 		}
-		Card component5 = target.GetComponent<Card>();
+		Card targetCard = target.GetComponent<Card>();
 		return true;
 	}
 
@@ -276,36 +276,36 @@ public abstract class CardEffectBase : EvolutionTarget
 		if (StatusEffect)
 		{
 			Combatant combatantPerformingLimitBreak = Game.Instance.GetCombatantPerformingLimitBreak();
-			Combatant componentInParent = GetComponentInParent<Combatant>();
-			if (componentInParent != null && componentInParent.Performer != null && componentInParent.Performer.Disappearing)
+			Combatant hostCombatant = GetComponentInParent<Combatant>();
+			if (hostCombatant != null && hostCombatant.Performer != null && hostCombatant.Performer.Disappearing)
 			{
 				StatusEffect.gameObject.SetActive(value: false);
 			}
-			else if ((bool)combatantPerformingLimitBreak)
+			else if (combatantPerformingLimitBreak)
 			{
 				// The owner's own limit-break card keeps its visual. Shields of the opposing
 				// faction also stay visible. Audio is removed before hiding so sounds do not
 				// replay when the visual is shown again.
-				if (combatantPerformingLimitBreak == Owner && (bool)Card && Card.LimitBreak)
+				if (combatantPerformingLimitBreak == Owner && Card && Card.LimitBreak)
 				{
 					StatusEffect.gameObject.SetActive(value: true);
 				}
 				else
 				{
 					Shield shield = this as Shield;
-					bool flag = false;
-					if ((bool)Owner && Owner.Faction == combatantPerformingLimitBreak.Faction)
+					bool sameFactionAsLimitBreaker = false;
+					if (Owner && Owner.Faction == combatantPerformingLimitBreak.Faction)
 					{
-						flag = true;
+						sameFactionAsLimitBreaker = true;
 					}
-					if (shield == null || flag)
+					if (shield == null || sameFactionAsLimitBreaker)
 					{
 						if (StatusEffect.gameObject.activeSelf)
 						{
-							AudioSource[] componentsInChildren = StatusEffect.GetComponentsInChildren<AudioSource>();
-							foreach (AudioSource obj in componentsInChildren)
+							AudioSource[] audioSources = StatusEffect.GetComponentsInChildren<AudioSource>();
+							foreach (AudioSource audioSource in audioSources)
 							{
-								Object.Destroy(obj);
+								Object.Destroy(audioSource);
 							}
 						}
 						StatusEffect.gameObject.SetActive(value: false);
@@ -327,27 +327,27 @@ public abstract class CardEffectBase : EvolutionTarget
 	{
 		HealthModifier healthModifier = this as HealthModifier;
 		Shield shield = this as Shield;
-		bool flag = false;
-		PerkActivator[] components = Card.GetComponents<PerkActivator>();
-		for (int i = 0; i < components.Length; i++)
+		bool isCritical = false;
+		PerkActivator[] perkActivators = Card.GetComponents<PerkActivator>();
+		for (int i = 0; i < perkActivators.Length; i++)
 		{
-			if ((bool)healthModifier && components[i].ControlsPerk(healthModifier) && components[i].PerkedUp && healthModifier.CanCritical)
+			if (healthModifier && perkActivators[i].ControlsPerk(healthModifier) && perkActivators[i].PerkedUp && healthModifier.CanCritical)
 			{
-				flag = true;
+				isCritical = true;
 			}
-			if ((bool)shield && components[i].ControlsPerk(shield) && components[i].PerkedUp && shield.CanCritical)
+			if (shield && perkActivators[i].ControlsPerk(shield) && perkActivators[i].PerkedUp && shield.CanCritical)
 			{
-				flag = true;
+				isCritical = true;
 			}
 		}
-		if (flag)
+		if (isCritical)
 		{
 			CombatantLog.CreateFloater(Game.FloatyTextType.Generic, combatant, StringExtension.Localise("EFFECT_CRITICALHIT_ACTIVATE"));
-			if ((bool)Owner)
+			if (Owner)
 			{
 				ReactableEvent ev = new ReactableEvent(ArchetypeAbilityApplyEffects.ECondition.OnStatusEffect, Card.ECardEffect.CriticalHit, Owner, combatant);
 				Owner.InformOfReactableEvent(ev);
-				if ((bool)combatant)
+				if (combatant)
 				{
 					combatant.InformOfReactableEvent(ev);
 				}
@@ -361,10 +361,10 @@ public abstract class CardEffectBase : EvolutionTarget
 				if (onDemandGameObject != null)
 				{
 					GameObject reference = onDemandGameObject.GetReference();
-					GameObject gameObject = Object.Instantiate(reference);
-					gameObject.transform.position = combatant.Performer.Slot.transform.position;
-					gameObject.transform.rotation = combatant.Performer.Slot.transform.rotation;
-					gameObject.transform.SetParent(combatant.Performer.Slot.transform, worldPositionStays: true);
+					GameObject critEffect = Object.Instantiate(reference);
+					critEffect.transform.position = combatant.Performer.Slot.transform.position;
+					critEffect.transform.rotation = combatant.Performer.Slot.transform.rotation;
+					critEffect.transform.SetParent(combatant.Performer.Slot.transform, worldPositionStays: true);
 				}
 			}
 		}
@@ -380,105 +380,105 @@ public abstract class CardEffectBase : EvolutionTarget
 		// Defaults to the effect's parent combatant. When the target is a card with a button, the
 		// card's owner is used instead.
 		Combatant combatant = base.transform.parent.GetComponent<Combatant>();
-		Charge component = GetComponent<Charge>();
-		if ((bool)component)
+		Charge charge = GetComponent<Charge>();
+		if (charge)
 		{
-			component.OnApply(Owner, target, this);
+			charge.OnApply(Owner, target, this);
 		}
-		Card component2 = target.GetComponent<Card>();
-		if ((bool)component2 && (bool)component2.CardButton)
+		Card targetCard = target.GetComponent<Card>();
+		if (targetCard && targetCard.CardButton)
 		{
-			combatant = component2.Owner;
-			CardTargeting component3 = GetComponent<CardTargeting>();
+			combatant = targetCard.Owner;
+			CardTargeting cardTargeting = GetComponent<CardTargeting>();
 			// DeckEffectorParticles of "None" or empty falls back to the Haste/Slow particles of a
 			// speed warp. OnFinished shuts down whichever of these was chosen.
-			if ((bool)component3 && component3.DeckEffectorParticles != string.Empty && component3.DeckEffectorParticles != "None")
+			if (cardTargeting && cardTargeting.DeckEffectorParticles != string.Empty && cardTargeting.DeckEffectorParticles != "None")
 			{
-				component2.CardButton.CreateParticleEffect(component3.DeckEffectorParticles);
+				targetCard.CardButton.CreateParticleEffect(cardTargeting.DeckEffectorParticles);
 			}
 			else
 			{
 				CardSpeedWarp cardSpeedWarp = this as CardSpeedWarp;
-				if ((bool)cardSpeedWarp)
+				if (cardSpeedWarp)
 				{
 					if (cardSpeedWarp.SpeedUp)
 					{
-						component2.CardButton.CreateParticleEffect("Haste");
+						targetCard.CardButton.CreateParticleEffect("Haste");
 					}
 					else
 					{
-						component2.CardButton.CreateParticleEffect("Slow");
+						targetCard.CardButton.CreateParticleEffect("Slow");
 					}
 				}
 			}
 		}
-		if ((bool)combatant && (bool)combatant.Performer)
+		if (combatant && combatant.Performer)
 		{
-			if ((bool)combatant.UI && StatusEffectType != 0)
+			if (combatant.UI && StatusEffectType != 0)
 			{
 				combatant.UI.StatusEffectsChanged = true;
 			}
-			FlurryCharge component4 = GetComponent<FlurryCharge>();
+			FlurryCharge flurry = GetComponent<FlurryCharge>();
 			// Flurry charges skip the crit effect and status visual at this point.
-			if ((bool)Card && component4 == null)
+			if (Card && flurry == null)
 			{
 				DoCritEffect(combatant);
 			}
-			if (component4 == null)
+			if (flurry == null)
 			{
 				CreateStatusEffect(combatant);
 			}
-			if ((bool)Owner && StatusEffectType != 0)
+			if (Owner && StatusEffectType != 0)
 			{
 				ReactableEvent ev = new ReactableEvent(ArchetypeAbilityApplyEffects.ECondition.OnStatusEffect, StatusEffectType, Owner, combatant);
 				Owner.InformOfReactableEvent(ev);
-				if ((bool)combatant)
+				if (combatant)
 				{
 					combatant.InformOfReactableEvent(ev);
 				}
 			}
 		}
-		TurnCharge component5 = GetComponent<TurnCharge>();
-		if ((bool)component5 && (bool)Sequencer)
+		TurnCharge turnCharge = GetComponent<TurnCharge>();
+		if (turnCharge && Sequencer)
 		{
-			switch (component5.WhichCombatant)
+			switch (turnCharge.WhichCombatant)
 			{
 			case TurnCharge.EWhichCombatant.Caster:
-				component5.ChargeCombatant = Sequencer.Card.Owner;
+				turnCharge.ChargeCombatant = Sequencer.Card.Owner;
 				// Setting -1 makes the first following tick bring the counter to 0, so the turn
 				// being applied in does not count. This is inferred from how duration display
 				// clamps negatives to 0.
-				component5.ChargeCounter.CurrentValue = -1f;
+				turnCharge.ChargeCounter.CurrentValue = -1f;
 				break;
 			case TurnCharge.EWhichCombatant.Target:
-				component5.ChargeCombatant = combatant;
+				turnCharge.ChargeCombatant = combatant;
 				// When targeting a combatant whose card is waiting to finish, the counter is left
 				// as is, and so is a DestroyCard's.
 				if (this as DestroyCard == null && combatant != null && combatant.CardInPlay != null && combatant.CardInPlay.CurrentState != Card.ECardState.WaitingToFinish)
 				{
-					component5.ChargeCounter.CurrentValue = -1f;
+					turnCharge.ChargeCounter.CurrentValue = -1f;
 				}
 				break;
 			}
 		}
-		NotchCharge component6 = GetComponent<NotchCharge>();
-		if ((bool)component6)
+		NotchCharge notchCharge = GetComponent<NotchCharge>();
+		if (notchCharge)
 		{
 			// Notch counters on non-limit-break cards, or from ApplyEffects abilities, also start
 			// at -1.
-			if ((bool)Card && !Card.LimitBreak)
+			if (Card && !Card.LimitBreak)
 			{
-				component6.ChargeCounter.CurrentValue = -1f;
+				notchCharge.ChargeCounter.CurrentValue = -1f;
 			}
-			else if ((bool)Ability && (bool)Ability.performerPrefab && Ability.performerPrefab as ArchetypeAbilityApplyEffects != null)
+			else if (Ability && Ability.performerPrefab && Ability.performerPrefab as ArchetypeAbilityApplyEffects != null)
 			{
-				component6.ChargeCounter.CurrentValue = -1f;
+				notchCharge.ChargeCounter.CurrentValue = -1f;
 			}
 		}
-		FlurryCharge component7 = GetComponent<FlurryCharge>();
-		if ((bool)component7)
+		FlurryCharge flurryCharge = GetComponent<FlurryCharge>();
+		if (flurryCharge)
 		{
-			component7.CalculateHits(this, target);
+			flurryCharge.CalculateHits(this, target);
 		}
 		List<CardManager.StatusEffectTerminateData.Item> effectsToTerminate = GetEffectsToTerminate();
 		// Everything below handles combatant targets only; card targets return here.
@@ -487,36 +487,36 @@ public abstract class CardEffectBase : EvolutionTarget
 		{
 			return;
 		}
-		List<CardEffectBase> list = new List<CardEffectBase>();
+		List<CardEffectBase> effectsToRemove = new List<CardEffectBase>();
 		RadiationSickness radiationSickness = null;
 		List<CardEffectBase> activeEffectsOfType = AffectedCombatant.GetActiveEffectsOfType<CardEffectBase>(exclude_permanent: false);
-		foreach (CardEffectBase active_effect2 in activeEffectsOfType)
+		foreach (CardEffectBase activeEffect in activeEffectsOfType)
 		{
 			// Effects from abilities are only compared when they share this effect's Id. Effects
 			// not from abilities are always checked.
-			if ((bool)active_effect2.Ability && Id != active_effect2.Id)
+			if (activeEffect.Ability && Id != activeEffect.Id)
 			{
 				continue;
 			}
 			// Clashing types come from the card manager's terminate table. FillCharge ends an
 			// effect by completing its charge, and Remove destroys it.
-			CardManager.StatusEffectTerminateData.Item item = effectsToTerminate.Find((CardManager.StatusEffectTerminateData.Item x) => x.EffectType == active_effect2.StatusEffectType);
+			CardManager.StatusEffectTerminateData.Item item = effectsToTerminate.Find((CardManager.StatusEffectTerminateData.Item x) => x.EffectType == activeEffect.StatusEffectType);
 			if (item != null)
 			{
-				Charge component8 = active_effect2.GetComponent<Charge>();
-				if (item.DestroyMode == EStatusEffectDestroyMode.FillCharge && (bool)component8)
+				Charge activeEffectCharge = activeEffect.GetComponent<Charge>();
+				if (item.DestroyMode == EStatusEffectDestroyMode.FillCharge && activeEffectCharge)
 				{
-					component8.AddCharge(component8.ChargeCounter.EndValue - component8.ChargeCounter.CurrentValue);
+					activeEffectCharge.AddCharge(activeEffectCharge.ChargeCounter.EndValue - activeEffectCharge.ChargeCounter.CurrentValue);
 				}
 				else if (item.DestroyMode == EStatusEffectDestroyMode.Remove)
 				{
-					list.Add(active_effect2);
+					effectsToRemove.Add(activeEffect);
 				}
 				if (item.TextTag != string.Empty)
 				{
 					CombatantLog.CreateFloater(Game.FloatyTextType.Generic, AffectedCombatant, StringExtension.Localise(item.TextTag));
 				}
-				if ((bool)item.SoundEffect)
+				if (item.SoundEffect)
 				{
 					Performer.PlaySound(item.SoundEffect, Game.Instance.CentreMarker.transform.position);
 				}
@@ -525,12 +525,12 @@ public abstract class CardEffectBase : EvolutionTarget
 			// sickness one level, then removes itself.
 			if (StatusEffectType == Card.ECardEffect.Radiation)
 			{
-				RadiationSickness foundSickness = active_effect2.GetComponent<RadiationSickness>();
+				RadiationSickness foundSickness = activeEffect.GetComponent<RadiationSickness>();
 				if (foundSickness != null)
 				{
 					radiationSickness = foundSickness;
 					radiationSickness.ComputeLevelValues(0, radiationSickness.Level + 1);
-					list.Add(this);
+					effectsToRemove.Add(this);
 				}
 			}
 		}
@@ -538,12 +538,12 @@ public abstract class CardEffectBase : EvolutionTarget
 		// this effect's lifetime by DestroyOnGODestroyed.
 		if (StatusEffectType == Card.ECardEffect.Radiation && radiationSickness == null)
 		{
-			GameObject gameObject = new GameObject();
-			gameObject.transform.SetParent(base.transform.parent);
-			gameObject.name = "RadiationSickness";
-			DestroyOnGODestroyed destroyOnGODestroyed = gameObject.AddComponent<DestroyOnGODestroyed>();
+			GameObject sicknessObject = new GameObject();
+			sicknessObject.transform.SetParent(base.transform.parent);
+			sicknessObject.name = "RadiationSickness";
+			DestroyOnGODestroyed destroyOnGODestroyed = sicknessObject.AddComponent<DestroyOnGODestroyed>();
 			destroyOnGODestroyed.Target = base.gameObject;
-			radiationSickness = gameObject.AddComponent<RadiationSickness>();
+			radiationSickness = sicknessObject.AddComponent<RadiationSickness>();
 			radiationSickness.LevelUpData = new LevelUpDataWithBaseIntValue();
 			radiationSickness.LevelUpData.levelUpData = new LevelUpData("Radiation");
 			radiationSickness.OnCreated(Owner, Sequencer, null);
@@ -551,10 +551,10 @@ public abstract class CardEffectBase : EvolutionTarget
 		}
 		// Removal is deferred until after the loop so the active-effect list is not changed while
 		// it is iterated.
-		foreach (CardEffectBase item2 in list)
+		foreach (CardEffectBase effectToRemove in effectsToRemove)
 		{
-			item2.OnFinished();
-			Object.Destroy(item2.gameObject);
+			effectToRemove.OnFinished();
+			Object.Destroy(effectToRemove.gameObject);
 		}
 	}
 
@@ -570,33 +570,33 @@ public abstract class CardEffectBase : EvolutionTarget
 		{
 			CombatantLog.CreateFloater(Game.FloatyTextType.Generic, combatant, StringExtension.Localise($"EFFECT_{StatusEffectType.ToString().ToUpper()}_ACTIVATE"));
 		}
-		GameObject gameObject = Object.Instantiate(statusEffectPrefab);
-		if ((bool)gameObject)
+		GameObject statusEffectObject = Object.Instantiate(statusEffectPrefab);
+		if (statusEffectObject)
 		{
 			// Passive-buff abilities spawn their visual without its audio.
-			if ((bool)Ability && Ability.performerPrefab as ArchetypeAbilityPassiveBuff != null)
+			if (Ability && Ability.performerPrefab as ArchetypeAbilityPassiveBuff != null)
 			{
-				AudioSource[] components = gameObject.GetComponents<AudioSource>();
-				for (int i = 0; i < components.Length; i++)
+				AudioSource[] audioSources = statusEffectObject.GetComponents<AudioSource>();
+				for (int i = 0; i < audioSources.Length; i++)
 				{
-					Object.Destroy(components[i]);
+					Object.Destroy(audioSources[i]);
 				}
 			}
-			StatusEffect = gameObject.GetComponent<ParticleSystemAutoDestroy>();
+			StatusEffect = statusEffectObject.GetComponent<ParticleSystemAutoDestroy>();
 			if (StatusEffect == null)
 			{
-				StatusEffect = gameObject.AddComponent<ParticleSystemAutoDestroy>();
+				StatusEffect = statusEffectObject.AddComponent<ParticleSystemAutoDestroy>();
 			}
-			if ((bool)StatusEffect)
+			if (StatusEffect)
 			{
-				Transform transform = combatant.Performer.GetAttachment(StatusEffectAttachment);
-				if (transform == null)
+				Transform attachment = combatant.Performer.GetAttachment(StatusEffectAttachment);
+				if (attachment == null)
 				{
-					transform = combatant.Performer.Slot.transform;
+					attachment = combatant.Performer.Slot.transform;
 				}
 				if (StatusEffectAttached)
 				{
-					StatusEffect.transform.SetParent(transform, worldPositionStays: false);
+					StatusEffect.transform.SetParent(attachment, worldPositionStays: false);
 					StatusEffect.transform.localPosition = Vector3.zero;
 					StatusEffect.transform.localRotation = Quaternion.identity;
 					// At ArenaCentre the visual is reparented to the slot but keeps the world pose
@@ -613,15 +613,15 @@ public abstract class CardEffectBase : EvolutionTarget
 				}
 				else
 				{
-					StatusEffect.transform.position = transform.position;
-					StatusEffect.transform.rotation = transform.rotation;
+					StatusEffect.transform.position = attachment.position;
+					StatusEffect.transform.rotation = attachment.rotation;
 					StatusEffect.transform.SetParent(combatant.Performer.Slot.transform, worldPositionStays: true);
 				}
-				Charge component2 = GetComponent<Charge>();
+				Charge charge = GetComponent<Charge>();
 				Shield shield = this as Shield;
 				// Only charged effects and shields keep a handle on their visual. Others are left
 				// to run out by themselves, and Update and OnFinished no longer touch them.
-				if (component2 == null && shield == null)
+				if (charge == null && shield == null)
 				{
 					StatusEffect = null;
 				}
@@ -657,55 +657,55 @@ public abstract class CardEffectBase : EvolutionTarget
 		{
 			return;
 		}
-		Combatant component = base.transform.parent.GetComponent<Combatant>();
-		if ((bool)component && (bool)component.UI && StatusEffectType != 0)
+		Combatant parentCombatant = base.transform.parent.GetComponent<Combatant>();
+		if (parentCombatant && parentCombatant.UI && StatusEffectType != 0)
 		{
-			component.UI.StatusEffectsChanged = true;
+			parentCombatant.UI.StatusEffectsChanged = true;
 		}
-		if ((bool)Sequencer)
+		if (Sequencer)
 		{
 			Sequencer.OnEffectFinished(this);
 		}
 		else
 		{
-			EffectTarget componentInParent = GetComponentInParent<EffectTarget>();
-			if ((bool)componentInParent)
+			EffectTarget effectTarget = GetComponentInParent<EffectTarget>();
+			if (effectTarget)
 			{
-				componentInParent.OnEffectRemoved(this);
+				effectTarget.OnEffectRemoved(this);
 			}
 		}
-		if ((bool)StatusEffect)
+		if (StatusEffect)
 		{
 			StatusEffect.ShutDown();
 		}
-		CardTargeting component2 = GetComponent<CardTargeting>();
-		Card componentInParent2 = GetComponentInParent<Card>();
-		if (!component2 || component2.DeckEffectorParticles == null || !componentInParent2 || !componentInParent2.CardButton)
+		CardTargeting cardTargeting = GetComponent<CardTargeting>();
+		Card parentCard = GetComponentInParent<Card>();
+		if (!cardTargeting || cardTargeting.DeckEffectorParticles == null || !parentCard || !parentCard.CardButton)
 		{
 			return;
 		}
-		if ((bool)component2 && component2.DeckEffectorParticles != string.Empty && component2.DeckEffectorParticles != "None")
+		if (cardTargeting && cardTargeting.DeckEffectorParticles != string.Empty && cardTargeting.DeckEffectorParticles != "None")
 		{
-			componentInParent2.CardButton.ShutdownParticleEffect(component2.DeckEffectorParticles, immediate: false);
+			parentCard.CardButton.ShutdownParticleEffect(cardTargeting.DeckEffectorParticles, immediate: false);
 			return;
 		}
 		CardSpeedWarp cardSpeedWarp = this as CardSpeedWarp;
-		if ((bool)cardSpeedWarp)
+		if (cardSpeedWarp)
 		{
 			if (cardSpeedWarp.SpeedUp)
 			{
-				componentInParent2.CardButton.ShutdownParticleEffect("Haste", immediate: false);
+				parentCard.CardButton.ShutdownParticleEffect("Haste", immediate: false);
 			}
 			else
 			{
-				componentInParent2.CardButton.ShutdownParticleEffect("Slow", immediate: false);
+				parentCard.CardButton.ShutdownParticleEffect("Slow", immediate: false);
 			}
 		}
 	}
 
 	public void ShutdownParticles()
 	{
-		if ((bool)StatusEffect)
+		if (StatusEffect)
 		{
 			StatusEffect.ShutDown();
 		}
@@ -754,10 +754,10 @@ public abstract class CardEffectBase : EvolutionTarget
 		}
 		if (StatusEffectType != 0)
 		{
-			string text = StatusEffectType.ToString().ToUpper();
+			string effectName = StatusEffectType.ToString().ToUpper();
 			StringBuilder.Remove(0, StringBuilder.Length);
 			StringBuilder.Append("EFFECT_");
-			StringBuilder.Append(text);
+			StringBuilder.Append(effectName);
 			if (active)
 			{
 				StringBuilder.Append("_ACTIVE");
@@ -769,48 +769,48 @@ public abstract class CardEffectBase : EvolutionTarget
 
 	public virtual string GetEffectDurationString(Targeting targeting, int evoLevel, int level, bool active)
 	{
-		Charge component = GetComponent<Charge>();
-		TurnCharge turnCharge = component as TurnCharge;
-		NotchCharge notchCharge = component as NotchCharge;
-		AttackedCharge attackedCharge = component as AttackedCharge;
-		if ((bool)turnCharge || notchCharge != null || attackedCharge != null)
+		Charge charge = GetComponent<Charge>();
+		TurnCharge turnCharge = charge as TurnCharge;
+		NotchCharge notchCharge = charge as NotchCharge;
+		AttackedCharge attackedCharge = charge as AttackedCharge;
+		if (turnCharge || notchCharge != null || attackedCharge != null)
 		{
-			int num = 0;
-			int num2 = 0;
-			string text = string.Empty;
-			if ((bool)turnCharge)
+			int total = 0;
+			int remaining = 0;
+			string unit = string.Empty;
+			if (turnCharge)
 			{
-				text = "TURNS";
+				unit = "TURNS";
 			}
 			if (notchCharge != null)
 			{
-				text = "NOTCHES";
+				unit = "NOTCHES";
 			}
 			if (attackedCharge != null)
 			{
-				text = "ATTACKS";
+				unit = "ATTACKS";
 			}
-			string text2 = (active ? "_REMAINING" : "_DURATION");
-			if ((bool)component)
+			string suffix = (active ? "_REMAINING" : "_DURATION");
+			if (charge)
 			{
 				// Shows the total for an inactive effect and the remainder for an active one. A -1
 				// counter counts as 0, e.g. EndValue 3 with counter -1 shows 3 remaining.
-				num = (int)component.EndValue;
-				float num3 = component.ChargeCounter.CurrentValue;
-				if (num3 < 0f)
+				total = (int)charge.EndValue;
+				float counterValue = charge.ChargeCounter.CurrentValue;
+				if (counterValue < 0f)
 				{
-					num3 = 0f;
+					counterValue = 0f;
 				}
-				num2 = (int)(component.EndValue - num3);
+				remaining = (int)(charge.EndValue - counterValue);
 			}
 			StringBuilder.Remove(0, StringBuilder.Length);
-			StringBuilder.Append(text);
-			StringBuilder.Append(text2);
+			StringBuilder.Append(unit);
+			StringBuilder.Append(suffix);
 			if (active)
 			{
-				return string.Format(StringExtension.Localise(StringBuilder.ToString()), num2);
+				return string.Format(StringExtension.Localise(StringBuilder.ToString()), remaining);
 			}
-			return string.Format(StringExtension.Localise(StringBuilder.ToString()), num);
+			return string.Format(StringExtension.Localise(StringBuilder.ToString()), total);
 		}
 		return string.Empty;
 	}
@@ -857,10 +857,10 @@ public abstract class CardEffectBase : EvolutionTarget
 	/// </summary>
 	public void Terminate(EStatusEffectDestroyMode destroy_mode, string text_tag = "", AudioClip sound_effect = null)
 	{
-		Charge component = GetComponent<Charge>();
-		if (destroy_mode == EStatusEffectDestroyMode.FillCharge && (bool)component)
+		Charge charge = GetComponent<Charge>();
+		if (destroy_mode == EStatusEffectDestroyMode.FillCharge && charge)
 		{
-			component.AddCharge(component.ChargeCounter.EndValue - component.ChargeCounter.CurrentValue);
+			charge.AddCharge(charge.ChargeCounter.EndValue - charge.ChargeCounter.CurrentValue);
 		}
 		else if (destroy_mode == EStatusEffectDestroyMode.Remove)
 		{
@@ -869,13 +869,13 @@ public abstract class CardEffectBase : EvolutionTarget
 		}
 		if (text_tag != string.Empty)
 		{
-			Combatant componentInParent = GetComponentInParent<Combatant>();
-			if ((bool)componentInParent)
+			Combatant parentCombatant = GetComponentInParent<Combatant>();
+			if (parentCombatant)
 			{
-				CombatantLog.CreateFloater(Game.FloatyTextType.Generic, componentInParent, StringExtension.Localise(text_tag));
+				CombatantLog.CreateFloater(Game.FloatyTextType.Generic, parentCombatant, StringExtension.Localise(text_tag));
 			}
 		}
-		if ((bool)sound_effect)
+		if (sound_effect)
 		{
 			Performer.PlaySound(sound_effect, Game.Instance.CentreMarker.transform.position);
 		}
