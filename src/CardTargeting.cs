@@ -70,20 +70,20 @@ public class CardTargeting : Targeting
 
 		public override string ToString()
 		{
-			string text = string.Empty;
+			string description = string.Empty;
 			switch (TargetType)
 			{
 			case ECardTargetType.CardType:
-				text = text + "CardType - " + CardType;
+				description = description + "CardType - " + CardType;
 				break;
 			case ECardTargetType.AttackType:
-				text = text + "AttackType - " + AttackType;
+				description = description + "AttackType - " + AttackType;
 				break;
 			case ECardTargetType.Element:
-				text = text + "Element - " + Element;
+				description = description + "Element - " + Element;
 				break;
 			}
-			return text;
+			return description;
 		}
 	}
 
@@ -108,62 +108,62 @@ public class CardTargeting : Targeting
 			return CachedTargetList;
 		}
 		CachedTargetList = new List<GameObject>();
-		if (ApplyToSelf && (bool)base.transform.parent)
+		if (ApplyToSelf && base.transform.parent)
 		{
-			Card component = base.transform.parent.GetComponent<Card>();
-			CachedTargetList.Add(component.gameObject);
+			Card parentCard = base.transform.parent.GetComponent<Card>();
+			CachedTargetList.Add(parentCard.gameObject);
 			return CachedTargetList;
 		}
 		List<GameObject> combatantTargets = GetCombatantTargets();
-		List<Card> list = new List<Card>();
-		foreach (GameObject item in combatantTargets)
+		List<Card> cards = new List<Card>();
+		foreach (GameObject combatantTarget in combatantTargets)
 		{
-			list.AddRange(item.GetComponentsInChildren<Card>());
+			cards.AddRange(combatantTarget.GetComponentsInChildren<Card>());
 		}
-		foreach (Card item2 in list)
+		foreach (Card card in cards)
 		{
 			// Limit-break cards and cards not in state 0 are never targeted.
-			if (item2.LimitBreak)
+			if (card.LimitBreak)
 			{
 				continue;
 			}
-			if (item2.CurrentState != 0)
+			if (card.CurrentState != 0)
 			{
 				continue;
 			}
 			// An enemy-targeting effect skips cards that already carry an enemy card-targeting
 			// effect, so one card is not stacked with them.
-			bool flag = TargetFaction == ETargetFaction.Enemy;
-			if (flag)
+			bool targetsEnemy = TargetFaction == ETargetFaction.Enemy;
+			if (targetsEnemy)
 			{
-				bool flag2 = false;
-				List<GameObject> activeEffects = item2.GetActiveEffects();
-				foreach (GameObject item3 in activeEffects)
+				bool hasEnemyCardTargeting = false;
+				List<GameObject> activeEffects = card.GetActiveEffects();
+				foreach (GameObject activeEffect in activeEffects)
 				{
-					if ((bool)item3)
+					if (activeEffect)
 					{
-						CardTargeting component2 = item3.GetComponent<CardTargeting>();
-						if (component2.TargetFaction == ETargetFaction.Enemy)
+						CardTargeting effectTargeting = activeEffect.GetComponent<CardTargeting>();
+						if (effectTargeting.TargetFaction == ETargetFaction.Enemy)
 						{
-							flag2 = true;
+							hasEnemyCardTargeting = true;
 							break;
 						}
 					}
 				}
-				if (flag2)
+				if (hasEnemyCardTargeting)
 				{
 					continue;
 				}
 			}
 			if (Tags.Count == 0)
 			{
-				CachedTargetList.Add(item2.gameObject);
+				CachedTargetList.Add(card.gameObject);
 				continue;
 			}
-			Tags component3 = item2.GetComponent<Tags>();
-			if (component3 != null && Tags.Intersect(component3.Names).Count() > 0)
+			Tags cardTags = card.GetComponent<Tags>();
+			if (cardTags != null && Tags.Intersect(cardTags.Names).Count() > 0)
 			{
-				CachedTargetList.Add(item2.gameObject);
+				CachedTargetList.Add(card.gameObject);
 			}
 		}
 		// MaxTargets 0 or less means no limit; otherwise random targets are removed until the
