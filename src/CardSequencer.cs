@@ -73,9 +73,9 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 		_Card = GetComponent<Card>();
 		_Action = GetComponent<ActionBase>();
 		NewSequencerElements = new List<CardSequenceElement>();
-		foreach (CardSequenceElement item in Sequencer)
+		foreach (CardSequenceElement element in Sequencer)
 		{
-			item.Init();
+			element.Init();
 		}
 		ValidateFollowOnEffects();
 	}
@@ -97,10 +97,10 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 			if (Sequencer[i].WhenToTrigger == TriggerType.ActionEvent)
 			{
 				List<string> acceptedOutputEvents = new List<string>();
-				ActionBase component = GetComponent<ActionBase>();
-				if (component != null)
+				ActionBase actionBase = GetComponent<ActionBase>();
+				if (actionBase != null)
 				{
-					component.GetAcceptedOutputEvents(ref acceptedOutputEvents);
+					actionBase.GetAcceptedOutputEvents(ref acceptedOutputEvents);
 				}
 				if (!acceptedOutputEvents.Contains(Sequencer[i].SourceActionEvent))
 				{
@@ -115,8 +115,8 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 				}
 			}
 		}
-		CardSequencer[] components = GetComponents<CardSequencer>();
-		if (components.Length > 1)
+		CardSequencer[] sequencers = GetComponents<CardSequencer>();
+		if (sequencers.Length > 1)
 		{
 			Debug.LogError("Card " + base.gameObject.name + " has more than one card sequencer");
 		}
@@ -141,24 +141,24 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 			{
 				continue;
 			}
-			foreach (GameObject item in cachedTargets)
+			foreach (GameObject target in cachedTargets)
 			{
-				if (item == null)
+				if (target == null)
 				{
 					continue;
 				}
-				Card component = item.GetComponent<Card>();
-				if (!component || !component.CardButton)
+				Card targetCard = target.GetComponent<Card>();
+				if (!targetCard || !targetCard.CardButton)
 				{
 					continue;
 				}
 				if (cardTargeting.TargetFaction == Targeting.ETargetFaction.Ally)
 				{
-					component.CardButton.ShutdownParticleEffect("TargetedFriendly", true);
+					targetCard.CardButton.ShutdownParticleEffect("TargetedFriendly", true);
 				}
 				else
 				{
-					component.CardButton.ShutdownParticleEffect("Targeted", true);
+					targetCard.CardButton.ShutdownParticleEffect("Targeted", true);
 				}
 			}
 		}
@@ -175,7 +175,7 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 	/// </summary>
 	public void FireCardTrigger(TriggerType trigger_type)
 	{
-		if ((bool)Action)
+		if (Action)
 		{
 			switch (trigger_type)
 			{
@@ -189,34 +189,34 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 				Card.UpdateBuffs();
 				// Percentage values are locked at charge time, so buffs that change after this
 				// point do not alter the amount dealt or healed.
-				DealBaseDamagePercentage[] componentsInChildren = Card.GetComponentsInChildren<DealBaseDamagePercentage>(true);
-				foreach (DealBaseDamagePercentage dealBaseDamagePercentage in componentsInChildren)
+				DealBaseDamagePercentage[] percentageDamages = Card.GetComponentsInChildren<DealBaseDamagePercentage>(true);
+				foreach (DealBaseDamagePercentage dealBaseDamagePercentage in percentageDamages)
 				{
 					dealBaseDamagePercentage.LockInCachedValue();
 				}
-				HealBasePercentage[] componentsInChildren2 = Card.GetComponentsInChildren<HealBasePercentage>(true);
-				foreach (HealBasePercentage healBasePercentage in componentsInChildren2)
+				HealBasePercentage[] percentageHeals = Card.GetComponentsInChildren<HealBasePercentage>(true);
+				foreach (HealBasePercentage healBasePercentage in percentageHeals)
 				{
 					healBasePercentage.LockInCachedValue();
 				}
-				if ((bool)Card)
+				if (Card)
 				{
 					List<CardEffectBase> activeEffectsOfType = Card.GetActiveEffectsOfType<CardEffectBase>(false);
-					foreach (CardEffectBase item in activeEffectsOfType)
+					foreach (CardEffectBase activeEffect in activeEffectsOfType)
 					{
-						Card.OnEffectRemoved(item);
-						UnityEngine.Object.Destroy(item.gameObject);
+						Card.OnEffectRemoved(activeEffect);
+						UnityEngine.Object.Destroy(activeEffect.gameObject);
 					}
 				}
 				Action.FireEvent("PerformAction");
 				break;
 			}
 		}
-		foreach (CardSequenceElement item2 in Sequencer)
+		foreach (CardSequenceElement element in Sequencer)
 		{
-			if (item2.WhenToTrigger == trigger_type)
+			if (element.WhenToTrigger == trigger_type)
 			{
-				item2.Fire();
+				element.Fire();
 				// Firing an element can change the target set, so dodges are re-rolled after each
 				// OnCast or OnCharged element.
 				if (trigger_type == TriggerType.OnCharged || trigger_type == TriggerType.OnCast)
@@ -230,11 +230,11 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 
 	public void FireActionTrigger(string trigger_name)
 	{
-		foreach (CardSequenceElement item in Sequencer)
+		foreach (CardSequenceElement element in Sequencer)
 		{
-			if (item.WhenToTrigger == TriggerType.ActionEvent && item.SourceActionEvent == trigger_name)
+			if (element.WhenToTrigger == TriggerType.ActionEvent && element.SourceActionEvent == trigger_name)
 			{
-				item.Fire();
+				element.Fire();
 			}
 		}
 		AddNewElements();
@@ -246,16 +246,16 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 	/// </summary>
 	public void OnEffectFinished(CardEffectBase effect)
 	{
-		EffectTarget componentInParent = effect.GetComponentInParent<EffectTarget>();
-		if ((bool)componentInParent)
+		EffectTarget effectTarget = effect.GetComponentInParent<EffectTarget>();
+		if (effectTarget)
 		{
-			componentInParent.OnEffectRemoved(effect);
+			effectTarget.OnEffectRemoved(effect);
 		}
-		foreach (CardSequenceElement item in Sequencer)
+		foreach (CardSequenceElement element in Sequencer)
 		{
-			if (item.WhenToTrigger == TriggerType.EffectFinished && item.SourceEffect != null && item.SourceEffect.gameObject == effect.gameObject)
+			if (element.WhenToTrigger == TriggerType.EffectFinished && element.SourceEffect != null && element.SourceEffect.gameObject == effect.gameObject)
 			{
-				item.Fire();
+				element.Fire();
 			}
 		}
 		AddNewElements();
@@ -278,7 +278,7 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 		bool result = true;
 		// State 0 of the action is taken as idle; any other state means the action is still
 		// running.
-		if ((bool)Action && Action.CurrentState != 0)
+		if (Action && Action.CurrentState != 0)
 		{
 			result = false;
 		}
@@ -292,15 +292,15 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 	private void Update()
 	{
 		// Walked backwards so RemoveAt does not skip the entry after a removed one.
-		for (int num = SpawnedEffects.Count - 1; num >= 0; num--)
+		for (int i = SpawnedEffects.Count - 1; i >= 0; i--)
 		{
-			GameObject gameObject = SpawnedEffects[num];
-			if (gameObject == null)
+			GameObject spawnedEffect = SpawnedEffects[i];
+			if (spawnedEffect == null)
 			{
-				SpawnedEffects.RemoveAt(num);
+				SpawnedEffects.RemoveAt(i);
 			}
 		}
-		if ((bool)Card)
+		if (Card)
 		{
 			if (Card.CurrentState == Card.ECardState.PerformingAction && IsActionFinished())
 			{
@@ -319,45 +319,45 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 	/// </summary>
 	private bool DoPerksAndTalentsAllowToApply(GameObject effect, ref List<string> perked_texts)
 	{
-		CardEffectBase component = effect.GetComponent<CardEffectBase>();
-		Charge component2 = effect.GetComponent<Charge>();
-		TalentLevelUp[] components = effect.GetComponents<TalentLevelUp>();
-		for (int num = 0; num < components.Length; num++)
+		CardEffectBase cardEffect = effect.GetComponent<CardEffectBase>();
+		Charge charge = effect.GetComponent<Charge>();
+		TalentLevelUp[] talentLevelUps = effect.GetComponents<TalentLevelUp>();
+		for (int i = 0; i < talentLevelUps.Length; i++)
 		{
-			if (!components[num].IsActive)
+			if (!talentLevelUps[i].IsActive)
 			{
-				if ((bool)components[num].effectToLevelUp && components[num].effectToLevelUp.Id == component.Id)
+				if (talentLevelUps[i].effectToLevelUp && talentLevelUps[i].effectToLevelUp.Id == cardEffect.Id)
 				{
 					return false;
 				}
-				if ((bool)components[num].chargeToLevelUp && (bool)component2 && components[num].chargeToLevelUp.Id == component2.Id)
+				if (talentLevelUps[i].chargeToLevelUp && charge && talentLevelUps[i].chargeToLevelUp.Id == charge.Id)
 				{
 					return false;
 				}
 			}
 		}
-		PerkActivator[] components2 = GetComponents<PerkActivator>();
-		foreach (PerkActivator perkActivator in components2)
+		PerkActivator[] perkActivators = GetComponents<PerkActivator>();
+		foreach (PerkActivator perkActivator in perkActivators)
 		{
-			bool flag = false;
-			Perk component3 = effect.GetComponent<Perk>();
-			IPerkable perkable = component == null ? null : (component as IPerkable);
-			if (component3 != null)
+			bool perkedUp = false;
+			Perk perk = effect.GetComponent<Perk>();
+			IPerkable perkable = cardEffect == null ? null : (cardEffect as IPerkable);
+			if (perk != null)
 			{
-				if (perkActivator.ControlsPerk(component3))
+				if (perkActivator.ControlsPerk(perk))
 				{
 					if (!perkActivator.PerkedUp)
 					{
 						return false;
 					}
-					flag = true;
+					perkedUp = true;
 				}
 			}
 			else if (perkable != null && perkActivator.PerkedUp && perkActivator.ControlsPerk(perkable))
 			{
-				flag = true;
+				perkedUp = true;
 			}
-			if (flag && (bool)perkActivator && perkActivator.PerkedUp)
+			if (perkedUp && perkActivator && perkActivator.PerkedUp)
 			{
 			}
 		}
@@ -377,33 +377,33 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 		{
 			return;
 		}
-		CardEffectBase component = effect.GetComponent<CardEffectBase>();
-		Targeting component2 = effect.GetComponent<Targeting>();
-		List<GameObject> list = new List<GameObject>();
-		if ((bool)component2)
+		CardEffectBase cardEffect = effect.GetComponent<CardEffectBase>();
+		Targeting targeting = effect.GetComponent<Targeting>();
+		List<GameObject> targets = new List<GameObject>();
+		if (targeting)
 		{
-			list = component2.GetTargets();
-			CardTargeting cardTargeting = component2 as CardTargeting;
-			if ((bool)cardTargeting)
+			targets = targeting.GetTargets();
+			CardTargeting cardTargeting = targeting as CardTargeting;
+			if (cardTargeting)
 			{
-				foreach (GameObject item in list)
+				foreach (GameObject target in targets)
 				{
-					if (item == null)
+					if (target == null)
 					{
 						continue;
 					}
-					Card component3 = item.GetComponent<Card>();
-					if ((bool)component3 && (bool)component3.CardButton)
+					Card targetCard = target.GetComponent<Card>();
+					if (targetCard && targetCard.CardButton)
 					{
 						// Targeting highlights are turned off as the effect lands, using the same
 						// name chosen for the faction when they were created.
 						if (cardTargeting.TargetFaction == Targeting.ETargetFaction.Ally)
 						{
-							component3.CardButton.ShutdownParticleEffect("TargetedFriendly", false);
+							targetCard.CardButton.ShutdownParticleEffect("TargetedFriendly", false);
 						}
 						else
 						{
-							component3.CardButton.ShutdownParticleEffect("Targeted", false);
+							targetCard.CardButton.ShutdownParticleEffect("Targeted", false);
 						}
 					}
 				}
@@ -412,82 +412,82 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 		ActivationCondition activation_condition = effect.GetComponent<ActivationCondition>();
 		// With AllTargets, one failing target cancels the effect for every target, not just that
 		// one.
-		if ((bool)activation_condition && activation_condition.AllTargets)
+		if (activation_condition && activation_condition.AllTargets)
 		{
-			bool flag = true;
-			foreach (GameObject item2 in list)
+			bool allTargetsValid = true;
+			foreach (GameObject target in targets)
 			{
 				string res = string.Empty;
-				if (!activation_condition.IsValidTarget(item2, ref res, Card))
+				if (!activation_condition.IsValidTarget(target, ref res, Card))
 				{
-					flag = false;
+					allTargetsValid = false;
 				}
 			}
-			if (!flag)
+			if (!allTargetsValid)
 			{
-				list.Clear();
+				targets.Clear();
 			}
 		}
 		CardEffectBase[] card_effects = effect.GetComponents<CardEffectBase>();
 		bool play_missed_sound = false;
 		// Each removed target is a miss or an invalid target; floaters explain why, and at most
 		// one miss sound plays for the whole batch.
-		list.RemoveAll((GameObject x) =>
+		targets.RemoveAll((GameObject x) =>
 		{
 			if (x == null)
 			{
 				return true;
 			}
-			Combatant component4 = x.GetComponent<Combatant>();
-			Card component5 = x.GetComponent<Card>();
-			if ((bool)activation_condition)
+			Combatant targetCombatant = x.GetComponent<Combatant>();
+			Card targetCard = x.GetComponent<Card>();
+			if (activation_condition)
 			{
-				string res2 = string.Empty;
-				if (!activation_condition.IsValidTarget(x, ref res2, Card))
+				string res = string.Empty;
+				if (!activation_condition.IsValidTarget(x, ref res, Card))
 				{
 					return true;
 				}
 			}
 			foreach (CardEffectBase cardEffectBase in card_effects)
 			{
-				string res3 = string.Empty;
-				if (!cardEffectBase.IsValidTarget(x, ref res3, Card))
+				string res = string.Empty;
+				if (!cardEffectBase.IsValidTarget(x, ref res, Card))
 				{
-					if ((bool)component4 && res3 != string.Empty)
+					if (targetCombatant && res != string.Empty)
 					{
-						CombatantLog.CreateFloater(Game.FloatyTextType.Weakness, component4, res3.Localise());
+						CombatantLog.CreateFloater(Game.FloatyTextType.Weakness, targetCombatant, res.Localise());
 					}
 					return true;
 				}
 			}
 			// Flurry charges still land on dodging targets; anything else is a miss and sends
 			// HitTaken to the target's active effects.
-			if ((bool)component4 && component4.Dodging || ((bool)component5 && component5.Owner.Dodging))
+			if (targetCombatant && targetCombatant.Dodging || (targetCard && targetCard.Owner.Dodging))
 			{
-				FlurryCharge component6 = effect.GetComponent<FlurryCharge>();
-				if (component6 == null)
+				FlurryCharge flurryCharge = effect.GetComponent<FlurryCharge>();
+				if (flurryCharge == null)
 				{
-					if ((bool)component4)
+					if (targetCombatant)
 					{
-						component4.SendMessageToActiveEffects("HitTaken");
-						CombatantLog.CreateFloater(Game.FloatyTextType.Weakness, component4, "HUD_MISS".Localise());
+						targetCombatant.SendMessageToActiveEffects("HitTaken");
+						CombatantLog.CreateFloater(Game.FloatyTextType.Weakness, targetCombatant, "HUD_MISS".Localise());
 					}
-					bool flag2 = true;
-					if ((bool)Card && (bool)Card.Owner)
+					bool useMissSound = true;
+					if (Card && Card.Owner)
 					{
 						GameObject weapon = Card.Owner.GetWeapon(Card.onDemandWeaponPrefab.GetReference());
-						if ((bool)weapon)
+						if (weapon)
 						{
-							ParticleProjectile component7 = weapon.GetComponent<ParticleProjectile>();
+							ParticleProjectile weaponProjectile = weapon.GetComponent<ParticleProjectile>();
 							// When the weapon's third projectile effect has its own impact sounds,
 							// the generic miss sound is skipped.
-							if ((bool)component7 && component7.Effects.Length > 2 && component7.Effects[2].ImpactSoundEffects != null && component7.Effects[2].ImpactSoundEffects.Count > 0)
+							if (weaponProjectile && weaponProjectile.Effects.Length > 2 && weaponProjectile.Effects[2].ImpactSoundEffects != null && weaponProjectile.Effects[2].ImpactSoundEffects.Count > 0)
 							{
-								flag2 = false;
+								useMissSound = false;
 							}
 						}
 					}
-					if (flag2)
+					if (useMissSound)
 					{
 						play_missed_sound = true;
 					}
@@ -502,49 +502,49 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 		}
 		// With no valid target left the effect object is destroyed rather than left unparented and
 		// untracked.
-		if (list.Count == 0)
+		if (targets.Count == 0)
 		{
 			UnityEngine.Object.Destroy(effect);
 			return;
 		}
 		// The first target receives the original object; each further target gets a copy so every
 		// target owns its effect's lifetime.
-		ApplyEffectToTarget(effect, list[0], effect);
-		for (int num = 1; num < list.Count; num++)
+		ApplyEffectToTarget(effect, targets[0], effect);
+		for (int targetIndex = 1; targetIndex < targets.Count; targetIndex++)
 		{
-			GameObject gameObject = UnityEngine.Object.Instantiate(effect);
-			CardEffectBase component8 = gameObject.GetComponent<CardEffectBase>();
-			IPerkable perkable = component as IPerkable;
-			IPerkable perkable2 = component8 as IPerkable;
+			GameObject effectCopy = UnityEngine.Object.Instantiate(effect);
+			CardEffectBase cardEffectCopy = effectCopy.GetComponent<CardEffectBase>();
+			IPerkable perkable = cardEffect as IPerkable;
+			IPerkable perkableCopy = cardEffectCopy as IPerkable;
 			// Copies do not inherit perk registration, so every activator controlling the original
 			// perk also registers the copy.
-			if (perkable != null && (bool)component.Card)
+			if (perkable != null && cardEffect.Card)
 			{
-				PerkActivator[] components = component.Card.GetComponents<PerkActivator>();
-				for (int i = 0; i < components.Length; i++)
+				PerkActivator[] perkActivators = cardEffect.Card.GetComponents<PerkActivator>();
+				for (int i = 0; i < perkActivators.Length; i++)
 				{
-					if (components[i].ControlsPerk(perkable))
+					if (perkActivators[i].ControlsPerk(perkable))
 					{
-						components[i].AddPerk(perkable2);
+						perkActivators[i].AddPerk(perkableCopy);
 					}
 				}
 			}
-			if ((bool)component && (bool)component8)
+			if (cardEffect && cardEffectCopy)
 			{
-				component8.OnCreated(component.Owner, component.Sequencer, component);
+				cardEffectCopy.OnCreated(cardEffect.Owner, cardEffect.Sequencer, cardEffect);
 			}
-			ApplyEffectToTarget(gameObject, list[num], effect);
-			LinkLifetimes(gameObject, num);
+			ApplyEffectToTarget(effectCopy, targets[targetIndex], effect);
+			LinkLifetimes(effectCopy, targetIndex);
 		}
 		LinkLifetimes(effect, 0);
-		foreach (string item4 in perked_texts)
+		foreach (string perkedText in perked_texts)
 		{
-			foreach (GameObject item5 in list)
+			foreach (GameObject target in targets)
 			{
-				Combatant component9 = item5.GetComponent<Combatant>();
-				if ((bool)component9)
+				Combatant targetCombatant = target.GetComponent<Combatant>();
+				if (targetCombatant)
 				{
-					CombatantLog.CreateFloater(Game.FloatyTextType.Generic, component9, item4);
+					CombatantLog.CreateFloater(Game.FloatyTextType.Generic, targetCombatant, perkedText);
 				}
 			}
 		}
@@ -556,24 +556,24 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 	/// </summary>
 	private void LinkLifetimes(GameObject effect, int index)
 	{
-		CombatantAttackResponse component = effect.GetComponent<CombatantAttackResponse>();
-		if ((bool)component && component.LinkLifetimeToEffect != null)
+		CombatantAttackResponse attackResponse = effect.GetComponent<CombatantAttackResponse>();
+		if (attackResponse && attackResponse.LinkLifetimeToEffect != null)
 		{
-			int num = index;
+			int linkIndex = index;
 			foreach (GameObject spawnedEffect in SpawnedEffects)
 			{
-				CardEffectBase component2 = spawnedEffect.GetComponent<CardEffectBase>();
-				if (!(component2 != null) || component2.Id != component.LinkLifetimeToEffect.Id)
+				CardEffectBase linkedEffect = spawnedEffect.GetComponent<CardEffectBase>();
+				if (!(linkedEffect != null) || linkedEffect.Id != attackResponse.LinkLifetimeToEffect.Id)
 				{
 					continue;
 				}
-				if (num == 0)
+				if (linkIndex == 0)
 				{
-					DestroyOnGODestroyed destroyOnGODestroyed = component.gameObject.AddComponent<DestroyOnGODestroyed>();
-					destroyOnGODestroyed.Target = component2.gameObject;
+					DestroyOnGODestroyed destroyOnGODestroyed = attackResponse.gameObject.AddComponent<DestroyOnGODestroyed>();
+					destroyOnGODestroyed.Target = linkedEffect.gameObject;
 					break;
 				}
-				num--;
+				linkIndex--;
 			}
 			// The original (index 0) keeps its triggered effect; copies need their own instance
 			// and a sequence element to fire it.
@@ -581,9 +581,9 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 			{
 				return;
 			}
-			CardEffectBase cardEffectBase = UnityEngine.Object.Instantiate(component.TriggeredEffect);
-			cardEffectBase.transform.SetParent(component.transform, false);
-			component.TriggeredEffect = cardEffectBase;
+			CardEffectBase cardEffectBase = UnityEngine.Object.Instantiate(attackResponse.TriggeredEffect);
+			cardEffectBase.transform.SetParent(attackResponse.transform, false);
+			attackResponse.TriggeredEffect = cardEffectBase;
 			CardSequenceElement cardSequenceElement = new CardSequenceElement();
 			cardSequenceElement.Engine = this;
 			cardSequenceElement.WhenToTrigger = TriggerType.ActionEvent;
@@ -593,7 +593,7 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 			cardSequenceElement.WhatToTrigger = CardSequenceElement.OutputTriggerType.ApplyEffects;
 			cardSequenceElement.targetEffects = new List<Targeting>
 			{
-				component.GetComponent<Targeting>()
+				attackResponse.GetComponent<Targeting>()
 			};
 			NewSequencerElements.Add(cardSequenceElement);
 		}
@@ -631,12 +631,12 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 					cardSequenceElement.WhenToTrigger = TriggerType.EffectFinished;
 					cardSequenceElement.SourceEffect = effect.gameObject.GetComponent<Targeting>();
 					cardSequenceElement.WhatToTrigger = element.WhatToTrigger;
-					GameObject obj = UnityEngine.Object.Instantiate(targetEffect.gameObject);
+					GameObject targetEffectCopy = UnityEngine.Object.Instantiate(targetEffect.gameObject);
 					cardSequenceElement.targetEffects = new List<Targeting>
 					{
-						obj.GetComponent<Targeting>()
+						targetEffectCopy.GetComponent<Targeting>()
 					};
-					AttachEffectToTarget(obj, target);
+					AttachEffectToTarget(targetEffectCopy, target);
 					NewSequencerElements.Add(cardSequenceElement);
 				}
 				else
@@ -654,8 +654,8 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 	private void AttachEffectToTarget(GameObject effect, GameObject target)
 	{
 		effect.transform.parent = target.transform;
-		Charge component = effect.GetComponent<Charge>();
-		if (component != null)
+		Charge charge = effect.GetComponent<Charge>();
+		if (charge != null)
 		{
 			DestroyOnCharge destroyOnCharge = effect.GetComponent<DestroyOnCharge>();
 			if (destroyOnCharge == null)
@@ -671,50 +671,50 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 	/// </summary>
 	public void ActivateEffect(GameObject effect)
 	{
-		GameObject gameObject = effect.transform.parent.gameObject;
-		Combatant component = gameObject.GetComponent<Combatant>();
-		CardEffectBase[] components = effect.GetComponents<CardEffectBase>();
-		foreach (CardEffectBase cardEffectBase in components)
+		GameObject target = effect.transform.parent.gameObject;
+		Combatant targetCombatant = target.GetComponent<Combatant>();
+		CardEffectBase[] cardEffects = effect.GetComponents<CardEffectBase>();
+		foreach (CardEffectBase cardEffectBase in cardEffects)
 		{
 			cardEffectBase.Sequencer = this;
 			if (!cardEffectBase.enabled)
 			{
 				continue;
 			}
-			cardEffectBase.OnApply(gameObject);
-			if (!component)
+			cardEffectBase.OnApply(target);
+			if (!targetCombatant)
 			{
 				continue;
 			}
 			DealDamage dealDamage = cardEffectBase as DealDamage;
 			// Damage against an enemy shield shows no activation floater unless that status type
 			// bypasses shields.
-			bool flag = this.Card.CardType == Card.ECardType.Attack && this.Card.Owner && component.Faction != this.Card.Owner.Faction && dealDamage != null && component.CurrentShield != null;
-			if (flag && SingletonConfig<CardManager>.Instance.NotBlockedByShields.Contains(cardEffectBase.StatusEffectType))
+			bool blockedByShield = this.Card.CardType == Card.ECardType.Attack && this.Card.Owner && targetCombatant.Faction != this.Card.Owner.Faction && dealDamage != null && targetCombatant.CurrentShield != null;
+			if (blockedByShield && SingletonConfig<CardManager>.Instance.NotBlockedByShields.Contains(cardEffectBase.StatusEffectType))
 			{
-				flag = false;
+				blockedByShield = false;
 			}
-			bool flag2 = this.Card.CardType == Card.ECardType.DeBuff && this.Card.Owner && component.Faction != this.Card.Owner.Faction && dealDamage == null && component.CurrentShield != null;
-			bool flag3 = false;
+			bool debuffBlockedByShield = this.Card.CardType == Card.ECardType.DeBuff && this.Card.Owner && targetCombatant.Faction != this.Card.Owner.Faction && dealDamage == null && targetCombatant.CurrentShield != null;
+			bool pierceWithoutShield = false;
 			// Pierce and shield-smash damage also hide the floater when the target has no shield.
-			if (dealDamage != null && component.CurrentShield == null && (dealDamage.damageType == Card.ECardDamageType.Pierce || dealDamage.damageType == Card.ECardDamageType.ShieldSmash))
+			if (dealDamage != null && targetCombatant.CurrentShield == null && (dealDamage.damageType == Card.ECardDamageType.Pierce || dealDamage.damageType == Card.ECardDamageType.ShieldSmash))
 			{
-				flag3 = true;
+				pierceWithoutShield = true;
 			}
-			if (!flag && !flag2 && !flag3 && !SingletonConfig<CardManager>.Instance.HideActivationText.Contains(cardEffectBase.StatusEffectType))
+			if (!blockedByShield && !debuffBlockedByShield && !pierceWithoutShield && !SingletonConfig<CardManager>.Instance.HideActivationText.Contains(cardEffectBase.StatusEffectType))
 			{
-				CreateFloatyText component2 = effect.GetComponent<CreateFloatyText>();
-				Perk component3 = effect.GetComponent<Perk>();
-				if (component2 == null && component3 == null && cardEffectBase.StatusEffectType != 0)
+				CreateFloatyText floatyText = effect.GetComponent<CreateFloatyText>();
+				Perk perk = effect.GetComponent<Perk>();
+				if (floatyText == null && perk == null && cardEffectBase.StatusEffectType != 0)
 				{
-					CombatantLog.CreateFloater(Game.FloatyTextType.Generic, component, cardEffectBase.StatusEffectActivate);
+					CombatantLog.CreateFloater(Game.FloatyTextType.Generic, targetCombatant, cardEffectBase.StatusEffectActivate);
 				}
 			}
 		}
-		EffectTarget component4 = gameObject.GetComponent<EffectTarget>();
-		if ((bool)component4)
+		EffectTarget effectTarget = target.GetComponent<EffectTarget>();
+		if (effectTarget)
 		{
-			component4.OnEffectAdded(effect);
+			effectTarget.OnEffectAdded(effect);
 		}
 	}
 
@@ -724,81 +724,81 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 	/// </summary>
 	public List<GameObject> OnCardPlayed(Combatant caster)
 	{
-		List<GameObject> list = new List<GameObject>();
+		List<GameObject> allTargets = new List<GameObject>();
 		Card.UpdateBuffs();
 		Targeting primaryEffect = Card.GetPrimaryEffect();
-		PerkActivator[] components = Card.GetComponents<PerkActivator>();
-		foreach (Targeting item in Card.GetEffectsToCast<Targeting>())
+		PerkActivator[] perkActivators = Card.GetComponents<PerkActivator>();
+		foreach (Targeting targeting in Card.GetEffectsToCast<Targeting>())
 		{
-			item.Caster = caster;
-			bool flag = false;
-			Perk[] componentsInChildren = item.GetComponentsInChildren<Perk>(true);
-			foreach (Perk perk in componentsInChildren)
+			targeting.Caster = caster;
+			bool skipEffect = false;
+			Perk[] perks = targeting.GetComponentsInChildren<Perk>(true);
+			foreach (Perk perk in perks)
 			{
-				bool flag2 = false;
-				for (int j = 0; j < components.Length; j++)
+				bool perkAllowed = false;
+				for (int j = 0; j < perkActivators.Length; j++)
 				{
-					if (components[j].PerkedUp && components[j].ControlsPerk(perk))
+					if (perkActivators[j].PerkedUp && perkActivators[j].ControlsPerk(perk))
 					{
-						flag2 = true;
+						perkAllowed = true;
 						break;
 					}
 				}
 				// Perks controlled by a perked-up activator are allowed; any other perk in the
 				// effect skips the whole effect.
-				if (flag2)
+				if (perkAllowed)
 				{
 					continue;
 				}
-				CombatantAttackResponse component = perk.GetComponent<CombatantAttackResponse>();
-				if ((bool)component && (bool)component.TriggeredEffect)
+				CombatantAttackResponse attackResponse = perk.GetComponent<CombatantAttackResponse>();
+				if (attackResponse && attackResponse.TriggeredEffect)
 				{
 				}
-				flag = true;
+				skipEffect = true;
 			}
-			if (flag)
+			if (skipEffect)
 			{
 				continue;
 			}
-			if ((bool)item)
+			if (targeting)
 			{
-				List<GameObject> targets = item.GetTargets();
-				if (item == primaryEffect)
+				List<GameObject> targets = targeting.GetTargets();
+				if (targeting == primaryEffect)
 				{
-					list.InsertRange(0, targets);
+					allTargets.InsertRange(0, targets);
 				}
 				else
 				{
-					list.AddRange(targets);
+					allTargets.AddRange(targets);
 				}
-				CardTargeting cardTargeting = item as CardTargeting;
+				CardTargeting cardTargeting = targeting as CardTargeting;
 				if (!cardTargeting)
 				{
 					continue;
 				}
-				foreach (GameObject item2 in targets)
+				foreach (GameObject target in targets)
 				{
-					if (item2 == null)
+					if (target == null)
 					{
 						continue;
 					}
-					Card component2 = item2.GetComponent<Card>();
-					if ((bool)component2 && (bool)component2.CardButton)
+					Card targetCard = target.GetComponent<Card>();
+					if (targetCard && targetCard.CardButton)
 					{
-						if (item.TargetFaction == Targeting.ETargetFaction.Ally)
+						if (targeting.TargetFaction == Targeting.ETargetFaction.Ally)
 						{
-							component2.CardButton.CreateParticleEffect("TargetedFriendly", true, true);
+							targetCard.CardButton.CreateParticleEffect("TargetedFriendly", true, true);
 						}
 						else
 						{
-							component2.CardButton.CreateParticleEffect("Targeted", true, true);
+							targetCard.CardButton.CreateParticleEffect("Targeted", true, true);
 						}
 					}
 				}
 			}
 		}
-		list = list.Distinct().ToList();
-		return list;
+		allTargets = allTargets.Distinct().ToList();
+		return allTargets;
 	}
 
 	/// <summary>
@@ -808,31 +808,31 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 	public void CheckForTargetsDodging()
 	{
 		List<GameObject> source = new List<GameObject>();
-		foreach (Targeting item in Card.GetEffectsToCast<Targeting>())
+		foreach (Targeting targeting in Card.GetEffectsToCast<Targeting>())
 		{
-			if (this.Card.CardType == Card.ECardType.Attack && (bool)item && item.TargetFaction == Targeting.ETargetFaction.Enemy)
+			if (this.Card.CardType == Card.ECardType.Attack && targeting && targeting.TargetFaction == Targeting.ETargetFaction.Enemy)
 			{
-				List<GameObject> targets = item.GetTargets();
+				List<GameObject> targets = targeting.GetTargets();
 				source.AddRange(targets);
 			}
 		}
 		source = source.Distinct().ToList();
-		foreach (GameObject item2 in source)
+		foreach (GameObject target in source)
 		{
-			if (!item2)
+			if (!target)
 			{
 				continue;
 			}
-			Combatant component = item2.GetComponent<Combatant>();
-			if ((bool)component)
+			Combatant targetCombatant = target.GetComponent<Combatant>();
+			if (targetCombatant)
 			{
-				if (component.GetActiveEffectsOfType<Disappear>(true).Count > 0)
+				if (targetCombatant.GetActiveEffectsOfType<Disappear>(true).Count > 0)
 				{
-					component.Dodging = true;
+					targetCombatant.Dodging = true;
 				}
-				else if ((bool)Card && !Card.LimitBreak && (bool)Card.Owner)
+				else if (Card && !Card.LimitBreak && Card.Owner)
 				{
-					component.AttemptToDodge(Card.Owner);
+					targetCombatant.AttemptToDodge(Card.Owner);
 				}
 			}
 		}
@@ -843,17 +843,17 @@ public class CardSequencer : MonoBehaviour, IDataChanged
 	/// </summary>
 	public List<GameObject> ForceCardToReAcquireTargets()
 	{
-		List<GameObject> list = new List<GameObject>();
-		foreach (Targeting item in Card.GetEffectsToCast<Targeting>())
+		List<GameObject> allTargets = new List<GameObject>();
+		foreach (Targeting targeting in Card.GetEffectsToCast<Targeting>())
 		{
-			if ((bool)item)
+			if (targeting)
 			{
-				item.ClearCachedTargets();
-				List<GameObject> targets = item.GetTargets();
-				list.AddRange(targets);
+				targeting.ClearCachedTargets();
+				List<GameObject> targets = targeting.GetTargets();
+				allTargets.AddRange(targets);
 			}
 		}
-		list = list.Distinct().ToList();
-		return list;
+		allTargets = allTargets.Distinct().ToList();
+		return allTargets;
 	}
 }
