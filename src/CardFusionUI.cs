@@ -126,13 +126,13 @@ public class CardFusionUI : Singleton<CardFusionUI>
 		// recycled) last. List.Sort is not stable, so order within each group may change.
 		this.Duplicates.Sort(delegate(Card x, Card y)
 		{
-			bool flag = SingletonConfig<CardFusion>.Instance.CardPerksMaxedOut(Singleton<Session>.Instance.Player.Collection.Find((Card c) => c.Id == x.Id));
-			bool flag2 = SingletonConfig<CardFusion>.Instance.CardPerksMaxedOut(Singleton<Session>.Instance.Player.Collection.Find((Card c) => c.Id == y.Id));
-			if (!flag && flag2)
+			bool x_maxed_out = SingletonConfig<CardFusion>.Instance.CardPerksMaxedOut(Singleton<Session>.Instance.Player.Collection.Find((Card c) => c.Id == x.Id));
+			bool y_maxed_out = SingletonConfig<CardFusion>.Instance.CardPerksMaxedOut(Singleton<Session>.Instance.Player.Collection.Find((Card c) => c.Id == y.Id));
+			if (!x_maxed_out && y_maxed_out)
 			{
 				return -1;
 			}
-			if (flag && !flag2)
+			if (x_maxed_out && !y_maxed_out)
 			{
 				return 1;
 			}
@@ -243,20 +243,20 @@ public class CardFusionUI : Singleton<CardFusionUI>
 	{
 		// Destroy is deferred to the end of the frame, so the old card still sits under
 		// cardPosition while the new one is added this frame.
-		foreach (object obj in this.cardPosition.transform)
+		foreach (object child_obj in this.cardPosition.transform)
 		{
-			Transform transform = (Transform)obj;
-			UnityEngine.Object.Destroy(transform.gameObject);
+			Transform child = (Transform)child_obj;
+			UnityEngine.Object.Destroy(child.gameObject);
 		}
-		GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(SingletonConfig<Globals>.Instance.cardPrefab);
-		CardButtonNew component = gameObject.GetComponent<CardButtonNew>();
-		component.DontShowHeroIcon = true;
-		component.transform.SetParent(this.cardPosition.transform, false);
-		component.SetCard(this.Card);
-		if (component.GetComponent<Button>())
+		GameObject card_go = UnityEngine.Object.Instantiate<GameObject>(SingletonConfig<Globals>.Instance.cardPrefab);
+		CardButtonNew card_button = card_go.GetComponent<CardButtonNew>();
+		card_button.DontShowHeroIcon = true;
+		card_button.transform.SetParent(this.cardPosition.transform, false);
+		card_button.SetCard(this.Card);
+		if (card_button.GetComponent<Button>())
 		{
-			component.GetComponent<Button>().onClick.RemoveAllListeners();
-			component.GetComponent<Button>().onClick.AddListener(delegate
+			card_button.GetComponent<Button>().onClick.RemoveAllListeners();
+			card_button.GetComponent<Button>().onClick.AddListener(delegate
 			{
 				this.ShowCardPreviewDetails(null);
 			});
@@ -286,19 +286,19 @@ public class CardFusionUI : Singleton<CardFusionUI>
 			Debug.LogError("Card " + this.Card.name + " doesn't have any perk slots defined!");
 			return;
 		}
-		foreach (object obj in this.perkSlots.transform)
+		foreach (object child_obj in this.perkSlots.transform)
 		{
-			Transform transform = (Transform)obj;
-			UnityEngine.Object.Destroy(transform.gameObject);
+			Transform child = (Transform)child_obj;
+			UnityEngine.Object.Destroy(child.gameObject);
 		}
 		// True for duplicate fusion; with a wildcard, true only when the player owns at least
 		// numWildcardsRequiredForFusion of that rarity. When false, perk buttons are not
 		// clickable.
-		bool flag = true;
+		bool can_fuse = true;
 		if (this.Wildcard != null)
 		{
-			int num = Singleton<Session>.Instance.Player.Wildcards.FindAll((Wildcard x) => x.rarity == this.Wildcard.rarity).Count;
-			flag = (num >= SingletonConfig<CardFusion>.Instance.numWildcardsRequiredForFusion);
+			int owned_wildcards = Singleton<Session>.Instance.Player.Wildcards.FindAll((Wildcard x) => x.rarity == this.Wildcard.rarity).Count;
+			can_fuse = (owned_wildcards >= SingletonConfig<CardFusion>.Instance.numWildcardsRequiredForFusion);
 		}
 		// The loop index doubles as the Card.ECardPerkSlot value, so perkSlots must be ordered by
 		// that enum.
@@ -310,18 +310,18 @@ public class CardFusionUI : Singleton<CardFusionUI>
 			}
 			else
 			{
-				List<Card.InfoItem> list = new List<Card.InfoItem>();
-				List<Card.InfoItem> list2 = new List<Card.InfoItem>();
-				this.Card.GetPerkInfoItems((Card.ECardPerkSlot)i, ref list, ref list2);
+				List<Card.InfoItem> card_effects = new List<Card.InfoItem>();
+				List<Card.InfoItem> status_effects = new List<Card.InfoItem>();
+				this.Card.GetPerkInfoItems((Card.ECardPerkSlot)i, ref card_effects, ref status_effects);
 				// Slots without an info item get no row. The shown increase is a fraction scaled
 				// to percent, e.g. 0.05 shows as 5.
-				if (list.Count > 0)
+				if (card_effects.Count > 0)
 				{
-					float num2 = SingletonConfig<CardFusion>.Instance.GetNextPCTTIncrease(this.Card.perkSlots[i], this.Card.CardRarity, (Card.ECardPerkSlot)i) * 100f;
+					float increase = SingletonConfig<CardFusion>.Instance.GetNextPCTTIncrease(this.Card.perkSlots[i], this.Card.CardRarity, (Card.ECardPerkSlot)i) * 100f;
 					bool maxed_out = SingletonConfig<CardFusion>.Instance.PerkMaxedOut(this.Card.perkSlots[i], (Card.ECardPerkSlot)i);
-					GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(this.perkSlotPrefab);
-					gameObject.GetComponent<PerkSlotInfo>().Initialise(this.Card.perkSlots[i], list[0], num2, maxed_out, flag);
-					gameObject.transform.SetParent(this.perkSlots.transform, false);
+					GameObject perk_slot_go = UnityEngine.Object.Instantiate<GameObject>(this.perkSlotPrefab);
+					perk_slot_go.GetComponent<PerkSlotInfo>().Initialise(this.Card.perkSlots[i], card_effects[0], increase, maxed_out, can_fuse);
+					perk_slot_go.transform.SetParent(this.perkSlots.transform, false);
 				}
 			}
 		}
@@ -333,8 +333,8 @@ public class CardFusionUI : Singleton<CardFusionUI>
 		this.wildcardContainer.SetActive(this.Wildcard != null);
 		if (this.Wildcard != null)
 		{
-			int num = Singleton<Session>.Instance.Player.Wildcards.FindAll((Wildcard x) => x.rarity == this.Wildcard.rarity).Count;
-			if (num == 0)
+			int owned_wildcards = Singleton<Session>.Instance.Player.Wildcards.FindAll((Wildcard x) => x.rarity == this.Wildcard.rarity).Count;
+			if (owned_wildcards == 0)
 			{
 				this.title.text = "WILDCARD_FUSION_NOT_OWNED".Localise();
 				this.title.color = this.notEnoughCardsColor;
@@ -343,7 +343,7 @@ public class CardFusionUI : Singleton<CardFusionUI>
 			this.wildcardDetails.SetRequired(SingletonConfig<CardFusion>.Instance.numWildcardsRequiredForFusion);
 			// Crafting is offered only when the player owns none of that rarity, not when they own
 			// too few.
-			this.craftButton.gameObject.SetActive(num == 0);
+			this.craftButton.gameObject.SetActive(owned_wildcards == 0);
 		}
 	}
 
@@ -400,38 +400,38 @@ public class CardFusionUI : Singleton<CardFusionUI>
 						};
 					}
 				}
-				CardButtonNew componentInChildren = this.cardPosition.GetComponentInChildren<CardButtonNew>();
-				if (componentInChildren)
+				CardButtonNew card_button = this.cardPosition.GetComponentInChildren<CardButtonNew>();
+				if (card_button)
 				{
-					GameObject gameObject = componentInChildren.CreateParticleEffect("Fuse", false, true);
-					ParticleSystem component = gameObject.GetComponent<ParticleSystem>();
-					component.Play();
+					GameObject fuse_effect_go = card_button.CreateParticleEffect("Fuse", false, true);
+					ParticleSystem fuse_particles = fuse_effect_go.GetComponent<ParticleSystem>();
+					fuse_particles.Play();
 				}
-				foreach (object obj in this.perkSlots.transform)
+				foreach (object child_obj in this.perkSlots.transform)
 				{
-					Transform transform = (Transform)obj;
-					transform.gameObject.GetComponent<PerkSlotInfo>().Enable(false);
+					Transform child = (Transform)child_obj;
+					child.gameObject.GetComponent<PerkSlotInfo>().Enable(false);
 				}
 				// Both dismiss paths are turned off so the animation cannot be interrupted; perk
 				// buttons are greyed out for the same reason.
 				this.tapToContinue.enabled = false;
 				this.dismissButton.enabled = false;
-				List<Card.InfoItem> list = new List<Card.InfoItem>();
-				List<Card.InfoItem> list2 = new List<Card.InfoItem>();
-				this.Card.GetPerkInfoItems(perk, ref list, ref list2);
-				if (list.Count > 0)
+				List<Card.InfoItem> card_effects = new List<Card.InfoItem>();
+				List<Card.InfoItem> status_effects = new List<Card.InfoItem>();
+				this.Card.GetPerkInfoItems(perk, ref card_effects, ref status_effects);
+				if (card_effects.Count > 0)
 				{
 					this.perkUpgradedGO.SetActive(true);
-					this.perkUpgradedGO.GetComponent<PerkUpgraded>().Initialise(list[0], increase);
-					RectTransform rectTransform = this.perkUpgradedGO.transform as RectTransform;
-					Vector3 localPosition = rectTransform.localPosition;
+					this.perkUpgradedGO.GetComponent<PerkUpgraded>().Initialise(card_effects[0], increase);
+					RectTransform perk_upgraded_rt = this.perkUpgradedGO.transform as RectTransform;
+					Vector3 perk_upgraded_pos = perk_upgraded_rt.localPosition;
 					// Rises by perkUpgradedTranslation over 1 s, ignoring timescale; Deactivate
 					// undoes the offset.
-					localPosition.y += (float)this.perkUpgradedTranslation;
+					perk_upgraded_pos.y += (float)this.perkUpgradedTranslation;
 					iTween.MoveTo(this.perkUpgradedGO, iTween.Hash(new object[]
 					{
 						"position",
-						localPosition,
+						perk_upgraded_pos,
 						"islocal",
 						true,
 						"time",
@@ -461,16 +461,16 @@ public class CardFusionUI : Singleton<CardFusionUI>
 		this.perkSlots.SetActive(false);
 		this.title.text = string.Format("{0}\n{1}:", "DUPLICATE_MAXED_OUT_CARD".Localise(), "DUPLICATE_RECYCLING_MATERIALS".Localise());
 		this.SetUpCard();
-		foreach (object obj in this.rewards.transform)
+		foreach (object child_obj in this.rewards.transform)
 		{
-			Transform transform = (Transform)obj;
-			UnityEngine.Object.Destroy(transform.gameObject);
+			Transform child = (Transform)child_obj;
+			UnityEngine.Object.Destroy(child.gameObject);
 		}
 		// Reward objects come from CardFusion and are only reparented here.
 		List<GameObject> recycleRewards = SingletonConfig<CardFusion>.Instance.GetRecycleRewards(this.Duplicate);
-		foreach (global::UnityEngine.GameObject gameObject in recycleRewards)
+		foreach (global::UnityEngine.GameObject reward in recycleRewards)
 		{
-			gameObject.transform.SetParent(this.rewards.transform, false);
+			reward.transform.SetParent(this.rewards.transform, false);
 		}
 	}
 
@@ -482,12 +482,12 @@ public class CardFusionUI : Singleton<CardFusionUI>
 		{
 			this.Duplicates.RemoveAt(0);
 			GameObject rewards_ui_go = UnityEngine.Object.Instantiate<GameObject>(this.rewardsPopUpPrefab);
-			RewardsReceivedUI component = rewards_ui_go.GetComponent<RewardsReceivedUI>();
-			if (component)
+			RewardsReceivedUI rewards_ui = rewards_ui_go.GetComponent<RewardsReceivedUI>();
+			if (rewards_ui)
 			{
-				component.transform.SetParent(this.ui.transform, false);
-				component.GenerateUI(SingletonConfig<CardFusion>.Instance.RewardsCategory);
-				component.SetupDismissButtons(delegate
+				rewards_ui.transform.SetParent(this.ui.transform, false);
+				rewards_ui.GenerateUI(SingletonConfig<CardFusion>.Instance.RewardsCategory);
+				rewards_ui.SetupDismissButtons(delegate
 				{
 					this._SM.SendEvent("Deactivate");
 					UnityEngine.Object.Destroy(rewards_ui_go);
