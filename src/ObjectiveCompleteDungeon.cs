@@ -55,105 +55,105 @@ public class ObjectiveCompleteDungeon : ObjectiveBase
 	/// </summary>
 	private string GetRegularQuestDescription()
 	{
-		string text = string.Empty;
+		string description = string.Empty;
 		if (autoPlay)
 		{
 			if (specificDungeon == null)
 			{
-				string text2 = string.Empty;
+				string difficultySuffix = string.Empty;
 				// The default difficulty adds no suffix, so for example a plural plain objective
 				// uses OBJECTIVE_COMPLETE_DUNGEONS. Any other difficulty inserts its enum name
 				// after COMPLETE.
 				if (difficulty != 0)
 				{
-					text2 = '_' + difficulty.ToString();
+					difficultySuffix = '_' + difficulty.ToString();
 				}
 				// The singular keys still receive quantity as an argument, so a string that leaves
 				// out {0} reads correctly.
 				if (quantity > 1)
 				{
-					string text3 = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEONS_AUTO_PLAY", text2);
-					text = string.Format(StringExtension.Localise(text3), quantity);
+					string textKey = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEONS_AUTO_PLAY", difficultySuffix);
+					description = string.Format(StringExtension.Localise(textKey), quantity);
 				}
 				else
 				{
-					string text4 = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEON_AUTO_PLAY", text2);
-					text = string.Format(StringExtension.Localise(text4), quantity);
+					string textKey = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEON_AUTO_PLAY", difficultySuffix);
+					description = string.Format(StringExtension.Localise(textKey), quantity);
 				}
 			}
 			else if (quantity > 1)
 			{
-				text = string.Format(StringExtension.Localise("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON_TIMES_AUTO_PLAY"), specificDungeon.DungeonNameWithDifficulty(difficulty), quantity);
+				description = string.Format(StringExtension.Localise("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON_TIMES_AUTO_PLAY"), specificDungeon.DungeonNameWithDifficulty(difficulty), quantity);
 			}
 			else
 			{
-				text = string.Format(StringExtension.Localise("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON_AUTO_PLAY"), specificDungeon.DungeonNameWithDifficulty(difficulty));
+				description = string.Format(StringExtension.Localise("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON_AUTO_PLAY"), specificDungeon.DungeonNameWithDifficulty(difficulty));
 			}
 		}
 		else if (raid)
 		{
 			if (specificDungeon == null)
 			{
-				string text5 = string.Empty;
+				string difficultySuffix = string.Empty;
 				if (difficulty != 0)
 				{
-					text5 = '_' + difficulty.ToString();
+					difficultySuffix = '_' + difficulty.ToString();
 				}
 				if (quantity > 1)
 				{
-					string text6 = string.Format("OBJECTIVE_RAID{0}_DUNGEONS", text5);
-					text = string.Format(StringExtension.Localise(text6), quantity);
+					string textKey = string.Format("OBJECTIVE_RAID{0}_DUNGEONS", difficultySuffix);
+					description = string.Format(StringExtension.Localise(textKey), quantity);
 				}
 				else
 				{
-					string text7 = string.Format("OBJECTIVE_RAID{0}_DUNGEON", text5);
-					text = string.Format(StringExtension.Localise(text7), quantity);
+					string textKey = string.Format("OBJECTIVE_RAID{0}_DUNGEON", difficultySuffix);
+					description = string.Format(StringExtension.Localise(textKey), quantity);
 				}
 			}
 			else if (quantity > 1)
 			{
-				text = string.Format(StringExtension.Localise("OBJECTIVE_RAID_SPECIFIC_DUNGEON_TIMES"), specificDungeon.DungeonNameWithDifficulty(difficulty), quantity);
+				description = string.Format(StringExtension.Localise("OBJECTIVE_RAID_SPECIFIC_DUNGEON_TIMES"), specificDungeon.DungeonNameWithDifficulty(difficulty), quantity);
 			}
 			else
 			{
-				text = string.Format(StringExtension.Localise("OBJECTIVE_RAID_SPECIFIC_DUNGEON"), specificDungeon.DungeonNameWithDifficulty(difficulty));
+				description = string.Format(StringExtension.Localise("OBJECTIVE_RAID_SPECIFIC_DUNGEON"), specificDungeon.DungeonNameWithDifficulty(difficulty));
 			}
 		}
 		else if (specificDungeon == null)
 		{
-			string text8 = string.Empty;
+			string difficultySuffix = string.Empty;
 			if (difficulty != 0)
 			{
-				text8 = '_' + difficulty.ToString();
+				difficultySuffix = '_' + difficulty.ToString();
 			}
 			if (quantity > 1)
 			{
-				string text9 = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEONS", text8);
-				text = string.Format(StringExtension.Localise(text9), quantity);
+				string textKey = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEONS", difficultySuffix);
+				description = string.Format(StringExtension.Localise(textKey), quantity);
 			}
 			else
 			{
-				string text10 = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEON", text8);
-				text = string.Format(StringExtension.Localise(text10), quantity);
+				string textKey = string.Format("OBJECTIVE_COMPLETE{0}_DUNGEON", difficultySuffix);
+				description = string.Format(StringExtension.Localise(textKey), quantity);
 			}
 		}
 		else if (quantity > 1)
 		{
-			text = string.Format(StringExtension.Localise("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON_TIMES"), specificDungeon.DungeonNameWithDifficulty(difficulty), quantity);
+			description = string.Format(StringExtension.Localise("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON_TIMES"), specificDungeon.DungeonNameWithDifficulty(difficulty), quantity);
 		}
 		else
 		{
-			text = string.Format(StringExtension.Localise("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON"), specificDungeon.DungeonNameWithDifficulty(difficulty));
+			description = string.Format(StringExtension.Localise("OBJECTIVE_COMPLETE_SPECIFIC_DUNGEON"), specificDungeon.DungeonNameWithDifficulty(difficulty));
 		}
 		if (wholePartyAlive)
 		{
-			text = text + ObjectiveBase.LINE_BREAK + StringExtension.Localise("OBJECTIVE_COMPLETE_DUNGEON_SURVIVE");
+			description = description + ObjectiveBase.LINE_BREAK + StringExtension.Localise("OBJECTIVE_COMPLETE_DUNGEON_SURVIVE");
 		}
 		if (minPartyHealth > 0)
 		{
-			text = text + ObjectiveBase.LINE_BREAK + string.Format(StringExtension.Localise("OBJECTIVE_COMPLETE_DUNGEON_HEALTH_LEFT"), minPartyHealth);
+			description = description + ObjectiveBase.LINE_BREAK + string.Format(StringExtension.Localise("OBJECTIVE_COMPLETE_DUNGEON_HEALTH_LEFT"), minPartyHealth);
 		}
-		return text;
+		return description;
 	}
 
 	/// <summary>
@@ -162,67 +162,67 @@ public class ObjectiveCompleteDungeon : ObjectiveBase
 	/// </summary>
 	private string GetDailyQuestDescription()
 	{
-		string text = string.Empty;
-		string text2 = string.Empty;
-		Quest component = GetComponent<Quest>();
+		string description = string.Empty;
+		string textKey = string.Empty;
+		Quest quest = GetComponent<Quest>();
 		if (specificDungeon == null)
 		{
 			// Only difficulties above NORMAL get a difficulty key of their own.
 			if (difficulty > DungeonBase.EDungeonDifficulty.NORMAL)
 			{
-				text2 = string.Format("DM_COMPLETE_{0}_DUNGEONS", difficulty.ToString());
+				textKey = string.Format("DM_COMPLETE_{0}_DUNGEONS", difficulty.ToString());
 			}
 			else
 			{
-				text2 = "DM_COMPLETE_DUNGEONS";
+				textKey = "DM_COMPLETE_DUNGEONS";
 			}
 			if (withBrag && brag != null)
 			{
 				// The brag tag comes before _HERO and _AUTO. The order of these suffixes has to
 				// match the key names in the localisation table.
-				text2 = text2 + "_" + brag.TextTag;
-				if (component && component.partyRequirement == Quest.PartyRequirement.SpecificArchetype && component.archetype)
+				textKey = textKey + "_" + brag.TextTag;
+				if (quest && quest.partyRequirement == Quest.PartyRequirement.SpecificArchetype && quest.archetype)
 				{
-					text2 += "_HERO";
+					textKey += "_HERO";
 					if (autoPlay)
 					{
-						text2 += "_AUTO";
+						textKey += "_AUTO";
 					}
-					text = string.Format(StringExtension.Localise(text2), quantity, StringExtension.Localise(component.archetype.archetypeName));
+					description = string.Format(StringExtension.Localise(textKey), quantity, StringExtension.Localise(quest.archetype.archetypeName));
 				}
 				else
 				{
 					if (autoPlay)
 					{
-						text2 += "_AUTO";
+						textKey += "_AUTO";
 					}
 					if (brag is SpecificElementalDamageBrag)
 					{
-						text = string.Format(StringExtension.Localise(text2), quantity, (brag as SpecificElementalDamageBrag).GetLocalisedElement());
+						description = string.Format(StringExtension.Localise(textKey), quantity, (brag as SpecificElementalDamageBrag).GetLocalisedElement());
 					}
 					else
 					{
-						text = string.Format(StringExtension.Localise(text2), quantity);
+						description = string.Format(StringExtension.Localise(textKey), quantity);
 					}
 				}
 			}
-			else if (component && component.partyRequirement == Quest.PartyRequirement.SpecificArchetype && component.archetype)
+			else if (quest && quest.partyRequirement == Quest.PartyRequirement.SpecificArchetype && quest.archetype)
 			{
-				text2 += "_HERO";
+				textKey += "_HERO";
 				if (autoPlay)
 				{
-					text2 += "_AUTO";
+					textKey += "_AUTO";
 				}
-				text = string.Format(StringExtension.Localise(text2), quantity, StringExtension.Localise(component.archetype.archetypeName));
+				description = string.Format(StringExtension.Localise(textKey), quantity, StringExtension.Localise(quest.archetype.archetypeName));
 			}
-			else if (component && component.partyRequirement == Quest.PartyRequirement.ArchetypeClass)
+			else if (quest && quest.partyRequirement == Quest.PartyRequirement.ArchetypeClass)
 			{
-				text2 += "_HERO_CLASS";
+				textKey += "_HERO_CLASS";
 				if (autoPlay)
 				{
-					text2 += "_AUTO";
+					textKey += "_AUTO";
 				}
-				text = string.Format(StringExtension.Localise(text2), quantity, StringExtension.Localise(component.archetypeClass.ToString()));
+				description = string.Format(StringExtension.Localise(textKey), quantity, StringExtension.Localise(quest.archetypeClass.ToString()));
 			}
 			else
 			{
@@ -231,52 +231,52 @@ public class ObjectiveCompleteDungeon : ObjectiveBase
 		}
 		else
 		{
-			text2 = "DM_COMPLETE_SPECIFIC_DUNGEON";
+			textKey = "DM_COMPLETE_SPECIFIC_DUNGEON";
 			if (withBrag && brag != null)
 			{
-				text2 = text2 + "_" + brag.TextTag;
-				if (component && component.partyRequirement == Quest.PartyRequirement.SpecificArchetype && component.archetype)
+				textKey = textKey + "_" + brag.TextTag;
+				if (quest && quest.partyRequirement == Quest.PartyRequirement.SpecificArchetype && quest.archetype)
 				{
-					text2 += "_HERO";
+					textKey += "_HERO";
 					if (autoPlay)
 					{
-						text2 += "_AUTO";
+						textKey += "_AUTO";
 					}
-					text = string.Format(StringExtension.Localise(text2), specificDungeon.DungeonNameWithDifficulty(difficulty), StringExtension.Localise(component.archetype.archetypeName));
+					description = string.Format(StringExtension.Localise(textKey), specificDungeon.DungeonNameWithDifficulty(difficulty), StringExtension.Localise(quest.archetype.archetypeName));
 				}
 				else
 				{
 					if (autoPlay)
 					{
-						text2 += "_AUTO";
+						textKey += "_AUTO";
 					}
 					if (brag is SpecificElementalDamageBrag)
 					{
-						text = string.Format(StringExtension.Localise(text2), specificDungeon.DungeonNameWithDifficulty(difficulty), (brag as SpecificElementalDamageBrag).GetLocalisedElement());
+						description = string.Format(StringExtension.Localise(textKey), specificDungeon.DungeonNameWithDifficulty(difficulty), (brag as SpecificElementalDamageBrag).GetLocalisedElement());
 					}
 					else
 					{
-						text = string.Format(StringExtension.Localise(text2), specificDungeon.DungeonNameWithDifficulty(difficulty));
+						description = string.Format(StringExtension.Localise(textKey), specificDungeon.DungeonNameWithDifficulty(difficulty));
 					}
 				}
 			}
-			else if (component && component.partyRequirement == Quest.PartyRequirement.SpecificArchetype && component.archetype)
+			else if (quest && quest.partyRequirement == Quest.PartyRequirement.SpecificArchetype && quest.archetype)
 			{
-				text2 += "_HERO";
+				textKey += "_HERO";
 				if (autoPlay)
 				{
-					text2 += "_AUTO";
+					textKey += "_AUTO";
 				}
-				text = string.Format(StringExtension.Localise(text2), specificDungeon.DungeonNameWithDifficulty(difficulty), StringExtension.Localise(component.archetype.archetypeName));
+				description = string.Format(StringExtension.Localise(textKey), specificDungeon.DungeonNameWithDifficulty(difficulty), StringExtension.Localise(quest.archetype.archetypeName));
 			}
-			else if (component && component.partyRequirement == Quest.PartyRequirement.ArchetypeClass)
+			else if (quest && quest.partyRequirement == Quest.PartyRequirement.ArchetypeClass)
 			{
-				text2 += "_HERO_CLASS";
+				textKey += "_HERO_CLASS";
 				if (autoPlay)
 				{
-					text2 += "_AUTO";
+					textKey += "_AUTO";
 				}
-				text = string.Format(StringExtension.Localise(text2), specificDungeon.DungeonNameWithDifficulty(difficulty), StringExtension.Localise(component.archetypeClass.ToString()));
+				description = string.Format(StringExtension.Localise(textKey), specificDungeon.DungeonNameWithDifficulty(difficulty), StringExtension.Localise(quest.archetypeClass.ToString()));
 			}
 			else
 			{
@@ -285,7 +285,7 @@ public class ObjectiveCompleteDungeon : ObjectiveBase
 		}
 		// An empty result falls back to the regular description rather than showing a blank
 		// objective.
-		return (!(text != string.Empty)) ? GetRegularQuestDescription() : text;
+		return (!(description != string.Empty)) ? GetRegularQuestDescription() : description;
 	}
 
 	public override string Description
@@ -310,8 +310,8 @@ public class ObjectiveCompleteDungeon : ObjectiveBase
 		{
 			// Team state is read from DungeonFlow, so this must run while the finished run's team
 			// is still loaded.
-			int count = Singleton<DungeonFlow>.Instance.PlayerTeam.GetDeadMembers().Count;
-			if (count > 0)
+			int deadCount = Singleton<DungeonFlow>.Instance.PlayerTeam.GetDeadMembers().Count;
+			if (deadCount > 0)
 			{
 				return 0;
 			}
@@ -324,8 +324,8 @@ public class ObjectiveCompleteDungeon : ObjectiveBase
 		}
 		if (autoPlay)
 		{
-			int count2 = Singleton<DungeonFlow>.Instance.PlayerTeam.GetAutoPlayHeroes().Count;
-			if (count2 == 0)
+			int autoPlayCount = Singleton<DungeonFlow>.Instance.PlayerTeam.GetAutoPlayHeroes().Count;
+			if (autoPlayCount == 0)
 			{
 				return 0;
 			}
@@ -345,16 +345,16 @@ public class ObjectiveCompleteDungeon : ObjectiveBase
 		{
 			return 0;
 		}
-		bool flag = false;
+		bool bragSatisfied = false;
 		if (withBrag && brag != null)
 		{
-			flag = brag.Completed;
+			bragSatisfied = brag.Completed;
 		}
 		else
 		{
-			flag = true;
+			bragSatisfied = true;
 		}
-		if (flag)
+		if (bragSatisfied)
 		{
 			return AddProgress(1);
 		}
@@ -380,10 +380,10 @@ public class ObjectiveCompleteDungeon : ObjectiveBase
 		}
 		else
 		{
-			List<DungeonBase> list = SingletonConfig<DungeonManager>.Instance.OpenDungeons(difficulty);
+			List<DungeonBase> openDungeons = SingletonConfig<DungeonManager>.Instance.OpenDungeons(difficulty);
 			// A specific dungeon that is not yet open shows a locked message instead of
 			// navigating.
-			if (list.Contains(specificDungeon))
+			if (openDungeons.Contains(specificDungeon))
 			{
 				Singleton<DungeonFlow>.Instance.Difficulty = difficulty;
 				GoToRelevantDungeonUI.Open(delegate
