@@ -19,62 +19,62 @@ public class ObjectiveGetStars : ObjectiveStars
 	{
 		if (type == EType.Location)
 		{
-			if ((bool)location)
+			if (location)
 			{
-				bool flag = false;
+				bool inLocation = false;
 				// Checks membership by Id, so a different instance of the same dungeon still
 				// matches.
 				foreach (DungeonBase dungeon in location.dungeons)
 				{
 					if (dungeon.Id == collect_dungeon.Id)
 					{
-						flag = true;
+						inLocation = true;
 						break;
 					}
 				}
-				if (flag)
+				if (inLocation)
 				{
-					int num = 0;
+					int starCount = 0;
 					if (specificDifficulty && difficulty == collect_difficulty)
 					{
-						num += CountStars(stars, difficulty);
+						starCount += CountStars(stars, difficulty);
 					}
 					else
 					{
-						num += CountStars(stars, difficulty);
+						starCount += CountStars(stars, difficulty);
 					}
-					if (num >= quantity)
+					if (starCount >= quantity)
 					{
-						return AddProgress(num);
+						return AddProgress(starCount);
 					}
 				}
 			}
 		}
 		else if (dungeon == null || dungeon.Id == collect_dungeon.Id)
 		{
-			bool flag2 = false;
+			bool bragSatisfied = false;
 			if (withBrag && brag != null)
 			{
-				flag2 = brag.Completed;
+				bragSatisfied = brag.Completed;
 			}
 			else
 			{
-				flag2 = true;
+				bragSatisfied = true;
 			}
-			if (flag2)
+			if (bragSatisfied)
 			{
-				int num2 = 0;
+				int starCount = 0;
 				if (specificDifficulty && difficulty == collect_difficulty)
 				{
-					num2 += CountStars(stars, difficulty);
+					starCount += CountStars(stars, difficulty);
 				}
 				else
 				{
-					num2 += CountStars(stars, difficulty);
+					starCount += CountStars(stars, difficulty);
 				}
-				if (num2 >= quantity)
+				if (starCount >= quantity)
 				{
-					return AddProgress(num2);
+					return AddProgress(starCount);
 				}
 			}
 		}
@@ -86,37 +86,37 @@ public class ObjectiveGetStars : ObjectiveStars
 	/// </summary>
 	private string GetDailyQuestDescription()
 	{
-		string text = string.Empty;
-		string text2 = "DM_3STARS_SPECIFIC_DUNGEON_";
-		Quest component = GetComponent<Quest>();
+		string description = string.Empty;
+		string textKey = "DM_3STARS_SPECIFIC_DUNGEON_";
+		Quest quest = GetComponent<Quest>();
 		if (type != EType.Location && dungeon != null)
 		{
 			if (withBrag && brag != null)
 			{
-				text2 += brag.TextTag;
-				if (component && component.partyRequirement == Quest.PartyRequirement.SpecificArchetype && component.archetype)
+				textKey += brag.TextTag;
+				if (quest && quest.partyRequirement == Quest.PartyRequirement.SpecificArchetype && quest.archetype)
 				{
-					text2 += "_HERO";
-					text = string.Format(StringExtension.Localise(text2), StringExtension.Localise(dungeon.dungeonName), StringExtension.Localise(component.archetype.archetypeName));
+					textKey += "_HERO";
+					description = string.Format(StringExtension.Localise(textKey), StringExtension.Localise(dungeon.dungeonName), StringExtension.Localise(quest.archetype.archetypeName));
 				}
 				else if (brag is SpecificElementalDamageBrag)
 				{
-					text = string.Format(StringExtension.Localise(text2), StringExtension.Localise(dungeon.dungeonName), (brag as SpecificElementalDamageBrag).GetLocalisedElement());
+					description = string.Format(StringExtension.Localise(textKey), StringExtension.Localise(dungeon.dungeonName), (brag as SpecificElementalDamageBrag).GetLocalisedElement());
 				}
 				else
 				{
-					text = string.Format(StringExtension.Localise(text2), StringExtension.Localise(dungeon.dungeonName));
+					description = string.Format(StringExtension.Localise(textKey), StringExtension.Localise(dungeon.dungeonName));
 				}
 			}
-			else if (component && component.partyRequirement == Quest.PartyRequirement.ArchetypeClass)
+			else if (quest && quest.partyRequirement == Quest.PartyRequirement.ArchetypeClass)
 			{
 				// Unlike the brag keys, no underscore is added here, because the root already ends
 				// with one.
-				text2 += "HERO_CLASS";
-				text = string.Format(StringExtension.Localise(text2), StringExtension.Localise(dungeon.dungeonName), StringExtension.Localise(component.archetypeClass.ToString()));
+				textKey += "HERO_CLASS";
+				description = string.Format(StringExtension.Localise(textKey), StringExtension.Localise(dungeon.dungeonName), StringExtension.Localise(quest.archetypeClass.ToString()));
 			}
 		}
-		return text;
+		return description;
 	}
 
 	public override string Description
