@@ -30,9 +30,9 @@ public class ObjectiveCompleteLocation : ObjectiveBase
 	/// </summary>
 	public int OnRefreshLocationCompletion()
 	{
-		if ((bool)location)
+		if (location)
 		{
-			bool flag = true;
+			bool locationComplete = true;
 			// A location with no dungeons counts as complete.
 			if (location.dungeons.Count > 0)
 			{
@@ -43,24 +43,24 @@ public class ObjectiveCompleteLocation : ObjectiveBase
 					// chosen difficulty.
 					if (!Singleton<Session>.Instance.Player.HasDungeonStar(location.dungeons[location.dungeons.Count - 1], DungeonManager.EDungeonStars.THREE))
 					{
-						flag = false;
+						locationComplete = false;
 					}
 					break;
 				case DungeonBase.EDungeonDifficulty.ELITE:
 					if (!Singleton<Session>.Instance.Player.HasDungeonStar(location.dungeons[location.dungeons.Count - 1], DungeonManager.EDungeonStars.ELITE_THREE))
 					{
-						flag = false;
+						locationComplete = false;
 					}
 					break;
 				case DungeonBase.EDungeonDifficulty.EPIC:
 					if (!Singleton<Session>.Instance.Player.HasDungeonStar(location.dungeons[location.dungeons.Count - 1], DungeonManager.EDungeonStars.EPIC_THREE))
 					{
-						flag = false;
+						locationComplete = false;
 					}
 					break;
 				}
 			}
-			if (flag)
+			if (locationComplete)
 			{
 				AddProgress(1);
 			}
