@@ -24,12 +24,12 @@ public class RewardUI : MonoBehaviour, IOnDemandDisplayStatus
 	{
 		get
 		{
-			if ((bool)icon)
+			if (icon)
 			{
-				SpriteStreamer component = icon.GetComponent<SpriteStreamer>();
-				if ((bool)component)
+				SpriteStreamer spriteStreamer = icon.GetComponent<SpriteStreamer>();
+				if (spriteStreamer)
 				{
-					return component.isReadyToDisplay;
+					return spriteStreamer.isReadyToDisplay;
 				}
 			}
 			return true;
@@ -38,11 +38,11 @@ public class RewardUI : MonoBehaviour, IOnDemandDisplayStatus
 
 	public void SetQuantityActive(bool visible)
 	{
-		if ((bool)quantity)
+		if (quantity)
 		{
 			quantity.gameObject.SetActive(visible);
 		}
-		if ((bool)quantityContainer)
+		if (quantityContainer)
 		{
 			quantityContainer.SetActive(visible);
 		}
@@ -50,7 +50,7 @@ public class RewardUI : MonoBehaviour, IOnDemandDisplayStatus
 
 	private void LateUpdate()
 	{
-		if ((bool)FrontCanvas && (bool)Back)
+		if (FrontCanvas && Back)
 		{
 			float y = base.transform.eulerAngles.y;
 			// Front shows while the tile faces forward (within 90 degrees of 0 or 360), back
@@ -74,7 +74,7 @@ public class RewardUI : MonoBehaviour, IOnDemandDisplayStatus
 	/// </summary>
 	public void RotateTo(float angle)
 	{
-		if ((bool)FrontCanvas && (bool)Back)
+		if (FrontCanvas && Back)
 		{
 			iTween.RotateTo(base.gameObject, iTween.Hash("rotation", new Vector3(0f, angle, 0f), "islocal", true, "time", 0.5f));
 		}
