@@ -202,9 +202,9 @@ public class GuildWarEventPopUp : MonoBehaviour
 		// never loaded.
 		if (change.To == "Inactive" && change.From != string.Empty && change.From != "Inactive")
 		{
-			foreach (OnDemandSprite crestIcon2 in Singleton<GuildUI>.Instance.crestIcons)
+			foreach (OnDemandSprite crestIcon in Singleton<GuildUI>.Instance.crestIcons)
 			{
-				crestIcon2.Unload(true);
+				crestIcon.Unload(true);
 			}
 			Ready = false;
 		}
@@ -227,22 +227,22 @@ public class GuildWarEventPopUp : MonoBehaviour
 		{
 			// SecondsToEventEnd is shown as h:mm:ss, for example 3725 seconds shows as 01:02:05.
 			// The TimeSpan constructor takes an int, which limits the range.
-			System.TimeSpan timeSpan = new System.TimeSpan(0, 0, SingletonConfig<GuildWarController>.Instance.SecondsToEventEnd);
+			System.TimeSpan timeToEnd = new System.TimeSpan(0, 0, SingletonConfig<GuildWarController>.Instance.SecondsToEventEnd);
 			if (_SM.CurrentState == "MainScreen")
 			{
-				countdownText.text = string.Format("GW_ENDS_IN".Localise(), timeSpan);
+				countdownText.text = string.Format("GW_ENDS_IN".Localise(), timeToEnd);
 			}
 		}
 		else
 		{
-			System.TimeSpan timeSpan2 = new System.TimeSpan(0, 0, SingletonConfig<GuildWarController>.Instance.SecondsToEventStart);
+			System.TimeSpan timeToStart = new System.TimeSpan(0, 0, SingletonConfig<GuildWarController>.Instance.SecondsToEventStart);
 			if (_SM.CurrentState == "MainScreen")
 			{
-				countdownText.text = string.Format("GW_ALERT_BEGINS".Localise(), timeSpan2);
+				countdownText.text = string.Format("GW_ALERT_BEGINS".Localise(), timeToStart);
 			}
 			if (_SM.CurrentState == "DeclaredPopUp")
 			{
-				eventStartCountdownText.text = string.Format("GW_EVENT_BEGINS_IN".Localise(), timeSpan2);
+				eventStartCountdownText.text = string.Format("GW_EVENT_BEGINS_IN".Localise(), timeToStart);
 			}
 		}
 		// The winners request is made every frame until SetupWinnersAnnounced sets AlreadySet.
@@ -261,7 +261,7 @@ public class GuildWarEventPopUp : MonoBehaviour
 		GuildMember guildMember = (!(SingletonConfig<GuildController>.Instance.PlayerGuild != null)) ? null : SingletonConfig<GuildController>.Instance.PlayerGuild.GetMember(Singleton<Session>.Instance.PlayerId);
 		// Only the leader or a co-leader may sign the guild up. Players without a guild count as
 		// neither.
-		bool flag = guildMember != null && ((guildMember.position == EGuildPosition.Leader) || guildMember.position == EGuildPosition.CoLeader);
+		bool isLeaderOrCoLeader = guildMember != null && ((guildMember.position == EGuildPosition.Leader) || guildMember.position == EGuildPosition.CoLeader);
 		if ((Object)backButton != (Object)null)
 		{
 			// Listeners are cleared before adding, because this method runs on every entry to
@@ -295,8 +295,8 @@ public class GuildWarEventPopUp : MonoBehaviour
 			{
 				OpenGuildWarGachaBox();
 			});
-			UIDesaturate component = helpButton.GetComponent<UIDesaturate>();
-			component.SetDesaturation(0f);
+			UIDesaturate helpDesaturate = helpButton.GetComponent<UIDesaturate>();
+			helpDesaturate.SetDesaturation(0f);
 		}
 		if ((Object)warButton != (Object)null)
 		{
@@ -320,7 +320,7 @@ public class GuildWarEventPopUp : MonoBehaviour
 		}
 		if ((Object)signUpButton != (Object)null)
 		{
-			signUpButton.gameObject.SetActive(SingletonConfig<GuildController>.Instance.PlayerGuild != null && !SingletonConfig<GuildWarController>.Instance.SignedUp && flag);
+			signUpButton.gameObject.SetActive(SingletonConfig<GuildController>.Instance.PlayerGuild != null && !SingletonConfig<GuildWarController>.Instance.SignedUp && isLeaderOrCoLeader);
 			signUpButton.onClick.RemoveAllListeners();
 			signUpButton.onClick.AddListener(delegate
 			{
@@ -353,7 +353,7 @@ public class GuildWarEventPopUp : MonoBehaviour
 		}
 		if ((Object)goToGuildButton != (Object)null)
 		{
-			bool flag2 = false;
+			bool showGoToGuild = false;
 			if (SingletonConfig<GuildController>.Instance.PlayerGuild != null)
 			{
 				// Go-to-guild is shown before the event when the guild is already declared or the
@@ -361,17 +361,17 @@ public class GuildWarEventPopUp : MonoBehaviour
 				// undeclared guild.
 				if (!SingletonConfig<GuildWarController>.Instance.ThereIsAnActiveGuildWarEvent())
 				{
-					if (SingletonConfig<GuildWarController>.Instance.SignedUp || !flag)
+					if (SingletonConfig<GuildWarController>.Instance.SignedUp || !isLeaderOrCoLeader)
 					{
-						flag2 = true;
+						showGoToGuild = true;
 					}
 				}
-				else if (!SingletonConfig<GuildWarController>.Instance.SignedUp && !flag)
+				else if (!SingletonConfig<GuildWarController>.Instance.SignedUp && !isLeaderOrCoLeader)
 				{
-					flag2 = true;
+					showGoToGuild = true;
 				}
 			}
-			goToGuildButton.gameObject.SetActive(flag2);
+			goToGuildButton.gameObject.SetActive(showGoToGuild);
 			goToGuildButton.onClick.RemoveAllListeners();
 			goToGuildButton.onClick.AddListener(delegate
 			{
@@ -400,7 +400,7 @@ public class GuildWarEventPopUp : MonoBehaviour
 					importantInfoContainer.SetActive(true);
 					importantInfoText.text = "GW_BE_IN_GUILD".Localise();
 				}
-				else if (!flag)
+				else if (!isLeaderOrCoLeader)
 				{
 					extraInfoText.gameObject.SetActive(true);
 					extraInfoText.text = "GW_TELL_TO_DECLARE".Localise();
@@ -433,7 +433,7 @@ public class GuildWarEventPopUp : MonoBehaviour
 				importantInfoContainer.SetActive(true);
 				importantInfoText.text = "GW_BE_IN_GUILD".Localise();
 			}
-			else if (!flag)
+			else if (!isLeaderOrCoLeader)
 			{
 				extraInfoText.gameObject.SetActive(true);
 				extraInfoText.text = "GW_TELL_TO_DECLARE".Localise();
@@ -467,41 +467,41 @@ public class GuildWarEventPopUp : MonoBehaviour
 		// The connecting overlay is pushed and popped in pairs around the object building, so it
 		// must reach Pop for the overlay count to stay balanced.
 		Singleton<ConnectingUI>.Instance.Push();
-		foreach (Transform item in helpCardPosition.transform)
+		foreach (Transform child in helpCardPosition.transform)
 		{
-			Object.Destroy(item.gameObject);
+			Object.Destroy(child.gameObject);
 		}
-		GameObject gameObject = RewardCollection.CreateCardGO(relevantEvent.bragCard, relevantEvent.bragCard.CardRarity, true, true, 1);
-		if ((bool)gameObject)
+		GameObject helpCard = RewardCollection.CreateCardGO(relevantEvent.bragCard, relevantEvent.bragCard.CardRarity, true, true, 1);
+		if (helpCard)
 		{
-			gameObject.transform.SetParent(helpCardPosition.transform, false);
-			gameObject.transform.localPosition = Vector3.zero;
+			helpCard.transform.SetParent(helpCardPosition.transform, false);
+			helpCard.transform.localPosition = Vector3.zero;
 			// The card's EventTrigger is removed and its button rewired, so clicking the help card
 			// opens the gacha box instead of the normal card behaviour.
-			Object.Destroy(gameObject.GetComponent<UnityEngine.EventSystems.EventTrigger>());
-			Button componentInChildren = gameObject.GetComponentInChildren<Button>();
-			if ((bool)componentInChildren)
+			Object.Destroy(helpCard.GetComponent<UnityEngine.EventSystems.EventTrigger>());
+			Button helpCardButton = helpCard.GetComponentInChildren<Button>();
+			if (helpCardButton)
 			{
-				componentInChildren.onClick.RemoveAllListeners();
-				componentInChildren.onClick.AddListener(delegate
+				helpCardButton.onClick.RemoveAllListeners();
+				helpCardButton.onClick.AddListener(delegate
 				{
 					OpenGuildWarGachaBox();
 				});
 			}
-			CardButtonNew componentInChildren2 = gameObject.GetComponentInChildren<CardButtonNew>();
-			if ((bool)componentInChildren2)
+			CardButtonNew helpCardButtonNew = helpCard.GetComponentInChildren<CardButtonNew>();
+			if (helpCardButtonNew)
 			{
-				componentInChildren2.Desaturate = false;
+				helpCardButtonNew.Desaturate = false;
 			}
 		}
-		foreach (Transform item2 in bestRewardPosition.transform)
+		foreach (Transform child in bestRewardPosition.transform)
 		{
-			Object.Destroy(item2.gameObject);
+			Object.Destroy(child.gameObject);
 		}
 		RewardContainer bestReward = relevantEvent.GetBestReward();
-		GameObject gameObject2 = bestReward.CreateRewardGO(false, true);
-		gameObject2.transform.SetParent(bestRewardPosition.transform, false);
-		gameObject2.transform.localPosition = Vector3.zero;
+		GameObject bestRewardObject = bestReward.CreateRewardGO(false, true);
+		bestRewardObject.transform.SetParent(bestRewardPosition.transform, false);
+		bestRewardObject.transform.localPosition = Vector3.zero;
 		Singleton<ConnectingUI>.Instance.Pop();
 		Ready = true;
 	}
@@ -525,8 +525,8 @@ public class GuildWarEventPopUp : MonoBehaviour
 			});
 		}
 		GuildWarEvent relevantEvent = SingletonConfig<GuildWarController>.Instance.GetRelevantEvent();
-		string str = string.Format("GW_EVENT_ENDED".Localise(), relevantEvent.eventName.Localise());
-		endGuildmasterText.text = str + " " + "GW_WINNER_ANNOUNCED_SOON".Localise() + " " + "GW_PEACETIME".Localise();
+		string eventEndedMessage = string.Format("GW_EVENT_ENDED".Localise(), relevantEvent.eventName.Localise());
+		endGuildmasterText.text = eventEndedMessage + " " + "GW_WINNER_ANNOUNCED_SOON".Localise() + " " + "GW_PEACETIME".Localise();
 	}
 
 	private void SetupWinnersAnnounced()
@@ -548,15 +548,15 @@ public class GuildWarEventPopUp : MonoBehaviour
 			});
 		}
 		GuildWarEvent relevantEvent = SingletonConfig<GuildWarController>.Instance.GetRelevantEvent();
-		string text = string.Format("GW_WINNERS_ANNOUNCED".Localise(), relevantEvent.eventName.Localise()) + "\n";
+		string congratsMessage = string.Format("GW_WINNERS_ANNOUNCED".Localise(), relevantEvent.eventName.Localise()) + "\n";
 		// A rank of -1 from either the guild rank or the rank within the guild means no reward.
 		// The rewards button is then greyed out and disabled.
 		if (SingletonConfig<GuildWarController>.Instance.Rank == -1 || SingletonConfig<GuildWarController>.Instance.RankWithinGuild == -1)
 		{
-			text += "GW_NOT_IN_GUILD_REWARD".Localise();
-			UIDesaturate component = winnersRewardsButton.GetComponent<UIDesaturate>();
+			congratsMessage += "GW_NOT_IN_GUILD_REWARD".Localise();
+			UIDesaturate rewardsDesaturate = winnersRewardsButton.GetComponent<UIDesaturate>();
 			float desaturation = 1f;
-			component.SetDesaturation(desaturation);
+			rewardsDesaturate.SetDesaturation(desaturation);
 			winnersRewardsButton.enabled = false;
 		}
 		else
@@ -566,34 +566,34 @@ public class GuildWarEventPopUp : MonoBehaviour
 			{
 				if (guildRewardsTier.isPercentage)
 				{
-					text += string.Format("GW_ACHIEVED_REWARD_TIER".Localise(), guildRewardsTier.maxPercentage, guildRewardsTier.GetTierTitle());
+					congratsMessage += string.Format("GW_ACHIEVED_REWARD_TIER".Localise(), guildRewardsTier.maxPercentage, guildRewardsTier.GetTierTitle());
 				}
 				else
 				{
 					// Rank is zero-based and shown one-based, so Rank 0 displays as 1.
-					text += string.Format("GW_ACHIEVED_RANKED_TIER".Localise(), SingletonConfig<GuildWarController>.Instance.Rank + 1, guildRewardsTier.GetTierTitle());
+					congratsMessage += string.Format("GW_ACHIEVED_RANKED_TIER".Localise(), SingletonConfig<GuildWarController>.Instance.Rank + 1, guildRewardsTier.GetTierTitle());
 				}
 			}
-			UIDesaturate component2 = winnersRewardsButton.GetComponent<UIDesaturate>();
-			float desaturation2 = 0f;
-			component2.SetDesaturation(desaturation2);
+			UIDesaturate rewardsDesaturate = winnersRewardsButton.GetComponent<UIDesaturate>();
+			float desaturation = 0f;
+			rewardsDesaturate.SetDesaturation(desaturation);
 			winnersRewardsButton.enabled = true;
 		}
-		winnersCongratsText.text = text;
-		foreach (Transform item in topWinnersEntries.transform)
+		winnersCongratsText.text = congratsMessage;
+		foreach (Transform child in topWinnersEntries.transform)
 		{
-			Object.Destroy(item.gameObject);
+			Object.Destroy(child.gameObject);
 		}
-		int num = 0;
+		int shownCount = 0;
 		foreach (GuildWarController.LeaderboardEntry eventWinner in SingletonConfig<GuildWarController>.Instance.EventWinners)
 		{
-			GameObject gameObject = Object.Instantiate(topWinnersPrefab);
-			gameObject.transform.SetParent(topWinnersEntries.transform, false);
-			GuildWarTopGuild component3 = gameObject.GetComponent<GuildWarTopGuild>();
-			component3.LeaderboardEntry = eventWinner;
-			num++;
+			GameObject entryObject = Object.Instantiate(topWinnersPrefab);
+			entryObject.transform.SetParent(topWinnersEntries.transform, false);
+			GuildWarTopGuild topGuild = entryObject.GetComponent<GuildWarTopGuild>();
+			topGuild.LeaderboardEntry = eventWinner;
+			shownCount++;
 			// At most the first three winners are listed, even when EventWinners holds more.
-			if (num >= 3)
+			if (shownCount >= 3)
 			{
 				break;
 			}
@@ -623,14 +623,14 @@ public class GuildWarEventPopUp : MonoBehaviour
 		pointsMultiplierText.text = string.Format("GW_BRAG_CARD_QUICK_SELL".Localise(), relevantEvent.bragCardBonusPointsPercentage);
 		// A new brag card is added on each call, and nothing here clears earlier children of
 		// bragCardPosition.
-		GameObject gameObject = RewardCollection.CreateCardGO(relevantEvent.bragCard, relevantEvent.bragCard.CardRarity, true, true, 1);
-		if ((bool)gameObject)
+		GameObject bragCardObject = RewardCollection.CreateCardGO(relevantEvent.bragCard, relevantEvent.bragCard.CardRarity, true, true, 1);
+		if (bragCardObject)
 		{
-			gameObject.transform.SetParent(bragCardPosition.transform, false);
-			gameObject.transform.localPosition = Vector3.zero;
+			bragCardObject.transform.SetParent(bragCardPosition.transform, false);
+			bragCardObject.transform.localPosition = Vector3.zero;
 		}
-		System.TimeSpan timeSpan = new System.TimeSpan(0, 0, SingletonConfig<GuildWarController>.Instance.SecondsToEventStart);
-		eventStartCountdownText.text = string.Format("GW_EVENT_BEGINS_IN".Localise(), timeSpan);
+		System.TimeSpan timeToStart = new System.TimeSpan(0, 0, SingletonConfig<GuildWarController>.Instance.SecondsToEventStart);
+		eventStartCountdownText.text = string.Format("GW_EVENT_BEGINS_IN".Localise(), timeToStart);
 		declaredCloseButton.onClick.RemoveAllListeners();
 		declaredCloseButton.onClick.AddListener(delegate
 		{
@@ -650,8 +650,8 @@ public class GuildWarEventPopUp : MonoBehaviour
 		{
 			OpenGuildWarGachaBox();
 		});
-		UIDesaturate component = warBoxButton.GetComponent<UIDesaturate>();
-		component.SetDesaturation(0f);
+		UIDesaturate warBoxDesaturate = warBoxButton.GetComponent<UIDesaturate>();
+		warBoxDesaturate.SetDesaturation(0f);
 		_SM.SendEvent("ShowDeclaredPopUp");
 	}
 
@@ -669,7 +669,7 @@ public class GuildWarEventPopUp : MonoBehaviour
 		recruitButton.onClick.AddListener(delegate
 		{
 			SingletonConfig<GuildController>.Instance.ShowUI();
-			if ((bool)Singleton<GuildUI>.Instance && (bool)Singleton<GuildUI>.Instance.guildInfo)
+			if (Singleton<GuildUI>.Instance && Singleton<GuildUI>.Instance.guildInfo)
 			{
 				Singleton<GuildUI>.Instance.guildInfo.SM.SendEvent("InvitePlayers");
 			}
@@ -680,12 +680,12 @@ public class GuildWarEventPopUp : MonoBehaviour
 
 	private void ShowRewardsWheel()
 	{
-		GameObject gameObject = SingletonConfig<GuildWarController>.Instance.InstantiateRewardWheelUI();
-		if ((bool)gameObject)
+		GameObject rewardWheelObject = SingletonConfig<GuildWarController>.Instance.InstantiateRewardWheelUI();
+		if (rewardWheelObject)
 		{
-			GuildWarRewardWheelUI component = gameObject.GetComponent<GuildWarRewardWheelUI>();
-			component.RewardsTier = SingletonConfig<GuildWarController>.Instance.GetGuildRewardsTier();
-			component.Populate();
+			GuildWarRewardWheelUI rewardWheel = rewardWheelObject.GetComponent<GuildWarRewardWheelUI>();
+			rewardWheel.RewardsTier = SingletonConfig<GuildWarController>.Instance.GetGuildRewardsTier();
+			rewardWheel.Populate();
 		}
 	}
 
