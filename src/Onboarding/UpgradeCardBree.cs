@@ -40,7 +40,7 @@ namespace Onboarding
 		{
 			// If CardManagement is already open when this step is enabled, its open event will not
 			// arrive again. The event is therefore sent at end of frame.
-			if ((bool)Singleton<CardManagement>.Instance && Singleton<CardManagement>.Instance.IsOpen())
+			if (Singleton<CardManagement>.Instance && Singleton<CardManagement>.Instance.IsOpen())
 			{
 				StartCoroutine(SendCardManagementEventNextFrame());
 			}
@@ -82,42 +82,41 @@ namespace Onboarding
 
 		private UpgradeCardBree.EMessageState GetMessageState()
 		{
-			if ((bool)Singleton<CardManagement>.Instance)
+			if (Singleton<CardManagement>.Instance)
 			{
-				StateMachine component = Singleton<CardManagement>.Instance.GetComponent<StateMachine>();
-				if ((bool)component)
+				StateMachine cardManagementSM = Singleton<CardManagement>.Instance.GetComponent<StateMachine>();
+				if (cardManagementSM)
 				{
 					// The Deck screen is not part of this step, so the player is pushed back out
 					// of it at once.
-					if (component.CurrentState == "Deck")
+					if (cardManagementSM.CurrentState == "Deck")
 					{
-						component.SendEvent("Back");
+						cardManagementSM.SendEvent("Back");
 						return UpgradeCardBree.EMessageState.Invalid;
 					}
-					if (component.CurrentState == "ChooseHero")
+					if (cardManagementSM.CurrentState == "ChooseHero")
 					{
 						return UpgradeCardBree.EMessageState.TapCard;
 					}
-					if (component.CurrentState == "CardDetails")
+					if (cardManagementSM.CurrentState == "CardDetails")
 					{
 						// Pulses are cleared only after the first frame in CardDetails, which
 						// gives the screen a frame to settle.
 						if (Singleton<CardManagement>.Instance.FramesInState > 0)
 						{
-							CardButtonNew[] componentsInChildren = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>(true);
-							CardButtonNew[] array = componentsInChildren;
-							foreach (CardButtonNew cardButtonNew in array)
+							CardButtonNew[] deckCardButtons = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>(true);
+							foreach (CardButtonNew cardButtonNew in deckCardButtons)
 							{
-								UIPulse component2 = cardButtonNew.GetComponent<UIPulse>();
-								if (component2 != null)
+								UIPulse pulse = cardButtonNew.GetComponent<UIPulse>();
+								if (pulse != null)
 								{
-									component2.Remove();
+									pulse.Remove();
 								}
 							}
 						}
 						return UpgradeCardBree.EMessageState.TapUpgrade;
 					}
-					if (component.CurrentState == "Upgrade")
+					if (cardManagementSM.CurrentState == "Upgrade")
 					{
 						// On the first frame in Upgrade the previous hint is kept, so the message
 						// does not flicker before the collection exists.
@@ -125,7 +124,7 @@ namespace Onboarding
 						{
 							return CurrentMessageState;
 						}
-						if ((bool)Singleton<CardManagement>.Instance && (bool)Singleton<CardManagement>.Instance.upgradeUI && (bool)Singleton<CardManagement>.Instance.upgradeUI.collection)
+						if (Singleton<CardManagement>.Instance && Singleton<CardManagement>.Instance.upgradeUI && Singleton<CardManagement>.Instance.upgradeUI.collection)
 						{
 							FeederCardButton feederCardButton = null;
 							if (feederCardToUse != null)
@@ -138,34 +137,33 @@ namespace Onboarding
 							{
 								feederCardButton = Singleton<CardManagement>.Instance.upgradeUI.collection.GetComponentInChildren<FeederCardButton>();
 							}
-							if ((bool)feederCardButton)
+							if (feederCardButton)
 							{
-								UIPulse uIPulse = feederCardButton.GetComponent<UIPulse>();
-								if (uIPulse == null)
+								UIPulse feederPulse = feederCardButton.GetComponent<UIPulse>();
+								if (feederPulse == null)
 								{
 									if (!Singleton<CardManagement>.Instance.upgradeUI.HasUsedAnyCards())
 									{
-										uIPulse = feederCardButton.gameObject.AddComponent<UIPulse>();
+										feederPulse = feederCardButton.gameObject.AddComponent<UIPulse>();
 										((Component)feederCardButton).transform.parent.SetAsFirstSibling();
 									}
 								}
 								else if (Singleton<CardManagement>.Instance.upgradeUI.HasUsedAnyCards())
 								{
-									uIPulse.Remove();
+									feederPulse.Remove();
 								}
 							}
-							FeederCardButton[] componentsInChildren2 = Singleton<CardManagement>.Instance.upgradeUI.collection.GetComponentsInChildren<FeederCardButton>(true);
-							FeederCardButton[] array2 = componentsInChildren2;
-							foreach (FeederCardButton feederCardButton2 in array2)
+							FeederCardButton[] feederCardButtons = Singleton<CardManagement>.Instance.upgradeUI.collection.GetComponentsInChildren<FeederCardButton>(true);
+							foreach (FeederCardButton otherFeederButton in feederCardButtons)
 							{
 								// Only the chosen feeder may pulse, so every other feeder's pulse
 								// is cleared.
-								if (!(feederCardButton2 == feederCardButton))
+								if (!(otherFeederButton == feederCardButton))
 								{
-									UIPulse component3 = feederCardButton2.GetComponent<UIPulse>();
-									if (component3 != null)
+									UIPulse otherPulse = otherFeederButton.GetComponent<UIPulse>();
+									if (otherPulse != null)
 									{
-										component3.Remove();
+										otherPulse.Remove();
 									}
 								}
 							}
@@ -201,69 +199,68 @@ namespace Onboarding
 				// cards.
 				Singleton<CardManagement>.Instance.SetArchetype(archetype, false);
 				Singleton<CardManagement>.Instance.DisableChangingArchetype();
-				if ((bool)Singleton<CardManagement>.Instance && (bool)Singleton<CardManagement>.Instance.deckList)
+				if (Singleton<CardManagement>.Instance && Singleton<CardManagement>.Instance.deckList)
 				{
 					AddPulse(Singleton<CardManagement>.Instance.cardDetails.GetComponent<CardDetails>().upgradeButton.gameObject);
-					CardButtonNew cardButtonNew = null;
-					CardButtonNew[] componentsInChildren = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>();
-					CardButtonNew[] array = componentsInChildren;
-					foreach (CardButtonNew cardButtonNew2 in array)
+					CardButtonNew chosenCardButton = null;
+					CardButtonNew[] deckCardButtons = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>();
+					CardButtonNew[] candidateButtons = deckCardButtons;
+					foreach (CardButtonNew deckCardButton in candidateButtons)
 					{
 						// Fallback order: exact card that can level up, then the last levelable
 						// card of the same element, then the first levelable card. If none is
 						// found, no card pulses and every card is disabled.
-						if ((bool)cardButtonNew2.Card && cardButtonNew2 != null && cardButtonNew2.Card.CanLevelUp && cardButtonNew2.Card.Id == forceUpgradeCard.Id)
+						if (deckCardButton.Card && deckCardButton != null && deckCardButton.Card.CanLevelUp && deckCardButton.Card.Id == forceUpgradeCard.Id)
 						{
-							cardButtonNew = cardButtonNew2;
+							chosenCardButton = deckCardButton;
 						}
 					}
-					if (cardButtonNew == null)
+					if (chosenCardButton == null)
 					{
-						array = componentsInChildren;
-						foreach (CardButtonNew cardButtonNew3 in array)
+						candidateButtons = deckCardButtons;
+						foreach (CardButtonNew deckCardButton in candidateButtons)
 						{
-							if (cardButtonNew3 != null && (bool)cardButtonNew3.Card && cardButtonNew3.Card.CanLevelUp && cardButtonNew3.Card.CardElement == forceUpgradeCard.CardElement)
+							if (deckCardButton != null && deckCardButton.Card && deckCardButton.Card.CanLevelUp && deckCardButton.Card.CardElement == forceUpgradeCard.CardElement)
 							{
-								cardButtonNew = cardButtonNew3;
+								chosenCardButton = deckCardButton;
 							}
 						}
 					}
-					if (cardButtonNew == null)
+					if (chosenCardButton == null)
 					{
-						array = componentsInChildren;
-						foreach (CardButtonNew cardButtonNew4 in array)
+						candidateButtons = deckCardButtons;
+						foreach (CardButtonNew deckCardButton in candidateButtons)
 						{
-							if (cardButtonNew4 != null && (bool)cardButtonNew4.Card && cardButtonNew4.Card.CanLevelUp)
+							if (deckCardButton != null && deckCardButton.Card && deckCardButton.Card.CanLevelUp)
 							{
-								cardButtonNew = cardButtonNew4;
+								chosenCardButton = deckCardButton;
 								break;
 							}
 						}
 					}
 					// Stale pulses in the upgrade collection are cleared so only the chosen card
 					// pulses.
-					CardButtonNew[] componentsInChildren2 = Singleton<CardManagement>.Instance.upgradeUI.collection.GetComponentsInChildren<CardButtonNew>(true);
-					foreach (CardButtonNew collectionCardButton in componentsInChildren2)
+					CardButtonNew[] collectionCardButtons = Singleton<CardManagement>.Instance.upgradeUI.collection.GetComponentsInChildren<CardButtonNew>(true);
+					foreach (CardButtonNew collectionCardButton in collectionCardButtons)
 					{
-						UIPulse component = collectionCardButton.GetComponent<UIPulse>();
-						if (component != null)
+						UIPulse pulse = collectionCardButton.GetComponent<UIPulse>();
+						if (pulse != null)
 						{
-							component.Remove();
+							pulse.Remove();
 						}
 					}
-					CardButtonNew[] array2 = componentsInChildren;
-					foreach (CardButtonNew cardButtonNew5 in array2)
+					foreach (CardButtonNew deckCardButton in deckCardButtons)
 					{
-						if (cardButtonNew5 == cardButtonNew)
+						if (deckCardButton == chosenCardButton)
 						{
-							((Component)cardButtonNew5).gameObject.AddComponent<UIPulse>();
-							((Component)cardButtonNew5).transform.parent.SetAsFirstSibling();
+							((Component)deckCardButton).gameObject.AddComponent<UIPulse>();
+							((Component)deckCardButton).transform.parent.SetAsFirstSibling();
 							continue;
 						}
-						UnityEngine.UI.Button component2 = cardButtonNew5.GetComponent<UnityEngine.UI.Button>();
-						if ((bool)component2)
+						UnityEngine.UI.Button button = deckCardButton.GetComponent<UnityEngine.UI.Button>();
+						if (button)
 						{
-							component2.interactable = false;
+							button.interactable = false;
 						}
 					}
 				}
@@ -280,36 +277,36 @@ namespace Onboarding
 					SM.SendEvent("Finished");
 				});
 				RemovePulse(Singleton<CardManagement>.Instance.upgradeUI.confirmButton.gameObject);
-				FeederCardButton[] componentsInChildren3 = Singleton<CardManagement>.Instance.upgradeUI.collection.GetComponentsInChildren<FeederCardButton>(true);
-				foreach (FeederCardButton feederCardButton2 in componentsInChildren3)
+				FeederCardButton[] feederCardButtons = Singleton<CardManagement>.Instance.upgradeUI.collection.GetComponentsInChildren<FeederCardButton>(true);
+				foreach (FeederCardButton feederCardButton in feederCardButtons)
 				{
-					UIPulse component = feederCardButton2.GetComponent<UIPulse>();
-					if (component != null)
+					UIPulse pulse = feederCardButton.GetComponent<UIPulse>();
+					if (pulse != null)
 					{
-						UnityEngine.Object.Destroy(component);
+						UnityEngine.Object.Destroy(pulse);
 					}
 				}
-				CardButtonNew[] componentsInChildren4 = Singleton<CardManagement>.Instance.upgradeUI.collection.GetComponentsInChildren<CardButtonNew>(true);
-				foreach (CardButtonNew cardButtonNew6 in componentsInChildren4)
+				CardButtonNew[] collectionCardButtons = Singleton<CardManagement>.Instance.upgradeUI.collection.GetComponentsInChildren<CardButtonNew>(true);
+				foreach (CardButtonNew collectionCardButton in collectionCardButtons)
 				{
-					UIPulse component = cardButtonNew6.GetComponent<UIPulse>();
-					if (component != null)
+					UIPulse pulse = collectionCardButton.GetComponent<UIPulse>();
+					if (pulse != null)
 					{
-						UnityEngine.Object.Destroy(component);
+						UnityEngine.Object.Destroy(pulse);
 					}
-					UnityEngine.UI.Button component2 = cardButtonNew6.GetComponent<UnityEngine.UI.Button>();
-					if ((bool)component2)
+					UnityEngine.UI.Button button = collectionCardButton.GetComponent<UnityEngine.UI.Button>();
+					if (button)
 					{
-						component2.interactable = true;
+						button.interactable = true;
 					}
 				}
-				CardButtonNew[] componentsInChildren5 = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>();
-				foreach (CardButtonNew cardButtonNew7 in componentsInChildren5)
+				CardButtonNew[] deckCardButtons = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>();
+				foreach (CardButtonNew deckCardButton in deckCardButtons)
 				{
-					UnityEngine.UI.Button component3 = cardButtonNew7.GetComponent<UnityEngine.UI.Button>();
-					if ((bool)component3)
+					UnityEngine.UI.Button button = deckCardButton.GetComponent<UnityEngine.UI.Button>();
+					if (button)
 					{
-						component3.interactable = true;
+						button.interactable = true;
 					}
 				}
 			}
@@ -325,40 +322,40 @@ namespace Onboarding
 				Singleton<CardManagement>.Instance.deckManagementUI.GetComponent<UnityEngine.UI.Button>().interactable = true;
 				Singleton<CardManagement>.Instance.upgradeUI.GetComponent<UnityEngine.UI.Button>().interactable = true;
 				Singleton<CardManagement>.Instance.EnableChangingArchetype();
-				if ((bool)Singleton<CardManagement>.Instance && (bool)Singleton<CardManagement>.Instance.backButton)
+				if (Singleton<CardManagement>.Instance && Singleton<CardManagement>.Instance.backButton)
 				{
 					RemovePulse(Singleton<CardManagement>.Instance.cardDetails.GetComponent<CardDetails>().upgradeButton.gameObject);
 					// The back button is set interactable and undesaturated directly, in addition
 					// to EnableButton.
 					Singleton<CardManagement>.Instance.backButton.interactable = true;
-					UIDesaturate component4 = Singleton<CardManagement>.Instance.backButton.GetComponent<UIDesaturate>();
-					if ((bool)component4)
+					UIDesaturate backButtonDesaturate = Singleton<CardManagement>.Instance.backButton.GetComponent<UIDesaturate>();
+					if (backButtonDesaturate)
 					{
-						component4.SetDesaturation(0f);
+						backButtonDesaturate.SetDesaturation(0f);
 					}
 				}
-				if ((bool)Singleton<CardManagement>.Instance)
+				if (Singleton<CardManagement>.Instance)
 				{
 					EnableButton(Singleton<CardManagement>.Instance.editDeckButton.gameObject);
 					EnableButton(Singleton<CardManagement>.Instance.heroAbilitiesButton.gameObject);
 					EnableButton(Singleton<CardManagement>.Instance.collectionButton.gameObject);
 				}
-				if ((bool)Singleton<CardManagement>.Instance && (bool)Singleton<CardManagement>.Instance.deckList)
+				if (Singleton<CardManagement>.Instance && Singleton<CardManagement>.Instance.deckList)
 				{
-					CardButtonNew[] componentsInChildren6 = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>(true);
-					foreach (CardButtonNew cardButtonNew8 in componentsInChildren6)
+					CardButtonNew[] deckCardButtons = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>(true);
+					foreach (CardButtonNew deckCardButton in deckCardButtons)
 					{
-						if ((bool)cardButtonNew8.Card)
+						if (deckCardButton.Card)
 						{
-							UIPulse component5 = cardButtonNew8.gameObject.GetComponent<UIPulse>();
-							if ((bool)component5)
+							UIPulse pulse = deckCardButton.gameObject.GetComponent<UIPulse>();
+							if (pulse)
 							{
-								component5.Remove();
+								pulse.Remove();
 							}
-							UnityEngine.UI.Button component6 = cardButtonNew8.GetComponent<UnityEngine.UI.Button>();
-							if ((bool)component6)
+							UnityEngine.UI.Button button = deckCardButton.GetComponent<UnityEngine.UI.Button>();
+							if (button)
 							{
-								component6.interactable = true;
+								button.interactable = true;
 							}
 						}
 					}
