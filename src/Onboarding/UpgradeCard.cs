@@ -53,7 +53,7 @@ namespace Onboarding
 			}
 			// While Inactive, events raised inside any other dungeon are ignored so the step
 			// cannot start mid-run elsewhere.
-			if ((bool)Singleton<DungeonFlow>.Instance && (bool)Singleton<DungeonFlow>.Instance.Dungeon && Singleton<DungeonFlow>.Instance.Dungeon.Id != dungeonToHaveCompleted.Id && SM.CurrentState == "Inactive")
+			if (Singleton<DungeonFlow>.Instance && Singleton<DungeonFlow>.Instance.Dungeon && Singleton<DungeonFlow>.Instance.Dungeon.Id != dungeonToHaveCompleted.Id && SM.CurrentState == "Inactive")
 			{
 				return false;
 			}
@@ -103,10 +103,10 @@ namespace Onboarding
 			}
 			else if (SM.CurrentState == "Outro")
 			{
-				StateMachine component = Singleton<CardManagement>.Instance.GetComponent<StateMachine>();
+				StateMachine cardManagementSM = Singleton<CardManagement>.Instance.GetComponent<StateMachine>();
 				// The outro conversation plays once the player has returned to ChooseHero. The
 				// CurrentConversation bound stops it from queueing past the last conversation.
-				if (component.CurrentState == "ChooseHero" && CurrentConversation < Converstations.Count)
+				if (cardManagementSM.CurrentState == "ChooseHero" && CurrentConversation < Converstations.Count)
 				{
 					RemovePulse(Singleton<CardManagement>.Instance.backButton.gameObject);
 					CreateNextConversation(delegate
@@ -123,47 +123,45 @@ namespace Onboarding
 		/// </summary>
 		private UpgradeCard.EMessageState GetMessageState()
 		{
-			if ((bool)Singleton<CardManagement>.Instance)
+			if (Singleton<CardManagement>.Instance)
 			{
-				StateMachine component = Singleton<CardManagement>.Instance.GetComponent<StateMachine>();
-				if ((bool)component)
+				StateMachine cardManagementSM = Singleton<CardManagement>.Instance.GetComponent<StateMachine>();
+				if (cardManagementSM)
 				{
-					if (component.CurrentState == "ChooseHero")
+					if (cardManagementSM.CurrentState == "ChooseHero")
 					{
-						CardButtonNew[] componentsInChildren = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>(true);
-						CardButtonNew[] array = componentsInChildren;
-						foreach (CardButtonNew cardButtonNew in array)
+						CardButtonNew[] deckCardButtons = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>(true);
+						foreach (CardButtonNew deckCardButton in deckCardButtons)
 						{
-							if ((bool)cardButtonNew.Card && cardButtonNew.Card.Id == forceUpgradeCard.Id)
+							if (deckCardButton.Card && deckCardButton.Card.Id == forceUpgradeCard.Id)
 							{
 								// Drag-and-drop is destroyed on the target card so a tap opens its
 								// details instead of starting a drag.
-								CardButtonDragAndDrop component2 = cardButtonNew.GetComponent<CardButtonDragAndDrop>();
-								if ((bool)component2)
+								CardButtonDragAndDrop dragAndDrop = deckCardButton.GetComponent<CardButtonDragAndDrop>();
+								if (dragAndDrop)
 								{
-									UnityEngine.Object.Destroy(component2);
+									UnityEngine.Object.Destroy(dragAndDrop);
 								}
-								AddPulse(cardButtonNew.gameObject);
+								AddPulse(deckCardButton.gameObject);
 							}
 						}
 						return UpgradeCard.EMessageState.TapCard;
 					}
-					if (component.CurrentState == "CardDetails")
+					if (cardManagementSM.CurrentState == "CardDetails")
 					{
-						CardButtonNew[] componentsInChildren2 = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>(true);
-						CardButtonNew[] array2 = componentsInChildren2;
-						foreach (CardButtonNew cardButtonNew2 in array2)
+						CardButtonNew[] deckCardButtons = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>(true);
+						foreach (CardButtonNew deckCardButton in deckCardButtons)
 						{
-							if ((bool)cardButtonNew2.Card && cardButtonNew2.Card.Id == forceUpgradeCard.Id)
+							if (deckCardButton.Card && deckCardButton.Card.Id == forceUpgradeCard.Id)
 							{
-								RemovePulse(cardButtonNew2.gameObject);
+								RemovePulse(deckCardButton.gameObject);
 							}
 						}
 						return UpgradeCard.EMessageState.Invalid;
 					}
-					if (component.CurrentState == "Upgrade")
+					if (cardManagementSM.CurrentState == "Upgrade")
 					{
-						if ((bool)Singleton<CardManagement>.Instance && (bool)Singleton<CardManagement>.Instance.upgradeUI && (bool)Singleton<CardManagement>.Instance.upgradeUI.collection)
+						if (Singleton<CardManagement>.Instance && Singleton<CardManagement>.Instance.upgradeUI && Singleton<CardManagement>.Instance.upgradeUI.collection)
 						{
 							// The button is always null here, so the first FeederCardButton in the
 							// collection is always the one picked.
@@ -172,22 +170,22 @@ namespace Onboarding
 							{
 								feederCardButton = Singleton<CardManagement>.Instance.upgradeUI.collection.GetComponentInChildren<FeederCardButton>();
 							}
-							if ((bool)feederCardButton)
+							if (feederCardButton)
 							{
-								UIPulse uIPulse = feederCardButton.GetComponent<UIPulse>();
+								UIPulse feederPulse = feederCardButton.GetComponent<UIPulse>();
 								// The feeder pulse is added only until any card is used, and is
 								// removed afterwards. The confirm button pulses only after a card
 								// is used.
-								if (uIPulse == null)
+								if (feederPulse == null)
 								{
 									if (!Singleton<CardManagement>.Instance.upgradeUI.HasUsedAnyCards())
 									{
-										uIPulse = feederCardButton.gameObject.AddComponent<UIPulse>();
+										feederPulse = feederCardButton.gameObject.AddComponent<UIPulse>();
 									}
 								}
 								else if (Singleton<CardManagement>.Instance.upgradeUI.HasUsedAnyCards())
 								{
-									uIPulse.Remove();
+									feederPulse.Remove();
 								}
 							}
 							if (Singleton<CardManagement>.Instance.upgradeUI.HasUsedAnyCards())
@@ -225,7 +223,7 @@ namespace Onboarding
 			// The player is sent back to the front end only after the conversation ends.
 			if (change.To == "GetFeeders")
 			{
-				if ((bool)Game.Instance && (bool)Game.Instance.completionUI)
+				if (Game.Instance && Game.Instance.completionUI)
 				{
 					Game.Instance.completionUI.tapToContinue.SetActive(false);
 				}
@@ -241,7 +239,7 @@ namespace Onboarding
 				DisableButton(Singleton<FrontEnd>.Instance.missionsSideButton);
 				DisableButton(Singleton<FrontEnd>.Instance.heroesSideButton);
 				Singleton<MapHeaderUI>.Instance.store.DisableButton();
-				if ((bool)Singleton<CardManagement>.Instance && (bool)Singleton<CardManagement>.Instance.deckList)
+				if (Singleton<CardManagement>.Instance && Singleton<CardManagement>.Instance.deckList)
 				{
 					DisableButton(Singleton<CardManagement>.Instance.editDeckButton.gameObject);
 					DisableButton(Singleton<CardManagement>.Instance.heroAbilitiesButton.gameObject);
@@ -271,30 +269,30 @@ namespace Onboarding
 				Singleton<CardManagement>.Instance.upgradeUI.GetComponent<UnityEngine.UI.Button>().interactable = false;
 				Singleton<CardManagement>.Instance.DisableChangingArchetype();
 				AddPulse(Singleton<CardManagement>.Instance.cardDetails.GetComponent<CardDetails>().upgradeButton.gameObject);
-				CardButtonNew[] componentsInChildren = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>(true);
-				foreach (CardButtonNew cardButtonNew in componentsInChildren)
+				CardButtonNew[] deckCardButtons = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>(true);
+				foreach (CardButtonNew deckCardButton in deckCardButtons)
 				{
-					if ((bool)cardButtonNew.Card && cardButtonNew.Card.Id == forceUpgradeCard.Id)
+					if (deckCardButton.Card && deckCardButton.Card.Id == forceUpgradeCard.Id)
 					{
-						((Component)cardButtonNew).transform.parent.SetAsFirstSibling();
+						((Component)deckCardButton).transform.parent.SetAsFirstSibling();
 					}
 				}
 			}
 			else if (change.To == "CardManagement")
 			{
-				if ((bool)Singleton<CardManagement>.Instance && (bool)Singleton<CardManagement>.Instance.deckList)
+				if (Singleton<CardManagement>.Instance && Singleton<CardManagement>.Instance.deckList)
 				{
-					CardButtonNew[] componentsInChildren2 = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>(true);
-					foreach (CardButtonNew cardButtonNew2 in componentsInChildren2)
+					CardButtonNew[] deckCardButtons = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>(true);
+					foreach (CardButtonNew deckCardButton in deckCardButtons)
 					{
 						// Every card except the target becomes non-interactable, so only
 						// forceUpgradeCard can be opened.
-						if ((bool)cardButtonNew2.Card && cardButtonNew2.Card.Id != forceUpgradeCard.Id)
+						if (deckCardButton.Card && deckCardButton.Card.Id != forceUpgradeCard.Id)
 						{
-							UnityEngine.UI.Button component = cardButtonNew2.GetComponent<UnityEngine.UI.Button>();
-							if ((bool)component)
+							UnityEngine.UI.Button button = deckCardButton.GetComponent<UnityEngine.UI.Button>();
+							if (button)
 							{
-								component.interactable = false;
+								button.interactable = false;
 							}
 						}
 					}
@@ -317,46 +315,46 @@ namespace Onboarding
 				Singleton<CardManagement>.Instance.deckManagementUI.GetComponent<UnityEngine.UI.Button>().interactable = true;
 				Singleton<CardManagement>.Instance.upgradeUI.GetComponent<UnityEngine.UI.Button>().interactable = true;
 				Singleton<CardManagement>.Instance.EnableChangingArchetype();
-				if ((bool)Singleton<CardManagement>.Instance)
+				if (Singleton<CardManagement>.Instance)
 				{
 					EnableButton(Singleton<CardManagement>.Instance.editDeckButton.gameObject);
 					EnableButton(Singleton<CardManagement>.Instance.heroAbilitiesButton.gameObject);
 					EnableButton(Singleton<CardManagement>.Instance.collectionButton.gameObject);
 					RemovePulse(Singleton<CardManagement>.Instance.cardDetails.GetComponent<CardDetails>().upgradeButton.gameObject);
 				}
-				if ((bool)Singleton<CardManagement>.Instance && (bool)Singleton<CardManagement>.Instance.deckList)
+				if (Singleton<CardManagement>.Instance && Singleton<CardManagement>.Instance.deckList)
 				{
-					CardButtonNew[] componentsInChildren = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>(true);
-					foreach (CardButtonNew cardButtonNew in componentsInChildren)
+					CardButtonNew[] deckCardButtons = Singleton<CardManagement>.Instance.deckList.GetComponentsInChildren<CardButtonNew>(true);
+					foreach (CardButtonNew deckCardButton in deckCardButtons)
 					{
-						if ((bool)cardButtonNew.Card)
+						if (deckCardButton.Card)
 						{
-							if (cardButtonNew.Card.Id == forceUpgradeCard.Id)
+							if (deckCardButton.Card.Id == forceUpgradeCard.Id)
 							{
-								UIPulse component = cardButtonNew.gameObject.GetComponent<UIPulse>();
-								if ((bool)component)
+								UIPulse pulse = deckCardButton.gameObject.GetComponent<UIPulse>();
+								if (pulse)
 								{
-									component.Remove();
+									pulse.Remove();
 								}
 							}
 							else
 							{
-								UnityEngine.UI.Button component2 = cardButtonNew.GetComponent<UnityEngine.UI.Button>();
-								if ((bool)component2)
+								UnityEngine.UI.Button button = deckCardButton.GetComponent<UnityEngine.UI.Button>();
+								if (button)
 								{
-									component2.interactable = true;
+									button.interactable = true;
 								}
 							}
 						}
 					}
 				}
-				FeederCardButton[] componentsInChildren2 = Singleton<CardManagement>.Instance.upgradeUI.collection.GetComponentsInChildren<FeederCardButton>(true);
-				foreach (FeederCardButton feederCardButton in componentsInChildren2)
+				FeederCardButton[] feederCardButtons = Singleton<CardManagement>.Instance.upgradeUI.collection.GetComponentsInChildren<FeederCardButton>(true);
+				foreach (FeederCardButton feederCardButton in feederCardButtons)
 				{
-					UIPulse component3 = feederCardButton.GetComponent<UIPulse>();
-					if (component3 != null)
+					UIPulse pulse = feederCardButton.GetComponent<UIPulse>();
+					if (pulse != null)
 					{
-						component3.Remove();
+						pulse.Remove();
 					}
 				}
 			}
