@@ -106,22 +106,22 @@ namespace Onboarding
 		{
 			if (active)
 			{
-				Combatant combatant = Game.Instance.GetEnemies(0)[0];
-				if ((bool)combatant)
+				Combatant firstEnemy = Game.Instance.GetEnemies(0)[0];
+				if (firstEnemy)
 				{
-					UIPulse uIPulse = combatant.UI.Speed.gameObject.AddComponent<UIPulse>();
-					uIPulse.MaxScale = 1.5f;
+					UIPulse speedPulse = firstEnemy.UI.Speed.gameObject.AddComponent<UIPulse>();
+					speedPulse.MaxScale = 1.5f;
 				}
 			}
 			else
 			{
-				Combatant combatant2 = Game.Instance.GetEnemies(0)[0];
-				if ((bool)combatant2)
+				Combatant firstEnemy = Game.Instance.GetEnemies(0)[0];
+				if (firstEnemy)
 				{
-					UIPulse component = combatant2.UI.Speed.gameObject.GetComponent<UIPulse>();
-					if ((bool)component)
+					UIPulse speedPulse = firstEnemy.UI.Speed.gameObject.GetComponent<UIPulse>();
+					if (speedPulse)
 					{
-						component.Remove();
+						speedPulse.Remove();
 					}
 				}
 			}
@@ -142,115 +142,115 @@ namespace Onboarding
 			else if (change.To == "Intro")
 			{
 				CombatantCardUI cardUI = Singleton<DungeonFlow>.Instance.PlayerTeam.GetFirstActiveMember().Combatant.CardUI;
-				if ((bool)cardUI)
+				if (cardUI)
 				{
-					int num = 0;
+					int slotIndex = 0;
 					foreach (CombatantCardUI.CardSlot cardSlot in cardUI.CardSlots)
 					{
 						// Only the card in slot 1 is locked, kept from perking and marked with a
 						// pulse on its first status icon; slots without a card still advance the
 						// counter.
-						if ((bool)cardSlot.CardUI && (bool)cardSlot.CardUI.Card && num == 1)
+						if (cardSlot.CardUI && cardSlot.CardUI.Card && slotIndex == 1)
 						{
 							cardSlot.CardUI.DisableDrag = true;
-							PerkActivator component = cardSlot.CardUI.Card.GetComponent<PerkActivator>();
-							if ((bool)component)
+							PerkActivator perkActivator = cardSlot.CardUI.Card.GetComponent<PerkActivator>();
+							if (perkActivator)
 							{
-								component.ForcePerk(false);
+								perkActivator.ForcePerk(false);
 							}
 							// Assumes the status icons have at least one child.
 							Transform child = cardSlot.CardUI.StatusIcons.transform.GetChild(0);
 							child.gameObject.AddComponent<UIPulse>();
 						}
-						num++;
+						slotIndex++;
 					}
 				}
 			}
 			else if (change.To == "DragFirstCard")
 			{
 				CreateNextMessageUI(null);
-				CombatantCardUI cardUI2 = Singleton<DungeonFlow>.Instance.PlayerTeam.GetFirstActiveMember().Combatant.CardUI;
-				if ((bool)cardUI2)
+				CombatantCardUI cardUI = Singleton<DungeonFlow>.Instance.PlayerTeam.GetFirstActiveMember().Combatant.CardUI;
+				if (cardUI)
 				{
-					int num2 = 0;
-					foreach (CombatantCardUI.CardSlot cardSlot2 in cardUI2.CardSlots)
+					int slotIndex = 0;
+					foreach (CombatantCardUI.CardSlot cardSlot in cardUI.CardSlots)
 					{
-						if ((bool)cardSlot2.CardUI && (bool)cardSlot2.CardUI.Card && num2 == 1)
+						if (cardSlot.CardUI && cardSlot.CardUI.Card && slotIndex == 1)
 						{
 							// Undoes the intro lock on slot 1; the pulse added there must still
 							// exist, because it is removed without a null check.
-							cardSlot2.CardUI.DisableDrag = false;
-							Transform child2 = cardSlot2.CardUI.StatusIcons.transform.GetChild(0);
-							UIPulse component2 = child2.gameObject.GetComponent<UIPulse>();
-							component2.Remove();
+							cardSlot.CardUI.DisableDrag = false;
+							Transform child = cardSlot.CardUI.StatusIcons.transform.GetChild(0);
+							UIPulse statusPulse = child.gameObject.GetComponent<UIPulse>();
+							statusPulse.Remove();
 						}
-						num2++;
+						slotIndex++;
 					}
 				}
-				Combatant combatant = Game.Instance.GetEnemies(0)[0];
-				if ((bool)combatant)
+				Combatant firstEnemy = Game.Instance.GetEnemies(0)[0];
+				if (firstEnemy)
 				{
 					// The first enemy is given a taunt effect.
-					GameObject gameObject = Object.Instantiate(tauntPrefab);
-					gameObject.transform.parent = combatant.transform;
-					combatant.OnEffectAdded(gameObject);
+					GameObject tauntObject = Object.Instantiate(tauntPrefab);
+					tauntObject.transform.parent = firstEnemy.transform;
+					firstEnemy.OnEffectAdded(tauntObject);
 				}
 			}
 			else if (change.To == "WaitForFirstCard")
 			{
 				PulseNumbers(false);
 				DestroyUIElement();
-				CombatantCardUI cardUI3 = Singleton<DungeonFlow>.Instance.PlayerTeam.GetFirstActiveMember().Combatant.CardUI;
-				if ((bool)cardUI3)
+				CombatantCardUI cardUI = Singleton<DungeonFlow>.Instance.PlayerTeam.GetFirstActiveMember().Combatant.CardUI;
+				if (cardUI)
 				{
-					foreach (CombatantCardUI.CardSlot cardSlot3 in cardUI3.CardSlots)
+					foreach (CombatantCardUI.CardSlot cardSlot in cardUI.CardSlots)
 					{
-						if ((bool)cardSlot3.CardUI && (bool)cardSlot3.CardUI.Card)
+						if (cardSlot.CardUI && cardSlot.CardUI.Card)
 						{
-							cardSlot3.CardUI.Card.Disabled = false;
-							UIPulse component3 = cardSlot3.CardUI.SpeedText.gameObject.GetComponent<UIPulse>();
-							if ((bool)component3)
+							cardSlot.CardUI.Card.Disabled = false;
+							UIPulse speedPulse = cardSlot.CardUI.SpeedText.gameObject.GetComponent<UIPulse>();
+							if (speedPulse)
 							{
-								component3.Remove();
+								speedPulse.Remove();
 							}
 						}
 					}
 				}
-				Combatant combatant2 = Game.Instance.GetEnemies(0)[0];
-				if ((bool)combatant2)
+				Combatant firstEnemy = Game.Instance.GetEnemies(0)[0];
+				if (firstEnemy)
 				{
 					// A hidden accuracy effect on the first enemy makes its attack miss, which
 					// leads to EnemyMissed.
-					GameObject gameObject2 = Object.Instantiate(forceMissEffect);
-					AccuracyModifier component4 = gameObject2.GetComponent<AccuracyModifier>();
-					component4.ComputeLevelValues(0, 0);
-					component4.Hidden = true;
-					gameObject2.transform.parent = combatant2.transform;
-					combatant2.OnEffectAdded(gameObject2);
+					GameObject forceMissObject = Object.Instantiate(forceMissEffect);
+					AccuracyModifier accuracyModifier = forceMissObject.GetComponent<AccuracyModifier>();
+					accuracyModifier.ComputeLevelValues(0, 0);
+					accuracyModifier.Hidden = true;
+					forceMissObject.transform.parent = firstEnemy.transform;
+					firstEnemy.OnEffectAdded(forceMissObject);
 				}
 			}
 			else if (change.To == "EnemyMissed")
 			{
-				Combatant combatant3 = Game.Instance.GetEnemies(0)[0];
-				if ((bool)combatant3)
+				Combatant enemy = Game.Instance.GetEnemies(0)[0];
+				if (enemy)
 				{
 					// The taunt moves from the first enemy to the second. OnEffectRemoved is
 					// called before Destroy so the combatant drops the effect while its object
 					// still exists.
-					List<Taunt> activeEffectsOfType = combatant3.GetActiveEffectsOfType<Taunt>(false);
-					if (activeEffectsOfType.Count > 0)
+					List<Taunt> activeTaunts = enemy.GetActiveEffectsOfType<Taunt>(false);
+					if (activeTaunts.Count > 0)
 					{
-						combatant3.OnEffectRemoved(activeEffectsOfType[0]);
-						Object.Destroy(activeEffectsOfType[0].gameObject);
+						enemy.OnEffectRemoved(activeTaunts[0]);
+						Object.Destroy(activeTaunts[0].gameObject);
 					}
 				}
 				// Assumes a second enemy exists in list 0; fewer entries throw here.
-				combatant3 = Game.Instance.GetEnemies(0)[1];
-				if ((bool)combatant3)
+				enemy = Game.Instance.GetEnemies(0)[1];
+				if (enemy)
 				{
-					GameObject gameObject3 = Object.Instantiate(tauntPrefab);
-					gameObject3.transform.parent = combatant3.transform;
-					combatant3.OnEffectAdded(gameObject3);
+					GameObject tauntObject = Object.Instantiate(tauntPrefab);
+					tauntObject.transform.parent = enemy.transform;
+					enemy.OnEffectAdded(tauntObject);
 				}
 				CreateNextMessageUI(null);
 			}
@@ -278,7 +278,7 @@ namespace Onboarding
 
 		public override bool NeedsToComplete(string e)
 		{
-			if (e == "ShowBattleProgress" && (bool)UIElementInstance)
+			if (e == "ShowBattleProgress" && UIElementInstance)
 			{
 				return true;
 			}
