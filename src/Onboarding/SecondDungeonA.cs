@@ -74,22 +74,22 @@ namespace Onboarding
 			{
 				// Assumes the first enemy list holds at least one entry; an empty list throws
 				// here.
-				Combatant combatant = Game.Instance.GetEnemies(0)[0];
-				if ((bool)combatant)
+				Combatant firstEnemy = Game.Instance.GetEnemies(0)[0];
+				if (firstEnemy)
 				{
-					UIPulse uIPulse = combatant.UI.Speed.gameObject.AddComponent<UIPulse>();
-					uIPulse.MaxScale = 1.5f;
+					UIPulse speedPulse = firstEnemy.UI.Speed.gameObject.AddComponent<UIPulse>();
+					speedPulse.MaxScale = 1.5f;
 				}
 			}
 			else
 			{
-				Combatant combatant2 = Game.Instance.GetEnemies(0)[0];
-				if ((bool)combatant2)
+				Combatant firstEnemy = Game.Instance.GetEnemies(0)[0];
+				if (firstEnemy)
 				{
-					UIPulse component = combatant2.UI.Speed.gameObject.GetComponent<UIPulse>();
-					if ((bool)component)
+					UIPulse speedPulse = firstEnemy.UI.Speed.gameObject.GetComponent<UIPulse>();
+					if (speedPulse)
 					{
-						component.Remove();
+						speedPulse.Remove();
 					}
 				}
 			}
@@ -170,7 +170,7 @@ namespace Onboarding
 		/// </summary>
 		public override bool NeedsToComplete(string e)
 		{
-			if (e == "ShowBattleProgress" && (bool)UIElementInstance)
+			if (e == "ShowBattleProgress" && UIElementInstance)
 			{
 				return true;
 			}
