@@ -64,15 +64,15 @@ namespace Onboarding
 			{
 				SendEvent("BreeInParty");
 			}
-			else if (SM.CurrentState == "Inactive" && (bool)Singleton<FrontEnd>.Instance && Singleton<Session>.Instance.Player.FameLevel > 0)
+			else if (SM.CurrentState == "Inactive" && Singleton<FrontEnd>.Instance && Singleton<Session>.Instance.Player.FameLevel > 0)
 			{
 				// An open quest list is backed out first; the objective event is only sent once
 				// the quest UI reports "Inactive", which may take a later frame.
-				if ((bool)Singleton<QuestUI>.Instance && Singleton<QuestUI>.Instance.GetComponent<StateMachine>().CurrentState == "QuestList")
+				if (Singleton<QuestUI>.Instance && Singleton<QuestUI>.Instance.GetComponent<StateMachine>().CurrentState == "QuestList")
 				{
 					Singleton<QuestUI>.Instance.GetComponent<StateMachine>().SendEvent("Back");
 				}
-				if ((bool)Singleton<QuestUI>.Instance && Singleton<QuestUI>.Instance.GetComponent<StateMachine>().CurrentState == "Inactive")
+				if (Singleton<QuestUI>.Instance && Singleton<QuestUI>.Instance.GetComponent<StateMachine>().CurrentState == "Inactive")
 				{
 					SingletonConfig<OnboardingManager>.Instance.SendEvent("ObjectiveOpenTavernScreen");
 				}
@@ -82,21 +82,21 @@ namespace Onboarding
 		public override void OnStateMachineStateChange(StateMachine.StateChange change)
 		{
 			base.OnStateMachineStateChange(change);
-			if (change.To == "PulseTavern" && (bool)Singleton<LetterBox>.Instance)
+			if (change.To == "PulseTavern" && Singleton<LetterBox>.Instance)
 			{
 				Singleton<LetterBox>.Instance.TurnOn(false);
 				// The god ray drops 9 units from above onto the tavern over 1 second; it is
 				// created once and reused if this state is re-entered.
-				MapLocation mapLocation = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Tavern);
-				if ((bool)mapLocation)
+				MapLocation tavernLocation = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Tavern);
+				if (tavernLocation)
 				{
 					if (GodRay == null)
 					{
 						GodRay = GameObject.Instantiate(GodRayPrefab);
-						GodRay.transform.position = mapLocation.transform.position + new Vector3(0f, 9f, 0f);
+						GodRay.transform.position = tavernLocation.transform.position + new Vector3(0f, 9f, 0f);
 					}
-					iTween.MoveTo(GodRay, iTween.Hash("position", mapLocation.transform.position, "islocal", false, "easetype", iTween.EaseType.easeOutQuad, "time", 1f));
-					AddPulse(mapLocation.gameObject);
+					iTween.MoveTo(GodRay, iTween.Hash("position", tavernLocation.transform.position, "islocal", false, "easetype", iTween.EaseType.easeOutQuad, "time", 1f));
+					AddPulse(tavernLocation.gameObject);
 				}
 				Singleton<WorldMap>.Instance.TouchCamera.DisableMovement = true;
 				// Auto-advances after 1.5 s, which leaves the 1 s drop time to land before the
@@ -106,11 +106,11 @@ namespace Onboarding
 			if (change.To == "Intro")
 			{
 				CreateNextConversation(OnClickOk).LeaveLetterboxed = true;
-				MapLocation mapLocation2 = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Tavern);
+				MapLocation tavernLocation = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Tavern);
 				// The tavern is assumed to exist here; unlike "PulseTavern" there is no null
 				// check, so a missing tavern throws.
-				RemovePulse(mapLocation2.gameObject);
-				if ((bool)GodRay)
+				RemovePulse(tavernLocation.gameObject);
+				if (GodRay)
 				{
 					// The ray rises 9 units in 0.5 s and is destroyed at 1 s, so the tween ends
 					// before the object goes.
@@ -118,30 +118,30 @@ namespace Onboarding
 					UnityEngine.Object.Destroy(GodRay, 1f);
 				}
 				Singleton<WorldMap>.Instance.TouchCamera.DisableMovement = true;
-				Singleton<WorldMap>.Instance.TouchCamera.ApplyOverride("MapZoomIn", mapLocation2.gameObject, iTween.EaseType.easeOutCubic);
+				Singleton<WorldMap>.Instance.TouchCamera.ApplyOverride("MapZoomIn", tavernLocation.gameObject, iTween.EaseType.easeOutCubic);
 			}
 			else if (change.To == "ShowTavern")
 			{
-				MapLocation mapLocation3 = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Tavern);
+				MapLocation tavernLocation = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Tavern);
 				// Opens the tavern as if tapped, then advances the step in the same call.
-				mapLocation3.OnClickFromCode(true);
+				tavernLocation.OnClickFromCode(true);
 				OnClickOk();
 			}
 			if (change.To == "PulseHeroHire")
 			{
-				if ((bool)Singleton<LetterBox>.Instance)
+				if (Singleton<LetterBox>.Instance)
 				{
 					Singleton<LetterBox>.Instance.TurnOn(false);
-					PathedMapLocation pathedMapLocation = Singleton<WorldMap>.Instance.tavernSubLocations.Find((PathedMapLocation x) => x.location == FrontEnd.MapLocation.HeroHire);
-					if ((bool)pathedMapLocation)
+					PathedMapLocation heroHireLocation = Singleton<WorldMap>.Instance.tavernSubLocations.Find((PathedMapLocation x) => x.location == FrontEnd.MapLocation.HeroHire);
+					if (heroHireLocation)
 					{
 						if (GodRay == null)
 						{
 							GodRay = GameObject.Instantiate(GodRayPrefab);
-							GodRay.transform.position = pathedMapLocation.transform.position + new Vector3(0f, 9f, 0f);
+							GodRay.transform.position = heroHireLocation.transform.position + new Vector3(0f, 9f, 0f);
 						}
-						iTween.MoveTo(GodRay, iTween.Hash("position", pathedMapLocation.transform.position, "islocal", false, "easetype", iTween.EaseType.easeOutQuad, "time", 1f));
-						AddPulse(pathedMapLocation.gameObject);
+						iTween.MoveTo(GodRay, iTween.Hash("position", heroHireLocation.transform.position, "islocal", false, "easetype", iTween.EaseType.easeOutQuad, "time", 1f));
+						AddPulse(heroHireLocation.gameObject);
 					}
 					Singleton<WorldMap>.Instance.TouchCamera.DisableMovement = true;
 					// The conversation's close sends "OK", which moves the step on to
@@ -154,9 +154,9 @@ namespace Onboarding
 			}
 			else if (change.To == "IntroHeroHire")
 			{
-				PathedMapLocation pathedMapLocation2 = Singleton<WorldMap>.Instance.tavernSubLocations.Find((PathedMapLocation x) => x.location == FrontEnd.MapLocation.HeroHire);
-				RemovePulse(pathedMapLocation2.gameObject);
-				if ((bool)GodRay)
+				PathedMapLocation heroHireLocation = Singleton<WorldMap>.Instance.tavernSubLocations.Find((PathedMapLocation x) => x.location == FrontEnd.MapLocation.HeroHire);
+				RemovePulse(heroHireLocation.gameObject);
+				if (GodRay)
 				{
 					iTween.MoveTo(GodRay, iTween.Hash("position", GodRay.transform.position + new Vector3(0f, 9f, 0f), "islocal", false, "easetype", iTween.EaseType.easeInQuad, "time", 0.5f));
 					UnityEngine.Object.Destroy(GodRay, 1f);
@@ -167,8 +167,8 @@ namespace Onboarding
 			else if (change.To == "ShowHeroHire")
 			{
 				CreateNextConversation(null);
-				PathedMapLocation pathedMapLocation3 = Singleton<WorldMap>.Instance.tavernSubLocations.Find((PathedMapLocation x) => x.location == FrontEnd.MapLocation.HeroHire);
-				pathedMapLocation3.OnClickFromCode(true);
+				PathedMapLocation heroHireLocation = Singleton<WorldMap>.Instance.tavernSubLocations.Find((PathedMapLocation x) => x.location == FrontEnd.MapLocation.HeroHire);
+				heroHireLocation.OnClickFromCode(true);
 				Singleton<WorldMap>.Instance.TouchCamera.DisableMovement = false;
 				if (Singleton<TavernUI>.Instance != null)
 				{
@@ -178,10 +178,10 @@ namespace Onboarding
 					Singleton<TavernUI>.Instance.dimmerButton.interactable = false;
 					Singleton<TavernUI>.Instance.heroBoard.SetActive(false);
 				}
-				TrainArchetypeDialog componentInChildren = Singleton<TavernUI>.Instance.content.GetComponentInChildren<TrainArchetypeDialog>();
-				if ((bool)componentInChildren)
+				TrainArchetypeDialog trainDialog = Singleton<TavernUI>.Instance.content.GetComponentInChildren<TrainArchetypeDialog>();
+				if (trainDialog)
 				{
-					AddPulse(componentInChildren.trainButton.gameObject);
+					AddPulse(trainDialog.trainButton.gameObject);
 				}
 			}
 			else if (change.To == "Finished")
