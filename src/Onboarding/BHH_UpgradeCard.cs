@@ -44,63 +44,63 @@ public class BHH_UpgradeCard : OnboardingStep, IDisableMapItems
         }
         else if ((SM.CurrentState == "CardScreen") && (Tapper == null))
         {
-            CardButtonNew[] componentsInChildren = Singleton<HeroManagementUI>.Instance.deckManagement.cardCollectionLayout.GetComponentsInChildren<CardButtonNew>();
-            for (int i = 0; i < componentsInChildren.Length; i++)
+            CardButtonNew[] collectionCardButtons = Singleton<HeroManagementUI>.Instance.deckManagement.cardCollectionLayout.GetComponentsInChildren<CardButtonNew>();
+            for (int i = 0; i < collectionCardButtons.Length; i++)
             {
-                Button component = componentsInChildren[i].gameObject.GetComponent<Button>();
-                if (component)
+                Button collectionButton = collectionCardButtons[i].gameObject.GetComponent<Button>();
+                if (collectionButton)
                 {
                     // Clearing the collection buttons' listeners leaves them visible but dead for
                     // the rest of the panel's life, including after this step ends.
-                    component.onClick.RemoveAllListeners();
+                    collectionButton.onClick.RemoveAllListeners();
                 }
             }
-            foreach (Transform transform in Singleton<HeroManagementUI>.Instance.deckManagement.cardsInDeckLayout.transform)
+            foreach (Transform deckEntry in Singleton<HeroManagementUI>.Instance.deckManagement.cardsInDeckLayout.transform)
             {
-                CardButtonSmall componentInChildren = transform.GetComponentInChildren<CardButtonSmall>();
-                bool flag = false;
+                CardButtonSmall deckCardButton = deckEntry.GetComponentInChildren<CardButtonSmall>();
+                bool isCardToUpgrade = false;
                 // Only the deck entry holding cardToUpgrade stays interactive. The lookup assumes
                 // every deck child has a CardButtonSmall.
-                if (componentInChildren.Card && (componentInChildren.Card.Id == cardToUpgrade.Id))
+                if (deckCardButton.Card && (deckCardButton.Card.Id == cardToUpgrade.Id))
                 {
-                    flag = true;
+                    isCardToUpgrade = true;
                 }
-                Button button2 = transform.GetComponentInChildren<Button>();
-                if (button2)
+                Button deckButton = deckEntry.GetComponentInChildren<Button>();
+                if (deckButton)
                 {
-                    button2.interactable = flag;
+                    deckButton.interactable = isCardToUpgrade;
                 }
-                if ((Tapper == null) && flag)
+                if ((Tapper == null) && isCardToUpgrade)
                 {
-                    CreateTapHere(button2.gameObject);
+                    CreateTapHere(deckButton.gameObject);
                 }
             }
         }
         else if ((SM.CurrentState == "AddBoosters") && (Tapper == null))
         {
             InventoryItemUI ui = Singleton<HeroManagementUI>.Instance.cardUpgrade.inventoryList.GetComponentInChildren<InventoryItemUI>();
-            if ((bool) ui)
+            if (ui)
             {
                 CreateTapHere(ui.gameObject);
             }
         }
         else if ((SM.CurrentState == "CloseHeroManagement") && (Tapper == null))
         {
-            CardButtonNew[] buttonArr2 = Singleton<HeroManagementUI>.Instance.deckManagement.cardCollectionLayout.GetComponentsInChildren<CardButtonNew>();
-            for (int j = 0; j < buttonArr2.Length; j++)
+            CardButtonNew[] collectionCardButtons = Singleton<HeroManagementUI>.Instance.deckManagement.cardCollectionLayout.GetComponentsInChildren<CardButtonNew>();
+            for (int j = 0; j < collectionCardButtons.Length; j++)
             {
-                Button button3 = buttonArr2[j].gameObject.GetComponent<Button>();
-                if (button3)
+                Button collectionButton = collectionCardButtons[j].gameObject.GetComponent<Button>();
+                if (collectionButton)
                 {
-                    button3.onClick.RemoveAllListeners();
+                    collectionButton.onClick.RemoveAllListeners();
                 }
             }
-            foreach (Transform transform2 in Singleton<HeroManagementUI>.Instance.deckManagement.cardsInDeckLayout.transform)
+            foreach (Transform deckEntry in Singleton<HeroManagementUI>.Instance.deckManagement.cardsInDeckLayout.transform)
             {
-                Button button4 = transform2.GetComponentInChildren<Button>();
-                if (button4)
+                Button deckButton = deckEntry.GetComponentInChildren<Button>();
+                if (deckButton)
                 {
-                    button4.interactable = false;
+                    deckButton.interactable = false;
                 }
             }
         }
@@ -108,7 +108,7 @@ public class BHH_UpgradeCard : OnboardingStep, IDisableMapItems
         // state, so upgrading outside the guided flow also finishes the step.
         for (int k = 0; k < Singleton<Session>.Instance.Player.Collection.Count; k++)
         {
-            if ((Singleton<Session>.Instance.Player.Collection[k].Id == cardToUpgrade.Id) && (((bool) Singleton<HeroManagementUI>.Instance) && !Singleton<HeroManagementUI>.Instance.IsOpen()) && (Singleton<Session>.Instance.Player.Collection[k].Level > 0))
+            if ((Singleton<Session>.Instance.Player.Collection[k].Id == cardToUpgrade.Id) && (Singleton<HeroManagementUI>.Instance && !Singleton<HeroManagementUI>.Instance.IsOpen()) && (Singleton<Session>.Instance.Player.Collection[k].Level > 0))
             {
                 SingletonConfig<OnboardingManager>.Instance.CompleteStep(this);
                 UnityEngine.Object.Destroy(base.gameObject);
@@ -118,15 +118,15 @@ public class BHH_UpgradeCard : OnboardingStep, IDisableMapItems
 
     public void CreateUpgradeTapIndicator()
     {
-        CardDetails componentInChildren = Singleton<HeroManagementUI>.Instance.deckManagement.cardDetailsPosition.GetComponentInChildren<CardDetails>();
-        if ((bool) componentInChildren)
+        CardDetails cardDetails = Singleton<HeroManagementUI>.Instance.deckManagement.cardDetailsPosition.GetComponentInChildren<CardDetails>();
+        if (cardDetails)
         {
             // The layout is rebuilt first so the tap marker lines up with the upgrade button's
             // final position.
-            LayoutRebuilder.ForceRebuildLayoutImmediate(componentInChildren.transform as RectTransform);
-            DisableButton(componentInChildren.useButton.gameObject);
-            DisableButton(componentInChildren.shopButton.gameObject);
-            CreateTapHere(componentInChildren.upgradeButton.gameObject);
+            LayoutRebuilder.ForceRebuildLayoutImmediate(cardDetails.transform as RectTransform);
+            DisableButton(cardDetails.useButton.gameObject);
+            DisableButton(cardDetails.shopButton.gameObject);
+            CreateTapHere(cardDetails.upgradeButton.gameObject);
         }
     }
 
