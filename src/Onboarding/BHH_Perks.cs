@@ -64,7 +64,7 @@ public class BHH_Perks : OnboardingStep, IOverrideDeck
         }
         else
         {
-            if ((bool) Singleton<FrontEnd>.Instance)
+            if (Singleton<FrontEnd>.Instance)
             {
                 if (this.SM.CurrentState == "Inactive")
                 {
@@ -100,18 +100,18 @@ public class BHH_Perks : OnboardingStep, IOverrideDeck
             // Assumes a dungeon fight is running with at least one active member; outside combat
             // these lookups have nothing to read.
             CombatantCardUI ui = Singleton<DungeonFlow>.Instance.PlayerTeam.GetFirstActiveMember().Combatant.CardUI;
-            if ((bool) ui)
+            if (ui)
             {
-                int num = 0;
+                int slotIndex = 0;
                 foreach (CombatantCardUI.CardSlot slot in ui.CardSlots)
                 {
-                    if ((bool) slot.CardUI && (bool) slot.CardUI.Card)
+                    if (slot.CardUI && slot.CardUI.Card)
                     {
                         // Only the card in slot index 1 (the second slot) stays playable. Because
-                        // num counts every slot, empty ones included, the index matches slot
+                        // slotIndex counts every slot, empty ones included, the index matches slot
                         // position, not card count.
-                        slot.CardUI.Card.Disabled = num != 1;
-                        if (num == 1)
+                        slot.CardUI.Card.Disabled = slotIndex != 1;
+                        if (slotIndex == 1)
                         {
                             foreach (PerkActivator activator in slot.CardUI.Card.GetComponents<PerkActivator>())
                             {
@@ -127,7 +127,7 @@ public class BHH_Perks : OnboardingStep, IOverrideDeck
                             slot.CardUI.DisableDrag = true;
                         }
                     }
-                    num++;
+                    slotIndex++;
                 }
             }
             // Hides hero switching so the lesson stays on the first active member.
@@ -138,13 +138,13 @@ public class BHH_Perks : OnboardingStep, IOverrideDeck
             DestroyTapHere();
             if (InfoBoxUI.Instance)
             {
-                CardInfoItem[] componentsInChildren = InfoBoxUI.Instance.infoItems.GetComponentsInChildren<CardInfoItem>();
-                for (int i = 0; i < componentsInChildren.Length; i++)
+                CardInfoItem[] cardInfoItems = InfoBoxUI.Instance.infoItems.GetComponentsInChildren<CardInfoItem>();
+                for (int i = 0; i < cardInfoItems.Length; i++)
                 {
-                    if (componentsInChildren[i].Icon)
+                    if (cardInfoItems[i].Icon)
                     {
                         // Focus markers go only on info items that have an icon.
-                        CreateFocusIndicator(componentsInChildren[i].transform as RectTransform);
+                        CreateFocusIndicator(cardInfoItems[i].transform as RectTransform);
                     }
                 }
             }
@@ -158,28 +158,28 @@ public class BHH_Perks : OnboardingStep, IOverrideDeck
             }
             DestroyFocusIndicator();
             CreateNextMessageUI();
-            CombatantCardUI ui3 = Singleton<DungeonFlow>.Instance.PlayerTeam.GetFirstActiveMember().Combatant.CardUI;
-            if ((bool) ui3)
+            CombatantCardUI ui = Singleton<DungeonFlow>.Instance.PlayerTeam.GetFirstActiveMember().Combatant.CardUI;
+            if (ui)
             {
-                int num2 = 0;
-                foreach (CombatantCardUI.CardSlot slot2 in ui3.CardSlots)
+                int slotIndex = 0;
+                foreach (CombatantCardUI.CardSlot slot in ui.CardSlots)
                 {
-                    if ((bool) slot2.CardUI && (bool) slot2.CardUI.Card)
+                    if (slot.CardUI && slot.CardUI.Card)
                     {
-                        slot2.CardUI.Card.Disabled = num2 != 1;
-                        if (num2 == 1)
+                        slot.CardUI.Card.Disabled = slotIndex != 1;
+                        if (slotIndex == 1)
                         {
-                            slot2.CardUI.DisableDrag = false;
-                            Button component = slot2.CardUI.GetComponent<Button>();
-                            if ((bool) component)
+                            slot.CardUI.DisableDrag = false;
+                            Button cardButton = slot.CardUI.GetComponent<Button>();
+                            if (cardButton)
                             {
                                 // The card becomes drag-only: its button is made non-interactive
                                 // so a tap cannot reopen the info box.
-                                component.interactable = false;
+                                cardButton.interactable = false;
                             }
                         }
                     }
-                    num2++;
+                    slotIndex++;
                 }
             }
         }
@@ -189,14 +189,14 @@ public class BHH_Perks : OnboardingStep, IOverrideDeck
             // every card and moves on by itself with OK.
             Game.Instance.GameManager.JumpStraightToPerformingActions();
             DestroyUIElement();
-            CombatantCardUI ui4 = Singleton<DungeonFlow>.Instance.PlayerTeam.GetFirstActiveMember().Combatant.CardUI;
-            if ((bool) ui4)
+            CombatantCardUI ui = Singleton<DungeonFlow>.Instance.PlayerTeam.GetFirstActiveMember().Combatant.CardUI;
+            if (ui)
             {
-                foreach (CombatantCardUI.CardSlot slot3 in ui4.CardSlots)
+                foreach (CombatantCardUI.CardSlot slot in ui.CardSlots)
                 {
-                    if ((bool) slot3.CardUI && (bool) slot3.CardUI.Card)
+                    if (slot.CardUI && slot.CardUI.Card)
                     {
-                        slot3.CardUI.Card.Disabled = false;
+                        slot.CardUI.Card.Disabled = false;
                     }
                 }
             }
