@@ -19,26 +19,26 @@ namespace Onboarding
 
 		protected override void Update()
 		{
-			bool flag = false;
+			bool shouldComplete = false;
 			if (Singleton<Session>.Instance.Player.FameLevel >= sellCardsFameLevel)
 			{
-				flag = true;
+				shouldComplete = true;
 			}
-			bool flag2 = true;
-			// With an empty quest list flag2 stays true, so the step completes on its first
+			bool allQuestsCompleted = true;
+			// With an empty quest list allQuestsCompleted stays true, so the step completes on its first
 			// Update.
 			for (int i = 0; i < equipCardsQuests.Count; i++)
 			{
 				if (!SingletonConfig<QuestManager>.Instance.CompletedQuests.Contains(equipCardsQuests[i].Id))
 				{
-					flag2 = false;
+					allQuestsCompleted = false;
 				}
 			}
-			if (flag2)
+			if (allQuestsCompleted)
 			{
-				flag = true;
+				shouldComplete = true;
 			}
-			if (flag)
+			if (shouldComplete)
 			{
 				SingletonConfig<OnboardingManager>.Instance.CompleteStep(this);
 				UnityEngine.Object.Destroy(base.gameObject);
