@@ -49,7 +49,7 @@ namespace Onboarding
 			base.Update();
 			// While inactive, the step waits for the quest window to close and for the unlock
 			// quest to be active, then asks for the party screen to open.
-			if (SM.CurrentState == "Inactive" && (bool)Singleton<QuestUI>.Instance && Singleton<QuestUI>.Instance.GetComponent<StateMachine>().CurrentState == "Inactive" && (bool)SingletonConfig<QuestManager>.Instance.ActiveQuests.Find((Quest x) => x.Id == unlockQuest.Id))
+			if (SM.CurrentState == "Inactive" && Singleton<QuestUI>.Instance && Singleton<QuestUI>.Instance.GetComponent<StateMachine>().CurrentState == "Inactive" && SingletonConfig<QuestManager>.Instance.ActiveQuests.Find((Quest x) => x.Id == unlockQuest.Id))
 			{
 				SingletonConfig<OnboardingManager>.Instance.SendEvent("ObjectiveOpenPartyScreen");
 			}
@@ -76,17 +76,17 @@ namespace Onboarding
 			}
 			else if (change.To == "Unlock")
 			{
-				UIPulse component = Singleton<FrontEnd>.Instance.heroesSideButton.GetComponentInChildren<Button>().gameObject.GetComponent<UIPulse>();
-				if ((bool)component)
+				UIPulse heroesButtonPulse = Singleton<FrontEnd>.Instance.heroesSideButton.GetComponentInChildren<Button>().gameObject.GetComponent<UIPulse>();
+				if (heroesButtonPulse)
 				{
-					component.Remove();
+					heroesButtonPulse.Remove();
 				}
 				// The first ability entry is pulsed as the one to use; the back button and dimmer
 				// are disabled so the tavern can't be left mid-step.
-				AbilityUIElement[] componentsInChildren = Singleton<TavernUI>.Instance.content.GetComponentsInChildren<AbilityUIElement>();
-				if (componentsInChildren.Length > 0)
+				AbilityUIElement[] abilityElements = Singleton<TavernUI>.Instance.content.GetComponentsInChildren<AbilityUIElement>();
+				if (abilityElements.Length > 0)
 				{
-					componentsInChildren[0].action.gameObject.AddComponent<UIPulse>();
+					abilityElements[0].action.gameObject.AddComponent<UIPulse>();
 				}
 				Singleton<TavernUI>.Instance.backButton.gameObject.SetActive(false);
 				Singleton<TavernUI>.Instance.dimmerButton.interactable = false;
@@ -94,10 +94,10 @@ namespace Onboarding
 				EnableButton(Singleton<FrontEnd>.Instance.missionsSideButton);
 				Singleton<MapHeaderUI>.Instance.store.EnableButton();
 				EnableButton(Singleton<FrontEnd>.Instance.mailBoxSideButton);
-				MapLocation[] mapLocations2 = Singleton<WorldMap>.Instance.mapLocations.ToArray();
-				foreach (MapLocation mapLocation2 in mapLocations2)
+				MapLocation[] mapLocations = Singleton<WorldMap>.Instance.mapLocations.ToArray();
+				foreach (MapLocation mapLocation in mapLocations)
 				{
-					mapLocation2.SetTrigger("Appear");
+					mapLocation.SetTrigger("Appear");
 				}
 				DestroyUIElement();
 				CreateNextMessageUI(null);
@@ -105,13 +105,13 @@ namespace Onboarding
 			// This is a separate if, so Finished is checked even after the branches above.
 			if (change.To == "Finished")
 			{
-				AbilityUIElement[] componentsInChildren2 = Singleton<TavernUI>.Instance.content.GetComponentsInChildren<AbilityUIElement>();
-				if (componentsInChildren2.Length > 0)
+				AbilityUIElement[] abilityElements = Singleton<TavernUI>.Instance.content.GetComponentsInChildren<AbilityUIElement>();
+				if (abilityElements.Length > 0)
 				{
-					UIPulse component2 = componentsInChildren2[0].action.gameObject.GetComponent<UIPulse>();
-					if ((bool)component2)
+					UIPulse actionPulse = abilityElements[0].action.gameObject.GetComponent<UIPulse>();
+					if (actionPulse)
 					{
-						component2.Remove();
+						actionPulse.Remove();
 					}
 				}
 				// Restores the tavern controls locked during Unlock before the step is destroyed.
