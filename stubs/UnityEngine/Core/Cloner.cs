@@ -10,7 +10,7 @@ namespace UnityEngine.StandIn
 	internal static class Cloner
 	{
 		const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-		static readonly Dictionary<Type, FieldInfo[]> plans = new Dictionary<Type, FieldInfo[]>();
+		static readonly Dictionary<Type, FieldInfo[]> serializedFieldsByType = new Dictionary<Type, FieldInfo[]>();
 
 		static bool IsStub(Type t) => t.Assembly == typeof(Object).Assembly;
 
@@ -18,24 +18,24 @@ namespace UnityEngine.StandIn
 			!f.IsStatic && !f.IsLiteral && !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && !typeof(Delegate).IsAssignableFrom(f.FieldType)
 			&& (f.IsPublic || f.IsDefined(typeof(SerializeField), true) || IsStub(f.DeclaringType));
 
-		internal static FieldInfo[] Plan(Type type)
+		internal static FieldInfo[] SerializedFields(Type type)
 		{
-			lock (plans)
+			lock (serializedFieldsByType)
 			{
-				if (plans.TryGetValue(type, out var p))
-					return p;
+				if (serializedFieldsByType.TryGetValue(type, out var fields))
+					return fields;
 				var list = new List<FieldInfo>();
 				for (var t = type; t != null && t != typeof(object) && t != typeof(Object) && t != typeof(Component) && t != typeof(Behaviour) && t != typeof(MonoBehaviour); t = t.BaseType)
 					foreach (var f in t.GetFields(Flags))
 						if (Serialized(f))
 							list.Add(f);
-				return plans[type] = list.ToArray();
+				return serializedFieldsByType[type] = list.ToArray();
 			}
 		}
 
-		sealed class RefEq : IEqualityComparer<object>
+		sealed class ReferenceComparer : IEqualityComparer<object>
 		{
-			public static readonly RefEq I = new RefEq();
+			public static readonly ReferenceComparer Instance = new ReferenceComparer();
 			public new bool Equals(object a, object b) => ReferenceEquals(a, b);
 			public int GetHashCode(object o) => RuntimeHelpers.GetHashCode(o);
 		}
@@ -55,7 +55,7 @@ namespace UnityEngine.StandIn
 		internal static void CopyFields(object src, object dst, Dictionary<object, object> map, int depth)
 		{
 			(src as ISerializationCallbackReceiver)?.OnBeforeSerialize();
-			foreach (var f in Plan(src.GetType()))
+			foreach (var f in SerializedFields(src.GetType()))
 				f.SetValue(dst, CopyValue(f.GetValue(src), map, depth));
 			if (src is Events.UnityEventBase e)
 				e.CopyPersistentTo((Events.UnityEventBase)dst, o => map.TryGetValue(o, out var m) ? m : o);
@@ -156,7 +156,7 @@ namespace UnityEngine.StandIn
 		{
 			if (!Object.Alive(original))
 				throw new ArgumentException("The Object you want to instantiate is null.");
-			var map = new Dictionary<object, object>(RefEq.I);
+			var map = new Dictionary<object, object>(ReferenceComparer.Instance);
 			var srcGo = original as GameObject ?? (original as Component)?.owner;
 			if (srcGo == null)
 			{
