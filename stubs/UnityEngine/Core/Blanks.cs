@@ -1,4 +1,4 @@
-// Stand-in for a scene's inspector references (engine not available here): fills empty engine-object fields with blank objects (DESIGN rule 1).
+// Stand-in for a scene's inspector references (engine not available here): fills empty engine-object fields with blank objects.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
