@@ -229,11 +229,11 @@ namespace UnityEngine.StandIn
 					a.SetValue(Convert(arr[i], et, root), i);
 				return a;
 			}
-			if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) && tok is JArray arr2)
+			if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) && tok is JArray items)
 			{
 				var et = type.GetGenericArguments()[0];
 				var list = (IList)Activator.CreateInstance(type);
-				foreach (var e in arr2)
+				foreach (var e in items)
 					list.Add(Convert(e, et, root));
 				return list;
 			}
