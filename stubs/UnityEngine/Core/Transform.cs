@@ -9,7 +9,7 @@ namespace UnityEngine
 	{
 		internal Transform parentTr;
 		internal readonly List<Transform> children = new List<Transform>();
-		Vector3 lp, ls = new Vector3(1f, 1f, 1f);
+		Vector3 lp, ls = Vector3.one;
 		Quaternion lr = Quaternion.identity;
 
 		public Transform parent { get => parentTr; set => SetParent(value, true); }
@@ -41,7 +41,7 @@ namespace UnityEngine
 			{
 				rotation = wr;
 				position = wp;
-				Vector3 ps = p != null ? p.lossyScale : new Vector3(1f, 1f, 1f);
+				Vector3 ps = p != null ? p.lossyScale : Vector3.one;
 				ls = new Vector3(Div(wsc.x, ps.x), Div(wsc.y, ps.y), Div(wsc.z, ps.z));
 			}
 			if (wasActive != owner.activeInHierarchy)
@@ -116,9 +116,9 @@ namespace UnityEngine
 		}
 		public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
 		public Vector3 lossyScale => parentTr == null ? ls : Vector3.Scale(parentTr.lossyScale, ls);
-		public Vector3 forward { get => rotation * new Vector3(0f, 0f, 1f); set => rotation = Quaternion.LookRotation(value); }
-		public Vector3 up => rotation * new Vector3(0f, 1f, 0f);
-		public Vector3 right => rotation * new Vector3(1f, 0f, 0f);
+		public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+		public Vector3 up => rotation * Vector3.up;
+		public Vector3 right => rotation * Vector3.right;
 
 		static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
@@ -135,11 +135,11 @@ namespace UnityEngine
 			return new Vector3(Div(u.x, ls.x), Div(u.y, ls.y), Div(u.z, ls.z));
 		}
 		public Vector3 TransformDirection(Vector3 d) => rotation * d;
-		public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(new Vector3(0f, 0f, 0f));
+		public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
 
-		public void LookAt(Transform target) => LookAt(target.position, new Vector3(0f, 1f, 0f));
+		public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
 		public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-		public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, new Vector3(0f, 1f, 0f));
+		public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
 		public void LookAt(Vector3 worldPosition, Vector3 worldUp)
 		{
 			Vector3 d = worldPosition - position;
