@@ -21,13 +21,13 @@ namespace UnityEngine
 		public Vector2 pivot { get => piv; set => piv = value; }
 		public Vector2 sizeDelta { get => size; set => size = value; }
 
-		Vector2 ParentSize => parentTr is RectTransform p ? new Vector2(p.rect.width, p.rect.height) : new Vector2(0f, 0f);
+		Vector2 ParentSize => parentTr is RectTransform p ? new Vector2(p.rect.width, p.rect.height) : Vector2.zero;
 		Vector2 AnchorRef
 		{
 			get
 			{
 				if (!(parentTr is RectTransform p))
-					return new Vector2(0f, 0f);
+					return Vector2.zero;
 				Rect pr = p.rect;
 				return new Vector2(pr.xMin + pr.width * (aMin.x + (aMax.x - aMin.x) * piv.x), pr.yMin + pr.height * (aMin.y + (aMax.y - aMin.y) * piv.y));
 			}
