@@ -38,8 +38,8 @@ namespace UnityEngine
 
 		public bool HasProperty(string name) => props.ContainsKey(Shader.PropertyToID(name));
 		public void SetColor(string name, Color c) => Writable()[Shader.PropertyToID(name)] = c;
-		public Color GetColor(string name) => Get(Shader.PropertyToID(name), new Color(0f, 0f, 0f, 0f));
-		public Color GetColor(int id) => Get(id, new Color(0f, 0f, 0f, 0f));
+		public Color GetColor(string name) => Get(Shader.PropertyToID(name), Color.clear);
+		public Color GetColor(int id) => Get(id, Color.clear);
 		public void SetFloat(string name, float v) => Writable()[Shader.PropertyToID(name)] = v;
 		public void SetTexture(string name, Texture t) => Writable()[Shader.PropertyToID(name)] = t;
 		public void SetTextureOffset(string name, Vector2 offset) => Writable()[Shader.PropertyToID(name + "_ST.offset")] = offset;
@@ -254,7 +254,7 @@ namespace UnityEngine
 	public static class RenderSettings
 	{
 		public static bool fog { get; set; }
-		public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
+		public static Color fogColor { get; set; } = Color.grey;
 		public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
 		public static float fogStartDistance { get; set; } = 0f;
 		public static float fogEndDistance { get; set; } = 300f;
