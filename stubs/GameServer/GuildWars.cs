@@ -34,16 +34,16 @@ namespace GameServer
 		{
 			public string EventId, Key, PreviousKey;
 			public JObject Event;
-			public long T, Announce, Length, WinnersAfter, Cycle;
-			public bool Announcing => T < Announce;
-			public bool Running => T >= Announce && T < Announce + Length;
-			public bool AwaitingWinners => T >= Announce + Length && T < Announce + Length + WinnersAfter;
-			public long IntoEvent => T - Announce;
+			public long IntoCycle, Announce, Length, WinnersAfter, Cycle;
+			public bool Announcing => IntoCycle < Announce;
+			public bool Running => IntoCycle >= Announce && IntoCycle < Announce + Length;
+			public bool AwaitingWinners => IntoCycle >= Announce + Length && IntoCycle < Announce + Length + WinnersAfter;
+			public long IntoEvent => IntoCycle - Announce;
 			public long Period => Math.Max(1, (long?)Event["warDurationSeconds"] ?? 0) + ((long?)Event["cooldownSeconds"] ?? 0);
 			public int WarIndex => (int)(IntoEvent / Period);
 			public bool WarTime => Running && IntoEvent % Period < ((long?)Event["warDurationSeconds"] ?? 0);
 			// The event whose scores the leaderboards show: this one once it started, else the last one.
-			public string RankedKey => T >= Announce ? Key : PreviousKey;
+			public string RankedKey => IntoCycle >= Announce ? Key : PreviousKey;
 		}
 
 		JObject WarConfig => content.Find("cfg-guildwarcontroller") ?? new JObject();
@@ -63,7 +63,7 @@ namespace GameServer
 			long cycleLength = c.Announce + c.Length + c.WinnersAfter + content.Rule("guildWars.restSeconds", 3600);
 			long since = (long)(store.Now - store.GuildWarsSince.Value).TotalSeconds;
 			c.Cycle = since / cycleLength;
-			c.T = since % cycleLength;
+			c.IntoCycle = since % cycleLength;
 			c.EventId = events[(int)(c.Cycle % events.Count)];
 			c.Event = content.Find(c.EventId) ?? new JObject();
 			c.Key = c.EventId + "#" + c.Cycle;
@@ -205,7 +205,7 @@ namespace GameServer
 			WarClock c = Clock();
 			if (c == null)
 				return patches;
-			long start = (store.Now.ToUnixTimeSeconds() - c.T + c.Announce) * 1000;
+			long start = (store.Now.ToUnixTimeSeconds() - c.IntoCycle + c.Announce) * 1000;
 			JObject patch = patches[c.EventId] as JObject ?? new JObject();
 			patch["start"] = start;
 			patch["end"] = start + c.Length * 1000;
@@ -223,7 +223,7 @@ namespace GameServer
 			if (c.Announcing)
 			{
 				d["guildWarEventToAnnounce"] = c.EventId;
-				d["secondsToEventStart"] = Seconds(c.Announce - c.T);
+				d["secondsToEventStart"] = Seconds(c.Announce - c.IntoCycle);
 				if (c.PreviousKey != null)
 					d["previousGuildWarEvent"] = EventIdOf(c.PreviousKey);
 			}
@@ -231,9 +231,9 @@ namespace GameServer
 			{
 				d["activeGuildWarEvent"] = c.EventId;
 				if (c.Running)
-					d["secondsToEventEnd"] = Seconds(c.Announce + c.Length - c.T);
+					d["secondsToEventEnd"] = Seconds(c.Announce + c.Length - c.IntoCycle);
 				else
-					d["secondsToAnnounceWinners"] = Seconds(c.Announce + c.Length + c.WinnersAfter - c.T);
+					d["secondsToAnnounceWinners"] = Seconds(c.Announce + c.Length + c.WinnersAfter - c.IntoCycle);
 				if (c.WarTime)
 					d["secondsToEndOfWar"] = Seconds(c.Period - c.IntoEvent % c.Period - ((long?)c.Event["cooldownSeconds"] ?? 0));
 				else if (c.Running && c.IntoEvent + c.Period - c.IntoEvent % c.Period < c.Length)
@@ -242,7 +242,7 @@ namespace GameServer
 			else
 			{
 				d["previousGuildWarEvent"] = c.EventId;
-				d["secondsToNextEventStart"] = Seconds(c.Announce + c.Length + c.WinnersAfter + content.Rule("guildWars.restSeconds", 3600) - c.T);
+				d["secondsToNextEventStart"] = Seconds(c.Announce + c.Length + c.WinnersAfter + content.Rule("guildWars.restSeconds", 3600) - c.IntoCycle);
 			}
 			JObject ranked = WarEvent(c.RankedKey);
 			string forEvent = GuildForEvent(p, ranked);
@@ -529,11 +529,11 @@ namespace GameServer
 			{
 				if ((bool?)t["isPercentage"] == true)
 				{
-					int calc = (int)Math.Round((int)t["maxPercentage"] * signedUp / 100.0, MidpointRounding.AwayFromZero);
-					if (calc > max)
+					int top = (int)Math.Round((int)t["maxPercentage"] * signedUp / 100.0, MidpointRounding.AwayFromZero);
+					if (top > max)
 					{
 						min = max + 1;
-						max = calc;
+						max = top;
 					}
 				}
 				else
