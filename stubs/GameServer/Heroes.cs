@@ -327,7 +327,7 @@ namespace GameServer
 				.FirstOrDefault(r => Content.EnumName(r["rarity"], Rarities) == rarity);
 			string lower = Rarities[Math.Max(0, Array.IndexOf(Rarities, rarity) - 1)];
 			JObject from = target == null ? null : content.AllOfType(wildcard ? "Wildcard" : "CraftingMaterial").FirstOrDefault(x => Content.EnumName(x["rarity"], Rarities) == lower
-				&& (wildcard || Content.EnumName(x["element"], Elements) == Content.EnumName(target["element"], Elements) && (string)x["materialType"]?.ToString() == (string)target["materialType"]?.ToString()));
+				&& (wildcard || Content.EnumName(x["element"], Elements) == Content.EnumName(target["element"], Elements) && x["materialType"]?.ToString() == target["materialType"]?.ToString()));
 			string fromId = from == null ? null : Content.IdOf(from["configId"]);
 			int count = ((int?)need?["numMaterialsRequired"] ?? 0) * amount, cost = ((int?)need?["baseCost"] ?? 0) * amount;
 			string currency = Content.EnumName(need?["baseCurrency"], Currencies);
