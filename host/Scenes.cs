@@ -490,7 +490,6 @@ namespace Host
 			return prefab;
 		}
 
-		// A root object carrying the named component (a game class, or an engine one such as EventSystem).
 		// A reward collection lays its items out in one row (a layout container for any number of rewards).
 		static void RewardRow(RewardCollection collection)
 		{
@@ -519,6 +518,7 @@ namespace Host
 			}).ToArray();
 		}
 
+		// A root object carrying the named component (a game class, or an engine one such as EventSystem).
 		// A UI root (rect) gives its blank children RectTransforms, as objects under a canvas have.
 		public static GameObject Create(string typeName, bool rect = false)
 		{
