@@ -83,7 +83,7 @@ namespace Game.Tests
 			Battle.TimeLineUI.FinalisePreview(owner);
 		}
 
-		// Job 12 by hand: a finger drags the strike (its button shows 18) onto the novice, whom an attack cannot
+		// By hand: a finger drags the strike (its button shows 18) onto the novice, whom an attack cannot
 		// target, and nothing is played; dragged onto the grunt, it is played and lands.
 		[Fact]
 		public void ADraggedCardIsPlayedOnTheEnemyUnderTheFingerAndNotOnAnAllyItsTargetingRefuses()
