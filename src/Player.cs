@@ -283,8 +283,8 @@ public class Player : MonoBehaviour
 		packet.validate = response =>
 		{
 			Debug.Log("Server  response: " + response);
-			JArray array = response as JArray;
-			return on_response == null || on_response(array != null && array.Count > 0 ? array[0]["resp"] as JObject : null);
+			JArray replies = response as JArray;
+			return on_response == null || on_response(replies != null && replies.Count > 0 ? replies[0]["resp"] as JObject : null);
 		};
 		if (immediate)
 		{
