@@ -24,7 +24,7 @@ public partial class GuildController
         }
 
         string request_uri = string.Format("v1/guild/get?player={0}&sessionKey={1}", Singleton<Session>.Instance.PlayerId, Singleton<Session>.Instance.SessionKey);
-        HTTPRequest request = new HTTPRequest(new Uri(Singleton<Session>.Instance.GetUri(request_uri)), HTTPMethods.Get, (request_, response) =>
+        HTTPRequest request = new HTTPRequest(new Uri(Singleton<Session>.Instance.GetUri(request_uri)), HTTPMethods.Get, (req, response) =>
         {
             JObject data = JObject.Parse(response.DataAsText);
 
