@@ -26,6 +26,6 @@ public class ObjectiveCollectGauntletReward : ObjectiveGauntlet
 
 	public override void Go()
 	{
-		FrontEnd.Instance.OnLocationTapped(2);
+		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.DoomTower);
 	}
 }
