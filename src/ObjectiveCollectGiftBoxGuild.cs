@@ -16,6 +16,6 @@ public class ObjectiveCollectGiftBoxGuild : ObjectiveBase
 	public override void Go()
 	{
 		WorldMap.Instance.GoToMainMap();
-		FrontEnd.Instance.OnLocationTapped(6);
+		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
 	}
 }
