@@ -34,6 +34,6 @@ public class ObjectiveDonateBoostersGuild : ObjectiveBase
 	public override void Go()
 	{
 		WorldMap.Instance.GoToMainMap();
-		FrontEnd.Instance.OnLocationTapped(6);
+		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Guild);
 	}
 }
