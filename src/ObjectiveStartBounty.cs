@@ -16,6 +16,6 @@ public class ObjectiveStartBounty : ObjectiveBase
 	public override void Go()
 	{
 		WorldMap.Instance.GoToMainMap();
-		FrontEnd.Instance.OnLocationTapped(7);
+		FrontEnd.Instance.OnLocationTapped((int)FrontEnd.MapLocation.Bounty);
 	}
 }
