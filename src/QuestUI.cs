@@ -152,10 +152,9 @@ public class QuestUI : Singleton<QuestUI>
 		loreText.text = selectedQuest.description.Localise() + selectedQuest.GetPartyRequirementDesc();
 		foreach (ObjectiveBase objective in selectedQuest.GetComponents<ObjectiveBase>())
 		{
-			ObjectiveBase o = objective;
 			ObjectiveButton button = Instantiate(objectiveButtonPrefab).GetComponent<ObjectiveButton>();
 			button.Objective = objective;
-			button.goButton.GetComponent<Button>().onClick.AddListener(() => o.Go());
+			button.goButton.GetComponent<Button>().onClick.AddListener(() => objective.Go());
 			button.transform.SetParent(objectiveList, false);
 		}
 	}
