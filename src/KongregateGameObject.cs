@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// Starts the sign-in service; a signed-in user completes the login objective and binds this
+/// Starts Kongregate's sign-in; a signed-in user completes the login objective and binds this
 /// device's progress.
 /// </summary>
 public class KongregateGameObject : Singleton<KongregateGameObject>
