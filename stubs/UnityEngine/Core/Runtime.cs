@@ -22,8 +22,8 @@ namespace UnityEngine.StandIn
 		static readonly List<KeyValuePair<Object, float>> destroyQueue = new List<KeyValuePair<Object, float>>();
 		static readonly HashSet<Object> destroying = new HashSet<Object>();
 		internal static readonly List<SceneData> scenes = new List<SceneData>();
-		internal static SceneData active, loading, ddol;
-		static int suspend;
+		internal static SceneData active, loading, dontDestroyOnLoad;
+		static int suspendDepth;
 		static List<GameObject> suspended = new List<GameObject>();
 
 		internal static void Reset()
@@ -40,8 +40,8 @@ namespace UnityEngine.StandIn
 			destroyQueue.Clear();
 			destroying.Clear();
 			scenes.Clear();
-			active = loading = ddol = null;
-			suspend = 0;
+			active = loading = dontDestroyOnLoad = null;
+			suspendDepth = 0;
 			suspended.Clear();
 		}
 
@@ -80,24 +80,24 @@ namespace UnityEngine.StandIn
 			// As in Unity, only a root object is kept across loads; a child stays with its scene.
 			if (!IsLive(go) || go.tr.parent != null)
 				return;
-			if (ddol == null)
-				ddol = new SceneData { name = "DontDestroyOnLoad" };
-			MoveToScene(go.tr.root.owner, ddol);
+			if (dontDestroyOnLoad == null)
+				dontDestroyOnLoad = new SceneData { name = "DontDestroyOnLoad" };
+			MoveToScene(go.tr.root.owner, dontDestroyOnLoad);
 		}
 
-		internal static void Suspend() => suspend++;
+		internal static void Suspend() => suspendDepth++;
 		internal static void Enqueue(GameObject go)
 		{
-			if (suspend > 0)
+			if (suspendDepth > 0)
 				suspended.Add(go);
 			else
 				RefreshTree(go);
 		}
 		internal static void Resume()
 		{
-			if (--suspend > 0)
+			if (--suspendDepth > 0)
 				return;
-			suspend = 0;
+			suspendDepth = 0;
 			while (suspended.Count > 0)
 			{
 				var list = suspended;
@@ -112,7 +112,7 @@ namespace UnityEngine.StandIn
 		{
 			if (!IsLive(go))
 				return;
-			if (suspend > 0)
+			if (suspendDepth > 0)
 			{
 				suspended.Add(go);
 				return;
@@ -129,7 +129,7 @@ namespace UnityEngine.StandIn
 		{
 			if (!(b is MonoBehaviour mb) || mb.destroyed || !IsLive(mb.owner) || destroying.Contains(mb.owner))
 				return;
-			if (suspend > 0)
+			if (suspendDepth > 0)
 			{
 				suspended.Add(mb.owner);
 				return;
@@ -144,15 +144,15 @@ namespace UnityEngine.StandIn
 					return;
 				activeNow = mb.owner.activeInHierarchy;
 			}
-			bool should = activeNow && mb.enabled;
-			if (should && !mb.onEnabledCalled)
+			bool enabledNow = activeNow && mb.enabled;
+			if (enabledNow && !mb.onEnabledCalled)
 			{
 				mb.onEnabledCalled = true;
 				if (!mb.started && !pendingStart.Contains(mb))
 					pendingStart.Add(mb);
 				Reflect.Lifecycle(mb, "OnEnable");
 			}
-			else if (!should && mb.onEnabledCalled)
+			else if (!enabledNow && mb.onEnabledCalled)
 			{
 				mb.onEnabledCalled = false;
 				Reflect.Lifecycle(mb, "OnDisable");
