@@ -9,7 +9,7 @@ public class ActivateOnCardUsed : CardEffectBase
 	/// </summary>
 	public override void OnCardUsed()
 	{
-		if (applied && (bool)Target)
+		if (applied && Target)
 		{
 			Target.enabled = true;
 			Target.OnApply(base.gameObject.transform.parent.gameObject);
