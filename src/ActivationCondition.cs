@@ -17,16 +17,16 @@ public class ActivationCondition : CardEffectBase
 	/// </summary>
 	public override bool IsValidTarget(GameObject target, ref string text_tag, Card card)
 	{
-		EffectTarget component = target.GetComponent<EffectTarget>();
-		if ((bool)component)
+		EffectTarget effectTarget = target.GetComponent<EffectTarget>();
+		if (effectTarget)
 		{
-			List<GameObject> activeEffects = component.GetActiveEffects();
-			foreach (GameObject gameObject in activeEffects)
+			List<GameObject> activeEffects = effectTarget.GetActiveEffects();
+			foreach (GameObject activeEffect in activeEffects)
 			{
-				Tags component2 = gameObject.GetComponent<Tags>();
+				Tags effectTags = activeEffect.GetComponent<Tags>();
 				// Intersect drops duplicates, so a repeated tag in MustHaveTags makes the counts
 				// never match.
-				if ((bool)component2 && component2.Names.Intersect(MustHaveTags).Count() == MustHaveTags.Count)
+				if (effectTags && effectTags.Names.Intersect(MustHaveTags).Count() == MustHaveTags.Count)
 				{
 					return true;
 				}
