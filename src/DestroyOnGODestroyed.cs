@@ -12,10 +12,10 @@ public class DestroyOnGODestroyed : MonoBehaviour
 	{
 		if (Target == null)
 		{
-			CardEffectBase component = GetComponent<CardEffectBase>();
-			if ((bool)component)
+			CardEffectBase effect = GetComponent<CardEffectBase>();
+			if (effect)
 			{
-				component.OnFinished();
+				effect.OnFinished();
 			}
 			Object.Destroy(base.gameObject);
 		}
