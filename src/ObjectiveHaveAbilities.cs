@@ -32,26 +32,26 @@ public class ObjectiveHaveAbilities : ObjectiveBase
 	/// </summary>
 	public int OnRefreshAbilities()
 	{
-		Quest component = GetComponent<Quest>();
-		int num = 0;
-		if ((bool)component)
+		Quest quest = GetComponent<Quest>();
+		int abilityCount = 0;
+		if (quest)
 		{
 			foreach (Archetype archetype in Singleton<Session>.Instance.Player.Archetypes)
 			{
-				if (component.IsHeroCorrect(archetype))
+				if (quest.IsHeroCorrect(archetype))
 				{
 					foreach (ArchetypeAbility ability in archetype.Abilities)
 					{
 						// Any level of 0 or more counts, so level 0 abilities count too.
 						if (abilityType == ability.abilityType && ability.Level >= 0)
 						{
-							num++;
+							abilityCount++;
 						}
 					}
 				}
 			}
 		}
-		return AddProgress(num - Progress);
+		return AddProgress(abilityCount - Progress);
 	}
 
 	public override void Go()
