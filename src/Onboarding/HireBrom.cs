@@ -39,7 +39,7 @@ namespace Onboarding
 				// Asking for allowed heroes while the activating quest is active also pushes the
 				// step into its objective state.
 				List<Quest> activeQuests = SingletonConfig<QuestManager>.Instance.ActiveQuests;
-				if ((bool)QuestThatActivates && activeQuests.Find((Quest x) => x.Id == QuestThatActivates.Id) != null)
+				if (QuestThatActivates && activeQuests.Find((Quest x) => x.Id == QuestThatActivates.Id) != null)
 				{
 					SM.SendEvent("ObjectiveOpenTavernScreen");
 					return ForcedArchetype;
@@ -59,7 +59,7 @@ namespace Onboarding
 			if (hiring)
 			{
 				List<Quest> activeQuests = SingletonConfig<QuestManager>.Instance.ActiveQuests;
-				if ((bool)QuestThatActivates && activeQuests.Find((Quest x) => x.Id == QuestThatActivates.Id) != null)
+				if (QuestThatActivates && activeQuests.Find((Quest x) => x.Id == QuestThatActivates.Id) != null)
 				{
 					SM.SendEvent("ObjectiveOpenTavernScreen");
 				}
