@@ -68,11 +68,11 @@ namespace Onboarding
 		/// </summary>
 		private void OpenMergeUI()
 		{
-			if ((bool)Singleton<CardOpeningUI>.Instance && Singleton<CardOpeningUI>.Instance.SM.CurrentState != "Inactive")
+			if (Singleton<CardOpeningUI>.Instance && Singleton<CardOpeningUI>.Instance.SM.CurrentState != "Inactive")
 			{
 				Singleton<CardOpeningUI>.Instance.SM.SendEvent("Deactivate");
 			}
-			if ((bool)SingletonConfig<Shop>.Instance && SingletonConfig<Shop>.Instance.SM.CurrentState == "ShopOpen")
+			if (SingletonConfig<Shop>.Instance && SingletonConfig<Shop>.Instance.SM.CurrentState == "ShopOpen")
 			{
 				SingletonConfig<Shop>.Instance.SM.SendEvent("Close");
 			}
