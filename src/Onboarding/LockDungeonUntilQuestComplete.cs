@@ -36,7 +36,7 @@ namespace Onboarding
 				return true;
 			}
 			Quest quest = SingletonConfig<QuestManager>.Instance.ActiveQuests.Find((Quest x) => x.Id == QuestToComplete.Id);
-			if ((bool)quest && quest.Complete)
+			if (quest && quest.Complete)
 			{
 				SM.SendEvent("Deactivate");
 				return true;
