@@ -51,7 +51,7 @@ namespace Onboarding
 		protected override void Update()
 		{
 			base.Update();
-			if (SM.CurrentState == "PreIntro" && (bool)SunLight)
+			if (SM.CurrentState == "PreIntro" && SunLight)
 			{
 				// The sun eases back towards its saved intensity at a rate of twice the frame time
 				// per frame, only during "PreIntro".
@@ -70,22 +70,22 @@ namespace Onboarding
 			if (change.To == "PreIntro")
 			{
 				SunLight = Singleton<WorldMap>.Instance.Sun.GetComponentInChildren<Light>();
-				if ((bool)SunLight)
+				if (SunLight)
 				{
 					// Saves the scene's intensity before blacking it out, so the fade-in has a
 					// target.
 					SunIntensity = SunLight.intensity;
 					SunLight.intensity = 0f;
 				}
-				MapLocation mapLocation = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Campaign);
-				if ((bool)Singleton<WorldMap>.Instance.TouchCamera && (bool)mapLocation)
+				MapLocation campaignLocation = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Campaign);
+				if (Singleton<WorldMap>.Instance.TouchCamera && campaignLocation)
 				{
-					if ((bool)Singleton<LetterBox>.Instance)
+					if (Singleton<LetterBox>.Instance)
 					{
 						Singleton<LetterBox>.Instance.TurnOn(true);
 					}
-					Singleton<WorldMap>.Instance.TouchCamera.SetOverridePosition("InTheClouds", mapLocation.gameObject);
-					Singleton<WorldMap>.Instance.TouchCamera.ApplyOverride("MapIntro", mapLocation.gameObject, iTween.EaseType.easeInOutQuad);
+					Singleton<WorldMap>.Instance.TouchCamera.SetOverridePosition("InTheClouds", campaignLocation.gameObject);
+					Singleton<WorldMap>.Instance.TouchCamera.ApplyOverride("MapIntro", campaignLocation.gameObject, iTween.EaseType.easeInOutQuad);
 					// Buildings start appearing 0.25 s before the camera move ends, and the step
 					// advances 0.75 s after it ends.
 					Invoke("ShowBuildings", Singleton<WorldMap>.Instance.TouchCamera.CameraOverrides["MapIntro"].Time - 0.25f);
@@ -93,9 +93,9 @@ namespace Onboarding
 				}
 				// All locations are hidden even when the camera branch above was skipped; then
 				// only the reveal coroutine shows them.
-				foreach (MapLocation mapLocation2 in Singleton<WorldMap>.Instance.mapLocations)
+				foreach (MapLocation mapLocation in Singleton<WorldMap>.Instance.mapLocations)
 				{
-					mapLocation2.SetAnimState("Hidden");
+					mapLocation.SetAnimState("Hidden");
 				}
 				foreach (DungeonSequenceLocation dungeonSequenceLocation in Singleton<WorldMap>.Instance.dungeonSequenceLocations)
 				{
