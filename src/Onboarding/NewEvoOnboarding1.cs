@@ -7,10 +7,10 @@ namespace Onboarding
 		{
 			// The step holds back while the daily login calendar may still appear or its required
 			// onboarding step is unfinished.
-			bool flag = (bool)SingletonConfig<DailyLogin>.Instance && (SingletonConfig<DailyLogin>.Instance.CanShowDailyLoginCalendar() || !Singleton<Session>.Instance.Player.HasCompletedOnboardingStep(SingletonConfig<DailyLogin>.Instance.onboardingStepRequirement));
+			bool dailyLoginPending = SingletonConfig<DailyLogin>.Instance && (SingletonConfig<DailyLogin>.Instance.CanShowDailyLoginCalendar() || !Singleton<Session>.Instance.Player.HasCompletedOnboardingStep(SingletonConfig<DailyLogin>.Instance.onboardingStepRequirement));
 			// Map and quest-close events are ignored until the apothecary is unlocked, so the
 			// intro waits for a usable screen.
-			if ((e == "Map" || e == "CloseQuestScreen") && (!FrontEnd.IsLocationAvailable(FrontEnd.MapLocation.Apothecary) || flag))
+			if ((e == "Map" || e == "CloseQuestScreen") && (!FrontEnd.IsLocationAvailable(FrontEnd.MapLocation.Apothecary) || dailyLoginPending))
 			{
 				return false;
 			}
@@ -28,7 +28,7 @@ namespace Onboarding
 			if (change.To == "Intro")
 			{
 				DestroyUIElement();
-				if ((bool)Singleton<EvoOnboardingUI>.Instance)
+				if (Singleton<EvoOnboardingUI>.Instance)
 				{
 					Singleton<EvoOnboardingUI>.Instance.SM.SendEvent("Activate");
 					Singleton<EvoOnboardingUI>.Instance.collectRewardsButton.onClick.RemoveAllListeners();
