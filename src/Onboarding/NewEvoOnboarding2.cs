@@ -17,9 +17,9 @@ namespace Onboarding
 
 		public override bool SendEvent(string e)
 		{
-			bool flag = (bool)SingletonConfig<DailyLogin>.Instance && (SingletonConfig<DailyLogin>.Instance.CanShowDailyLoginCalendar() || !Singleton<Session>.Instance.Player.HasCompletedOnboardingStep(SingletonConfig<DailyLogin>.Instance.onboardingStepRequirement));
+			bool dailyLoginPending = SingletonConfig<DailyLogin>.Instance && (SingletonConfig<DailyLogin>.Instance.CanShowDailyLoginCalendar() || !Singleton<Session>.Instance.Player.HasCompletedOnboardingStep(SingletonConfig<DailyLogin>.Instance.onboardingStepRequirement));
 			// Unlike the first evo step, only "Map" is held back here.
-			if (e == "Map" && (!FrontEnd.IsLocationAvailable(FrontEnd.MapLocation.Apothecary) || flag))
+			if (e == "Map" && (!FrontEnd.IsLocationAvailable(FrontEnd.MapLocation.Apothecary) || dailyLoginPending))
 			{
 				return false;
 			}
@@ -37,24 +37,24 @@ namespace Onboarding
 			if (change.To == "EvoSecondStep")
 			{
 				CreateNextConversation(OnClickOk);
-				MapLocation mapLocation = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Apothecary);
-				if ((bool)mapLocation)
+				MapLocation apothecary = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Apothecary);
+				if (apothecary)
 				{
 					if (GodRay == null)
 					{
 						GodRay = GameObject.Instantiate(GodRayPrefab);
-						GodRay.transform.position = mapLocation.transform.position + new Vector3(0f, 9f, 0f);
+						GodRay.transform.position = apothecary.transform.position + new Vector3(0f, 9f, 0f);
 					}
-					iTween.MoveTo(GodRay, iTween.Hash("position", mapLocation.transform.position, "islocal", false, "easetype", iTween.EaseType.easeOutQuad, "time", 1f));
-					AddPulse(mapLocation.gameObject);
+					iTween.MoveTo(GodRay, iTween.Hash("position", apothecary.transform.position, "islocal", false, "easetype", iTween.EaseType.easeOutQuad, "time", 1f));
+					AddPulse(apothecary.gameObject);
 				}
 				Singleton<WorldMap>.Instance.TouchCamera.DisableMovement = true;
 			}
 			else if (change.To == "GoToApothecary")
 			{
-				MapLocation mapLocation2 = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Apothecary);
-				RemovePulse(mapLocation2.gameObject);
-				if ((bool)GodRay)
+				MapLocation apothecary = Singleton<WorldMap>.Instance.mapLocations.Find((MapLocation x) => x.location == FrontEnd.MapLocation.Apothecary);
+				RemovePulse(apothecary.gameObject);
+				if (GodRay)
 				{
 					iTween.MoveTo(GodRay, iTween.Hash("position", GodRay.transform.position + new Vector3(0f, 9f, 0f), "islocal", false, "easetype", iTween.EaseType.easeInQuad, "time", 0.5f));
 					UnityEngine.Object.Destroy(GodRay, 1f);
@@ -76,10 +76,10 @@ namespace Onboarding
 		private IEnumerator OpenEvoUI()
 		{
 			Card cardToEvo = null;
-			RewardContainer[] componentsInChildren = evoStep1Prefab.GetComponents<RewardContainer>();
+			RewardContainer[] rewardContainers = evoStep1Prefab.GetComponents<RewardContainer>();
 			// The first card or on-demand card reward among the prefab's components is used;
 			// on-demand cards are loaded first.
-			foreach (RewardContainer container in componentsInChildren)
+			foreach (RewardContainer container in rewardContainers)
 			{
 				if (container.IsCard())
 				{
