@@ -18,18 +18,18 @@ namespace Onboarding
 		protected override void Update()
 		{
 			base.Update();
-			bool flag = false;
+			bool anyDungeonOpen = false;
 			// An empty list never completes this step.
 			for (int i = 0; i < dungeonsThatWillCompleteThis.Count; i++)
 			{
 				Dungeon d = dungeonsThatWillCompleteThis[i];
 				if (SingletonConfig<DungeonManager>.Instance.IsDungeonOpen(d, DungeonBase.EDungeonDifficulty.NORMAL))
 				{
-					flag = true;
+					anyDungeonOpen = true;
 					break;
 				}
 			}
-			if (flag)
+			if (anyDungeonOpen)
 			{
 				SingletonConfig<OnboardingManager>.Instance.CompleteStep(this);
 				UnityEngine.Object.Destroy(base.gameObject);
