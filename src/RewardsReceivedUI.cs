@@ -44,11 +44,11 @@ public class RewardsReceivedUI : MonoBehaviour
 	{
 		// Children are destroyed before the new rewards are fetched; Destroy is deferred to end of
 		// frame, so old children still exist this frame.
-		if ((bool)rewards && (bool)rewards.transform)
+		if (rewards && rewards.transform)
 		{
-			foreach (Transform transform2 in rewards.transform)
+			foreach (Transform rewardChild in rewards.transform)
 			{
-				UnityEngine.Object.Destroy(transform2.gameObject);
+				UnityEngine.Object.Destroy(rewardChild.gameObject);
 			}
 		}
 		Dictionary<Reward.RewardType, int> receivedRewards = Singleton<ReceivedRewardsManager>.Instance.GetRewards(clients);
@@ -57,7 +57,7 @@ public class RewardsReceivedUI : MonoBehaviour
 		Dictionary<Wildcard, int> wildcardRewards = Singleton<ReceivedRewardsManager>.Instance.GetWildcardRewards(clients);
 		Dictionary<CraftingMaterial, int> craftingMaterialRewards = Singleton<ReceivedRewardsManager>.Instance.GetCraftingMaterialRewards(clients);
 		Dictionary<ArenaSeasonTitle, int> arenaSeasonTitleRewards = Singleton<ReceivedRewardsManager>.Instance.GetArenaSeasonTitleRewards(clients);
-		if ((bool)ownRewardCollection)
+		if (ownRewardCollection)
 		{
 			ownRewardCollection.Clear();
 			// Null slots are reward kinds this panel never shows, such as previewable rewards.
