@@ -44,7 +44,7 @@ public class ScrollRectSwipe : MonoBehaviour, IPointerDownHandler, IPointerUpHan
 				scrollVelocity.y = 0;
 			else
 				scrollVelocity.x =0;
-            if((bool)sr)
+            if(sr)
             {
                 // Distance over time gives pixels per second: 100 px in 0.25 s adds 400 at
                 // sensitivity 1.
