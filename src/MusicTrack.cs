@@ -21,25 +21,25 @@ public class MusicTrack : UnityEngine.MonoBehaviour
 			// following call restarts it.
 			if (this.CurrentSection.Transitions.Count > 0)
 			{
-				float num = 0f;
+				float totalProbability = 0f;
 				for (int i = 0; i < this.CurrentSection.Transitions.Count; i++)
 				{
-					num += this.CurrentSection.Transitions[i].Probability;
+					totalProbability += this.CurrentSection.Transitions[i].Probability;
 				}
-				float num2 = num * UnityEngine.Random.value;
+				float remaining = totalProbability * UnityEngine.Random.value;
 				// Same weighted pick as ChooseNewVariation, with the first transition as the
 				// fallback when rounding leaves a remainder.
-				MusicSection.MusicSectionData musicSectionData = this.CurrentSection.Transitions[0];
+				MusicSection.MusicSectionData chosenTransition = this.CurrentSection.Transitions[0];
 				for (int j = 0; j < this.CurrentSection.Transitions.Count; j++)
 				{
-					num2 -= this.CurrentSection.Transitions[j].Probability;
-					if (num2 <= 0f)
+					remaining -= this.CurrentSection.Transitions[j].Probability;
+					if (remaining <= 0f)
 					{
-						musicSectionData = this.CurrentSection.Transitions[j];
+						chosenTransition = this.CurrentSection.Transitions[j];
 						break;
 					}
 				}
-				this.CurrentSection = musicSectionData.Section;
+				this.CurrentSection = chosenTransition.Section;
 				// A fresh variation is drawn on every entry, even when a section transitions to
 				// itself.
 				this.CurrentSection.ChooseNewVariation();
