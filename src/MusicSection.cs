@@ -43,23 +43,23 @@ public class MusicSection : UnityEngine.MonoBehaviour
 
 	public void ChooseNewVariation()
 	{
-		float num = 0f;
+		float totalProbability = 0f;
 		for (int i = 0; i < this.Variations.Count; i++)
 		{
-			num += this.Variations[i].Probability;
+			totalProbability += this.Variations[i].Probability;
 		}
 		// Scales a uniform draw in [0,1] by the weight total. Example: weights 1 and 3 give a
 		// total of 4, so a draw of 0.5 yields 2, which outlasts the first weight and selects the
 		// second.
-		float num2 = num * UnityEngine.Random.value;
+		float remaining = totalProbability * UnityEngine.Random.value;
 		// Fallback for when float rounding leaves the remainder above zero after every weight. An
 		// empty Variations list throws here.
 		MusicSection.MusicSectionVariation currentVariation = this.Variations[0];
 		for (int j = 0; j < this.Variations.Count; j++)
 		{
-			num2 -= this.Variations[j].Probability;
+			remaining -= this.Variations[j].Probability;
 			// Using <= lets a zero draw pick the first entry.
-			if (num2 <= 0f)
+			if (remaining <= 0f)
 			{
 				currentVariation = this.Variations[j];
 				break;
