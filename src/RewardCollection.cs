@@ -1441,7 +1441,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
             RectTransform rt = containerRT.GetChild(i) as RectTransform;
             // Only active children count. Items removed by Clear are deactivated immediately, so
             // they are skipped even before Destroy takes effect at the end of the frame.
-            if ((bool)rt.gameObject && rt.gameObject.activeSelf)
+            if (rt.gameObject && rt.gameObject.activeSelf)
             {
                 activeChildren.Add(rt);
             }
@@ -1593,7 +1593,7 @@ public class RewardCollection : MonoBehaviour, IOnDemandDisplayStatus
         for (int i = 0; i < containerRT.childCount; i++)
         {
             RectTransform rt = containerRT.GetChild(i) as RectTransform;
-            if( (bool)rt.gameObject && rt.gameObject.activeSelf)
+            if( rt.gameObject && rt.gameObject.activeSelf)
             {
                 activeChildren.Add(rt);
             }
