@@ -687,17 +687,17 @@ public class Quest : ConfigResource
 	{
 		if (questCategory == ECategory.Achievement && Social.localUser.authenticated && AchievementId != string.Empty)
 		{
-			int num = 0;
-			int num2 = 0;
+			int totalProgress = 0;
+			int totalQuantity = 0;
 			ObjectiveBase[] components = GetComponents<ObjectiveBase>();
 			foreach (ObjectiveBase objectiveBase in components)
 			{
-				num += objectiveBase.Progress;
-				num2 += objectiveBase.quantity;
+				totalProgress += objectiveBase.Progress;
+				totalQuantity += objectiveBase.quantity;
 			}
 			// Percentage of summed progress over summed quantity across all objectives; for
 			// example 3 of 10 plus 5 of 10 gives 40.
-			float perc = (float)num / (float)num2 * 100f;
+			float perc = (float)totalProgress / (float)totalQuantity * 100f;
 			Action<bool> action = delegate (bool success)
 			{
 				Debug.Log(string.Format("Report Achievement Progress {2} ({1}): success={0}", success, AchievementId, LocalisedQuestName));
@@ -726,12 +726,12 @@ public class Quest : ConfigResource
 	{
 		get
 		{
-			float num = 0f;
+			float fractionSum = 0f;
 			for (int i = 0; i < objectives.Count; i++)
 			{
-				num += (float)objectives[i].Progress / (float)objectives[i].quantity;
+				fractionSum += (float)objectives[i].Progress / (float)objectives[i].quantity;
 			}
-			return ((objectives.Count == 0) ? 0f : (num / (float)objectives.Count));
+			return ((objectives.Count == 0) ? 0f : (fractionSum / (float)objectives.Count));
 		}
 	}
 	
