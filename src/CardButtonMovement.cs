@@ -478,6 +478,12 @@ public class CardButtonMovement : MonoBehaviour, IPointerClickHandler, IPointerD
 				Combatant.CardUI.DraggedCard = null;
 			}
 		}
+		else if (Combatant && Combatant.CardUI && Combatant.CardUI.DraggedCard == Card)
+		{
+			// A card pressed before its owner was ready was never lifted, so the end of its drag
+			// lets go of it here.
+			Combatant.CardUI.DraggedCard = null;
+		}
 		group = null;
 	}
 

@@ -151,12 +151,6 @@ public class CombatantCardUI : MonoBehaviour
 				button.interactable = !slot.CardUI.Card.IsDisabled();
 			}
 		}
-		// A card pressed before its owner's turn is never lifted (CardButtonMovement moves it only when the owner
-		// is ready): the hand lets go of it as of a press that never became a drag.
-		if (DraggedCard && Combatant && !Game.Instance.IsCombatantReadyToPlayCard(Combatant) && !ActionDebugger.IsActive())
-		{
-			DraggedCard = null;
-		}
 		if (Combatant && Combatant.LimitBreakCard && LimitBreakChargeFill)
 		{
 			bool charging = false;
