@@ -389,7 +389,10 @@ public class DailyQuestsUI : Singleton<DailyQuestsUI>
         rewardsReceived.previousFame = previousFame;
 
         quest.CollectRewards(delegate { 
-            // Order: enter ShowRewards, rebuild the list, then update the front end's count.
+            // Order: read the new fame (the server's rewards are given by now), enter
+            // ShowRewards, rebuild the list, then update the front end's count.
+            float newFame = Singleton<Session>.Instance.Player.FameLevel + 1 + (float)Singleton<Session>.Instance.Player.Fame / (float)Singleton<Session>.Instance.Player.FameToNextLevel;
+            rewardsReceived.newFame = newFame;
             _SM.SendEvent("ShowRewards");
             RefreshQuests();
 
@@ -397,9 +400,6 @@ public class DailyQuestsUI : Singleton<DailyQuestsUI>
 			int totalQuests = SingletonConfig<DailyQuests>.Instance.GetTotalNumberOfQuests();
 			Singleton<FrontEnd>.Instance.UpdateCompletedDailyQuests(questsCompleted, totalQuests);
 		});
-
-        float newFame = Singleton<Session>.Instance.Player.FameLevel + 1 + (float)Singleton<Session>.Instance.Player.Fame / (float)Singleton<Session>.Instance.Player.FameToNextLevel;
-        rewardsReceived.newFame = newFame;
     }
 
     public void NewRewardsSet()

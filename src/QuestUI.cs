@@ -163,7 +163,10 @@ public class QuestUI : Singleton<QuestUI>
 	{
 		Player player = Singleton<Session>.Instance.Player;
 		rewardsReceived.previousFame = player.FameLevel + 1 + (float)player.Fame / player.FameToNextLevel;
-		quest.CollectRewards(() => _SM.SendEvent("ShowRewards"));
-		rewardsReceived.newFame = player.FameLevel + 1 + (float)player.Fame / player.FameToNextLevel;
+		quest.CollectRewards(() =>
+		{
+			rewardsReceived.newFame = player.FameLevel + 1 + (float)player.Fame / player.FameToNextLevel;
+			_SM.SendEvent("ShowRewards");
+		});
 	}
 }
