@@ -221,7 +221,7 @@ public class GuildWarRewardWheelUI : MonoBehaviour
 		}
 
 		// Spinning and the local spin count update start before the server replies, so the wheel
-		// moves at once. A failed or unmatched response leaves the wheel spinning and the spin
+		// moves at once. A failed or unmatched response stops the wheel with no reward, the spin
 		// already counted.
 		wheel.StartSpinning();
 
@@ -267,7 +267,7 @@ public class GuildWarRewardWheelUI : MonoBehaviour
 				string reward_container_id = (string)valid["reward_container_id"];
 
 				// The server names the prize by container id. An id not in this tier's rewards
-				// gives no stop and no reward.
+				// stops the wheel with no reward.
 				int targetItemIndex = RewardsTier != null ?	RewardsTier.rewards.FindIndex(x => x.Id == reward_container_id) : -1;
 				RewardContainer foundReward = targetItemIndex != -1 ? RewardsTier.rewards[targetItemIndex] : null;
 				if (foundReward)
@@ -297,10 +297,15 @@ public class GuildWarRewardWheelUI : MonoBehaviour
 						}));
 
 				}
+				else
+				{
+					StartCoroutine(wheel.StopSpinning(reward_container_id, null));
+				}
 			}
 			else
 			{
 				Debug.LogError("Couldn't spin the wheel!!");
+				StartCoroutine(wheel.StopSpinning(null, null));
 			}
 
 			// Returns true whether or not the spin succeeded.

@@ -655,6 +655,18 @@ namespace Game.Tests
 			// The reward the wheel stopped on is paid and shown in the wheel's pop-up.
 			Map.Until(() => Commands.Execute("texts rewardPopUp/ownRewardCollection").Contains("quantity: x"), "the wheel's reward pop-up");
 			Assert.True(Me.Int("gold") > gold || Me.Int("gems") > gems);
+
+			// The last spin was spent on another device: the server refuses it, and the wheel stops with no reward.
+			GuildWarRewardWheelUI wheel = GuildWarController.Instance.RewardWheelUIInstance.GetComponent<GuildWarRewardWheelUI>();
+			Tap("rewardPopUp/dimmer");
+			Map.Until(() => Map.State(wheel) == "Inactive" && wheel.spinButton.enabled, "the wheel's spin button again");
+			lock (Boot.Server.Gate)
+				Me.GuildWarSpins[Me.GuildWarSpins.Keys.Single()] = 2;
+			gold = Me.Int("gold");
+			Tap("spinButton");
+			Map.Until(() => !wheel.wheel.IsSpinning(), "the refused spin's wheel to stop");
+			Assert.Equal("Inactive", Map.State(wheel));
+			Assert.Equal(gold, Me.Int("gold"));
 			// The schedule starts anew for the other tests.
 			ScheduleGuildWars(null);
 		}
