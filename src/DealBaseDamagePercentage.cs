@@ -78,8 +78,8 @@ public class DealBaseDamagePercentage : DealDamageBase, ICardLevelUp
 
     public void LockInCachedValue(int amount)
     {
-        CachedAmount = amount;
         LockInCachedValue();
+        CachedAmount = amount;
     }
 
     public void LockInCachedValue()
@@ -213,9 +213,8 @@ public class DealBaseDamagePercentage : DealDamageBase, ICardLevelUp
     public override int GetValue(int evoLevel, int level)
     {
         int value = levelUpData.ComputeLevelValueWithoutEvo(level);
-        // Evo level and level are not used here; the value comes from the current Amount and
-        // Percentage.
-        return -Mathf.RoundToInt(Amount * Percentage * 0.01f);
+        // The percentage is the one of the given level; the evo level is not used here.
+        return -Mathf.RoundToInt(Amount * value * 0.01f);
     }
 
     public void ComputeLevelValues(int evoLevel, int level)

@@ -19,7 +19,7 @@ public abstract class HealBase : HealthModifier
         HealBasePercentage hbp = this as HealBasePercentage;
         if (hbp && hbp.BaseHeal)
         {
-            val = (int)Mathf.Round((float)hbp.BaseHeal.GetBuffedValue(evoLevel, level) * (float)hbp.Percentage * 0.01f);
+            val = (int)Mathf.Round((float)hbp.BaseHeal.GetBuffedValue(evoLevel, level) * (float)hbp.levelUpData.ComputeLevelValueWithoutEvo(level) * 0.01f);
         }
         else
         {

@@ -75,12 +75,13 @@ public class HealBasePercentage : HealBase, ICardLevelUp
 	}
 
 	/// <summary>
-	/// Sets the amount, then recomputes the buff factors from it.
+	/// Recomputes the buff factors, then sets the amount, which takes the place of the one the
+	/// percentage type gives.
 	/// </summary>
 	public void LockInCachedValue(int amount)
 	{
-		CachedAmount = amount;
 		LockInCachedValue();
+		CachedAmount = amount;
 	}
 
 	/// <summary>
@@ -189,10 +190,9 @@ public class HealBasePercentage : HealBase, ICardLevelUp
 	
 	public override int GetValue( int evoLevel, int level)
 	{
-		// The level and evo arguments do not affect the result; it depends only on Amount and
-		// Percentage.
+		// The percentage is the one of the given level; the evo level does not affect it.
 		int percentage = levelUpData.ComputeLevelValueWithoutEvo(level);
-		return Mathf.RoundToInt((float)Amount * Percentage * 0.01f);
+		return Mathf.RoundToInt((float)Amount * percentage * 0.01f);
 	}
 	
 	public string GetLevelValueDescription(int evoLevel, int level)
