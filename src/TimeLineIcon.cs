@@ -37,11 +37,11 @@ public class TimeLineIcon : MonoBehaviour
 		Participant		= participant;
 		PreviewArrowSource = null;
 
+		CurrentState = start_state;
+
 		// Populate our turn number
 		CalculateChargeTurn();
 		JustCreated = true;
-
-		CurrentState = start_state;
 
 		Glow.color = new Color( 1.0f, 1.0f, 1.0f, 0.0f );
 
