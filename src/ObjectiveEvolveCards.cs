@@ -30,11 +30,15 @@ public class ObjectiveEvolveCards : ObjectiveCards
 	}
 
 	/// <summary>
-	/// Only the card type is checked here. The rarity appears only in the description.
+	/// The card type and the rarity are checked here, as the description lists them.
 	/// </summary>
 	public override bool Match(Card card)
 	{
 		if (specificCardType && card.CardType != cardType)
+		{
+			return false;
+		}
+		if (specificRarity && card.CardRarity != rarity)
 		{
 			return false;
 		}
