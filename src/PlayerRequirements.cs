@@ -172,14 +172,20 @@ public class PlayerRequirements : ConfigResource
         // Throws if archetypeRequirements is null.
         foreach (var entry in archetypeRequirements)
         {
-            // Only the level bounds are copied; the archetype string stays unset here.
+            // The archetype is written as its id, beside the level bounds.
             var conf = new ArchetypeRequirementsConfig();
+            conf.archetype = entry.archetype != null && entry.archetype.Reference ? entry.archetype.Reference.GetComponent<Archetype>().Id : null;
             conf.hasMaxLevel = entry.hasMaxLevel;
             conf.hasMinLevel = entry.hasMinLevel;
             conf.maxLevel = entry.maxLevel;
             conf.minLevel = entry.minLevel;
             archetypeRequirementsConfig.Add(conf);
         }
+
+        // The export only ids are written from their references in the same way.
+        dungeonId = dungeon != null && dungeon.Reference ? dungeon.Reference.GetComponent<DungeonBase>().Id : null;
+        onboardingStepId = onboardingStep != null && onboardingStep.Reference ? onboardingStep.Reference.GetComponent<Onboarding.OnboardingStep>().Id : null;
+        questId = quest != null && quest.Reference ? quest.Reference.GetComponent<Quest>().Id : null;
 
         // Runs after the list is built so the base export sees the rebuilt data.
         base.OnBeforeExportConfig();
