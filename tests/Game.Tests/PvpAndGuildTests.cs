@@ -656,7 +656,8 @@ namespace Game.Tests
 			Map.Until(() => Commands.Execute("texts rewardPopUp/ownRewardCollection").Contains("quantity: x"), "the wheel's reward pop-up");
 			Assert.True(Me.Int("gold") > gold || Me.Int("gems") > gems);
 
-			// The last spin was spent on another device: the server refuses it, and the wheel stops with no reward.
+			// The second of the member's two spins (the minimum one and one for the win) was spent on another device:
+			// the server refuses it, and the wheel stops with no reward.
 			GuildWarRewardWheelUI wheel = GuildWarController.Instance.RewardWheelUIInstance.GetComponent<GuildWarRewardWheelUI>();
 			Tap("rewardPopUp/dimmer");
 			Map.Until(() => Map.State(wheel) == "Inactive" && wheel.spinButton.enabled, "the wheel's spin button again");
